@@ -1,0 +1,95 @@
+using System.Text.Json.Serialization;
+
+namespace NorroTia.Core.Models;
+
+public sealed class LauncherAppearanceState
+{
+    public const string DefaultSurfaceColor = "#D8F3FF";
+    public const double DefaultSurfaceOpacity = 0.46;
+    public const double MinimumSurfaceOpacity = 0.12;
+    public const double DefaultCornerRadius = 24;
+
+    private string _surfaceColor = DefaultSurfaceColor;
+    private double _surfaceOpacity = DefaultSurfaceOpacity;
+    private double _cornerRadius = DefaultCornerRadius;
+
+    public bool FollowCardLook { get; set; } = true;
+
+    public bool UseClearGlass { get; set; }
+
+    /// <summary>
+    /// Unknown JSON properties are kept here and written back on serialization.
+    /// </summary>
+    [JsonExtensionData]
+    public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
+
+    public string SurfaceColor
+    {
+        get => _surfaceColor;
+        set => _surfaceColor = WidgetAppearanceRules.CoerceColorOrDefault(value, DefaultSurfaceColor);
+    }
+
+    public double SurfaceOpacity
+    {
+        get => _surfaceOpacity;
+        // NaN or infinity falls back to the default; finite values are clamped into [0.12, 1].
+        set => _surfaceOpacity = double.IsFinite(value)
+            ? Math.Clamp(value, MinimumSurfaceOpacity, 1)
+            : DefaultSurfaceOpacity;
+    }
+
+    public double CornerRadius
+    {
+        get => _cornerRadius;
+        set => _cornerRadius = double.IsFinite(value)
+            ? WidgetAppearanceRules.CoerceCornerRadius(value)
+            : DefaultCornerRadius;
+    }
+
+    public DockGlass ResolveGlass(DesktopStyleState style)
+    {
+        var (color, opacity) = ResolveSurface(style);
+        return DesktopStyleRules.CustomDock(color, opacity);
+    }
+
+    public (DockGlass Glass, LauncherReadability Readability) ResolveReadableGlass(DesktopStyleState style)
+    {
+        var (color, opacity) = ResolveSurface(style);
+        var readability = LauncherReadabilityRules.Resolve(color, opacity);
+        // The dock is built with the opacity the readability rules return, not the resolved one,
+        // so the glass and the readability result agree.
+        return (DesktopStyleRules.CustomDock(color, readability.SurfaceOpacity), readability);
+    }
+
+    private (string Color, double Opacity) ResolveSurface(DesktopStyleState style)
+    {
+        // Color and opacity were already coerced by their setters.
+        if (!FollowCardLook)
+        {
+            return (SurfaceColor, SurfaceOpacity);
+        }
+
+        // Worked example: GlassDensity 0.66 gives the default 0.46, and each 0.1 of density moves
+        // opacity by 0.06, so 0.96 gives 0.64; the result is clamped to [0.12, 1].
+        var opacity = Math.Clamp(DefaultSurfaceOpacity + (style.GlassDensity - 0.66) * 0.6, MinimumSurfaceOpacity, 1);
+        var palette = DesktopStyleRules.GetPalette(style.Palette);
+        return style.Glass switch
+        {
+            GlassMode.Dark => ("#18222F", opacity),
+            GlassMode.Clear => (DefaultSurfaceColor, MinimumSurfaceOpacity),
+            _ => (palette.Key == "ice" ? DefaultSurfaceColor : palette.Body, opacity)
+        };
+    }
+}
+
+public sealed class LauncherGroupState
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+
+    public string Name { get; set; } = string.Empty;
+
+    public List<LauncherGroupMember> Members { get; set; } = [];
+
+    [JsonExtensionData]
+    public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
+}

@@ -1138,7 +1138,7 @@ public static class DockQuitRules
         {
             // Covers a Windows folder on whatever drive the path is on, in addition to the
             // system's own Windows folder.
-            var systemDir = TrimTrailingSeparators(driveRoot) + Path.DirectorySeparatorChar + "Windows";
+            var systemDir = Path.Combine(driveRoot, "Windows");
             if (string.Equals(normalized, systemDir, StringComparison.OrdinalIgnoreCase)
                 || normalized.StartsWith(systemDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {

@@ -93,3 +93,51 @@ public sealed class LauncherGroupState
     [JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
 }
+
+/// <summary>Root of the saved settings.</summary>
+public sealed class AppState
+{
+    public bool CleanDesktopEnabled { get; set; }
+
+    public bool FileBoxAutomationEnabled { get; set; }
+
+    public bool UnclaimedDesktopEnabled { get; set; }
+
+    public bool UnclaimedDesktopFrameless { get; set; }
+
+    /// <summary>Entries hidden from the unclaimed-desktop window this session.</summary>
+    public List<string> UnclaimedDesktopDismissedPaths { get; set; } = [];
+
+    public List<DesktopGroupCategory> DismissedDesktopCategories { get; set; } = [];
+
+    public DesktopExperienceState DesktopExperience { get; set; } = new();
+
+    public List<FileBoxState> FileBoxes { get; set; } = [];
+
+    public List<NoteWidgetState> NoteWidgets { get; set; } = [];
+
+    public List<TodoWidgetState> TodoWidgets { get; set; } = [];
+
+    public List<QuickPlaceState> QuickPlaces { get; set; } = [];
+
+    public MultiScreenState? MultiScreen { get; set; }
+
+    public DesktopStyleState Style { get; set; } = new();
+
+    public TopBarState TopBar { get; set; } = new();
+
+    public TaskbarState Taskbar { get; set; } = new();
+
+    public GlobalHotkeysState Hotkeys { get; set; } = new();
+
+    public List<DockPinnedApp> DockApps { get; set; } = [];
+
+    public LauncherAppearanceState LauncherAppearance { get; set; } = new();
+
+    public LauncherPreferencesState LauncherPreferences { get; set; } = new();
+
+    public List<LauncherGroupState> LauncherGroups { get; set; } = [];
+
+    [JsonExtensionData]
+    public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
+}

@@ -4,32 +4,32 @@ namespace NorroTia.Core.Models;
 /// 顶栏（搜索框 / 设置按钮）的侧栏内自适应颜色集。整个集由 SidebarColorResolver
 /// 根据"窗口当前背景像素亮度"一次性算出来，保证色调统一。
 /// </summary>
-/// <param name="UseDarkInk">true = 浅底深字（用 #33333D）；false = 深底浅字（白/黑透明）</param>
-/// <param name="Foreground">搜索框 placeholder + 设置按钮前景色 hex</param>
-/// <param name="MutedForeground">搜索框放大镜 + 右侧 ⌘N 徽章文字色 hex</param>
-/// <param name="HoverBackground">搜索框 hover 半透明覆盖色 hex（rgba 字符串）</param>
-/// <param name="PressedBackground">搜索框按下半透明覆盖色 hex（rgba 字符串）</param>
-/// <param name="SearchBackground">搜索框背景半透明覆盖色 hex（rgba 字符串，随亮度自适应）</param>
-/// <param name="SearchHoverBackground">搜索框悬停背景半透明覆盖色 hex（rgba 字符串）</param>
-/// <param name="SearchBorder">搜索框边框半透明描边色 hex（rgba 字符串）</param>
-/// <param name="BadgeBackground">搜索框里常驻 ⌘N 徽章背景半透明覆盖色 hex（rgba 字符串）</param>
-/// <param name="DividerColor">竖线分隔符半透明色 hex（rgba 字符串）</param>
-/// <param name="BarBorderColor">顶栏底边描边半透明色 hex（rgba 字符串）</param>
+/// <param name="UseDarkInk">true = 浅底深字；false = 深底浅字</param>
+/// <param name="Foreground">Primary text and icon colour.</param>
+/// <param name="SecondaryForeground">Dimmed text colour.</param>
+/// <param name="ChipBackground">Chip fill.</param>
+/// <param name="ChipBorder">Chip outline.</param>
+/// <param name="ActionBackground">Action button fill at rest.</param>
+/// <param name="ActionHover">Action button fill on hover.</param>
+/// <param name="ActionPressed">Action button fill while pressed.</param>
+/// <param name="IconButtonHover">Icon button fill on hover.</param>
+/// <param name="IconButtonPressed">Icon button fill while pressed.</param>
+/// <param name="Border">Bar outline.</param>
+/// <param name="AttentionColor">Attention mark colour (not dimmed by UseDarkInk).</param>
 /// <param name="Flyout">搜索悬浮层自己的主题色组（与侧栏自适应完全独立）</param>
-/// <param name="AttentionForeground">有新动静时的语义化橙色提示色（不会被 UseDarkInk 调暗，用作小三角/圆点）</param>
 public sealed record TopBarAdaptivePalette(
     bool UseDarkInk,
     string Foreground,
-    string MutedForeground,
-    string HoverBackground,
-    string PressedBackground,
-    string SearchBackground,
-    string SearchHoverBackground,
-    string SearchBorder,
-    string BadgeBackground,
-    string DividerColor,
-    string BarBorderColor,
-    string AttentionForeground,
+    string SecondaryForeground,
+    string ChipBackground,
+    string ChipBorder,
+    string ActionBackground,
+    string ActionHover,
+    string ActionPressed,
+    string IconButtonHover,
+    string IconButtonPressed,
+    string Border,
+    string AttentionColor,
     TopBarFlyoutPalette Flyout);
 
 /// <summary>
@@ -50,11 +50,11 @@ public sealed record TopBarFlyoutPalette(
     string Background,
     string Border,
     string Foreground,
-    string Divider,
-    string BadgeBackground,
-    string ActiveBadgeBackground,
-    string ActiveRowBackground,
-    string HoverRowBackground);
+    string SubtleFill,
+    string HoverFill,
+    string InputBorder,
+    string ListHover,
+    string ListAccent);
 
 /// <summary>
 /// 坞自适应色集：坞边框线段、内部分割线与运行中状态点的颜色。

@@ -175,5 +175,5 @@ public static class ColorContrastRules
         channel <= 0.04045 ? channel / 12.92 : Math.Pow((channel + 0.055) / 1.055, 2.4);
 
     /// <summary>Straight-alpha sRGB color, components in [0, 1]. Pure; no WPF dependency.</summary>
-    public readonly record struct SrgbColor(double R, double G, double B, double A = 1.0);
+    public record struct SrgbColor(double R, double G, double B, double A = 1.0);
 }

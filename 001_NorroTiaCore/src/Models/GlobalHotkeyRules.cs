@@ -22,6 +22,12 @@ public static class GlobalHotkeyRules
 
     public static IReadOnlyList<GlobalHotkeyKind> AllKinds { get; } = Enum.GetValues<GlobalHotkeyKind>();
 
+    /// <summary>
+    /// While everything is suspended, the key that switches the native desktop icons back stays
+    /// live, so the user can always return to NorroTia's desktop.
+    /// </summary>
+    public static bool IsExemptFromSuspension(GlobalHotkeyKind kind) => kind == GlobalHotkeyKind.ToggleDesktopIcons;
+
     public static string Get(GlobalHotkeysState state, GlobalHotkeyKind kind)
     {
         ArgumentNullException.ThrowIfNull(state);

@@ -104,6 +104,18 @@ public sealed record TaskbarFullHideJournal(
     public const int CurrentSchemaVersion = 1;
 
     /// <summary>
+    /// A new run owned by the current process, with a fresh run id. Its shell and original appbar
+    /// flags are not bound yet (Shell is null); the host fills them in from the live taskbar
+    /// before it writes the journal.
+    /// </summary>
+    public static TaskbarFullHideJournal Create()
+    {
+        using var host = System.Diagnostics.Process.GetCurrentProcess();
+        return new TaskbarFullHideJournal(
+            CurrentSchemaVersion, Guid.NewGuid(), host.Id, host.StartTime.ToUniversalTime().Ticks, 0);
+    }
+
+    /// <summary>
     /// Returns null for malformed JSON or any failed field check, so the caller treats the record
     /// as absent.
     /// </summary>

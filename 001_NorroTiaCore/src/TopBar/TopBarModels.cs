@@ -34,10 +34,6 @@ public enum TopBarSearchItemKind
     App = 0,
     Folder,
     File,
-}
-
-public enum TopBarSearchRowKind
-{
-    Local = 0,
-    Browser,
+    /// <summary>Entry found under a Start Menu folder.</summary>
+    StartMenu,
 }

@@ -298,7 +298,7 @@ public static class TopBarSearchRowRules
         {
             // Application paths starting with shell: get a fixed subtitle instead of a shortened
             // location of 52 characters.
-            var subtitle = candidate.Kind == TopBarSearchItemKind.Application &&
+            var subtitle = candidate.Kind == TopBarSearchItemKind.App &&
                 candidate.Path.StartsWith("shell:", StringComparison.OrdinalIgnoreCase)
                 ? "系统或商店应用"
                 : TopBarSearchRules.FormatLocation(candidate.Path, 52);

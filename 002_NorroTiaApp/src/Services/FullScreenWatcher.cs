@@ -330,7 +330,7 @@ internal sealed class FullScreenWatcher : IDisposable
                     return true;
                 }
 
-                _ = DockNativeMethods.GetWindowThreadProcessId(hwnd, out uint processId);
+                DockNativeMethods.GetWindowThreadProcessId(hwnd, out uint processId);
                 // The dock's own windows are ignored so it can never hide or fake a full-screen
                 // monitor.
                 if (processId == 0 || processId == ownPid)

@@ -88,8 +88,8 @@ internal sealed class GlobalHotkeyHost : IDisposable
             var featureEnabled = exemptFromSuspension
                 && kind switch
                 {
-                    GlobalHotkeyKind.LauncherCenter or GlobalHotkeyKind.LauncherSearch => launcherEnabled,
-                    GlobalHotkeyKind.CleanDesktop => cleanDesktopEnabled,
+                    GlobalHotkeyKind.Launcher or GlobalHotkeyKind.LauncherFiles => launcherEnabled,
+                    GlobalHotkeyKind.ToggleDesktopIcons => cleanDesktopEnabled,
                     _ => true,
                 };
             var wanted = featureEnabled ? GlobalHotkeyRules.Get(state, kind) : string.Empty;
@@ -226,8 +226,8 @@ internal sealed class GlobalHotkeyHost : IDisposable
             var featureEnabled = exemptFromSuspension
                 && kind switch
                 {
-                    GlobalHotkeyKind.LauncherCenter or GlobalHotkeyKind.LauncherSearch => _lastLauncherEnabled,
-                    GlobalHotkeyKind.CleanDesktop => _lastCleanDesktopEnabled,
+                    GlobalHotkeyKind.Launcher or GlobalHotkeyKind.LauncherFiles => _lastLauncherEnabled,
+                    GlobalHotkeyKind.ToggleDesktopIcons => _lastCleanDesktopEnabled,
                     _ => true,
                 };
             var wanted = featureEnabled

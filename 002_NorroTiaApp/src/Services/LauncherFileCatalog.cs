@@ -85,8 +85,8 @@ internal static partial class LauncherFileCatalog
                     normalized,
                     "\uE728",
                     IsFileBox: false,
-                    Items: null,
-                    IsPinned: true));
+                    BoxEntries: null,
+                    IsPinnedCustom: true));
             }
         }
 
@@ -121,7 +121,7 @@ internal static partial class LauncherFileCatalog
                 null,
                 "\uF12B",
                 IsFileBox: true,
-                Items: entries));
+                BoxEntries: entries));
         }
 
         return places;
@@ -143,7 +143,7 @@ internal static partial class LauncherFileCatalog
                 normalized,
                 glyph,
                 IsFileBox: false,
-                Items: null));
+                BoxEntries: null));
         }
     }
 

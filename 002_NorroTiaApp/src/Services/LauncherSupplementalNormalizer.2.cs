@@ -77,7 +77,7 @@ internal static class LauncherSupplementalNormalizer
             {
                 output.Add(new LauncherPanelEntry(
                     new TopBarSearchCandidate(
-                        TopBarSearchItemKind.Application,
+                        TopBarSearchItemKind.App,
                         pin.DisplayName,
                         Path.GetFileName(executablePath),
                         executablePath),

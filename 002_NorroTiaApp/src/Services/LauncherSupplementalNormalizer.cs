@@ -87,7 +87,7 @@ internal static class LauncherSupplementalNormalizer
                 result.Add(entry with
                 {
                     Candidate = new TopBarSearchCandidate(
-                        TopBarSearchItemKind.Application,
+                        TopBarSearchItemKind.App,
                         pin.DisplayName,
                         Path.GetFileName(target),
                         target),

@@ -1306,7 +1306,7 @@ internal sealed class MultiScreenHost : IDisposable
                 {
                     // A removed file box with a desktop category marks that category as dismissed,
                     // each category at most once.
-                    if (tab.DesktopCategory != DesktopCategoryKind.None
+                    if (tab.DesktopCategory != DesktopGroupCategory.None
                         && !_state.DismissedDesktopCategories.Contains(tab.DesktopCategory))
                     {
                         _state.DismissedDesktopCategories.Add(tab.DesktopCategory);

@@ -35,6 +35,13 @@ internal static class ShellSurfaceService
     internal static Task<Taskbar.TaskbarFullHideController.Reveal?> RevealTaskbarAsync() =>
         PrepareTaskbar?.Invoke() ?? Task.FromResult<Taskbar.TaskbarFullHideController.Reveal?>(null)!;
 
+    /// <summary>Makes the hidden taskbar accept input without showing it, when enabled.</summary>
+    internal static Func<Task<Taskbar.TaskbarFullHideController.Reveal?>>? PrepareHiddenTaskbarInput { get; set; }
+
+    /// <summary>Prepares hidden taskbar input through <see cref="PrepareHiddenTaskbarInput"/>, or yields no reveal.</summary>
+    internal static Task<Taskbar.TaskbarFullHideController.Reveal?> PrepareHiddenTaskbarInputAsync() =>
+        PrepareHiddenTaskbarInput?.Invoke() ?? Task.FromResult<Taskbar.TaskbarFullHideController.Reveal?>(null)!;
+
     /// <summary>
     /// Toggles the desktop like Win+D through the Shell.Application automation
     /// object; the native shell command is the fallback.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Security.Principal;
 using System.Text.Json;
 using NorroTia.App.Interop;
+using NorroTia.Core.Taskbar;
 
 namespace NorroTia.App.Taskbar;
 
@@ -102,7 +103,8 @@ internal static class TaskbarFullHideRecovery
                 if (primary == nint.Zero) return false;
                 var ok = true;
                 foreach (var bar in bars) ok &= TaskbarFullHideWindows.ApplyInput(bar, pid, true);
-                if (ok && current is not null)
+                // A journal not yet bound to a shell recorded no flags, and nothing was changed.
+                if (ok && current is { Shell: not null })
                     ok = TaskbarFullHideWindows.SetFlags(primary, pid, current.OriginalAppBarFlags);
                 foreach (var bar in bars)
                 {
@@ -127,6 +129,19 @@ internal static class TaskbarFullHideRecovery
             if (attempt + 1 < attempts) Thread.Sleep(100);
         }
         return false;
+    }
+
+    /// <summary>
+    /// True while a restore is still owed: a journal from an earlier run is on disk, or another
+    /// owner in this session is inside its start within the guard scope.
+    /// </summary>
+    internal static bool HasRestoreTicket(string guardScope)
+    {
+        if (File.Exists(JournalPath)) return true;
+        if (!EventWaitHandle.TryOpenExisting(TaskbarFullHideWatchdogLaunch.OwnerEventName(guardScope), out var owner))
+            return false;
+        owner.Dispose();
+        return true;
     }
 
     internal static EventWaitHandle CreateReadyEvent(Guid run)

@@ -23,6 +23,8 @@ internal sealed class TaskbarFullHideWindows
     private const uint GetAncestorRoot = 2;
     private (uint Pid, long StartedUtcTicks) _explorer;
     private readonly Dictionary<nint, (uint Pid, string ClassName)> _known = [];
+    private static readonly object ScopeGate = new();
+    private static EventWaitHandle? _runtimeScope;
 
     internal TaskbarFullHideWindows(TaskbarFullHideShell? shell = null)
     {
@@ -100,6 +102,48 @@ internal sealed class TaskbarFullHideWindows
     }
 
     /// <summary>
+    /// The current Explorer that owns the primary taskbar, read afresh; zeros when there is none.
+    /// </summary>
+    internal (uint pid, long startedUtcTicks) Explorer
+    {
+        get
+        {
+            var (_, pid, startedUtcTicks, _) = Read();
+            return (pid, startedUtcTicks);
+        }
+    }
+
+    /// <summary>
+    /// Claims the session-wide right to hide the taskbar for this process. The named object exists
+    /// only while its creator holds it, so a second process is refused and a crashed holder frees
+    /// it. Claiming again from the process that holds it succeeds.
+    /// </summary>
+    internal static bool ClaimRuntimeScope(string name)
+    {
+        lock (ScopeGate)
+        {
+            if (_runtimeScope is not null) return true;
+            var scope = new EventWaitHandle(false, EventResetMode.ManualReset, name, out bool createdNew);
+            if (!createdNew)
+            {
+                scope.Dispose();
+                return false;
+            }
+            _runtimeScope = scope;
+            return true;
+        }
+    }
+
+    internal static void ReleaseRuntimeScope()
+    {
+        lock (ScopeGate)
+        {
+            _runtimeScope?.Dispose();
+            _runtimeScope = null;
+        }
+    }
+
+    /// <summary>
     /// Returns null when the pid is gone, is not Explorer, or its start time cannot be read.
     /// </summary>
     internal static long? ReadExplorerStart(uint pid)
@@ -156,6 +200,19 @@ internal sealed class TaskbarFullHideWindows
         if (!forceRequest && DockNativeMethods.IsWindowVisible(window) == show) return true;
         DockNativeMethods.ShowWindowAsync(window, show ? DockNativeMethods.ShowNoActivate : DockNativeMethods.ShowHide);
         return false; // the request is asynchronous; visibility is verified on a later pass
+    }
+    /// <summary>
+    /// Hides a bar while it keeps accepting input, so Explorer can still serve its menus and tray
+    /// buttons. Only an enabled bar qualifies; like <see cref="ApplyVisibility"/>, a hide request
+    /// is asynchronous and is confirmed on a later pass.
+    /// </summary>
+    internal static bool HideKeepingInput(nint window, uint pid)
+    {
+        if (!IsSameBar(window, pid) || !DockNativeMethods.IsWindowEnabled(window)) return false;
+        if (!DockNativeMethods.IsWindowVisible(window)) return true;
+        if (!Responsive(window) || !IsSameBar(window, pid)) return false;
+        DockNativeMethods.ShowWindowAsync(window, DockNativeMethods.ShowHide);
+        return false;
     }
     internal static bool PointerOverBar(IEnumerable<nint> bars) => DockNativeMethods.GetCursorPos(out DockNativeMethods.NativePoint p) && bars.Any(window =>
         DockNativeMethods.IsWindowVisible(window) && DockNativeMethods.GetWindowRect(window, out DockNativeMethods.NativeRect r) &&

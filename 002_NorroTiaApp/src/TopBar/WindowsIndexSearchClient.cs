@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using NorroTia.Core.Services;
@@ -152,21 +153,21 @@ internal static class WindowsIndexSearchClient
                     if (adoRecordset.EOF)
                     {
                         return new WindowsIndexSearchResult(
-                            Complete: true,
+                            Available: true,
                             Array.Empty<TopBarSearchCandidate>());
                     }
                 }
                 else
                 {
                     return new WindowsIndexSearchResult(
-                        Complete: true,
+                        Available: true,
                         Array.Empty<TopBarSearchCandidate>());
                 }
             }
 
             var rows = (object[,])adoRecordset.GetRows(MaximumCandidates);
             return new WindowsIndexSearchResult(
-                Complete: true,
+                Available: true,
                 ParseRows(rows));
         }
         catch (Exception exception) when (

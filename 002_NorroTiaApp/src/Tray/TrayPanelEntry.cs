@@ -10,4 +10,6 @@ internal sealed record TrayPanelEntry(
     string Name,
     string Source,
     BitmapSource Thumbnail,
-    TrayActivationOwner ActivationOwner = null);
+    TrayActivationOwner ActivationOwner = null,
+    uint OwnerProcessId = 0,
+    string? ExecutablePath = null);

@@ -642,7 +642,7 @@ internal sealed partial class TrayPanelWindow : Window
                     VerticalAlignment = VerticalAlignment.Center
                 }
             };
-            placeholder.SetResourceReference(Border.BackgroundProperty, "Hover");
+            ((FrameworkElement)placeholder).SetResourceReference(Border.BackgroundProperty, "Hover");
         }
         if (hasAttention)
         {

@@ -1,4 +1,4 @@
-using NorroTia.Core.Tray;
+using NorroTia.Core.TopBar;
 
 namespace NorroTia.App.Tray;
 

@@ -8,4 +8,5 @@ internal sealed record TraySnapshot(
     TrayPanelEntry[] Entries,
     bool HasReadableOverflow = false,
     bool HasOverflowReadError = false,
-    string[]? UnmatchedRegisteredKeys = null);
+    string[]? UnmatchedRegisteredKeys = null,
+    bool HasUnresolvedOverflowArtwork = false);

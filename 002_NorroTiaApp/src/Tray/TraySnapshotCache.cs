@@ -26,7 +26,7 @@ internal sealed class TraySnapshotCache
         }
     }
 
-    internal Task<TraySnapshot?> ReadAsync(bool refresh)
+    internal Task<TraySnapshot?> ReadAsync(bool force = false)
     {
         lock (gate)
         {
@@ -37,7 +37,7 @@ internal sealed class TraySnapshotCache
             var unavailable = ReadCurrentCache();
             // A finished good read is reused only while the cached snapshot still matches the
             // running shell process.
-            if (!refresh && unavailable is not null
+            if (!force && unavailable is not null
                 && read is { IsCompletedSuccessfully: true } && read.Result is not null)
                 return read;
             read = Task.Run(() =>

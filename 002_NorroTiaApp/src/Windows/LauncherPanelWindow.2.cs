@@ -86,7 +86,7 @@ public partial class LauncherPanelWindow : Window
     /// non-applications.
     /// </summary>
     private static bool MatchesFilter(LauncherPanelEntry entry, PanelFilter filter)
-        => filter == PanelFilter.All || filter == PanelFilter.Groups || (entry.Candidate.Kind == TopBarSearchItemKind.Application) == (filter == PanelFilter.Apps);
+        => filter == PanelFilter.All || filter == PanelFilter.Groups || (entry.Candidate.Kind == TopBarSearchItemKind.App) == (filter == PanelFilter.Apps);
     private static PanelFilter FilterForTab(LauncherMainTab tab) => tab switch
     {
         LauncherMainTab.Apps => PanelFilter.Apps,

@@ -88,8 +88,8 @@ public partial class LauncherPanelWindow : Window
 
         // 网格：应用与文件清单各自成段，分段而非混排——名称相似的应用与文档是常态
         // （“语雀”与“语雀.txt”），分开后谁是应用、谁是文档一眼可辨；应用在前。
-        var apps = _rows.Where(row => row.Entry.Candidate.Kind == TopBarSearchItemKind.ApplicationApi).ToList();
-        var others = _rows.Where(row => row.Entry.Candidate.Kind != TopBarSearchItemKind.ApplicationApi).ToList();
+        var apps = _rows.Where(row => row.Entry.Candidate.Kind == TopBarSearchItemKind.App).ToList();
+        var others = _rows.Where(row => row.Entry.Candidate.Kind != TopBarSearchItemKind.App).ToList();
         // If every row is an app, or none is, section headers would add nothing, so the plain rows
         // are returned.
         if (apps.Count == 0 || others.Count == 0)
@@ -275,7 +275,7 @@ public partial class LauncherPanelWindow : Window
     {
         // Only app rows get the category menu. It needs both the override store and the save
         // callback.
-        if (row.Entry.Candidate.Kind != TopBarSearchItemKind.ApplicationApi || _readCategoryOverrides == null || _saveOrganizer == null)
+        if (row.Entry.Candidate.Kind != TopBarSearchItemKind.App || _readCategoryOverrides == null || _saveOrganizer == null)
         {
             return;
         }

@@ -170,7 +170,7 @@ public partial class LauncherPanelWindow : Window
 
     private static bool CanDrillDown(LauncherPanelEntry entry)
     {
-        if (entry.Candidate.Kind == TopBarSearchItemKind.Directory
+        if (entry.Candidate.Kind == TopBarSearchItemKind.Folder
                 && LocalPath(entry) is { Length: > 0 } path)
         {
             // UNC paths are not expanded in place, which avoids enumerating network shares inside

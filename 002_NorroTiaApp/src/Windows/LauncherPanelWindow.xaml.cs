@@ -136,7 +136,7 @@ namespace NorroTia.App.Windows
         /// </summary>
         private void ComputeEffectiveAppCategories(List<PanelRow> rows)
         {
-            static bool IsApplication(PanelRow row) => row.Entry.Candidate.Kind == NorroTia.Core.TopBar.TopBarSearchItemKind.Application;
+            static bool IsApplication(PanelRow row) => row.Entry.Candidate.Kind == NorroTia.Core.TopBar.TopBarSearchItemKind.App;
 
             // Only application rows are grouped. Each one is keyed by its identity target, its
             // Start Menu folder, and whether arguments remain after benign ones are stripped.
@@ -169,7 +169,7 @@ namespace NorroTia.App.Windows
             // had.
             foreach (var row in rows)
             {
-                if (row.Entry.Candidate.Kind == NorroTia.Core.TopBar.TopBarSearchItemKind.Application)
+                if (row.Entry.Candidate.Kind == NorroTia.Core.TopBar.TopBarSearchItemKind.App)
                 {
                     row.EffectiveCategory = PurposeOf(row);
                 }
@@ -495,7 +495,7 @@ namespace NorroTia.App.Windows
         private void UpdateBrowseNavigation(List<PanelRow> rows, IList<LauncherGroupState> groups)
         {
             // Rows in the hidden dependency category are left out of the overview count.
-            var items = rows.Where(row => row.Entry.Candidate.Kind == TopBarSearchItemKind.Application).ToList();
+            var items = rows.Where(row => row.Entry.Candidate.Kind == TopBarSearchItemKind.App).ToList();
             // Dependencies are left out of the overview badge but still receive a chip below if
             // they have rows. When the count is zero, the badge is empty instead of showing "0".
             int visible = items.Count(row => PurposeOf(row) != LauncherAppCategory.SystemDependencies);

@@ -7,7 +7,7 @@ internal sealed record LauncherPlace(
     string Id,
     string Name,
     string Subtitle,
-    string Path,
+    string? Path,
     string Glyph,
     bool IsFileBox,
     IReadOnlyList<LauncherPanelEntry>? BoxEntries = null,

@@ -208,7 +208,7 @@ internal sealed class NonActivatingPopupMenu
             RenderOptions.SetBitmapScalingMode(glyph, BitmapScalingMode.HighQuality);
 
             var panel = new DockPanel { VerticalAlignment = VerticalAlignment.Center };
-            DockPanel.SetDock(glyph, Dock.Left);
+            DockPanel.SetDock(glyph, System.Windows.Controls.Dock.Left);
             panel.Children.Add(glyph);
             panel.Children.Add(label);
             content = panel;

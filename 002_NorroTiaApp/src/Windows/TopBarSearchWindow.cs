@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Automation;
@@ -968,7 +969,7 @@ internal sealed class TopBarSearchWindow : Window
     {
         bool highContrast = AccessibilityThemeManager.IsHighContrastEnabled ||
                             SystemParameters.HighContrast;
-        string glyph = row.Kind == TopBarSearchRowKind.BrowserFallback
+        string glyph = row.Kind == TopBarSearchRowKind.Browser
             ? "\uE774"
             : row.Local?.Kind switch
             {

@@ -1,0 +1,29 @@
+namespace NorroTia.Core.Dock;
+
+/// <summary>
+/// Rules for what a dock pin or drop target may stand for.
+/// </summary>
+public static class DockFileDropRules
+{
+    /// <summary>
+    /// The host that frames every UWP window; its path says nothing about which app runs in it.
+    /// </summary>
+    private const string FrameHostExecutableName = "ApplicationFrameHost.exe";
+
+    /// <summary>
+    /// True when the path names ApplicationFrameHost.exe, in any folder and any case. Both
+    /// separators are accepted so a Windows path is recognised on every platform.
+    /// </summary>
+    public static bool IsFrameHostPath(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return false;
+        }
+
+        var normalized = WindowGrouping.NormalizeExecutablePath(path);
+        var cut = normalized.LastIndexOfAny(['\\', '/']);
+        var name = cut >= 0 ? normalized[(cut + 1)..] : normalized;
+        return string.Equals(name, FrameHostExecutableName, StringComparison.OrdinalIgnoreCase);
+    }
+}

@@ -1,0 +1,19 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace NorroTia.Core.Models;
+
+public sealed class TopBarState
+{
+    public bool IsEnabled { get; set; }
+
+    /// <summary>Screen the top bar is shown on; null follows the primary screen.</summary>
+    public string? MonitorKey { get; set; }
+
+    public bool FollowCardLook { get; set; } = true;
+
+    public double SurfaceOpacity { get; set; } = LauncherAppearanceState.DefaultSurfaceOpacity;
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
+}

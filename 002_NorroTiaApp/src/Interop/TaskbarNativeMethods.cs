@@ -1,0 +1,40 @@
+using System.Runtime.InteropServices;
+
+namespace NorroTia.App.Interop;
+
+/// <summary>
+/// Win32 declarations for the taskbar: app-bar state, enabling the bar and finding shell windows.
+/// TrayOverflowController imports this class with <c>using static</c> next to
+/// <see cref="DockNativeMethods"/>, so the two must not share member names.
+/// </summary>
+internal static class TaskbarNativeMethods
+{
+    // SHAppBarMessage messages.
+    internal const uint AppBarMessageGetState = 0x00000004; // ABM_GETSTATE
+    internal const uint AppBarMessageSetState = 0x0000000A; // ABM_SETSTATE
+
+    /// <summary>APPBARDATA.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct AppBarData
+    {
+        public uint Size;
+        public nint Window;
+        public uint CallbackMessage;
+        public uint Edge;
+        public DockNativeMethods.NativeRect Bounds;
+        public nint Parameter;
+    }
+
+    [DllImport("shell32.dll", ExactSpelling = true)]
+    internal static extern nuint SHAppBarMessage(uint message, ref AppBarData data);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    internal static extern bool EnableWindow(nint window, [MarshalAs(UnmanagedType.Bool)] bool enable);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    internal static extern nint FindWindowW(string? className, string? windowName);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    internal static extern int GetSystemMetrics(int index);
+}

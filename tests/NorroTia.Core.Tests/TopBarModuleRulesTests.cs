@@ -1,0 +1,43 @@
+using NorroTia.Core.Models;
+using NorroTia.Core.Services;
+using NorroTia.Core.TopBar;
+
+namespace NorroTia.Core.Tests;
+
+public class TopBarModuleRulesTests
+{
+    [Theory]
+    [InlineData(0, 8, TopBarBatteryStatus.OnBattery)]
+    [InlineData(1, 8 | 1, TopBarBatteryStatus.Charging)]
+    [InlineData(1, 1, TopBarBatteryStatus.PluggedIn)]
+    [InlineData(255, 8, TopBarBatteryStatus.Unknown)]
+    public void ClassifyBattery_MapsPowerStatus(int acLine, int flag, TopBarBatteryStatus expected)
+        => Assert.Equal(expected, TopBarModuleRules.ClassifyBattery(acLine, flag));
+
+    [Fact]
+    public void ClassifyNetwork_NeedsAnInterfaceUp_AndPrefersWlan()
+    {
+        Assert.Equal((false, "未连接"), TopBarModuleRules.ClassifyNetwork([(false, true), (false, false)]));
+        Assert.Equal((true, "以太网"), TopBarModuleRules.ClassifyNetwork([(true, false), (false, true)]));
+        Assert.Equal((true, "WLAN"), TopBarModuleRules.ClassifyNetwork([(true, false), (true, true)]));
+    }
+
+    [Fact]
+    public void CountIncompleteTodos_CountsOnlyOpenNonBlankTodos()
+    {
+        var today = DateTime.Today;
+        var first = new TodoWidgetState();
+        TodoService.Add(first, "open", today);
+        TodoService.SetCompleted(first, TodoService.Add(first, "done", today).Id, true);
+        TodoService.Add(first, "   ", today);
+        TodoService.SetKind(first, TodoService.Add(first, "event", today).Id, TodoItemKind.Event);
+        var second = new TodoWidgetState();
+        TodoService.Add(second, "old", today.AddDays(-2));
+
+        Assert.Equal(2, TopBarModuleRules.CountIncompleteTodos([first, second]));
+        // Today's count leaves out an open item from an earlier day unless carry-over is on.
+        Assert.Equal(1, TopBarModuleRules.CountIncompleteTodosToday([first, second], today));
+        second.CarryOverIncomplete = true;
+        Assert.Equal(2, TopBarModuleRules.CountIncompleteTodosToday([first, second], today));
+    }
+}

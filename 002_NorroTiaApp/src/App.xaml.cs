@@ -35,8 +35,6 @@ public partial class App : Application
     internal static string DataDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorroTiaWidgets");
 
-    internal AppState State => _state;
-
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -103,8 +101,9 @@ public partial class App : Application
         }
     }
 
+    /// <summary>The launcher's keys stay free until a launcher window is there to open.</summary>
     internal void SyncHotkeys() =>
-        _hotkeys?.Sync(_state.Hotkeys, launcherEnabled: true, cleanDesktopEnabled: _state.CleanDesktopEnabled);
+        _hotkeys?.Sync(_state.Hotkeys, launcherEnabled: false, cleanDesktopEnabled: _state.CleanDesktopEnabled);
 
     private void ApplyPalette() =>
         SettingsPalette.Apply(Resources, AccessibilityThemeManager.IsHighContrastEnabled, dark: false, translucent: true, includeShared: true);

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
 
 namespace NorroTia.App.Dock;
@@ -95,7 +96,7 @@ internal static class DockAppResolver
                 }
                 finally
                 {
-                    DestroyIcon(icons[0]);
+                    NativeMethods.DestroyIcon(icons[0]);
                 }
             }
         }
@@ -129,7 +130,7 @@ internal static class DockAppResolver
         }
         finally
         {
-            if (bitmap != 0) DeleteObject(bitmap);
+            if (bitmap != 0) NativeMethods.DeleteObject(bitmap);
             if (factory is not null) Marshal.ReleaseComObject(factory);
         }
     }
@@ -151,14 +152,14 @@ internal static class DockAppResolver
             BitCount = 32,
         };
         var pixels = new byte[width * height * 4];
-        nint screen = GetDC(0);
+        nint screen = NativeMethods.GetDC(0);
         try
         {
             if (GetDIBits(screen, bitmap, 0, (uint)height, pixels, ref header, 0) == 0) return null;
         }
         finally
         {
-            ReleaseDC(0, screen);
+            NativeMethods.ReleaseDC(0, screen);
         }
 
         // A bitmap without any alpha is opaque, not invisible.
@@ -230,24 +231,10 @@ internal static class DockAppResolver
     private static extern uint PrivateExtractIconsW(string file, int index, int width, int height,
         [Out] nint[] icons, [Out] uint[] ids, uint count, uint flags);
 
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DestroyIcon(nint icon);
-
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeleteObject(nint handle);
-
     [DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
     private static extern int GetObjectW(nint handle, int size, out NativeBitmap bitmap);
 
     [DllImport("gdi32.dll")]
     private static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines,
         [Out] byte[] bits, ref BitmapInfoHeader info, uint usage);
-
-    [DllImport("user32.dll")]
-    private static extern nint GetDC(nint window);
-
-    [DllImport("user32.dll")]
-    private static extern int ReleaseDC(nint window, nint dc);
 }

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using NorroTia.App.Interop;
 
 namespace NorroTia.App.Dock;
 
@@ -69,7 +70,7 @@ internal sealed class DockGlassSurface : IDisposable
         _owner.DpiChanged -= OnLayoutChanged;
         _card.SizeChanged -= OnLayoutChanged;
         nint handle = new WindowInteropHelper(_owner).Handle;
-        if (_blurApplied && handle != 0 && IsWindow(handle)) SetBlur(handle, false);
+        if (_blurApplied && handle != 0 && DockNativeMethods.IsWindow(handle)) SetBlur(handle, false);
         _blurApplied = false;
     }
 
@@ -95,20 +96,20 @@ internal sealed class DockGlassSurface : IDisposable
 
     private bool SetBlur(nint handle, bool enabled)
     {
-        var accent = new AccentPolicy { AccentState = enabled ? AccentEnableBlurBehind : AccentDisabled };
-        int size = Marshal.SizeOf<AccentPolicy>();
+        var accent = new NativeMethods.AccentPolicy { AccentState = enabled ? AccentEnableBlurBehind : AccentDisabled };
+        int size = Marshal.SizeOf<NativeMethods.AccentPolicy>();
         nint accentPointer = Marshal.AllocHGlobal(size);
         nint region = enabled ? CreateCardRegion() : 0;
         try
         {
             Marshal.StructureToPtr(accent, accentPointer, false);
-            var data = new WindowCompositionAttributeData
+            var data = new NativeMethods.WindowCompositionAttributeData
             {
                 Attribute = WcaAccentPolicy,
                 Data = accentPointer,
                 SizeOfData = size,
             };
-            bool ok = SetWindowCompositionAttribute(handle, ref data);
+            bool ok = NativeMethods.SetWindowCompositionAttribute(handle, ref data);
             // The blur-behind region keeps the blur inside the card's rounded corners.
             var blurBehind = new BlurBehind
             {
@@ -125,7 +126,7 @@ internal sealed class DockGlassSurface : IDisposable
         }
         finally
         {
-            if (region != 0) DeleteObject(region);
+            if (region != 0) NativeMethods.DeleteObject(region);
             Marshal.FreeHGlobal(accentPointer);
         }
     }
@@ -152,23 +153,6 @@ internal sealed class DockGlassSurface : IDisposable
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct AccentPolicy
-    {
-        public int AccentState;
-        public int AccentFlags;
-        public uint GradientColor;
-        public int AnimationId;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct WindowCompositionAttributeData
-    {
-        public int Attribute;
-        public nint Data;
-        public int SizeOfData;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
     private struct BlurBehind
     {
         public uint Flags;
@@ -179,21 +163,9 @@ internal sealed class DockGlassSurface : IDisposable
         public bool TransitionOnMaximized;
     }
 
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowCompositionAttribute(nint window, ref WindowCompositionAttributeData data);
-
     [DllImport("dwmapi.dll")]
     private static extern int DwmEnableBlurBehindWindow(nint window, ref BlurBehind blurBehind);
 
     [DllImport("gdi32.dll")]
     private static extern nint CreateRoundRectRgn(int left, int top, int right, int bottom, int widthEllipse, int heightEllipse);
-
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeleteObject(nint handle);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool IsWindow(nint window);
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
+using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 
@@ -113,8 +114,8 @@ internal static class DockShortcuts
             string? iconPath = NullIfBlank(buffer.ToString());
             string? iconFile = iconPath is null ? null : iconIndex == 0 ? iconPath : $"{iconPath},{iconIndex}";
 
-            string? appId = link is DockWindowInterop.IPropertyStore store
-                ? DockWindowInterop.ReadString(store, DockWindowInterop.AppUserModelIdKey)
+            string? appId = link is DockNativeMethods.IPropertyStore store
+                ? DockNativeMethods.ReadString(store, DockNativeMethods.AppUserModelIdKey)
                 : null;
             return new ShortcutData(target, arguments, workingDirectory, iconFile, appId);
         }

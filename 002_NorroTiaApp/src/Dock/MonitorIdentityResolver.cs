@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
 
 namespace NorroTia.App.Dock;
@@ -91,7 +92,7 @@ internal static class MonitorIdentityResolver
         return best;
     }
 
-    internal static bool HasMultipleMonitors() => GetSystemMetrics(SmCMonitors) > 1;
+    internal static bool HasMultipleMonitors() => TaskbarNativeMethods.GetSystemMetrics(SmCMonitors) > 1;
 
     internal static bool IsDeviceConnected(string? deviceName) =>
         !string.IsNullOrWhiteSpace(deviceName)
@@ -307,7 +308,4 @@ internal static class MonitorIdentityResolver
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool EnumDisplayDevicesW(string deviceName, uint deviceIndex, ref DisplayDevice device, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int index);
 }

@@ -1,7 +1,8 @@
 using System.Diagnostics;
 using System.IO;
+using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
-using static NorroTia.App.Dock.DockWindowInterop;
+using static NorroTia.App.Interop.DockNativeMethods;
 
 namespace NorroTia.App.Dock;
 
@@ -84,20 +85,20 @@ internal sealed class WindowCatalog
     internal static bool ShouldInclude(nint window, nint shellWindow)
     {
         if (window == 0 || window == shellWindow || !IsWindowVisible(window)) return false;
-        long style = GetStyle(window, GwlStyle);
-        long exStyle = GetStyle(window, GwlExStyle);
-        if ((style & WsChild) != 0) return false;
-        bool appWindow = (exStyle & WsExAppWindow) != 0;
+        long style = NativeMethods.GetWindowLongPtr(window, NativeMethods.GwlStyle);
+        long exStyle = NativeMethods.GetWindowLongPtr(window, GwlExStyle);
+        if ((style & NativeMethods.WsChild) != 0) return false;
+        bool appWindow = (exStyle & NativeMethods.WsExAppWindow) != 0;
         // Owned windows (dialogs, palettes) are reached through their owner.
-        if (!appWindow && GetWindow(window, GwOwner) != 0) return false;
-        GetWindowRect(window, out NativeWindowRect rect);
+        if (!appWindow && NativeMethods.GetWindow(window, NativeMethods.GwOwner) != 0) return false;
+        GetWindowRect(window, out NativeRect rect);
         return WindowActivationRules.ShouldIncludeTopLevelWindow(
             isAppWindow: appWindow,
             isToolWindow: (exStyle & WsExToolWindow) != 0,
             isNoActivate: (exStyle & WsExNoActivate) != 0,
-            isCloaked: IsCloaked(window),
+            isCloaked: NativeMethods.IsWindowCloaked(window),
             isMinimized: IsIconic(window),
-            isLayeredClickThrough: (exStyle & WsExLayered) != 0 && (exStyle & WsExTransparent) != 0,
+            isLayeredClickThrough: (exStyle & NativeMethods.WsExLayered) != 0 && (exStyle & NativeMethods.WsExTransparent) != 0,
             isDisabled: !IsWindowEnabled(window),
             hasTitle: !string.IsNullOrWhiteSpace(ReadTitle(window)),
             width: rect.Right - rect.Left,
@@ -114,7 +115,7 @@ internal sealed class WindowCatalog
     private static uint FindHostedAppProcess(nint frame, uint frameProcessId)
     {
         nint child = 0;
-        while ((child = FindWindowExW(frame, child, "Windows.UI.Core.CoreWindow", null)) != 0)
+        while ((child = NativeMethods.FindWindowExW(frame, child, "Windows.UI.Core.CoreWindow", null)) != 0)
         {
             uint processId = ProcessIdOf(child);
             if (processId != 0 && processId != frameProcessId) return processId;

@@ -1,8 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
-using static NorroTia.App.Dock.DockWindowInterop;
+using static NorroTia.App.Interop.DockNativeMethods;
 
 namespace NorroTia.App.Dock;
 
@@ -95,7 +96,7 @@ internal static class WindowCommandService
             return new WindowCommandResult(false, $"{(name.Length > 0 ? name : "该应用")} 的窗口已关闭", NoLiveWindows: true);
 
         bool wasMinimized = isMinimized || IsIconic(handle);
-        if (wasMinimized) ShowWindowAsync(handle, SwRestore);
+        if (wasMinimized) ShowWindowAsync(handle, NativeMethods.SW_RESTORE);
         AllowSetForegroundWindow(window.ProcessId);
         SetForegroundWindow(handle);
         await Task.Delay(ActivationSettle);
@@ -129,7 +130,7 @@ internal static class WindowCommandService
     {
         nint foreground = GetForegroundWindow();
         return foreground != 0
-            && (foreground == window || GetAncestor(foreground, GaRootOwner) == GetAncestor(window, GaRootOwner));
+            && (foreground == window || GetAncestor(foreground, NativeMethods.GA_ROOTOWNER) == GetAncestor(window, NativeMethods.GA_ROOTOWNER));
     }
 
     private static void TryActivateForeign(nint window)

@@ -23,10 +23,7 @@ internal sealed class BackgroundWinEventPump
     private const uint WineventOutOfContext = 0x0000;
     private const uint WmApp = 0x8000;
     private const uint PmNoRemove = 0x0000;
-    private const int ObjidWindow = 0;
     private const int ChildidSelf = 0;
-    private const int GwlStyle = -16;
-    private const long WsChild = 0x40000000L;
     private static readonly TimeSpan HookTimeout = TimeSpan.FromSeconds(2);
 
     internal static BackgroundWinEventPump Shared { get; } = new();
@@ -51,12 +48,9 @@ internal sealed class BackgroundWinEventPump
     /// </summary>
     internal static bool IsTopLevelWindowEvent(in WinEventMessage message)
     {
-        if (message.Window == 0 || message.ObjectId != ObjidWindow || message.ChildId != ChildidSelf)
+        if (message.Window == 0 || message.ObjectId != NativeMethods.ObjectWindow || message.ChildId != ChildidSelf)
             return false;
-        long style = IntPtr.Size == 8
-            ? GetWindowLongPtrW(message.Window, GwlStyle)
-            : GetWindowLongW(message.Window, GwlStyle);
-        return (style & WsChild) == 0;
+        return !NativeMethods.IsChildWindow(message.Window);
     }
 
     /// <summary>
@@ -138,17 +132,17 @@ internal sealed class BackgroundWinEventPump
     {
         // PeekMessage creates the thread's message queue, so PostThreadMessage works from here on.
         PeekMessageW(out _, 0, 0, 0, PmNoRemove);
-        _threadId = GetCurrentThreadId();
+        _threadId = DockNativeMethods.GetCurrentThreadId();
         ready.Set();
-        while (GetMessageW(out NativeMessage message, 0, 0, 0) > 0)
+        while (DesktopDoubleClickNativeMethods.GetMessageW(out DesktopDoubleClickNativeMethods.NativeMessage message, 0, 0, 0) > 0)
         {
-            if (message.Hwnd == 0 && message.Message == WmApp)
+            if (message.Window == 0 && message.Message == WmApp)
             {
                 DrainWork();
                 continue;
             }
             TranslateMessage(ref message);
-            DispatchMessageW(ref message);
+            DesktopDoubleClickNativeMethods.DispatchMessageW(ref message);
         }
     }
 
@@ -231,18 +225,6 @@ internal sealed class BackgroundWinEventPump
     private delegate void WinEventProc(nint hook, uint eventType, nint window, int objectId,
         int childId, uint eventThread, uint eventTime);
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeMessage
-    {
-        public nint Hwnd;
-        public uint Message;
-        public nint WParam;
-        public nint LParam;
-        public uint Time;
-        public int PointX;
-        public int PointY;
-    }
-
     [DllImport("user32.dll")]
     private static extern nint SetWinEventHook(uint eventMin, uint eventMax, nint module,
         WinEventProc procedure, uint processId, uint threadId, uint flags);
@@ -252,29 +234,14 @@ internal sealed class BackgroundWinEventPump
     private static extern bool UnhookWinEvent(nint hook);
 
     [DllImport("user32.dll")]
-    private static extern int GetMessageW(out NativeMessage message, nint window, uint filterMin, uint filterMax);
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool PeekMessageW(out DesktopDoubleClickNativeMethods.NativeMessage message, nint window, uint filterMin, uint filterMax, uint remove);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool PeekMessageW(out NativeMessage message, nint window, uint filterMin, uint filterMax, uint remove);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool TranslateMessage(ref NativeMessage message);
-
-    [DllImport("user32.dll")]
-    private static extern nint DispatchMessageW(ref NativeMessage message);
+    private static extern bool TranslateMessage(ref DesktopDoubleClickNativeMethods.NativeMessage message);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool PostThreadMessageW(uint threadId, uint message, nint wParam, nint lParam);
-
-    [DllImport("kernel32.dll")]
-    private static extern uint GetCurrentThreadId();
-
-    [DllImport("user32.dll")]
-    private static extern nint GetWindowLongPtrW(nint window, int index);
-
-    [DllImport("user32.dll")]
-    private static extern int GetWindowLongW(nint window, int index);
 }

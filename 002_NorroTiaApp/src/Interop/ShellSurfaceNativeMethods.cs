@@ -33,12 +33,6 @@ internal static class ShellSurfaceNativeMethods
     private const uint KeyEventKeyUp = 0x0002;
     private const uint WmSysCommand = 0x0112;
     private const nint ScTaskList = 0xF130;
-    private const uint GwOwner = 4;
-    private const uint GaRoot = 2;
-    private const uint ProcessQueryLimitedInformation = 0x1000;
-    private const uint TokenQuery = 0x0008;
-    private const int TokenElevation = 20;
-    private const int DwmwaCloaked = 14;
 
     private const string TaskbarClass = "Shell_TrayWnd";
     private const string SecondaryTaskbarClass = "Shell_SecondaryTrayWnd";
@@ -84,12 +78,12 @@ internal static class ShellSurfaceNativeMethods
     /// </summary>
     internal static bool PostStartMenuCommand()
     {
-        var taskbar = FindWindowW(TaskbarClass, null);
+        var taskbar = NativeMethods.FindWindowW(TaskbarClass, null);
         if (taskbar == 0) return false;
         // Lets Explorer bring Start to the foreground.
-        if (GetWindowThreadProcessId(taskbar, out var explorerProcessId) != 0 && explorerProcessId != 0)
-            _ = AllowSetForegroundWindow(explorerProcessId);
-        return PostMessageW(taskbar, WmSysCommand, ScTaskList, 0);
+        if (NativeMethods.GetWindowThreadProcessId(taskbar, out var explorerProcessId) != 0 && explorerProcessId != 0)
+            _ = DockNativeMethods.AllowSetForegroundWindow(explorerProcessId);
+        return DockNativeMethods.PostMessageW(taskbar, WmSysCommand, ScTaskList, 0);
     }
 
     /// <summary>
@@ -99,8 +93,8 @@ internal static class ShellSurfaceNativeMethods
     internal static bool DismissForegroundPopupWithEscape(nint popup)
     {
         if (popup == 0) return false;
-        var foreground = GetForegroundWindow();
-        if (foreground == 0 || (foreground != popup && GetAncestor(foreground, GaRoot) != popup)) return false;
+        var foreground = DockNativeMethods.GetForegroundWindow();
+        if (foreground == 0 || (foreground != popup && DockNativeMethods.GetAncestor(foreground, DockNativeMethods.GaRoot) != popup)) return false;
         return SendChord(VirtualKeyEscape);
     }
 
@@ -124,7 +118,7 @@ internal static class ShellSurfaceNativeMethods
     {
         if (window == 0) return string.Empty;
         var name = new StringBuilder(256);
-        return GetClassNameW(window, name, name.Capacity) > 0 ? name.ToString() : string.Empty;
+        return DockNativeMethods.GetClassNameW(window, name, name.Capacity) > 0 ? name.ToString() : string.Empty;
     }
 
     /// <summary>
@@ -133,19 +127,9 @@ internal static class ShellSurfaceNativeMethods
     /// </summary>
     internal static string? ProcessNameOf(nint window)
     {
-        if (window == 0 || GetWindowThreadProcessId(window, out var processId) == 0 || processId == 0) return null;
-        var process = OpenProcess(ProcessQueryLimitedInformation, false, processId);
-        if (process != 0)
-        {
-            try
-            {
-                var path = new StringBuilder(1024);
-                var length = path.Capacity;
-                if (QueryFullProcessImageNameW(process, 0, path, ref length) && length > 0)
-                    return Path.GetFileNameWithoutExtension(path.ToString(0, length));
-            }
-            finally { CloseHandle(process); }
-        }
+        if (window == 0 || NativeMethods.GetWindowThreadProcessId(window, out var processId) == 0 || processId == 0) return null;
+        if (DockNativeMethods.ReadProcessPath(processId) is { } path)
+            return Path.GetFileNameWithoutExtension(path);
 
         try
         {
@@ -162,14 +146,14 @@ internal static class ShellSurfaceNativeMethods
     /// True when the foreground window belongs to an elevated process while this one is not, so
     /// input sent now would be blocked.
     /// </summary>
-    internal static bool IsForegroundElevated() => IsWindowElevated(GetForegroundWindow());
+    internal static bool IsForegroundElevated() => IsWindowElevated(DockNativeMethods.GetForegroundWindow());
 
     /// <summary>True when Explorer's taskbar runs elevated while this process does not.</summary>
-    internal static bool IsTaskbarElevated() => IsWindowElevated(FindWindowW(TaskbarClass, null));
+    internal static bool IsTaskbarElevated() => IsWindowElevated(NativeMethods.FindWindowW(TaskbarClass, null));
 
     internal static bool IsStartMenuForeground()
     {
-        var foreground = GetForegroundWindow();
+        var foreground = DockNativeMethods.GetForegroundWindow();
         return foreground != 0
             && ClassNameOf(foreground) == CoreWindowClass
             && string.Equals(ProcessNameOf(foreground), "StartMenuExperienceHost", StringComparison.OrdinalIgnoreCase);
@@ -177,7 +161,7 @@ internal static class ShellSurfaceNativeMethods
 
     internal static bool IsQuickSettingsForeground()
     {
-        var foreground = GetForegroundWindow();
+        var foreground = DockNativeMethods.GetForegroundWindow();
         return foreground != 0 && IsQuickSettingsWindow(foreground, ClassNameOf(foreground));
     }
 
@@ -188,7 +172,7 @@ internal static class ShellSurfaceNativeMethods
         // The guard bounds the walk in case the window list changes underneath it.
         for (var guard = 0; guard < 16; guard++)
         {
-            window = FindWindowExW(0, window, QuickSettingsClass, null);
+            window = NativeMethods.FindWindowExW(0, window, QuickSettingsClass, null);
             if (window == 0) return false;
             if (IsQuickSettingsWindow(window, QuickSettingsClass) && IsShownNonEmpty(window)) return true;
         }
@@ -201,7 +185,7 @@ internal static class ShellSurfaceNativeMethods
     /// </summary>
     internal static bool IsSystemMenuForeground()
     {
-        var foreground = GetForegroundWindow();
+        var foreground = DockNativeMethods.GetForegroundWindow();
         if (foreground == 0) return false;
         var className = ClassNameOf(foreground);
         switch (className)
@@ -232,18 +216,18 @@ internal static class ShellSurfaceNativeMethods
     internal static bool IsExplorerTaskbarPopup(nint window, string className)
     {
         if (window == 0 || className is not (Win32MenuClass or XamlPopupClass or QuickLinkMenuClass)) return false;
-        var taskbar = FindWindowW(TaskbarClass, null);
+        var taskbar = NativeMethods.FindWindowW(TaskbarClass, null);
         if (taskbar == 0) return false;
-        var taskbarThread = GetWindowThreadProcessId(taskbar, out var explorerProcessId);
-        var popupThread = GetWindowThreadProcessId(window, out var processId);
+        var taskbarThread = NativeMethods.GetWindowThreadProcessId(taskbar, out var explorerProcessId);
+        var popupThread = NativeMethods.GetWindowThreadProcessId(window, out var processId);
         if (explorerProcessId == 0 || processId != explorerProcessId) return false;
         if (className == QuickLinkMenuClass) return true;
 
         // Up to four owners are followed, each lifted to its root window first.
-        var owner = GetWindow(window, GwOwner);
-        for (var depth = 0; depth < 4 && owner != 0; depth++, owner = GetWindow(owner, GwOwner))
+        var owner = NativeMethods.GetWindow(window, NativeMethods.GwOwner);
+        for (var depth = 0; depth < 4 && owner != 0; depth++, owner = NativeMethods.GetWindow(owner, NativeMethods.GwOwner))
         {
-            var root = GetAncestor(owner, GaRoot);
+            var root = DockNativeMethods.GetAncestor(owner, DockNativeMethods.GaRoot);
             if (root != 0) owner = root;
             if (ClassNameOf(owner) is TaskbarClass or SecondaryTaskbarClass or QuickLinkMenuClass) return true;
         }
@@ -259,36 +243,21 @@ internal static class ShellSurfaceNativeMethods
 
     private static bool IsShownNonEmpty(nint window)
     {
-        if (!IsWindowVisible(window)) return false;
+        if (!NativeMethods.IsWindowVisible(window)) return false;
         // A cloaked window is hidden by DWM even though it is marked visible.
-        if (DwmGetWindowAttribute(window, DwmwaCloaked, out int cloaked, sizeof(int)) == 0 && cloaked != 0) return false;
-        return GetWindowRect(window, out var rect) && rect.Right > rect.Left && rect.Bottom > rect.Top;
+        if (NativeMethods.IsWindowCloaked(window)) return false;
+        return DockNativeMethods.GetWindowRect(window, out var rect) && rect.Right > rect.Left && rect.Bottom > rect.Top;
     }
 
     private static bool IsWindowElevated(nint window)
     {
         if (window == 0 || CurrentProcessElevated.Value) return false;
-        return GetWindowThreadProcessId(window, out var processId) != 0 && IsProcessElevated(processId);
+        return NativeMethods.GetWindowThreadProcessId(window, out var processId) != 0 && IsProcessElevated(processId);
     }
 
-    private static bool IsProcessElevated(uint processId)
-    {
-        if (processId == 0) return false;
-        var process = OpenProcess(ProcessQueryLimitedInformation, false, processId);
-        if (process == 0) return false;
-        try
-        {
-            if (!OpenProcessToken(process, TokenQuery, out var token)) return false;
-            try
-            {
-                return GetTokenInformation(token, TokenElevation, out int elevated, sizeof(int), out _) && elevated != 0;
-            }
-            finally { CloseHandle(token); }
-        }
-        finally { CloseHandle(process); }
-    }
+    private static bool IsProcessElevated(uint processId) => DockNativeMethods.IsProcessElevated(processId) == true;
 
-    private static bool IsDown(int virtualKey) => (GetAsyncKeyState(virtualKey) & 0x8000) != 0;
+    private static bool IsDown(int virtualKey) => TopBarNativeMethods.IsKeyCurrentlyDown(virtualKey);
 
     private static Input KeyInput(ushort virtualKey, bool keyUp)
     {
@@ -345,81 +314,10 @@ internal static class ShellSurfaceNativeMethods
         public uint Time;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Rect
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
     [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
     private static extern uint SendInput(uint count, [In] Input[] inputs, int size);
 
     [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern short GetAsyncKeyState(int virtualKey);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetLastInputInfo(ref LastInputInfo info);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern nint GetForegroundWindow();
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern nint FindWindowW(string? className, string? windowName);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern nint FindWindowExW(nint parent, nint childAfter, string? className, string? windowName);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern int GetClassNameW(nint window, StringBuilder className, int maxCount);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern nint GetWindow(nint window, uint command);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern nint GetAncestor(nint window, uint flags);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool IsWindowVisible(nint window);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetWindowRect(nint window, out Rect rect);
-
-    [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool PostMessageW(nint window, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool AllowSetForegroundWindow(uint processId);
-
-    [DllImport("dwmapi.dll", ExactSpelling = true)]
-    private static extern int DwmGetWindowAttribute(nint window, int attribute, out int value, int size);
-
-    [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
-    private static extern nint OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool QueryFullProcessImageNameW(nint process, uint flags, StringBuilder name, ref int size);
-
-    [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseHandle(nint handle);
-
-    [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool OpenProcessToken(nint process, uint access, out nint token);
-
-    [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetTokenInformation(nint token, int informationClass, out int information, int length, out int returnLength);
 }

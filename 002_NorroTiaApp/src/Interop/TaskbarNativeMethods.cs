@@ -32,8 +32,7 @@ internal static class TaskbarNativeMethods
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool EnableWindow(nint window, [MarshalAs(UnmanagedType.Bool)] bool enable);
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    internal static extern nint FindWindowW(string? className, string? windowName);
+    internal static nint FindWindowW(string? className, string? windowName) => NativeMethods.FindWindowW(className, windowName);
 
     [DllImport("user32.dll", ExactSpelling = true)]
     internal static extern int GetSystemMetrics(int index);

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using NorroTia.App.Interop;
 
 namespace NorroTia.App.Services;
 
@@ -14,7 +15,7 @@ internal static class KnownFolders
     internal static string? GetDownloadsPath()
     {
         var id = Downloads;
-        var hr = SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out var buffer);
+        var hr = NativeMethods.SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out var buffer);
         try
         {
             return hr == 0 && buffer != IntPtr.Zero ? Marshal.PtrToStringUni(buffer) : null;
@@ -25,7 +26,4 @@ internal static class KnownFolders
             if (buffer != IntPtr.Zero) Marshal.FreeCoTaskMem(buffer);
         }
     }
-
-    [DllImport("shell32.dll")]
-    private static extern int SHGetKnownFolderPath(ref Guid folderId, uint flags, IntPtr token, out IntPtr path);
 }

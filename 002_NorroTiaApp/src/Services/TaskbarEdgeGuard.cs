@@ -1,4 +1,4 @@
-using System.Runtime.InteropServices;
+using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
 using NorroTia.Core.Taskbar;
 
@@ -15,23 +15,6 @@ internal static class TaskbarEdgeGuard
     private static readonly object Gate = new();
     private static readonly Dictionary<nint, (PixelRect Monitor, DockEdge Edge, int Thickness)> Layouts = [];
     private static volatile bool _fullHideOwnsTaskbars;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Win32Rect
-    {
-        public int Left, Top, Right, Bottom;
-    }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern nint FindWindowExW(nint parent, nint childAfter, string? className, string? windowName);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool IsWindowVisible(nint window);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetWindowRect(nint window, out Win32Rect rect);
 
     /// <summary>
     /// True while taskbar full hide holds the taskbars; the taskbars are then hidden and their
@@ -60,7 +43,7 @@ internal static class TaskbarEdgeGuard
         var result = workArea;
         foreach (var bar in FindBars())
         {
-            if (!IsWindowVisible(bar) || !GetWindowRect(bar, out var bounds)) continue;
+            if (!NativeMethods.IsWindowVisible(bar) || !DockNativeMethods.GetWindowRect(bar, out var bounds)) continue;
             var rect = new PixelRect(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom);
             if (!rect.Intersects(monitor)) continue;
             if ((TaskbarLayoutRules.GetEdge(rect, monitor, workArea) ?? TaskbarLayoutRules.InferDockedEdge(rect, monitor))
@@ -92,9 +75,9 @@ internal static class TaskbarEdgeGuard
     {
         foreach (var className in new[] { "Shell_TrayWnd", "Shell_SecondaryTrayWnd" })
         {
-            nint bar = FindWindowExW(0, 0, className, null);
+            nint bar = NativeMethods.FindWindowExW(0, 0, className, null);
             // The walk is bounded so a changing window list cannot loop forever.
-            for (int guard = 0; bar != 0 && guard < 16; guard++, bar = FindWindowExW(0, bar, className, null))
+            for (int guard = 0; bar != 0 && guard < 16; guard++, bar = NativeMethods.FindWindowExW(0, bar, className, null))
                 yield return bar;
         }
     }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using NorroTia.App.Interop;
 using NorroTia.Core.Taskbar;
 
 namespace NorroTia.App.Taskbar;
@@ -38,36 +39,6 @@ internal static class TaskbarAdapter
         ("SmartTaskbar", "SmartTaskbar"),
     ];
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct AccentPolicy
-    {
-        public int AccentState;
-        public int AccentFlags;
-        public uint GradientColor;
-        public int AnimationId;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct CompositionAttributeData
-    {
-        public int Attribute;
-        public nint Data;
-        public int SizeOfData;
-    }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern nint FindWindowExW(nint parent, nint childAfter, string? className, string? windowName);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowCompositionAttribute(nint window, ref CompositionAttributeData data);
-
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     private static extern nint SendMessageTimeoutW(
         nint window, uint message, nint wParam, string lParam, uint flags, uint timeout, out nint result);
@@ -91,15 +62,15 @@ internal static class TaskbarAdapter
         return TaskbarFullHideWindows.SetFlags(primary, pid, wanted);
     }
 
-    internal static bool HasTaskbarWindow() => FindWindowExW(0, 0, PrimaryClass, null) != 0;
+    internal static bool HasTaskbarWindow() => NativeMethods.FindWindowExW(0, 0, PrimaryClass, null) != 0;
 
     /// <summary>
     /// The primary taskbar window and its Explorer process; zeros when there is no taskbar.
     /// </summary>
     internal static (nint hwnd, uint pid) ReadTaskbarIdentity()
     {
-        var primary = FindWindowExW(0, 0, PrimaryClass, null);
-        if (primary == 0 || GetWindowThreadProcessId(primary, out var pid) == 0 || pid == 0) return (0, 0);
+        var primary = NativeMethods.FindWindowExW(0, 0, PrimaryClass, null);
+        if (primary == 0 || NativeMethods.GetWindowThreadProcessId(primary, out var pid) == 0 || pid == 0) return (0, 0);
         return (primary, pid);
     }
 
@@ -174,7 +145,7 @@ internal static class TaskbarAdapter
         return new TaskbarEnvironment(
             Environment.OSVersion.Version.Build,
             System.Windows.SystemParameters.HighContrast,
-            GetSystemMetrics(RemoteSessionMetric) != 0,
+            TaskbarNativeMethods.GetSystemMetrics(RemoteSessionMetric) != 0,
             IsSystemTransparencyEnabled(),
             scanCustomizers ? FindCompetingCustomizer() : "",
             revision);
@@ -185,9 +156,9 @@ internal static class TaskbarAdapter
         var bars = new List<nint>();
         foreach (var className in new[] { PrimaryClass, SecondaryClass })
         {
-            var bar = FindWindowExW(0, 0, className, null);
+            var bar = NativeMethods.FindWindowExW(0, 0, className, null);
             // The walk is bounded so a changing window list cannot loop forever.
-            for (var guard = 0; bar != 0 && guard < 16; guard++, bar = FindWindowExW(0, bar, className, null))
+            for (var guard = 0; bar != 0 && guard < 16; guard++, bar = NativeMethods.FindWindowExW(0, bar, className, null))
                 bars.Add(bar);
         }
         return bars;
@@ -204,8 +175,8 @@ internal static class TaskbarAdapter
             error = "no taskbar";
             return false;
         }
-        var policy = new AccentPolicy { AccentState = accentState };
-        var size = Marshal.SizeOf<AccentPolicy>();
+        var policy = new NativeMethods.AccentPolicy { AccentState = accentState };
+        var size = Marshal.SizeOf<NativeMethods.AccentPolicy>();
         var buffer = Marshal.AllocHGlobal(size);
         var failures = new List<string>();
         try
@@ -213,8 +184,8 @@ internal static class TaskbarAdapter
             Marshal.StructureToPtr(policy, buffer, false);
             foreach (var bar in taskbars)
             {
-                var data = new CompositionAttributeData { Attribute = AccentPolicyAttribute, Data = buffer, SizeOfData = size };
-                if (!SetWindowCompositionAttribute(bar, ref data))
+                var data = new NativeMethods.WindowCompositionAttributeData { Attribute = AccentPolicyAttribute, Data = buffer, SizeOfData = size };
+                if (!NativeMethods.SetWindowCompositionAttribute(bar, ref data))
                     failures.Add($"0x{bar:X}: {Marshal.GetLastPInvokeError()}");
             }
         }

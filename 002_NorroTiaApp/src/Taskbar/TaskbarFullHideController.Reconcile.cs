@@ -34,9 +34,6 @@ internal sealed partial class TaskbarFullHideController
         internal static void Warn(string message) => StartupLog.Write("任务栏隐藏: " + message);
     }
 
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern short GetAsyncKeyState(int virtualKey);
-
     private void Reconcile()
     {
         if (_disposed)
@@ -272,7 +269,7 @@ internal sealed partial class TaskbarFullHideController
     {
         foreach (var key in new[] { VirtualShift, VirtualControl, VirtualMenu, VirtualLeftWin, VirtualRightWin })
         {
-            if ((GetAsyncKeyState(key) & 0x8000) != 0)
+            if (TopBarNativeMethods.IsKeyCurrentlyDown(key))
             {
                 return true;
             }

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
+using NorroTia.App.Interop;
 using NorroTia.Core.TopBar;
 
 namespace NorroTia.App.Tray;
@@ -89,7 +90,7 @@ internal static class TrayAccessibleIcons
                         // MSAA children are numbered from 1 in toolbar button order.
                         if (child - 1 >= owners.Length || owners[child - 1].Owner == 0) continue;
                         var (owner, iconId) = owners[child - 1];
-                        uint processId = TrayWin32.ProcessIdOf(owner);
+                        uint processId = DockNativeMethods.ProcessIdOf(owner);
                         if (processId == 0) continue;
                         if (name.Length > 4096) name = name[..4096];
                         candidates.Add((name, new TrayRegisteredIcon(owner, processId, iconId, Guid.Empty, bounds)));
@@ -124,10 +125,10 @@ internal static class TrayAccessibleIcons
     {
         string cancelled = contextMenu ? "cancelled-before-context" : "cancelled-before-invoke";
         if (token.IsCancellationRequested) return cancelled;
-        if (registration.Owner == 0 || TrayWin32.ProcessIdOf(registration.Owner) != registration.ProcessId)
+        if (registration.Owner == 0 || DockNativeMethods.ProcessIdOf(registration.Owner) != registration.ProcessId)
             return "element-unavailable";
-        nint taskbar = TrayWin32.FindWindowW("Shell_TrayWnd", null);
-        if (taskbar == 0 || TrayWin32.ProcessIdOf(taskbar) != explorerProcessId) return "element-unavailable";
+        nint taskbar = Native.FindWindowW("Shell_TrayWnd", null);
+        if (taskbar == 0 || DockNativeMethods.ProcessIdOf(taskbar) != explorerProcessId) return "element-unavailable";
         try
         {
             foreach (var (toolbar, _) in FindToolbars(taskbar, explorerProcessId))
@@ -143,24 +144,24 @@ internal static class TrayAccessibleIcons
                         if (width > 0 && height > 0) bounds = new Rect(left, top, width, height);
                     }) || bounds.IsEmpty)
                     return "invoke-unavailable";
-                var point = new TrayWin32.Win32Point
+                var point = new DockNativeMethods.NativePoint
                 {
                     X = (int)Math.Round(bounds.Left + bounds.Width / 2),
                     Y = (int)Math.Round(bounds.Top + bounds.Height / 2)
                 };
-                if (!TrayWin32.ScreenToClient(toolbar, ref point)) return "invoke-unavailable";
+                if (!Native.ScreenToClient(toolbar, ref point)) return "invoke-unavailable";
                 nint position = unchecked((nint)(((point.Y & 0xFFFF) << 16) | (point.X & 0xFFFF)));
                 if (token.IsCancellationRequested) return cancelled;
                 // The shell may have restarted while the button was located.
-                if (TrayWin32.ProcessIdOf(toolbar) != explorerProcessId) return "element-unavailable";
+                if (DockNativeMethods.ProcessIdOf(toolbar) != explorerProcessId) return "element-unavailable";
                 // The icon's app opens its window or menu from Explorer's notification, which
                 // needs the right to take the foreground.
-                TrayWin32.AllowSetForegroundWindow(registration.ProcessId);
+                DockNativeMethods.AllowSetForegroundWindow(registration.ProcessId);
                 bool posted = contextMenu
-                    ? TrayWin32.PostMessageW(toolbar, TrayWin32.WmRButtonDown, 0x0002, position)
-                      && TrayWin32.PostMessageW(toolbar, TrayWin32.WmRButtonUp, 0, position)
-                    : TrayWin32.PostMessageW(toolbar, TrayWin32.WmLButtonDown, 0x0001, position)
-                      && TrayWin32.PostMessageW(toolbar, TrayWin32.WmLButtonUp, 0, position);
+                    ? DockNativeMethods.PostMessageW(toolbar, Native.WmRButtonDown, 0x0002, position)
+                      && DockNativeMethods.PostMessageW(toolbar, Native.WmRButtonUp, 0, position)
+                    : DockNativeMethods.PostMessageW(toolbar, Native.WmLButtonDown, 0x0001, position)
+                      && DockNativeMethods.PostMessageW(toolbar, Native.WmLButtonUp, 0, position);
                 if (!posted) return "invoke-unavailable";
                 return contextMenu ? "context-requested" : "invoked";
             }
@@ -174,13 +175,13 @@ internal static class TrayAccessibleIcons
 
     private static IEnumerable<(nint Toolbar, string Source)> FindToolbars(nint taskbar, uint explorerProcessId)
     {
-        nint notify = TrayWin32.FindWindowExW(taskbar, 0, "TrayNotifyWnd", null);
-        nint pager = notify == 0 ? 0 : TrayWin32.FindWindowExW(notify, 0, "SysPager", null);
-        nint toolbar = pager == 0 ? 0 : TrayWin32.FindWindowExW(pager, 0, "ToolbarWindow32", null);
-        if (toolbar != 0 && TrayWin32.ProcessIdOf(toolbar) == explorerProcessId) yield return (toolbar, "taskbar");
-        nint overflow = TrayWin32.FindWindowW("NotifyIconOverflowWindow", null);
-        nint overflowToolbar = overflow == 0 ? 0 : TrayWin32.FindWindowExW(overflow, 0, "ToolbarWindow32", null);
-        if (overflowToolbar != 0 && TrayWin32.ProcessIdOf(overflowToolbar) == explorerProcessId)
+        nint notify = NativeMethods.FindWindowExW(taskbar, 0, "TrayNotifyWnd", null);
+        nint pager = notify == 0 ? 0 : NativeMethods.FindWindowExW(notify, 0, "SysPager", null);
+        nint toolbar = pager == 0 ? 0 : NativeMethods.FindWindowExW(pager, 0, "ToolbarWindow32", null);
+        if (toolbar != 0 && DockNativeMethods.ProcessIdOf(toolbar) == explorerProcessId) yield return (toolbar, "taskbar");
+        nint overflow = Native.FindWindowW("NotifyIconOverflowWindow", null);
+        nint overflowToolbar = overflow == 0 ? 0 : NativeMethods.FindWindowExW(overflow, 0, "ToolbarWindow32", null);
+        if (overflowToolbar != 0 && DockNativeMethods.ProcessIdOf(overflowToolbar) == explorerProcessId)
             yield return (overflowToolbar, "existing-overflow");
     }
 
@@ -211,29 +212,29 @@ internal static class TrayAccessibleIcons
         owners = [];
         // The layouts below are the 64-bit ones; Explorer and this process share the bitness.
         if (nint.Size != 8 || toolbar == 0) return false;
-        if (TrayWin32.SendMessageTimeoutW(toolbar, TrayWin32.TbButtonCount, 0, 0, TrayWin32.SmtoAbortIfHung, 500, out nint countResult) == 0)
+        if (DockNativeMethods.SendMessageTimeoutW(toolbar, Native.TbButtonCount, 0, 0, Native.SmtoAbortIfHung, 500, out nint countResult) == 0)
             return false;
         int count = (int)Math.Clamp((long)countResult, 0, MaximumButtons);
         // PROCESS_VM_OPERATION | PROCESS_VM_READ
-        nint process = TrayWin32.OpenProcess(0x0008 | 0x0010, false, explorerProcessId);
+        nint process = DockNativeMethods.OpenProcess(0x0008 | 0x0010, false, explorerProcessId);
         if (process == 0) return false;
         nint remote = 0;
         try
         {
             // MEM_COMMIT | MEM_RESERVE, PAGE_READWRITE
-            remote = TrayWin32.VirtualAllocEx(process, 0, 64, 0x3000, 0x04);
+            remote = Native.VirtualAllocEx(process, 0, 64, 0x3000, 0x04);
             if (remote == 0) return false;
             var result = new (nint, uint)[count];
             var button = new byte[32];
             var record = new byte[16];
             for (int i = 0; i < count; i++)
             {
-                if (TrayWin32.SendMessageTimeoutW(toolbar, TrayWin32.TbGetButton, i, remote, TrayWin32.SmtoAbortIfHung, 500, out nint got) == 0
+                if (DockNativeMethods.SendMessageTimeoutW(toolbar, Native.TbGetButton, i, remote, Native.SmtoAbortIfHung, 500, out nint got) == 0
                     || got == 0
-                    || !TrayWin32.ReadProcessMemory(process, remote, button, 32, out _)) continue;
+                    || !Native.ReadProcessMemory(process, remote, button, 32, out _)) continue;
                 // TBBUTTON: iBitmap, idCommand, fsState, fsStyle, 6 reserved bytes, dwData at 16.
                 nint data = (nint)BitConverter.ToInt64(button, 16);
-                if (data == 0 || !TrayWin32.ReadProcessMemory(process, data, record, 16, out _)) continue;
+                if (data == 0 || !Native.ReadProcessMemory(process, data, record, 16, out _)) continue;
                 result[i] = ((nint)BitConverter.ToInt64(record, 0), BitConverter.ToUInt32(record, 8));
             }
             owners = result;
@@ -242,8 +243,8 @@ internal static class TrayAccessibleIcons
         finally
         {
             // MEM_RELEASE
-            if (remote != 0) TrayWin32.VirtualFreeEx(process, remote, 0, 0x8000);
-            TrayWin32.CloseHandle(process);
+            if (remote != 0) Native.VirtualFreeEx(process, remote, 0, 0x8000);
+            DockNativeMethods.CloseHandle(process);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Windows;
+using NorroTia.App.Interop;
 
 namespace NorroTia.App.Tray;
 
@@ -102,10 +103,10 @@ internal static class TrayContextMenuPlacement
         long deadline = Environment.TickCount64 + (long)FollowDuration.TotalMilliseconds;
         try
         {
-            while (Environment.TickCount64 < deadline && TrayWin32.IsWindow(menu) && TrayWin32.IsWindowVisible(menu))
+            while (Environment.TickCount64 < deadline && DockNativeMethods.IsWindow(menu) && Native.IsWindowVisible(menu))
             {
                 await Task.Delay(PollInterval * 2, placement.Token).ConfigureAwait(false);
-                if (TrayWin32.WindowBounds(menu) is { } bounds && Target(bounds.Size, anchor) is var target
+                if (Native.WindowBounds(menu) is { } bounds && Target(bounds.Size, anchor) is var target
                     && (Math.Abs(bounds.Left - target.X) > 1 || Math.Abs(bounds.Top - target.Y) > 1))
                     Place(menu, anchor);
             }
@@ -119,10 +120,10 @@ internal static class TrayContextMenuPlacement
 
     private static void Place(nint menu, TrayMenuAnchor anchor)
     {
-        if (TrayWin32.WindowBounds(menu) is not { } bounds) return;
+        if (Native.WindowBounds(menu) is not { } bounds) return;
         Point target = Target(bounds.Size, anchor);
-        TrayWin32.SetWindowPos(menu, 0, (int)Math.Round(target.X), (int)Math.Round(target.Y), 0, 0,
-            TrayWin32.SwpNoSize | TrayWin32.SwpNoZOrder | TrayWin32.SwpNoActivate);
+        NativeMethods.SetWindowPos(menu, 0, (int)Math.Round(target.X), (int)Math.Round(target.Y), 0, 0,
+            NativeMethods.SwpNoSize | NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
     }
 
     /// <summary>
@@ -132,7 +133,7 @@ internal static class TrayContextMenuPlacement
     private static Point Target(Size menu, TrayMenuAnchor anchor)
     {
         Rect button = anchor.Bounds;
-        var work = TrayWin32.WorkAreaFor(button);
+        var work = Native.WorkAreaFor(button);
         double gap = Math.Round(4 * (anchor.Dpi > 0 ? anchor.Dpi : 1));
         double above = button.Top - gap - menu.Height;
         double below = button.Bottom + gap;
@@ -155,15 +156,15 @@ internal static class TrayContextMenuPlacement
     {
         var menus = new HashSet<nint>();
         var paths = new Dictionary<uint, bool>();
-        TrayWin32.EnumWindows((window, _) =>
+        Native.EnumWindows((window, _) =>
         {
-            if (!TrayWin32.IsWindowVisible(window)) return true;
-            uint processId = TrayWin32.ProcessIdOf(window);
+            if (!Native.IsWindowVisible(window)) return true;
+            uint processId = DockNativeMethods.ProcessIdOf(window);
             if (processId == 0 || !BelongsToOwner(processId)) return true;
-            string className = TrayWin32.ClassName(window);
+            string className = Native.ClassName(window);
             if (className == PopupMenuClass
-                || className != "tooltips_class32" && ((long)TrayWin32.GetWindowLongPtr(window, TrayWin32.GwlStyle) & TrayWin32.WsPopup) != 0
-                   && window != owner.Window && TrayWin32.WindowBounds(window) is { } bounds
+                || className != "tooltips_class32" && ((long)NativeMethods.GetWindowLongPtr(window, NativeMethods.GwlStyle) & NativeMethods.WsPopup) != 0
+                   && window != owner.Window && Native.WindowBounds(window) is { } bounds
                    && bounds.Width < 1200 && bounds.Height < 1600)
                 menus.Add(window);
             return true;
@@ -175,7 +176,7 @@ internal static class TrayContextMenuPlacement
             if (processId == owner.ProcessId) return true;
             if (owner.ExecutablePath.Length == 0) return false;
             if (!paths.TryGetValue(processId, out bool same))
-                paths[processId] = same = string.Equals(TrayWin32.ProcessImagePath(processId), owner.ExecutablePath,
+                paths[processId] = same = string.Equals(DockNativeMethods.ReadProcessPath(processId), owner.ExecutablePath,
                     StringComparison.OrdinalIgnoreCase);
             return same;
         }

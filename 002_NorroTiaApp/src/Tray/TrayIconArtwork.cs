@@ -6,6 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
+using NorroTia.App.Interop;
 using NorroTia.Core.TopBar;
 
 namespace NorroTia.App.Tray;
@@ -74,11 +75,11 @@ internal static class TrayIconArtwork
         {
             var wanted = new HashSet<string>(
                 executablePaths.Select(path => Path.GetFileName(path)).OfType<string>(), StringComparer.OrdinalIgnoreCase);
-            foreach (var (processId, parent, exeFile) in TrayWin32.ListProcesses())
+            foreach (var (processId, parent, exeFile) in Native.ListProcesses())
             {
                 _parents[processId] = parent;
                 // Only processes whose file name matches a candidate executable are opened.
-                if (!wanted.Contains(exeFile) || TrayWin32.ProcessImagePath(processId) is not { } path) continue;
+                if (!wanted.Contains(exeFile) || DockNativeMethods.ReadProcessPath(processId) is not { } path) continue;
                 _paths[processId] = path;
                 if (!_byPath.TryGetValue(path, out var list)) _byPath[path] = list = [];
                 list.Add(processId);
@@ -91,7 +92,7 @@ internal static class TrayIconArtwork
         internal string? PathOf(uint processId)
         {
             if (!_paths.TryGetValue(processId, out var path))
-                _paths[processId] = path = TrayWin32.ProcessImagePath(processId);
+                _paths[processId] = path = DockNativeMethods.ReadProcessPath(processId);
             return path;
         }
 
@@ -113,7 +114,7 @@ internal static class TrayIconArtwork
         RegisteredIcon[] icons = ReadRegisteredIcons();
         var processes = new ProcessTable(icons.Select(icon => icon.ExecutablePath)
             .Concat(entries.Select(entry => entry.Registration?.ProcessId ?? 0).Where(id => id != 0)
-                .Select(TrayWin32.ProcessImagePath).OfType<string>()));
+                .Select(DockNativeMethods.ReadProcessPath).OfType<string>()));
         Resolution?[] resolutions = Resolve(entries, icons, processes);
         var artworks = new Dictionary<string, Artwork>(StringComparer.Ordinal);
         var matched = new HashSet<string>(StringComparer.Ordinal);
@@ -189,7 +190,7 @@ internal static class TrayIconArtwork
         if (targetProcessIds.Count == 0) return false;
         if (fresh.Registration is { ProcessId: > 0 } registration)
             return targetProcessIds.Contains(registration.ProcessId)
-                && TrayWin32.ProcessIdOf(registration.Owner) == registration.ProcessId;
+                && DockNativeMethods.ProcessIdOf(registration.Owner) == registration.ProcessId;
         RegisteredIcon[] icons = ReadRegisteredIcons();
         var processes = new ProcessTable(icons.Select(icon => icon.ExecutablePath));
         if (Resolve([fresh], icons, processes)[0] is not { ExecutablePath: { } executable } resolution) return false;
@@ -207,9 +208,9 @@ internal static class TrayIconArtwork
         TrayEntry fresh, TrayPanelEntry? displayedEntry, IReadOnlyList<TrayEntry> entries)
     {
         if (fresh.Registration is { Owner: not 0, ProcessId: > 0 } registration
-            && TrayWin32.ProcessIdOf(registration.Owner) == registration.ProcessId)
+            && DockNativeMethods.ProcessIdOf(registration.Owner) == registration.ProcessId)
             return new TrayActivationOwner(registration.Owner, registration.ProcessId,
-                TrayWin32.ProcessImagePath(registration.ProcessId) ?? "");
+                DockNativeMethods.ReadProcessPath(registration.ProcessId) ?? "");
         RegisteredIcon[] icons = ReadRegisteredIcons();
         var processes = new ProcessTable(icons.Select(icon => icon.ExecutablePath));
         // The whole list is resolved so two entries that claim the same record are seen as ties.
@@ -220,12 +221,12 @@ internal static class TrayIconArtwork
             ? Resolve(entries, icons, processes)[index]
             : Resolve([fresh], icons, processes)[0];
         if (resolution is { OwnerProcessId: > 0, ExecutablePath: { } executable })
-            return new TrayActivationOwner(TrayWin32.FindTopLevelWindow(resolution.OwnerProcessId),
+            return new TrayActivationOwner(Native.FindTopLevelWindow(resolution.OwnerProcessId),
                 resolution.OwnerProcessId, executable);
         // The displayed owner is used only while that process still runs the same executable.
         if (displayedEntry is { OwnerProcessId: > 0, ExecutablePath: { } shownPath } shown
             && string.Equals(processes.PathOf(shown.OwnerProcessId), shownPath, StringComparison.OrdinalIgnoreCase))
-            return new TrayActivationOwner(TrayWin32.FindTopLevelWindow(shown.OwnerProcessId), shown.OwnerProcessId, shownPath);
+            return new TrayActivationOwner(Native.FindTopLevelWindow(shown.OwnerProcessId), shown.OwnerProcessId, shownPath);
         return null;
     }
 
@@ -242,9 +243,9 @@ internal static class TrayIconArtwork
         if (!shown.Equals(live, StringComparison.OrdinalIgnoreCase)
             && !TrayArtworkMatchRules.MatchesSameAppLabel(live, shown)) return null;
         if (fresh.Registration is { ProcessId: > 0 } registration && registration.ProcessId != owner.ProcessId) return null;
-        if (!string.Equals(TrayWin32.ProcessImagePath(owner.ProcessId), owner.ExecutablePath, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(DockNativeMethods.ReadProcessPath(owner.ProcessId), owner.ExecutablePath, StringComparison.OrdinalIgnoreCase))
             return null;
-        return owner.Window == 0 || TrayWin32.ProcessIdOf(owner.Window) == owner.ProcessId ? owner : null;
+        return owner.Window == 0 || DockNativeMethods.ProcessIdOf(owner.Window) == owner.ProcessId ? owner : null;
     }
 
     /// <summary>
@@ -322,7 +323,7 @@ internal static class TrayIconArtwork
                     return CaptureScreen(current.BoundingRectangle);
             }
             if (entry.Registration is { } registration && IsTaskbarVisible()
-                && TrayWin32.ProcessIdOf(registration.Owner) == registration.ProcessId)
+                && DockNativeMethods.ProcessIdOf(registration.Owner) == registration.ProcessId)
                 return CaptureScreen(registration.Bounds);
         }
         catch (Exception exception) when (exception is ElementNotAvailableException
@@ -332,8 +333,8 @@ internal static class TrayIconArtwork
 
     private static bool IsTaskbarVisible()
     {
-        nint taskbar = TrayWin32.FindWindowW("Shell_TrayWnd", null);
-        return taskbar != 0 && TrayWin32.IsWindowVisible(taskbar);
+        nint taskbar = Native.FindWindowW("Shell_TrayWnd", null);
+        return taskbar != 0 && Native.IsWindowVisible(taskbar);
     }
 
     private static Resolution?[] Resolve(IReadOnlyList<TrayEntry> entries, RegisteredIcon[] icons, ProcessTable processes)
@@ -393,9 +394,9 @@ internal static class TrayIconArtwork
         // Only apps with a dedicated activation path get an owner; every other icon is invoked.
         if (resolution is not { OwnerProcessId: > 0, ExecutablePath: { } executable }
             || !(IsClashVergeExecutable(executable) || IsFeishuExecutable(executable))) return null;
-        nint window = entry.Registration is { } registration && TrayWin32.ProcessIdOf(registration.Owner) == resolution.OwnerProcessId
+        nint window = entry.Registration is { } registration && DockNativeMethods.ProcessIdOf(registration.Owner) == resolution.OwnerProcessId
             ? registration.Owner
-            : TrayWin32.FindTopLevelWindow(resolution.OwnerProcessId);
+            : Native.FindTopLevelWindow(resolution.OwnerProcessId);
         return new TrayActivationOwner(window, resolution.OwnerProcessId, executable);
     }
 
@@ -410,7 +411,7 @@ internal static class TrayIconArtwork
             {
                 using RegistryKey? record = root.OpenSubKey(name);
                 if (record?.GetValue("ExecutablePath") is not string rawPath || rawPath.Length == 0) continue;
-                string path = TrayWin32.ExpandKnownFolderPath(rawPath);
+                string path = Native.ExpandKnownFolderPath(rawPath);
                 string tooltip = record.GetValue("InitialTooltip") as string ?? "";
                 byte[]? snapshot = record.GetValue("IconSnapshot") as byte[];
                 if (snapshot is { Length: 0 or > MaximumSnapshotBytes }) snapshot = null;
@@ -453,7 +454,7 @@ internal static class TrayIconArtwork
         var large = new nint[1];
         try
         {
-            if (File.Exists(executablePath) && TrayWin32.ExtractIconExW(executablePath, 0, large, null, 1) > 0 && large[0] != 0)
+            if (File.Exists(executablePath) && Native.ExtractIconExW(executablePath, 0, large, null, 1) > 0 && large[0] != 0)
             {
                 var source = Imaging.CreateBitmapSourceFromHIcon(large[0], Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 source.Freeze();
@@ -464,7 +465,7 @@ internal static class TrayIconArtwork
             or UnauthorizedAccessException or ExternalException) { }
         finally
         {
-            if (large[0] != 0) TrayWin32.DestroyIcon(large[0]);
+            if (large[0] != 0) NativeMethods.DestroyIcon(large[0]);
         }
         lock (Gate) ExecutableIcons[executablePath] = image;
         return image;
@@ -494,17 +495,17 @@ internal static class TrayIconArtwork
         int x = (int)Math.Round(bounds.Left), y = (int)Math.Round(bounds.Top);
         int width = (int)Math.Round(bounds.Width), height = (int)Math.Round(bounds.Height);
         if (width <= 0 || height <= 0 || width > MaximumCaptureDimension || height > MaximumCaptureDimension) return null;
-        nint screen = TrayWin32.GetDC(0);
+        nint screen = NativeMethods.GetDC(0);
         if (screen == 0) return null;
-        nint memory = TrayWin32.CreateCompatibleDC(screen);
-        nint bitmap = TrayWin32.CreateCompatibleBitmap(screen, width, height);
-        nint previous = memory != 0 && bitmap != 0 ? TrayWin32.SelectObject(memory, bitmap) : 0;
+        nint memory = Native.CreateCompatibleDC(screen);
+        nint bitmap = Native.CreateCompatibleBitmap(screen, width, height);
+        nint previous = memory != 0 && bitmap != 0 ? Native.SelectObject(memory, bitmap) : 0;
         try
         {
             if (previous == 0) return null;
             // SRCCOPY | CAPTUREBLT, so layered windows such as the overflow flyout are included.
-            if (!TrayWin32.BitBlt(memory, 0, 0, width, height, screen, x, y, 0x00CC0020 | 0x40000000)) return null;
-            TrayWin32.SelectObject(memory, previous);
+            if (!Native.BitBlt(memory, 0, 0, width, height, screen, x, y, 0x00CC0020 | 0x40000000)) return null;
+            Native.SelectObject(memory, previous);
             previous = 0;
             var source = Imaging.CreateBitmapSourceFromHBitmap(bitmap, 0, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             source.Freeze();
@@ -516,10 +517,10 @@ internal static class TrayIconArtwork
         }
         finally
         {
-            if (previous != 0) TrayWin32.SelectObject(memory, previous);
-            if (bitmap != 0) TrayWin32.DeleteObject(bitmap);
-            if (memory != 0) TrayWin32.DeleteDC(memory);
-            TrayWin32.ReleaseDC(0, screen);
+            if (previous != 0) Native.SelectObject(memory, previous);
+            if (bitmap != 0) NativeMethods.DeleteObject(bitmap);
+            if (memory != 0) Native.DeleteDC(memory);
+            NativeMethods.ReleaseDC(0, screen);
         }
     }
 

@@ -160,7 +160,6 @@ public partial class App : Application
         _doubleClick?.Dispose();
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();
-        TaskbarFullHideRecovery.Restore();
         SaveNow();
         _gate?.Dispose();
     }

@@ -9,11 +9,12 @@ public static class PlacementResolver
 {
     /// <summary>
     /// Squared distance from the window's centre to the nearest point of the area; 0 when the
-    /// centre lies inside. Squares keep the comparison exact and free of square roots.
+    /// centre lies inside. Squares keep the comparison free of square roots.
     /// </summary>
     public static long DistanceSquared(PixelRect window, PixelRect area)
     {
-        // Doubled coordinates keep the centre on whole numbers; the result is scaled back by 4.
+        // Doubled coordinates keep the centre on whole numbers; the result is scaled back by 4,
+        // rounding down.
         long centreX = (long)window.Left + window.Right;
         long centreY = (long)window.Top + window.Bottom;
         long dx = Gap(centreX, 2L * area.Left, 2L * area.Right);

@@ -1,3 +1,5 @@
+using NorroTia.Core.Services;
+
 namespace NorroTia.Core.Models;
 
 /// <summary>
@@ -40,7 +42,7 @@ public static class QuickPlaceRules
 
     /// <summary>
     /// Returns a new list: null entries and entries without a target are dropped, names and
-    /// targets are trimmed, a blank name takes the target's last segment, unknown icons become
+    /// targets are trimmed, a blank name takes the target's display name, unknown icons become
     /// "folder", targets are deduplicated ignoring case (first wins) and at most 12 are kept. The
     /// kept entries are the same instances, cleaned in place. A null list gives the defaults; an
     /// empty list stays empty. Applying it twice changes nothing.
@@ -69,7 +71,7 @@ public static class QuickPlaceRules
 
             place.Target = target;
             var name = place.Name?.Trim();
-            place.Name = string.IsNullOrEmpty(name) ? NameFromTarget(target) : name;
+            place.Name = string.IsNullOrEmpty(name) ? FileMappingService.GetDisplayName(target) : name;
             place.Icon = NormalizeIcon(place.Icon);
             result.Add(place);
         }
@@ -89,24 +91,5 @@ public static class QuickPlaceRules
         }
 
         return DefaultIconKey;
-    }
-
-    /// <summary>"D:\Work\Projects\" gives "Projects", "shell:Downloads" gives "Downloads", "D:\" gives "D:".</summary>
-    private static string NameFromTarget(string target)
-    {
-        var trimmed = target.TrimEnd('\\', '/');
-        if (trimmed.Length == 0)
-        {
-            return target;
-        }
-
-        var cut = trimmed.LastIndexOfAny(['\\', '/']);
-        if (cut < 0 && trimmed.StartsWith("shell:", StringComparison.OrdinalIgnoreCase))
-        {
-            cut = "shell:".Length - 1;
-        }
-
-        var name = cut >= 0 ? trimmed[(cut + 1)..] : trimmed;
-        return name.Length > 0 ? name : trimmed;
     }
 }

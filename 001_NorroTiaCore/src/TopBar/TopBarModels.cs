@@ -34,6 +34,4 @@ public enum TopBarSearchItemKind
     App = 0,
     Folder,
     File,
-    /// <summary>Entry found under a Start Menu folder.</summary>
-    StartMenu,
 }

@@ -273,7 +273,7 @@ public static class TopBarSearchRules
         return ranked
             .OrderByDescending(entry => entry.Score)
             .ThenByDescending(entry => entry.Opens)
-            .ThenBy(entry => entry.Candidate.Kind is TopBarSearchItemKind.App or TopBarSearchItemKind.StartMenu ? 0 : 1)
+            .ThenBy(entry => entry.Candidate.Kind == TopBarSearchItemKind.App ? 0 : 1)
             .ThenBy(entry => entry.Candidate.DisplayName?.Length ?? 0)
             .ThenBy(entry => entry.Order)
             .Take(maxResults)

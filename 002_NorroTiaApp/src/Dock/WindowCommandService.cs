@@ -65,22 +65,8 @@ internal static class WindowCommandService
     internal static bool TryActivateOwnWindow(nint window)
     {
         if (window == 0 || !IsWindow(window)) return false;
-        nint foreground = GetForegroundWindow();
-        if (foreground == window) return true;
-        uint ownThread = GetCurrentThreadId();
-        uint foregroundThread = foreground != 0 ? GetWindowThreadProcessId(foreground, out _) : 0;
-        bool attached = foregroundThread != 0 && foregroundThread != ownThread
-            && AttachThreadInput(ownThread, foregroundThread, true);
-        try
-        {
-            BringWindowToTop(window);
-            SetForegroundWindow(window);
-        }
-        finally
-        {
-            if (attached) AttachThreadInput(ownThread, foregroundThread, false);
-        }
-
+        if (GetForegroundWindow() == window) return true;
+        ActivateWithForegroundInput(window);
         return GetForegroundWindow() == window;
     }
 
@@ -102,7 +88,7 @@ internal static class WindowCommandService
         await Task.Delay(ActivationSettle);
         if (!IsForegroundOrOwned(handle))
         {
-            TryActivateForeign(handle);
+            ActivateWithForegroundInput(handle);
             await Task.Delay(ActivationSettle);
         }
 
@@ -133,7 +119,11 @@ internal static class WindowCommandService
             && (foreground == window || GetAncestor(foreground, NativeMethods.GA_ROOTOWNER) == GetAncestor(window, NativeMethods.GA_ROOTOWNER));
     }
 
-    private static void TryActivateForeign(nint window)
+    /// <summary>
+    /// Raises the window while joined to the input state of the current foreground thread, which
+    /// lets SetForegroundWindow pass the foreground lock.
+    /// </summary>
+    private static void ActivateWithForegroundInput(nint window)
     {
         nint foreground = GetForegroundWindow();
         uint ownThread = GetCurrentThreadId();

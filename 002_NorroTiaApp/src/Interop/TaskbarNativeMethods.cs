@@ -13,6 +13,10 @@ internal static class TaskbarNativeMethods
     internal const uint AppBarMessageGetState = 0x00000004; // ABM_GETSTATE
     internal const uint AppBarMessageSetState = 0x0000000A; // ABM_SETSTATE
 
+    // Win+B, which moves keyboard focus to the notification area.
+    internal const ushort LeftWindowsKey = ShellSurfaceNativeMethods.LeftWindowsKey;
+    internal const ushort VirtualKeyB = ShellSurfaceNativeMethods.VirtualKeyB;
+
     /// <summary>APPBARDATA.</summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct AppBarData

@@ -12,10 +12,12 @@ internal static class KnownFolders
     /// The user's Downloads folder, including a relocated one; null when the shell cannot resolve
     /// it.
     /// </summary>
-    internal static string? GetDownloadsPath()
+    internal static string? GetDownloadsPath() => GetPath(Downloads);
+
+    /// <summary>The path of a known folder by its id; null when the shell cannot resolve it.</summary>
+    internal static string? GetPath(Guid folder)
     {
-        var id = Downloads;
-        var hr = NativeMethods.SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out var buffer);
+        var hr = NativeMethods.SHGetKnownFolderPath(ref folder, 0, IntPtr.Zero, out var buffer);
         try
         {
             return hr == 0 && buffer != IntPtr.Zero ? Marshal.PtrToStringUni(buffer) : null;

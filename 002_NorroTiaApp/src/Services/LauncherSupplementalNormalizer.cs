@@ -87,7 +87,7 @@ internal static class LauncherSupplementalNormalizer
                 result.Add(entry with
                 {
                     Candidate = new TopBarSearchCandidate(
-                        TopBarSearchItemKind.App,
+                        TopBarSearchItemKind.Application,
                         pin.DisplayName,
                         Path.GetFileName(target),
                         target),

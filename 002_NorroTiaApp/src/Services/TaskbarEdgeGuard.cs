@@ -1,4 +1,5 @@
 using NorroTia.App.Interop;
+using NorroTia.App.Taskbar;
 using NorroTia.Core.Dock;
 using NorroTia.Core.Taskbar;
 
@@ -41,7 +42,7 @@ internal static class TaskbarEdgeGuard
     {
         if (FullHideOwnsTaskbars || !monitor.HasArea) return workArea;
         var result = workArea;
-        foreach (var bar in FindBars())
+        foreach (var bar in TaskbarAdapter.FindTaskbars())
         {
             if (!NativeMethods.IsWindowVisible(bar) || !DockNativeMethods.GetWindowRect(bar, out var bounds)) continue;
             var rect = new PixelRect(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom);
@@ -69,17 +70,6 @@ internal static class TaskbarEdgeGuard
             result = TaskbarLayoutRules.AvoidTaskbar(result, monitor, avoid, edge);
         }
         return result;
-    }
-
-    private static IEnumerable<nint> FindBars()
-    {
-        foreach (var className in new[] { "Shell_TrayWnd", "Shell_SecondaryTrayWnd" })
-        {
-            nint bar = NativeMethods.FindWindowExW(0, 0, className, null);
-            // The walk is bounded so a changing window list cannot loop forever.
-            for (int guard = 0; bar != 0 && guard < 16; guard++, bar = NativeMethods.FindWindowExW(0, bar, className, null))
-                yield return bar;
-        }
     }
 
     private static int Thickness(PixelRect bar, PixelRect monitor, DockEdge edge) => edge switch

@@ -15,7 +15,6 @@ namespace NorroTia.App.Taskbar;
 internal sealed partial class TaskbarFullHideController
 {
     private const int WatchAttachMs = 5000;
-    private const int VirtualShift = 0x10, VirtualControl = 0x11, VirtualMenu = 0x12, VirtualLeftWin = 0x5B, VirtualRightWin = 0x5C;
     private EventWaitHandle? _watchStop;
     private EventWaitHandle? _watchReady;
     private long _watchDeadline;
@@ -136,7 +135,7 @@ internal sealed partial class TaskbarFullHideController
             // A hidden taskbar must not keep the keyboard focus, for example after the last
             // window was minimized.
             var sinceMinimize = now - Interlocked.Read(ref _minimizedAt);
-            if (TaskbarFullHideRules.ShouldReleaseFocus(_initial, decision.SessionEnded, sinceMinimize, ModifierHeld()))
+            if (TaskbarFullHideRules.ShouldReleaseFocus(_initial, decision.SessionEnded, sinceMinimize, ShellSurfaceNativeMethods.HasHeldModifier()))
             {
                 ReleaseTaskbarFocus();
             }
@@ -263,18 +262,6 @@ internal sealed partial class TaskbarFullHideController
                 _journal = updated;
             }
         }
-    }
-
-    private static bool ModifierHeld()
-    {
-        foreach (var key in new[] { VirtualShift, VirtualControl, VirtualMenu, VirtualLeftWin, VirtualRightWin })
-        {
-            if (TopBarNativeMethods.IsKeyCurrentlyDown(key))
-            {
-                return true;
-            }
-        }
-        return false;
     }
 
     /// <summary>

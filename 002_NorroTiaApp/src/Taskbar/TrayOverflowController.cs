@@ -161,7 +161,7 @@ internal sealed class TrayOverflowController : IDisposable
             // Input sent while an elevated window is foreground would be blocked, so the shortcut
             // is not attempted.
             if (ShellSurfaceNativeMethods.IsForegroundElevated()) return "elevated-foreground";
-            if (!ShellSurfaceNativeMethods.SendChord(ShellSurfaceNativeMethods.LeftWindowsKey, ShellSurfaceNativeMethods.VirtualKeyB))
+            if (!ShellSurfaceNativeMethods.SendChord(LeftWindowsKey, VirtualKeyB))
                 return "rejected";
             inputSent = true;
             onAttempt?.Invoke();

@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Windows;
 using Microsoft.Win32.SafeHandles;
 using NorroTia.App.Interop;
+using NorroTia.App.Services;
 
 namespace NorroTia.App.Tray;
 
@@ -117,11 +117,7 @@ internal static class Native
     private static extern bool Process32NextW(nint snapshot, ref ProcessEntry entry);
 
     /// <summary>The window's class name, or an empty string when it cannot be read.</summary>
-    internal static string ClassName(nint window)
-    {
-        var name = new StringBuilder(256);
-        return DockNativeMethods.GetClassNameW(window, name, name.Capacity) > 0 ? name.ToString() : string.Empty;
-    }
+    internal static string ClassName(nint window) => ShellSurfaceNativeMethods.ClassNameOf(window);
 
     /// <summary>
     /// Every running process with its parent and executable file name, from one toolhelp snapshot.
@@ -153,20 +149,7 @@ internal static class Native
     {
         if (path.Length < 39 || path[0] != '{' || path[37] != '}' || !Guid.TryParse(path[..38], out var folder))
             return Environment.ExpandEnvironmentVariables(path);
-        if (NativeMethods.SHGetKnownFolderPath(ref folder, 0, 0, out nint buffer) != 0)
-        {
-            if (buffer != 0) Marshal.FreeCoTaskMem(buffer);
-            return path;
-        }
-        try
-        {
-            var root = Marshal.PtrToStringUni(buffer) ?? "";
-            return root.Length == 0 ? path : root + path[38..];
-        }
-        finally
-        {
-            Marshal.FreeCoTaskMem(buffer);
-        }
+        return KnownFolders.GetPath(folder) is { Length: > 0 } root ? root + path[38..] : path;
     }
 
     /// <summary>

@@ -47,7 +47,14 @@ internal static class TrayContextMenuPlacement
         }
         HashSet<nint> before = FindMenus(owner);
         var placement = CancellationTokenSource.CreateLinkedTokenSource(token);
-        Interlocked.Exchange(ref _pending, placement)?.Cancel();
+        try
+        {
+            Interlocked.Exchange(ref _pending, placement)?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The earlier placement finished while it was being cancelled.
+        }
         bool following = false;
         try
         {
@@ -58,7 +65,10 @@ internal static class TrayContextMenuPlacement
             {
                 token.ThrowIfCancellationRequested();
                 if (placement.IsCancellationRequested) return "context-unconfirmed";
-                if (requested.IsCompleted && requested.Result != "context-requested") return requested.Result;
+                // GetResult rethrows the request's own exception (not an AggregateException), which
+                // the caller handles.
+                if (requested.IsCompleted && requested.GetAwaiter().GetResult() != "context-requested")
+                    return requested.GetAwaiter().GetResult();
                 nint menu = FindMenus(owner).FirstOrDefault(window => !before.Contains(window));
                 if (menu != 0)
                 {
@@ -78,8 +88,8 @@ internal static class TrayContextMenuPlacement
                     return "context-unconfirmed";
                 }
             }
-            return requested.IsCompleted && requested.Result != "context-requested"
-                ? requested.Result
+            return requested.IsCompleted && requested.GetAwaiter().GetResult() != "context-requested"
+                ? requested.GetAwaiter().GetResult()
                 : "context-unconfirmed";
         }
         finally

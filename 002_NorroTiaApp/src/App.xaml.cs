@@ -72,6 +72,8 @@ public partial class App : Application
         _doubleClick.DoubleClickDetected += OnDesktopDoubleClick;
         _doubleClick.Start();
 
+        if (_state.CleanDesktopEnabled)
+            SetDesktopIconsVisible(false);
         _hotkeys = new GlobalHotkeyHost();
         _hotkeys.HotkeyPressed += OnHotkeyPressed;
         SyncHotkeys();
@@ -113,24 +115,28 @@ public partial class App : Application
     private void OnHotkeyPressed(GlobalHotkeyKind kind)
     {
         if (kind == GlobalHotkeyKind.ToggleDesktopIcons)
-            ToggleDesktopIcons();
+            SetDesktopIconsVisible(null);
     }
 
     private async void OnDesktopDoubleClick(int x, int y)
     {
         if (_state.CleanDesktopEnabled && await _blankHitTester.IsDesktopBlankAtAsync(x, y))
-            ToggleDesktopIcons();
+            SetDesktopIconsVisible(null);
     }
 
-    /// <summary>Clean desktop: hides Explorer's desktop icon list, or shows it again.</summary>
-    private void ToggleDesktopIcons()
+    /// <summary>
+    /// Clean desktop: shows or hides Explorer's desktop icon list; null switches it. The icons are
+    /// hidden while clean desktop is on and come back when NorroTia exits.
+    /// </summary>
+    private static void SetDesktopIconsVisible(bool? visible)
     {
-        var host = DesktopSurfaceWatcher.FindDesktopSurfaceWindow(out _);
-        var view = NativeMethods.FindWindowExW(host, 0, "SHELLDLL_DefView", null);
+        var view = NativeMethods.FindWindowExW(NativeMethods.FindWindowW("Progman", null), 0, "SHELLDLL_DefView", null);
+        for (nint worker = 0; view == 0 && (worker = NativeMethods.FindWindowExW(0, worker, "WorkerW", null)) != 0;)
+            view = NativeMethods.FindWindowExW(worker, 0, "SHELLDLL_DefView", null);
         var icons = view == 0 ? 0 : NativeMethods.FindWindowExW(view, 0, "SysListView32", null);
         if (icons == 0) return;
-        DockNativeMethods.ShowWindowAsync(icons, NativeMethods.IsWindowVisible(icons) ? DockNativeMethods.ShowHide : DockNativeMethods.ShowNoActivate);
-        _desktopSurface?.ScheduleToggleDesktopCheck();
+        var show = visible ?? !NativeMethods.IsWindowVisible(icons);
+        DockNativeMethods.ShowWindowAsync(icons, show ? DockNativeMethods.ShowNoActivate : DockNativeMethods.ShowHide);
     }
 
     private void OnDisplaySettingsChanged(object? sender, EventArgs e) =>
@@ -160,6 +166,8 @@ public partial class App : Application
         _doubleClick?.Dispose();
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();
+        if (_state.CleanDesktopEnabled)
+            SetDesktopIconsVisible(true);
         SaveNow();
         _gate?.Dispose();
     }

@@ -6,15 +6,15 @@ namespace NorroTia.Core.Dock;
 /// </summary>
 public static class ShellSurfaceWindows
 {
-    private const string TaskbarClass = "Shell_TrayWnd";
-    private const string SecondaryTaskbarClass = "Shell_SecondaryTrayWnd";
-    private const string CoreWindowClass = "Windows.UI.Core.CoreWindow";
-    private const string QuickSettingsClass = "ControlCenterWindow";
-    private const string QuickLinkMenuClass = "LauncherTipContextMenu";
-    private const string Win32MenuClass = "#32768";
-    private const string XamlPopupClass = "Xaml_WindowedPopupClass";
-    private const string OverflowXamlClass = "TopLevelWindowForOverflowXamlIsland";
-    private const string NotifyIconOverflowClass = "NotifyIconOverflowWindow";
+    public const string TaskbarClass = "Shell_TrayWnd";
+    public const string SecondaryTaskbarClass = "Shell_SecondaryTrayWnd";
+    public const string CoreWindowClass = "Windows.UI.Core.CoreWindow";
+    public const string QuickSettingsClass = "ControlCenterWindow";
+    public const string QuickLinkMenuClass = "LauncherTipContextMenu";
+    public const string Win32MenuClass = "#32768";
+    public const string XamlPopupClass = "Xaml_WindowedPopupClass";
+    public const string OverflowXamlClass = "TopLevelWindowForOverflowXamlIsland";
+    public const string NotifyIconOverflowClass = "NotifyIconOverflowWindow";
 
     /// <summary>
     /// Top-level shell windows that are never an app: the taskbars, the desktop hosts and the tray

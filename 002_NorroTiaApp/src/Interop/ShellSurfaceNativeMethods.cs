@@ -2,6 +2,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using NorroTia.Core.Dock;
+using static NorroTia.Core.Dock.ShellSurfaceWindows;
 
 namespace NorroTia.App.Interop;
 
@@ -34,13 +36,6 @@ internal static class ShellSurfaceNativeMethods
     private const uint WmSysCommand = 0x0112;
     private const nint ScTaskList = 0xF130;
 
-    private const string TaskbarClass = "Shell_TrayWnd";
-    private const string SecondaryTaskbarClass = "Shell_SecondaryTrayWnd";
-    private const string CoreWindowClass = "Windows.UI.Core.CoreWindow";
-    private const string QuickSettingsClass = "ControlCenterWindow";
-    private const string QuickLinkMenuClass = "LauncherTipContextMenu";
-    private const string Win32MenuClass = "#32768";
-    private const string XamlPopupClass = "Xaml_WindowedPopupClass";
 
     private static readonly Lazy<bool> CurrentProcessElevated = new(() => IsProcessElevated((uint)Environment.ProcessId));
 
@@ -192,18 +187,12 @@ internal static class ShellSurfaceNativeMethods
         {
             case Win32MenuClass:
             case QuickLinkMenuClass:
-            case "TopLevelWindowForOverflowXamlIsland":
-            case "NotifyIconOverflowWindow":
+            case OverflowXamlClass:
+            case NotifyIconOverflowClass:
                 return true;
             case QuickSettingsClass:
-                return IsQuickSettingsWindow(foreground, className);
             case CoreWindowClass:
-                return ProcessNameOf(foreground) is { } process && (
-                    process.Equals("StartMenuExperienceHost", StringComparison.OrdinalIgnoreCase) ||
-                    process.Equals("SearchHost", StringComparison.OrdinalIgnoreCase) ||
-                    process.Equals("SearchApp", StringComparison.OrdinalIgnoreCase) ||
-                    process.Equals("ShellExperienceHost", StringComparison.OrdinalIgnoreCase) ||
-                    process.Equals("ShellHost", StringComparison.OrdinalIgnoreCase));
+                return ClassifySystemMenu(className, ProcessNameOf(foreground)) == SystemSurfaceKind.GlobalSystemMenu;
             default:
                 return IsExplorerTaskbarPopup(foreground, className);
         }
@@ -237,9 +226,7 @@ internal static class ShellSurfaceNativeMethods
 
     private static bool IsQuickSettingsWindow(nint window, string className) =>
         className == QuickSettingsClass
-        && ProcessNameOf(window) is { } process
-        && (process.Equals("ShellHost", StringComparison.OrdinalIgnoreCase)
-            || process.Equals("ShellExperienceHost", StringComparison.OrdinalIgnoreCase));
+        && ClassifySystemMenu(className, ProcessNameOf(window)) == SystemSurfaceKind.GlobalSystemMenu;
 
     private static bool IsShownNonEmpty(nint window)
     {

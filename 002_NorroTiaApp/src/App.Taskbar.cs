@@ -1,0 +1,76 @@
+using NorroTia.App.Services;
+using NorroTia.App.Taskbar;
+using NorroTia.Core.Models;
+using NorroTia.Core.Taskbar;
+
+namespace NorroTia.App;
+
+/// <summary>
+/// The saved taskbar mode: transparent or auto-hidden through the live taskbar, or fully hidden
+/// while the top bar and the dock stand in for it. Whatever was changed is put back at exit.
+/// </summary>
+public partial class App
+{
+    private const int AccentDisabled = 0;
+    private const int AccentTransparentGradient = 2;
+
+    private TaskbarFullHideController? _taskbarFullHide;
+    private bool? _originalAutoHide;
+    private bool _accentChanged;
+
+    /// <summary>Applies <see cref="AppState.Taskbar"/>; the settings window calls it after a change.</summary>
+    internal void ApplyTaskbarState()
+    {
+        var taskbar = _state.Taskbar;
+        var ops = TaskbarPlatformOps.Live;
+        if (taskbar.Mode == TaskbarMode.AutoHide || _originalAutoHide is not null)
+        {
+            _originalAutoHide ??= ops.GetAutoHide();
+            ops.SetAutoHide(taskbar.Mode == TaskbarMode.AutoHide || _originalAutoHide.Value);
+        }
+        if (taskbar.Mode == TaskbarMode.Transparent || _accentChanged)
+        {
+            _accentChanged = taskbar.Mode == TaskbarMode.Transparent;
+            if (!ops.TrySetAccent(ops.FindTaskbars(), _accentChanged ? AccentTransparentGradient : AccentDisabled, out var error))
+                StartupLog.Write("任务栏透明设置失败：" + error);
+        }
+        _ = ApplyTaskbarFullHideAsync();
+    }
+
+    private async Task ApplyTaskbarFullHideAsync()
+    {
+        if (!_state.Taskbar.FullHide)
+        {
+            if (_taskbarFullHide is { } running) await running.StopAsync();
+            return;
+        }
+        var reason = TaskbarFullHideRules.UnavailableReason(
+            _state.TopBar.IsEnabled, _state.TopBar.IsEnabled, TrayOverflowController.IsSupported, hasTopBar: false);
+        if (reason is not null)
+        {
+            StartupLog.Write("任务栏完全隐藏未开启：" + reason);
+            return;
+        }
+        if (_taskbarFullHide is null)
+        {
+            _taskbarFullHide = new TaskbarFullHideController();
+            _taskbarFullHide.Failed += message => StartupLog.Write("任务栏完全隐藏失败：" + message);
+            _taskbarFullHide.Restored += () => StartupLog.Write("任务栏已还原");
+            ShellSurfaceService.PrepareTaskbar = _taskbarFullHide.RevealAsync;
+            ShellSurfaceService.PrepareHiddenTaskbarInput = _taskbarFullHide.PrepareHiddenInputAsync;
+        }
+        if (!await _taskbarFullHide.StartAsync(() => _state.Taskbar.FullHide && !_stopped))
+            StartupLog.Write("任务栏完全隐藏未能开始");
+    }
+
+    /// <summary>At exit: the full hide restores through its own journal, then the mode is undone.</summary>
+    private void StopTaskbarModes()
+    {
+        ShellSurfaceService.PrepareTaskbar = null;
+        ShellSurfaceService.PrepareHiddenTaskbarInput = null;
+        _taskbarFullHide?.Dispose();
+        var ops = TaskbarPlatformOps.Live;
+        if (_originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
+        if (_accentChanged) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
+    }
+}

@@ -52,9 +52,9 @@ public sealed class AppearanceSampleView : UserControl
         canvas.Background = new LinearGradientBrush(
             Parse(lightBackground ? "#E5EDF4" : "#213B58"),
             Parse(lightBackground ? "#B7D2E9" : "#092338"), 35);
-        // 裸字且无阴影时改用细阴影。
+        // 裸字且无阴影时改用柔和阴影。
         var cardShadow = style.Glass == GlassMode.Naked && style.CardShadow == CardShadow.None
-            ? CardShadow.Subtle : style.CardShadow;
+            ? CardShadow.Soft : style.CardShadow;
         var weatherIcon = new StackPanel { Orientation = Orientation.Horizontal };
         weatherIcon.Children.Add(new Path
         {

@@ -94,3 +94,9 @@ public sealed class WeekCellView : System.ComponentModel.INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
     }
 }
+
+/// <summary>One row (a week of seven day cells) of the week view.</summary>
+public sealed class WeekRowView
+{
+    public IReadOnlyList<WeekCellView> Days { get; init; } = [];
+}

@@ -600,6 +600,78 @@ public partial class TodoWidgetWindow : WidgetWindowBase
         OpenDeadlineEditor(item, convertToCountdown: false);
     }
 
+    /// <summary>
+    /// 日期输入浮层：待办设截止日，倒数日设目标日；convertToCountdown 时同时改为倒数日
+    /// （留空则用条目所在日）。
+    /// </summary>
+    private void OpenDeadlineEditor(TodoItemState item, bool convertToCountdown)
+    {
+        DeadlinePopup?.IsOpen = false;
+        var box = new TextBox
+        {
+            Width = 120,
+            Padding = new Thickness(4, 2, 4, 2),
+            Text = item.DeadlineDate?.ToString("yyyy-M-d", System.Globalization.CultureInfo.InvariantCulture) ?? "",
+            ToolTip = "输入日期，如 2025-3-1 或 3-1；留空清除"
+        };
+        AutomationProperties.SetName(box, convertToCountdown ? "倒数日目标日期" : "日期");
+        var primary = new SolidColorBrush(Color.FromRgb(0x3E, 0x77, 0xB5));
+        var popup = new Popup
+        {
+            Child = new Border
+            {
+                Padding = new Thickness(6),
+                CornerRadius = new CornerRadius(6),
+                Background = Brushes.White,
+                BorderBrush = primary,
+                BorderThickness = new Thickness(1),
+                Child = box
+            },
+            Placement = PlacementMode.MousePoint,
+            StaysOpen = false,
+            AllowsTransparency = true,
+            PlacementTarget = this
+        };
+        DeadlinePopup = popup;
+        popup.Closed += (_, _) =>
+        {
+            if (ReferenceEquals(DeadlinePopup, popup)) DeadlinePopup = null;
+        };
+        box.PreviewKeyDown += (_, args) =>
+        {
+            if (args.Key == Key.Escape)
+            {
+                args.Handled = true;
+                popup.IsOpen = false;
+            }
+            else if (args.Key == Key.Enter)
+            {
+                args.Handled = true;
+                if (!TryParseTargetDate(box.Text, out var date))
+                {
+                    box.BorderBrush = Brushes.IndianRed;
+                    box.SelectAll();
+                    return;
+                }
+                popup.IsOpen = false;
+                CaptureState();
+                var previousDate = item.Date;
+                var changed = convertToCountdown && TodoService.SetKind(State, item.Id, TodoItemKind.Countdown);
+                if (!convertToCountdown || date is not null)
+                    changed |= TodoService.SetDeadline(State, item.Id, date, date is null ? null : item.DeadlineTime);
+                if (changed)
+                    RefreshAfterDeadlineChange(item, previousDate);
+            }
+        };
+        popup.Opened += (_, _) => Dispatcher.BeginInvoke(() =>
+        {
+            box.Focus();
+            box.SelectAll();
+        }, DispatcherPriority.Input);
+        // Opened after the context menu closes, as in SetTime_Click.
+        _ = Dispatcher.BeginInvoke(() => popup.IsOpen = true, DispatcherPriority.Input);
+    }
+
     private void RefreshAfterDeadlineChange(TodoItemState item, DateTime? previousDate)
     {
         TodoService.NormalizeTodayCompletionOrder(State, DateTime.Today);
@@ -1028,6 +1100,10 @@ public partial class TodoWidgetWindow : WidgetWindowBase
     {
         SetCollapsed(!State.IsCollapsed, animate: true);
         NotifyStateChanged();
+    }
+
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
     }
 
     /// <summary>折叠动画要带走的正文元素：第 0 行标题栏之外的一切，外加标题分隔线。</summary>
@@ -2106,7 +2182,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
 
         if (!TodoService.MoveToDate(
                 State, item.Id, target,
-                restoreOrder: isUndo ? restoreOrder : null)) return;
+                withinDayIndex: isUndo ? restoreOrder : null)) return;
 
         if (_cellsByDate.TryGetValue(from, out var oldCell))
         {
@@ -2292,6 +2368,75 @@ public partial class TodoWidgetWindow : WidgetWindowBase
         if (sender is ContextMenu menu)
             ConfigureTodoItemContextMenu(menu, menu.PlacementTarget as FrameworkElement);
     }
+
+    /// <summary>
+    /// 按右键所在条目配置共用的条目菜单：只留适用于该条目类型的项，周历里加「移到」子菜单，
+    /// 在文本框上加「编辑」子菜单（共用菜单替掉了文本框自带的剪切/复制/粘贴）。
+    /// </summary>
+    private void ConfigureTodoItemContextMenu(ContextMenu menu, FrameworkElement? target)
+    {
+        if (target?.DataContext is not TodoItemState item) return;
+        menu.DataContext = item;
+        MenuItem? moveToDate = null;
+        MenuItem? textEditing = null;
+        foreach (var menuItem in menu.Items.OfType<MenuItem>())
+        {
+            switch (menuItem.Tag as string ?? menuItem.Header as string)
+            {
+                case "MoveToDate": moveToDate = menuItem; break;
+                case "TodoTextEditing": textEditing = menuItem; break;
+                case "改为行程": menuItem.Visibility = VisibleWhen(item.Kind != TodoItemKind.Event); break;
+                case "改为倒数日…": menuItem.Visibility = VisibleWhen(item.Kind != TodoItemKind.Countdown); break;
+                case "改为待办": menuItem.Visibility = VisibleWhen(item.Kind != TodoItemKind.Todo); break;
+                case "设置时间…": menuItem.Visibility = VisibleWhen(item.Kind != TodoItemKind.Todo); break;
+                case "设置日期…": menuItem.Visibility = VisibleWhen(item.Kind != TodoItemKind.Event); break;
+                case "常驻显示":
+                    menuItem.Visibility = VisibleWhen(item.Kind == TodoItemKind.Todo);
+                    menuItem.IsCheckable = true;
+                    menuItem.IsChecked = item.IsPersistent;
+                    break;
+            }
+        }
+
+        if (moveToDate is null)
+        {
+            moveToDate = new MenuItem { Header = "移到", Tag = "MoveToDate" };
+            menu.Items.Insert(2, moveToDate);
+        }
+        moveToDate.Items.Clear();
+        if (State.WeeklyView && item.Date is { } from)
+        {
+            for (var i = 0; i < WeeklyRowCount * 7; i++)
+            {
+                var date = WeekWindowStart.AddDays(i);
+                if (date == from) continue;
+                var entry = new MenuItem { Header = $"{date:M月d日}（{WeekdayName(date)}）" };
+                entry.Click += (_, _) => MoveItemToDate(item, date);
+                moveToDate.Items.Add(entry);
+            }
+        }
+        moveToDate.Visibility = VisibleWhen(moveToDate.Items.Count > 0);
+
+        if (textEditing is null)
+        {
+            textEditing = new MenuItem { Header = "编辑", Tag = "TodoTextEditing" };
+            foreach (var (header, command) in new[]
+                     {
+                         ("剪切", ApplicationCommands.Cut),
+                         ("复制", ApplicationCommands.Copy),
+                         ("粘贴", ApplicationCommands.Paste),
+                         ("全选", ApplicationCommands.SelectAll)
+                     })
+                textEditing.Items.Add(new MenuItem { Header = header, Command = command });
+            menu.Items.Insert(0, textEditing);
+        }
+        var textBox = target as TextBox;
+        foreach (var entry in textEditing.Items.OfType<MenuItem>())
+            entry.CommandTarget = textBox;
+        textEditing.Visibility = VisibleWhen(textBox is not null);
+    }
+
+    private static Visibility VisibleWhen(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
     /// 菜单关闭后（确认没有重新打开）清空「移到日期」子菜单，并解除编辑子菜单项的命令目标。

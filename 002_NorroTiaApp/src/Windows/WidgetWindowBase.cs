@@ -433,14 +433,9 @@ public abstract class WidgetWindowBase : Window
             }
             case WmEnterSizeMove:
                 _inSizeMove = true;
+                _dragMonitor = null;
                 if (DockNativeMethods.GetWindowRect(hwnd, out var start))
-                {
-                    var bounds = ToPixelRect(start);
-                    LastDragStartBounds = bounds;
-                    _dragMonitor = MonitorOf(bounds);
-                    if (_dragMonitor is not null)
-                        SnapGridOverlay.ShowGrid(_dragMonitor, HalfCellPixels(_dragMonitor));
-                }
+                    LastDragStartBounds = ToPixelRect(start);
                 break;
             case WmMoving when _inSizeMove:
                 SnapMovingRect(lParam);
@@ -449,7 +444,9 @@ public abstract class WidgetWindowBase : Window
                 _inSizeMove = false;
                 _dragMonitor = null;
                 SnapGridOverlay.HideGrid();
-                OnDragEnded();
+                // A press that never moved or resized the card is a click, not a drag.
+                if (TryReadPixelBounds() is { } end && end != LastDragStartBounds)
+                    OnDragEnded();
                 break;
         }
 
@@ -467,7 +464,7 @@ public abstract class WidgetWindowBase : Window
         if (monitor is null || centerX < monitor.Bounds.Left || centerX >= monitor.Bounds.Right ||
             centerY < monitor.Bounds.Top || centerY >= monitor.Bounds.Bottom)
         {
-            // The card crossed onto another monitor: the grid follows it.
+            // The grid appears with the first move and follows the card onto another monitor.
             monitor = MonitorOf(bounds);
             _dragMonitor = monitor;
             if (monitor is null)

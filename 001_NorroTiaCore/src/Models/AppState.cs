@@ -118,7 +118,7 @@ public sealed class AppState
 
     public List<TodoWidgetState> TodoWidgets { get; set; } = [];
 
-    public List<QuickPlaceState> QuickPlaces { get; set; } = [];
+    public List<QuickPlaceState> QuickPlaces { get; set; } = QuickPlaceRules.CreateDefaults();
 
     public MultiScreenState? MultiScreen { get; set; }
 

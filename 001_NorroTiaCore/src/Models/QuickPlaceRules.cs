@@ -79,6 +79,13 @@ public static class QuickPlaceRules
         return result;
     }
 
+    /// <summary>The glyph of an icon key; an unknown key gives the folder glyph.</summary>
+    public static string GetGlyph(string? icon)
+    {
+        var key = NormalizeIcon(icon);
+        return Icons.First(known => known.Key == key).Glyph;
+    }
+
     private static string NormalizeIcon(string? icon)
     {
         var key = icon?.Trim();

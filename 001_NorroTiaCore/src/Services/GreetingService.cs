@@ -26,6 +26,19 @@ public static class GreetingService
         return $"{period} {(hour == 0 ? 12 : hour)}:{localTime.Minute:D2}";
     }
 
+    /// <summary>
+    /// The greeting for the time of day: 早上好 from 5:00, 中午好 from 11:00, 下午好 from 13:00,
+    /// 晚上好 from 18:00 and 夜深了 from 23:00 until 5:00.
+    /// </summary>
+    public static string FormatGreeting(DateTime localTime) => localTime.Hour switch
+    {
+        >= 5 and < 11 => "早上好",
+        >= 11 and < 13 => "中午好",
+        >= 13 and < 18 => "下午好",
+        >= 18 and < 23 => "晚上好",
+        _ => "夜深了",
+    };
+
     /// <summary>Month, day and weekday, for example "10月26日 星期一".</summary>
     public static string FormatDate(DateTime localTime) =>
         $"{localTime.Month}月{localTime.Day}日 {WeekdayNames[(int)localTime.DayOfWeek]}";

@@ -78,6 +78,7 @@ public partial class App : Application
         _hotkeys.HotkeyPressed += OnHotkeyPressed;
         SyncHotkeys();
         ApplyTaskbarState();
+        StartWidgets();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
@@ -117,6 +118,7 @@ public partial class App : Application
     {
         if (kind == GlobalHotkeyKind.ToggleDesktopIcons)
             SetDesktopIconsVisible(null);
+        HandleWidgetHotkey(kind);
     }
 
     private async void OnDesktopDoubleClick(int x, int y)
@@ -168,6 +170,7 @@ public partial class App : Application
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();
         StopTaskbarModes();
+        StopWidgets();
         if (_state.CleanDesktopEnabled)
             SetDesktopIconsVisible(true);
         SaveNow();

@@ -1,5 +1,8 @@
 using System.Windows;
 using System.Windows.Media;
+using NorroTia.App.Dock;
+using NorroTia.Core.Dock;
+using NorroTia.Core.Models;
 
 namespace NorroTia.App.Services;
 
@@ -363,4 +366,16 @@ internal static class LauncherIconCache
         _idleTrimTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         _idleTrimArmed = false;
     }
+}
+
+/// <summary>
+/// The shell icon of a path or an icon location ("path" or "path,index"), resolved the way the
+/// dock resolves a pin's icon file; null when the shell has none. Runs on a worker thread.
+/// </summary>
+internal static class ShellIconProvider
+{
+    internal static ImageSource? GetIcon(string? path) =>
+        string.IsNullOrWhiteSpace(path)
+            ? null
+            : DockAppResolver.Resolve(new DockItem(path, path, new DockPinnedApp { IconFile = path }, null)).Icon;
 }

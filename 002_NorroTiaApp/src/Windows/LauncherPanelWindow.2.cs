@@ -93,7 +93,7 @@ public partial class LauncherPanelWindow : Window
         LauncherMainTab.Files => PanelFilter.Files,
         _ => PanelFilter.All
     };
-    private void Render(List<PanelRow> rows, bool preserveSelection)
+    private void Render(List<PanelRow> rows, bool preserveSelection = false)
     {
         var previous = preserveSelection ? (ResultsList.SelectedItem as PanelRow)?.Entry : null;
         var organizing = _saveOrganizer is not null;

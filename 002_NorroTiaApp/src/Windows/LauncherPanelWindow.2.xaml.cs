@@ -138,7 +138,7 @@ public partial class LauncherPanelWindow : Window
         AppSortToggle.Visibility = IsOverview ? Visibility.Visible : Visibility.Collapsed;
         SortByCategoryButton.Tag = _preferences.AppsSortByName ? null : "Selected";
         SortByNameButton.Tag = _preferences.AppsSortByName ? "Selected" : null;
-        var sortingVisible = _activeTab == LauncherMainTab.Files && (inDetail || _fileMode is FileBrowseMode.Folder or FileBrowseMode.FileType);
+        var sortingVisible = _activeTab == LauncherMainTab.Files && (inDetail || _fileMode is FileBrowseMode.Place or FileBrowseMode.FileType);
         FileSortToggle.Visibility = sortingVisible ? Visibility.Visible : Visibility.Collapsed;
         FileSortByNameButton.Tag = _preferences.FilesSortByModified ? null : "Selected";
         FileSortByModifiedButton.Tag = _preferences.FilesSortByModified ? "Selected" : null;

@@ -86,7 +86,7 @@ private List<PanelRow> BuildRecentRows()
     return (_snapshot?.RecentEntries ?? Array.Empty<LauncherPanelEntry>())
         .Select(entry =>
         {
-            var row = new PanelRow(entry, sources: [entry.Source], canManageGroups: canManageGroups);
+            var row = new PanelRow(entry, false, false, [entry.Source], "", null, false, canManageGroups);
             row.RefreshFavorite(_preferences, canManageGroups);
             return row;
         })
@@ -219,12 +219,12 @@ private (string Title, string Meta) ResolveFilesHeader()
             _searchSource = option.Key;
         }
 
-        Render(_unfilteredRows, selectFirst: false);
+        Render(_unfilteredRows, preserveSelection: true);
     }
 
     private void OnSearchScopeClick(object sender, RoutedEventArgs args)
     {
-        Render(_unfilteredRows, selectFirst: false);
+        Render(_unfilteredRows, preserveSelection: true);
     }
 
     private void OnNewGroupClick(object sender, RoutedEventArgs args)
@@ -412,7 +412,7 @@ private (string Title, string Meta) ResolveFilesHeader()
             // Editing state is cleared before saving, so the re-render does not show the editor.
             EndGroupEditing();
             _saveOrganizer();
-            Render(_unfilteredRows, selectFirst: true);
+            Render(_unfilteredRows, preserveSelection: false);
             SetStatusText($"已重命名为「{renamed.Name}」");
             return;
         }
@@ -439,13 +439,13 @@ private (string Title, string Meta) ResolveFilesHeader()
         // During a search the results are only redrawn.
         if (_queryWasEmpty)
         {
-            _activeTab = LauncherMainTab.Organizing;
-            _preferences.LastTab = LauncherMainTab.Organizing;
-            SelectBrowse(PanelFilter.Group, category: group.Id.ToString("N"));
+            _activeTab = LauncherMainTab.Groups;
+            _preferences.LastTab = LauncherMainTab.Groups;
+            SelectBrowse(PanelFilter.Groups, group: group.Id.ToString("N"));
         }
         else
         {
-            Render(_unfilteredRows, selectFirst: true);
+            Render(_unfilteredRows, preserveSelection: false);
         }
 
         SetStatusText($"已创建「{group.Name}」");
@@ -509,7 +509,7 @@ private (string Title, string Meta) ResolveFilesHeader()
         }
 
         _saveOrganizer();
-        Render(_unfilteredRows, selectFirst: false);
+        Render(_unfilteredRows, preserveSelection: true);
         SetStatusText($"已删除分组「{deleted.Name}」");
         SearchBox.Focus();
     }
@@ -545,7 +545,7 @@ private (string Title, string Meta) ResolveFilesHeader()
                 }
 
                 _saveOrganizer();
-                Render(_unfilteredRows, selectFirst: false);
+                Render(_unfilteredRows, preserveSelection: true);
                 // The message uses alreadyMember as it was when the menu was built.
                 SetStatusText(alreadyMember ? $"已在「{group.Name}」中" : $"已加入「{group.Name}」");
             };
@@ -569,7 +569,7 @@ private (string Title, string Meta) ResolveFilesHeader()
         var remove = new MenuItem { Header = "移出当前面板分组" };
         remove.Click += (_, _) =>
         {
-            if (!LauncherGroupRules.TryRemove(current, matchedMember.Key))
+            if (!LauncherGroupRules.Remove(current, matchedMember.Key))
             {
                 return;
             }
@@ -581,7 +581,7 @@ private (string Title, string Meta) ResolveFilesHeader()
             }
 
             _saveOrganizer();
-            Render(_unfilteredRows, selectFirst: false);
+            Render(_unfilteredRows, preserveSelection: true);
             SetStatusText($"已移出「{current.Name}」");
         };
         menu.Items.Add(remove);

@@ -20,7 +20,7 @@ namespace NorroTia.App.Windows;
 public partial class LauncherPanelWindow
 {
     private Dictionary<string, LauncherAppCategory> _effectiveCategories = new(StringComparer.Ordinal);
-    private readonly Stack<(string, string)> _folderStack = new();
+    private readonly Stack<(string Path, string Name)> _folderStack = new();
     private IReadOnlyList<PanelRow> _directoryRows = Array.Empty<PanelRow>();
     private readonly Dictionary<string, LauncherPanelEntry> _groupEntries = new(StringComparer.Ordinal);
     private readonly CancellationTokenSource _lifetime = new();
@@ -284,8 +284,8 @@ public partial class LauncherPanelWindow
         {
             _queryWasEmpty=queryEmpty;_filter=queryEmpty?_browseFilter:PanelFilter.All;ResetSearchScope();
         }
-        if(GroupEditor.Visibility==Visibility.Visible)EndGroupEditing(save:false);
-        if(GroupDeleteConfirm.Visibility==Visibility.Visible)CancelGroupDelete(restoreFocus:false);
+        if(GroupEditor.Visibility==Visibility.Visible)EndGroupEditing(focusSearch:false);
+        if(GroupDeleteConfirm.Visibility==Visibility.Visible)CancelGroupDelete(focusSearch:false);
         // Supplemental results belong to the old query, so they are dropped. The debounce restarts
         // only when not composing, because ResumeAfterComposition restarts it later.
         CancelSearch();_supplemental=[];_debounce.Stop();if(!_composing)_debounce.Start();UpdateFilters();

@@ -7,15 +7,11 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using NorroTia.App.Context;
 using NorroTia.App.Dock;
 using NorroTia.App.Interop;
 using NorroTia.App.Services;
-using NorroTia.App.ViewModels;
-using NorroTia.Core.Context;
 using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
-using NorroTia.Core.Search;
 
 namespace NorroTia.App.Windows;
 
@@ -79,9 +75,9 @@ public partial class LauncherPanelWindow
             return;
         }
         // Alt+Left reports its key in SystemKey, not Key. Back-navigation applies only on the
-        // Folders tab with an empty query and at least one folder on the stack.
+        // Files tab with an empty query and at least one folder on the stack.
         if (Keyboard.Modifiers == ModifierKeys.Alt && args.SystemKey == Key.Left
-            && _queryWasEmpty && _activeTab == LauncherMainTab.Folders && _folderStack.Count > 0)
+            && _queryWasEmpty && _activeTab == LauncherMainTab.Files && _folderStack.Count > 0)
         {
             NavigateBackFolder();
             args.Handled = true;
@@ -106,34 +102,34 @@ public partial class LauncherPanelWindow
 
             if (args.Key is Key.D1 or Key.NumPad1)
             {
-                SwitchMainTab(LauncherMainTab.Home, true);
+                SwitchMainTab(LauncherMainTab.Apps, true);
                 args.Handled = true;
                 return;
             }
             if (args.Key is Key.D2 or Key.NumPad2)
             {
-                SwitchMainTab(LauncherMainTab.Folders, true);
+                SwitchMainTab(LauncherMainTab.Files, true);
                 args.Handled = true;
                 return;
             }
             if (args.Key is Key.D3 or Key.NumPad3)
             {
-                SwitchMainTab(LauncherMainTab.AllApps, true);
+                SwitchMainTab(LauncherMainTab.Groups, true);
                 args.Handled = true;
                 return;
             }
             if (args.Key == Key.Tab)
             {
-                // With an empty query, Ctrl+Tab cycles the main tabs Home → Folders → AllApps →
-                // Home; with a query it cycles the search filters All → Apps → Files → Groups →
+                // With an empty query, Ctrl+Tab cycles the main tabs Apps → Files → Groups →
+                // Apps; with a query it cycles the search filters All → Apps → Files → Groups →
                 // All.
                 if (_queryWasEmpty)
                 {
                     var next = _activeTab switch
                     {
-                        LauncherMainTab.Home => LauncherMainTab.Folders,
-                        LauncherMainTab.Folders => LauncherMainTab.AllApps,
-                        _ => LauncherMainTab.Home,
+                        LauncherMainTab.Apps => LauncherMainTab.Files,
+                        LauncherMainTab.Files => LauncherMainTab.Groups,
+                        _ => LauncherMainTab.Apps,
                     };
                     SwitchMainTab(next, true);
                 }
@@ -165,7 +161,7 @@ public partial class LauncherPanelWindow
         // text deletion in the search box.
         if (args.Key == Key.Back && Keyboard.Modifiers == ModifierKeys.None
             && _queryWasEmpty && SearchBox.Text.Length == 0
-            && _activeTab == LauncherMainTab.Folders && _folderStack.Count > 0
+            && _activeTab == LauncherMainTab.Files && _folderStack.Count > 0
             && (searchFocused || resultsFocused))
         {
             NavigateBackFolder();
@@ -182,15 +178,6 @@ public partial class LauncherPanelWindow
             case Key.Enter when searchFocused || resultsFocused:
                 OpenSelectionAsync(Keyboard.Modifiers == ModifierKeys.Control);
                 args.Handled = true;
-                break;
-            // Space toggles quick preview only when focus is outside the search box, where Space
-            // must still type a space, and only for rows with a local path.
-            case Key.Space when Keyboard.Modifiers == ModifierKeys.None && !searchFocused:
-                if (ResultsList.SelectedItem is PanelRow previewRow && LocalPath(previewRow.Entry) is { } previewPath)
-                {
-                    QuickPreviewLauncher.TryTogglePreviewAsync(previewPath);
-                    args.Handled = true;
-                }
                 break;
             // Left and Right move the selection only when the caret is not needed, that is, with
             // the results focused or the search text empty.
@@ -236,7 +223,7 @@ public partial class LauncherPanelWindow
         // The mouse back button (XButton1) mirrors Alt+Left and Backspace for folder
         // back-navigation.
         if (args.ChangedButton == MouseButton.XButton1 && _queryWasEmpty
-            && _activeTab == LauncherMainTab.Folders && _folderStack.Count > 0)
+            && _activeTab == LauncherMainTab.Files && _folderStack.Count > 0)
         {
             NavigateBackFolder();
             args.Handled = true;
@@ -297,7 +284,7 @@ public partial class LauncherPanelWindow
     {
         while (source is not null)
         {
-            if (source is ButtonBase or TextBoxBase or Selector or ScrollBar or Thumb or MenuItem or ContextMenu)
+            if (source is ButtonBase or TextBoxBase or Selector or ScrollBar or Thumb or MenuItem or System.Windows.Controls.ContextMenu)
                 return true;
             // Content elements such as Run are not Visuals and have no visual parent, so the walk
             // falls back to the logical tree for them.

@@ -207,7 +207,7 @@ public partial class LauncherPanelWindow : Window
     {
         // In the browse tab with an empty query, activating a local non-UNC directory expands it
         // in the panel instead of launching it.
-        if (!locate && _queryWasEmpty && _activeTab == LauncherMainTab.Browse
+        if (!locate && _queryWasEmpty && _activeTab == LauncherMainTab.Files
                 && CanDrillDown(entry))
         {
             _ = DrillIntoDirectoryAsync(LocalPath(entry)!, entry.Candidate.DisplayName);
@@ -271,7 +271,7 @@ public partial class LauncherPanelWindow : Window
             LaunchedTarget = true;
             // Closes before launching so the launched window is not left behind a topmost panel.
             // Focus is not restored, since the launched target should keep it.
-            if (!_isPinned) ClosePanel(restoreFocus: false);
+            if (!_isPinned) ClosePanel(restoreForeground: false);
             _openTarget(entry, locate);
         }
         catch (OperationCanceledException) { }
@@ -326,7 +326,7 @@ public partial class LauncherPanelWindow : Window
         if (_closed || _isPinned || _modalDialogOpen || _draggingOut || IsActive ||
             _menu?.IsOpen == true || DockNativeMethods.GetForegroundWindow() == _handle) return;
         DismissedOnDeactivation = true;
-        ClosePanel(restoreFocus: false);
+        ClosePanel(restoreForeground: false);
     }
 
     private static DataObject BuildFileCopyDataObject(string path)

@@ -12,7 +12,6 @@ using NorroTia.App.Services;
 using NorroTia.App.TopBar;
 using NorroTia.Core.Models;
 using NorroTia.Core.TopBar;
-using LauncherPlace = NorroTia.App.Services.LauncherPlace;
 using Button = System.Windows.Controls.Button;
 using Cursors = System.Windows.Input.Cursors;
 using Clipboard = System.Windows.Clipboard;

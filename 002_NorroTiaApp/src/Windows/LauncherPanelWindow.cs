@@ -25,7 +25,6 @@ namespace NorroTia.App.Windows;
 
 public partial class LauncherPanelWindow : Window
 {
-    private enum FileBrowseMode { Overview, Recent, FileType, Place }
 
     private void OnPlaceCardRightClick(object sender, MouseButtonEventArgs args)
     {

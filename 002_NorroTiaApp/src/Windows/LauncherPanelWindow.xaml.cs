@@ -15,7 +15,6 @@ using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
 using NorroTia.Core.TopBar;
-using static NorroTia.App.Dock.DockProofNative;
 
 namespace NorroTia.App.Windows
 {
@@ -24,7 +23,6 @@ namespace NorroTia.App.Windows
     /// </summary>
     public partial class LauncherPanelWindow : Window
     {
-        private enum FileBrowseMode { Overview, Places, Recent }
         private readonly Func<Task<LauncherPanelSnapshot>> _loadSnapshot;
         private readonly Action<LauncherPanelEntry, bool> _openTarget;
         private readonly Func<IReadOnlyList<(Guid Id, string Name)>> _readFileBoxes;
@@ -152,11 +150,11 @@ namespace NorroTia.App.Windows
                 // can be moved into another category.
                 var purpose = RawPurposeOf(row, out bool isManual);
                 // A row that Core groups into a launch-variant family (checked with a threshold of
-                // 3) and would otherwise be Other is counted as a system dependency. This only
+                // 3) and would otherwise be Other is counted as an auxiliary entry. This only
                 // feeds the evidence given to the resolver.
                 if (!isManual && purpose == LauncherAppCategory.Other && families.Contains(row.Entry.Key))
                 {
-                    purpose = LauncherAppCategory.SystemDependencies;
+                    purpose = LauncherAppCategory.Auxiliary;
                 }
                 return (row.Entry.Key, purpose, isManual);
             });
@@ -247,8 +245,8 @@ namespace NorroTia.App.Windows
 
             // Group rename and delete are tied to the folder currently shown, so both are disarmed
             // before the tab changes.
-            EndGroupEditing(restoreFocus: false);
-            CancelGroupDelete(restoreFocus: false);
+            EndGroupEditing(focusSearch: false);
+            CancelGroupDelete(focusSearch: false);
             _activeTab = tab;
             // Browse and search filters are both reset, so a search that is cleared later returns
             // to this tab's filter.
@@ -400,7 +398,7 @@ namespace NorroTia.App.Windows
             {
                 _saveOrganizer?.Invoke();
             }
-            Render(_unfilteredRows, resetScroll: true);
+            Render(_unfilteredRows, preserveSelection: false);
         }
 
         /// <summary>
@@ -462,8 +460,8 @@ namespace NorroTia.App.Windows
             {
                 // Renames and member removals are scoped to the folder being shown. Leaving that folder
                 // must not leave this presentation's editor armed for another folder or a cleared query.
-                EndGroupEditing(restoreFocus: false);
-                CancelGroupDelete(restoreFocus: false);
+                EndGroupEditing(focusSearch: false);
+                CancelGroupDelete(focusSearch: false);
             }
             _filter = _browseFilter = filter;
             _category = group;
@@ -498,7 +496,7 @@ namespace NorroTia.App.Windows
             var items = rows.Where(row => row.Entry.Candidate.Kind == TopBarSearchItemKind.App).ToList();
             // Dependencies are left out of the overview badge but still receive a chip below if
             // they have rows. When the count is zero, the badge is empty instead of showing "0".
-            int visible = items.Count(row => PurposeOf(row) != LauncherAppCategory.SystemDependencies);
+            int visible = items.Count(row => PurposeOf(row) != LauncherAppCategory.Auxiliary);
             var byPurpose = items.ToLookup(PurposeOf);
             OverviewButton.DataContext = new CategoryChip(null, "全部应用", IsOverview, null, "\uE80A", visible > 0 ? visible.ToString() : "");
             // The selected category keeps its chip even with no rows, so the current selection
@@ -510,7 +508,7 @@ namespace NorroTia.App.Windows
             RefreshNavigation(CategoriesList, groups.Select(group =>
             {
                 string key = group.Id.ToString("N");
-                return new CategoryChip(key, group.Name, _activeTab == LauncherMainTab.Groups && key == _category, icon: "\uE734", count: group.Members.Count.ToString());
+                return new CategoryChip(key, group.Name, _activeTab == LauncherMainTab.Groups && key == _category, Glyph: "\uE734", CountText: group.Members.Count.ToString());
             }));
         }
 

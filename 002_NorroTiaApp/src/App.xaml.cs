@@ -103,9 +103,8 @@ public partial class App : Application
         }
     }
 
-    /// <summary>The launcher's keys stay free until a launcher window is there to open.</summary>
     internal void SyncHotkeys() =>
-        _hotkeys?.Sync(_state.Hotkeys, launcherEnabled: false, cleanDesktopEnabled: _state.CleanDesktopEnabled);
+        _hotkeys?.Sync(_state.Hotkeys, launcherEnabled: true, cleanDesktopEnabled: _state.CleanDesktopEnabled);
 
     private void ApplyPalette() =>
         SettingsPalette.Apply(Resources, AccessibilityThemeManager.IsHighContrastEnabled, dark: false, translucent: true, includeShared: true);
@@ -116,6 +115,7 @@ public partial class App : Application
     {
         if (kind == GlobalHotkeyKind.ToggleDesktopIcons)
             SetDesktopIconsVisible(null);
+        OnLauncherHotkey(kind);
     }
 
     private async void OnDesktopDoubleClick(int x, int y)

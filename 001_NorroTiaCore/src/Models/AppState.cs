@@ -138,6 +138,9 @@ public sealed class AppState
 
     public List<LauncherGroupState> LauncherGroups { get; set; } = [];
 
+    /// <summary>The user's launcher category choices, by entry key; they win over the automatic one.</summary>
+    public Dictionary<string, LauncherAppCategory> LauncherCategoryOverrides { get; set; } = new(StringComparer.Ordinal);
+
     [JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? ExtensionData { get; set; }
 }

@@ -65,7 +65,6 @@ public enum LauncherAppCategory
     Development,
     SystemTools,
     Auxiliary,
-    SystemDependencies,
     Themes,
     /// <summary>Placeholder for rows that are not apps (files and folders).</summary>
     System,
@@ -77,12 +76,7 @@ public enum LauncherMainTab
 {
     Apps = 0,
     Files,
-    Groups,
-    Home,
-    Folders,
-    AllApps,
-    Browse,
-    Organizing
+    Groups
 }
 
 public enum LauncherFavoriteMode

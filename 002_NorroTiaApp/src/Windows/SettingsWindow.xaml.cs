@@ -1,0 +1,537 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Security;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using NorroTia.App.Services;
+using NorroTia.Core.Models;
+using NorroTia.Core.TopBar;
+
+namespace NorroTia.App.Windows;
+
+/// <summary>
+/// The settings window: the pages of <see cref="SettingsNavigationRules"/>, each built by one
+/// method out of <see cref="SettingsRow"/>s, a search box over all of them
+/// (<see cref="SettingsSearch"/>) and the "我想…" shortcuts (<see cref="SettingsQuickActions"/>).
+/// A change writes <see cref="AppState"/>, schedules a save and is applied through <see cref="App"/>.
+/// A page whose part is not running yet is simply not built, and has no navigation item.
+/// </summary>
+public partial class SettingsWindow : Window
+{
+    private readonly App _app;
+    private readonly Dictionary<string, FrameworkElement> _pages = new(StringComparer.Ordinal);
+    private readonly List<SettingsSearchEntry> _entries;
+    private long _revealGeneration;
+    private bool _closed;
+    private bool _selectingPage;
+    private GlobalHotkeyKind? _recordingHotkey;
+
+    public SettingsWindow(App app)
+    {
+        _app = app;
+        InitializeComponent();
+
+        var workArea = SystemParameters.WorkArea;
+        var bounds = SettingsWindowSizingRules.Resolve(workArea.Left, workArea.Top, workArea.Width, workArea.Height);
+        Left = bounds.Left;
+        Top = bounds.Top;
+        Width = bounds.Width;
+        Height = bounds.Height;
+        MinWidth = bounds.MinWidth;
+        MinHeight = bounds.MinHeight;
+
+        _pages[SettingsNavigationRules.SchemePageKey] = BuildSchemePage();
+        _pages[SettingsNavigationRules.TopBarPageKey] = BuildTopBarPage();
+        _pages[SettingsNavigationRules.TaskbarPageKey] = BuildTaskbarPage();
+        _pages[SettingsNavigationRules.GeneralPageKey] = BuildGeneralPage();
+
+        BuildNavigation();
+        _entries = SettingsSearch.Build(
+            SettingsNavigationRules.Pages
+                .Where(page => _pages.ContainsKey(page.PageKey))
+                .Select(page => (_pages[page.PageKey], page.Title)),
+            (Style)FindResource("SectionHeaderStyle"),
+            (Style)FindResource("ChoiceCardStyle"));
+        Closed += (_, _) => _closed = true;
+        Navigate(null);
+    }
+
+    /// <summary>Shows the page (and fold or row) a page key or an older settings key names.</summary>
+    internal void Navigate(string? link)
+    {
+        var (pageKey, section) = SettingsNavigationRules.ResolveLink(link);
+        pageKey = SettingsNavigationRules.NormalizePageKey(pageKey);
+        if (!_pages.TryGetValue(pageKey, out var page))
+        {
+            pageKey = SettingsNavigationRules.DefaultPageKey;
+            page = _pages[pageKey];
+        }
+        ShowPage(pageKey);
+        if (section is null) return;
+
+        var targetName = SettingsFoldRules.ResolveFoldForSection(section) ?? section + "Row";
+        if (LogicalTreeHelper.FindLogicalNode(page, targetName) is FrameworkElement target)
+            Reveal(pageKey, target, []);
+    }
+
+    // ---- Pages: one method per page. ----
+
+    private StackPanel BuildSchemePage()
+    {
+        var page = new StackPanel();
+
+        var actions = new WrapPanel();
+        foreach (var action in SettingsQuickActions.Items)
+        {
+            var button = new Button
+            {
+                Margin = new Thickness(0, 0, 8, 8),
+                Padding = new Thickness(12, 8, 12, 8),
+                Background = (Brush)FindResource("SettingsControlBrush"),
+                BorderBrush = (Brush)FindResource("SettingsControlBorderBrush"),
+                Content = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Children =
+                    {
+                        new TextBlock { Text = action.Glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) },
+                        new TextBlock { Text = action.Label, VerticalAlignment = VerticalAlignment.Center },
+                    },
+                },
+            };
+            AutomationProperties.SetName(button, action.AutomationName);
+            button.Click += (_, _) => RunQuickAction(action);
+            actions.Children.Add(button);
+        }
+        var quickActions = new StackPanel { Children = { SectionHeader(SettingsQuickActions.SectionTitle), actions } };
+        SettingsSearch.SetExclude(quickActions, true);
+        page.Children.Add(quickActions);
+
+        var cleanDesktop = UserFacingTerms.FindByKey(UserFacingTerms.CleanDesktopKey)!;
+        page.Children.Add(SectionHeader(cleanDesktop.LegacyTerm));
+        page.Children.Add(Row(
+            "CleanDesktopRow",
+            cleanDesktop.DisplayText,
+            cleanDesktop.DescriptionHint,
+            Toggle(_app.State.CleanDesktopEnabled, enabled =>
+            {
+                _app.State.CleanDesktopEnabled = enabled;
+                _app.ScheduleSave();
+                _app.ApplyCleanDesktop();
+            }),
+            cleanDesktop.SearchSynonyms));
+        return page;
+    }
+
+    private StackPanel BuildTopBarPage()
+    {
+        var topBar = UserFacingTerms.FindByKey(UserFacingTerms.TopBarKey)!;
+        var page = new StackPanel();
+        SettingsSearch.SetKeywords(page, string.Join(' ', topBar.SearchSynonyms));
+        page.Children.Add(Row(
+            "TopBarEnabledRow",
+            "显示" + topBar.DisplayText,
+            topBar.DescriptionHint,
+            Toggle(_app.State.TopBar.IsEnabled, enabled =>
+            {
+                _app.State.TopBar.IsEnabled = enabled;
+                _app.ScheduleSave();
+                // The taskbar's full hide needs the top bar.
+                _app.ApplyTaskbarState();
+            })));
+        return page;
+    }
+
+    private StackPanel BuildTaskbarPage()
+    {
+        var taskbar = _app.State.Taskbar;
+        var page = new StackPanel();
+
+        var modes = new WrapPanel();
+        foreach (var (mode, label, name) in new[]
+                 {
+                     (TaskbarMode.Native, "保持默认", "TaskbarNativeRadio"),
+                     (TaskbarMode.Transparent, "透明", "TaskbarTransparentRadio"),
+                     (TaskbarMode.AutoHide, "自动隐藏", "TaskbarAutoHideRadio"),
+                 })
+        {
+            var card = new RadioButton
+            {
+                Name = name,
+                GroupName = "TaskbarMode",
+                Content = label,
+                Style = (Style)FindResource("ChoiceCardStyle"),
+                IsChecked = taskbar.Mode == mode,
+            };
+            AutomationProperties.SetName(card, label);
+            card.Checked += (_, _) =>
+            {
+                taskbar.Mode = mode;
+                _app.ScheduleSave();
+                _app.ApplyTaskbarState();
+            };
+            modes.Children.Add(card);
+        }
+        page.Children.Add(SectionHeader("任务栏外观"));
+        page.Children.Add(modes);
+
+        var fullHide = Row(
+            "TaskbarFullHideRow",
+            "完全隐藏任务栏",
+            _app.TaskbarFullHideUnavailableReason() ?? "由顶部信息条和 Dock 代替 Windows 任务栏；退出时自动恢复。",
+            Toggle(taskbar.FullHide, enabled =>
+            {
+                taskbar.FullHide = enabled;
+                _app.ScheduleSave();
+                _app.ApplyTaskbarState();
+            }));
+        page.Children.Add(fullHide);
+        return page;
+    }
+
+    private StackPanel BuildGeneralPage()
+    {
+        var page = new StackPanel();
+
+        var startup = new StartupRegistration(Environment.ProcessPath ?? string.Empty, canModify: Environment.ProcessPath is { Length: > 0 });
+        var startupToggle = Toggle(startup.IsEnabled(), enabled =>
+        {
+            try
+            {
+                startup.SetEnabled(enabled);
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or SecurityException or IOException)
+            {
+                ShowStatus("开机启动设置失败：" + ex.Message);
+            }
+        });
+        startupToggle.IsEnabled = startup.CanModify;
+        page.Children.Add(Row("StartupRow", "开机时启动 NorroTia", "登录 Windows 后自动运行。", startupToggle));
+
+        // The launcher's keys stay in the main group; the rest sit in the "more options" fold.
+        page.Children.Add(SectionHeader("全局快捷键"));
+        var hotkeys = new StackPanel { Name = "HotkeysSettingsGroup" };
+        var more = new StackPanel();
+        foreach (var kind in GlobalHotkeyRules.AllKinds)
+        {
+            var row = HotkeyRow(kind);
+            var inFold = SettingsFoldRules.TryGetFoldForSetting(((FrameworkElement)row.Content).Name, out _);
+            (inFold ? more : hotkeys).Children.Add(row);
+        }
+        page.Children.Add(hotkeys);
+
+        var backups = new ObservableCollection<BackupEntry>(_app.ListBackups().Select(path => new BackupEntry(path)));
+        more.Children.Add(SectionHeader("备份"));
+        more.Children.Add(new ListBox
+        {
+            Name = "BackupList",
+            ItemsSource = backups,
+            DisplayMemberPath = nameof(BackupEntry.Label),
+            MaxHeight = 260,
+            Background = (Brush)FindResource("SettingsSurfaceBrush"),
+            BorderBrush = (Brush)FindResource("SettingsSurfaceBorderBrush"),
+            Foreground = (Brush)FindResource("IceInkBrush"),
+            Margin = new Thickness(0, 0, 0, 8),
+        });
+        LoadBackupLabels(backups);
+        more.Children.Add(Row(
+            "DataDirectoryRow",
+            "数据文件夹",
+            "设置、备份和日志都保存在这里。",
+            new TextBox { Name = "DataDirectoryText", Text = App.DataDirectory, IsReadOnly = true, MinWidth = 320 }));
+        page.Children.Add(Fold(SettingsFoldRules.GeneralMoreFold, more));
+        return page;
+    }
+
+    // ---- Row builders. ----
+
+    private TextBlock SectionHeader(string text) =>
+        new() { Text = text, Style = (Style)FindResource("SectionHeaderStyle") };
+
+    private static SettingsRow Row(string name, string header, string description, FrameworkElement content, IEnumerable<string>? keywords = null)
+    {
+        var row = new SettingsRow { Name = name, Header = header, Description = description, Content = content };
+        if (keywords is not null)
+            SettingsSearch.SetKeywords(row, string.Join(' ', keywords));
+        return row;
+    }
+
+    /// <summary>A switch that reports each change after it is set up.</summary>
+    private static CheckBox Toggle(bool isOn, Action<bool> changed)
+    {
+        var toggle = new CheckBox { IsChecked = isOn, VerticalAlignment = VerticalAlignment.Center };
+        toggle.Checked += (_, _) => changed(true);
+        toggle.Unchecked += (_, _) => changed(false);
+        return toggle;
+    }
+
+    private static Expander Fold(string foldKey, UIElement content)
+    {
+        var title = SettingsFoldRules.Folds.First(fold => fold.FoldKey == foldKey).Title;
+        var fold = new Expander { Name = foldKey, Header = title, Content = content, Margin = new Thickness(0, 16, 0, 0) };
+        SettingsSearch.SetTitle(fold, title);
+        return fold;
+    }
+
+    /// <summary>
+    /// A hotkey row: the button shows the key; clicked, it takes the next combination (Esc keeps
+    /// the old one, Delete or Backspace clears it). A key another program or another NorroTia
+    /// function holds is refused, with the reason under the header.
+    /// </summary>
+    private SettingsRow HotkeyRow(GlobalHotkeyKind kind)
+    {
+        var button = new Button { Name = kind + "HotkeyButton", MinWidth = 160, Padding = new Thickness(12, 4, 12, 4) };
+        var row = Row(kind + "HotkeyRow", GlobalHotkeyRules.DisplayName(kind), string.Empty, button);
+        void ShowKey()
+        {
+            var text = GlobalHotkeyRules.Get(_app.State.Hotkeys, kind);
+            button.Content = text.Length > 0 ? text : "未设置";
+        }
+        ShowKey();
+        button.Click += (_, _) =>
+        {
+            _recordingHotkey = kind;
+            button.Content = "请按下组合键…";
+        };
+        button.LostKeyboardFocus += (_, _) =>
+        {
+            if (_recordingHotkey != kind) return;
+            _recordingHotkey = null;
+            ShowKey();
+        };
+        button.PreviewKeyDown += (_, e) =>
+        {
+            if (_recordingHotkey != kind) return;
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
+                or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin)
+                return;
+            e.Handled = true;
+            var text = string.Empty;
+            if (key is not (Key.Escape or Key.Delete or Key.Back))
+            {
+                text = TopBarSearchRules.FormatHotkey(new TopBarHotkeyBinding((uint)Keyboard.Modifiers, KeyInterop.VirtualKeyFromKey(key)));
+                // Not a combination that can be registered (a plain letter, say): keep waiting.
+                if (GlobalHotkeyRules.ParseOptional(text) is null) return;
+            }
+            _recordingHotkey = null;
+            if (key is Key.Escape)
+            {
+                ShowKey();
+                return;
+            }
+            if (text.Length > 0 && _app.ProbeHotkey(kind, text) is { IsAvailable: false } probe)
+            {
+                row.Description = GlobalHotkeyRules.FormatConflictHint(probe);
+                ShowKey();
+                return;
+            }
+            row.Description = string.Empty;
+            GlobalHotkeyRules.Set(_app.State.Hotkeys, kind, text);
+            _app.ScheduleSave();
+            _app.SyncHotkeys();
+            ShowKey();
+        };
+        return row;
+    }
+
+    private static async void LoadBackupLabels(IEnumerable<BackupEntry> backups)
+    {
+        foreach (var backup in backups.ToList())
+            backup.Label = await Task.Run(() => BackupEntry.FormatLabel(backup.Path));
+    }
+
+    // ---- Navigation. ----
+
+    private void BuildNavigation()
+    {
+        foreach (var group in SettingsNavigationRules.Groups)
+        {
+            var pages = group.Pages.Where(page => _pages.ContainsKey(page.PageKey)).ToList();
+            if (pages.Count == 0) continue;
+            if (NavigationList.Items.Count > 0)
+                NavigationList.Items.Add(new ListBoxItem { Content = new Separator(), IsEnabled = false, Focusable = false });
+            foreach (var page in pages)
+            {
+                NavigationList.Items.Add(new ListBoxItem
+                {
+                    Content = page.Title,
+                    Tag = page.PageKey,
+                    Padding = new Thickness(12, 8, 12, 8),
+                    Foreground = (Brush)FindResource("IceInkBrush"),
+                });
+            }
+        }
+    }
+
+    private void ShowPage(string pageKey)
+    {
+        var descriptor = SettingsNavigationRules.Pages.First(page => page.PageKey == pageKey);
+        PageTitleText.Text = descriptor.Title;
+        PageSubtitleText.Text = descriptor.Subtitle;
+        if (!ReferenceEquals(PageHost.Content, _pages[pageKey]))
+        {
+            PageHost.Content = _pages[pageKey];
+            PageScroller.ScrollToTop();
+        }
+        _selectingPage = true;
+        NavigationList.SelectedItem = NavigationList.Items.OfType<ListBoxItem>().FirstOrDefault(item => Equals(item.Tag, pageKey));
+        _selectingPage = false;
+    }
+
+    private void NavigationList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_selectingPage && NavigationList.SelectedItem is ListBoxItem { Tag: string pageKey })
+            ShowPage(pageKey);
+    }
+
+    private void NavigationList_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key is not (Key.Up or Key.Down)) return;
+        e.Handled = true;
+        var selectable = NavigationList.Items.OfType<ListBoxItem>().Select(item => item.IsEnabled).ToList();
+        var next = SettingsNavigationRules.FindNextSelectableIndex(selectable, NavigationList.SelectedIndex, e.Key == Key.Down ? 1 : -1);
+        if (next < 0) return;
+        NavigationList.SelectedIndex = next;
+        ((ListBoxItem)NavigationList.Items[next]).Focus();
+    }
+
+    // ---- Search and quick actions. ----
+
+    private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        var results = SettingsSearch.Find(_entries, SearchBox.Text, entry => SettingsSearch.IsShown(entry.Target, entry.Page));
+        SearchResultsList.ItemsSource = results;
+        SearchPopup.IsOpen = results.Count > 0;
+    }
+
+    private void SearchBox_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (!SearchPopup.IsOpen || SearchResultsList.Items.Count == 0) return;
+        if (e.Key == Key.Enter)
+        {
+            e.Handled = true;
+            OpenEntry((SettingsSearchEntry)SearchResultsList.Items[0]);
+        }
+        else if (e.Key == Key.Down)
+        {
+            e.Handled = true;
+            SearchResultsList.SelectedIndex = 0;
+            (SearchResultsList.ItemContainerGenerator.ContainerFromIndex(0) as ListBoxItem)?.Focus();
+        }
+        else if (e.Key == Key.Escape)
+        {
+            e.Handled = true;
+            SearchPopup.IsOpen = false;
+        }
+    }
+
+    private void SearchResultsList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if ((e.OriginalSource as DependencyObject) is { } source
+            && ItemsControl.ContainerFromElement(SearchResultsList, source) is ListBoxItem { Content: SettingsSearchEntry entry })
+            OpenEntry(entry);
+    }
+
+    private void SearchResultsList_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && SearchResultsList.SelectedItem is SettingsSearchEntry entry)
+        {
+            e.Handled = true;
+            OpenEntry(entry);
+        }
+    }
+
+    private void OpenEntry(SettingsSearchEntry entry)
+    {
+        SearchPopup.IsOpen = false;
+        Reveal(PageKeyOf(entry.Page), entry.Target, entry.Folds.Select(fold => fold.Name));
+    }
+
+    private void RunQuickAction(SettingsQuickAction action)
+    {
+        _pages.TryGetValue(action.ExpectedPageKey, out var page);
+        FrameworkElement? Find(string? name) =>
+            page is null || string.IsNullOrWhiteSpace(name) ? null : LogicalTreeHelper.FindLogicalNode(page, name) as FrameworkElement;
+        var target = Find(action.TargetKey);
+        var fallback = Find(action.FallbackTargetKey);
+        var entry = target is null
+            ? null
+            : _entries.FirstOrDefault(candidate => ReferenceEquals(candidate.Target, target)
+                && (action.ExpectedScope is null || candidate.Scope == action.ExpectedScope));
+
+        var resolution = SettingsQuickActions.ResolveExecution(
+            action,
+            hasPrimaryTarget: target is not null,
+            hasPrimarySearchEntry: entry is not null,
+            isPrimarySearchEntryAvailable: entry is not null && SettingsSearch.IsShown(entry.Target, entry.Page),
+            hasFallbackTarget: fallback is not null,
+            isPrimaryDomainAvailable: page is not null);
+        switch (resolution.Mode)
+        {
+            case SettingsQuickActionExecutionMode.OpenPrimarySearchEntry:
+                OpenEntry(entry!);
+                break;
+            case SettingsQuickActionExecutionMode.JumpToPrimaryTarget:
+                Reveal(action.ExpectedPageKey, target!, []);
+                break;
+            case SettingsQuickActionExecutionMode.JumpToFallbackTarget:
+                Reveal(action.ExpectedPageKey, fallback!, []);
+                if (resolution.ShowFallbackStatus)
+                    ShowStatus(action.FallbackStatusMessage!);
+                break;
+            default:
+                ShowStatus(SettingsQuickActions.UnavailableStatusMessage);
+                break;
+        }
+    }
+
+    private string PageKeyOf(FrameworkElement page) => _pages.First(pair => ReferenceEquals(pair.Value, page)).Key;
+
+    /// <summary>
+    /// Shows the page, opens the folds around the target, then scrolls to it and tints it once it
+    /// is laid out; a newer reveal or a closed window stops an older one.
+    /// </summary>
+    private void Reveal(string pageKey, FrameworkElement target, IEnumerable<string> ancestorFolds)
+    {
+        ShowStatus(string.Empty);
+        ShowPage(pageKey);
+        foreach (var foldKey in SettingsFoldRules.ResolveFoldsToExpand(target.Name, ancestorFolds, target is Expander))
+        {
+            if (LogicalTreeHelper.FindLogicalNode(_pages[pageKey], foldKey) is Expander fold)
+                fold.IsExpanded = true;
+        }
+        _revealGeneration = SettingsQuickActions.NextRevealGeneration(_revealGeneration);
+        TryReveal(target, _revealGeneration, SettingsQuickActions.MaxRevealRetries);
+    }
+
+    private void TryReveal(FrameworkElement target, long generation, int remainingRetries)
+    {
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+        {
+            switch (SettingsQuickActions.EvaluateRevealAttempt(generation, _revealGeneration, _closed, target.IsVisible, remainingRetries))
+            {
+                case SettingsRevealAction.Complete:
+                    target.BringIntoView();
+                    SettingsSearch.Flash(target);
+                    break;
+                case SettingsRevealAction.Retry:
+                    TryReveal(target, generation, remainingRetries - 1);
+                    break;
+                case SettingsRevealAction.GiveUp:
+                    ShowStatus(SettingsQuickActions.UnavailableStatusMessage);
+                    break;
+            }
+        });
+    }
+
+    private void ShowStatus(string message)
+    {
+        StatusText.Text = message;
+        StatusText.Visibility = message.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+}

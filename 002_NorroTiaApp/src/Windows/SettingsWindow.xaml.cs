@@ -29,6 +29,7 @@ public partial class SettingsWindow : Window
     private bool _closed;
     private bool _selectingPage;
     private GlobalHotkeyKind? _recordingHotkey;
+    private SettingsRow _taskbarFullHideRow = null!;
 
     public SettingsWindow(App app)
     {
@@ -91,8 +92,6 @@ public partial class SettingsWindow : Window
             {
                 Margin = new Thickness(0, 0, 8, 8),
                 Padding = new Thickness(12, 8, 12, 8),
-                Background = (Brush)FindResource("SettingsControlBrush"),
-                BorderBrush = (Brush)FindResource("SettingsControlBorderBrush"),
                 Content = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
@@ -103,6 +102,8 @@ public partial class SettingsWindow : Window
                     },
                 },
             };
+            button.SetResourceReference(BackgroundProperty, "SettingsControlBrush");
+            button.SetResourceReference(BorderBrushProperty, "SettingsControlBorderBrush");
             AutomationProperties.SetName(button, action.AutomationName);
             button.Click += (_, _) => RunQuickAction(action);
             actions.Children.Add(button);
@@ -142,6 +143,7 @@ public partial class SettingsWindow : Window
                 _app.ScheduleSave();
                 // The taskbar's full hide needs the top bar.
                 _app.ApplyTaskbarState();
+                ShowTaskbarFullHideReason();
             })));
         return page;
     }
@@ -179,19 +181,24 @@ public partial class SettingsWindow : Window
         page.Children.Add(SectionHeader("任务栏外观"));
         page.Children.Add(modes);
 
-        var fullHide = Row(
+        _taskbarFullHideRow = Row(
             "TaskbarFullHideRow",
             "完全隐藏任务栏",
-            _app.TaskbarFullHideUnavailableReason() ?? "由顶部信息条和 Dock 代替 Windows 任务栏；退出时自动恢复。",
+            string.Empty,
             Toggle(taskbar.FullHide, enabled =>
             {
                 taskbar.FullHide = enabled;
                 _app.ScheduleSave();
                 _app.ApplyTaskbarState();
             }));
-        page.Children.Add(fullHide);
+        ShowTaskbarFullHideReason();
+        page.Children.Add(_taskbarFullHideRow);
         return page;
     }
+
+    /// <summary>The full hide stays saved while it cannot start; the row says why.</summary>
+    private void ShowTaskbarFullHideReason() =>
+        _taskbarFullHideRow.Description = _app.TaskbarFullHideUnavailableReason() ?? "由顶部信息条和 Dock 代替 Windows 任务栏；退出时自动恢复。";
 
     private StackPanel BuildGeneralPage()
     {
@@ -226,17 +233,18 @@ public partial class SettingsWindow : Window
 
         var backups = new ObservableCollection<BackupEntry>(_app.ListBackups().Select(path => new BackupEntry(path)));
         more.Children.Add(SectionHeader("备份"));
-        more.Children.Add(new ListBox
+        var backupList = new ListBox
         {
             Name = "BackupList",
             ItemsSource = backups,
             DisplayMemberPath = nameof(BackupEntry.Label),
             MaxHeight = 260,
-            Background = (Brush)FindResource("SettingsSurfaceBrush"),
-            BorderBrush = (Brush)FindResource("SettingsSurfaceBorderBrush"),
-            Foreground = (Brush)FindResource("IceInkBrush"),
             Margin = new Thickness(0, 0, 0, 8),
-        });
+        };
+        backupList.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
+        backupList.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
+        backupList.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        more.Children.Add(backupList);
         LoadBackupLabels(backups);
         more.Children.Add(Row(
             "DataDirectoryRow",
@@ -357,13 +365,9 @@ public partial class SettingsWindow : Window
                 NavigationList.Items.Add(new ListBoxItem { Content = new Separator(), IsEnabled = false, Focusable = false });
             foreach (var page in pages)
             {
-                NavigationList.Items.Add(new ListBoxItem
-                {
-                    Content = page.Title,
-                    Tag = page.PageKey,
-                    Padding = new Thickness(12, 8, 12, 8),
-                    Foreground = (Brush)FindResource("IceInkBrush"),
-                });
+                var item = new ListBoxItem { Content = page.Title, Tag = page.PageKey, Padding = new Thickness(12, 8, 12, 8) };
+                item.SetResourceReference(ForegroundProperty, "IceInkBrush");
+                NavigationList.Items.Add(item);
             }
         }
     }

@@ -44,8 +44,7 @@ public partial class App
             if (_taskbarFullHide is { } running) await running.StopAsync();
             return;
         }
-        var reason = TaskbarFullHideRules.UnavailableReason(
-            _state.TopBar.IsEnabled, _state.TopBar.IsEnabled, TrayOverflowController.IsSupported, hasTopBar: false);
+        var reason = TaskbarFullHideUnavailableReason();
         if (reason is not null)
         {
             StartupLog.Write("任务栏完全隐藏未开启：" + reason);

@@ -126,6 +126,9 @@ public sealed class AppState
 
     public TopBarState TopBar { get; set; } = new();
 
+    /// <summary>The city the weather is shown for (top bar and information widget); null when none is set.</summary>
+    public CitySearchResult? WeatherCity { get; set; }
+
     public TaskbarState Taskbar { get; set; } = new();
 
     public GlobalHotkeysState Hotkeys { get; set; } = new();

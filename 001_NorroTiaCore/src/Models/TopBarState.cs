@@ -14,6 +14,9 @@ public sealed class TopBarState
 
     public double SurfaceOpacity { get; set; } = LauncherAppearanceState.DefaultSurfaceOpacity;
 
+    /// <summary>Full path of the user's BatteryHub.exe for the peripheral batteries; null when none is configured.</summary>
+    public string? BatteryHubPath { get; set; }
+
     [JsonExtensionData]
     public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }

@@ -44,6 +44,10 @@ internal sealed class TopBarHost : IDisposable
 
     internal Func<IReadOnlyDictionary<string, NorroTia.Core.Models.ScreenSurfacePreferences>>? ReadScreenPreferences { get; set; }
     internal Func<MonitorSnapshot, int?>? ResolveBottomDockTop { get; set; }
+    internal Func<Task<LauncherPanelSnapshot>>? ReadLauncherSnapshot { get; set; }
+    internal Func<bool>? IsEverythingEnabled { get; set; }
+    internal Func<IEnumerable<TodoWidgetState>>? ReadTodoWidgets { get; set; }
+    internal Func<CancellationToken, Task<NorroTia.Core.TopBar.WeatherSnapshot>>? ReadWeather { get; set; }
 
     internal void RefreshPeripheralBattery()
     {
@@ -232,7 +236,11 @@ internal sealed class TopBarHost : IDisposable
         // Every bar starts non-primary; global-event ownership is assigned later by Apply.
         var window = new TopBarWindow(_state, _style, _environment, _sampler, isPrimary: false, target, activateWindow: false)
         {
-            ResolveBottomDockTop = ResolveBottomDockTop
+            ResolveBottomDockTop = ResolveBottomDockTop,
+            ReadLauncherSnapshot = ReadLauncherSnapshot,
+            IsEverythingEnabled = IsEverythingEnabled,
+            ReadTodoWidgets = ReadTodoWidgets,
+            ReadWeather = ReadWeather
         };
         window.SearchRequested = () =>
         {

@@ -71,6 +71,7 @@ public partial class App : Application
         _doubleClick = new DesktopDoubleClickWatcher(Dispatcher);
         _doubleClick.DoubleClickDetected += OnDesktopDoubleClick;
         _doubleClick.Start();
+        StartTopBar();
 
         if (_state.CleanDesktopEnabled)
             SetDesktopIconsVisible(false);
@@ -163,6 +164,7 @@ public partial class App : Application
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
         _hotkeys?.Dispose();
+        StopTopBar();
         _doubleClick?.Dispose();
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();

@@ -87,6 +87,12 @@ internal sealed class TopBarHost : IDisposable
             window.RefreshTodoSummary();
     }
 
+    internal void RefreshWeather()
+    {
+        foreach (var window in _windows.Values.ToArray())
+            window.RefreshWeather();
+    }
+
     internal void RefreshClock()
     {
         foreach (var window in _windows.Values.ToArray())

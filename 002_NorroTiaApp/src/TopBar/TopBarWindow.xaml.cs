@@ -200,8 +200,8 @@ internal partial class TopBarWindow : Window
         DateText.Text = parts.DateText;
         TimeText.Text = parts.TimeText;
         ClockButton.ToolTip = LunarDayText.FullDate(now);
-        // The summary's next timed item moves on with the clock.
-        if (now.Second == 0) RefreshTodoSummary();
+        // The summary's next timed item moves on with the clock, once a minute.
+        RefreshTodoSummary();
     }
 
     internal void RefreshTodoSummary()
@@ -234,6 +234,9 @@ internal partial class TopBarWindow : Window
         PeripheralButton.Visibility = shown.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         PeripheralButton.ToolTip = TopBarModuleRules.FormatPeripheralBatteryTooltip(snapshot);
     }
+
+    /// <summary>Asks for the weather again, e.g. after the saved city changed.</summary>
+    internal void RefreshWeather() => _ = RefreshWeatherAsync();
 
     internal void RefreshInputMethod()
     {
@@ -277,7 +280,6 @@ internal partial class TopBarWindow : Window
             if (ReferenceEquals(sender, _searchWindow)) _searchWindow = null;
         };
         _searchWindow.Show();
-        _searchWindow.Activate();
     }
 
     internal void CloseSearchPopup()
@@ -404,7 +406,8 @@ internal partial class TopBarWindow : Window
         }
         else if (message == WmDpiChanged)
         {
-            EnvironmentChanged?.Invoke();
+            // Posted, so the host places the bar again after WPF has applied the new DPI.
+            Dispatcher.BeginInvoke(() => EnvironmentChanged?.Invoke(), DispatcherPriority.Background);
         }
         else if (message == NativeMethods.WmMouseActivate && !_activateWindow)
         {
@@ -446,7 +449,9 @@ internal partial class TopBarWindow : Window
         }
 
         _strip = strip;
-        NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, strip.Left, strip.Top, strip.Width, strip.Height, NativeMethods.SwpNoActivate);
+        // The z-order stays with Topmost and SetDesktopShown.
+        NativeMethods.SetWindowPos(_handle, 0, strip.Left, strip.Top, strip.Width, strip.Height,
+            NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
     }
 
     private PixelRect ReserveStrip(PixelRect bounds, int height)
@@ -455,7 +460,9 @@ internal partial class TopBarWindow : Window
         if (!_appBarRegistered)
         {
             data.CallbackMessage = AppBarCallbackMessage;
-            _appBarRegistered = TaskbarNativeMethods.SHAppBarMessage(AppBarNew, ref data) != 0;
+            // FALSE also means the bar was registered already; either way it is removed at close.
+            TaskbarNativeMethods.SHAppBarMessage(AppBarNew, ref data);
+            _appBarRegistered = true;
         }
 
         data.Edge = AppBarEdgeTop;
@@ -463,6 +470,10 @@ internal partial class TopBarWindow : Window
         // Explorer may move the proposed rect down below another top bar; the height is kept.
         TaskbarNativeMethods.SHAppBarMessage(AppBarQueryPos, ref data);
         data.Bounds.Bottom = data.Bounds.Top + height;
+        var strip = new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
+        // An unchanged strip is not set again: every SETPOS notifies the other app bars, and the
+        // bars on other screens would answer each other without end.
+        if (_reserved && strip == _strip) return strip;
         TaskbarNativeMethods.SHAppBarMessage(AppBarSetPos, ref data);
         _reserved = true;
         return new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);

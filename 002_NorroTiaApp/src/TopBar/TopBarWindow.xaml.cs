@@ -33,6 +33,8 @@ internal partial class TopBarWindow : Window
     private const int ProbeHotkeyId = 0x7B01;
     private static readonly TimeSpan FactsInterval = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan WeatherInterval = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan RevealInterval = TimeSpan.FromMilliseconds(100);
+    private const int RevealDepthPixels = 2;
     private static readonly uint AppBarCallbackMessage = RegisterWindowMessageW("NorroTia.TopBar.AppBar");
     private static readonly uint TaskbarCreatedMessage = RegisterWindowMessageW("TaskbarCreated");
     private static readonly uint ShellHookMessage = RegisterWindowMessageW("SHELLHOOK");
@@ -45,6 +47,7 @@ internal partial class TopBarWindow : Window
     private readonly DispatcherTimer _clockTimer;
     private readonly DispatcherTimer _factsTimer;
     private readonly DispatcherTimer _weatherTimer;
+    private readonly DispatcherTimer _revealTimer;
     private SurfaceMonitorSelection _target;
     private HwndSource? _source;
     private nint _handle;
@@ -62,6 +65,8 @@ internal partial class TopBarWindow : Window
     private TrayPanelWindow? _trayPanel;
     private TopBarSearchWindow? _searchWindow;
     private NonActivatingPopupMenu? _menu;
+    private long? _revealZoneEnteredTick;
+    private bool _hiddenUnderWindow;
 
     internal TopBarWindow(
         TopBarState state,
@@ -89,6 +94,8 @@ internal partial class TopBarWindow : Window
         _factsTimer.Tick += (_, _) => PollSystemFacts(share: true);
         _weatherTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = WeatherInterval };
         _weatherTimer.Tick += (_, _) => _ = RefreshWeatherAsync();
+        _revealTimer = new DispatcherTimer(DispatcherPriority.Input) { Interval = RevealInterval };
+        _revealTimer.Tick += (_, _) => UpdateOverlapReveal();
 
         _sampler.Sampled += OnPerformanceSampled;
         _environment.PeripheralBatteryChanged += RenderPeripheralModule;
@@ -124,7 +131,7 @@ internal partial class TopBarWindow : Window
 
     internal IEnumerable<nint> ActiveDesktopHandles()
     {
-        if (_handle != 0 && IsVisible) yield return _handle;
+        if (_handle != 0 && IsVisible && !_hiddenUnderWindow) yield return _handle;
     }
 
     internal void ApplyScreenTarget(SurfaceMonitorSelection target)
@@ -361,6 +368,7 @@ internal partial class TopBarWindow : Window
         _clockTimer.Stop();
         _factsTimer.Stop();
         _weatherTimer.Stop();
+        _revealTimer.Stop();
         _weatherCancellation?.Cancel();
         _sampler.Sampled -= OnPerformanceSampled;
         _environment.PeripheralBatteryChanged -= RenderPeripheralModule;
@@ -449,6 +457,17 @@ internal partial class TopBarWindow : Window
         }
 
         _strip = strip;
+        // Only an unreserved bar can be covered by a window; it then waits for the pointer.
+        if (_reserved)
+        {
+            _revealTimer.Stop();
+            SetHiddenUnderWindow(false);
+        }
+        else
+        {
+            _revealTimer.Start();
+        }
+
         // The z-order stays with Topmost and SetDesktopShown.
         NativeMethods.SetWindowPos(_handle, 0, strip.Left, strip.Top, strip.Width, strip.Height,
             NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
@@ -486,6 +505,67 @@ internal partial class TopBarWindow : Window
         TaskbarNativeMethods.SHAppBarMessage(AppBarRemove, ref data);
         _appBarRegistered = false;
         _reserved = false;
+    }
+
+    /// <summary>
+    /// An unreserved bar steps aside while the foreground window covers it, comes back when the
+    /// pointer rests at the top edge (outside the window's caption buttons), and steps aside again
+    /// once the pointer leaves it.
+    /// </summary>
+    private void UpdateOverlapReveal()
+    {
+        var foreground = DockNativeMethods.GetForegroundWindow();
+        var covering = false;
+        var foregroundBounds = default(PixelRect);
+        if (foreground != 0
+            && NativeMethods.GetWindowThreadProcessId(foreground, out var processId) != 0
+            && processId != (uint)Environment.ProcessId
+            && !ShellSurfaceWindows.IsShellSurface(ShellSurfaceNativeMethods.ClassNameOf(foreground))
+            && DockNativeMethods.GetWindowRect(foreground, out var rect))
+        {
+            foregroundBounds = new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom);
+            covering = TopBarReserveRules.IsWindowCoveringReservedBar(foregroundBounds, _strip);
+        }
+
+        if (!covering || _menu is { IsOpen: true } || _trayPanel is not null || _searchWindow is not null)
+        {
+            _revealZoneEnteredTick = null;
+            SetHiddenUnderWindow(false);
+            return;
+        }
+
+        if (!DockNativeMethods.GetCursorPos(out var cursor)) return;
+        if (!_hiddenUnderWindow)
+        {
+            if (!TopBarRevealRules.IsPointerOverBar(cursor.X, cursor.Y, true, _strip)) SetHiddenUnderWindow(true);
+            return;
+        }
+
+        var scale = _target.Monitor.Dpi > 0 ? _target.Monitor.Dpi / 96.0 : 1;
+        var exclusion = TopBarRevealRules.ComputeCaptionButtonExclusion(
+            foregroundBounds, _strip, (int)Math.Round(TopBarRevealRules.CaptionButtonsExclusionDip * scale));
+        var inZone = TopBarRevealRules.IsInRevealZone(cursor.X, cursor.Y, _strip, RevealDepthPixels, exclusion);
+        if (TopBarRevealRules.ShouldTriggerRevealAfterDwell(
+                inZone,
+                overlapIsMaximizedOrCovering: true,
+                isCurrentlyShown: false,
+                ref _revealZoneEnteredTick,
+                TopBarNativeMethods.IsKeyCurrentlyDown(TopBarNativeMethods.VkLButton),
+                Environment.TickCount64))
+        {
+            _revealZoneEnteredTick = null;
+            SetHiddenUnderWindow(false);
+        }
+    }
+
+    private void SetHiddenUnderWindow(bool hidden)
+    {
+        if (_hiddenUnderWindow == hidden) return;
+        _hiddenUnderWindow = hidden;
+        // Made fully clear rather than hidden: clicks pass through a layered window's clear
+        // pixels, and the window keeps its handle and place.
+        Opacity = hidden ? 0 : 1;
+        IsHitTestVisible = !hidden;
     }
 
     private TaskbarNativeMethods.AppBarData AppBarData() =>

@@ -687,8 +687,8 @@ internal partial class TopBarWindow : Window
         foreach (var network in facts.Network.AvailableNetworks)
         {
             var marks = network.IsConnected ? "（已连接）" : network.IsSaved ? "（已保存）" : string.Empty;
-            var lockMark = network.IsSecured ? " 🔒" : string.Empty;
-            var header = $"{network.Ssid}{lockMark}  {network.SignalQuality}%{marks}";
+            var secured = network.IsSecured ? " · 加密" : string.Empty;
+            var header = $"{network.Ssid}{secured}  {network.SignalQuality}%{marks}";
             if (network is { IsSaved: true, IsConnected: false, ProfileName: { } profile })
             {
                 menu.AddItem(header, () =>

@@ -54,5 +54,5 @@ public partial class App
 
     /// <summary>Why the taskbar's full hide cannot start now; null when it can.</summary>
     internal string? TaskbarFullHideUnavailableReason() => TaskbarFullHideRules.UnavailableReason(
-        _state.TopBar.IsEnabled, _state.TopBar.IsEnabled, TrayOverflowController.IsSupported, hasTopBar: false);
+        _state.TopBar.IsEnabled, _state.TopBar.IsEnabled, TrayOverflowController.IsSupported, _topBar?.HasWindow == true);
 }

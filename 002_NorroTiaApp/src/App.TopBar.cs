@@ -26,6 +26,8 @@ public partial class App
             // TopBarState.MonitorKey.
             ReadScreenPreferences = () => _state.MultiScreen is { IsEnabled: true } multiScreen ? multiScreen.SurfacePreferences : null,
             ReadTodoWidgets = () => _state.TodoWidgets,
+            ReadLauncherSnapshot = ReadLauncherSnapshotAsync,
+            OpenLauncherEntry = entry => OpenLauncherEntry(entry, locate: false),
             IsEverythingEnabled = () => _state.LauncherPreferences.UseEverything,
             ReadWeather = cancellationToken => Weather.GetAsync(_state.WeatherCity, cancellationToken)
         };

@@ -89,6 +89,10 @@ public partial class App
     /// A todo list's window. With a component (the screen's primary todo list) the list's look,
     /// placement and lock are mirrored into that component on every change.
     /// </summary>
+    /// <summary>The desktop-layer windows whose covering the desktop watcher tests: the widgets and the top bars.</summary>
+    private IReadOnlyList<nint> DesktopCardHandles() =>
+        [.. _widgetWindows.Select(window => window.WindowHandle), .. _topBar?.ActiveDesktopHandles() ?? []];
+
     internal TodoWidgetWindow CreateTodoWindow(TodoWidgetState todo, DesktopComponentState? component)
     {
         var window = new TodoWidgetWindow(todo)
@@ -100,6 +104,7 @@ public partial class App
             window.CaptureState(commitDayEditor: false);
             if (component is not null)
                 SyncComponentFromTodo(component, todo);
+            _topBar?.RefreshTodoSummary();
             ScheduleSave();
         };
         _widgetWindows.Add(window);
@@ -122,15 +127,18 @@ public partial class App
     }
 
     /// <summary>
-    /// The card of one information component of <paramref name="experience"/>. Its weather source
-    /// is not set here: the weather service is not part of this build yet.
+    /// The card of one information component of <paramref name="experience"/>; its weather comes
+    /// from the shared fetcher, for the saved city.
     /// </summary>
     internal InformationWidgetWindow CreateInformationWindow(
         InformationWidgetState state,
         DesktopExperienceState experience,
         DesktopComponentKind kind)
     {
-        var window = new InformationWidgetWindow(state, experience, kind);
+        var window = new InformationWidgetWindow(state, experience, kind)
+        {
+            WeatherSource = cancellationToken => Weather.GetAsync(_state.WeatherCity, cancellationToken)
+        };
         window.ApplyStyle(_state.Style);
         window.WidgetStateChanged += (_, _) =>
         {

@@ -66,7 +66,7 @@ public partial class App : Application
 
         _fullScreen = new FullScreenWatcher();
         _fullScreen.Start();
-        _desktopSurface = new DesktopSurfaceWatcher(() => []);
+        _desktopSurface = new DesktopSurfaceWatcher(DesktopCardHandles);
         _desktopSurface.Start();
         _doubleClick = new DesktopDoubleClickWatcher(Dispatcher);
         _doubleClick.DoubleClickDetected += OnDesktopDoubleClick;

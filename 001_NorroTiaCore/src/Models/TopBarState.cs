@@ -14,6 +14,11 @@ public sealed class TopBarState
 
     public double SurfaceOpacity { get; set; } = LauncherAppearanceState.DefaultSurfaceOpacity;
 
+    /// <summary>The search popup's web engine (<c>TopBarSearchRowRules.ResolveEngine</c>); null is Bing.</summary>
+    public string? SearchEngineKey { get; set; }
+
+    public string? SearchCustomUrlTemplate { get; set; }
+
     /// <summary>Full path of the user's BatteryHub.exe for the peripheral batteries; null when none is configured.</summary>
     public string? BatteryHubPath { get; set; }
 

@@ -45,6 +45,7 @@ internal sealed class TopBarHost : IDisposable
     internal Func<IReadOnlyDictionary<string, NorroTia.Core.Models.ScreenSurfacePreferences>>? ReadScreenPreferences { get; set; }
     internal Func<MonitorSnapshot, int?>? ResolveBottomDockTop { get; set; }
     internal Func<Task<LauncherPanelSnapshot>>? ReadLauncherSnapshot { get; set; }
+    internal Action<LauncherPanelEntry>? OpenLauncherEntry { get; set; }
     internal Func<bool>? IsEverythingEnabled { get; set; }
     internal Func<IEnumerable<TodoWidgetState>>? ReadTodoWidgets { get; set; }
     internal Func<CancellationToken, Task<NorroTia.Core.TopBar.WeatherSnapshot>>? ReadWeather { get; set; }
@@ -244,6 +245,7 @@ internal sealed class TopBarHost : IDisposable
         {
             ResolveBottomDockTop = ResolveBottomDockTop,
             ReadLauncherSnapshot = ReadLauncherSnapshot,
+            OpenLauncherEntry = OpenLauncherEntry,
             IsEverythingEnabled = IsEverythingEnabled,
             ReadTodoWidgets = ReadTodoWidgets,
             ReadWeather = ReadWeather

@@ -111,6 +111,9 @@ internal partial class TopBarWindow : Window
     /// <summary>The launcher's entries for the search popup; set by App through the host.</summary>
     internal Func<Task<LauncherPanelSnapshot>>? ReadLauncherSnapshot { get; set; }
 
+    /// <summary>Opens a launcher entry picked in the search popup.</summary>
+    internal Action<LauncherPanelEntry>? OpenLauncherEntry { get; set; }
+
     /// <summary>Whether the search popup asks Everything for files.</summary>
     internal Func<bool>? IsEverythingEnabled { get; set; }
 
@@ -276,12 +279,13 @@ internal partial class TopBarWindow : Window
         var anchor = ScreenPixelsOf(SearchButton);
         _searchWindow = new TopBarSearchWindow(
             SearchLook(),
-            TopBarSearchRowRules.BingEngine,
+            TopBarSearchRowRules.ResolveEngine(_state.SearchEngineKey, _state.SearchCustomUrlTemplate),
             (int)anchor.Left,
             _strip.Bottom,
             _target.Monitor,
             IsEverythingEnabled?.Invoke() ?? false,
-            ReadLauncherSnapshot);
+            ReadLauncherSnapshot,
+            OpenLauncherEntry);
         _searchWindow.Closed += (sender, _) =>
         {
             if (ReferenceEquals(sender, _searchWindow)) _searchWindow = null;

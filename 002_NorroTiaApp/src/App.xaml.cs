@@ -66,7 +66,7 @@ public partial class App : Application
 
         _fullScreen = new FullScreenWatcher();
         _fullScreen.Start();
-        _desktopSurface = new DesktopSurfaceWatcher(() => []);
+        _desktopSurface = new DesktopSurfaceWatcher(() => FileBoxWindowHandles());
         _desktopSurface.Start();
         _doubleClick = new DesktopDoubleClickWatcher(Dispatcher);
         _doubleClick.DoubleClickDetected += OnDesktopDoubleClick;
@@ -78,6 +78,7 @@ public partial class App : Application
         _hotkeys.HotkeyPressed += OnHotkeyPressed;
         SyncHotkeys();
         ApplyTaskbarState();
+        StartFileBoxes();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
@@ -117,6 +118,7 @@ public partial class App : Application
     {
         if (kind == GlobalHotkeyKind.ToggleDesktopIcons)
             SetDesktopIconsVisible(null);
+        if (kind == GlobalHotkeyKind.PeekFileBoxes) TogglePeekFileBoxes();
     }
 
     private async void OnDesktopDoubleClick(int x, int y)
@@ -167,6 +169,7 @@ public partial class App : Application
         _doubleClick?.Dispose();
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();
+        StopFileBoxes();
         StopTaskbarModes();
         if (_state.CleanDesktopEnabled)
             SetDesktopIconsVisible(true);

@@ -202,7 +202,13 @@ public partial class FileBoxWindow : WidgetWindowBase
         var ids = mappings.Select(mapping => mapping.Id).ToHashSet();
         var removed = 0;
         foreach (var tab in _tabs)
+        {
+            // A box that collects automatically would take the entry straight back, so it is
+            // excluded from this box's collection.
+            if (tab.CollectFolders || tab.CollectExtensions.Count > 0)
+                tab.AutoCollectExcludedPaths.AddRange(tab.Items.Where(item => ids.Contains(item.Id)).Select(item => item.Path));
             removed += tab.Items.RemoveAll(item => ids.Contains(item.Id));
+        }
         if (removed == 0)
             return;
         RefreshItems();

@@ -168,8 +168,12 @@ public partial class App
             window.Show();
         NativeMethods.SetWindowPos(window.WindowHandle, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
             NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
-        window.CaptureState();
-        ScheduleSave();
+        // The placement is read once layout has taken the new size.
+        Dispatcher.BeginInvoke(() =>
+        {
+            window.CaptureState();
+            ScheduleSave();
+        }, DispatcherPriority.Background);
     }
 
     private void OnUnclaimedDesktopDismissed(FileBoxWindow window)

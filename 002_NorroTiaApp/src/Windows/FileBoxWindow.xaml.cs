@@ -72,6 +72,7 @@ public partial class FileBoxWindow : WidgetWindowBase
         SyncTabsFromStates(tabs, State.Id);
         ApplyPlacement(State.Placement, State.IsLocked);
         if (State.IsCollapsed) SetCollapsed(true);
+        else MinHeight = ExpandedMinimumHeight;
         MouseEnter += (_, _) => UpdateTimers();
         MouseLeave += (_, _) => UpdateTimers();
         IsKeyboardFocusWithinChanged += (_, _) => UpdateTimers();
@@ -899,7 +900,13 @@ public partial class FileBoxWindow : WidgetWindowBase
             MinWidth = _tabs.Count > 1 ? FileBoxGroupRules.GroupedMinWidthDip : FileBoxGroupRules.StandaloneMinWidthDip;
         ApplyAppearance(State.Appearance);
         WidgetCornerRadius = State.CornerRadius;
-        TitleEditor.IsEnabled = !IsUnclaimedDesktop;
+        if (IsUnclaimedDesktop)
+        {
+            // The unclaimed box keeps its fixed title; presses pass through to drag the card.
+            TitleEditor.IsReadOnly = true;
+            TitleEditor.IsHitTestVisible = false;
+            TitleEditor.Focusable = false;
+        }
         RefreshItems();
     }
 

@@ -150,7 +150,7 @@ public partial class App
     }
 
     /// <summary>Lets the user draw a Desktop region and creates a new box there.</summary>
-    private void BeginFileBoxMarquee()
+    internal void BeginFileBoxMarquee()
     {
         var overlay = new BoxMarqueeOverlay();
         overlay.PhysicalBoxSelected += AddFileBoxAt;

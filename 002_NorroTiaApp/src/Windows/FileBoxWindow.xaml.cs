@@ -70,7 +70,6 @@ public partial class FileBoxWindow : WidgetWindowBase
 
         State = tabs.FirstOrDefault(tab => tab.IsActiveTab) ?? tabs[0];
         SyncTabsFromStates(tabs, State.Id);
-        ApplyPlacement(State.Placement, State.IsLocked);
         if (State.IsCollapsed) SetCollapsed(true);
         else MinHeight = ExpandedMinimumHeight;
         MouseEnter += (_, _) => UpdateTimers();
@@ -150,6 +149,10 @@ public partial class FileBoxWindow : WidgetWindowBase
         }
 
         RefreshAll();
+        // The window follows the active tab's placement, and later drags write back into it. A
+        // docked box on screen stays at the edge.
+        if (!IsEdgeDocked || IsEdgeDockSuspended || !IsLoaded)
+            ApplyPlacement(State.Placement, State.IsLocked);
     }
 
     public void SyncGroupSharedProperties()

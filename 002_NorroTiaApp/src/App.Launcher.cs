@@ -153,15 +153,22 @@ public partial class App
     private IReadOnlyList<(Guid Id, string Name)> ReadFileBoxNames() =>
         _state.FileBoxes.Select(box => (box.Id, box.Title)).ToArray();
 
-    /// <summary>Adds a path to a file box's items; the box keeps only the path, the file stays where it is.</summary>
+    /// <summary>
+    /// Adds a path to a file box's items, through the box's open window where it has one so it shows
+    /// at once; the box keeps only the path, the file stays where it is.
+    /// </summary>
     private Task<string> SendToFileBoxAsync(Guid boxId, string path)
     {
         var box = _state.FileBoxes.FirstOrDefault(candidate => candidate.Id == boxId);
         if (box is null)
             return Task.FromResult("该文件收纳盒已不存在");
-        if (box.Items.Any(item => string.Equals(item.Path, path, StringComparison.OrdinalIgnoreCase)))
+        var window = FileBoxWindows.FirstOrDefault(candidate => candidate.Tabs.Contains(box));
+        if (window is not null
+                ? window.AddPaths(box, [path]) == 0
+                : box.Items.Any(item => string.Equals(item.Path, path, StringComparison.OrdinalIgnoreCase)))
             return Task.FromResult($"已在「{box.Title}」中");
-        box.Items.Add(new FileMappingState { Path = path, Order = box.Items.Count });
+        if (window is null)
+            box.Items.Add(new FileMappingState { Path = path, Order = box.Items.Count });
         ScheduleSave();
         return Task.FromResult($"已发送到「{box.Title}」");
     }

@@ -89,9 +89,9 @@ public partial class App
     /// A todo list's window. With a component (the screen's primary todo list) the list's look,
     /// placement and lock are mirrored into that component on every change.
     /// </summary>
-    /// <summary>The desktop-layer windows whose covering the desktop watcher tests: the widgets and the top bars.</summary>
+    /// <summary>The desktop-layer windows whose covering the desktop watcher tests: the widgets, the file boxes and the top bars.</summary>
     private IReadOnlyList<nint> DesktopCardHandles() =>
-        [.. _widgetWindows.Select(window => window.WindowHandle), .. _topBar?.ActiveDesktopHandles() ?? []];
+        [.. _widgetWindows.Select(window => window.WindowHandle), .. FileBoxWindowHandles(), .. _topBar?.ActiveDesktopHandles() ?? []];
 
     internal TodoWidgetWindow CreateTodoWindow(TodoWidgetState todo, DesktopComponentState? component)
     {

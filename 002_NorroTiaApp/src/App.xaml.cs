@@ -80,6 +80,7 @@ public partial class App : Application
         SyncHotkeys();
         ApplyTaskbarState();
         StartWidgets();
+        StartFileBoxes();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
@@ -120,6 +121,7 @@ public partial class App : Application
             SetDesktopIconsVisible(null);
         HandleWidgetHotkey(kind);
         OnLauncherHotkey(kind);
+        if (kind == GlobalHotkeyKind.PeekFileBoxes) TogglePeekFileBoxes();
     }
 
     private async void OnDesktopDoubleClick(int x, int y)
@@ -171,6 +173,7 @@ public partial class App : Application
         _doubleClick?.Dispose();
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();
+        StopFileBoxes();
         StopTaskbarModes();
         StopWidgets();
         if (_state.CleanDesktopEnabled)

@@ -179,6 +179,15 @@ public partial class LauncherPanelWindow
                 OpenSelectionAsync(Keyboard.Modifiers == ModifierKeys.Control);
                 args.Handled = true;
                 break;
+            // Space toggles quick preview only when focus is outside the search box, where Space
+            // must still type a space, and only for rows with a local path.
+            case Key.Space when Keyboard.Modifiers == ModifierKeys.None && !searchFocused:
+                if (ResultsList.SelectedItem is PanelRow previewRow && LocalPath(previewRow.Entry) is { } previewPath)
+                {
+                    QuickPreviewLauncher.TryTogglePreviewAsync(previewPath);
+                    args.Handled = true;
+                }
+                break;
             // Left and Right move the selection only when the caret is not needed, that is, with
             // the results focused or the search text empty.
             case Key.Right when resultsFocused || (searchFocused && SearchBox.Text.Length == 0):

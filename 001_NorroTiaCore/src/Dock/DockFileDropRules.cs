@@ -11,6 +11,31 @@ public static class DockFileDropRules
     private const string FrameHostExecutableName = "ApplicationFrameHost.exe";
 
     /// <summary>
+    /// What files dropped on a dock item do: programs and shortcuts (.exe, .lnk) only are pinned;
+    /// anything else opens with the item's program, unless the item has none or only the UWP frame
+    /// host, which cannot open files.
+    /// </summary>
+    public static DockFileDropAction ResolveDropAction(IReadOnlyList<string> paths, string? itemExecutablePath)
+    {
+        ArgumentNullException.ThrowIfNull(paths);
+        if (paths.Count == 0)
+        {
+            return DockFileDropAction.None;
+        }
+
+        if (paths.All(path => Path.GetExtension(path) is { } extension
+                && (extension.Equals(".exe", StringComparison.OrdinalIgnoreCase)
+                    || extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase))))
+        {
+            return DockFileDropAction.PinToDock;
+        }
+
+        return string.IsNullOrWhiteSpace(itemExecutablePath) || IsFrameHostPath(itemExecutablePath)
+            ? DockFileDropAction.None
+            : DockFileDropAction.OpenWithApp;
+    }
+
+    /// <summary>
     /// True when the path names ApplicationFrameHost.exe, in any folder and any case. Both
     /// separators are accepted so a Windows path is recognised on every platform.
     /// </summary>

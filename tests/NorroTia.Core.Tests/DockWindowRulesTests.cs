@@ -1,0 +1,44 @@
+using NorroTia.Core.Dock;
+
+namespace NorroTia.Core.Tests;
+
+public class DockWindowRulesTests
+{
+    private static readonly string Root = Path.GetPathRoot(Path.GetTempPath())!;
+    private static readonly string Editor = Path.Combine(Root, "Tools", "Editor.exe");
+
+    private static TrackedWindow Window(nint handle, string exe, string appId = "")
+        => new(handle, 10, "title", appId, exe, false, false);
+
+    [Fact]
+    public void Group_JoinsWindowsOfOneProgramInFirstSeenOrder()
+    {
+        var groups = WindowGrouping.Group([Window(1, Editor), Window(2, "", "Contoso.Mail"), Window(3, Editor)]);
+
+        Assert.Equal(["exe:" + Editor, "aumid:Contoso.Mail"], groups.Select(group => group.Key));
+        Assert.Equal([(nint)1, 3], groups[0].Windows.Select(window => window.Handle));
+        Assert.Equal("Editor", groups[0].DisplayName);
+    }
+
+    [Fact]
+    public void Group_LeavesOutWindowsWithoutAppOrProgram()
+    {
+        Assert.Empty(WindowGrouping.Group([Window(1, "")]));
+    }
+
+    [Fact]
+    public void DropAction_PinsProgramsAndOpensDocumentsWithTheItem()
+    {
+        Assert.Equal(DockFileDropAction.PinToDock, DockFileDropRules.ResolveDropAction(["a.exe", "b.LNK"], null));
+        Assert.Equal(DockFileDropAction.OpenWithApp, DockFileDropRules.ResolveDropAction(["a.txt", "b.exe"], Editor));
+    }
+
+    [Fact]
+    public void DropAction_NothingWithoutAProgramThatOpensFiles()
+    {
+        Assert.Equal(DockFileDropAction.None, DockFileDropRules.ResolveDropAction([], Editor));
+        Assert.Equal(DockFileDropAction.None, DockFileDropRules.ResolveDropAction(["a.txt"], null));
+        Assert.Equal(DockFileDropAction.None,
+            DockFileDropRules.ResolveDropAction(["a.txt"], Path.Combine(Root, "Windows", "ApplicationFrameHost.exe")));
+    }
+}

@@ -77,6 +77,7 @@ public partial class App : Application
         _hotkeys = new GlobalHotkeyHost();
         _hotkeys.HotkeyPressed += OnHotkeyPressed;
         SyncHotkeys();
+        StartDock();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
@@ -166,6 +167,7 @@ public partial class App : Application
         _doubleClick?.Dispose();
         _desktopSurface?.Dispose();
         _fullScreen?.Dispose();
+        StopDock();
         if (_state.CleanDesktopEnabled)
             SetDesktopIconsVisible(true);
         SaveNow();

@@ -1,0 +1,38 @@
+using NorroTia.App.Dock;
+using NorroTia.App.Windows;
+
+namespace NorroTia.App;
+
+/// <summary>The dock: created and shown at start with the saved state, closed at exit.</summary>
+public partial class App
+{
+    private TaskbarDockWindow? _dock;
+
+    private void StartDock()
+    {
+        _dock = new TaskbarDockWindow(_state, ScheduleSave, openSettings: null);
+        if (_fullScreen is not null) _fullScreen.Changed += OnFullScreenChangedForDock;
+        _dock.Show();
+        OnFullScreenChangedForDock();
+    }
+
+    /// <summary>Closing the dock releases its app bar, hooks, backdrop and elevated helper.</summary>
+    private void StopDock()
+    {
+        if (_fullScreen is not null) _fullScreen.Changed -= OnFullScreenChangedForDock;
+        _dock?.Close();
+        _dock = null;
+    }
+
+    private void OnFullScreenChangedForDock()
+    {
+        if (_dock is { } dock && _fullScreen is { } watcher)
+            dock.SetFullScreen(watcher.IsFullScreenOnMonitor(dock.MonitorHandle));
+    }
+
+    /// <summary>Shows <see cref="Core.Models.AppState.DockApps"/> again after others changed it (the launcher).</summary>
+    internal void RefreshDockPins() => _dock?.RefreshPins();
+
+    /// <summary>The top of the dock when it stands on the bottom of this monitor, in physical pixels; the top bar keeps above it.</summary>
+    internal int? ResolveDockTop(MonitorSnapshot monitor) => _dock?.ResolveDockTop(monitor);
+}

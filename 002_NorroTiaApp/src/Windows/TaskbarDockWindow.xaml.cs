@@ -1,0 +1,1013 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using NorroTia.App.Dock;
+using NorroTia.App.Interop;
+using NorroTia.App.Services;
+using NorroTia.Core.Dock;
+using NorroTia.Core.Models;
+
+namespace NorroTia.App.Windows;
+
+/// <summary>
+/// The dock: the saved pins merged with the running apps, one icon each, on one monitor's edge.
+/// A click launches a pin that is not running, brings a running app forward or minimizes the one
+/// in front; the context menu pins, unpins and quits. It reserves its edge as an app bar while
+/// always visible and steps aside for full-screen windows (and, when auto-hiding, for maximized
+/// ones).
+/// </summary>
+internal sealed partial class TaskbarDockWindow : Window
+{
+    private const double IconSize = 44;
+    private const double SlotSize = 56;
+    private const double SurfaceThickness = 74;
+    private const double SurfaceCornerRadius = 18;
+    /// <summary>The hover magnification's largest scale (the rules clamp it to 1.2–1.7).</summary>
+    private const double MaxScale = 1.5;
+    /// <summary>HSHELL_FLASH: a window flashes its taskbar button to ask for attention.</summary>
+    private const nint ShellFlash = 0x8006;
+    private static readonly TimeSpan RefreshDelay = TimeSpan.FromMilliseconds(120);
+    private static readonly TimeSpan HintDuration = TimeSpan.FromSeconds(6);
+
+    private readonly AppState _state;
+    private readonly Action _scheduleSave;
+    private readonly Action? _openSettings;
+    private readonly DockRuntime _runtime = new();
+    private readonly ElevatedWindowHelperClient _elevated = new();
+    private readonly MaximizeStateWatcher _maximizeWatcher;
+    private readonly AppBarPositionGuard _appBarGuard = new();
+    private readonly DispatcherTimer _refreshTimer;
+    private readonly DispatcherTimer _appBarRetryTimer;
+    private readonly List<BackgroundWinEventPump.WinEventSubscription> _winEvents = [];
+    private readonly Dictionary<nint, AttentionEntry> _attention = [];
+    private readonly Dictionary<string, DateTimeOffset> _lastBounce = new(StringComparer.OrdinalIgnoreCase);
+    private List<DockSlot> _slots = [];
+    private IReadOnlyList<DockItem> _items = [];
+    private DockCompositionBackdrop? _backdrop;
+    private DockGlassSurface? _glass;
+    private NonActivatingPopupMenu? _menu;
+    private NonActivatingHintPopup? _hint;
+    private MonitorSnapshot? _monitor;
+    private DockEdge _edge = DockEdge.Bottom;
+    private DockVisibilityMode _mode = DockVisibilityMode.AlwaysVisible;
+    private PixelRect? _reserved;
+    private PixelRect? _surfaceBounds;
+    private nint _handle;
+    private uint _shellHookMessage;
+    private int _refreshQueued;
+    private long _attentionSequence;
+    private bool _appBarRegistered;
+    private bool _refreshing;
+    private bool _refreshAgain;
+    private bool _fullScreen;
+    private bool _away;
+    private bool _closed;
+    private bool? _useDarkInk;
+    private double _overflow;
+    private Brush _runningBrush = Brushes.White;
+    private Brush _attentionBrush = Brushes.Orange;
+    private Color _backdropFill;
+    private Color _backdropBorder;
+
+    /// <summary>One dock entry on screen: its item, its element and the transforms it animates.</summary>
+    private sealed record DockSlot(
+        DockItem Item,
+        Border Root,
+        Image Icon,
+        Ellipse Dot,
+        ScaleTransform Scale,
+        TranslateTransform Lift,
+        TranslateTransform Bounce);
+
+    internal TaskbarDockWindow(AppState state, Action scheduleSave, Action? openSettings)
+    {
+        _state = state;
+        _scheduleSave = scheduleSave;
+        _openSettings = openSettings;
+        InitializeComponent();
+        _maximizeWatcher = new MaximizeStateWatcher(Dispatcher);
+        _maximizeWatcher.TopLevelStateChanged += UpdatePresence;
+        _refreshTimer = new DispatcherTimer(RefreshDelay, DispatcherPriority.Background, (_, _) =>
+        {
+            _refreshTimer!.Stop();
+            Refresh();
+        }, Dispatcher);
+        _refreshTimer.Stop();
+        _appBarRetryTimer = new DispatcherTimer(AppBarPositionGuard.DeferredDelay, DispatcherPriority.Background, (_, _) =>
+        {
+            _appBarRetryTimer!.Stop();
+            _appBarGuard.Reset();
+            Place();
+        }, Dispatcher);
+        _appBarRetryTimer.Stop();
+        _runtime.BackgroundPinsChanged += () => Dispatcher.BeginInvoke(Refresh);
+
+        DockSurface.MouseMove += (_, e) => Magnify(e.GetPosition(ItemsHost));
+        DockSurface.MouseLeave += (_, _) => ResetMagnification();
+        Drop += OnDockDrop;
+        SourceInitialized += OnSourceInitialized;
+        Closed += OnClosed;
+        AccessibilityThemeManager.HighContrastChanged += OnHighContrastChanged;
+        SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
+        ApplyLook();
+    }
+
+    /// <summary>The monitor the dock stands on, or 0 before it has one.</summary>
+    internal nint MonitorHandle => _monitor?.MonitorHandle ?? 0;
+
+    /// <summary>
+    /// Reads the pins again after <see cref="AppState.DockApps"/> changed (the launcher pins or
+    /// unpins apps).
+    /// </summary>
+    internal void RefreshPins() => Refresh();
+
+    /// <summary>
+    /// The top edge, in physical pixels, of the dock's surface when it stands shown on the bottom
+    /// of this monitor; null otherwise.
+    /// </summary>
+    internal int? ResolveDockTop(MonitorSnapshot monitor) =>
+        _edge == DockEdge.Bottom && !_away && IsVisible && _surfaceBounds is { } surface
+        && _monitor is { } own && string.Equals(own.DeviceName, monitor.DeviceName, StringComparison.OrdinalIgnoreCase)
+            ? surface.Top
+            : null;
+
+    /// <summary>FullScreenWatcher.Changed: whether a full-screen window covers the dock's monitor.</summary>
+    internal void SetFullScreen(bool fullScreen)
+    {
+        _fullScreen = fullScreen;
+        UpdatePresence();
+    }
+
+    private MotionLevel Motion => _state.Style.Motion;
+
+    private static bool SystemAnimations => SystemParameters.ClientAreaAnimation;
+
+    private void OnSourceInitialized(object? sender, EventArgs e)
+    {
+        _handle = new WindowInteropHelper(this).Handle;
+        // A click on the dock never takes the foreground from the app it acts on.
+        NativeMethods.SetWindowLongPtr(_handle, NativeMethods.GWL_EXSTYLE, (nint)(NativeMethods.GetExStyleOf(_handle)
+            | NativeMethods.WsExNoActivate | NativeMethods.WsExToolWindow));
+        HwndSource.FromHwnd(_handle)?.AddHook(WndProc);
+        _shellHookMessage = RegisterWindowMessageW("SHELLHOOK");
+        RegisterShellHookWindow(_handle);
+
+        try
+        {
+            _backdrop = new DockCompositionBackdrop();
+        }
+        catch (Exception ex)
+        {
+            // Without NorroTia.Composition.dll the system blur behind the window stands in.
+            StartupLog.Write("Dock 玻璃背景不可用，改用系统模糊：" + ex.Message);
+            _backdrop = null;
+        }
+        if (_backdrop is null)
+            _glass = new DockGlassSurface(this, DockSurface,
+                "FloatingGlassSurfaceBrush", "FloatingGlassBorderBrush", "FloatingGlassCapsuleBrush", enableBackdropBlur: true);
+        else
+            DockSurface.Background = Brushes.Transparent;
+
+        var pump = BackgroundWinEventPump.Shared;
+        // Windows that open, close, come to the front, minimize or restore change the list.
+        _winEvents.Add(pump.Subscribe(NativeMethods.EVENT_OBJECT_SHOW, NativeMethods.EVENT_OBJECT_HIDE,
+            message => BackgroundWinEventPump.IsTopLevelWindowEvent(in message), _ => QueueRefresh()));
+        _winEvents.Add(pump.Subscribe(NativeMethods.EVENT_SYSTEM_FOREGROUND, NativeMethods.EVENT_SYSTEM_FOREGROUND,
+            message => message.Window != 0, _ => QueueRefresh()));
+        _winEvents.Add(pump.Subscribe(NativeMethods.EVENT_SYSTEM_MINIMIZESTART, NativeMethods.EVENT_SYSTEM_MINIMIZEEND,
+            message => message.Window != 0, _ => QueueRefresh()));
+        _maximizeWatcher.Start();
+
+        ApplyScreen();
+        Refresh();
+    }
+
+    private void OnClosed(object? sender, EventArgs e)
+    {
+        _closed = true;
+        AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
+        SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
+        _refreshTimer.Stop();
+        _appBarRetryTimer.Stop();
+        foreach (var subscription in _winEvents) subscription.Dispose();
+        _winEvents.Clear();
+        _maximizeWatcher.Dispose();
+        if (_menu is not null) _menu.IsOpen = false;
+        _hint?.Close();
+        if (_handle != 0)
+        {
+            DeregisterShellHookWindow(_handle);
+            if (_appBarRegistered) DockAppBarController.Send(AppBarMessage.Unregister, _handle);
+        }
+        _appBarRegistered = false;
+        _glass?.Dispose();
+        _backdrop?.Dispose();
+        _elevated.Dispose();
+    }
+
+    private nint WndProc(nint hwnd, int message, nint wParam, nint lParam, ref bool handled)
+    {
+        if ((uint)message == DockAppBarController.CallbackMessage && wParam == DockAppBarController.PositionChanged)
+        {
+            // Another bar moved: claim the edge again, unless repositions come in a burst.
+            if (_appBarGuard.TryHandleNow(Environment.TickCount64))
+            {
+                _appBarGuard.Reset();
+                Place();
+            }
+            else if (!_appBarRetryTimer.IsEnabled)
+            {
+                _appBarRetryTimer.Start();
+            }
+        }
+        else if (_shellHookMessage != 0 && (uint)message == _shellHookMessage && wParam == ShellFlash)
+        {
+            OnAttention(lParam);
+        }
+
+        return 0;
+    }
+
+    private void OnDisplaySettingsChanged(object? sender, EventArgs e) =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
+        {
+            if (_closed) return;
+            ApplyScreen();
+            Refresh();
+        });
+
+    private void OnHighContrastChanged(object? sender, EventArgs e)
+    {
+        ApplyLook();
+        RenderSlots();
+    }
+
+    // ---- screen, edge and visibility ----
+
+    /// <summary>
+    /// The dock's monitor: the saved root screen (or the primary), with that screen's saved edge and
+    /// visibility mode, through the same target rules the top bar uses.
+    /// </summary>
+    private void ApplyScreen()
+    {
+        var multiScreen = _state.MultiScreen;
+        var target = SurfaceMonitorTargetResolver.ResolveTargets(
+                multiScreen?.RootMonitorKey ?? string.Empty,
+                defaultEnabled: true,
+                multiScreen?.SurfacePreferences,
+                preferences => preferences.DockEnableMode)
+            .FirstOrDefault();
+        var edge = DockEdgeRules.Normalize(target?.Preferences?.DockEdge ?? DockEdge.Bottom);
+        var mode = target is null ? DockVisibilityMode.Hidden : target.Preferences?.DockVisibilityMode ?? DockVisibilityMode.AlwaysVisible;
+        if (_appBarRegistered && (mode != DockVisibilityMode.AlwaysVisible || edge != _edge || target?.Monitor.DeviceName != _monitor?.DeviceName))
+        {
+            DockAppBarController.Send(AppBarMessage.Unregister, _handle);
+            _appBarRegistered = false;
+        }
+        _monitor = target?.Monitor;
+        _edge = edge;
+        _mode = mode;
+        _reserved = null;
+        _appBarGuard.Reset();
+        _overflow = DockMagnificationRules.RequiredTopOverflowDip(true, MaxScale, IconSize, Motion, SystemAnimations);
+
+        ItemsHost.Orientation = edge == DockEdge.Bottom ? Orientation.Horizontal : Orientation.Vertical;
+        DockSurface.HorizontalAlignment = edge switch
+        {
+            DockEdge.Left => HorizontalAlignment.Left,
+            DockEdge.Right => HorizontalAlignment.Right,
+            _ => HorizontalAlignment.Stretch,
+        };
+        DockSurface.VerticalAlignment = edge == DockEdge.Bottom ? VerticalAlignment.Bottom : VerticalAlignment.Stretch;
+        DockSurface.Width = edge == DockEdge.Bottom ? double.NaN : SurfaceThickness;
+        DockSurface.Height = edge == DockEdge.Bottom ? SurfaceThickness : double.NaN;
+        DockRoot.RenderTransformOrigin = EdgeOrigin();
+        UpdatePresence();
+        Place();
+    }
+
+    /// <summary>The point on the dock's outer edge that its animations grow from.</summary>
+    private Point EdgeOrigin() => _edge switch
+    {
+        DockEdge.Left => new Point(0, 0.5),
+        DockEdge.Right => new Point(1, 0.5),
+        _ => new Point(0.5, 1),
+    };
+
+    /// <summary>
+    /// Sizes the dock to its items and puts it on its edge: inside the strip it reserves as an
+    /// app bar when always visible, otherwise on the edge of the monitor's working area.
+    /// </summary>
+    private void Place()
+    {
+        if (_closed || _handle == 0 || _monitor is not { } monitor || _away) return;
+        double scale = monitor.Dpi / 96d;
+        int thickness = (int)Math.Ceiling(SurfaceThickness * scale);
+        int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + 18) * scale);
+        int overflow = (int)Math.Ceiling(_overflow * scale);
+
+        PixelRect strip;
+        if (_mode == DockVisibilityMode.AlwaysVisible)
+        {
+            if (!_appBarRegistered) _appBarRegistered = DockAppBarController.Send(AppBarMessage.Register, _handle);
+            if (_reserved is null || _appBarGuard.NeedsSubmit(monitor.Bounds))
+            {
+                _reserved = DockAppBarController.Reserve(_handle, _edge, monitor.Bounds, thickness);
+                _appBarGuard.Submitted(monitor.Bounds);
+            }
+            strip = _reserved.Value;
+        }
+        else
+        {
+            var area = DockAppBarController.GetLiveWorkingArea(monitor) ?? monitor.WorkingArea;
+            strip = _edge switch
+            {
+                DockEdge.Left => area with { Right = area.Left + thickness },
+                DockEdge.Right => area with { Left = area.Right - thickness },
+                _ => area with { Top = area.Bottom - thickness },
+            };
+        }
+
+        PixelRect surface, window;
+        if (_edge == DockEdge.Bottom)
+        {
+            int width = Math.Min(length, Math.Max(1, strip.Width));
+            int left = strip.Left + (strip.Width - width) / 2;
+            surface = new PixelRect(left, strip.Bottom - thickness, left + width, strip.Bottom);
+            window = surface with { Top = surface.Top - overflow };
+        }
+        else
+        {
+            int height = Math.Min(length, Math.Max(1, strip.Height));
+            int top = strip.Top + (strip.Height - height) / 2;
+            surface = _edge == DockEdge.Left
+                ? new PixelRect(strip.Left, top, strip.Left + thickness, top + height)
+                : new PixelRect(strip.Right - thickness, top, strip.Right, top + height);
+            window = _edge == DockEdge.Left ? surface with { Right = surface.Right + overflow } : surface with { Left = surface.Left - overflow };
+        }
+        window = PlacementResolver.ClampInside(window, monitor.Bounds);
+        _surfaceBounds = surface;
+        NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, window.Left, window.Top, window.Width, window.Height,
+            NativeMethods.SwpNoActivate);
+        PlaceBackdrop(window, surface, scale);
+    }
+
+    private void PlaceBackdrop(PixelRect window, PixelRect surface, double scale)
+    {
+        if (_backdrop is null || !IsVisible) return;
+        var (bounds, _, _) = DockMagnificationRules.ComputeBackdropSurfaceBounds(
+            window, surface.Left - window.Left, surface.Top - window.Top, surface.Width, surface.Height, isMorphAnimating: false);
+        try
+        {
+            _backdrop.Position(_handle, bounds, reorder: true);
+            double radius = SurfaceCornerRadius * scale;
+            _backdrop.Update(new Rect(0, 0, bounds.Width, bounds.Height), radius, radius, 1,
+                _backdropFill, _backdropBorder, _backdropFill.A);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or DllNotFoundException or EntryPointNotFoundException)
+        {
+            StartupLog.Write("Dock 玻璃背景定位失败：" + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Hidden mode keeps the dock away; a full-screen window on its monitor, and when auto-hiding a
+    /// maximized window in front on its monitor, make it step aside until they are gone.
+    /// </summary>
+    private void UpdatePresence()
+    {
+        if (_closed) return;
+        bool maximized = false;
+        if (_mode == DockVisibilityMode.AutoHide && _monitor is { } monitor)
+        {
+            nint foreground = DockNativeMethods.GetForegroundWindow();
+            maximized = foreground != 0 && foreground != _handle && DockNativeMethods.IsZoomed(foreground)
+                && DockNativeMethods.MonitorFromWindow(foreground, DockNativeMethods.MonitorDefaultToNearest) == monitor.MonitorHandle;
+        }
+        bool away = _mode == DockVisibilityMode.Hidden || _monitor is null || _fullScreen || maximized;
+        if (away == _away) return;
+        _away = away;
+        Morph(away);
+    }
+
+    /// <summary>Shrinks the dock into its edge and hides it, or shows it and grows it back, by the motion level.</summary>
+    private void Morph(bool away)
+    {
+        bool animated = DockMorphMotion.IsAnimated(Motion, SystemAnimations) && _handle != 0;
+        if (away)
+        {
+            if (!animated || !IsVisible)
+            {
+                HideDock();
+                return;
+            }
+            var duration = DockMorphMotion.CollapseDuration(Motion);
+            var fade = new DoubleAnimation(0, duration);
+            fade.Completed += (_, _) =>
+            {
+                if (_away) HideDock();
+            };
+            DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
+            DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
+            DockRoot.BeginAnimation(OpacityProperty, fade);
+            return;
+        }
+
+        Show();
+        Place();
+        if (!animated)
+        {
+            DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+            DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+            DockRoot.BeginAnimation(OpacityProperty, null);
+            return;
+        }
+        var reappear = DockMorphMotion.ReappearDuration(Motion);
+        double from = DockMorphMotion.ReappearScale(Motion);
+        DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(from, 1, reappear));
+        DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(from, 1, reappear));
+        DockRoot.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, reappear));
+    }
+
+    private void HideDock()
+    {
+        if (_menu is not null) _menu.IsOpen = false;
+        _backdrop?.Hide();
+        Hide();
+    }
+
+    // ---- colours ----
+
+    /// <summary>The dock's glass follows the card look; ink, running dots and border adapt to it.</summary>
+    private void ApplyLook()
+    {
+        var glass = DesktopStyleRules.Dock(_state.Style);
+        bool highContrast = AccessibilityThemeManager.IsHighContrastEnabled || SystemParameters.HighContrast;
+        var adaptive = BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, sampledBackdrop: null, _useDarkInk);
+        _useDarkInk = adaptive.UseDarkInk;
+        FloatingGlassPalette.Apply(Resources, glass, highContrast, darkInk: adaptive.UseDarkInk);
+        if (!highContrast) Resources["FloatingGlassBorderBrush"] = Paint(adaptive.Border);
+        _runningBrush = highContrast ? SystemColors.WindowTextBrush : Paint(adaptive.RunningDot);
+        _attentionBrush = highContrast ? SystemColors.HighlightBrush
+            : Paint(adaptive.UseDarkInk ? BarAdaptiveInkRules.DarkAttentionColor : BarAdaptiveInkRules.LightAttentionColor);
+        _backdropFill = (Color)ColorConverter.ConvertFromString(glass.Surface)!;
+        _backdropBorder = (Color)ColorConverter.ConvertFromString(adaptive.Border)!;
+        if (_monitor is not null) Place();
+    }
+
+    private static Brush Paint(string color)
+    {
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)!);
+        brush.Freeze();
+        return brush;
+    }
+
+    // ---- items ----
+
+    /// <summary>Called from the WinEvent thread: one refresh shortly after a burst of window changes.</summary>
+    private void QueueRefresh()
+    {
+        if (_closed || Interlocked.Exchange(ref _refreshQueued, 1) != 0) return;
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
+        {
+            Interlocked.Exchange(ref _refreshQueued, 0);
+            if (_closed) return;
+            _refreshTimer.Stop();
+            _refreshTimer.Start();
+        });
+    }
+
+    /// <summary>
+    /// Rebuilds the items: the saved pins joined with the running window groups, pins whose app
+    /// runs in the background marked as running. A refresh asked for during one runs after it.
+    /// </summary>
+    private async void Refresh()
+    {
+        if (_closed) return;
+        if (_refreshing)
+        {
+            _refreshAgain = true;
+            return;
+        }
+
+        _refreshing = true;
+        try
+        {
+            do
+            {
+                _refreshAgain = false;
+                var windows = await _runtime.CaptureAsync();
+                if (_closed) return;
+                _items = DockItemComposer.Compose(_state.DockApps, WindowGrouping.Group(windows));
+                _runtime.RetainVisuals(_items.Select(item => item.Key));
+                foreach (var handle in _attention.Keys.Where(handle => !windows.Any(window => window.Handle == handle && !window.IsForeground)).ToArray())
+                    _attention.Remove(handle);
+                RenderSlots();
+                UpdatePresence();
+            }
+            while (_refreshAgain && !_closed);
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or UnauthorizedAccessException)
+        {
+            StartupLog.Write("Dock 刷新窗口列表失败：" + ex.Message);
+        }
+        finally
+        {
+            _refreshing = false;
+        }
+    }
+
+    private void RenderSlots()
+    {
+        var background = _runtime.GetBackgroundPins(_state.DockApps)
+            .Select(match => match.PinKey)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        ItemsHost.Children.Clear();
+        var slots = new List<DockSlot>(_items.Count);
+        foreach (var item in _items)
+        {
+            var slot = CreateSlot(item);
+            bool running = item.Group is { Windows.Count: > 0 } || background.Contains(item.Key);
+            bool attention = item.Group?.Windows.Any(window => _attention.ContainsKey(window.Handle)) == true;
+            slot.Dot.Visibility = running || attention ? Visibility.Visible : Visibility.Hidden;
+            slot.Dot.Fill = attention ? _attentionBrush : _runningBrush;
+            ItemsHost.Children.Add(slot.Root);
+            slots.Add(slot);
+            _ = LoadVisualAsync(slot);
+        }
+        _slots = slots;
+        Place();
+    }
+
+    private DockSlot CreateSlot(DockItem item)
+    {
+        var scale = new ScaleTransform();
+        var lift = new TranslateTransform();
+        var bounce = new TranslateTransform();
+        var icon = new Image
+        {
+            Width = IconSize,
+            Height = IconSize,
+            RenderTransformOrigin = EdgeOrigin(),
+            RenderTransform = new TransformGroup { Children = { scale, lift } },
+        };
+        RenderOptions.SetBitmapScalingMode(icon, BitmapScalingMode.HighQuality);
+        var dot = new Ellipse { Width = 5, Height = 5, Margin = new Thickness(2) };
+        var panel = new StackPanel
+        {
+            Orientation = _edge == DockEdge.Bottom ? Orientation.Vertical : Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        // The running dot sits between the icon and the screen edge.
+        if (_edge == DockEdge.Left)
+        {
+            panel.Children.Add(dot);
+            panel.Children.Add(icon);
+        }
+        else
+        {
+            panel.Children.Add(icon);
+            panel.Children.Add(dot);
+        }
+        var root = new Border
+        {
+            Width = SlotSize,
+            Height = SlotSize,
+            Background = Brushes.Transparent,
+            AllowDrop = true,
+            ToolTip = item.DisplayName,
+            RenderTransform = bounce,
+            Child = panel,
+        };
+        var slot = new DockSlot(item, root, icon, dot, scale, lift, bounce);
+        root.MouseLeftButtonUp += (_, e) =>
+        {
+            e.Handled = true;
+            OnItemClick(slot.Item);
+        };
+        root.MouseRightButtonUp += (_, e) =>
+        {
+            e.Handled = true;
+            OpenMenu(slot);
+        };
+        root.Drop += (_, e) => OnSlotDrop(slot, e);
+        return slot;
+    }
+
+    private async Task LoadVisualAsync(DockSlot slot)
+    {
+        try
+        {
+            var visual = await _runtime.ResolveVisualAsync(slot.Item);
+            if (_closed) return;
+            slot.Icon.Source = visual.Icon;
+            slot.Root.ToolTip = visual.DisplayName;
+        }
+        catch (Exception ex) when (ex is COMException or InvalidOperationException or ArgumentException)
+        {
+            StartupLog.Write("Dock 图标读取失败：" + ex.Message);
+        }
+    }
+
+    // ---- hover magnification and bounce ----
+
+    private void Magnify(Point pointer)
+    {
+        double maxScale = DockMagnificationRules.EffectiveMaxScale(true, MaxScale, Motion, SystemAnimations);
+        if (maxScale <= 1) return;
+        double radius = DockMagnificationRules.InfluenceRadiusCells * SlotSize;
+        double along = _edge == DockEdge.Bottom ? pointer.X : pointer.Y;
+        for (int index = 0; index < _slots.Count; index++)
+        {
+            var slot = _slots[index];
+            double centre = index * SlotSize + SlotSize / 2;
+            double scale = DockMagnificationRules.ComputeScale(along - centre, radius, maxScale);
+            double lift = DockMagnificationRules.ComputeLiftDip(scale, IconSize, Motion);
+            SetMagnification(slot, scale, lift, null);
+        }
+    }
+
+    private void ResetMagnification()
+    {
+        var duration = DockMagnificationRules.ReturnDuration(Motion);
+        foreach (var slot in _slots)
+            SetMagnification(slot, 1, 0, duration > TimeSpan.Zero ? duration : null);
+    }
+
+    /// <summary>Scales an icon and lifts it away from the screen edge (a negative lift is inward).</summary>
+    private void SetMagnification(DockSlot slot, double scale, double lift, TimeSpan? duration)
+    {
+        var liftProperty = _edge == DockEdge.Bottom ? TranslateTransform.YProperty : TranslateTransform.XProperty;
+        double offset = _edge == DockEdge.Left ? -lift : lift;
+        if (duration is { } time)
+        {
+            slot.Scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(scale, time));
+            slot.Scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(scale, time));
+            slot.Lift.BeginAnimation(liftProperty, new DoubleAnimation(offset, time));
+            return;
+        }
+        slot.Scale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+        slot.Scale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+        slot.Lift.BeginAnimation(liftProperty, null);
+        slot.Scale.ScaleX = slot.Scale.ScaleY = scale;
+        if (_edge == DockEdge.Bottom) slot.Lift.Y = offset;
+        else slot.Lift.X = offset;
+    }
+
+    /// <summary>A window flashed for attention: its item is marked and bounces, at most once per interval.</summary>
+    private void OnAttention(nint window)
+    {
+        if (window == 0) return;
+        uint processId = DockNativeMethods.ProcessIdOf(window);
+        _attention[window] = new AttentionEntry(window, processId, 0,
+            DockNativeMethods.ReadProcessPath(processId), ++_attentionSequence);
+        var slot = _slots.FirstOrDefault(candidate => candidate.Item.Group?.Windows.Any(tracked => tracked.Handle == window) == true);
+        if (slot is null)
+        {
+            QueueRefresh();
+            return;
+        }
+
+        slot.Dot.Fill = _attentionBrush;
+        slot.Dot.Visibility = Visibility.Visible;
+        var now = DateTimeOffset.Now;
+        if (!DockBounceRules.IntervalElapsed(_lastBounce.TryGetValue(slot.Item.Key, out var last) ? last : null, now)) return;
+        int count = DockBounceRules.BounceCount(true, Motion, SystemAnimations);
+        if (count == 0) return;
+        _lastBounce[slot.Item.Key] = now;
+        double amplitude = DockBounceRules.AmplitudeDip(IconSize, Motion) * (_edge == DockEdge.Left ? 1 : -1);
+        var bounce = new DoubleAnimationUsingKeyFrames();
+        var time = TimeSpan.Zero;
+        for (int index = 0; index < count; index++)
+        {
+            time += DockBounceRules.RiseDuration;
+            bounce.KeyFrames.Add(new EasingDoubleKeyFrame(amplitude, KeyTime.FromTimeSpan(time), new QuadraticEase { EasingMode = EasingMode.EaseOut }));
+            time += DockBounceRules.FallDuration;
+            bounce.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(time), new QuadraticEase { EasingMode = EasingMode.EaseIn }));
+        }
+        slot.Bounce.BeginAnimation(_edge == DockEdge.Bottom ? TranslateTransform.YProperty : TranslateTransform.XProperty, bounce);
+    }
+
+    // ---- click: launch, activate, minimize ----
+
+    private void OnItemClick(DockItem item)
+    {
+        var windows = item.Group?.Windows.Where(window => DockNativeMethods.IsWindow(window.Handle)).ToArray() ?? [];
+        if (windows.Length == 0)
+        {
+            if (item.LaunchTarget is { } pin) _ = LaunchAsync(item, pin);
+            return;
+        }
+
+        if (!_runtime.ToggleCooldown.TryAcquire(item.Key)) return;
+        nint foreground = DockNativeMethods.GetForegroundWindow();
+        nint foregroundRoot = foreground == 0 ? 0 : DockNativeMethods.GetAncestor(foreground, NativeMethods.GA_ROOTOWNER);
+        var action = windows.Any(window => window.Handle == foreground || window.Handle == foregroundRoot)
+            ? DockClickAction.MinimizeForeground
+            : windows.All(window => DockNativeMethods.IsIconic(window.Handle))
+                ? DockClickAction.RestoreAndActivate
+                : DockClickAction.Activate;
+        if (action == DockClickAction.MinimizeForeground)
+            Minimize(item, windows);
+        else
+            _ = ActivateAsync(item, windows, action == DockClickAction.RestoreAndActivate);
+    }
+
+    /// <summary>Starts a pin through the shell; clicks on the same pin inside the cooldown are one launch.</summary>
+    private async Task LaunchAsync(DockItem item, DockPinnedApp pin)
+    {
+        if (!_runtime.LaunchCooldown.TryAcquire(item.Key)) return;
+        var startInfo = !string.IsNullOrWhiteSpace(pin.AppUserModelId)
+            ? new ProcessStartInfo(@"shell:AppsFolder\" + pin.AppUserModelId.Trim()) { UseShellExecute = true }
+            : new ProcessStartInfo(pin.ExecutablePath ?? pin.TargetPath ?? string.Empty)
+            {
+                UseShellExecute = true,
+                Arguments = pin.Arguments ?? string.Empty,
+                WorkingDirectory = pin.WorkingDirectory ?? string.Empty,
+            };
+        if (await ShellLauncher.StartAsync(startInfo)) return;
+        _runtime.LaunchCooldown.Clear(item.Key);
+        ShowHint($"无法启动 {item.DisplayName}");
+    }
+
+    /// <summary>
+    /// Brings the app's best window forward (a window asking for attention first). When Windows
+    /// refuses because the window runs as administrator, the elevated helper is offered.
+    /// </summary>
+    private async Task ActivateAsync(DockItem item, TrackedWindow[] windows, bool restore)
+    {
+        var candidates = windows.Select(window => new WindowCandidateInfo(
+            window.Handle,
+            DockNativeMethods.IsIconic(window.Handle),
+            DockNativeMethods.IsWindowEnabled(window.Handle),
+            HasEnabledPopup: false,
+            HasTitle: !string.IsNullOrWhiteSpace(window.Title))).ToArray();
+        var pick = WindowActivationRules.SelectActivationTarget(candidates, handle => _attention.ContainsKey(handle) ? 2 : 0);
+        var target = windows.First(window => window.Handle == pick!.Handle);
+        var result = await WindowCommandService.FocusAsync(target, restore || pick!.IsMinimized);
+        if (result.Succeeded)
+        {
+            _attention.Remove(target.Handle);
+            return;
+        }
+
+        if (result.NoLiveWindows)
+        {
+            Refresh();
+            return;
+        }
+
+        if (result.BlockedOperation != ElevatedWindowOperation.None)
+            OfferElevatedControl(result.BlockedOperation, result.BlockedWindowHandle, result.BlockedWindowProcessId, result.Message);
+        else
+            ShowHint(result.Message);
+    }
+
+    /// <summary>
+    /// Minimizes the app's shown windows. A window running as administrator does not take the
+    /// command from a normal process, so it goes through the elevated helper.
+    /// </summary>
+    private void Minimize(DockItem item, TrackedWindow[] windows)
+    {
+        bool selfElevated = DockNativeMethods.IsProcessElevated((uint)Environment.ProcessId) == true;
+        foreach (var window in windows.Where(window => !DockNativeMethods.IsIconic(window.Handle)))
+        {
+            if (!selfElevated && DockNativeMethods.IsProcessElevated(window.ProcessId) == true)
+            {
+                OfferElevatedControl(ElevatedWindowOperation.Minimize, window.Handle, window.ProcessId,
+                    WindowActivationRules.FormatMinimizeBlockedMessage(item.DisplayName, WindowElevationStatus.Elevated));
+                continue;
+            }
+
+            DockNativeMethods.ShowWindowAsync(window.Handle, NativeMethods.SW_MINIMIZE);
+        }
+    }
+
+    /// <summary>
+    /// Runs the command through the elevated helper when it already runs; otherwise shows why it
+    /// was refused, with the offer to start the helper (one UAC prompt).
+    /// </summary>
+    private void OfferElevatedControl(ElevatedWindowOperation operation, nint window, uint processId, string blockedMessage)
+    {
+        if (_elevated.IsRunning)
+        {
+            _ = ControlElevatedAsync(operation, window, processId, blockedMessage, allowPrompt: false);
+            return;
+        }
+
+        ShowHint(blockedMessage, "启用管理员窗口控制",
+            () => _ = ControlElevatedAsync(operation, window, processId, blockedMessage, allowPrompt: true));
+    }
+
+    private async Task ControlElevatedAsync(
+        ElevatedWindowOperation operation, nint window, uint processId, string blockedMessage, bool allowPrompt)
+    {
+        var status = await _elevated.EnsureStartedAsync(allowPrompt);
+        if (_closed) return;
+        if (status != ElevatedHelperStartStatus.Started)
+        {
+            ShowHint(status switch
+            {
+                ElevatedHelperStartStatus.HelperMissing => "未找到管理员窗口助手（NorroTia.ElevatedWindowHelper.exe）。" + blockedMessage,
+                ElevatedHelperStartStatus.UserCancelled or ElevatedHelperStartStatus.DeclinedThisSession =>
+                    "已取消管理员授权。" + blockedMessage,
+                _ => "管理员窗口助手未能启动。" + blockedMessage,
+            });
+            return;
+        }
+
+        var result = await _elevated.ExecuteAsync(operation, window, processId);
+        if (!_closed && !result.Succeeded)
+            ShowHint(result.CommunicationFailed ? "管理员窗口助手没有响应。" + blockedMessage : blockedMessage);
+    }
+
+    private void ShowHint(string message, string? actionLabel = null, Action? action = null)
+    {
+        if (_closed || string.IsNullOrWhiteSpace(message)) return;
+        _hint?.Close();
+        _hint = new NonActivatingHintPopup(DockSurface, HintPlacement(), _useDarkInk != true, message,
+            actionLabel, action, HintDuration);
+        _hint.Open();
+    }
+
+    private PlacementMode HintPlacement() => _edge switch
+    {
+        DockEdge.Left => PlacementMode.Right,
+        DockEdge.Right => PlacementMode.Left,
+        _ => PlacementMode.Top,
+    };
+
+    // ---- context menu: pin, unpin, quit, settings ----
+
+    private void OpenMenu(DockSlot slot)
+    {
+        var item = slot.Item;
+        if (_menu is not null) _menu.IsOpen = false;
+        var menu = new NonActivatingPopupMenu(slot.Root, HintPlacement(), _useDarkInk != true);
+        if (item.Pinned is not null)
+            menu.AddItem("从 Dock 取消固定", () => Unpin(item));
+        else if (item.Group is { Windows.Count: > 0 })
+            menu.AddItem("固定到 Dock", () => Pin(item));
+        if (DockQuitRules.CanOfferQuit(item, _items))
+            menu.AddItem("退出", () => _ = QuitAsync(item));
+        if (_openSettings is { } openSettings)
+        {
+            menu.AddSeparator();
+            menu.AddItem("Dock 设置", openSettings);
+        }
+        _menu = menu;
+        menu.IsOpen = true;
+    }
+
+    /// <summary>Pins a running app by its app id, or by its program when it has none.</summary>
+    private void Pin(DockItem item)
+    {
+        var window = item.Group!.Windows.FirstOrDefault(candidate => !string.IsNullOrWhiteSpace(candidate.AppUserModelId))
+            ?? item.Group.Windows[0];
+        var pin = new DockPinnedApp
+        {
+            DisplayName = item.DisplayName,
+            ExecutablePath = string.IsNullOrWhiteSpace(window.ExecutablePath) ? null : window.ExecutablePath,
+            AppUserModelId = string.IsNullOrWhiteSpace(window.AppUserModelId) ? null : window.AppUserModelId.Trim(),
+        };
+        AddPins([pin]);
+    }
+
+    private void Unpin(DockItem item)
+    {
+        if (_state.DockApps.RemoveAll(pin => string.Equals(DockPinRules.IdentityKey(pin), item.Key, StringComparison.OrdinalIgnoreCase)) == 0)
+            return;
+        _scheduleSave();
+        Refresh();
+    }
+
+    /// <summary>Adds the pins not already in <see cref="AppState.DockApps"/>, saves and refreshes.</summary>
+    private void AddPins(IEnumerable<DockPinnedApp> pins)
+    {
+        var keys = _state.DockApps.Select(DockPinRules.IdentityKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        bool added = false;
+        foreach (var pin in pins)
+        {
+            if (!keys.Add(DockPinRules.IdentityKey(pin))) continue;
+            _state.DockApps.Add(pin);
+            added = true;
+        }
+        if (!added) return;
+        _scheduleSave();
+        Refresh();
+    }
+
+    /// <summary>
+    /// Ends the processes the quit rules select for the item: its windows' programs and what they
+    /// started, never a process of another dock item or of the system.
+    /// </summary>
+    private async Task QuitAsync(DockItem item)
+    {
+        var windows = item.Group?.Windows ?? [];
+        var executables = windows.Select(window => window.ExecutablePath)
+            .Where(path => !string.IsNullOrWhiteSpace(path))
+            .Select(WindowGrouping.NormalizeExecutablePath)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var appIds = windows.Select(window => window.AppUserModelId?.Trim())
+            .OfType<string>()
+            .Where(appId => appId.Length > 0)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var others = _items.Where(other => !ReferenceEquals(other, item))
+            .SelectMany(other => (other.Group?.Windows.Select(window => window.ExecutablePath) ?? [])
+                .Append(other.Pinned?.ExecutablePath))
+            .Where(path => !string.IsNullOrWhiteSpace(path))
+            .Select(WindowGrouping.NormalizeExecutablePath)
+            .Where(path => !executables.Contains(path))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        int failed = await Task.Run(() =>
+        {
+            var running = NorroTia.App.Tray.Native.ListProcesses()
+                .Select(process => new ProcessQuitCandidate(
+                    process.ProcessId,
+                    process.ParentProcessId,
+                    DockNativeMethods.ReadProcessPath(process.ProcessId) ?? string.Empty,
+                    DockNativeMethods.ReadProcessAppId(process.ProcessId) ?? string.Empty))
+                .ToArray();
+            int failures = 0;
+            foreach (uint processId in DockQuitRules.SelectProcessesToTerminate(item.Pinned, executables, appIds, running, others))
+            {
+                try
+                {
+                    using var process = Process.GetProcessById((int)processId);
+                    process.Kill();
+                }
+                catch (ArgumentException)
+                {
+                    // Already gone.
+                }
+                catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or NotSupportedException)
+                {
+                    failures++;
+                }
+            }
+            return failures;
+        });
+        if (failed > 0) ShowHint($"{item.DisplayName} 有 {failed} 个进程未能结束（可能以管理员身份运行）。");
+        Refresh();
+    }
+
+    // ---- file drops ----
+
+    private void OnSlotDrop(DockSlot slot, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
+        e.Handled = true;
+        var item = slot.Item;
+        string? executable = item.Pinned?.ExecutablePath
+            ?? item.Group?.Windows.Select(window => window.ExecutablePath).FirstOrDefault(path => !string.IsNullOrWhiteSpace(path));
+        switch (DockFileDropRules.ResolveDropAction(paths, executable))
+        {
+            case DockFileDropAction.PinToDock:
+                PinPaths(paths);
+                break;
+            case DockFileDropAction.OpenWithApp:
+                _ = ShellLauncher.StartAsync(new ProcessStartInfo(executable!)
+                {
+                    UseShellExecute = true,
+                    Arguments = string.Join(' ', paths.Select(path => "\"" + path + "\"")),
+                });
+                break;
+        }
+    }
+
+    /// <summary>Programs and shortcuts dropped on the dock itself are pinned.</summary>
+    private void OnDockDrop(object sender, DragEventArgs e)
+    {
+        if (e.Handled || e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
+        e.Handled = true;
+        if (DockFileDropRules.ResolveDropAction(paths, null) == DockFileDropAction.PinToDock)
+            PinPaths(paths);
+    }
+
+    private void PinPaths(IEnumerable<string> paths) =>
+        AddPins(paths.Select(DockShortcuts.CreatePin).OfType<DockPinnedApp>());
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    private static extern uint RegisterWindowMessageW(string name);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool RegisterShellHookWindow(nint window);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DeregisterShellHookWindow(nint window);
+}

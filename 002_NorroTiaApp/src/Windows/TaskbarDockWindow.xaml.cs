@@ -117,6 +117,7 @@ internal sealed partial class TaskbarDockWindow : Window
         DockSurface.MouseLeave += (_, _) => ResetMagnification();
         Drop += OnDockDrop;
         SourceInitialized += OnSourceInitialized;
+        Closing += OnClosing;
         Closed += OnClosed;
         AccessibilityThemeManager.HighContrastChanged += OnHighContrastChanged;
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
@@ -177,7 +178,9 @@ internal sealed partial class TaskbarDockWindow : Window
             _glass = new DockGlassSurface(this, DockSurface,
                 "FloatingGlassSurfaceBrush", "FloatingGlassBorderBrush", "FloatingGlassCapsuleBrush", enableBackdropBlur: true);
         else
-            DockSurface.Background = Brushes.Transparent;
+            // Nearly clear, not clear: a layered window lets clicks through pixels of alpha 0, and the
+            // backdrop below passes them on, so the surface keeps the lowest alpha to stay clickable.
+            DockSurface.Background = Paint("#01000000");
 
         var pump = BackgroundWinEventPump.Shared;
         // Windows that open, close, come to the front, minimize or restore change the list.
@@ -193,6 +196,15 @@ internal sealed partial class TaskbarDockWindow : Window
         Refresh();
     }
 
+    /// <summary>The app bar and the shell hook are released while the window handle still lives.</summary>
+    private void OnClosing(object? sender, CancelEventArgs e)
+    {
+        if (_handle == 0) return;
+        DeregisterShellHookWindow(_handle);
+        if (_appBarRegistered) DockAppBarController.Send(AppBarMessage.Unregister, _handle);
+        _appBarRegistered = false;
+    }
+
     private void OnClosed(object? sender, EventArgs e)
     {
         _closed = true;
@@ -205,12 +217,6 @@ internal sealed partial class TaskbarDockWindow : Window
         _maximizeWatcher.Dispose();
         if (_menu is not null) _menu.IsOpen = false;
         _hint?.Close();
-        if (_handle != 0)
-        {
-            DeregisterShellHookWindow(_handle);
-            if (_appBarRegistered) DockAppBarController.Send(AppBarMessage.Unregister, _handle);
-        }
-        _appBarRegistered = false;
         _glass?.Dispose();
         _backdrop?.Dispose();
         _elevated.Dispose();
@@ -440,12 +446,15 @@ internal sealed partial class TaskbarDockWindow : Window
         DockRoot.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, reappear));
     }
 
-    private void HideDock()
-    {
-        if (_menu is not null) _menu.IsOpen = false;
-        _backdrop?.Hide();
-        Hide();
-    }
+    /// <summary>Posted, so a dock that must stay away from its first showing is hidden after Show returns.</summary>
+    private void HideDock() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Normal, () =>
+        {
+            if (!_away || _closed) return;
+            if (_menu is not null) _menu.IsOpen = false;
+            _backdrop?.Hide();
+            Hide();
+        });
 
     // ---- colours ----
 

@@ -46,6 +46,7 @@ internal sealed partial class TaskbarDockWindow : Window
     private readonly DockRuntime _runtime = new();
     private readonly ElevatedWindowHelperClient _elevated = new();
     private readonly MaximizeStateWatcher _maximizeWatcher;
+    private readonly DockFrameDiagnostics _frames;
     private readonly AppBarPositionGuard _appBarGuard = new();
     private readonly DispatcherTimer _refreshTimer;
     private readonly DispatcherTimer _appBarRetryTimer;
@@ -96,6 +97,8 @@ internal sealed partial class TaskbarDockWindow : Window
         _scheduleSave = scheduleSave;
         _openSettings = openSettings;
         InitializeComponent();
+        // Frame cadence of the step-aside animations, recorded only with NORROTIA_DIAG_DOCK_FRAMES=1.
+        _frames = new DockFrameDiagnostics(() => DockScale.ScaleX);
         _maximizeWatcher = new MaximizeStateWatcher(Dispatcher);
         _maximizeWatcher.TopLevelStateChanged += UpdatePresence;
         _refreshTimer = new DispatcherTimer(RefreshDelay, DispatcherPriority.Background, (_, _) =>
@@ -215,6 +218,7 @@ internal sealed partial class TaskbarDockWindow : Window
         foreach (var subscription in _winEvents) subscription.Dispose();
         _winEvents.Clear();
         _maximizeWatcher.Dispose();
+        _frames.Finish(completed: false);
         if (_menu is not null) _menu.IsOpen = false;
         _hint?.Close();
         _glass?.Dispose();
@@ -422,8 +426,10 @@ internal sealed partial class TaskbarDockWindow : Window
             var fade = new DoubleAnimation(0, duration);
             fade.Completed += (_, _) =>
             {
+                _frames.Finish(completed: true);
                 if (_away) HideDock();
             };
+            _frames.Begin("collapse", useOwnRendering: true);
             DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
             DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
             DockRoot.BeginAnimation(OpacityProperty, fade);
@@ -443,7 +449,10 @@ internal sealed partial class TaskbarDockWindow : Window
         double from = DockMorphMotion.ReappearScale(Motion);
         DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(from, 1, reappear));
         DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(from, 1, reappear));
-        DockRoot.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, reappear));
+        var grow = new DoubleAnimation(0, 1, reappear);
+        grow.Completed += (_, _) => _frames.Finish(completed: true);
+        _frames.Begin("reappear", useOwnRendering: true);
+        DockRoot.BeginAnimation(OpacityProperty, grow);
     }
 
     /// <summary>Posted, so a dock that must stay away from its first showing is hidden after Show returns.</summary>

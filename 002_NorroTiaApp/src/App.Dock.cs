@@ -11,6 +11,8 @@ public partial class App
     private void StartDock()
     {
         _dock = new TaskbarDockWindow(_state, ScheduleSave, openSettings: null);
+        // At shutdown WPF closes every window before OnExit; a closed dock is not closed again.
+        _dock.Closed += (_, _) => _dock = null;
         if (_fullScreen is not null) _fullScreen.Changed += OnFullScreenChangedForDock;
         _dock.Show();
         OnFullScreenChangedForDock();

@@ -740,7 +740,7 @@ internal sealed partial class TaskbarDockWindow : Window
         if (action == DockClickAction.MinimizeForeground)
             Minimize(item, windows);
         else
-            _ = ActivateAsync(item, windows, action == DockClickAction.RestoreAndActivate);
+            _ = ActivateAsync(windows, action == DockClickAction.RestoreAndActivate);
     }
 
     /// <summary>Starts a pin through the shell; clicks on the same pin inside the cooldown are one launch.</summary>
@@ -764,7 +764,7 @@ internal sealed partial class TaskbarDockWindow : Window
     /// Brings the app's best window forward (a window asking for attention first). When Windows
     /// refuses because the window runs as administrator, the elevated helper is offered.
     /// </summary>
-    private async Task ActivateAsync(DockItem item, TrackedWindow[] windows, bool restore)
+    private async Task ActivateAsync(TrackedWindow[] windows, bool restore)
     {
         var candidates = windows.Select(window => new WindowCandidateInfo(
             window.Handle,

@@ -118,6 +118,12 @@ internal sealed partial class TaskbarDockWindow : Window
 
         DockSurface.MouseMove += (_, e) => Magnify(e.GetPosition(ItemsHost));
         DockSurface.MouseLeave += (_, _) => ResetMagnification();
+        // Dropped files are only read, so the source is always told they were copied, never moved.
+        DragOver += (_, e) =>
+        {
+            e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Handled = true;
+        };
         Drop += OnDockDrop;
         SourceInitialized += OnSourceInitialized;
         Closing += OnClosing;
@@ -988,6 +994,7 @@ internal sealed partial class TaskbarDockWindow : Window
     {
         if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
         e.Handled = true;
+        e.Effects = DragDropEffects.Copy;
         var item = slot.Item;
         string? executable = item.Pinned?.ExecutablePath
             ?? item.Group?.Windows.Select(window => window.ExecutablePath).FirstOrDefault(path => !string.IsNullOrWhiteSpace(path));
@@ -1011,6 +1018,7 @@ internal sealed partial class TaskbarDockWindow : Window
     {
         if (e.Handled || e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
         e.Handled = true;
+        e.Effects = DragDropEffects.Copy;
         if (DockFileDropRules.ResolveDropAction(paths, null) == DockFileDropAction.PinToDock)
             PinPaths(paths);
     }

@@ -21,9 +21,6 @@ public partial class App
 
     private LauncherPanelWindow? _launcherPanel;
 
-    /// <summary>Raised after the launcher changed <see cref="AppState.DockApps"/>; the dock rebuilds its pins.</summary>
-    internal event Action? DockPinsChanged;
-
     /// <summary>
     /// The launcher snapshot: Start-menu shortcuts (user and common), the dock pins as favorites,
     /// the places and the recent files. The saved state is read here, on the UI thread; the disk
@@ -134,7 +131,7 @@ public partial class App
             return $"「{entry.Candidate.DisplayName}」已在 Dock 中";
         _state.DockApps.Add(pin);
         ScheduleSave();
-        DockPinsChanged?.Invoke();
+        RefreshDockPins();
         return $"已固定到 Dock：{entry.Candidate.DisplayName}";
     }
 
@@ -146,7 +143,7 @@ public partial class App
         if (key is null || _state.DockApps.RemoveAll(existing => DockPinRules.IdentityKey(existing) == key) == 0)
             return $"「{entry.Candidate.DisplayName}」不在 Dock 中";
         ScheduleSave();
-        DockPinsChanged?.Invoke();
+        RefreshDockPins();
         return $"已从 Dock 取消固定：{entry.Candidate.DisplayName}";
     }
 

@@ -26,6 +26,7 @@ public partial class App
             // TopBarState.MonitorKey.
             ReadScreenPreferences = () => _state.MultiScreen is { IsEnabled: true } multiScreen ? multiScreen.SurfacePreferences : null,
             ReadTodoWidgets = () => _state.TodoWidgets,
+            ResolveBottomDockTop = ResolveDockTop,
             ReadLauncherSnapshot = ReadLauncherSnapshotAsync,
             OpenLauncherEntry = entry => OpenLauncherEntry(entry, locate: false),
             IsEverythingEnabled = () => _state.LauncherPreferences.UseEverything,

@@ -81,6 +81,7 @@ public partial class App : Application
         ApplyTaskbarState();
         StartWidgets();
         StartFileBoxes();
+        StartDock();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
@@ -176,6 +177,7 @@ public partial class App : Application
         StopFileBoxes();
         StopTaskbarModes();
         StopWidgets();
+        StopDock();
         if (_state.CleanDesktopEnabled)
             SetDesktopIconsVisible(true);
         SaveNow();

@@ -52,6 +52,60 @@ public partial class App
     /// <summary>Backup files of the saved state, newest first.</summary>
     internal IReadOnlyList<string> ListBackups() => _store?.ListBackups() ?? [];
 
+    /// <summary>Opens, moves or closes the top bars after <see cref="TopBarState.IsEnabled"/> or <see cref="TopBarState.MonitorKey"/> changed.</summary>
+    internal void ApplyTopBar() => _topBar?.Apply();
+
+    /// <summary>Redraws the open bars after the bar's own look (<see cref="TopBarState.FollowCardLook"/>, <see cref="TopBarState.SurfaceOpacity"/>) changed.</summary>
+    internal void RefreshTopBarAppearance() => _topBar?.RefreshAppearance();
+
+    /// <summary>Reads <see cref="TopBarState.BatteryHubPath"/> again and redraws the bars' peripheral batteries.</summary>
+    internal void RefreshPeripheralBattery() => _topBar?.RefreshPeripheralBattery();
+
+    /// <summary>Fetches the weather again for the new <see cref="AppState.WeatherCity"/>: the bars and the weather cards.</summary>
+    internal void ApplyWeatherCity()
+    {
+        _topBar?.RefreshWeather();
+        foreach (var window in _widgetWindows.OfType<InformationWidgetWindow>())
+            window.RefreshWeather();
+    }
+
+    /// <summary>
+    /// Applies a changed <see cref="AppState.Style"/>: the components that still show the shared
+    /// look of <paramref name="previousStyle"/> take the new one, then the open widgets, the bars
+    /// and an open launcher redraw.
+    /// </summary>
+    internal void ApplyDesktopStyle(DesktopStyleState previousStyle)
+    {
+        var experience = _state.DesktopExperience;
+        foreach (var component in experience.Components)
+            DesktopStyleRules.ApplySharedComponentLook(component, previousStyle, _state.Style, notepadBackgroundOpacity: 0.18);
+        var primaryTodoId = ScreenProfileAccessor.GetPrimaryTodoId(_state, null);
+        foreach (var window in _widgetWindows)
+        {
+            switch (window)
+            {
+                case InformationWidgetWindow information:
+                    information.ApplyDesktopExperience(experience);
+                    information.ApplyStyle(_state.Style);
+                    break;
+                case QuickPlacesWindow quickPlaces:
+                    quickPlaces.ApplyComponent(experience.GetComponent(DesktopComponentKind.QuickPlaces));
+                    quickPlaces.ApplyStyle(_state.Style);
+                    break;
+                case TodoWidgetWindow todo when todo.State.Id == primaryTodoId:
+                    var todoComponent = experience.GetComponent(DesktopComponentKind.Todo);
+                    CopyTodoLookFromComponent(todo.State, todoComponent);
+                    ApplyTodoComponent(todo, todoComponent);
+                    break;
+            }
+        }
+        _topBar?.RefreshAppearance();
+        _launcherPanel?.ApplyAppearance();
+    }
+
+    /// <summary>Redraws an open launcher after <see cref="AppState.LauncherAppearance"/> changed; a closed one reads it when opened.</summary>
+    internal void ApplyLauncherAppearance() => _launcherPanel?.ApplyAppearance();
+
     /// <summary>Why the taskbar's full hide cannot start now; null when it can.</summary>
     internal string? TaskbarFullHideUnavailableReason() => TaskbarFullHideRules.UnavailableReason(
         _state.TopBar.IsEnabled, _state.TopBar.IsEnabled, TrayOverflowController.IsSupported, _topBar?.HasWindow == true);

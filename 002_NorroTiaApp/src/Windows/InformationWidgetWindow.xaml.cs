@@ -134,6 +134,13 @@ public partial class InformationWidgetWindow : WidgetWindowBase
         }
     }
 
+    /// <summary>天气卡：城市换了，不等刷新间隔立即重新获取。</summary>
+    public void RefreshWeather()
+    {
+        _weatherFetchedAt = DateTime.MinValue;
+        RefreshWeatherIfNeeded();
+    }
+
     protected override void OnClosed(EventArgs e)
     {
         _tickTimer.Stop();

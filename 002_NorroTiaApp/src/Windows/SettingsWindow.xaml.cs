@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using NorroTia.App.Dock;
 using NorroTia.App.Services;
 using NorroTia.Core.Models;
 using NorroTia.Core.TopBar;
@@ -141,10 +142,128 @@ public partial class SettingsWindow : Window
             {
                 _app.State.TopBar.IsEnabled = enabled;
                 _app.ScheduleSave();
+                _app.ApplyTopBar();
                 // The taskbar's full hide needs the top bar.
                 _app.ApplyTaskbarState();
                 ShowTaskbarFullHideReason();
             })));
+
+        var state = _app.State.TopBar;
+
+        // The screen: the primary one, or a connected screen with a lasting identity.
+        var monitorBox = new ComboBox { Name = "TopBarMonitorComboBox", MinWidth = 200 };
+        monitorBox.Items.Add(new ComboBoxItem { Content = "主屏幕", Tag = null });
+        foreach (var monitor in MonitorIdentityResolver.ResolveConnected().Where(monitor => monitor.IsPersistentIdentity))
+            monitorBox.Items.Add(new ComboBoxItem { Content = monitor.DisplayLabel, Tag = monitor.MonitorKey });
+        monitorBox.SelectedItem = monitorBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item =>
+            string.Equals(item.Tag as string, string.IsNullOrWhiteSpace(state.MonitorKey) ? null : state.MonitorKey.Trim(), StringComparison.OrdinalIgnoreCase));
+        if (monitorBox.SelectedItem is null)
+        {
+            // A saved screen that is not connected now stays chosen until another is picked.
+            monitorBox.Items.Add(new ComboBoxItem { Content = "未连接的屏幕", Tag = state.MonitorKey });
+            monitorBox.SelectedIndex = monitorBox.Items.Count - 1;
+        }
+        monitorBox.SelectionChanged += (_, _) =>
+        {
+            if (monitorBox.SelectedItem is not ComboBoxItem item) return;
+            state.MonitorKey = item.Tag as string;
+            _app.ScheduleSave();
+            _app.ApplyTopBar();
+        };
+        page.Children.Add(Row("TopBarMonitorRow", "显示在", "多屏设置开启时，按各屏幕自己的设置显示。", monitorBox, ["屏幕", "显示器"]));
+
+        page.Children.Add(SectionHeader("外观"));
+        var opacitySlider = new Slider
+        {
+            Name = "TopBarSurfaceOpacitySlider",
+            Width = 200,
+            Minimum = 0,
+            Maximum = 1,
+            SmallChange = 0.05,
+            LargeChange = 0.1,
+            Value = state.SurfaceOpacity,
+            IsEnabled = !state.FollowCardLook,
+        };
+        page.Children.Add(Row(
+            "TopBarFollowCardLookRow",
+            "跟随共享外观",
+            "关闭后，顶部信息条用下面的背景不透明度。",
+            Toggle(state.FollowCardLook, follow =>
+            {
+                state.FollowCardLook = follow;
+                opacitySlider.IsEnabled = !follow;
+                _app.ScheduleSave();
+                _app.RefreshTopBarAppearance();
+            })));
+        opacitySlider.ValueChanged += (_, e) =>
+        {
+            state.SurfaceOpacity = e.NewValue;
+            _app.ScheduleSave();
+            _app.RefreshTopBarAppearance();
+        };
+        page.Children.Add(Row("TopBarSurfaceOpacityRow", "背景不透明度", "调到最低时信息条几乎透明，也不再铺磨砂底。", opacitySlider, ["透明"]));
+
+        page.Children.Add(SectionHeader("搜索"));
+        var engineBox = new ComboBox { Name = "TopBarSearchEngineComboBox", MinWidth = 160 };
+        foreach (var engine in new[] { TopBarSearchRowRules.BingEngine, TopBarSearchRowRules.GoogleEngine, TopBarSearchRowRules.BaiduEngine })
+            engineBox.Items.Add(new ComboBoxItem { Content = engine.DisplayName, Tag = engine.Key });
+        engineBox.Items.Add(new ComboBoxItem { Content = "自定义", Tag = TopBarSearchRowRules.EngineCustom });
+        var engineKey = TopBarSearchRowRules.NormalizeEngineKey(state.SearchEngineKey);
+        engineBox.SelectedItem = engineBox.Items.OfType<ComboBoxItem>().First(item => Equals(item.Tag, engineKey));
+        page.Children.Add(Row("TopBarSearchEngineRow", "网页搜索引擎", "顶部信息条搜索框里“在网页中搜索”用的引擎。", engineBox, ["浏览器", "网页"]));
+
+        const string customTemplateHint = "用 {0} 代表搜索词，例如 https://example.com/search?q={0}。";
+        var templateBox = new TextBox { Name = "TopBarSearchCustomUrlTextBox", MinWidth = 320, Text = state.SearchCustomUrlTemplate ?? string.Empty };
+        var templateRow = Row("TopBarSearchCustomUrlRow", "自定义搜索网址", customTemplateHint, templateBox);
+        templateRow.Visibility = engineKey == TopBarSearchRowRules.EngineCustom ? Visibility.Visible : Visibility.Collapsed;
+        page.Children.Add(templateRow);
+        engineBox.SelectionChanged += (_, _) =>
+        {
+            if (engineBox.SelectedItem is not ComboBoxItem { Tag: string key }) return;
+            state.SearchEngineKey = key;
+            _app.ScheduleSave();
+            templateRow.Visibility = key == TopBarSearchRowRules.EngineCustom ? Visibility.Visible : Visibility.Collapsed;
+        };
+        // Only a template that passes the check is saved; until then the search uses Bing.
+        templateBox.LostKeyboardFocus += (_, _) =>
+        {
+            var template = templateBox.Text.Trim();
+            if (template == (state.SearchCustomUrlTemplate ?? string.Empty)) return;
+            if (!TopBarSearchRowRules.IsValidCustomTemplate(template))
+            {
+                templateRow.Description = "这个网址不能用：须是 http 或 https 网址，并含 {0}。未设好前使用必应。";
+                return;
+            }
+            templateRow.Description = customTemplateHint;
+            state.SearchCustomUrlTemplate = template;
+            _app.ScheduleSave();
+        };
+
+        page.Children.Add(SectionHeader("外设电量"));
+        var batteryHubBox = new TextBox { Name = "BatteryHubPathTextBox", MinWidth = 280, Text = state.BatteryHubPath ?? string.Empty };
+        var browseButton = new Button { Content = "浏览…", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+        void CommitBatteryHubPath()
+        {
+            var path = batteryHubBox.Text.Trim();
+            if (path == (state.BatteryHubPath ?? string.Empty)) return;
+            state.BatteryHubPath = path.Length > 0 ? path : null;
+            _app.ScheduleSave();
+            _app.RefreshPeripheralBattery();
+        }
+        batteryHubBox.LostKeyboardFocus += (_, _) => CommitBatteryHubPath();
+        browseButton.Click += (_, _) =>
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "BatteryHub.exe|BatteryHub.exe", FileName = batteryHubBox.Text };
+            if (dialog.ShowDialog(this) != true) return;
+            batteryHubBox.Text = dialog.FileName;
+            CommitBatteryHubPath();
+        };
+        page.Children.Add(Row(
+            "BatteryHubPathRow",
+            "BatteryHub 程序",
+            "填入 BatteryHub.exe 的完整路径后，顶部信息条显示鼠标、耳机等外设的电量；留空则不显示。",
+            new StackPanel { Orientation = Orientation.Horizontal, Children = { batteryHubBox, browseButton } },
+            ["电池", "鼠标", "耳机"]));
         return page;
     }
 

@@ -103,6 +103,51 @@ public partial class App
         _launcherPanel?.ApplyAppearance();
     }
 
+    /// <summary>Re-applies <see cref="AppState.DesktopExperience"/> to the open information cards after a component option changed.</summary>
+    internal void ApplyDesktopExperience()
+    {
+        foreach (var window in _widgetWindows.OfType<InformationWidgetWindow>())
+            window.ApplyDesktopExperience(_state.DesktopExperience);
+    }
+
+    /// <summary>
+    /// Opens or closes an information card or the quick places card after its component's
+    /// <see cref="DesktopComponentState.IsVisible"/> changed; a closing card keeps its placement.
+    /// </summary>
+    internal void ApplyComponentVisibility(DesktopComponentKind kind)
+    {
+        var experience = _state.DesktopExperience;
+        var component = experience.GetComponent(kind);
+        var open = _widgetWindows.FirstOrDefault(window => kind == DesktopComponentKind.QuickPlaces
+            ? window is QuickPlacesWindow
+            : window is InformationWidgetWindow information && information.ComponentKind == kind);
+        if (component.IsVisible == open is not null)
+            return;
+        if (open is not null)
+        {
+            (open as InformationWidgetWindow)?.CaptureState();
+            _widgetWindows.Remove(open);
+            open.CanClose = true;
+            open.Close();
+            return;
+        }
+
+        WidgetWindowBase window;
+        if (kind == DesktopComponentKind.QuickPlaces)
+        {
+            var quickPlaces = CreateQuickPlacesWindow();
+            quickPlaces.SetItems(_state.QuickPlaces);
+            quickPlaces.ApplyComponent(component);
+            window = quickPlaces;
+        }
+        else
+        {
+            window = CreateInformationWindow(_informationState, experience, kind);
+        }
+        window.ApplyPlacement(component.Placement, component.IsLocked);
+        ShowWidget(window);
+    }
+
     /// <summary>Redraws an open launcher after <see cref="AppState.LauncherAppearance"/> changed; a closed one reads it when opened.</summary>
     internal void ApplyLauncherAppearance() => _launcherPanel?.ApplyAppearance();
 

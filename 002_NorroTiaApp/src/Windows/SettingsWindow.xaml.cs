@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using NorroTia.App.Dock;
 using NorroTia.App.Services;
 using NorroTia.Core.Models;
+using NorroTia.Core.Services;
 using NorroTia.Core.TopBar;
 
 namespace NorroTia.App.Windows;
@@ -31,6 +32,8 @@ public partial class SettingsWindow : Window
     private bool _selectingPage;
     private GlobalHotkeyKind? _recordingHotkey;
     private SettingsRow _taskbarFullHideRow = null!;
+    private readonly OpenMeteoCitySearchService _citySearch = new();
+    private CancellationTokenSource? _citySearchCancellation;
 
     public SettingsWindow(App app)
     {
@@ -47,8 +50,11 @@ public partial class SettingsWindow : Window
         MinHeight = bounds.MinHeight;
 
         _pages[SettingsNavigationRules.SchemePageKey] = BuildSchemePage();
+        _pages[SettingsNavigationRules.ComponentsPageKey] = BuildComponentsPage();
         _pages[SettingsNavigationRules.TopBarPageKey] = BuildTopBarPage();
         _pages[SettingsNavigationRules.TaskbarPageKey] = BuildTaskbarPage();
+        _pages[SettingsNavigationRules.LauncherPageKey] = BuildLauncherPage();
+        _pages[SettingsNavigationRules.AppearancePageKey] = BuildAppearancePage();
         _pages[SettingsNavigationRules.GeneralPageKey] = BuildGeneralPage();
 
         BuildNavigation();
@@ -58,7 +64,11 @@ public partial class SettingsWindow : Window
                 .Select(page => (_pages[page.PageKey], page.Title)),
             (Style)FindResource("SectionHeaderStyle"),
             (Style)FindResource("ChoiceCardStyle"));
-        Closed += (_, _) => _closed = true;
+        Closed += (_, _) =>
+        {
+            _closed = true;
+            _citySearchCancellation?.Cancel();
+        };
         Navigate(null);
     }
 
@@ -319,6 +329,380 @@ public partial class SettingsWindow : Window
     private void ShowTaskbarFullHideReason() =>
         _taskbarFullHideRow.Description = _app.TaskbarFullHideUnavailableReason() ?? "由顶部信息条和 Dock 代替 Windows 任务栏；退出时自动恢复。";
 
+    /// <summary>
+    /// The desktop cards of <see cref="AppState.DesktopExperience"/>: one section per information
+    /// card and the quick places, each scoped to its kind, with the weather card's city.
+    /// </summary>
+    private StackPanel BuildComponentsPage()
+    {
+        var cards = UserFacingTerms.FindByKey(UserFacingTerms.DesktopCardsKey)!;
+        var experience = _app.State.DesktopExperience;
+        var page = new StackPanel();
+        SettingsSearch.SetKeywords(page, string.Join(' ', cards.SearchSynonyms));
+
+        foreach (var kind in new[]
+                 {
+                     DesktopComponentKind.Clock,
+                     DesktopComponentKind.Weather,
+                     DesktopComponentKind.Greeting,
+                     DesktopComponentKind.AudioVisualizer,
+                     DesktopComponentKind.Ime,
+                     DesktopComponentKind.QuickPlaces,
+                 })
+        {
+            var component = experience.GetComponent(kind);
+            var name = DesktopExperienceRules.GetComponentName(kind);
+            var section = new StackPanel();
+            SettingsSearch.SetScope(section, "Kind:" + kind);
+            section.Children.Add(SectionHeader(name));
+            var rows = new StackPanel();
+            rows.Children.Add(Row(
+                kind + "VisibleRow",
+                "显示" + name + "卡片",
+                string.Empty,
+                Toggle(component.IsVisible, visible =>
+                {
+                    component.IsVisible = visible;
+                    _app.ScheduleSave();
+                    _app.ApplyComponentVisibility(kind);
+                })));
+
+            if (kind == DesktopComponentKind.Weather)
+            {
+                rows.Children.Add(Row(
+                    "WeatherTopLineRow",
+                    "显示城市名",
+                    "在温度上方显示所在城市。",
+                    Toggle(component.ShowWeatherTopLine, shown =>
+                    {
+                        component.ShowWeatherTopLine = shown;
+                        _app.ScheduleSave();
+                        _app.ApplyDesktopExperience();
+                    })));
+                var cityHeader = SectionHeader("天气城市");
+                SettingsSearch.SetKeywords(cityHeader, "天气 城市 位置 地点");
+                rows.Children.Add(cityHeader);
+                rows.Children.Add(WeatherCityPanel());
+            }
+            else if (kind == DesktopComponentKind.AudioVisualizer)
+            {
+                var styleBox = new ComboBox { Name = "SpectrumStyleComboBox", MinWidth = 140 };
+                foreach (var (spectrumStyle, label) in new[]
+                         {
+                             (AudioSpectrumStyle.Bars, "柱状"),
+                             (AudioSpectrumStyle.Mirror, "镜像"),
+                             (AudioSpectrumStyle.Curve, "曲线"),
+                         })
+                    styleBox.Items.Add(new ComboBoxItem { Content = label, Tag = spectrumStyle });
+                styleBox.SelectedItem = styleBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, component.SpectrumStyle));
+                styleBox.SelectionChanged += (_, _) =>
+                {
+                    if (styleBox.SelectedItem is not ComboBoxItem { Tag: AudioSpectrumStyle picked }) return;
+                    component.SpectrumStyle = picked;
+                    _app.ScheduleSave();
+                    _app.ApplyDesktopExperience();
+                };
+                rows.Children.Add(Row("SpectrumStyleRow", "频谱样式", string.Empty, styleBox));
+                rows.Children.Add(Row(
+                    "SpectrumBaselineRow",
+                    "显示基线",
+                    string.Empty,
+                    Toggle(component.ShowSpectrumBaseline, shown =>
+                    {
+                        component.ShowSpectrumBaseline = shown;
+                        _app.ScheduleSave();
+                        _app.ApplyDesktopExperience();
+                    })));
+            }
+            section.Children.Add(rows);
+            page.Children.Add(section);
+        }
+        return page;
+    }
+
+    /// <summary>
+    /// The weather city: a search box over the Open-Meteo places, the results to pick from and
+    /// the city now set. A pick is saved in <see cref="AppState.WeatherCity"/> and fetched at once.
+    /// </summary>
+    private StackPanel WeatherCityPanel()
+    {
+        var panel = new StackPanel { Name = "WeatherCityPanel" };
+        var currentText = new TextBlock { Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap };
+        void ShowCity() => currentText.Text = _app.State.WeatherCity is { } city ? "当前城市：" + city.DisplayName : "还没有设置城市。";
+        ShowCity();
+        var queryBox = new TextBox { Name = "WeatherCitySearchBox", MinWidth = 240, Padding = new Thickness(6, 4, 6, 4) };
+        var searchButton = new Button { Name = "WeatherCitySearchButton", Content = "搜索", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+        var results = new ListBox
+        {
+            Name = "WeatherCityResultsList",
+            DisplayMemberPath = nameof(CitySearchResult.DisplayName),
+            MaxHeight = 220,
+            Margin = new Thickness(0, 8, 0, 0),
+            Visibility = Visibility.Collapsed,
+        };
+        results.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
+        results.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
+        results.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        var statusText = new TextBlock { Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
+        statusText.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+
+        async void Search()
+        {
+            var name = queryBox.Text.Trim();
+            if (name.Length == 0) return;
+            _citySearchCancellation?.Cancel();
+            var cancellation = _citySearchCancellation = new CancellationTokenSource();
+            statusText.Text = "正在搜索…";
+            CitySearchOutcome outcome;
+            try
+            {
+                outcome = await _citySearch.SearchAsync(name, cancellation.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                // A newer search, or the window closed.
+                return;
+            }
+            statusText.Text = outcome.Message ?? string.Empty;
+            results.ItemsSource = outcome.Results;
+            results.Visibility = outcome.Results.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        searchButton.Click += (_, _) => Search();
+        queryBox.KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Enter) return;
+            e.Handled = true;
+            Search();
+        };
+        results.MouseDoubleClick += (_, _) => Pick();
+        results.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter) Pick();
+        };
+        var pickButton = new Button { Name = "WeatherCityPickButton", Content = "设为天气城市", Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = false };
+        results.SelectionChanged += (_, _) => pickButton.IsEnabled = results.SelectedItem is CitySearchResult;
+        pickButton.Click += (_, _) => Pick();
+        void Pick()
+        {
+            if (results.SelectedItem is not CitySearchResult city) return;
+            _app.State.WeatherCity = city;
+            _app.ScheduleSave();
+            _app.ApplyWeatherCity();
+            ShowCity();
+            statusText.Text = string.Empty;
+            results.ItemsSource = null;
+            results.Visibility = Visibility.Collapsed;
+        }
+
+        panel.Children.Add(currentText);
+        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { queryBox, searchButton } });
+        panel.Children.Add(statusText);
+        panel.Children.Add(results);
+        panel.Children.Add(pickButton);
+        return panel;
+    }
+
+    /// <summary>The launcher's preferences and its own look; an open panel redraws, the rest counts from its next opening.</summary>
+    private StackPanel BuildLauncherPage()
+    {
+        var launcher = UserFacingTerms.FindByKey(UserFacingTerms.LauncherKey)!;
+        var preferences = _app.State.LauncherPreferences;
+        var appearance = _app.State.LauncherAppearance;
+        var page = new StackPanel();
+        SettingsSearch.SetKeywords(page, string.Join(' ', launcher.SearchSynonyms));
+
+        page.Children.Add(Row(
+            "LauncherShowRecentFilesRow",
+            "显示最近使用的文件",
+            "在文件页和搜索中列出 Windows 最近记录里的文件。",
+            Toggle(preferences.ShowRecentFiles, shown =>
+            {
+                preferences.ShowRecentFiles = shown;
+                _app.ScheduleSave();
+            }),
+            ["最近", "隐私"]));
+        page.Children.Add(Row(
+            "LauncherUseEverythingRow",
+            "用 Everything 搜索文件",
+            "已安装并运行 Everything 时，搜索也找整台电脑上的文件。",
+            Toggle(preferences.UseEverything, enabled =>
+            {
+                preferences.UseEverything = enabled;
+                _app.ScheduleSave();
+            })));
+
+        page.Children.Add(SectionHeader("面板背景"));
+        var backdrops = new WrapPanel();
+        foreach (var (mode, termKey, name) in new[]
+                 {
+                     (LauncherBackdropMode.LiveWindow, UserFacingTerms.LauncherBackdropLiveKey, "LauncherBackdropLiveRadio"),
+                     (LauncherBackdropMode.Wallpaper, UserFacingTerms.LauncherBackdropWallpaperKey, "LauncherBackdropWallpaperRadio"),
+                 })
+        {
+            var term = UserFacingTerms.FindByKey(termKey)!;
+            var card = new RadioButton
+            {
+                Name = name,
+                GroupName = "LauncherBackdrop",
+                Content = term.DisplayText,
+                ToolTip = term.DescriptionHint,
+                Style = (Style)FindResource("ChoiceCardStyle"),
+                IsChecked = preferences.BackdropMode == mode,
+            };
+            AutomationProperties.SetName(card, term.DisplayText);
+            SettingsSearch.SetKeywords(card, string.Join(' ', term.SearchSynonyms));
+            card.Checked += (_, _) =>
+            {
+                preferences.BackdropMode = mode;
+                _app.ScheduleSave();
+            };
+            backdrops.Children.Add(card);
+        }
+        page.Children.Add(backdrops);
+
+        page.Children.Add(SectionHeader("外观"));
+        page.Children.Add(Row(
+            "LauncherClearGlassRow",
+            "清透玻璃",
+            "关闭时为磨砂玻璃；面板上的材质按钮也可切换。",
+            Toggle(appearance.UseClearGlass, clear =>
+            {
+                appearance.UseClearGlass = clear;
+                _app.ScheduleSave();
+                _app.ApplyLauncherAppearance();
+            }),
+            ["磨砂", "透明"]));
+        var ownLook = new StackPanel { IsEnabled = !appearance.FollowCardLook };
+        page.Children.Add(Row(
+            "LauncherFollowCardLookRow",
+            "跟随共享外观",
+            "关闭后，冰蓝总览用下面自己的底色、不透明度和圆角。",
+            Toggle(appearance.FollowCardLook, follow =>
+            {
+                appearance.FollowCardLook = follow;
+                ownLook.IsEnabled = !follow;
+                _app.ScheduleSave();
+                _app.ApplyLauncherAppearance();
+            })));
+        var colorButton = new Button { Name = "LauncherSurfaceColorButton", Content = "选色… " + appearance.SurfaceColor, Padding = new Thickness(12, 4, 12, 4) };
+        colorButton.Click += (_, _) =>
+        {
+            if (!NativeColorDialog.TryPickColor(this, (Color)ColorConverter.ConvertFromString(appearance.SurfaceColor), out var picked)) return;
+            appearance.SurfaceColor = picked;
+            colorButton.Content = "选色… " + appearance.SurfaceColor;
+            _app.ScheduleSave();
+            _app.ApplyLauncherAppearance();
+        };
+        ownLook.Children.Add(Row("LauncherSurfaceColorRow", "底色", string.Empty, colorButton, ["颜色"]));
+        ownLook.Children.Add(Row(
+            "LauncherSurfaceOpacityRow",
+            "不透明度",
+            string.Empty,
+            ValueSlider("LauncherSurfaceOpacitySlider", LauncherAppearanceState.MinimumSurfaceOpacity, 1, appearance.SurfaceOpacity, value =>
+            {
+                appearance.SurfaceOpacity = value;
+                _app.ScheduleSave();
+                _app.ApplyLauncherAppearance();
+            })));
+        ownLook.Children.Add(Row(
+            "LauncherCornerRadiusRow",
+            "圆角",
+            string.Empty,
+            ValueSlider("LauncherCornerRadiusSlider", 0, 32, appearance.CornerRadius, value =>
+            {
+                appearance.CornerRadius = value;
+                _app.ScheduleSave();
+                _app.ApplyLauncherAppearance();
+            })));
+        page.Children.Add(ownLook);
+
+        var more = new StackPanel();
+        var favoriteBox = new ComboBox { Name = "LauncherFavoriteModeComboBox", MinWidth = 200 };
+        foreach (var (mode, label) in new[]
+                 {
+                     (LauncherFavoriteMode.FollowDock, "与 Dock 固定的应用相同"),
+                     (LauncherFavoriteMode.Independent, "单独收藏"),
+                     (LauncherFavoriteMode.LaunchesOnly, "不置顶常用"),
+                 })
+            favoriteBox.Items.Add(new ComboBoxItem { Content = label, Tag = mode });
+        favoriteBox.SelectedItem = favoriteBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, preferences.FavoriteMode));
+        favoriteBox.SelectionChanged += (_, _) =>
+        {
+            if (favoriteBox.SelectedItem is not ComboBoxItem { Tag: LauncherFavoriteMode mode }) return;
+            preferences.FavoriteMode = mode;
+            _app.ScheduleSave();
+        };
+        more.Children.Add(Row("LauncherFavoriteModeRow", "常用应用", "应用页顶部“常用”一栏从哪里来。", favoriteBox, ["收藏", "星标"]));
+        page.Children.Add(Fold(SettingsFoldRules.LauncherMoreFold, more));
+        return page;
+    }
+
+    /// <summary>
+    /// The shared look of <see cref="AppState.Style"/>: the card look is picked in
+    /// <see cref="AppearancePreviewWindow"/>; a change reaches the cards, the bars and the launcher.
+    /// </summary>
+    private StackPanel BuildAppearancePage()
+    {
+        var style = _app.State.Style;
+        var page = new StackPanel();
+
+        var clearGlass = UserFacingTerms.FindByKey(UserFacingTerms.ClearGlassKey)!;
+        var clearButton = new Button { Name = "RecommendedClearLookButton", Content = "换成" + clearGlass.LegacyTerm, Padding = new Thickness(12, 4, 12, 4) };
+        var pickerButton = new Button { Name = "AppearancePickerButton", Content = "选择外观…", Padding = new Thickness(12, 4, 12, 4) };
+        var glassRow = Row("AppearanceGlassRow", "卡片外观", string.Empty, pickerButton, ["材质", "玻璃", "磨砂", "素色", "底色", "配色", "文字颜色", "浓度"]);
+        void ShowStyle()
+        {
+            glassRow.Description = DescribeStyle(style);
+            clearButton.IsEnabled = style.Glass != GlassMode.Clear;
+        }
+        void Change(Action<DesktopStyleState> change)
+        {
+            var previous = style.Clone();
+            change(style);
+            _app.ScheduleSave();
+            _app.ApplyDesktopStyle(previous);
+            ShowStyle();
+        }
+        pickerButton.Click += (_, _) =>
+        {
+            var picker = new AppearancePreviewWindow(style) { Owner = this };
+            if (picker.ShowDialog() == true && picker.AppliedAppearance is { } selection)
+                Change(selection.ApplyTo);
+        };
+        clearButton.Click += (_, _) => Change(changed => changed.Glass = GlassMode.Clear);
+        ShowStyle();
+        page.Children.Add(glassRow);
+
+        var more = new StackPanel();
+        more.Children.Add(Row("RecommendedClearLookRow", clearGlass.DisplayText, clearGlass.DescriptionHint, clearButton, clearGlass.SearchSynonyms));
+        var shadowBox = new ComboBox { Name = "CardShadowSelector", MinWidth = 140 };
+        foreach (var (shadow, label) in new[] { (CardShadow.None, "无"), (CardShadow.Soft, "柔和"), (CardShadow.Strong, "明显") })
+            shadowBox.Items.Add(new ComboBoxItem { Content = label, Tag = shadow });
+        shadowBox.SelectedItem = shadowBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, style.CardShadow));
+        shadowBox.SelectionChanged += (_, _) =>
+        {
+            if (shadowBox.SelectedItem is ComboBoxItem { Tag: CardShadow shadow })
+                Change(changed => changed.CardShadow = shadow);
+        };
+        more.Children.Add(Row("CardShadowRow", "卡片阴影", "无底板的卡片总带柔和阴影，好让文字看得清。", shadowBox, ["投影"]));
+        page.Children.Add(Fold(SettingsFoldRules.AppearanceMoreFold, more));
+        return page;
+    }
+
+    private static string DescribeStyle(DesktopStyleState style)
+    {
+        var material = style.Glass switch
+        {
+            GlassMode.Dark => "磨砂",
+            GlassMode.Tinted => "素色",
+            GlassMode.Clear => UserFacingTerms.FindByKey(UserFacingTerms.ClearGlassKey)!.LegacyTerm,
+            _ => "玻璃",
+        };
+        return style.Glass is GlassMode.Auto or GlassMode.Tinted
+            ? $"{material} · {DesktopStyleRules.GetPalette(style.Palette).Name}"
+            : material;
+    }
+
     private StackPanel BuildGeneralPage()
     {
         var page = new StackPanel();
@@ -394,6 +778,14 @@ public partial class SettingsWindow : Window
         toggle.Checked += (_, _) => changed(true);
         toggle.Unchecked += (_, _) => changed(false);
         return toggle;
+    }
+
+    /// <summary>A slider that reports each value the user sets.</summary>
+    private static Slider ValueSlider(string name, double minimum, double maximum, double value, Action<double> changed)
+    {
+        var slider = new Slider { Name = name, Width = 200, Minimum = minimum, Maximum = maximum, Value = value };
+        slider.ValueChanged += (_, e) => changed(e.NewValue);
+        return slider;
     }
 
     private static Expander Fold(string foldKey, UIElement content)

@@ -121,7 +121,7 @@ public partial class App
         var open = _widgetWindows.FirstOrDefault(window => kind == DesktopComponentKind.QuickPlaces
             ? window is QuickPlacesWindow
             : window is InformationWidgetWindow information && information.ComponentKind == kind);
-        if (component.IsVisible == open is not null)
+        if (component.IsVisible == (open is not null))
             return;
         if (open is not null)
         {

@@ -340,24 +340,25 @@ public partial class SettingsWindow : Window
         var page = new StackPanel();
         SettingsSearch.SetKeywords(page, string.Join(' ', cards.SearchSynonyms));
 
-        foreach (var kind in new[]
+        // The kinds carry second names (QuickPlaces is QuickLaunch), so the keys are spelled out.
+        foreach (var (kind, key) in new[]
                  {
-                     DesktopComponentKind.Clock,
-                     DesktopComponentKind.Weather,
-                     DesktopComponentKind.Greeting,
-                     DesktopComponentKind.AudioVisualizer,
-                     DesktopComponentKind.Ime,
-                     DesktopComponentKind.QuickPlaces,
+                     (DesktopComponentKind.Clock, "Clock"),
+                     (DesktopComponentKind.Weather, "Weather"),
+                     (DesktopComponentKind.Greeting, "Greeting"),
+                     (DesktopComponentKind.AudioVisualizer, "AudioVisualizer"),
+                     (DesktopComponentKind.Ime, "Ime"),
+                     (DesktopComponentKind.QuickPlaces, "QuickPlaces"),
                  })
         {
             var component = experience.GetComponent(kind);
             var name = DesktopExperienceRules.GetComponentName(kind);
             var section = new StackPanel();
-            SettingsSearch.SetScope(section, "Kind:" + kind);
+            SettingsSearch.SetScope(section, "Kind:" + key);
             section.Children.Add(SectionHeader(name));
             var rows = new StackPanel();
             rows.Children.Add(Row(
-                kind + "VisibleRow",
+                key + "VisibleRow",
                 "显示" + name + "卡片",
                 string.Empty,
                 Toggle(component.IsVisible, visible =>
@@ -672,6 +673,25 @@ public partial class SettingsWindow : Window
         clearButton.Click += (_, _) => Change(changed => changed.Glass = GlassMode.Clear);
         ShowStyle();
         page.Children.Add(glassRow);
+
+        // The bar and the launcher follow this look unless they are set apart on their own pages.
+        page.Children.Add(SectionHeader("各部分外观"));
+        var parts = new StackPanel();
+        foreach (var (pageKey, targetName, header) in new[]
+                 {
+                     (SettingsNavigationRules.TopBarPageKey, "TopBarFollowCardLookRow", UserFacingTerms.FindByKey(UserFacingTerms.TopBarKey)!.DisplayText),
+                     (SettingsNavigationRules.LauncherPageKey, "LauncherFollowCardLookRow", UserFacingTerms.FindByKey(UserFacingTerms.LauncherKey)!.DisplayText),
+                 })
+        {
+            var open = new Button { Content = "调整…", Padding = new Thickness(12, 4, 12, 4) };
+            open.Click += (_, _) =>
+            {
+                if (LogicalTreeHelper.FindLogicalNode(_pages[pageKey], targetName) is FrameworkElement target)
+                    Reveal(pageKey, target, []);
+            };
+            parts.Children.Add(Row(pageKey + "AppearanceRow", header, "跟随上面的卡片外观，或在它的页面里单独设定。", open));
+        }
+        page.Children.Add(parts);
 
         var more = new StackPanel();
         more.Children.Add(Row("RecommendedClearLookRow", clearGlass.DisplayText, clearGlass.DescriptionHint, clearButton, clearGlass.SearchSynonyms));

@@ -78,6 +78,7 @@ public partial class App
     {
         var experience = _state.DesktopExperience;
         foreach (var component in experience.Components)
+            // 0.18: the text-first backing the multi-screen host uses for the same step.
             DesktopStyleRules.ApplySharedComponentLook(component, previousStyle, _state.Style, notepadBackgroundOpacity: 0.18);
         var primaryTodoId = ScreenProfileAccessor.GetPrimaryTodoId(_state, null);
         foreach (var window in _widgetWindows)

@@ -1,6 +1,7 @@
 using NorroTia.App.Interop;
 using NorroTia.App.Services;
 using NorroTia.App.Tray;
+using NorroTia.Core.TopBar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +48,8 @@ internal sealed class TrayOverflowController : IDisposable
     internal bool IsBootstrapping => _bootstrapping || _lateBootstrapCleanup is { IsCompleted: false };
     private bool _stopping;
     private bool _disposed;
+    private TrayExplorerInstance? _lastBootstrap;
+    private HashSet<string>? _syncedUnmatchedKeys;
 
     internal TrayOverflowController(int slowUiaMs = 0, Action<string>? log = null)
     {
@@ -78,6 +81,65 @@ internal sealed class TrayOverflowController : IDisposable
         var cleanup = _lateBootstrapCleanup;
         if (cleanup is not null) await cleanup.WaitAsync(cancellationToken);
         return (!IsVisible, result == "no-chevron");
+    }
+
+    /// <summary>
+    /// The tray panel's hidden-icon load. When the overflow could not be read or registered icons
+    /// went unmatched, Explorer's overflow is opened once and closed again (so its icons become
+    /// readable) and the tray is read afresh; <see cref="TrayOverflowBootstrapRules"/> decides
+    /// whether to visit, skip or offer a retry.
+    /// </summary>
+    internal async Task<(TrayPanelEntry[] Entries, bool RetryOffered)> LoadHiddenIconsAsync(
+        nint panel,
+        TraySnapshot snapshot,
+        bool manualRetry,
+        CancellationToken cancellationToken)
+    {
+        var explorer = new TrayExplorerInstance(snapshot.ExplorerProcessId, ReadStartedUtcTicks(snapshot.ExplorerProcessId));
+        var unmatched = snapshot.UnmatchedRegisteredKeys ?? [];
+        var hasNewUnmatched = TrayOverflowBootstrapRules.HasNewUnmatchedRegisteredIcons(unmatched, _syncedUnmatchedKeys);
+        var taskbar = FindWindowW("Shell_TrayWnd", null);
+        var taskbarHidden = taskbar == 0 || !IsWindowVisible(taskbar);
+        var hasChevron = await Task.Run(() => HasOverflowChevron(explorer.ProcessId), cancellationToken);
+        var decision = TrayOverflowBootstrapRules.Decide(explorer, snapshot.HasReadableOverflow, hasChevron,
+            _lastBootstrap, manualRetry, snapshot.HasOverflowReadError, taskbarHidden, hasNewUnmatched);
+        if (decision != TrayOverflowBootstrapDecision.Attempt)
+            return (snapshot.Entries, decision == TrayOverflowBootstrapDecision.OfferRetry);
+        // The attempt is remembered only once input or an invocation was actually sent.
+        var (overflowClosed, noChevron) = await BootstrapAsync(
+            panel, explorer.ProcessId, () => _lastBootstrap = explorer, cancellationToken);
+        if (noChevron) return (snapshot.Entries, false);
+        var fresh = await TrayReader.ReadSnapshotAsync().WaitAsync(TrayReader.OperationTimeout, cancellationToken);
+        if (fresh is null)
+            return (snapshot.Entries, TrayOverflowBootstrapRules.ShowsRetryWithoutSync(
+                snapshot.HasReadableOverflow, taskbarHidden, hasNewUnmatched));
+        _syncedUnmatchedKeys = [.. unmatched, .. fresh.UnmatchedRegisteredKeys ?? []];
+        return (fresh.Entries, TrayOverflowBootstrapRules.NeedsRetry(
+            overflowClosed, fresh.ExplorerProcessId == explorer.ProcessId, fresh.HasReadableOverflow));
+    }
+
+    /// <summary>
+    /// The tray panel's "open Windows tray" link: opens the overflow for the user and, while it
+    /// shows, captures its icons' pictures for later reads.
+    /// </summary>
+    internal async void OpenForTrayPanel()
+    {
+        if (await OpenAsync() == "opened")
+            _ = TrayReader.StartVisibleOverflowBindingCapture(TrayReader.ReadExplorerProcessId(), CancellationToken.None);
+    }
+
+    private static long? ReadStartedUtcTicks(uint processId)
+    {
+        try
+        {
+            using var process = System.Diagnostics.Process.GetProcessById((int)processId);
+            return process.StartTime.ToUniversalTime().Ticks;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or
+                                          System.ComponentModel.Win32Exception)
+        {
+            return null;
+        }
     }
 
     private async Task<string> OpenAsync(

@@ -1,6 +1,8 @@
 namespace NorroTia.App.TopBar;
 
 using NorroTia.App.Dock;
+using NorroTia.App.Services;
+using NorroTia.App.Taskbar;
 using NorroTia.App.Windows;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
@@ -16,6 +18,9 @@ internal sealed class TopBarHost : IDisposable
     private readonly Action<string> _notify;
     private readonly Dictionary<string, TopBarWindow> _windows = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
+    // Windows 11 only: opens Explorer's hidden-icons overflow for the bars' tray panels.
+    private readonly TrayOverflowController? _trayOverflow = TrayOverflowController.IsSupported
+        ? new TrayOverflowController(log: StartupLog.Write) : null;
     private TopBarWindow? _window;
     private bool _applying;
     private bool _disposed;
@@ -229,6 +234,7 @@ internal sealed class TopBarHost : IDisposable
         if (_disposed) return; _disposed = true;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         Close();
+        _trayOverflow?.Dispose();
     }
 
     /// <summary>
@@ -248,7 +254,8 @@ internal sealed class TopBarHost : IDisposable
             OpenLauncherEntry = OpenLauncherEntry,
             IsEverythingEnabled = IsEverythingEnabled,
             ReadTodoWidgets = ReadTodoWidgets,
-            ReadWeather = ReadWeather
+            ReadWeather = ReadWeather,
+            TrayOverflow = _trayOverflow
         };
         window.SearchRequested = () =>
         {

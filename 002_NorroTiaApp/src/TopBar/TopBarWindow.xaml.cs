@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using NorroTia.App.Dock;
 using NorroTia.App.Interop;
 using NorroTia.App.Services;
+using NorroTia.App.Taskbar;
 using NorroTia.App.Tray;
 using NorroTia.App.Windows;
 using NorroTia.Core.Dock;
@@ -116,6 +117,9 @@ internal partial class TopBarWindow : Window
 
     /// <summary>Whether the search popup asks Everything for files.</summary>
     internal Func<bool>? IsEverythingEnabled { get; set; }
+
+    /// <summary>Explorer's hidden-icons overflow for the tray panel; null before Windows 11.</summary>
+    internal TrayOverflowController? TrayOverflow { get; set; }
 
     /// <summary>The todo lists the summary counts.</summary>
     internal Func<IEnumerable<TodoWidgetState>>? ReadTodoWidgets { get; set; }
@@ -310,7 +314,12 @@ internal partial class TopBarWindow : Window
             return true;
         }
 
-        var panel = new TrayPanelWindow(anchored: true, activateApp: TrayPanelWindow.ActivateTrayAppAsync);
+        var overflow = TrayOverflow;
+        var panel = new TrayPanelWindow(anchored: true, activateApp: TrayPanelWindow.ActivateTrayAppAsync)
+        {
+            OpenWindowsTray = overflow is null ? null : overflow.OpenForTrayPanel,
+            LoadHiddenIconsAsync = overflow is null ? null : overflow.LoadHiddenIconsAsync
+        };
         var button = ScreenPixelsOf(TrayButton);
         var fromDevice = _source?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
         var right = fromDevice.Transform(new Point(button.Right, _strip.Bottom));

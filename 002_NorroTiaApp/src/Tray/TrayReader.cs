@@ -364,6 +364,21 @@ internal static class TrayReader
         return WindowCommandService.FindShownWindow(targetProcessIds);
     }
 
+    /// <summary>
+    /// Wakes an app that runs only in the tray: the one icon verified to belong to the target
+    /// processes is clicked and the window it shows is returned; 0 when there is no single icon,
+    /// the click failed or no window showed within the timeout.
+    /// </summary>
+    internal static async Task<IntPtr> RevealAppAsync(
+        IReadOnlySet<uint> targetProcessIds, TimeSpan timeout, CancellationToken token)
+    {
+        TrayPanelEntry? entry = await ResolveVerifiedUniqueEntryAsync(targetProcessIds, token);
+        if (entry is null) return 0;
+        GrantForegroundPermission(targetProcessIds);
+        if (await InvokeAsync(entry.Identity, cancellation: token, displayedEntry: entry) != "invoked") return 0;
+        return await WaitForShownWindowAsync(targetProcessIds, timeout, token);
+    }
+
     internal static Task<string> InvokeAsync(
         TrayIdentity identity, bool contextMenu = false, CancellationToken cancellation = default,
         Func<TrayActivationOwner, CancellationToken, Task<bool?>>? activateApp = null,

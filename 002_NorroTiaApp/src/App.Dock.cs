@@ -10,7 +10,11 @@ public partial class App
 
     private void StartDock()
     {
-        _dock = new TaskbarDockWindow(_state, ScheduleSave, () => OpenSettings());
+        _dock = new TaskbarDockWindow(_state, ScheduleSave, () => OpenSettings())
+        {
+            // A tray-only app whose icon could not be clicked directly is left to the bar's tray panel.
+            OpenTrayForApplication = monitor => _topBar?.TryOpenTrayForApplication(monitor) ?? false,
+        };
         // At shutdown WPF closes every window before OnExit; a closed dock is not closed again.
         _dock.Closed += (_, _) => _dock = null;
         if (_fullScreen is not null) _fullScreen.Changed += OnFullScreenChangedForDock;
@@ -31,6 +35,22 @@ public partial class App
         if (_dock is { } dock && _fullScreen is { } watcher)
             dock.SetFullScreen(watcher.IsFullScreenOnMonitor(dock.MonitorHandle));
     }
+
+    /// <summary>
+    /// Makes the running dock read its root screen, edge, <see cref="Core.Models.DockVisibilityMode"/>
+    /// and style again, after the settings' Dock page changed them.
+    /// </summary>
+    internal void ApplyDockState()
+    {
+        if (_dock is null) return;
+        _dock.ApplySettings();
+        // The dock may now stand on another monitor, with or without a full-screen window.
+        OnFullScreenChangedForDock();
+    }
+
+    /// <summary>The processes whose windows asked the dock for attention; the tray panel highlights their icons.</summary>
+    internal IReadOnlySet<uint> ReadDockAttentionProcessIds() =>
+        _dock?.AttentionProcessIds ?? new HashSet<uint>();
 
     /// <summary>Shows <see cref="Core.Models.AppState.DockApps"/> again after others changed it (the launcher).</summary>
     internal void RefreshDockPins() => _dock?.RefreshPins();

@@ -27,6 +27,7 @@ public partial class App
             ReadScreenPreferences = () => _state.MultiScreen is { IsEnabled: true } multiScreen ? multiScreen.SurfacePreferences : null,
             ReadTodoWidgets = () => _state.TodoWidgets,
             ResolveBottomDockTop = ResolveDockTop,
+            ReadAttentionProcessIds = ReadDockAttentionProcessIds,
             ReadLauncherSnapshot = ReadLauncherSnapshotAsync,
             OpenLauncherEntry = entry => OpenLauncherEntry(entry, locate: false),
             IsEverythingEnabled = () => _state.LauncherPreferences.UseEverything,

@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Windows.Automation;
 using NorroTia.App.Interop;
+using NorroTia.App.Tray;
 using NorroTia.Core.Dock;
 using static NorroTia.App.Interop.DockNativeMethods;
 
@@ -56,6 +58,45 @@ internal static class WindowCommandService
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Wakes an app that runs only in the tray from its own tray icon instead of launching it
+    /// again. The processes started from its executable are the ones whose icon may be clicked
+    /// directly; when none runs, or no window shows, the result recommends the tray window with
+    /// the app's hotkey hint.
+    /// </summary>
+    internal static async Task<WindowCommandResult> RevealTrayAppAsync(
+        string displayName, string executablePath, TimeSpan timeout)
+    {
+        var processIds = await Task.Run(() => ProcessIdsOf(executablePath));
+        nint window = 0;
+        try
+        {
+            if (processIds.Count > 0)
+                window = await TrayReader.RevealAppAsync(processIds, timeout, CancellationToken.None);
+        }
+        catch (Exception exception) when (exception is TimeoutException or OperationCanceledException
+            or ElementNotAvailableException or InvalidOperationException or COMException)
+        {
+            window = 0;
+        }
+
+        return window != 0
+            ? new WindowCommandResult(true, string.Empty)
+            : WindowCommandResult.TrayRevealFailed(displayName, processIds);
+    }
+
+    /// <summary>The running processes whose image is this executable (compared as normalized paths).</summary>
+    private static IReadOnlySet<uint> ProcessIdsOf(string executablePath)
+    {
+        string fileName = Path.GetFileName(executablePath);
+        return Native.ListProcesses()
+            .Where(process => string.Equals(process.ExeFile, fileName, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(WindowGrouping.NormalizeExecutablePath(ReadProcessPath(process.ProcessId)),
+                    executablePath, StringComparison.OrdinalIgnoreCase))
+            .Select(process => process.ProcessId)
+            .ToHashSet();
     }
 
     /// <summary>

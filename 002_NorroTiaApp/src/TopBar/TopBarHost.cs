@@ -54,6 +54,7 @@ internal sealed class TopBarHost : IDisposable
     internal Func<bool>? IsEverythingEnabled { get; set; }
     internal Func<IEnumerable<TodoWidgetState>>? ReadTodoWidgets { get; set; }
     internal Func<CancellationToken, Task<NorroTia.Core.TopBar.WeatherSnapshot>>? ReadWeather { get; set; }
+    internal Func<IReadOnlySet<uint>>? ReadAttentionProcessIds { get; set; }
 
     internal void RefreshPeripheralBattery()
     {
@@ -255,6 +256,7 @@ internal sealed class TopBarHost : IDisposable
             IsEverythingEnabled = IsEverythingEnabled,
             ReadTodoWidgets = ReadTodoWidgets,
             ReadWeather = ReadWeather,
+            ReadAttentionProcessIds = ReadAttentionProcessIds,
             TrayOverflow = _trayOverflow
         };
         window.SearchRequested = () =>

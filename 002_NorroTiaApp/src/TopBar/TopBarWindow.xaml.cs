@@ -118,6 +118,9 @@ internal partial class TopBarWindow : Window
     /// <summary>Whether the search popup asks Everything for files.</summary>
     internal Func<bool>? IsEverythingEnabled { get; set; }
 
+    /// <summary>The processes asking for attention (the dock's), whose icons the tray panel highlights.</summary>
+    internal Func<IReadOnlySet<uint>>? ReadAttentionProcessIds { get; set; }
+
     /// <summary>Explorer's hidden-icons overflow for the tray panel; null before Windows 11.</summary>
     internal TrayOverflowController? TrayOverflow { get; set; }
 
@@ -318,7 +321,8 @@ internal partial class TopBarWindow : Window
         var panel = new TrayPanelWindow(anchored: true, activateApp: TrayPanelWindow.ActivateTrayAppAsync)
         {
             OpenWindowsTray = overflow is null ? null : overflow.OpenForTrayPanel,
-            LoadHiddenIconsAsync = overflow is null ? null : overflow.LoadHiddenIconsAsync
+            LoadHiddenIconsAsync = overflow is null ? null : overflow.LoadHiddenIconsAsync,
+            ReadAttentionProcessIds = ReadAttentionProcessIds
         };
         var button = ScreenPixelsOf(TrayButton);
         var fromDevice = _source?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;

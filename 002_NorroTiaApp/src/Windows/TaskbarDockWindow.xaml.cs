@@ -39,6 +39,8 @@ internal sealed partial class TaskbarDockWindow : Window
     private const nint ShellFlash = 0x8006;
     private static readonly TimeSpan RefreshDelay = TimeSpan.FromMilliseconds(120);
     private static readonly TimeSpan HintDuration = TimeSpan.FromSeconds(6);
+    /// <summary>How long a window is waited for after a tray-only app's icon was clicked.</summary>
+    private static readonly TimeSpan TrayRevealTimeout = TimeSpan.FromSeconds(3);
 
     private readonly AppState _state;
     private readonly Action _scheduleSave;
@@ -135,6 +137,28 @@ internal sealed partial class TaskbarDockWindow : Window
 
     /// <summary>The monitor the dock stands on, or 0 before it has one.</summary>
     internal nint MonitorHandle => _monitor?.MonitorHandle ?? 0;
+
+    /// <summary>
+    /// Opens the top bar's tray panel on a monitor, for an app whose tray icon could not be used
+    /// directly; false when no bar could open it.
+    /// </summary>
+    internal Func<nint, bool>? OpenTrayForApplication { get; init; }
+
+    /// <summary>The processes of the windows that asked for attention and were not yet brought forward.</summary>
+    internal IReadOnlySet<uint> AttentionProcessIds =>
+        _attention.Values.Select(entry => entry.ProcessId).Where(processId => processId != 0).ToHashSet();
+
+    /// <summary>
+    /// Reads the dock's root screen, edge, visibility mode and look again after the settings
+    /// changed, and places and fills the dock by them.
+    /// </summary>
+    internal void ApplySettings()
+    {
+        if (_closed) return;
+        ApplyLook();
+        ApplyScreen();
+        Refresh();
+    }
 
     /// <summary>
     /// Reads the pins again after <see cref="AppState.DockApps"/> changed (the launcher pins or
@@ -731,7 +755,11 @@ internal sealed partial class TaskbarDockWindow : Window
         var windows = item.Group?.Windows.Where(window => DockNativeMethods.IsWindow(window.Handle)).ToArray() ?? [];
         if (windows.Length == 0)
         {
-            if (item.LaunchTarget is { } pin) _ = LaunchAsync(item, pin);
+            if (item.LaunchTarget is not { } pin) return;
+            if (ResolveRunningTrayExecutable(item, pin) is { } executable)
+                _ = RevealFromTrayAsync(item, executable);
+            else
+                _ = LaunchAsync(item, pin);
             return;
         }
 
@@ -764,6 +792,35 @@ internal sealed partial class TaskbarDockWindow : Window
         if (await ShellLauncher.StartAsync(startInfo)) return;
         _runtime.LaunchCooldown.Clear(item.Key);
         ShowHint($"无法启动 {item.DisplayName}");
+    }
+
+    /// <summary>
+    /// The running executable of a pin whose allowlisted app lives in the tray, where launching it
+    /// again would not bring its window back; null otherwise. The background match names the
+    /// process a stub pin stands for.
+    /// </summary>
+    private string? ResolveRunningTrayExecutable(DockItem item, DockPinnedApp pin)
+    {
+        var match = _runtime.GetBackgroundPins(_state.DockApps)
+            .FirstOrDefault(candidate => string.Equals(candidate.PinKey, item.Key, StringComparison.OrdinalIgnoreCase));
+        string executable = match.ProcessExecutable ?? match.IdentityExecutablePath
+            ?? WindowGrouping.NormalizeExecutablePath(pin.ExecutablePath);
+        return executable.Length > 0 && _runtime.RunningTrayExecutables.Contains(executable) ? executable : null;
+    }
+
+    /// <summary>
+    /// Wakes a pinned app that runs only in the tray from its tray icon; when that fails the hint
+    /// names its hotkey and the top bar's tray panel opens on the dock's monitor.
+    /// </summary>
+    private async Task RevealFromTrayAsync(DockItem item, string executable)
+    {
+        if (!_runtime.LaunchCooldown.TryAcquire(item.Key)) return;
+        var result = await WindowCommandService.RevealTrayAppAsync(item.DisplayName, executable, TrayRevealTimeout);
+        if (_closed || result.Succeeded) return;
+        _runtime.LaunchCooldown.Clear(item.Key);
+        // The panel opens first: it takes the foreground, and the hint closes when that changes.
+        if (result.OpenTrayRecommended) OpenTrayForApplication?.Invoke(MonitorHandle);
+        ShowHint(result.Message);
     }
 
     /// <summary>

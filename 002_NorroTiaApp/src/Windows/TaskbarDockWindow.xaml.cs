@@ -24,8 +24,8 @@ namespace NorroTia.App.Windows;
 /// The dock: the saved pins merged with the running apps, one icon each, on one monitor's edge.
 /// A click launches a pin that is not running (one that runs only in the tray is woken from its
 /// tray icon instead), brings a running app forward or minimizes the one in front; the context
-/// menu pins, unpins and quits. It reserves its edge as an app bar while always visible and steps aside for full-screen windows (and, when auto-hiding, for maximized
-/// ones).
+/// menu pins, unpins and quits. It reserves its edge as an app bar while always visible and steps
+/// aside for full-screen windows (and, when auto-hiding, for maximized ones).
 /// </summary>
 internal sealed partial class TaskbarDockWindow : Window
 {

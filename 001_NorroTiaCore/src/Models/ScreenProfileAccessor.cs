@@ -423,7 +423,7 @@ public static class ScreenProfileAccessor
     /// preset operation, including adding a card, switching presets and a
     /// screen-scoped reset.
     /// </summary>
-    public static IReadOnlyDictionary<DesktopComponentKind, (WindowPlacement Logical, PixelRect Physical)>
+    public static IReadOnlyDictionary<DesktopComponentKind, (WindowPlacement Placement, PixelRect PixelBounds)>
         ComputePresetPlacementsForMonitor(
             DesktopLayoutPreset preset,
             PixelRect targetWorkAreaPx,
@@ -482,7 +482,7 @@ public static class ScreenProfileAccessor
         return result;
     }
 
-    public static (WindowPlacement Logical, PixelRect Physical) ComputeNewWidgetBoundsForMonitor(
+    public static (WindowPlacement Placement, PixelRect PixelBounds) ComputeNewWidgetBoundsForMonitor(
         PixelRect targetWorkAreaPx,
         uint targetDpi,
         double defaultLocalLeftDip,
@@ -624,9 +624,9 @@ public static class ScreenProfileAccessor
             // logical placement before the placement is assigned.
             if (currentScreenKey is null)
             {
-                geometry.Logical.MonitorLocal = null;
+                geometry.Placement.MonitorLocal = null;
             }
-            component.Placement = geometry.Logical;
+            component.Placement = geometry.Placement;
             // Older per-layout rectangles for other layout keys are kept. The entry for the
             // current key comes from the fresh placement, and the list keeps at most 6 entries by
             // dropping the oldest first.
@@ -657,7 +657,7 @@ public static class ScreenProfileAccessor
 
                 component.Placement.DisplayLayouts = retainedLayouts;
             }
-            result[kind] = geometry.Physical;
+            result[kind] = geometry.PixelBounds;
         }
 
         // Place quick launch near the bottom-left edge, reusing its saved size
@@ -711,7 +711,7 @@ public static class ScreenProfileAccessor
                 experience.GetComponent(DesktopComponentKind.Todo).Placement);
             if (!string.IsNullOrEmpty(currentLayoutKey))
             {
-                DisplayLayoutRules.Remember(todo.Placement, currentLayoutKey, todoGeometry.Physical);
+                DisplayLayoutRules.Remember(todo.Placement, currentLayoutKey, todoGeometry.PixelBounds);
             }
         }
 

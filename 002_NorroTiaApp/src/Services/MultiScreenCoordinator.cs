@@ -8,7 +8,7 @@ namespace NorroTia.App.Services;
 /// <summary>
 /// A null BuiltInKind marks a window that is not one of the built-in component kinds.
 /// </summary>
-internal sealed record WindowScreenTag(string ScreenKey, DesktopComponentKind? BuiltInKind);
+internal sealed record WindowScreenTag(string ScreenKey, DesktopComponentKind? BuiltInKind = null);
 
 /// <summary>
 /// Bundles the host's window factories and state hooks so the coordinator can rebuild windows per

@@ -208,8 +208,8 @@ internal sealed class MultiScreenHost : IDisposable
                     92,
                     todoComponent.Placement.Width > 0 ? todoComponent.Placement.Width : 286,
                     todoComponent.Placement.Height > 0 ? todoComponent.Placement.Height : 336,
-                    ordinal: 0,
-                    layoutKey: layout);
+                    existingCountOnScreen: 0,
+                    currentLayoutKey: layout);
                 todo.Placement = defaultBounds.Placement;
                 // The component stores its own copy of the placement; sharing one object would let
                 // later edits to the card alter the component.
@@ -289,8 +289,7 @@ internal sealed class MultiScreenHost : IDisposable
                 experience.ActivePreset,
                 monitor.WorkingArea,
                 monitor.Dpi,
-                layout,
-                save: false);
+                layout);
             // The preset map is computed without saving. ApplyExperienceForScreen then rebuilds
             // the windows, the exact preset pixels are forced onto the live windows, and the
             // result is saved once.
@@ -1744,7 +1743,7 @@ internal sealed class MultiScreenHost : IDisposable
                         // CaptureState also writes the placement, so a copy is taken first and put
                         // back after the capture.
                         var saved = ScreenProfileAccessor.ClonePlacement(todoWindow.State.Placement);
-                        todoWindow.CaptureState(forcePresentationCapture: true);
+                        todoWindow.CaptureState();
                         todoWindow.State.Placement = saved;
                         break;
                     }
@@ -1798,7 +1797,7 @@ internal sealed class MultiScreenHost : IDisposable
         switch (window)
         {
             case TodoWidgetWindow todoWindow:
-                todoWindow.CaptureState(forcePresentationCapture: true);
+                todoWindow.CaptureState();
                 RecordLocal(todoWindow.State.Placement);
                 if (profile != null && ScreenProfileAccessor.GetPrimaryTodoId(_state, tag.ScreenKey) == todoWindow.State.Id)
                 {

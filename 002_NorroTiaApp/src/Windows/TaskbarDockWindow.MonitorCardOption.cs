@@ -25,7 +25,7 @@ public sealed record MonitorCardOption(
 public sealed record MoveWidgetResult(
     bool Succeeded,
     string Message,
-    WidgetWindowBase? ResultingWindow);
+    WidgetWindowBase? ResultingWindow = null);
 
 /// <summary>
 /// Per-screen surface status snapshot.

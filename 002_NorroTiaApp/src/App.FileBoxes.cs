@@ -37,7 +37,7 @@ public partial class App
     private void StartFileBoxes()
     {
         _desktopPeek = new DesktopPeekController(ReturnPeekedBoxes);
-        _fileBoxEdgeDock = new FileBoxEdgeDockController(_desktopPeek, _fileBoxWindows, ScheduleSave);
+        _fileBoxEdgeDock = new FileBoxEdgeDockController(_desktopPeek, _fileBoxWindows, ScheduleSave, OwnedMonitorDeviceName);
         FileBoxGroupRules.NormalizeGroups(_state.FileBoxes);
         UnclaimedDesktopRules.Normalize(_state.FileBoxes);
         if (_state.UnclaimedDesktopEnabled && !_state.FileBoxes.Any(box => box.IsUnclaimedDesktop))
@@ -106,7 +106,8 @@ public partial class App
     {
         if (!_fileBoxWindows.Contains(box) || TryMergeFileBox(box) || !DockNativeMethods.GetCursorPos(out var cursor))
             return;
-        _fileBoxEdgeDock?.TryDockOnDragRelease(box, cursor.X, cursor.Y);
+        if (_fileBoxEdgeDock?.TryDockOnDragRelease(box, cursor.X, cursor.Y) != true)
+            ReconcileScreenAfterDrag(box);
     }
 
     private bool TryMergeFileBox(FileBoxWindow source)
@@ -144,6 +145,12 @@ public partial class App
 
     private void OnFileBoxTabDetached(FileBoxWindow group, FileBoxState tab)
     {
+        if (TryShowDetachedFileBoxOnOtherScreen(group, tab))
+        {
+            ScheduleSave();
+            return;
+        }
+
         var window = CreateFileBoxWindow([tab]);
         window.Show();
         ScheduleSave();

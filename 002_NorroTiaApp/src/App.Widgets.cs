@@ -102,11 +102,12 @@ public partial class App
         window.WidgetStateChanged += (_, _) =>
         {
             window.CaptureState(commitDayEditor: false);
-            if (component is not null)
+            if (component is not null && !ExperienceChangesSuppressed)
                 SyncComponentFromTodo(component, todo);
             _topBar?.RefreshTodoSummary();
             ScheduleSave();
         };
+        window.DragEnded += (_, _) => ReconcileScreenAfterDrag(window);
         _widgetWindows.Add(window);
         return window;
     }
@@ -122,6 +123,7 @@ public partial class App
             window.CaptureState();
             ScheduleSave();
         };
+        window.DragEnded += (_, _) => ReconcileScreenAfterDrag(window);
         _widgetWindows.Add(window);
         return window;
     }
@@ -142,9 +144,12 @@ public partial class App
         window.ApplyStyle(_state.Style);
         window.WidgetStateChanged += (_, _) =>
         {
+            if (ExperienceChangesSuppressed)
+                return;
             window.CaptureState();
             ScheduleSave();
         };
+        window.DragEnded += (_, _) => ReconcileScreenAfterDrag(window);
         _widgetWindows.Add(window);
         return window;
     }
@@ -156,6 +161,7 @@ public partial class App
         window.ApplyStyle(_state.Style);
         // The card's placement is its component's, written back by the base window.
         window.WidgetStateChanged += (_, _) => ScheduleSave();
+        window.DragEnded += (_, _) => ReconcileScreenAfterDrag(window);
         _widgetWindows.Add(window);
         return window;
     }

@@ -81,6 +81,7 @@ public partial class App : Application
         ApplyTaskbarState();
         StartWidgets();
         StartFileBoxes();
+        StartMultiScreen();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
@@ -146,7 +147,7 @@ public partial class App : Application
     }
 
     private void OnDisplaySettingsChanged(object? sender, EventArgs e) =>
-        Dispatcher.BeginInvoke(() => _fullScreen?.RefreshNow());
+        Dispatcher.BeginInvoke(() => { _fullScreen?.RefreshNow(); OnMultiScreenDisplayChanged(); });
 
     protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
     {
@@ -166,6 +167,7 @@ public partial class App : Application
     {
         if (_stopped) return;
         _stopped = true;
+        StopMultiScreen();
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
         _hotkeys?.Dispose();

@@ -57,7 +57,7 @@ public partial class App
         {
             GetInformationState = () => _informationState,
             CreateInformationWindow = CreateInformationWindow,
-            CreateTodoWindow = (todo, component) => CreateTodoWindow(todo, component),
+            CreateTodoWindow = CreateTodoWindow,
             CreateNoteWindow = CreateNoteWindow,
             CreateFileBoxWindow = CreateFileBoxWindow,
             CreateQuickPlacesWindow = CreateQuickPlacesWindow,
@@ -157,15 +157,7 @@ public partial class App
     /// <summary>Shows, updates or closes the notice as <see cref="LegacyRootNoticeRules"/> says.</summary>
     private void UpdateLegacyRootNotice()
     {
-        var candidates = (_multiScreen?.ConnectedMonitors ?? [])
-            .Select(monitor => new RootBindingCandidate(
-                monitor.MonitorKey,
-                monitor.IsPrimary,
-                monitor.IsPersistentIdentity,
-                monitor.DisplayLabel,
-                monitor.DisplayIndex))
-            .ToList();
-        var evaluation = LegacyRootNoticeRules.Evaluate(_state, candidates, _legacyRootNoticeAutoShown);
+        var evaluation = LegacyRootNoticeRules.Evaluate(_state, RootBindingCandidates(), _legacyRootNoticeAutoShown);
         _legacyRootNoticeAutoShown = evaluation.NextAutoShown;
         if (evaluation.CloseWindow)
         {
@@ -187,5 +179,246 @@ public partial class App
         }
 
         _legacyRootNotice?.UpdateCandidate(evaluation.Candidate?.MonitorKey ?? string.Empty, evaluation.CandidateDescription);
+    }
+
+    // ---- The settings' Displays page ----
+
+    /// <summary>What the Displays page reads and changes: the screens, their profiles, surfaces and cards.</summary>
+    internal MultiScreenSettingsBridge CreateMultiScreenSettingsBridge() => new()
+    {
+        IsEnabled = () => ScreenProfileAccessor.IsMultiScreenEnabled(_state),
+        HasMultipleMonitors = MonitorIdentityResolver.HasMultipleMonitors,
+        GetConnectedMonitorCount = () => MonitorIdentityResolver.ResolveConnected().Count,
+        HasSavedSecondaryState = () => _state.MultiScreen is { Screens.Count: > 0 }
+            || _state.TodoWidgets.Any(todo => !ScreenProfileAccessor.IsPrimary(todo.ScreenKey))
+            || _state.NoteWidgets.Any(note => !ScreenProfileAccessor.IsPrimary(note.ScreenKey))
+            || _state.FileBoxes.Any(box => !ScreenProfileAccessor.IsPrimary(box.ScreenKey)),
+        SetEnabled = SetMultiScreenEnabled,
+        CanBindLegacyRoot = () => LegacyRootNoticeRules.Evaluate(_state, RootBindingCandidates(), autoShown: true).Candidate is not null,
+        BindLegacyRoot = BindLegacyRoot,
+        GetScreens = GetScreenOptions,
+        GetSurfacePreferences = GetSurfacePreferences,
+        ApplySurfacePreferences = ApplySurfacePreferences,
+        GetSurfaceStatus = GetSurfaceStatus,
+        GetOfflineProfiles = GetOfflineProfiles,
+        BindOfflineProfile = BindOfflineProfile,
+        GetExperience = screenKey => ScreenProfileAccessor.GetExperience(_state, screenKey),
+        ApplyExperience = ApplyExperienceForScreen,
+        ApplyLayoutPreset = ApplyLayoutPresetForScreen,
+        GetQuickPlaces = screenKey => ScreenProfileAccessor.GetQuickPlaces(_state, screenKey),
+        SetQuickPlaces = SetQuickPlacesForScreen,
+        GetPrimaryTodoId = screenKey => ScreenProfileAccessor.GetPrimaryTodoId(_state, screenKey),
+        GetWindowsForScreen = GetWindowsForScreen,
+        GetScreenKeyForWindow = window => _multiScreen?.TryGetScreenKey(window),
+        // The host adds, resets and copies on the other screens only; for the primary screen it
+        // returns null, false or its message.
+        AddWidgetOnScreen = (screenKey, kind) => _multiScreen?.AddWidgetOnScreen(screenKey, kind),
+        ResetWidgetPlacement = (screenKey, window, kind) => _multiScreen?.ResetPlacementForScreen(screenKey, window, kind) == true,
+        CopyPrimaryProfileToScreen = screenKey => _multiScreen?.CopyPrimaryProfileToScreen(screenKey) ?? string.Empty,
+        MoveWidgetToScreen = (window, screenKey) =>
+            _multiScreen?.MoveWindowToScreen(window, screenKey, MonitorIdentityResolver.ResolveConnected())
+            ?? new MoveWidgetResult(false, string.Empty),
+    };
+
+    private List<RootBindingCandidate> RootBindingCandidates() =>
+        (_multiScreen?.ConnectedMonitors ?? [])
+            .Select(monitor => new RootBindingCandidate(
+                monitor.MonitorKey,
+                monitor.IsPrimary,
+                monitor.IsPersistentIdentity,
+                monitor.DisplayLabel,
+                monitor.DisplayIndex))
+            .ToList();
+
+    /// <summary>The todo lists, notes and file boxes of one screen (null or blank: the primary screen).</summary>
+    private int CardCountForScreen(string? screenKey) =>
+        ScreenProfileAccessor.GetTodosForScreen(_state, screenKey).Count
+        + ScreenProfileAccessor.GetNotesForScreen(_state, screenKey).Count
+        + ScreenProfileAccessor.GetFileBoxesForScreen(_state, screenKey).Count;
+
+    /// <summary>The connected screens; the one holding the root desktop has an empty screen key.</summary>
+    private IReadOnlyList<MonitorCardOption> GetScreenOptions() =>
+        MonitorIdentityResolver.ResolveConnected()
+            .Select(monitor =>
+            {
+                var screenKey = _multiScreen?.GetScreenKeyForMonitor(monitor);
+                return new MonitorCardOption(
+                    screenKey ?? string.Empty,
+                    monitor.MonitorKey,
+                    monitor.DisplayLabel,
+                    $"显示器 {monitor.DisplayIndex}",
+                    monitor.ResolutionSummary,
+                    monitor.DisplayIndex,
+                    monitor.IsPrimary,
+                    IsConnected: true,
+                    monitor.Bounds,
+                    monitor.WorkingArea,
+                    monitor.Dpi,
+                    CardCountForScreen(screenKey));
+            })
+            .ToList();
+
+    /// <summary>A monitor's dock and top bar choices; a monitor without any gets a new, unsaved set.</summary>
+    private ScreenSurfacePreferences GetSurfacePreferences(string monitorKey) =>
+        MultiScreenRules.NormalizeScreenKey(monitorKey) is { } key
+        && _state.MultiScreen?.SurfacePreferences.TryGetValue(key, out var preferences) == true
+            ? preferences
+            : new ScreenSurfacePreferences();
+
+    private void ApplySurfacePreferences(string monitorKey, ScreenSurfacePreferences preferences)
+    {
+        if (MultiScreenRules.NormalizeScreenKey(monitorKey) is not { } key)
+            return;
+        var multiScreen = _state.MultiScreen ??= new MultiScreenState();
+        preferences.Normalize();
+        if (preferences.IsEmpty)
+            multiScreen.SurfacePreferences.Remove(key);
+        else
+            multiScreen.SurfacePreferences[key] = preferences;
+        _topBar?.Apply();
+        ScheduleSave();
+    }
+
+    /// <summary>
+    /// Whether a monitor has a top bar now. The dock is one window of its own and not chosen per
+    /// screen, so its side of the status stays empty.
+    /// </summary>
+    private ScreenSurfaceStatus GetSurfaceStatus(string monitorKey)
+    {
+        // Without per-screen choices the bars are keyed by the monitor's device name.
+        var deviceName = MonitorIdentityResolver.ResolveConnected()
+            .FirstOrDefault(monitor => monitor.MonitorKey == monitorKey)?.DeviceName;
+        var barKey = new[] { monitorKey, deviceName }
+            .FirstOrDefault(key => key is not null && _topBar?.IsRunningOnMonitor(key) == true);
+        var topBarStatus = barKey is null
+            ? "顶部信息条未开启"
+            : _topBar!.IsVisibleOnMonitor(barKey) ? "顶部信息条显示中" : "顶部信息条已隐藏";
+        return new ScreenSurfaceStatus(string.Empty, topBarStatus, TopBarEnabled: barKey is not null);
+    }
+
+    /// <summary>
+    /// Saved screens that are not connected now (profiles, the root's screen, surface choices),
+    /// each with whether it can be moved onto the connected monitor <paramref name="targetMonitorKey"/>.
+    /// </summary>
+    private IReadOnlyList<OfflineScreenProfileOption> GetOfflineProfiles(string targetMonitorKey)
+    {
+        if (_state.MultiScreen is not { } multiScreen)
+            return [];
+        var connected = MonitorIdentityResolver.ResolveConnected().Select(monitor => monitor.MonitorKey).ToHashSet(StringComparer.Ordinal);
+        var canBind = ScreenProfileAccessor.CanBindArchivedProfile(_state, targetMonitorKey);
+        return multiScreen.Screens.Keys
+            .Concat(multiScreen.SurfacePreferences.Keys)
+            .Append(multiScreen.RootMonitorKey)
+            .Select(MultiScreenRules.NormalizeScreenKey)
+            .OfType<string>()
+            .Distinct(StringComparer.Ordinal)
+            .Where(key => !connected.Contains(key))
+            .Select(key => new OfflineScreenProfileOption(
+                key,
+                (multiScreen.Screens.TryGetValue(key, out var profile) ? profile.DisplayLabel ?? profile.FriendlyName : null)
+                    ?? (multiScreen.SurfacePreferences.TryGetValue(key, out var preferences) ? preferences.DisplayLabel : null)
+                    ?? key,
+                CardCountForScreen(key),
+                canBind))
+            .ToList();
+    }
+
+    /// <summary>Moves the saved screen <paramref name="sourceKey"/> onto the connected monitor <paramref name="targetMonitorKey"/>.</summary>
+    private bool BindOfflineProfile(string sourceKey, string targetMonitorKey)
+    {
+        var target = MonitorIdentityResolver.ResolveConnected()
+            .FirstOrDefault(monitor => monitor.MonitorKey == MultiScreenRules.NormalizeScreenKey(targetMonitorKey));
+        if (target is null
+            || !ScreenProfileAccessor.BindArchivedProfile(_state, sourceKey, new MonitorIdentityCandidate(
+                target.MonitorKey, target.HardwareId, target.DeviceName, target.FriendlyName, target.DisplayLabel, target.LegacyDeviceKey)))
+            return false;
+        SyncMultiScreen();
+        _topBar?.Apply();
+        SaveNow();
+        return true;
+    }
+
+    /// <summary>The primary screen's widget and box windows, those the host does not keep for another screen.</summary>
+    private IEnumerable<WidgetWindowBase> PrimaryScreenWindows() =>
+        _widgetWindows.Concat(_fileBoxWindows).Where(window => _multiScreen?.IsSecondaryWindow(window) != true);
+
+    private IReadOnlyList<WidgetWindowBase> GetWindowsForScreen(string screenKey) =>
+        MultiScreenRules.NormalizeScreenKey(screenKey) is null
+            ? PrimaryScreenWindows().ToList()
+            : _multiScreen?.GetWindowsForSecondaryScreen(screenKey) ?? [];
+
+    /// <summary>Another screen's scheme goes through the host; the primary screen's cards take it directly.</summary>
+    private void ApplyExperienceForScreen(string screenKey, DesktopExperienceState experience)
+    {
+        if (MultiScreenRules.NormalizeScreenKey(screenKey) is not null)
+        {
+            _multiScreen?.ApplyExperienceForScreen(screenKey, experience, saveImmediate: false);
+            return;
+        }
+
+        DesktopExperienceRules.Normalize(experience);
+        _state.DesktopExperience = experience;
+        foreach (var window in PrimaryScreenWindows())
+        {
+            if (window is InformationWidgetWindow information)
+                information.ApplyDesktopExperience(experience);
+            else if (window is QuickPlacesWindow quickPlaces)
+                quickPlaces.ApplyComponent(experience.GetComponent(DesktopComponentKind.QuickPlaces));
+        }
+        ScheduleSave();
+    }
+
+    /// <summary>A layout preset: on another screen through the host, on the primary screen onto the root's monitor.</summary>
+    private void ApplyLayoutPresetForScreen(string screenKey, DesktopExperienceState experience)
+    {
+        if (MultiScreenRules.NormalizeScreenKey(screenKey) is not null)
+        {
+            _multiScreen?.ApplyLayoutPresetForScreen(screenKey, experience);
+            return;
+        }
+
+        var monitors = MonitorIdentityResolver.ResolveConnected();
+        var root = monitors.FirstOrDefault(monitor => monitor.MonitorKey == _state.MultiScreen?.RootMonitorKey)
+            ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
+        if (root is null)
+            return;
+        DesktopExperienceRules.Normalize(experience);
+        _state.DesktopExperience = experience;
+        ScreenProfileAccessor.ApplyPresetToScreen(
+            _state, null, experience.ActivePreset, root.WorkingArea, root.Dpi, MultiScreenHost.CurrentLayoutKey(monitors));
+        var primaryTodoId = ScreenProfileAccessor.GetPrimaryTodoId(_state, null);
+        foreach (var window in PrimaryScreenWindows())
+        {
+            switch (window)
+            {
+                case InformationWidgetWindow { ComponentKind: { } kind } information:
+                    var component = experience.GetComponent(kind);
+                    information.ApplyDesktopExperience(experience);
+                    information.ApplyPlacement(component.Placement, component.IsLocked);
+                    break;
+                case QuickPlacesWindow quickPlaces:
+                    var quickPlacesComponent = experience.GetComponent(DesktopComponentKind.QuickPlaces);
+                    quickPlaces.ApplyPlacement(quickPlacesComponent.Placement, quickPlacesComponent.IsLocked);
+                    break;
+                case TodoWidgetWindow todo when todo.State.Id == primaryTodoId:
+                    todo.ApplyPlacement(todo.State.Placement, todo.State.IsLocked);
+                    break;
+            }
+        }
+        SaveNow();
+    }
+
+    private void SetQuickPlacesForScreen(string screenKey, List<QuickPlaceState> items)
+    {
+        if (MultiScreenRules.NormalizeScreenKey(screenKey) is not null)
+        {
+            _multiScreen?.ApplyQuickPlacesForScreen(screenKey, items);
+            return;
+        }
+
+        ScreenProfileAccessor.SetQuickPlaces(_state, null, items);
+        foreach (var quickPlaces in PrimaryScreenWindows().OfType<QuickPlacesWindow>())
+            quickPlaces.SetItems(_state.QuickPlaces);
+        ScheduleSave();
     }
 }

@@ -18,7 +18,7 @@ internal sealed class MultiScreenCoordinatorCallbacks
 {
     public required Func<InformationWidgetState> GetInformationState { get; init; }
     public required Func<InformationWidgetState, DesktopExperienceState, DesktopComponentKind, InformationWidgetWindow> CreateInformationWindow { get; init; }
-    public required Func<TodoWidgetState, DesktopComponentState, TodoWidgetWindow> CreateTodoWindow { get; init; }
+    public required Func<TodoWidgetState, DesktopComponentState?, TodoWidgetWindow> CreateTodoWindow { get; init; }
     public required Func<NoteWidgetState, NoteWidgetWindow> CreateNoteWindow { get; init; }
     public required Func<IReadOnlyList<FileBoxState>, FileBoxWindow> CreateFileBoxWindow { get; init; }
     public required Func<QuickPlacesWindow> CreateQuickPlacesWindow { get; init; }

@@ -100,6 +100,8 @@ public partial class App
     private void SyncMultiScreen()
     {
         _multiScreen?.SyncConnectedScreens(MonitorIdentityResolver.ResolveConnected());
+        // The boxes the host just built on other screens take their edge dock.
+        _fileBoxEdgeDock?.ApplyAll();
         UpdateLegacyRootNotice();
     }
 

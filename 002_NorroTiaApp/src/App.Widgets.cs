@@ -210,9 +210,10 @@ public partial class App
         _widgetsHidden = !visible;
         foreach (var window in _widgetWindows)
         {
-            if (visible)
+            // A hidden note's window stays out of view (the host builds one for another screen's note).
+            if (visible && window is not NoteWidgetWindow { State.IsHidden: true })
                 window.Show();
-            else
+            else if (!visible)
                 window.Hide();
         }
     }

@@ -89,6 +89,13 @@ public partial class App
     }
 
     /// <summary>
+    /// After <see cref="AppState.Style"/> changed: the other screens' components that still show
+    /// the shared look of <paramref name="previousStyle"/> take the new one, and their cards redraw.
+    /// </summary>
+    internal void ApplyDesktopStyleToOtherScreens(DesktopStyleState previousStyle) =>
+        _multiScreen?.ApplyGlassToSecondaryScreens(previousStyle, _state.Style);
+
+    /// <summary>
     /// Called after the host changed what a screen shows. The settings window builds its pages
     /// once and has no member to redraw them, so there is nothing to refresh yet.
     /// </summary>

@@ -81,9 +81,9 @@ public partial class App : Application
         ApplyTaskbarState();
         StartWidgets();
         StartFileBoxes();
-        StartMultiScreen();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
+        StartMultiScreen();
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
     }
 

@@ -158,7 +158,7 @@ public partial class App
     {
         if (!ScreenProfileAccessor.BindLegacyRootToScreen(_state, monitorKey))
             return false;
-        _multiScreen?.SyncConnectedScreens(MonitorIdentityResolver.ResolveConnected());
+        SyncMultiScreen();
         SaveNow();
         return true;
     }

@@ -84,6 +84,7 @@ public partial class App : Application
         StartDock();
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
+        StartMultiScreen();
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
     }
 
@@ -147,7 +148,7 @@ public partial class App : Application
     }
 
     private void OnDisplaySettingsChanged(object? sender, EventArgs e) =>
-        Dispatcher.BeginInvoke(() => _fullScreen?.RefreshNow());
+        Dispatcher.BeginInvoke(() => { _fullScreen?.RefreshNow(); OnMultiScreenDisplayChanged(); });
 
     protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
     {
@@ -167,6 +168,7 @@ public partial class App : Application
     {
         if (_stopped) return;
         _stopped = true;
+        StopMultiScreen();
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
         _hotkeys?.Dispose();

@@ -8,7 +8,7 @@ namespace NorroTia.App.Services;
 /// <summary>
 /// A null BuiltInKind marks a window that is not one of the built-in component kinds.
 /// </summary>
-internal sealed record WindowScreenTag(string ScreenKey, DesktopComponentKind? BuiltInKind);
+internal sealed record WindowScreenTag(string ScreenKey, DesktopComponentKind? BuiltInKind = null);
 
 /// <summary>
 /// Bundles the host's window factories and state hooks so the coordinator can rebuild windows per
@@ -18,7 +18,7 @@ internal sealed class MultiScreenCoordinatorCallbacks
 {
     public required Func<InformationWidgetState> GetInformationState { get; init; }
     public required Func<InformationWidgetState, DesktopExperienceState, DesktopComponentKind, InformationWidgetWindow> CreateInformationWindow { get; init; }
-    public required Func<TodoWidgetState, DesktopComponentState, TodoWidgetWindow> CreateTodoWindow { get; init; }
+    public required Func<TodoWidgetState, DesktopComponentState?, TodoWidgetWindow> CreateTodoWindow { get; init; }
     public required Func<NoteWidgetState, NoteWidgetWindow> CreateNoteWindow { get; init; }
     public required Func<IReadOnlyList<FileBoxState>, FileBoxWindow> CreateFileBoxWindow { get; init; }
     public required Func<QuickPlacesWindow> CreateQuickPlacesWindow { get; init; }

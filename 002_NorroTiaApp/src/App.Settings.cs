@@ -71,8 +71,8 @@ public partial class App
 
     /// <summary>
     /// Applies a changed <see cref="AppState.Style"/>: the components that still show the shared
-    /// look of <paramref name="previousStyle"/> take the new one, then the open widgets, the bars
-    /// and an open launcher redraw.
+    /// look of <paramref name="previousStyle"/> take the new one, then the open widgets, the other
+    /// screens' widgets, the bars and an open launcher redraw.
     /// </summary>
     internal void ApplyDesktopStyle(DesktopStyleState previousStyle)
     {
@@ -81,7 +81,7 @@ public partial class App
             // 0.18: the text-first backing the multi-screen host uses for the same step.
             DesktopStyleRules.ApplySharedComponentLook(component, previousStyle, _state.Style, notepadBackgroundOpacity: 0.18);
         var primaryTodoId = ScreenProfileAccessor.GetPrimaryTodoId(_state, null);
-        foreach (var window in _widgetWindows)
+        foreach (var window in _widgetWindows.Where(IsPrimaryScreenWindow))
         {
             switch (window)
             {
@@ -100,14 +100,18 @@ public partial class App
                     break;
             }
         }
+        ApplyDesktopStyleToOtherScreens(previousStyle);
         _topBar?.RefreshAppearance();
         _launcherPanel?.ApplyAppearance();
     }
 
+    /// <summary>The root desktop's windows; the other screens' windows follow their own profiles.</summary>
+    private bool IsPrimaryScreenWindow(WidgetWindowBase window) => _multiScreen?.IsSecondaryWindow(window) != true;
+
     /// <summary>Re-applies <see cref="AppState.DesktopExperience"/> to the open information cards after a component option changed.</summary>
     internal void ApplyDesktopExperience()
     {
-        foreach (var window in _widgetWindows.OfType<InformationWidgetWindow>())
+        foreach (var window in _widgetWindows.Where(IsPrimaryScreenWindow).OfType<InformationWidgetWindow>())
             window.ApplyDesktopExperience(_state.DesktopExperience);
     }
 
@@ -119,7 +123,7 @@ public partial class App
     {
         var experience = _state.DesktopExperience;
         var component = experience.GetComponent(kind);
-        var open = _widgetWindows.FirstOrDefault(window => kind == DesktopComponentKind.QuickPlaces
+        var open = _widgetWindows.Where(IsPrimaryScreenWindow).FirstOrDefault(window => kind == DesktopComponentKind.QuickPlaces
             ? window is QuickPlacesWindow
             : window is InformationWidgetWindow information && information.ComponentKind == kind);
         if (component.IsVisible == (open is not null))

@@ -95,13 +95,8 @@ public partial class App
     internal void ApplyDesktopStyleToOtherScreens(DesktopStyleState previousStyle) =>
         _multiScreen?.ApplyGlassToSecondaryScreens(previousStyle, _state.Style);
 
-    /// <summary>
-    /// Called after the host changed what a screen shows. The settings window builds its pages
-    /// once and has no member to redraw them, so there is nothing to refresh yet.
-    /// </summary>
-    internal void RefreshSettingsUi()
-    {
-    }
+    /// <summary>Called after the host changed what a screen shows: an open settings window rebuilds its Displays page.</summary>
+    internal void RefreshSettingsUi() => _settingsWindow?.RefreshDisplaysPage();
 
     /// <summary>Builds or closes the other screens' windows for the displays connected now, then checks the root's screen.</summary>
     private void SyncMultiScreen()
@@ -150,6 +145,8 @@ public partial class App
         SyncMultiScreen();
         // The bars read the per-screen choices only while multi-screen is on.
         _topBar?.Apply();
+        // The first time on binds the root desktop, whose screen the dock stands on.
+        ApplyDockState();
         SaveNow();
     }
 
@@ -159,6 +156,8 @@ public partial class App
         if (!ScreenProfileAccessor.BindLegacyRootToScreen(_state, monitorKey))
             return false;
         SyncMultiScreen();
+        // The dock stands on the root desktop's screen.
+        ApplyDockState();
         SaveNow();
         return true;
     }
@@ -285,24 +284,27 @@ public partial class App
         else
             multiScreen.SurfacePreferences[key] = preferences;
         _topBar?.Apply();
+        ApplyDockState();
         ScheduleSave();
     }
 
     /// <summary>
-    /// Whether a monitor has a top bar now. The dock is one window of its own and not chosen per
-    /// screen, so its side of the status stays empty.
+    /// Whether a monitor has a top bar now, and whether the dock (one window, on the first screen
+    /// its choices give it) stands on it.
     /// </summary>
     private ScreenSurfaceStatus GetSurfaceStatus(string monitorKey)
     {
+        var monitor = MonitorIdentityResolver.ResolveConnected().FirstOrDefault(candidate => candidate.MonitorKey == monitorKey);
+        var dockHere = _dock is { } dock && monitor is not null && dock.MonitorHandle == monitor.MonitorHandle;
+        var dockStatus = !dockHere ? "Dock 不在这块屏幕上" : _dock!.IsVisible ? "Dock 显示中" : "Dock 已隐藏";
         // Without per-screen choices the bars are keyed by the monitor's device name.
-        var deviceName = MonitorIdentityResolver.ResolveConnected()
-            .FirstOrDefault(monitor => monitor.MonitorKey == monitorKey)?.DeviceName;
+        var deviceName = monitor?.DeviceName;
         var barKey = new[] { monitorKey, deviceName }
             .FirstOrDefault(key => key is not null && _topBar?.IsRunningOnMonitor(key) == true);
         var topBarStatus = barKey is null
             ? "顶部信息条未开启"
             : _topBar!.IsVisibleOnMonitor(barKey) ? "顶部信息条显示中" : "顶部信息条已隐藏";
-        return new ScreenSurfaceStatus(string.Empty, topBarStatus, TopBarEnabled: barKey is not null);
+        return new ScreenSurfaceStatus(dockStatus, topBarStatus, DockEnabled: dockHere, TopBarEnabled: barKey is not null);
     }
 
     /// <summary>
@@ -343,6 +345,7 @@ public partial class App
             return false;
         SyncMultiScreen();
         _topBar?.Apply();
+        ApplyDockState();
         SaveNow();
         return true;
     }

@@ -1,3 +1,4 @@
+using NorroTia.App.Dock;
 using NorroTia.App.Taskbar;
 using NorroTia.App.Windows;
 using NorroTia.Core.Models;
@@ -24,7 +25,7 @@ public partial class App
     {
         if (_settingsWindow is null)
         {
-            _settingsWindow = new SettingsWindow(this);
+            _settingsWindow = new SettingsWindow(this, CreateMultiScreenSettingsBridge());
             _settingsWindow.Closed += (_, _) => _settingsWindow = null;
             _settingsWindow.Show();
         }
@@ -36,6 +37,20 @@ public partial class App
         }
         if (link is not null)
             _settingsWindow.Navigate(link);
+    }
+
+    /// <summary>
+    /// The monitor whose <see cref="ScreenSurfacePreferences.DockEnableMode"/> turns the dock on or
+    /// off: the root desktop's screen, or the primary monitor, found as the dock finds it; null
+    /// when that monitor has no lasting identity to keep a choice under.
+    /// </summary>
+    internal string? DockMonitorKey()
+    {
+        var monitors = MonitorIdentityResolver.ResolveConnected();
+        var index = SurfaceMonitorTargetRules.ResolveIndex(
+            _state.MultiScreen?.RootMonitorKey,
+            monitors.Select(monitor => new SurfaceMonitorTarget(monitor.MonitorKey, monitor.IsPrimary, monitor.IsPersistentIdentity)).ToList());
+        return index is int found && monitors[found].IsPersistentIdentity ? monitors[found].MonitorKey : null;
     }
 
     /// <summary>Whether a hotkey candidate is free; without the hotkey host nothing can register.</summary>

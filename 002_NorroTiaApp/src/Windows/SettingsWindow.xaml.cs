@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using NorroTia.App.Dock;
 using NorroTia.App.Services;
+using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
 using NorroTia.Core.TopBar;
@@ -24,9 +25,15 @@ namespace NorroTia.App.Windows;
 /// </summary>
 public partial class SettingsWindow : Window
 {
+    /// <summary>The quick actions' scope for the file box rows.</summary>
+    private const string FileBoxScope = "FileBox";
+
     private readonly App _app;
+    private readonly MultiScreenSettingsBridge _screens;
     private readonly Dictionary<string, FrameworkElement> _pages = new(StringComparer.Ordinal);
-    private readonly List<SettingsSearchEntry> _entries;
+    private List<SettingsSearchEntry> _entries = [];
+    /// <summary>The monitor the Displays page shows the choices of; it stays picked when the page is rebuilt.</summary>
+    private string? _displayMonitorKey;
     private long _revealGeneration;
     private bool _closed;
     private bool _selectingPage;
@@ -35,9 +42,10 @@ public partial class SettingsWindow : Window
     private readonly OpenMeteoCitySearchService _citySearch = new();
     private CancellationTokenSource? _citySearchCancellation;
 
-    public SettingsWindow(App app)
+    public SettingsWindow(App app, MultiScreenSettingsBridge screens)
     {
         _app = app;
+        _screens = screens;
         InitializeComponent();
 
         var workArea = SystemParameters.WorkArea;
@@ -52,18 +60,15 @@ public partial class SettingsWindow : Window
         _pages[SettingsNavigationRules.SchemePageKey] = BuildSchemePage();
         _pages[SettingsNavigationRules.ComponentsPageKey] = BuildComponentsPage();
         _pages[SettingsNavigationRules.TopBarPageKey] = BuildTopBarPage();
+        _pages[SettingsNavigationRules.DockPageKey] = BuildDockPage();
         _pages[SettingsNavigationRules.TaskbarPageKey] = BuildTaskbarPage();
         _pages[SettingsNavigationRules.LauncherPageKey] = BuildLauncherPage();
         _pages[SettingsNavigationRules.AppearancePageKey] = BuildAppearancePage();
+        _pages[SettingsNavigationRules.DisplaysPageKey] = BuildDisplaysPage();
         _pages[SettingsNavigationRules.GeneralPageKey] = BuildGeneralPage();
 
         BuildNavigation();
-        _entries = SettingsSearch.Build(
-            SettingsNavigationRules.Pages
-                .Where(page => _pages.ContainsKey(page.PageKey))
-                .Select(page => (_pages[page.PageKey], page.Title)),
-            (Style)FindResource("SectionHeaderStyle"),
-            (Style)FindResource("ChoiceCardStyle"));
+        BuildSearchIndex();
         Closed += (_, _) =>
         {
             _closed = true;
@@ -71,6 +76,37 @@ public partial class SettingsWindow : Window
         };
         Navigate(null);
     }
+
+    private void BuildSearchIndex() => _entries = SettingsSearch.Build(
+        SettingsNavigationRules.Pages
+            .Where(page => _pages.ContainsKey(page.PageKey))
+            .Select(page => (_pages[page.PageKey], page.Title)),
+        (Style)FindResource("SectionHeaderStyle"),
+        (Style)FindResource("ChoiceCardStyle"));
+
+    /// <summary>
+    /// Builds the Displays page again, and the Dock page whose switch is a screen's choice, after
+    /// the screens or what they show changed (<see cref="App.RefreshSettingsUi"/>).
+    /// </summary>
+    internal void RefreshDisplaysPage()
+    {
+        RebuildPage(SettingsNavigationRules.DisplaysPageKey, BuildDisplaysPage);
+        RebuildPage(SettingsNavigationRules.DockPageKey, BuildDockPage);
+    }
+
+    private void RebuildPage(string pageKey, Func<FrameworkElement> build)
+    {
+        if (_closed) return;
+        var old = _pages[pageKey];
+        var page = build();
+        _pages[pageKey] = page;
+        if (ReferenceEquals(PageHost.Content, old))
+            PageHost.Content = page;
+        BuildSearchIndex();
+    }
+
+    /// <summary>Rebuilds the pages once the change they show has settled (the dock hides a moment later).</summary>
+    private void RefreshDisplaysPageLater() => Dispatcher.BeginInvoke(DispatcherPriority.Background, RefreshDisplaysPage);
 
     /// <summary>Shows the page (and fold or row) a page key or an older settings key names.</summary>
     internal void Navigate(string? link)
@@ -274,6 +310,71 @@ public partial class SettingsWindow : Window
             "填入 BatteryHub.exe 的完整路径后，顶部信息条显示鼠标、耳机等外设的电量；留空则不显示。",
             new StackPanel { Orientation = Orientation.Horizontal, Children = { batteryHubBox, browseButton } },
             ["电池", "鼠标", "耳机"]));
+        return page;
+    }
+
+    /// <summary>
+    /// The dock: on or off on its own screen (the root desktop's, or the primary one), saved as
+    /// that screen's <see cref="ScreenSurfacePreferences.DockEnableMode"/> as on the Displays page,
+    /// and the pinned apps of <see cref="AppState.DockApps"/>.
+    /// </summary>
+    private StackPanel BuildDockPage()
+    {
+        var page = new StackPanel();
+        SettingsSearch.SetKeywords(page, "Dock 底栏 应用栏");
+
+        var monitorKey = _app.DockMonitorKey();
+        var enabledToggle = Toggle(
+            monitorKey is null || _screens.GetSurfacePreferences(monitorKey).DockEnableMode != ScreenSurfaceEnableMode.Disabled,
+            enabled =>
+            {
+                var preferences = _screens.GetSurfacePreferences(monitorKey!);
+                preferences.DockEnableMode = enabled ? ScreenSurfaceEnableMode.Default : ScreenSurfaceEnableMode.Disabled;
+                // Applying the choice also places the dock again (App.ApplyDockState).
+                _screens.ApplySurfacePreferences(monitorKey!, preferences);
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, () => RebuildPage(SettingsNavigationRules.DisplaysPageKey, BuildDisplaysPage));
+            });
+        enabledToggle.IsEnabled = monitorKey is not null;
+        page.Children.Add(Row(
+            "DockEnabledRow",
+            "显示冰蓝 Dock",
+            monitorKey is null
+                ? "这块屏幕无法保存单独的选择，Dock 保持显示。"
+                : "在原有桌面所在的屏幕上；其他屏幕可在「多屏设置」里单独选择。",
+            enabledToggle,
+            ["底栏", "开关"]));
+
+        var pins = new ObservableCollection<DockPinnedApp>(_app.State.DockApps);
+        var pinnedList = new ListBox
+        {
+            Name = "DockPinnedList",
+            ItemsSource = pins,
+            DisplayMemberPath = nameof(DockPinnedApp.DisplayName),
+            MaxHeight = 260,
+            Margin = new Thickness(0, 0, 0, 8),
+        };
+        pinnedList.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
+        pinnedList.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
+        pinnedList.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        var unpinButton = new Button { Content = "取消固定", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = false };
+        pinnedList.SelectionChanged += (_, _) => unpinButton.IsEnabled = pinnedList.SelectedItem is DockPinnedApp;
+        unpinButton.Click += (_, _) =>
+        {
+            if (pinnedList.SelectedItem is not DockPinnedApp pin) return;
+            _app.State.DockApps.Remove(pin);
+            pins.Remove(pin);
+            _app.ScheduleSave();
+            _app.RefreshDockPins();
+        };
+        var pinnedFold = Fold(SettingsFoldRules.DockPinnedFold, new StackPanel { Children = { pinnedList, unpinButton } });
+        // The dock and the launcher pin apps too; the fold shows the pins as they are when it opens.
+        pinnedFold.Expanded += (_, _) =>
+        {
+            pins.Clear();
+            foreach (var pin in _app.State.DockApps)
+                pins.Add(pin);
+        };
+        page.Children.Add(pinnedFold);
         return page;
     }
 
@@ -723,6 +824,173 @@ public partial class SettingsWindow : Window
             : material;
     }
 
+    /// <summary>
+    /// The screens through <see cref="MultiScreenSettingsBridge"/>: multi-screen on or off, the
+    /// connected screens to pick from, and for the picked one where the dock and the top bar show
+    /// (<see cref="ScreenSurfacePreferences"/>), the root desktop bound to it, the primary screen's
+    /// cards copied onto it and the saved screens that can be moved onto it.
+    /// </summary>
+    private StackPanel BuildDisplaysPage()
+    {
+        var page = new StackPanel();
+        SettingsSearch.SetKeywords(page, "多屏 显示器 屏幕 副屏");
+        var multiScreenEnabled = _screens.IsEnabled();
+        page.Children.Add(Row(
+            "MultiScreenEnabledRow",
+            "每块屏幕单独设置",
+            _screens.HasMultipleMonitors()
+                ? "开启后，每块屏幕有自己的桌面卡片，顶部信息条也按各屏幕的选择显示。"
+                : "当前只连接了一块屏幕。",
+            Toggle(multiScreenEnabled, enabled =>
+            {
+                _screens.SetEnabled(enabled);
+                RefreshDisplaysPageLater();
+            })));
+
+        var screens = _screens.GetScreens();
+        if (screens.Count == 0) return page;
+        var screen = screens.FirstOrDefault(option => option.MonitorKey == _displayMonitorKey)
+            ?? screens.FirstOrDefault(option => option.IsPrimary)
+            ?? screens[0];
+        _displayMonitorKey = screen.MonitorKey;
+
+        page.Children.Add(SectionHeader("屏幕"));
+        var cards = new WrapPanel();
+        foreach (var option in screens)
+        {
+            var label = option.DisplayLabel + (option.IsPrimary ? "（主屏幕）" : string.Empty);
+            var card = new RadioButton
+            {
+                GroupName = "DisplayScreen",
+                Style = (Style)FindResource("ChoiceCardStyle"),
+                IsChecked = option == screen,
+                Content = new StackPanel
+                {
+                    Children =
+                    {
+                        new TextBlock { Text = label },
+                        new TextBlock { Text = $"{option.ResolutionSummary} · {option.CardCount} 张卡片", FontSize = 12 },
+                    },
+                },
+            };
+            AutomationProperties.SetName(card, label);
+            card.Checked += (_, _) =>
+            {
+                _displayMonitorKey = option.MonitorKey;
+                RefreshDisplaysPageLater();
+            };
+            cards.Children.Add(card);
+        }
+        page.Children.Add(cards);
+
+        var status = _screens.GetSurfaceStatus(screen.MonitorKey);
+        var statusText = new TextBlock { Text = status.DockStatus + " · " + status.TopBarStatus, Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap };
+        statusText.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        page.Children.Add(statusText);
+
+        var preferences = _screens.GetSurfacePreferences(screen.MonitorKey);
+        void Change(Action<ScreenSurfacePreferences> change)
+        {
+            var changed = _screens.GetSurfacePreferences(screen.MonitorKey);
+            changed.DisplayLabel = screen.DisplayLabel;
+            change(changed);
+            // Applying places the dock and the bars again (App.ApplyDockState, App.ApplyTopBar).
+            _screens.ApplySurfacePreferences(screen.MonitorKey, changed);
+            RefreshDisplaysPageLater();
+        }
+
+        page.Children.Add(SectionHeader("冰蓝 Dock"));
+        page.Children.Add(Row(
+            "DisplayDockEnableRow",
+            "在这块屏幕显示",
+            "默认：只在原有桌面所在的屏幕显示。Dock 只有一个，站在第一块显示它的屏幕上。",
+            EnableModeBox(preferences.DockEnableMode, mode => Change(changed => changed.DockEnableMode = mode)),
+            ["Dock", "底栏"]));
+        page.Children.Add(Row(
+            "DisplayDockEdgeRow",
+            "位置",
+            string.Empty,
+            ChoiceBox(
+                [(DockEdge.Bottom, "底部"), (DockEdge.Left, "左侧"), (DockEdge.Right, "右侧")],
+                DockEdgeRules.Normalize(preferences.DockEdge ?? DockEdge.Bottom),
+                edge => Change(changed => changed.DockEdge = edge == DockEdge.Bottom ? null : edge)),
+            ["Dock", "边缘"]));
+        page.Children.Add(Row(
+            "DisplayDockVisibilityRow",
+            "出现方式",
+            "智能隐藏时，有最大化的窗口就让开。",
+            ChoiceBox(
+                [(DockVisibilityMode.AlwaysVisible, "常驻"), (DockVisibilityMode.AutoHide, "智能隐藏"), (DockVisibilityMode.Hidden, "隐藏")],
+                preferences.DockVisibilityMode ?? DockVisibilityMode.AlwaysVisible,
+                mode => Change(changed => changed.DockVisibilityMode = mode == DockVisibilityMode.AlwaysVisible ? null : mode)),
+            ["Dock", "自动隐藏"]));
+
+        var topBar = UserFacingTerms.FindByKey(UserFacingTerms.TopBarKey)!;
+        page.Children.Add(SectionHeader(topBar.DisplayText));
+        page.Children.Add(Row(
+            "DisplayTopBarEnableRow",
+            "在这块屏幕显示",
+            "默认：只在「顶部信息」页选的屏幕显示。多屏设置开启时才按屏幕生效。",
+            EnableModeBox(preferences.TopBarEnableMode, mode => Change(changed => changed.TopBarEnableMode = mode)),
+            topBar.SearchSynonyms));
+
+        page.Children.Add(SectionHeader("桌面卡片"));
+        if (_screens.CanBindLegacyRoot())
+        {
+            var bindButton = new Button { Content = "绑定到这块屏幕", Padding = new Thickness(12, 4, 12, 4) };
+            bindButton.Click += (_, _) =>
+            {
+                if (!_screens.BindLegacyRoot(screen.MonitorKey))
+                    ShowStatus("这块屏幕已有自己的桌面卡片，不能绑定原有桌面。");
+                RefreshDisplaysPageLater();
+            };
+            page.Children.Add(Row("DisplayBindLegacyRootRow", "原有桌面放在这块屏幕", "原有的桌面卡片还没有归属的屏幕。", bindButton));
+        }
+        if (multiScreenEnabled && screen.ScreenKey.Length > 0)
+        {
+            var copyButton = new Button { Content = "复制", Padding = new Thickness(12, 4, 12, 4) };
+            copyButton.Click += (_, _) =>
+            {
+                ShowStatus(_screens.CopyPrimaryProfileToScreen(screen.ScreenKey));
+                RefreshDisplaysPageLater();
+            };
+            page.Children.Add(Row("DisplayCopyPrimaryRow", "复制主屏幕的卡片方案", "这块屏幕的卡片照主屏幕的方案显示和摆放，内容各自保留。", copyButton));
+        }
+
+        var offline = _screens.GetOfflineProfiles(screen.MonitorKey);
+        if (offline.Count > 0)
+        {
+            page.Children.Add(SectionHeader("离线档案"));
+            foreach (var profile in offline)
+            {
+                var restoreButton = new Button { Content = "恢复到这块屏幕", Padding = new Thickness(12, 4, 12, 4), IsEnabled = profile.CanBind };
+                restoreButton.Click += (_, _) =>
+                {
+                    if (!_screens.BindOfflineProfile(profile.ScreenKey, screen.MonitorKey))
+                        ShowStatus("没能把这份档案恢复到这块屏幕。");
+                    RefreshDisplaysPageLater();
+                };
+                page.Children.Add(Row(
+                    "DisplayOfflineProfileRow",
+                    profile.DisplayLabel,
+                    $"未连接 · {profile.CardCount} 张卡片" + (profile.CanBind ? string.Empty : " · 这块屏幕已有自己的设置"),
+                    restoreButton));
+            }
+        }
+        return page;
+    }
+
+    /// <summary>Whether the dock or the top bar shows on a screen (<see cref="ScreenSurfaceEnableMode"/>).</summary>
+    private static ComboBox EnableModeBox(ScreenSurfaceEnableMode mode, Action<ScreenSurfaceEnableMode> changed) => ChoiceBox(
+        [
+            (ScreenSurfaceEnableMode.Default, "默认"),
+            (ScreenSurfaceEnableMode.FollowGlobal, "跟随总开关"),
+            (ScreenSurfaceEnableMode.Enabled, "显示"),
+            (ScreenSurfaceEnableMode.Disabled, "不显示"),
+        ],
+        mode,
+        changed);
+
     private StackPanel BuildGeneralPage()
     {
         var page = new StackPanel();
@@ -798,6 +1066,21 @@ public partial class SettingsWindow : Window
         toggle.Checked += (_, _) => changed(true);
         toggle.Unchecked += (_, _) => changed(false);
         return toggle;
+    }
+
+    /// <summary>A drop-down of fixed choices that reports the one the user picks.</summary>
+    private static ComboBox ChoiceBox<T>(IEnumerable<(T Value, string Label)> choices, T selected, Action<T> changed)
+    {
+        var box = new ComboBox { MinWidth = 140 };
+        foreach (var (value, label) in choices)
+            box.Items.Add(new ComboBoxItem { Content = label, Tag = value });
+        box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, selected));
+        box.SelectionChanged += (_, _) =>
+        {
+            if (box.SelectedItem is ComboBoxItem { Tag: T value })
+                changed(value);
+        };
+        return box;
     }
 
     /// <summary>A slider that reports each value the user sets.</summary>

@@ -519,6 +519,21 @@ public partial class SettingsWindow : Window
             section.Children.Add(rows);
             page.Children.Add(section);
         }
+
+        // The file boxes: a new one is drawn where it goes on the Desktop.
+        var fileBox = UserFacingTerms.FindByKey(UserFacingTerms.DesktopFileBoxKey)!;
+        var fileBoxSection = new StackPanel();
+        SettingsSearch.SetScope(fileBoxSection, FileBoxScope);
+        fileBoxSection.Children.Add(SectionHeader(fileBox.DisplayText));
+        var addFileBoxButton = new Button { Name = "AddFileBoxButton", Content = "+ " + fileBox.DisplayText, Padding = new Thickness(12, 4, 12, 4) };
+        addFileBoxButton.Click += (_, _) => _app.BeginFileBoxMarquee();
+        fileBoxSection.Children.Add(Row(
+            "AddFileBoxRow",
+            "新建" + fileBox.DisplayText,
+            fileBox.DescriptionHint + "。点击后在桌面上框出它的位置。",
+            addFileBoxButton,
+            fileBox.SearchSynonyms));
+        page.Children.Add(fileBoxSection);
         return page;
     }
 
@@ -904,7 +919,7 @@ public partial class SettingsWindow : Window
             "DisplayDockEnableRow",
             "在这块屏幕显示",
             "默认：只在原有桌面所在的屏幕显示。Dock 只有一个，站在第一块显示它的屏幕上。",
-            EnableModeBox(preferences.DockEnableMode, mode => Change(changed => changed.DockEnableMode = mode)),
+            EnableModeBox(preferences.DockEnableMode, hasGlobalSwitch: false, mode => Change(changed => changed.DockEnableMode = mode)),
             ["Dock", "底栏"]));
         page.Children.Add(Row(
             "DisplayDockEdgeRow",
@@ -931,7 +946,7 @@ public partial class SettingsWindow : Window
             "DisplayTopBarEnableRow",
             "在这块屏幕显示",
             "默认：只在「顶部信息」页选的屏幕显示。多屏设置开启时才按屏幕生效。",
-            EnableModeBox(preferences.TopBarEnableMode, mode => Change(changed => changed.TopBarEnableMode = mode)),
+            EnableModeBox(preferences.TopBarEnableMode, hasGlobalSwitch: true, mode => Change(changed => changed.TopBarEnableMode = mode)),
             topBar.SearchSynonyms));
 
         page.Children.Add(SectionHeader("桌面卡片"));
@@ -980,14 +995,14 @@ public partial class SettingsWindow : Window
         return page;
     }
 
-    /// <summary>Whether the dock or the top bar shows on a screen (<see cref="ScreenSurfaceEnableMode"/>).</summary>
-    private static ComboBox EnableModeBox(ScreenSurfaceEnableMode mode, Action<ScreenSurfaceEnableMode> changed) => ChoiceBox(
-        [
-            (ScreenSurfaceEnableMode.Default, "默认"),
-            (ScreenSurfaceEnableMode.FollowGlobal, "跟随总开关"),
-            (ScreenSurfaceEnableMode.Enabled, "显示"),
-            (ScreenSurfaceEnableMode.Disabled, "不显示"),
-        ],
+    /// <summary>
+    /// Whether the dock or the top bar shows on a screen (<see cref="ScreenSurfaceEnableMode"/>).
+    /// Only the top bar has an on/off switch of its own to follow; the dock is always on.
+    /// </summary>
+    private static ComboBox EnableModeBox(ScreenSurfaceEnableMode mode, bool hasGlobalSwitch, Action<ScreenSurfaceEnableMode> changed) => ChoiceBox(
+        hasGlobalSwitch
+            ? [(ScreenSurfaceEnableMode.Default, "默认"), (ScreenSurfaceEnableMode.FollowGlobal, "跟随总开关"), (ScreenSurfaceEnableMode.Enabled, "显示"), (ScreenSurfaceEnableMode.Disabled, "不显示")]
+            : [(ScreenSurfaceEnableMode.Default, "默认"), (ScreenSurfaceEnableMode.Enabled, "显示"), (ScreenSurfaceEnableMode.Disabled, "不显示")],
         mode,
         changed);
 
@@ -1288,7 +1303,9 @@ public partial class SettingsWindow : Window
             hasPrimarySearchEntry: entry is not null,
             isPrimarySearchEntryAvailable: entry is not null && SettingsSearch.IsShown(entry.Target, entry.Page),
             hasFallbackTarget: fallback is not null,
-            isPrimaryDomainAvailable: page is not null);
+            // The file box rows stand for boxes that exist; without one the fallback leads to the add button.
+            isPrimaryDomainAvailable: page is not null
+                && (action.ExpectedScope != FileBoxScope || _app.State.FileBoxes.Any(box => !box.IsUnclaimedDesktop)));
         switch (resolution.Mode)
         {
             case SettingsQuickActionExecutionMode.OpenPrimarySearchEntry:

@@ -85,14 +85,14 @@ public partial class App
         }
     }
 
-    /// <summary>
-    /// A todo list's window. With a component (the screen's primary todo list) the list's look,
-    /// placement and lock are mirrored into that component on every change.
-    /// </summary>
     /// <summary>The desktop-layer windows whose covering the desktop watcher tests: the widgets, the file boxes and the top bars.</summary>
     private IReadOnlyList<nint> DesktopCardHandles() =>
         [.. _widgetWindows.Select(window => window.WindowHandle), .. FileBoxWindowHandles(), .. _topBar?.ActiveDesktopHandles() ?? []];
 
+    /// <summary>
+    /// A todo list's window. With a component (the screen's primary todo list) the list's look,
+    /// placement and lock are mirrored into that component on every change.
+    /// </summary>
     internal TodoWidgetWindow CreateTodoWindow(TodoWidgetState todo, DesktopComponentState? component)
     {
         var window = new TodoWidgetWindow(todo)
@@ -211,8 +211,12 @@ public partial class App
         foreach (var window in _widgetWindows)
         {
             // A hidden note's window stays out of view (the host builds one for another screen's note).
+            // Another screen's window is shown by the host, at its place on that screen.
             if (visible && window is not NoteWidgetWindow { State.IsHidden: true })
-                window.Show();
+            {
+                if (_multiScreen?.TryShowSecondaryWindow(window) != true)
+                    window.Show();
+            }
             else if (!visible)
                 window.Hide();
         }

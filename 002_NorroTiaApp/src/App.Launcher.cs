@@ -218,6 +218,7 @@ public partial class App
         panel.Closed += (_, _) =>
         {
             if (ReferenceEquals(_launcherPanel, panel)) _launcherPanel = null;
+            LauncherDesktopBackdropService.ScheduleReleaseWallpaperCache();
         };
         _launcherPanel = panel;
         panel.Show();

@@ -109,6 +109,7 @@ public partial class LauncherPanelWindow
     private string? ApplyOrganizerFilters(List<PanelRow> rows)
     {
         var groups = _readGroups();
+        if (_activeTab == LauncherMainTab.Groups) EnsureGroupSelected();
         if (_queryWasEmpty) UpdateBrowseNavigation(rows, groups);
         var group = _activeTab == LauncherMainTab.Groups
             ? groups.FirstOrDefault(candidate => candidate.Id.ToString("N") == _category)

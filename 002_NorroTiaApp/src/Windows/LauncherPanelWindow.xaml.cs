@@ -15,6 +15,7 @@ using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
 using NorroTia.Core.TopBar;
+using static NorroTia.App.Dock.DockProofNative;
 
 namespace NorroTia.App.Windows
 {

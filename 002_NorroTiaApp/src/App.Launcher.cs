@@ -165,7 +165,7 @@ public partial class App
                 : box.Items.Any(item => string.Equals(item.Path, path, StringComparison.OrdinalIgnoreCase)))
             return Task.FromResult($"已在「{box.Title}」中");
         if (window is null)
-            box.Items.Add(new FileMappingState { Path = path, Order = box.Items.Count });
+            box.Items.Add(new FileMappingState { Path = path, Order = box.Items.Count == 0 ? 0 : box.Items.Max(item => item.Order) + 1 });
         ScheduleSave();
         return Task.FromResult($"已发送到「{box.Title}」");
     }

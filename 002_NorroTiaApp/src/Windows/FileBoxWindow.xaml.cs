@@ -236,24 +236,6 @@ public partial class FileBoxWindow : WidgetWindowBase
         UpdateTimers();
     }
 
-    public override bool ApplyWidgetTitle(string title, IEnumerable<string>? otherSameKindTitles = null)
-    {
-        var normalized = WidgetTitleRules.CommitUniqueTitle(
-            title,
-            EditableWidgetTitleKind.FileBox,
-            otherSameKindTitles ?? SameKindOtherTitles?.Invoke());
-        var changed = !string.Equals(State.Title, normalized, StringComparison.Ordinal);
-        State.Title = normalized;
-        RefreshTitle();
-        if (changed)
-        {
-            NotifyStateChanged();
-            NotifyTitleChanged();
-        }
-
-        return changed;
-    }
-
     protected override void CommitTitleEdit()
     {
         var previousTitle = State.Title;

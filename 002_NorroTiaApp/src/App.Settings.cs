@@ -57,11 +57,12 @@ public partial class App
     internal GlobalHotkeyProbeResult ProbeHotkey(GlobalHotkeyKind kind, string candidateText) =>
         _hotkeys?.Probe(kind, candidateText) ?? GlobalHotkeyProbeResult.OwnedByOtherProgram;
 
-    /// <summary>Applies <see cref="AppState.CleanDesktopEnabled"/>: the desktop icons and the hotkey that switches them.</summary>
+    /// <summary>Applies <see cref="AppState.CleanDesktopEnabled"/>: the desktop icons, the hotkey that switches them and the unclaimed-items box.</summary>
     internal void ApplyCleanDesktop()
     {
         SetDesktopIconsVisible(!_state.CleanDesktopEnabled);
         SyncHotkeys();
+        ScheduleDesktopRefresh();
     }
 
     /// <summary>Backup files of the saved state, newest first.</summary>

@@ -148,7 +148,8 @@ public partial class App
     }
 
     private IReadOnlyList<(Guid Id, string Name)> ReadFileBoxNames() =>
-        _state.FileBoxes.Select(box => (box.Id, box.Title)).ToArray();
+        // The unclaimed-items box lists only the Desktop's own files; anything sent there would be dropped.
+        _state.FileBoxes.Where(box => !box.IsUnclaimedDesktop).Select(box => (box.Id, box.Title)).ToArray();
 
     /// <summary>
     /// Adds a path to a file box's items, through the box's open window where it has one so it shows
@@ -199,6 +200,8 @@ public partial class App
                 && cursor.Y >= candidate.Bounds.Top && cursor.Y < candidate.Bounds.Bottom)
             ?? monitors.FirstOrDefault(candidate => candidate.IsPrimary)
             ?? monitors[0];
+        // Saved groups may be damaged (blank ids, repeated names, null members); the panel gets them whole.
+        _state.LauncherGroups = LauncherGroupRules.Normalize(_state.LauncherGroups);
         var panel = new LauncherPanelWindow(
             ReadLauncherSnapshotAsync,
             OpenLauncherEntry,

@@ -87,7 +87,7 @@ public partial class App
     /// <summary>
     /// Applies a changed <see cref="AppState.Style"/>: the components that still show the shared
     /// look of <paramref name="previousStyle"/> take the new one, then the open widgets, the other
-    /// screens' widgets, the bars and an open launcher redraw.
+    /// screens' widgets, the bars, the dock and an open launcher redraw.
     /// </summary>
     internal void ApplyDesktopStyle(DesktopStyleState previousStyle)
     {
@@ -117,6 +117,7 @@ public partial class App
         }
         ApplyDesktopStyleToOtherScreens(previousStyle);
         _topBar?.RefreshAppearance();
+        ApplyDockState();
         _launcherPanel?.ApplyAppearance();
     }
 

@@ -10,7 +10,7 @@ public partial class App
 
     private void StartDock()
     {
-        _dock = new TaskbarDockWindow(_state, ScheduleSave, () => OpenSettings())
+        _dock = new TaskbarDockWindow(_state, ScheduleSave, () => OpenSettings(Core.Models.SettingsNavigationRules.DockPageKey))
         {
             // A tray-only app whose icon could not be clicked directly is left to the bar's tray panel.
             OpenTrayForApplication = monitor => _topBar?.TryOpenTrayForApplication(monitor) ?? false,

@@ -48,6 +48,7 @@ public partial class App
         if (reason is not null)
         {
             StartupLog.Write("任务栏完全隐藏未开启：" + reason);
+            if (_taskbarFullHide is { } stale) await stale.StopAsync();
             return;
         }
         if (_taskbarFullHide is null)

@@ -262,7 +262,7 @@ public partial class AppearancePreviewWindow : Window
     internal void RefreshPreview()
     {
         SamplePreview.Update(_showOriginal ? _originalStyle : Draft,
-            PreviewBackgroundSelector.SelectedIndex == 1);
+            PreviewBackgroundSelector.SelectedIndex == 0);
         PreviewStatusText.Text = _showOriginal ? "原外观的示例效果" : "试选外观的示例效果";
         CompareButton.Content = _showOriginal ? "返回试选效果" : "查看原效果";
         AutomationProperties.SetName(CompareButton, (string)CompareButton.Content);

@@ -103,6 +103,8 @@ public partial class SettingsWindow : Window
         if (ReferenceEquals(PageHost.Content, old))
             PageHost.Content = page;
         BuildSearchIndex();
+        // Open results may point into the old page, which is no longer one of the pages.
+        SearchPopup.IsOpen = false;
     }
 
     /// <summary>Rebuilds the pages once the change they show has settled (the dock hides a moment later).</summary>

@@ -39,15 +39,12 @@ public partial class App
 
     private async Task ApplyTaskbarFullHideAsync()
     {
-        if (!_state.Taskbar.FullHide)
+        // A full hide that may no longer run (the top bar was turned off) puts the taskbar back too.
+        var reason = _state.Taskbar.FullHide ? TaskbarFullHideUnavailableReason() : null;
+        if (!_state.Taskbar.FullHide || reason is not null)
         {
+            if (reason is not null) StartupLog.Write("任务栏完全隐藏未开启：" + reason);
             if (_taskbarFullHide is { } running) await running.StopAsync();
-            return;
-        }
-        var reason = TaskbarFullHideUnavailableReason();
-        if (reason is not null)
-        {
-            StartupLog.Write("任务栏完全隐藏未开启：" + reason);
             return;
         }
         if (_taskbarFullHide is null)

@@ -117,6 +117,7 @@ public partial class App
         }
         ApplyDesktopStyleToOtherScreens(previousStyle);
         _topBar?.RefreshAppearance();
+        ApplyDockState();
         _launcherPanel?.ApplyAppearance();
     }
 

@@ -16,6 +16,7 @@ public partial class App
 
     private TaskbarFullHideController? _taskbarFullHide;
     private bool? _originalAutoHide;
+    private bool _autoHideChanged;
     private bool _accentChanged;
 
     /// <summary>Applies <see cref="AppState.Taskbar"/>; the settings window calls it after a change.</summary>
@@ -23,10 +24,12 @@ public partial class App
     {
         var taskbar = _state.Taskbar;
         var ops = TaskbarPlatformOps.Live;
-        if (taskbar.Mode == TaskbarMode.AutoHide || _originalAutoHide is not null)
+        // Read at the first apply, before a running full hide adds its own auto-hide flag.
+        _originalAutoHide ??= ops.GetAutoHide();
+        if (taskbar.Mode == TaskbarMode.AutoHide || _autoHideChanged)
         {
-            _originalAutoHide ??= ops.GetAutoHide();
-            ops.SetAutoHide(taskbar.Mode == TaskbarMode.AutoHide || _originalAutoHide.Value);
+            _autoHideChanged = taskbar.Mode == TaskbarMode.AutoHide;
+            ops.SetAutoHide(_autoHideChanged || _originalAutoHide.Value);
         }
         if (taskbar.Mode == TaskbarMode.Transparent || _accentChanged)
         {
@@ -66,7 +69,7 @@ public partial class App
         ShellSurfaceService.PrepareHiddenTaskbarInput = null;
         _taskbarFullHide?.Dispose();
         var ops = TaskbarPlatformOps.Live;
-        if (_originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
+        if (_autoHideChanged && _originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
         if (_accentChanged) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
     }
 }

@@ -16,6 +16,7 @@ public partial class App
 
     private TaskbarFullHideController? _taskbarFullHide;
     private bool? _originalAutoHide;
+    private bool _autoHideChanged;
     private bool _accentChanged;
 
     /// <summary>Applies <see cref="AppState.Taskbar"/>; the settings window calls it after a change.</summary>
@@ -23,10 +24,12 @@ public partial class App
     {
         var taskbar = _state.Taskbar;
         var ops = TaskbarPlatformOps.Live;
-        if (taskbar.Mode == TaskbarMode.AutoHide || _originalAutoHide is not null)
+        // Read at the first apply, before a running full hide adds its own auto-hide flag.
+        _originalAutoHide ??= ops.GetAutoHide();
+        if (taskbar.Mode == TaskbarMode.AutoHide || _autoHideChanged)
         {
-            _originalAutoHide ??= ops.GetAutoHide();
-            ops.SetAutoHide(taskbar.Mode == TaskbarMode.AutoHide || _originalAutoHide.Value);
+            _autoHideChanged = taskbar.Mode == TaskbarMode.AutoHide;
+            ops.SetAutoHide(_autoHideChanged || _originalAutoHide.Value);
         }
         if (taskbar.Mode == TaskbarMode.Transparent || _accentChanged)
         {
@@ -39,16 +42,12 @@ public partial class App
 
     private async Task ApplyTaskbarFullHideAsync()
     {
-        if (!_state.Taskbar.FullHide)
+        // A full hide that may no longer run (the top bar was turned off) puts the taskbar back too.
+        var reason = _state.Taskbar.FullHide ? TaskbarFullHideUnavailableReason() : null;
+        if (!_state.Taskbar.FullHide || reason is not null)
         {
+            if (reason is not null) StartupLog.Write("任务栏完全隐藏未开启：" + reason);
             if (_taskbarFullHide is { } running) await running.StopAsync();
-            return;
-        }
-        var reason = TaskbarFullHideUnavailableReason();
-        if (reason is not null)
-        {
-            StartupLog.Write("任务栏完全隐藏未开启：" + reason);
-            if (_taskbarFullHide is { } stale) await stale.StopAsync();
             return;
         }
         if (_taskbarFullHide is null)
@@ -59,6 +58,8 @@ public partial class App
             ShellSurfaceService.PrepareTaskbar = _taskbarFullHide.RevealAsync;
             ShellSurfaceService.PrepareHiddenTaskbarInput = _taskbarFullHide.PrepareHiddenInputAsync;
         }
+        // A hide already running stays as it is: a restart would show the taskbar for a moment.
+        if (_taskbarFullHide.IsActive) return;
         if (!await _taskbarFullHide.StartAsync(() => _state.Taskbar.FullHide && !_stopped))
             StartupLog.Write("任务栏完全隐藏未能开始");
     }
@@ -70,7 +71,7 @@ public partial class App
         ShellSurfaceService.PrepareHiddenTaskbarInput = null;
         _taskbarFullHide?.Dispose();
         var ops = TaskbarPlatformOps.Live;
-        if (_originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
+        if (_autoHideChanged && _originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
         if (_accentChanged) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
     }
 }

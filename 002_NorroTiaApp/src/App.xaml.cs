@@ -85,6 +85,7 @@ public partial class App : Application
 
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         StartMultiScreen();
+        StartNotifyIcon();
         StartupLog.Write($"启动完成，{MonitorCatalog.GetAll().Count} 个屏幕");
     }
 
@@ -168,6 +169,7 @@ public partial class App : Application
     {
         if (_stopped) return;
         _stopped = true;
+        StopNotifyIcon();
         StopMultiScreen();
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;

@@ -1,5 +1,8 @@
 using NorroTia.App.Dock;
+using NorroTia.App.Services;
 using NorroTia.App.Windows;
+using NorroTia.Core.Dock;
+using NorroTia.Core.TopBar;
 
 namespace NorroTia.App;
 
@@ -18,6 +21,7 @@ public partial class App
         // At shutdown WPF closes every window before OnExit; a closed dock is not closed again.
         _dock.Closed += (_, _) => _dock = null;
         if (_fullScreen is not null) _fullScreen.Changed += OnFullScreenChangedForDock;
+        WindowScreenRecovery.ReservedEdgeTarget = ResolveReservedEdgeArea;
         _dock.Show();
         OnFullScreenChangedForDock();
     }
@@ -57,4 +61,13 @@ public partial class App
 
     /// <summary>The top of the dock when it stands on the bottom of this monitor, in physical pixels; the top bar keeps above it.</summary>
     internal int? ResolveDockTop(MonitorSnapshot monitor) => _dock?.ResolveDockTop(monitor);
+
+    /// <summary>The monitor's working area less the top bar's reserved strip and the bottom dock, in physical pixels.</summary>
+    private PixelRect ResolveReservedEdgeArea(MonitorSnapshot monitor)
+    {
+        var area = TopBarReserveRules.ResolveBottomHostArea(monitor.WorkingArea, ResolveDockTop(monitor));
+        return _topBar?.GetReservedBottomForMonitor(monitor) is { } top && top > area.Top && top < area.Bottom
+            ? area with { Top = top }
+            : area;
+    }
 }

@@ -60,6 +60,10 @@ public partial class App
         WatchDesktopFolders();
         RefreshDesktopFiles();
         _fileBoxEdgeDock.ApplyAll();
+        // The peek, and the edge dock for a box it slid out, own those boxes' z-order meanwhile.
+        if (_desktopSurface is { } desktop)
+            desktop.Changed += () => FollowDesktopSurface(
+                _desktopPeek?.IsActive == true ? [] : _fileBoxWindows.Where(box => !box.IsEdgeDockExpanded), desktop);
         SystemEvents.DisplaySettingsChanged += OnFileBoxDisplaySettingsChanged;
     }
 

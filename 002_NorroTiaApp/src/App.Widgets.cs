@@ -1,3 +1,5 @@
+using NorroTia.App.Interop;
+using NorroTia.App.Services;
 using NorroTia.App.Windows;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
@@ -82,6 +84,32 @@ public partial class App
             window.ApplyComponent(quickPlaces);
             window.ApplyPlacement(quickPlaces.Placement, quickPlaces.IsLocked);
             ShowWidget(window);
+        }
+
+        if (_desktopSurface is { } desktop)
+            desktop.Changed += () => FollowDesktopSurface(_widgetWindows, desktop);
+        // The spectrum stops listening to the audio while a full-screen window is in front.
+        if (_fullScreen is { } fullScreen)
+            fullScreen.Changed += () =>
+            {
+                foreach (var information in _widgetWindows.OfType<InformationWidgetWindow>())
+                    information.SpectrumView.SetSuspended(fullScreen.IsFullScreenInFront);
+            };
+    }
+
+    /// <summary>
+    /// While the desktop is shown the cards stand above it, in the top bar's layer; once it is
+    /// covered again they go back below ordinary windows.
+    /// </summary>
+    private static void FollowDesktopSurface(IEnumerable<WidgetWindowBase> windows, DesktopSurfaceWatcher desktop)
+    {
+        var topmost = desktop.IsTopmostLayerRequired;
+        foreach (var window in windows.ToList())
+        {
+            if (desktop.IsDesktopShown)
+                window.RaiseAboveDesktop(topmost ? DockNativeMethods.HwndTopmost : DockNativeMethods.HwndTop, restack: true, syncToOriginalOrderFirst: !topmost);
+            else
+                window.ReturnBelowOrdinaryWindows();
         }
     }
 
@@ -215,7 +243,10 @@ public partial class App
             if (visible && window is not NoteWidgetWindow { State.IsHidden: true })
             {
                 if (_multiScreen?.TryShowSecondaryWindow(window) != true)
+                {
                     window.Show();
+                    window.ApplyReservedEdges(WindowScreenRecovery.ReservedEdgeTarget, WindowScreenRecovery.CurrentLayout());
+                }
             }
             else if (!visible)
                 window.Hide();

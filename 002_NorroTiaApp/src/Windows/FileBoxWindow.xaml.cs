@@ -310,7 +310,7 @@ public partial class FileBoxWindow : WidgetWindowBase
         {
             void Commit()
             {
-                var bottomAnchored = upward ? ReadPixelBounds() : null;
+                var bottomAnchored = upward ? TryReadPixelBounds() : null;
                 foreach (var element in bodyElements)
                     element.Visibility = Visibility.Collapsed;
                 MinHeight = CollapsedHeight;
@@ -337,7 +337,7 @@ public partial class FileBoxWindow : WidgetWindowBase
         MaxHeight = double.PositiveInfinity;
         MinHeight = ExpandedMinimumHeight;
         var targetHeight = Math.Max(ExpandedMinimumHeight, State.ExpandedHeight > 0 ? State.ExpandedHeight : Height);
-        if (upward && ReadPixelBounds() is { } bounds && MonitorOf(bounds) is { } monitor)
+        if (upward && TryReadPixelBounds() is { } bounds && MonitorOf(bounds) is { } monitor)
         {
             // Expanding upward grows from the bottom edge toward the top of the work area.
             var expanded = FileBoxExpansionRules.ResolveUpwardExpandedBounds(
@@ -909,15 +909,6 @@ public partial class FileBoxWindow : WidgetWindowBase
 
     // ---- 物理像素定位 ----
 
-    private PixelRect? ReadPixelBounds()
-    {
-        var handle = WindowHandle;
-        if (handle == 0 || !DockNativeMethods.GetWindowRect(handle, out var rect))
-            return null;
-        var bounds = new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom);
-        return bounds.HasArea ? bounds : null;
-    }
-
     private void SetPixelBounds(PixelRect bounds)
     {
         var handle = WindowHandle;
@@ -932,17 +923,6 @@ public partial class FileBoxWindow : WidgetWindowBase
     {
         var scale = VisualTreeHelper.GetDpi(this).DpiScaleY;
         return scale > 0 ? scale : 1;
-    }
-
-    private static MonitorSnapshot? MonitorOf(PixelRect bounds)
-    {
-        var monitors = MonitorCatalog.GetAll();
-        var centerX = (bounds.Left + bounds.Right) / 2;
-        var centerY = (bounds.Top + bounds.Bottom) / 2;
-        return monitors.FirstOrDefault(monitor =>
-                   centerX >= monitor.Bounds.Left && centerX < monitor.Bounds.Right &&
-                   centerY >= monitor.Bounds.Top && centerY < monitor.Bounds.Bottom)
-               ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
     }
 }
 

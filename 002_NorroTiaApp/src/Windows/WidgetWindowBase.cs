@@ -513,7 +513,7 @@ public abstract class WidgetWindowBase : Window
         NativeMethods.SetWindowPos(handle, insertAfter, 0, 0, 0, 0,
             NativeMethods.SwpNoMove | NativeMethods.SwpNoSize | NativeMethods.SwpNoActivate);
 
-    private PixelRect? TryReadPixelBounds()
+    private protected PixelRect? TryReadPixelBounds()
     {
         var handle = WindowHandle;
         if (handle == 0 || !DockNativeMethods.GetWindowRect(handle, out var rect))
@@ -523,7 +523,7 @@ public abstract class WidgetWindowBase : Window
     }
 
     /// <summary>窗口中心所在的显示器；中心不在任何显示器上时取主显示器。</summary>
-    private static MonitorSnapshot? MonitorOf(PixelRect bounds)
+    private protected static MonitorSnapshot? MonitorOf(PixelRect bounds)
     {
         var monitors = MonitorCatalog.GetAll();
         var centerX = (bounds.Left + bounds.Right) / 2;

@@ -17,8 +17,8 @@ public partial class App
     private MultiScreenHost? _multiScreen;
     /// <summary>
     /// The host takes the windows hidden from the tray along with the widget list, to drop the
-    /// ones it closes; the program has no tray menu that lists hidden windows, so nothing else
-    /// fills it.
+    /// ones it closes; the notification-area menu (App.NotifyIcon) hides and shows the widgets all
+    /// together and lists no single hidden window, so nothing else fills it.
     /// </summary>
     private readonly List<WidgetWindowBase> _widgetWindowsHiddenFromTray = [];
     private int _experienceChangeSuppression;

@@ -490,22 +490,16 @@ public partial class SettingsWindow : Window
             }
             else if (kind == DesktopComponentKind.AudioVisualizer)
             {
-                var styleBox = new ComboBox { Name = "SpectrumStyleComboBox", MinWidth = 140 };
-                foreach (var (spectrumStyle, label) in new[]
-                         {
-                             (AudioSpectrumStyle.Bars, "柱状"),
-                             (AudioSpectrumStyle.Mirror, "镜像"),
-                             (AudioSpectrumStyle.Curve, "曲线"),
-                         })
-                    styleBox.Items.Add(new ComboBoxItem { Content = label, Tag = spectrumStyle });
-                styleBox.SelectedItem = styleBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, component.SpectrumStyle));
-                styleBox.SelectionChanged += (_, _) =>
-                {
-                    if (styleBox.SelectedItem is not ComboBoxItem { Tag: AudioSpectrumStyle picked }) return;
-                    component.SpectrumStyle = picked;
-                    _app.ScheduleSave();
-                    _app.ApplyDesktopExperience();
-                };
+                var styleBox = ChoiceBox(
+                    [(AudioSpectrumStyle.Bars, "柱状"), (AudioSpectrumStyle.Mirror, "镜像"), (AudioSpectrumStyle.Curve, "曲线")],
+                    component.SpectrumStyle,
+                    picked =>
+                    {
+                        component.SpectrumStyle = picked;
+                        _app.ScheduleSave();
+                        _app.ApplyDesktopExperience();
+                    });
+                styleBox.Name = "SpectrumStyleComboBox";
                 rows.Children.Add(Row("SpectrumStyleRow", "频谱样式", string.Empty, styleBox));
                 rows.Children.Add(Row(
                     "SpectrumBaselineRow",
@@ -736,21 +730,20 @@ public partial class SettingsWindow : Window
         page.Children.Add(ownLook);
 
         var more = new StackPanel();
-        var favoriteBox = new ComboBox { Name = "LauncherFavoriteModeComboBox", MinWidth = 200 };
-        foreach (var (mode, label) in new[]
-                 {
-                     (LauncherFavoriteMode.FollowDock, "与 Dock 固定的应用相同"),
-                     (LauncherFavoriteMode.Independent, "单独收藏"),
-                     (LauncherFavoriteMode.LaunchesOnly, "不置顶常用"),
-                 })
-            favoriteBox.Items.Add(new ComboBoxItem { Content = label, Tag = mode });
-        favoriteBox.SelectedItem = favoriteBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, preferences.FavoriteMode));
-        favoriteBox.SelectionChanged += (_, _) =>
-        {
-            if (favoriteBox.SelectedItem is not ComboBoxItem { Tag: LauncherFavoriteMode mode }) return;
-            preferences.FavoriteMode = mode;
-            _app.ScheduleSave();
-        };
+        var favoriteBox = ChoiceBox(
+            [
+                (LauncherFavoriteMode.FollowDock, "与 Dock 固定的应用相同"),
+                (LauncherFavoriteMode.Independent, "单独收藏"),
+                (LauncherFavoriteMode.LaunchesOnly, "不置顶常用"),
+            ],
+            preferences.FavoriteMode,
+            mode =>
+            {
+                preferences.FavoriteMode = mode;
+                _app.ScheduleSave();
+            });
+        favoriteBox.Name = "LauncherFavoriteModeComboBox";
+        favoriteBox.MinWidth = 200;
         more.Children.Add(Row("LauncherFavoriteModeRow", "常用应用", "应用页顶部“常用”一栏从哪里来。", favoriteBox, ["收藏", "星标"]));
         page.Children.Add(Fold(SettingsFoldRules.LauncherMoreFold, more));
         return page;
@@ -813,15 +806,11 @@ public partial class SettingsWindow : Window
 
         var more = new StackPanel();
         more.Children.Add(Row("RecommendedClearLookRow", clearGlass.DisplayText, clearGlass.DescriptionHint, clearButton, clearGlass.SearchSynonyms));
-        var shadowBox = new ComboBox { Name = "CardShadowSelector", MinWidth = 140 };
-        foreach (var (shadow, label) in new[] { (CardShadow.None, "无"), (CardShadow.Soft, "柔和"), (CardShadow.Strong, "明显") })
-            shadowBox.Items.Add(new ComboBoxItem { Content = label, Tag = shadow });
-        shadowBox.SelectedItem = shadowBox.Items.OfType<ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, style.CardShadow));
-        shadowBox.SelectionChanged += (_, _) =>
-        {
-            if (shadowBox.SelectedItem is ComboBoxItem { Tag: CardShadow shadow })
-                Change(changed => changed.CardShadow = shadow);
-        };
+        var shadowBox = ChoiceBox(
+            [(CardShadow.None, "无"), (CardShadow.Soft, "柔和"), (CardShadow.Strong, "明显")],
+            style.CardShadow,
+            shadow => Change(changed => changed.CardShadow = shadow));
+        shadowBox.Name = "CardShadowSelector";
         more.Children.Add(Row("CardShadowRow", "卡片阴影", "无底板的卡片总带柔和阴影，好让文字看得清。", shadowBox, ["投影"]));
         page.Children.Add(Fold(SettingsFoldRules.AppearanceMoreFold, more));
         return page;

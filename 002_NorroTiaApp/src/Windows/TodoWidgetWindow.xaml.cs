@@ -525,6 +525,23 @@ public partial class TodoWidgetWindow : WidgetWindowBase
             ToolTip = "输入时间，如 14:30；留空清除"
         };
         AutomationProperties.SetName(box, "行程时间");
+        OpenEntryPopup<TimeOnly?>(box, TryParseEventTime, time =>
+        {
+            CaptureState();
+            if (TodoService.SetTime(State, item.Id, time))
+                RefreshAfterKindOrTimeChange(item);
+        });
+    }
+
+    private delegate bool EntryParser<T>(string text, out T value);
+
+    /// <summary>
+    /// Opens a small popup at the pointer holding <paramref name="box"/>: Esc closes it, Enter
+    /// closes it and applies the parsed value. Invalid input keeps the popup open, marks the box
+    /// and selects the text for retyping; blank input parses as a cleared value.
+    /// </summary>
+    private Popup OpenEntryPopup<T>(TextBox box, EntryParser<T> parse, Action<T> apply)
+    {
         var primary = new SolidColorBrush(Color.FromRgb(0x3E, 0x77, 0xB5));
         var popup = new Popup
         {
@@ -552,18 +569,14 @@ public partial class TodoWidgetWindow : WidgetWindowBase
             else if (args.Key == Key.Enter)
             {
                 args.Handled = true;
-                // Invalid input keeps the popup open, marks the box and selects the text for
-                // retyping. Blank input clears the time.
-                if (!TryParseEventTime(box.Text, out var time))
+                if (!parse(box.Text, out var value))
                 {
                     box.BorderBrush = Brushes.IndianRed;
                     box.SelectAll();
                     return;
                 }
                 popup.IsOpen = false;
-                CaptureState();
-                if (TodoService.SetTime(State, item.Id, time))
-                    RefreshAfterKindOrTimeChange(item);
+                apply(value);
             }
         };
         popup.Opened += (_, _) => Dispatcher.BeginInvoke(() =>
@@ -574,6 +587,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
         // The popup opens after the context menu closes. Opening it synchronously would compete
         // with the closing menu for focus, and StaysOpen=false would close it again.
         _ = Dispatcher.BeginInvoke(() => popup.IsOpen = true, DispatcherPriority.Input);
+        return popup;
     }
 
     internal static bool TryParseEventTime(string text, out TimeOnly? time)
@@ -615,61 +629,21 @@ public partial class TodoWidgetWindow : WidgetWindowBase
             ToolTip = "输入日期，如 2025-3-1 或 3-1；留空清除"
         };
         AutomationProperties.SetName(box, convertToCountdown ? "倒数日目标日期" : "日期");
-        var primary = new SolidColorBrush(Color.FromRgb(0x3E, 0x77, 0xB5));
-        var popup = new Popup
+        var popup = OpenEntryPopup<DateTime?>(box, (string text, out DateTime? date) => TryParseTargetDate(text, out date), date =>
         {
-            Child = new Border
-            {
-                Padding = new Thickness(6),
-                CornerRadius = new CornerRadius(6),
-                Background = Brushes.White,
-                BorderBrush = primary,
-                BorderThickness = new Thickness(1),
-                Child = box
-            },
-            Placement = PlacementMode.MousePoint,
-            StaysOpen = false,
-            AllowsTransparency = true,
-            PlacementTarget = this
-        };
+            CaptureState();
+            var previousDate = item.Date;
+            var changed = convertToCountdown && TodoService.SetKind(State, item.Id, TodoItemKind.Countdown);
+            if (!convertToCountdown || date is not null)
+                changed |= TodoService.SetDeadline(State, item.Id, date, date is null ? null : item.DeadlineTime);
+            if (changed)
+                RefreshAfterDeadlineChange(item, previousDate);
+        });
         DeadlinePopup = popup;
         popup.Closed += (_, _) =>
         {
             if (ReferenceEquals(DeadlinePopup, popup)) DeadlinePopup = null;
         };
-        box.PreviewKeyDown += (_, args) =>
-        {
-            if (args.Key == Key.Escape)
-            {
-                args.Handled = true;
-                popup.IsOpen = false;
-            }
-            else if (args.Key == Key.Enter)
-            {
-                args.Handled = true;
-                if (!TryParseTargetDate(box.Text, out var date))
-                {
-                    box.BorderBrush = Brushes.IndianRed;
-                    box.SelectAll();
-                    return;
-                }
-                popup.IsOpen = false;
-                CaptureState();
-                var previousDate = item.Date;
-                var changed = convertToCountdown && TodoService.SetKind(State, item.Id, TodoItemKind.Countdown);
-                if (!convertToCountdown || date is not null)
-                    changed |= TodoService.SetDeadline(State, item.Id, date, date is null ? null : item.DeadlineTime);
-                if (changed)
-                    RefreshAfterDeadlineChange(item, previousDate);
-            }
-        };
-        popup.Opened += (_, _) => Dispatcher.BeginInvoke(() =>
-        {
-            box.Focus();
-            box.SelectAll();
-        }, DispatcherPriority.Input);
-        // Opened after the context menu closes, as in SetTime_Click.
-        _ = Dispatcher.BeginInvoke(() => popup.IsOpen = true, DispatcherPriority.Input);
     }
 
     private void RefreshAfterDeadlineChange(TodoItemState item, DateTime? previousDate)

@@ -347,17 +347,14 @@ public partial class SettingsWindow : Window
             ["底栏", "开关"]));
 
         var pins = new ObservableCollection<DockPinnedApp>(_app.State.DockApps);
-        var pinnedList = new ListBox
+        var pinnedList = SurfaceList(new ListBox
         {
             Name = "DockPinnedList",
             ItemsSource = pins,
             DisplayMemberPath = nameof(DockPinnedApp.DisplayName),
             MaxHeight = 260,
             Margin = new Thickness(0, 0, 0, 8),
-        };
-        pinnedList.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
-        pinnedList.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
-        pinnedList.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        });
         var unpinButton = new Button { Content = "取消固定", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = false };
         pinnedList.SelectionChanged += (_, _) => unpinButton.IsEnabled = pinnedList.SelectedItem is DockPinnedApp;
         unpinButton.Click += (_, _) =>
@@ -545,17 +542,14 @@ public partial class SettingsWindow : Window
         ShowCity();
         var queryBox = new TextBox { Name = "WeatherCitySearchBox", MinWidth = 240, Padding = new Thickness(6, 4, 6, 4) };
         var searchButton = new Button { Name = "WeatherCitySearchButton", Content = "搜索", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
-        var results = new ListBox
+        var results = SurfaceList(new ListBox
         {
             Name = "WeatherCityResultsList",
             DisplayMemberPath = nameof(CitySearchResult.DisplayName),
             MaxHeight = 220,
             Margin = new Thickness(0, 8, 0, 0),
             Visibility = Visibility.Collapsed,
-        };
-        results.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
-        results.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
-        results.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        });
         var statusText = new TextBlock { Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
         statusText.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
 
@@ -1030,17 +1024,14 @@ public partial class SettingsWindow : Window
 
         var backups = new ObservableCollection<BackupEntry>(_app.ListBackups().Select(path => new BackupEntry(path)));
         more.Children.Add(SectionHeader("备份"));
-        var backupList = new ListBox
+        var backupList = SurfaceList(new ListBox
         {
             Name = "BackupList",
             ItemsSource = backups,
             DisplayMemberPath = nameof(BackupEntry.Label),
             MaxHeight = 260,
             Margin = new Thickness(0, 0, 0, 8),
-        };
-        backupList.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
-        backupList.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
-        backupList.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        });
         more.Children.Add(backupList);
         LoadBackupLabels(backups);
         more.Children.Add(Row(
@@ -1072,6 +1063,15 @@ public partial class SettingsWindow : Window
         toggle.Checked += (_, _) => changed(true);
         toggle.Unchecked += (_, _) => changed(false);
         return toggle;
+    }
+
+    /// <summary>A list on the settings surface colours.</summary>
+    private static ListBox SurfaceList(ListBox list)
+    {
+        list.SetResourceReference(BackgroundProperty, "SettingsSurfaceBrush");
+        list.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
+        list.SetResourceReference(ForegroundProperty, "IceInkBrush");
+        return list;
     }
 
     /// <summary>A drop-down of fixed choices that reports the one the user picks.</summary>

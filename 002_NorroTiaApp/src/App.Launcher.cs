@@ -218,10 +218,20 @@ public partial class App
             _state.LauncherPreferences,
             UnpinLauncherEntryFromDock,
             initialTab);
+        // The show-desktop backdrop minimizes the other windows once the panel has taken the
+        // previous foreground, before it opens.
+        var minimized = _state.LauncherPreferences.BackdropMode == LauncherBackdropMode.ShowDesktop
+            ? LauncherDesktopBackdropService.MinimizeOtherWindows()
+            : [];
         panel.Closed += (_, _) =>
         {
             if (ReferenceEquals(_launcherPanel, panel)) _launcherPanel = null;
             LauncherDesktopBackdropService.ScheduleReleaseWallpaperCache();
+            // A launch keeps the desktop to the launched target; after a deactivation the
+            // windows come back but focus stays where the user went.
+            if (minimized.Count > 0 && !panel.LaunchedTarget)
+                LauncherDesktopBackdropService.RestoreWindows(
+                    minimized, panel.DismissedOnDeactivation ? 0 : panel.PreviousForeground);
         };
         _launcherPanel = panel;
         panel.Show();

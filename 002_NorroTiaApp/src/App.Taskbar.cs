@@ -15,6 +15,8 @@ public partial class App
     private const int AccentTransparentGradient = 2;
 
     private TaskbarFullHideController? _taskbarFullHide;
+    private TaskbarCornerStrips? _taskbarCornerStrips;
+    private bool _taskbarEdgeBlocked;
     private bool? _originalAutoHide;
     private bool _autoHideChanged;
     private bool _accentChanged;
@@ -37,7 +39,21 @@ public partial class App
             if (!ops.TrySetAccent(ops.FindTaskbars(), _accentChanged ? AccentTransparentGradient : AccentDisabled, out var error))
                 StartupLog.Write("任务栏透明设置失败：" + error);
         }
+        ApplyTaskbarCornerStrips();
         _ = ApplyTaskbarFullHideAsync();
+    }
+
+    /// <summary>
+    /// Corner reveal covers the edge while the taskbar is auto-hidden here or fully hidden (the
+    /// full hide's edge blocking), as <see cref="TaskbarState.EdgeRevealMode"/> asks.
+    /// </summary>
+    private void ApplyTaskbarCornerStrips()
+    {
+        var taskbar = _state.Taskbar;
+        var active = taskbar.RevealOnlyAtCorners && !_stopped && (_autoHideChanged || _taskbarEdgeBlocked);
+        if (!active && _taskbarCornerStrips is null) return;
+        _taskbarCornerStrips ??= new TaskbarCornerStrips();
+        _taskbarCornerStrips.Apply(active, taskbar.EdgeRevealMode);
     }
 
     private async Task ApplyTaskbarFullHideAsync()
@@ -55,6 +71,12 @@ public partial class App
             _taskbarFullHide = new TaskbarFullHideController();
             _taskbarFullHide.Failed += message => StartupLog.Write("任务栏完全隐藏失败：" + message);
             _taskbarFullHide.Restored += () => StartupLog.Write("任务栏已还原");
+            _taskbarFullHide.EdgeBlockingChanged += blocked =>
+            {
+                if (_taskbarEdgeBlocked == blocked) return;
+                _taskbarEdgeBlocked = blocked;
+                ApplyTaskbarCornerStrips();
+            };
             ShellSurfaceService.PrepareTaskbar = _taskbarFullHide.RevealAsync;
             ShellSurfaceService.PrepareHiddenTaskbarInput = _taskbarFullHide.PrepareHiddenInputAsync;
         }
@@ -70,6 +92,7 @@ public partial class App
         ShellSurfaceService.PrepareTaskbar = null;
         ShellSurfaceService.PrepareHiddenTaskbarInput = null;
         _taskbarFullHide?.Dispose();
+        _taskbarCornerStrips?.Dispose();
         var ops = TaskbarPlatformOps.Live;
         if (_autoHideChanged && _originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
         if (_accentChanged) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);

@@ -422,6 +422,19 @@ public partial class SettingsWindow : Window
             }));
         ShowTaskbarFullHideReason();
         page.Children.Add(_taskbarFullHideRow);
+        page.Children.Add(Row(
+            "TaskbarEdgeRevealRow",
+            "边沿呼出",
+            "自动隐藏或完全隐藏时，鼠标碰到屏幕底边的哪里才呼出任务栏。",
+            ChoiceBox(
+                [(TaskbarEdgeRevealMode.CornersOnly, "仅在角落"), (TaskbarEdgeRevealMode.Disabled, "不呼出")],
+                taskbar.EdgeRevealMode,
+                mode =>
+                {
+                    taskbar.EdgeRevealMode = mode;
+                    _app.ScheduleSave();
+                    _app.ApplyTaskbarState();
+                })));
         return page;
     }
 

@@ -1,0 +1,39 @@
+using NorroTia.Core.Dock;
+using NorroTia.Core.Models;
+using NorroTia.Core.Taskbar;
+
+namespace NorroTia.Core.Tests;
+
+public class TaskbarModeRulesTests
+{
+    private static readonly PixelRect Monitor = new(0, 0, 1920, 1080);
+
+    [Fact]
+    public void StripForMode_LeavesTheCornersOpenOrCoversTheWholeEdge()
+    {
+        // 15% of 1920 is 288, more than 160 DIP at 144 dpi (240); the collapsed bar shows 2 rows.
+        Assert.Equal(new PixelRect(288, 1078, 1632, 1080),
+            TaskbarCornerRules.StripForMode(Monitor, 144, TaskbarEdgeRevealMode.CornersOnly, 2));
+        // A thicker collapsed bar is capped at 8 rows.
+        Assert.Equal(new PixelRect(0, 1072, 1920, 1080),
+            TaskbarCornerRules.StripForMode(Monitor, 96, TaskbarEdgeRevealMode.Disabled, 12));
+        // Too narrow for both corners: no strip at all.
+        Assert.Null(TaskbarCornerRules.StripForMode(new PixelRect(0, 0, 300, 600), 96, TaskbarEdgeRevealMode.CornersOnly));
+    }
+
+    [Theory]
+    [InlineData(0, 1078, 1920, 1080, true, false)] // collapsed auto-hide bar
+    [InlineData(0, 1032, 1920, 1080, true, true)] // expanded bar
+    [InlineData(0, 1072, 1920, 1080, true, false)] // 8 rows still count as collapsed
+    [InlineData(0, 0, 1920, 48, false, false)] // top taskbar
+    [InlineData(0, 0, 48, 1080, false, false)] // left taskbar
+    [InlineData(1920, 1032, 3840, 1080, false, false)] // the other monitor's bar
+    public void BottomTaskbar_IsFoundOnItsMonitorAndSeenExpanded(
+        int left, int top, int right, int bottom, bool onMonitor, bool expanded)
+    {
+        var bar = new PixelRect(left, top, right, bottom);
+        Assert.Equal(onMonitor, TaskbarCornerRules.IsBottomTaskbarOnMonitor(bar, Monitor));
+        var strip = TaskbarCornerRules.MiddleStrip(Monitor, 96);
+        Assert.Equal(expanded, TaskbarCornerRules.IsBottomTaskbarExpanded(bar, strip));
+    }
+}

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text.Json;
 using NorroTia.App.Services;
 using NorroTia.App.Taskbar;
 using NorroTia.Core.Models;
@@ -13,6 +15,7 @@ public partial class App
 {
     private const int AccentDisabled = 0;
     private const int AccentTransparentGradient = 2;
+    private static readonly string TaskbarCheckpointPath = Path.Combine(DataDirectory, "taskbar-checkpoint.json");
 
     private TaskbarFullHideController? _taskbarFullHide;
     private TaskbarCornerStrips? _taskbarCornerStrips;
@@ -26,8 +29,13 @@ public partial class App
     {
         var taskbar = _state.Taskbar;
         var ops = TaskbarPlatformOps.Live;
+        // A checkpoint left by an unclean exit is undone first, so the originals read next are not
+        // NorroTia's own changes.
+        if (_originalAutoHide is null) RestoreTaskbarCheckpoint(ops);
         // Read at the first apply, before a running full hide adds its own auto-hide flag.
         _originalAutoHide ??= ops.GetAutoHide();
+        if (taskbar.Mode != TaskbarMode.Native || _autoHideChanged || _accentChanged)
+            WriteTaskbarCheckpoint(taskbar.Mode == TaskbarMode.Transparent, taskbar.Mode == TaskbarMode.AutoHide);
         if (taskbar.Mode == TaskbarMode.AutoHide || _autoHideChanged)
         {
             _autoHideChanged = taskbar.Mode == TaskbarMode.AutoHide;
@@ -41,6 +49,57 @@ public partial class App
         }
         ApplyTaskbarCornerStrips();
         _ = ApplyTaskbarFullHideAsync();
+    }
+
+    /// <summary>
+    /// Written before auto-hide, the accent or the system transparency setting changes: the
+    /// originals and what is applied, so a start after an unclean exit can undo it.
+    /// </summary>
+    private void WriteTaskbarCheckpoint(bool transparencyApplied, bool autoHideApplied)
+    {
+        var checkpoint = new TaskbarCheckpoint(transparencyApplied, autoHideApplied, _originalAutoHide!.Value, null);
+        try
+        {
+            File.WriteAllText(TaskbarCheckpointPath, JsonSerializer.Serialize(checkpoint));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StartupLog.Write("任务栏检查点写入失败：" + ex.Message);
+        }
+    }
+
+    /// <summary>A checkpoint still on disk at start was left by an unclean exit: its plan is undone.</summary>
+    private static void RestoreTaskbarCheckpoint(TaskbarPlatformOps ops)
+    {
+        try
+        {
+            if (!File.Exists(TaskbarCheckpointPath)) return;
+            if (JsonSerializer.Deserialize<TaskbarCheckpoint>(File.ReadAllText(TaskbarCheckpointPath)) is { } checkpoint)
+            {
+                var plan = TaskbarRecovery.Plan(checkpoint, ops.GetAutoHide());
+                if (plan.ResetTransparency) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
+                if (plan.SetAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
+                if (plan.ResetSystemTransparency) ops.TryWriteSystemTransparency(false);
+                StartupLog.Write("已还原上次未正常退出时的任务栏设置");
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            StartupLog.Write("任务栏检查点无法读取：" + ex.Message);
+        }
+        DeleteTaskbarCheckpoint();
+    }
+
+    private static void DeleteTaskbarCheckpoint()
+    {
+        try
+        {
+            File.Delete(TaskbarCheckpointPath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StartupLog.Write("任务栏检查点删除失败：" + ex.Message);
+        }
     }
 
     /// <summary>
@@ -96,5 +155,6 @@ public partial class App
         var ops = TaskbarPlatformOps.Live;
         if (_autoHideChanged && _originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
         if (_accentChanged) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
+        DeleteTaskbarCheckpoint();
     }
 }

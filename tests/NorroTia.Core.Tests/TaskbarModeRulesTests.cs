@@ -36,4 +36,16 @@ public class TaskbarModeRulesTests
         var strip = TaskbarCornerRules.MiddleStrip(Monitor, 96);
         Assert.Equal(expanded, TaskbarCornerRules.IsBottomTaskbarExpanded(bar, strip));
     }
+
+    [Theory]
+    // applied transparency, applied auto-hide, original auto-hide, original system transparency, auto-hide now
+    [InlineData(true, true, false, false, true, true, false, true)] // all of it undone
+    [InlineData(false, true, false, null, false, false, null, false)] // auto-hide already off
+    [InlineData(false, true, true, true, true, false, null, false)] // auto-hide was the user's own
+    [InlineData(false, false, false, null, true, false, null, false)] // auto-hide not ours
+    public void Plan_UndoesOnlyWhatTheCheckpointApplied(
+        bool transparency, bool autoHide, bool originalAutoHide, bool? originalSystemTransparency, bool autoHideNow,
+        bool resetTransparency, bool? setAutoHide, bool resetSystemTransparency)
+        => Assert.Equal(new TaskbarRestorePlan(resetTransparency, setAutoHide, resetSystemTransparency),
+            TaskbarRecovery.Plan(new TaskbarCheckpoint(transparency, autoHide, originalAutoHide, originalSystemTransparency), autoHideNow));
 }

@@ -21,6 +21,7 @@ public partial class App
     private TaskbarCornerStrips? _taskbarCornerStrips;
     private bool _taskbarEdgeBlocked;
     private bool? _originalAutoHide;
+    private bool? _originalSystemTransparency;
     private bool _autoHideChanged;
     private bool _accentChanged;
 
@@ -34,6 +35,7 @@ public partial class App
         if (_originalAutoHide is null) RestoreTaskbarCheckpoint(ops);
         // Read at the first apply, before a running full hide adds its own auto-hide flag.
         _originalAutoHide ??= ops.GetAutoHide();
+        if (taskbar.Mode == TaskbarMode.Transparent) _originalSystemTransparency ??= ops.IsSystemTransparencyEnabled();
         if (taskbar.Mode != TaskbarMode.Native || _autoHideChanged || _accentChanged)
             WriteTaskbarCheckpoint(taskbar.Mode == TaskbarMode.Transparent, taskbar.Mode == TaskbarMode.AutoHide);
         if (taskbar.Mode == TaskbarMode.AutoHide || _autoHideChanged)
@@ -44,6 +46,10 @@ public partial class App
         if (taskbar.Mode == TaskbarMode.Transparent || _accentChanged)
         {
             _accentChanged = taskbar.Mode == TaskbarMode.Transparent;
+            // The accent shows through only with Windows' transparency effects on; an original
+            // "off" is put back when the mode ends (TaskbarRestorePlan.ResetSystemTransparency).
+            if (_originalSystemTransparency == false && !ops.TryWriteSystemTransparency(_accentChanged))
+                StartupLog.Write("系统透明效果设置失败");
             if (!ops.TrySetAccent(ops.FindTaskbars(), _accentChanged ? AccentTransparentGradient : AccentDisabled, out var error))
                 StartupLog.Write("任务栏透明设置失败：" + error);
         }
@@ -57,7 +63,7 @@ public partial class App
     /// </summary>
     private void WriteTaskbarCheckpoint(bool transparencyApplied, bool autoHideApplied)
     {
-        var checkpoint = new TaskbarCheckpoint(transparencyApplied, autoHideApplied, _originalAutoHide!.Value, null);
+        var checkpoint = new TaskbarCheckpoint(transparencyApplied, autoHideApplied, _originalAutoHide!.Value, _originalSystemTransparency);
         try
         {
             File.WriteAllText(TaskbarCheckpointPath, JsonSerializer.Serialize(checkpoint));
@@ -154,7 +160,11 @@ public partial class App
         _taskbarCornerStrips?.Dispose();
         var ops = TaskbarPlatformOps.Live;
         if (_autoHideChanged && _originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
-        if (_accentChanged) ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
+        if (_accentChanged)
+        {
+            ops.TrySetAccent(ops.FindTaskbars(), AccentDisabled, out _);
+            if (_originalSystemTransparency == false) ops.TryWriteSystemTransparency(false);
+        }
         DeleteTaskbarCheckpoint();
     }
 }

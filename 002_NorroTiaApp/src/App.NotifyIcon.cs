@@ -78,8 +78,9 @@ public partial class App
         }
         else if ((uint)message == _taskbarCreatedMessage)
         {
-            // Explorer restarted: its notification area starts empty.
+            // Explorer restarted: its notification area starts empty, its taskbar has lost the mode.
             AddNotifyIcon();
+            CheckTaskbarMode("资源管理器已重启");
         }
         return 0;
     }

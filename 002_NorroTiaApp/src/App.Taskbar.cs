@@ -1,5 +1,8 @@
 using System.IO;
 using System.Text.Json;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using NorroTia.App.Dock;
 using NorroTia.App.Services;
 using NorroTia.App.Taskbar;
 using NorroTia.Core.Models;
@@ -16,6 +19,7 @@ public partial class App
     private const int AccentDisabled = 0;
     private const int AccentTransparentGradient = 2;
     private static readonly string TaskbarCheckpointPath = Path.Combine(DataDirectory, "taskbar-checkpoint.json");
+    private static readonly TimeSpan TaskbarCheckInterval = TimeSpan.FromSeconds(30);
 
     private TaskbarFullHideController? _taskbarFullHide;
     private TaskbarCornerStrips? _taskbarCornerStrips;
@@ -24,12 +28,29 @@ public partial class App
     private bool? _originalSystemTransparency;
     private bool _autoHideChanged;
     private bool _accentChanged;
+    private readonly TaskbarFailureBreaker _taskbarBreaker = new();
+    private TaskbarMode _activeTaskbarMode;
+    private string? _activeTaskbarProblem;
+    private DispatcherTimer? _taskbarCheckTimer;
+    private int _taskbarMonitorCount;
 
     /// <summary>Applies <see cref="AppState.Taskbar"/>; the settings window calls it after a change.</summary>
     internal void ApplyTaskbarState()
     {
+        if (_taskbarCheckTimer is null) StartTaskbarChecks();
+        ApplyTaskbarMode(TaskbarPlatformOps.Live);
+        ApplyTaskbarCornerStrips();
+        _ = ApplyTaskbarFullHideAsync();
+    }
+
+    /// <summary>
+    /// Auto-hide, the accent and the system transparency for the saved mode. What went wrong stays
+    /// as the active problem for the next check; the breaker counts failures in a row.
+    /// </summary>
+    private void ApplyTaskbarMode(TaskbarPlatformOps ops)
+    {
         var taskbar = _state.Taskbar;
-        var ops = TaskbarPlatformOps.Live;
+        string? problem = null;
         // A checkpoint left by an unclean exit is undone first, so the originals read next are not
         // NorroTia's own changes.
         if (_originalAutoHide is null) RestoreTaskbarCheckpoint(ops);
@@ -41,7 +62,8 @@ public partial class App
         if (taskbar.Mode == TaskbarMode.AutoHide || _autoHideChanged)
         {
             _autoHideChanged = taskbar.Mode == TaskbarMode.AutoHide;
-            ops.SetAutoHide(_autoHideChanged || _originalAutoHide.Value);
+            if (!ops.SetAutoHide(_autoHideChanged || _originalAutoHide.Value))
+                problem = "任务栏自动隐藏设置失败";
         }
         if (taskbar.Mode == TaskbarMode.Transparent || _accentChanged)
         {
@@ -49,12 +71,48 @@ public partial class App
             // The accent shows through only with Windows' transparency effects on; an original
             // "off" is put back when the mode ends (TaskbarRestorePlan.ResetSystemTransparency).
             if (_originalSystemTransparency == false && !ops.TryWriteSystemTransparency(_accentChanged))
-                StartupLog.Write("系统透明效果设置失败");
+                StartupLog.Write(problem = "系统透明效果设置失败");
             if (!ops.TrySetAccent(ops.FindTaskbars(), _accentChanged ? AccentTransparentGradient : AccentDisabled, out var error))
-                StartupLog.Write("任务栏透明设置失败：" + error);
+                StartupLog.Write(problem = "任务栏透明设置失败：" + error);
         }
-        ApplyTaskbarCornerStrips();
-        _ = ApplyTaskbarFullHideAsync();
+        _activeTaskbarMode = taskbar.Mode;
+        _activeTaskbarProblem = problem;
+        if (problem is null)
+            _taskbarBreaker.RecordSuccess();
+        else if (_taskbarBreaker.RecordFailure())
+            StartupLog.Write("任务栏模式连续失败，不再自动重试：" + problem);
+    }
+
+    /// <summary>
+    /// The applied mode is checked again when Explorer restarts, when a display is added and on a
+    /// slow timer, and applied once more as <see cref="TaskbarCornerRules.NeedsModeReapply"/> says,
+    /// until the breaker trips.
+    /// </summary>
+    private void StartTaskbarChecks()
+    {
+        _taskbarMonitorCount = MonitorCatalog.GetAll().Count;
+        _taskbarCheckTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TaskbarCheckInterval };
+        _taskbarCheckTimer.Tick += (_, _) => CheckTaskbarMode();
+        _taskbarCheckTimer.Start();
+        SystemEvents.DisplaySettingsChanged += OnTaskbarDisplaysChanged;
+    }
+
+    private void OnTaskbarDisplaysChanged(object? sender, EventArgs e) => Dispatcher.BeginInvoke(() =>
+    {
+        var count = MonitorCatalog.GetAll().Count;
+        // A new display brings a taskbar that has none of the mode yet.
+        if (count > _taskbarMonitorCount) CheckTaskbarMode("新增了显示器");
+        _taskbarMonitorCount = count;
+    });
+
+    /// <summary>The problem is the trigger's, else the last apply's, else auto-hide found off again.</summary>
+    private void CheckTaskbarMode(string? problem = null)
+    {
+        if (_stopped || _taskbarBreaker.IsTripped) return;
+        var ops = TaskbarPlatformOps.Live;
+        problem ??= _activeTaskbarProblem ?? (_autoHideChanged && !ops.GetAutoHide() ? "任务栏自动隐藏被关闭" : null);
+        if (TaskbarCornerRules.NeedsModeReapply(_activeTaskbarMode, _state.Taskbar.Mode, problem))
+            ApplyTaskbarMode(ops);
     }
 
     /// <summary>
@@ -156,6 +214,8 @@ public partial class App
     {
         ShellSurfaceService.PrepareTaskbar = null;
         ShellSurfaceService.PrepareHiddenTaskbarInput = null;
+        _taskbarCheckTimer?.Stop();
+        SystemEvents.DisplaySettingsChanged -= OnTaskbarDisplaysChanged;
         _taskbarFullHide?.Dispose();
         _taskbarCornerStrips?.Dispose();
         var ops = TaskbarPlatformOps.Live;

@@ -48,4 +48,23 @@ public class TaskbarModeRulesTests
         bool resetTransparency, bool? setAutoHide, bool resetSystemTransparency)
         => Assert.Equal(new TaskbarRestorePlan(resetTransparency, setAutoHide, resetSystemTransparency),
             TaskbarRecovery.Plan(new TaskbarCheckpoint(transparency, autoHide, originalAutoHide, originalSystemTransparency), autoHideNow));
+
+    [Theory]
+    [InlineData(TaskbarMode.Transparent, TaskbarMode.Transparent, null, false)]
+    [InlineData(TaskbarMode.Transparent, TaskbarMode.Transparent, "", false)]
+    [InlineData(TaskbarMode.Transparent, TaskbarMode.Transparent, "资源管理器已重启", true)]
+    [InlineData(TaskbarMode.Native, TaskbarMode.AutoHide, null, true)]
+    public void NeedsModeReapply_OnAProblemOrAnotherMode(TaskbarMode active, TaskbarMode requested, string? problem, bool expected)
+        => Assert.Equal(expected, TaskbarCornerRules.NeedsModeReapply(active, requested, problem));
+
+    [Fact]
+    public void FailureBreaker_TripsOnTheThirdFailureInARowAndASuccessResetsIt()
+    {
+        var breaker = new TaskbarFailureBreaker();
+        Assert.False(breaker.RecordFailure());
+        Assert.False(breaker.RecordFailure());
+        Assert.True(breaker.RecordFailure());
+        breaker.RecordSuccess();
+        Assert.False(breaker.IsTripped);
+    }
 }

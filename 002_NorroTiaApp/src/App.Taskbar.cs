@@ -23,6 +23,7 @@ public partial class App
 
     private TaskbarFullHideController? _taskbarFullHide;
     private TaskbarCornerStrips? _taskbarCornerStrips;
+    private TaskbarPassiveFocus? _taskbarPassiveFocus;
     private bool _taskbarEdgeBlocked;
     private bool? _originalAutoHide;
     private bool? _originalSystemTransparency;
@@ -39,6 +40,19 @@ public partial class App
     {
         if (_taskbarCheckTimer is null) StartTaskbarChecks();
         ApplyTaskbarMode(TaskbarPlatformOps.Live);
+        // Plain auto-hide hands the focus back to the desktop after the last minimize; a full
+        // hide releases it on its own.
+        if (_autoHideChanged)
+        {
+            _taskbarPassiveFocus ??= new TaskbarPassiveFocus(
+                () => _autoHideChanged && _taskbarFullHide is not { IsActive: true },
+                () => ReadDockAttentionProcessIds().Count > 0);
+        }
+        else
+        {
+            _taskbarPassiveFocus?.Dispose();
+            _taskbarPassiveFocus = null;
+        }
         ApplyTaskbarCornerStrips();
         _ = ApplyTaskbarFullHideAsync();
     }
@@ -218,6 +232,7 @@ public partial class App
         SystemEvents.DisplaySettingsChanged -= OnTaskbarDisplaysChanged;
         _taskbarFullHide?.Dispose();
         _taskbarCornerStrips?.Dispose();
+        _taskbarPassiveFocus?.Dispose();
         var ops = TaskbarPlatformOps.Live;
         if (_autoHideChanged && _originalAutoHide is { } autoHide) ops.SetAutoHide(autoHide);
         if (_accentChanged)

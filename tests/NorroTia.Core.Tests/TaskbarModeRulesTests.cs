@@ -67,4 +67,31 @@ public class TaskbarModeRulesTests
         breaker.RecordSuccess();
         Assert.False(breaker.IsTripped);
     }
+
+    private static readonly TaskbarPassiveFocusInput QuietMinimize = new(
+        IsTaskbarForeground: true, AutoHideEnabled: true, ElapsedSinceMinimizeMs: 120, MinimizedWindowStillIconic: true,
+        HasNewUserInput: false, HasVisibleApplicationWindow: false, PointerInTaskbarOrEdge: false, AnyModifierHeld: false,
+        AnyMouseButtonDown: false, HasAttentionFlash: false, SystemPopupOpen: false);
+
+    [Fact]
+    public void ShouldRestoreDesktopFocus_OnlyForAQuietLastMinimizeWithinTheGrace()
+    {
+        Assert.True(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize));
+        Assert.True(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize with { ElapsedSinceMinimizeMs = 450 }));
+        Assert.False(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize with { ElapsedSinceMinimizeMs = 451 }));
+        Assert.False(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize with { HasVisibleApplicationWindow = true }));
+        Assert.False(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize with { HasNewUserInput = true }));
+        Assert.False(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize with { HasAttentionFlash = true }));
+        Assert.False(TaskbarPassiveFocusRules.ShouldRestoreDesktopFocus(QuietMinimize with { AutoHideEnabled = false }));
+        Assert.False(TaskbarPassiveFocusRules.ShouldRecordMinimize(isTaskbarOrShellWindow: false, pointerInTaskbar: true));
+    }
+
+    [Theory]
+    [InlineData(960, 1079, true)] // on the collapsed bar
+    [InlineData(960, 1064, true)] // within 16 px of the bottom edge
+    [InlineData(960, 1063, false)]
+    [InlineData(960, 0, false)]
+    public void IsPointerNearTaskbarOrEdge_CountsTheBarAndTheBandAlongItsEdge(int x, int y, bool expected)
+        => Assert.Equal(expected, TaskbarPassiveFocusRules.IsPointerNearTaskbarOrEdge(
+            x, y, new PixelRect(0, 1078, 1920, 1080), Monitor, DockEdge.Bottom));
 }

@@ -14,6 +14,8 @@ public partial class App
     private const int NotifyCallbackMessage = 0x8001; // WM_APP + 1
     private const int WmLButtonUp = 0x0202;
     private const int WmRButtonUp = 0x0205;
+    private const uint NotifyModify = 1; // NIM_MODIFY
+    private const uint NotifyInfo = 0x10; // NIF_INFO
 
     private readonly List<TrayMenuItem> _notifyMenu = [];
     private TrayMenuItem? _widgetsMenuItem;
@@ -83,6 +85,16 @@ public partial class App
             CheckTaskbarMode("资源管理器已重启");
         }
         return 0;
+    }
+
+    /// <summary>A balloon from this icon, for news the user should see (the taskbar full hide's).</summary>
+    private void ShowNotifyBalloon(string title, string text)
+    {
+        if (_notifySource is null) return;
+        var data = NotifyIconData(NotifyInfo);
+        data.InfoTitle = title;
+        data.Info = text;
+        NativeMethods.Shell_NotifyIconW(NotifyModify, ref data);
     }
 
     private void ShowNotifyMenu(nint window)

@@ -206,8 +206,16 @@ public partial class App
         if (_taskbarFullHide is null)
         {
             _taskbarFullHide = new TaskbarFullHideController();
-            _taskbarFullHide.Failed += message => StartupLog.Write("任务栏完全隐藏失败：" + message);
-            _taskbarFullHide.Restored += () => StartupLog.Write("任务栏已还原");
+            _taskbarFullHide.Failed += message =>
+            {
+                StartupLog.Write("任务栏完全隐藏失败：" + message);
+                ShowNotifyBalloon("任务栏完全隐藏失败", message);
+            };
+            _taskbarFullHide.Restored += () =>
+            {
+                StartupLog.Write("任务栏已还原");
+                ShowNotifyBalloon("任务栏已还原", "Windows 任务栏已恢复显示。");
+            };
             _taskbarFullHide.EdgeBlockingChanged += blocked =>
             {
                 if (_taskbarEdgeBlocked == blocked) return;
@@ -220,7 +228,11 @@ public partial class App
         // A hide already running stays as it is: a restart would show the taskbar for a moment.
         if (_taskbarFullHide.IsActive) return;
         if (!await _taskbarFullHide.StartAsync(() => _state.Taskbar.FullHide && !_stopped))
+        {
             StartupLog.Write("任务栏完全隐藏未能开始");
+            // A false check leaves the hide running (StartAsync never undoes it): the stop does.
+            await _taskbarFullHide.StopAsync();
+        }
     }
 
     /// <summary>At exit: the full hide restores through its own journal, then the mode is undone.</summary>

@@ -42,6 +42,25 @@ public class ScreenProfileAccessorTests
         Assert.Null(ScreenProfileAccessor.GetPrimaryTodoId(state, Third));
     }
 
+    [Fact]
+    public void MultiScreen_IsOffUntilTurnedOn_AndOffAgainKeepsTheRootBinding()
+    {
+        // A drag moves a card to another screen's desktop only while this says on.
+        var state = new AppState();
+        Assert.False(ScreenProfileAccessor.IsMultiScreenEnabled(state));
+
+        Assert.True(ScreenProfileAccessor.SetMultiScreenEnabled(state, true, Second));
+        Assert.True(ScreenProfileAccessor.IsMultiScreenEnabled(state));
+        Assert.Equal(Second, state.MultiScreen!.RootMonitorKey);
+
+        Assert.True(ScreenProfileAccessor.SetMultiScreenEnabled(state, false));
+        Assert.False(ScreenProfileAccessor.SetMultiScreenEnabled(state, false));
+        Assert.False(ScreenProfileAccessor.IsMultiScreenEnabled(state));
+
+        Assert.True(ScreenProfileAccessor.SetMultiScreenEnabled(state, true, Third));
+        Assert.Equal(Second, state.MultiScreen.RootMonitorKey); // only the first turn-on binds the root
+    }
+
     [Theory]
     [InlineData(null)]
     [InlineData(" Primary ")]

@@ -973,11 +973,13 @@ internal sealed class MultiScreenHost : IDisposable
     /// </summary>
     internal bool ReconcileWindowScreenAfterMove(WidgetWindowBase window)
     {
-        // Runs only with two or more monitors, outside layout transitions, and for a visible
-        // window with real bounds. A window whose previous monitor is gone is left alone, because
-        // it was moved by the system rather than by the user.
+        // Runs only while multi-screen is on, with two or more monitors, outside layout
+        // transitions, and for a visible window with real bounds. With multi-screen off every
+        // card stays on the root desktop. A window whose previous monitor is gone is left alone,
+        // because it was moved by the system rather than by the user.
         if (window is FileBoxWindow { IsUnclaimedDesktop: true }
             || _disposed
+            || !ScreenProfileAccessor.IsMultiScreenEnabled(_state)
             || !window.IsVisible
             || _connectedMonitors.Count < 2
             || WindowScreenRecovery.IsLayoutTransitioning()

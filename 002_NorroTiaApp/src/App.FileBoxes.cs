@@ -250,7 +250,8 @@ public partial class App
     /// <summary>
     /// Reads the Desktop folders, collects unclaimed entries into the boxes that collect them, and
     /// updates the unclaimed box: what no box claims is shown there, stale mappings leave it, and
-    /// it shows only while <see cref="UnclaimedDesktopRules.ShouldShowWindow"/> says so.
+    /// it shows only while <see cref="UnclaimedDesktopRules.ShouldShowWindow"/> says so and the
+    /// widgets are not hidden.
     /// </summary>
     private void RefreshDesktopFiles()
     {
@@ -275,7 +276,7 @@ public partial class App
             view.RefreshItems();
             if (!UnclaimedDesktopRules.ShouldShowWindow(_state, view.State))
                 view.Hide();
-            else if (!view.IsVisible)
+            else if (!view.IsVisible && !_widgetsHidden)
                 view.Show();
         }
 

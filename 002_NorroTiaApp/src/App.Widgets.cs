@@ -232,24 +232,34 @@ public partial class App
         appearance.TextColor = look.TextColor;
     }
 
-    /// <summary>Shows or hides every widget (the ToggleWidgets hotkey).</summary>
+    /// <summary>Shows or hides every widget and file box, on every screen (the ToggleWidgets hotkey).</summary>
     internal void SetWidgetsVisible(bool visible)
     {
         _widgetsHidden = !visible;
-        foreach (var window in _widgetWindows)
+        foreach (var window in _widgetWindows.Concat<WidgetWindowBase>(_fileBoxWindows).ToList())
         {
-            // A hidden note's window stays out of view (the host builds one for another screen's note).
+            // A hidden note's or box's window stays out of view (the host builds one for another
+            // screen's note), and the unclaimed box waits for RefreshDesktopFiles below.
             // Another screen's window is shown by the host, at its place on that screen.
-            if (visible && window is not NoteWidgetWindow { State.IsHidden: true })
+            if (visible && window is not NoteWidgetWindow { State.IsHidden: true }
+                and not FileBoxWindow { State.IsHidden: true } and not FileBoxWindow { IsUnclaimedDesktop: true })
             {
                 if (_multiScreen?.TryShowSecondaryWindow(window) != true)
                 {
                     window.Show();
-                    window.ApplyReservedEdges(WindowScreenRecovery.ReservedEdgeTarget, WindowScreenRecovery.CurrentLayout());
+                    // An edge-docked box keeps its dock position (the edge dock applies it below).
+                    if (window is not FileBoxWindow { IsEdgeDocked: true })
+                        window.ApplyReservedEdges(WindowScreenRecovery.ReservedEdgeTarget, WindowScreenRecovery.CurrentLayout());
                 }
             }
             else if (!visible)
                 window.Hide();
+        }
+
+        if (visible)
+        {
+            _fileBoxEdgeDock?.ApplyAll();
+            RefreshDesktopFiles();
         }
     }
 

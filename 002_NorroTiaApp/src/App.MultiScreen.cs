@@ -46,8 +46,16 @@ public partial class App
         _multiScreen = null;
     }
 
-    /// <summary>A display was added, removed or rearranged.</summary>
-    private void OnMultiScreenDisplayChanged() => SyncMultiScreen();
+    /// <summary>
+    /// A display was added, removed or rearranged: the host rebuilds the other screens, and the
+    /// root desktop's shown cards, which the host leaves to App, are recalled onto the screens.
+    /// </summary>
+    private void OnMultiScreenDisplayChanged()
+    {
+        SyncMultiScreen();
+        WindowScreenRecovery.RecallAfterLayoutChange(
+            [.. PrimaryScreenWindows().Where(window => window.IsVisible && window is not FileBoxWindow { IsEdgeDocked: true })]);
+    }
 
     private MultiScreenHost CreateMultiScreenHost() => new(
         _state,

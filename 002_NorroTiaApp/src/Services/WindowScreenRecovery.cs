@@ -1,6 +1,7 @@
 using System.Threading;
 using Microsoft.Win32;
 using NorroTia.App.Dock;
+using NorroTia.App.Windows;
 using NorroTia.Core.Dock;
 
 namespace NorroTia.App.Services;
@@ -54,6 +55,32 @@ internal static class WindowScreenRecovery
             if (_knownLayout is not null && !string.Equals(_knownLayout, layout, StringComparison.Ordinal))
                 BeginTransition();
             _knownLayout = layout;
+        }
+    }
+
+    /// <summary>
+    /// After monitors were added or removed, the windows come back as their first show places
+    /// them: to the bounds remembered for the new layout, those left outside every work area
+    /// gathered onto the nearest one (<see cref="DisplayArrivalRules.Gather"/>), then kept clear of
+    /// the top bar and the dock.
+    /// </summary>
+    internal static void RecallAfterLayoutChange(IReadOnlyList<WidgetWindowBase> windows)
+    {
+        var monitors = MonitorCatalog.GetAll();
+        var layout = CurrentLayout();
+        var recalled = windows
+            .Select(window => (Window: window, Bounds: window.RecalledPixelBounds(layout)))
+            .Where(entry => entry.Bounds is { HasArea: true })
+            .ToList();
+        if (monitors.Count == 0 || recalled.Count == 0)
+            return;
+        var fallback = (monitors.FirstOrDefault(monitor => monitor.IsPrimary) ?? monitors[0]).WorkingArea;
+        var placed = DisplayArrivalRules.Gather(
+            [.. recalled.Select(entry => entry.Bounds!.Value)], [.. monitors.Select(monitor => monitor.WorkingArea)], fallback);
+        for (var index = 0; index < recalled.Count; index++)
+        {
+            recalled[index].Window.MoveToPixelBounds(placed[index], layout);
+            recalled[index].Window.ApplyReservedEdges(ReservedEdgeTarget, layout);
         }
     }
 

@@ -282,6 +282,12 @@ public abstract class WidgetWindowBase : Window
             MoveToPixelBounds(target, layoutKey);
     }
 
+    /// <summary>这个显示布局下记住的矩形；没有记住的取窗口当前的矩形（物理像素）。</summary>
+    internal PixelRect? RecalledPixelBounds(string layoutKey) =>
+        _placement is not null && DisplayLayoutRules.TryRecall(_placement, layoutKey, out var remembered)
+            ? remembered
+            : TryReadPixelBounds();
+
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
@@ -495,7 +501,7 @@ public abstract class WidgetWindowBase : Window
         CopyPlacementTo(_placement);
     }
 
-    private void MoveToPixelBounds(PixelRect target, string? layoutKey)
+    internal void MoveToPixelBounds(PixelRect target, string? layoutKey)
     {
         var handle = WindowHandle;
         ClearLastDragStartBounds();

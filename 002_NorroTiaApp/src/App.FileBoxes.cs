@@ -130,12 +130,14 @@ public partial class App
         var sourceTabs = source.Tabs.ToList();
         FileBoxGroupRules.Merge(sourceTabs, target.Tabs);
         var merged = target.Tabs.Concat(sourceTabs).ToList();
-        // The source's placement now belongs to the group, so closing must not write it back.
+        // The source's placement now belongs to the group, so closing must not write it back,
+        // nor may the host capture the closed window of another screen into the merged tab.
         using (source.SuppressPlacementCapture())
         {
             source.CanClose = true;
             source.Close();
         }
+        _multiScreen?.UntrackSecondaryWindow(source);
 
         target.SyncTabsFromStates(merged, (merged.FirstOrDefault(tab => tab.IsActiveTab) ?? merged[0]).Id);
         ScheduleSave();

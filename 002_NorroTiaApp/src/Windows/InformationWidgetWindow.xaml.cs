@@ -87,6 +87,7 @@ public partial class InformationWidgetWindow : WidgetWindowBase
         WeatherCityText.FontSize = 13 * scale;
         WeatherCityText.Visibility = component.ShowWeatherTopLine ? Visibility.Visible : Visibility.Collapsed;
         WeatherTemperatureText.FontSize = 30 * scale;
+        WeatherIcon.Stroke = Foreground;
         WeatherConditionText.FontSize = 13 * scale;
         InputMethodText.FontSize = 20 * scale;
         SpectrumView.BarWidth = component.SpectrumBarWidth;
@@ -164,7 +165,19 @@ public partial class InformationWidgetWindow : WidgetWindowBase
             component.FontFamily,
             component.FontScale,
             component.Appearance.TextColor,
+            centerClockPreset: _experience.ActivePreset == DesktopLayoutPreset.CenterClock,
             backgroundOpacity: component.Appearance.BackgroundOpacity);
+        // The clock's lines and its divider take the spec's ink.
+        if (spec.EffectiveTextColor is { } ink)
+        {
+            var inkBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ink));
+            inkBrush.Freeze();
+            ClockTimeText.Foreground = inkBrush;
+            ClockDateText.Foreground = inkBrush;
+            ClockDivider.Background = inkBrush;
+        }
+        ClockDivider.Visibility = component.ShowDivider ? Visibility.Visible : Visibility.Collapsed;
+        ClockDivider.Height = component.DividerThickness;
         ClockTimeText.FontSize = spec.TimeFontSize;
         ClockTimeText.FontWeight = FontWeight.FromOpenTypeWeight(spec.TimeFontWeightOpenType);
         ClockDateText.FontSize = spec.DateFontSize;
@@ -210,6 +223,7 @@ public partial class InformationWidgetWindow : WidgetWindowBase
         WeatherCityText.Text = WeatherSnapshot.CompactLocation(weather.City);
         WeatherTemperatureText.Text = weather.TemperatureCelsius is { } temperature ? $"{Math.Round(temperature):0}°" : "—";
         WeatherConditionText.Text = weather.Condition;
+        WeatherIcon.Data = Geometry.Parse(WeatherIconRules.GetPathData(weather.Condition));
     }
 
     /// <summary>前台窗口线程的键盘布局与输入法中/英状态。</summary>

@@ -35,6 +35,8 @@ public partial class App
         var experience = _state.DesktopExperience;
         DesktopExperienceRules.Normalize(experience);
         _state.QuickPlaces = QuickPlaceRules.Normalize(_state.QuickPlaces);
+        // Every card, on any screen, snaps while dragged as the shared style says.
+        WidgetWindowBase.SnapStyle = () => _state.Style;
 
         // A shown todo component with no todo list yet gets one, placed and styled like the
         // component.

@@ -16,7 +16,7 @@ using NorroTia.Core.Models;
 namespace NorroTia.App.Windows;
 
 /// <summary>
-/// 桌面小组件窗口的共同底座：无边框透明卡片，停在桌面层（普通窗口之下），拖动移动并按半格吸附，
+/// 桌面小组件窗口的共同底座：无边框透明卡片，停在桌面层（普通窗口之下），拖动移动并按设置吸附网格，
 /// 锁定、外观、标题编辑与位置保存都在这里。子类的 XAML 里名为 <c>Surface</c> 的 Border 是卡片底面，
 /// 名为 <c>TitleAccentTag</c> 的 Border 是标题前的强调条。
 /// </summary>
@@ -29,9 +29,6 @@ public abstract class WidgetWindowBase : Window
     private const uint SwpNoZOrder = 0x0004;
     private const nint HwndBottom = 1;
     private const double NakedOpacityThreshold = 0.015;
-
-    /// <summary>拖动时对齐的半格边长（DIP）；网格按显示器缩放换成物理像素。</summary>
-    private const double SnapHalfCellDip = 20;
 
     private WindowPlacement? _placement;
     private double _widgetCornerRadius = WidgetAppearanceRules.CoerceCornerRadius(double.NaN);
@@ -57,6 +54,13 @@ public abstract class WidgetWindowBase : Window
 
     /// <summary>内容或外观改变、需要保存时触发。</summary>
     public event EventHandler? WidgetStateChanged;
+
+    /// <summary>
+    /// 拖动吸附读取的卡片样式：<see cref="DesktopStyleState.GridSnap"/> 决定是否吸附，
+    /// <see cref="DesktopStyleState.CardSpacing"/> 是半格边长（DIP，按显示器缩放换成物理像素）。
+    /// 由 App 设置；为 null 时不吸附。
+    /// </summary>
+    internal static Func<DesktopStyleState>? SnapStyle { get; set; }
 
     /// <summary>标题改变时触发（同类标题去重、托盘菜单等据此刷新）。</summary>
     public event EventHandler? WidgetTitleChanged;
@@ -459,9 +463,11 @@ public abstract class WidgetWindowBase : Window
         return 0;
     }
 
-    /// <summary>拖动中把窗口左上角对齐到所在显示器工作区的半格网格。</summary>
+    /// <summary>开启网格吸附时，拖动中把窗口左上角对齐到所在显示器工作区的半格网格。</summary>
     private void SnapMovingRect(nint lParam)
     {
+        if (SnapStyle?.Invoke() is not { GridSnap: true } style)
+            return;
         var rect = Marshal.PtrToStructure<DockNativeMethods.NativeRect>(lParam);
         var bounds = ToPixelRect(rect);
         var monitor = _dragMonitor;
@@ -475,10 +481,10 @@ public abstract class WidgetWindowBase : Window
             _dragMonitor = monitor;
             if (monitor is null)
                 return;
-            SnapGridOverlay.ShowGrid(monitor, HalfCellPixels(monitor));
+            SnapGridOverlay.ShowGrid(monitor, HalfCellPixels(monitor, style.CardSpacing));
         }
 
-        var cell = HalfCellPixels(monitor);
+        var cell = HalfCellPixels(monitor, style.CardSpacing);
         var area = monitor.WorkingArea;
         var left = area.Left + (int)Math.Round((bounds.Left - area.Left) / (double)cell) * cell;
         var top = area.Top + (int)Math.Round((bounds.Top - area.Top) / (double)cell) * cell;
@@ -489,8 +495,8 @@ public abstract class WidgetWindowBase : Window
         Marshal.StructureToPtr(rect, lParam, false);
     }
 
-    private static int HalfCellPixels(MonitorSnapshot monitor) =>
-        Math.Max(1, (int)Math.Round(SnapHalfCellDip * ScreenProfileAccessor.ResolveScale(monitor.Dpi)));
+    private static int HalfCellPixels(MonitorSnapshot monitor, double halfCellDip) =>
+        Math.Max(1, (int)Math.Round(halfCellDip * ScreenProfileAccessor.ResolveScale(monitor.Dpi)));
 
     private void CapturePlacement()
     {

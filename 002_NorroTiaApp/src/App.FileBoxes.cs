@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using NorroTia.App.Interop;
@@ -167,6 +168,15 @@ public partial class App
     {
         var overlay = new BoxMarqueeOverlay();
         overlay.PhysicalBoxSelected += AddFileBoxAt;
+        // Where the cursor could not be read, the overlay gives the box in its DIP; its DPI scale
+        // turns them into pixels.
+        overlay.BoxSelected += rect =>
+        {
+            var scale = VisualTreeHelper.GetDpi(overlay).DpiScaleX;
+            AddFileBoxAt(new PixelRect(
+                (int)Math.Round(rect.Left * scale), (int)Math.Round(rect.Top * scale),
+                (int)Math.Round(rect.Right * scale), (int)Math.Round(rect.Bottom * scale)));
+        };
         overlay.Show();
         overlay.Activate();
     }

@@ -238,15 +238,12 @@ public partial class FileBoxWindow : WidgetWindowBase
 
     protected override void CommitTitleEdit()
     {
-        var previousTitle = State.Title;
         State.Title = WidgetTitleRules.CommitUniqueTitle(
             TitleEditor.Text,
             EditableWidgetTitleKind.FileBox,
             SameKindOtherTitles?.Invoke());
         RefreshTitle();
         NotifyStateChanged();
-        if (!string.Equals(previousTitle, State.Title, StringComparison.Ordinal))
-            NotifyTitleChanged();
     }
 
     protected override void OnLockChanged(bool locked)
@@ -747,7 +744,6 @@ public partial class FileBoxWindow : WidgetWindowBase
         FileBoxGroupRules.SyncGroupSharedProperties(previous, _tabs);
         SyncTabsFromStates(_tabs.ToList(), tab.Id);
         NotifyStateChanged();
-        NotifyTitleChanged();
     }
 
     private static FileBoxTabView? TabOf(object sender) =>
@@ -776,7 +772,6 @@ public partial class FileBoxWindow : WidgetWindowBase
         var active = remaining.FirstOrDefault(box => box.IsActiveTab) ?? remaining[0];
         SyncTabsFromStates(remaining, active.Id);
         NotifyStateChanged();
-        NotifyTitleChanged();
         TabDetached?.Invoke(this, tab.State);
     }
 

@@ -37,10 +37,7 @@ public partial class NoteWidgetWindow : WidgetWindowBase
         State.Title = normalized;
         TitleEditor.Text = normalized;
         if (changed)
-        {
             NotifyStateChanged();
-            NotifyTitleChanged();
-        }
         return changed;
     }
 

@@ -62,9 +62,6 @@ public abstract class WidgetWindowBase : Window
     /// </summary>
     internal static Func<DesktopStyleState>? SnapStyle { get; set; }
 
-    /// <summary>标题改变时触发（同类标题去重、托盘菜单等据此刷新）。</summary>
-    public event EventHandler? WidgetTitleChanged;
-
     /// <summary>用户拖动或改变大小结束、位置已记下之后触发。</summary>
     public event EventHandler? DragEnded;
 
@@ -130,8 +127,6 @@ public abstract class WidgetWindowBase : Window
     }
 
     protected void NotifyStateChanged() => WidgetStateChanged?.Invoke(this, EventArgs.Empty);
-
-    protected void NotifyTitleChanged() => WidgetTitleChanged?.Invoke(this, EventArgs.Empty);
 
     public void ApplyWidgetLock(bool locked)
     {

@@ -185,12 +185,16 @@ public partial class App
     {
         var box = new FileBoxState();
         box.Title = WidgetTitleRules.NextTitle(box.Title, _state.FileBoxes.Select(item => item.Title));
+        // A new box takes the shared card look, as the host's new boxes do.
+        UseSharedLook(box.Appearance);
         _state.FileBoxes.Add(box);
         var window = CreateFileBoxWindow([box]);
         using (WindowScreenRecovery.DeferShowRecovery())
             window.Show();
         NativeMethods.SetWindowPos(window.WindowHandle, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
             NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
+        // A box drawn on another screen belongs to that screen's desktop.
+        ReconcileScreenAfterDrag(window);
         // The placement is read once layout has taken the new size.
         Dispatcher.BeginInvoke(() =>
         {

@@ -27,6 +27,8 @@ public partial class FileBoxWindow : WidgetWindowBase
     private const double IdleHiddenOpacity = 0.02;
     /// <summary>盒子之间拖动条目时放进数据对象的格式，内容为来源盒子当前标签的 Id。</summary>
     private const string SourceBoxFormat = "NorroTia.FileBoxSource";
+    /// <summary>另一个盒子收下了正在拖出的条目（放下发生在来源的 DoDragDrop 之内）。</summary>
+    private static bool _takenByOtherBox;
 
     private readonly List<FileBoxState> _tabs = [];
     private readonly ObservableCollection<FileBoxItemView> _items = [];
@@ -620,10 +622,12 @@ public partial class FileBoxWindow : WidgetWindowBase
         data.SetData(SourceBoxFormat, State.Id.ToString());
         _draggingOut = true;
         DragOutStarted?.Invoke();
-        DragDropEffects effect;
+        _takenByOtherBox = false;
         try
         {
-            effect = DragDrop.DoDragDrop(ItemList, data, DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link);
+            // A box only records paths, so the originals are offered for copying or linking, never
+            // moving.
+            DragDrop.DoDragDrop(ItemList, data, DragDropEffects.Copy | DragDropEffects.Link);
         }
         finally
         {
@@ -632,7 +636,7 @@ public partial class FileBoxWindow : WidgetWindowBase
 
         var releasedOnDesktop = DockNativeMethods.GetCursorPos(out var cursor) && FileBoxFiles.IsDesktopAt(cursor);
         var leaving = views
-            .Where(view => effect.HasFlag(DragDropEffects.Move) || releasedOnDesktop || !FileBoxFiles.Exists(view.Path))
+            .Where(view => _takenByOtherBox || releasedOnDesktop || !FileBoxFiles.Exists(view.Path))
             .Select(view => view.Mapping)
             .ToList();
         if (!IsUnclaimedDesktop)
@@ -649,10 +653,11 @@ public partial class FileBoxWindow : WidgetWindowBase
             return DragDropEffects.None;
         if (e.Data.GetData(SourceBoxFormat) is string source)
         {
-            // Items from another box move here; dropping back on the same tab does nothing.
+            // Items from another box move here (their mappings leave that box); dropping back on
+            // the same tab does nothing.
             return Guid.TryParse(source, out var sourceId) && sourceId == State.Id
                 ? DragDropEffects.None
-                : DragDropEffects.Move;
+                : DragDropEffects.Link;
         }
 
         // A drop from Explorer only maps the files: answering Move would let the source delete
@@ -688,7 +693,10 @@ public partial class FileBoxWindow : WidgetWindowBase
         e.Effects = DropEffectFor(e);
         e.Handled = true;
         if (e.Effects != DragDropEffects.None && e.Data.GetData(DataFormats.FileDrop) is string[] paths)
+        {
             AddPaths(State, paths);
+            _takenByOtherBox = e.Data.GetDataPresent(SourceBoxFormat);
+        }
         UpdateTimers();
     }
 
@@ -931,6 +939,10 @@ internal sealed class FileBoxItemView(FileMappingState mapping)
     public string Name => string.IsNullOrWhiteSpace(Mapping.Title)
         ? FileMappingService.GetDisplayName(Mapping.Path)
         : Mapping.Title;
+
+    /// <summary>The path's shell icon, from the cache the launcher's icons share.</summary>
+    public ImageSource? Icon => LauncherIconCache.GetOrLoadSync(
+        LauncherIconCache.KeyForFileBoxPath(Path), () => ShellIconProvider.GetIcon(Path));
 }
 
 /// <summary>竖排标签条上的一个标签。</summary>

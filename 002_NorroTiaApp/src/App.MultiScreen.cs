@@ -183,18 +183,35 @@ public partial class App
         }
 
         if (evaluation.AutoShowWindow && _legacyRootNotice is null)
-        {
-            _legacyRootNotice = new LegacyRootNoticeWindow(new LegacyRootNoticeActions
-            {
-                BindToScreen = BindLegacyRoot,
-                SwitchToSharedDesktop = () => SetMultiScreenEnabled(false),
-                OpenDisplaySettings = () => OpenSettings(SettingsNavigationRules.DisplaysPageKey),
-            });
-            _legacyRootNotice.Closed += (_, _) => _legacyRootNotice = null;
-            _legacyRootNotice.Show();
-        }
+            OpenLegacyRootNotice();
 
         _legacyRootNotice?.UpdateCandidate(evaluation.Candidate?.MonitorKey ?? string.Empty, evaluation.CandidateDescription);
+    }
+
+    /// <summary>Whether the notification-area menu offers the notice again (after "稍后再说").</summary>
+    private bool IsLegacyRootNoticeInTray() =>
+        LegacyRootNoticeRules.Evaluate(_state, RootBindingCandidates(), autoShown: true).TrayVisible;
+
+    /// <summary>Opens the notice, or brings an open one forward (the notification-area menu).</summary>
+    private void ShowLegacyRootNotice()
+    {
+        if (_legacyRootNotice is null)
+            OpenLegacyRootNotice();
+        else
+            _legacyRootNotice.Activate();
+        UpdateLegacyRootNotice();
+    }
+
+    private void OpenLegacyRootNotice()
+    {
+        _legacyRootNotice = new LegacyRootNoticeWindow(new LegacyRootNoticeActions
+        {
+            BindToScreen = BindLegacyRoot,
+            SwitchToSharedDesktop = () => SetMultiScreenEnabled(false),
+            OpenDisplaySettings = () => OpenSettings(SettingsNavigationRules.DisplaysPageKey),
+        });
+        _legacyRootNotice.Closed += (_, _) => _legacyRootNotice = null;
+        _legacyRootNotice.Show();
     }
 
     // ---- The settings' Displays page ----

@@ -7,7 +7,8 @@ namespace NorroTia.App;
 
 /// <summary>
 /// NorroTia's own notification-area icon: its menu (<see cref="TrayMenuItem"/>s) opens the settings,
-/// shows or hides the desktop widgets and quits the program.
+/// shows or hides the desktop widgets, offers the legacy-root notice again while it applies, and
+/// quits the program.
 /// </summary>
 public partial class App
 {
@@ -17,6 +18,7 @@ public partial class App
 
     private readonly List<TrayMenuItem> _notifyMenu = [];
     private TrayMenuItem? _widgetsMenuItem;
+    private TrayMenuItem? _legacyRootNoticeMenuItem;
     private HwndSource? _notifySource;
     private nint _notifyIcon;
     private uint _taskbarCreatedMessage;
@@ -24,10 +26,12 @@ public partial class App
     private void StartNotifyIcon()
     {
         _widgetsMenuItem = new TrayMenuItem("隐藏桌面组件", () => SetWidgetsVisible(_widgetsHidden));
+        _legacyRootNoticeMenuItem = new TrayMenuItem("屏幕提示", ShowLegacyRootNotice);
         _notifyMenu.AddRange(
         [
             new TrayMenuItem("设置", () => OpenSettings()),
             _widgetsMenuItem,
+            _legacyRootNoticeMenuItem,
             new TrayMenuItem(string.Empty, static () => { }, isSeparator: true),
             // Quits after the menu's message returns: Stop removes this icon and its window.
             new TrayMenuItem("退出 NorroTia", () => Dispatcher.BeginInvoke(() =>
@@ -87,6 +91,7 @@ public partial class App
     private void ShowNotifyMenu(nint window)
     {
         _widgetsMenuItem!.Text = _widgetsHidden ? "显示桌面组件" : "隐藏桌面组件";
+        _legacyRootNoticeMenuItem!.Visible = IsLegacyRootNoticeInTray();
         var items = _notifyMenu.Where(item => item.Visible).ToList();
         var menu = NativeMethods.CreatePopupMenu();
         try

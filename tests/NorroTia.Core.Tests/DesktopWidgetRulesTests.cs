@@ -20,6 +20,23 @@ public class DesktopWidgetRulesTests
         Assert.Equal(QuickPlaceRules.GetGlyph("folder"), QuickPlaceRules.GetGlyph("nope"));
 
     [Fact]
-    public void NewState_StartsWithTheDefaultQuickPlaces() =>
-        Assert.Equal(QuickPlaceRules.CreateDefaults().Select(place => place.Target), new AppState().QuickPlaces.Select(place => place.Target));
+    public void Normalize_CleansTheQuickPlacesTheWidgetsShow()
+    {
+        var downloads = new QuickPlaceState { Name = "  ", Target = " shell:Downloads ", Icon = " DOWNLOAD " };
+        var places = QuickPlaceRules.Normalize(
+        [
+            downloads,
+            null!,
+            new() { Name = "空", Target = "  " },
+            new() { Name = "重复", Target = "SHELL:downloads" },
+            new() { Name = " 工作 ", Target = @"D:\Work", Icon = "nope" },
+        ]);
+
+        Assert.Same(downloads, places[0]);
+        Assert.Equal([("下载", "shell:Downloads", "download"), ("工作", @"D:\Work", "folder")],
+            places.Select(place => (place.Name, place.Target, place.Icon)));
+        Assert.Equal(12, QuickPlaceRules.Normalize([.. Enumerable.Range(0, 20).Select(i => new QuickPlaceState { Target = $@"C:\{i}" })]).Count);
+        Assert.Equal(QuickPlaceRules.CreateDefaults().Count, QuickPlaceRules.Normalize(null).Count);
+        Assert.Empty(QuickPlaceRules.Normalize([]));
+    }
 }

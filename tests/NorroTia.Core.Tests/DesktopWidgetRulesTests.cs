@@ -1,3 +1,4 @@
+using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
 
@@ -38,5 +39,31 @@ public class DesktopWidgetRulesTests
         Assert.Equal(12, QuickPlaceRules.Normalize([.. Enumerable.Range(0, 20).Select(i => new QuickPlaceState { Target = $@"C:\{i}" })]).Count);
         Assert.Equal(QuickPlaceRules.CreateDefaults().Count, QuickPlaceRules.Normalize(null).Count);
         Assert.Empty(QuickPlaceRules.Normalize([]));
+    }
+
+    [Fact]
+    public void Gather_BringsTheCardsOfARemovedScreenOntoTheNearestOneWithoutStacking()
+    {
+        // After a display change App recalls the root desktop's cards through this rule.
+        var area = new PixelRect(0, 0, 1920, 1040);
+        var staying = new PixelRect(100, 100, 400, 400);
+        var placed = DisplayArrivalRules.Gather(
+            [staying, new PixelRect(2000, 100, 2300, 400), new PixelRect(2010, 110, 2310, 410)], [area], area);
+
+        Assert.Equal(staying, placed[0]);
+        Assert.All(placed, card => Assert.True(card.Left >= 0 && card.Right <= 1920 && card.Bottom <= 1040));
+        Assert.False(placed[1].Intersects(placed[2]) || placed[1].Intersects(staying) || placed[2].Intersects(staying));
+        Assert.Equal((300, 300), (placed[2].Width, placed[2].Height));
+    }
+
+    [Fact]
+    public void ResolveTypography_TheCentreClockPresetMakesTheClassicClockLargeLightAndCentred()
+    {
+        var card = ClockLayoutRules.ResolveTypography(ClockLayoutPreset.Classic, null, 1, "#336699");
+        var centre = ClockLayoutRules.ResolveTypography(ClockLayoutPreset.Classic, null, 1, "#336699", centerClockPreset: true);
+
+        Assert.Equal((46.8, 700, false), (Math.Round(card.TimeFontSize, 2), card.TimeFontWeightOpenType, card.CenterHorizontally));
+        Assert.Equal((96.0, 300, true), (centre.TimeFontSize, centre.TimeFontWeightOpenType, centre.CenterHorizontally));
+        Assert.Equal("#336699", centre.EffectiveTextColor);
     }
 }

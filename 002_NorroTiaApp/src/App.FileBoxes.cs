@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using NorroTia.App.Interop;
@@ -130,12 +131,14 @@ public partial class App
         var sourceTabs = source.Tabs.ToList();
         FileBoxGroupRules.Merge(sourceTabs, target.Tabs);
         var merged = target.Tabs.Concat(sourceTabs).ToList();
-        // The source's placement now belongs to the group, so closing must not write it back.
+        // The source's placement now belongs to the group, so closing must not write it back,
+        // nor may the host capture the closed window of another screen into the merged tab.
         using (source.SuppressPlacementCapture())
         {
             source.CanClose = true;
             source.Close();
         }
+        _multiScreen?.UntrackSecondaryWindow(source);
 
         target.SyncTabsFromStates(merged, (merged.FirstOrDefault(tab => tab.IsActiveTab) ?? merged[0]).Id);
         ScheduleSave();
@@ -165,6 +168,15 @@ public partial class App
     {
         var overlay = new BoxMarqueeOverlay();
         overlay.PhysicalBoxSelected += AddFileBoxAt;
+        // Where the cursor could not be read, the overlay gives the box in its DIP; its DPI scale
+        // turns them into pixels.
+        overlay.BoxSelected += rect =>
+        {
+            var scale = VisualTreeHelper.GetDpi(overlay).DpiScaleX;
+            AddFileBoxAt(new PixelRect(
+                (int)Math.Round(rect.Left * scale), (int)Math.Round(rect.Top * scale),
+                (int)Math.Round(rect.Right * scale), (int)Math.Round(rect.Bottom * scale)));
+        };
         overlay.Show();
         overlay.Activate();
     }
@@ -173,12 +185,16 @@ public partial class App
     {
         var box = new FileBoxState();
         box.Title = WidgetTitleRules.NextTitle(box.Title, _state.FileBoxes.Select(item => item.Title));
+        // A new box takes the shared card look, as the host's new boxes do.
+        UseSharedLook(box.Appearance);
         _state.FileBoxes.Add(box);
         var window = CreateFileBoxWindow([box]);
         using (WindowScreenRecovery.DeferShowRecovery())
             window.Show();
         NativeMethods.SetWindowPos(window.WindowHandle, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
             NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
+        // A box drawn on another screen belongs to that screen's desktop.
+        ReconcileScreenAfterDrag(window);
         // The placement is read once layout has taken the new size.
         Dispatcher.BeginInvoke(() =>
         {
@@ -250,7 +266,8 @@ public partial class App
     /// <summary>
     /// Reads the Desktop folders, collects unclaimed entries into the boxes that collect them, and
     /// updates the unclaimed box: what no box claims is shown there, stale mappings leave it, and
-    /// it shows only while <see cref="UnclaimedDesktopRules.ShouldShowWindow"/> says so.
+    /// it shows only while <see cref="UnclaimedDesktopRules.ShouldShowWindow"/> says so and the
+    /// widgets are not hidden.
     /// </summary>
     private void RefreshDesktopFiles()
     {
@@ -275,7 +292,7 @@ public partial class App
             view.RefreshItems();
             if (!UnclaimedDesktopRules.ShouldShowWindow(_state, view.State))
                 view.Hide();
-            else if (!view.IsVisible)
+            else if (!view.IsVisible && !_widgetsHidden)
                 view.Show();
         }
 

@@ -1,7 +1,9 @@
 using NorroTia.App.Dock;
+using NorroTia.App.Services;
 using NorroTia.App.Taskbar;
 using NorroTia.App.Windows;
 using NorroTia.Core.Models;
+using NorroTia.Core.Services;
 using NorroTia.Core.Taskbar;
 
 namespace NorroTia.App;
@@ -19,9 +21,10 @@ public partial class App
 
     /// <summary>
     /// Opens the settings window, or brings the open one to the front. <paramref name="link"/> is a
-    /// page key or an older settings key (<see cref="SettingsNavigationRules.ResolveLink"/>).
+    /// page key or an older settings key (<see cref="SettingsNavigationRules.ResolveLink"/>);
+    /// <paramref name="card"/> a card to show on the Components page.
     /// </summary>
-    internal void OpenSettings(string? link = null)
+    internal void OpenSettings(string? link = null, WidgetWindowBase? card = null)
     {
         if (_settingsWindow is null)
         {
@@ -35,7 +38,9 @@ public partial class App
                 _settingsWindow.WindowState = System.Windows.WindowState.Normal;
             _settingsWindow.Activate();
         }
-        if (link is not null)
+        if (card is not null)
+            _settingsWindow.ShowCard(card);
+        else if (link is not null)
             _settingsWindow.Navigate(link);
     }
 
@@ -168,6 +173,169 @@ public partial class App
         }
         window.ApplyPlacement(component.Placement, component.IsLocked);
         ShowWidget(window);
+    }
+
+    // ---- The Components page's cards ----
+
+    /// <summary>
+    /// Locks or unlocks a card: another screen's through the host, which keeps the lock in that
+    /// screen's profile; the root desktop's directly, a built-in card and the primary todo list
+    /// also in their component.
+    /// </summary>
+    internal void SetWidgetLock(WidgetWindowBase window, bool locked)
+    {
+        if (_multiScreen?.TryApplyWidgetLock(window, locked) != true)
+        {
+            window.ApplyWidgetLock(locked);
+            if (ComponentKindOf(window) is { } kind)
+                _state.DesktopExperience.GetComponent(kind).IsLocked = locked;
+            else if (window is TodoWidgetWindow todo && todo.State.Id == ScreenProfileAccessor.GetPrimaryTodoId(_state, null))
+                _state.DesktopExperience.GetComponent(DesktopComponentKind.Todo).IsLocked = locked;
+        }
+        ScheduleSave();
+    }
+
+    /// <summary>The component a built-in card shows; null for a todo list, a note or a box.</summary>
+    internal static DesktopComponentKind? ComponentKindOf(WidgetWindowBase window) => window switch
+    {
+        InformationWidgetWindow information => information.ComponentKind,
+        QuickPlacesWindow => DesktopComponentKind.QuickPlaces,
+        _ => null,
+    };
+
+    /// <summary>
+    /// Removes a card: another screen's through the host; on the root desktop a built-in card is
+    /// hidden with its component, a todo list, a note or a box leaves the saved state and closes.
+    /// </summary>
+    internal void RemoveWidget(WidgetWindowBase window)
+    {
+        if (_multiScreen?.TryRemoveSecondaryWindow(window) == true)
+            return;
+        if (ComponentKindOf(window) is { } kind)
+        {
+            _state.DesktopExperience.GetComponent(kind).IsVisible = false;
+            ApplyComponentVisibility(kind);
+            ScheduleSave();
+            return;
+        }
+
+        switch (window)
+        {
+            case TodoWidgetWindow todo:
+                _state.TodoWidgets.Remove(todo.State);
+                // As on another screen: without a todo list the screen's todo component is hidden.
+                if (ScreenProfileAccessor.GetTodosForScreen(_state, null).Count == 0)
+                    _state.DesktopExperience.GetComponent(DesktopComponentKind.Todo).IsVisible = false;
+                _widgetWindows.Remove(window);
+                _topBar?.RefreshTodoSummary();
+                break;
+            case NoteWidgetWindow note:
+                _state.NoteWidgets.Remove(note.State);
+                _widgetWindows.Remove(window);
+                break;
+            case FileBoxWindow box:
+                var tabs = box.Tabs.ToHashSet();
+                _state.FileBoxes.RemoveAll(tabs.Contains);
+                ScheduleDesktopRefresh();
+                break;
+        }
+        window.CanClose = true;
+        window.Close();
+        SaveNow();
+    }
+
+    /// <summary>
+    /// A new note or todo list on the root desktop, placed on the root's screen as the host places
+    /// one on another screen; a first todo list becomes the screen's primary one and takes its
+    /// component's look. Null when no screen is found.
+    /// </summary>
+    internal WidgetWindowBase? AddRootWidget(NewWidgetKind kind)
+    {
+        var monitors = MonitorIdentityResolver.ResolveConnected();
+        var root = monitors.FirstOrDefault(monitor => monitor.MonitorKey == _state.MultiScreen?.RootMonitorKey)
+            ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
+        if (root is null)
+            return null;
+        var layout = MultiScreenHost.CurrentLayoutKey(monitors);
+        WidgetWindowBase window;
+        if (kind == NewWidgetKind.Todo)
+        {
+            var component = _state.DesktopExperience.GetComponent(DesktopComponentKind.Todo);
+            var ordinal = ScreenProfileAccessor.GetTodosForScreen(_state, null).Count;
+            var todo = TodoService.CreateDefaultWidget();
+            todo.Title = WidgetTitleRules.NextTitle(todo.Title, _state.TodoWidgets.Select(item => item.Title));
+            CopyTodoLookFromComponent(todo, component);
+            todo.Placement = ScreenProfileAccessor.ComputeNewWidgetBoundsForMonitor(root.WorkingArea, root.Dpi, 92, 92, 286, 336, ordinal, layout).Placement;
+            if (ordinal == 0)
+            {
+                component.IsVisible = true;
+                todo.IsLocked = component.IsLocked;
+            }
+            _state.TodoWidgets.Add(todo);
+            var todoWindow = CreateTodoWindow(todo, ordinal == 0 ? component : null);
+            ApplyTodoComponent(todoWindow, component);
+            window = todoWindow;
+        }
+        else
+        {
+            var ordinal = ScreenProfileAccessor.GetNotesForScreen(_state, null).Count;
+            var note = NoteService.CreateDefaultWidget();
+            note.Title = WidgetTitleRules.NextTitle(note.Title, _state.NoteWidgets.Select(item => item.Title));
+            UseSharedLook(note.Appearance);
+            note.BodyTypography.Color = note.Appearance.TextColor;
+            note.Placement = ScreenProfileAccessor.ComputeNewWidgetBoundsForMonitor(root.WorkingArea, root.Dpi, 232, 148, 306, 266, ordinal, layout).Placement;
+            _state.NoteWidgets.Add(note);
+            window = CreateNoteWindow(note);
+        }
+        ShowWidget(window);
+        SaveNow();
+        return window;
+    }
+
+    /// <summary>Shows or hides a note or a box (its <c>IsHidden</c>); another screen's shows at its place there.</summary>
+    internal void SetWidgetHidden(WidgetWindowBase window, bool hidden)
+    {
+        switch (window)
+        {
+            case NoteWidgetWindow note:
+                note.State.IsHidden = hidden;
+                break;
+            case FileBoxWindow box:
+                box.State.IsHidden = hidden;
+                box.SyncGroupSharedProperties();
+                break;
+            default:
+                return;
+        }
+        if (hidden)
+            window.Hide();
+        else if (!_widgetsHidden && _multiScreen?.TryShowSecondaryWindow(window) != true)
+            window.Show();
+        ScheduleSave();
+    }
+
+    /// <summary>
+    /// After <see cref="AppState.FileBoxAutomationEnabled"/>, a box's collection or the unclaimed
+    /// box's switches changed: the unclaimed box is created when it is turned on and has none yet,
+    /// and the Desktop is read again.
+    /// </summary>
+    internal void ApplyFileBoxAutomation()
+    {
+        if (_state.UnclaimedDesktopEnabled && !_state.FileBoxes.Any(box => box.IsUnclaimedDesktop))
+        {
+            var box = new FileBoxState { IsUnclaimedDesktop = true, Title = UnclaimedDesktopRules.Title };
+            _state.FileBoxes.Add(box);
+            CreateFileBoxWindow([box]);
+        }
+        ScheduleSave();
+        ScheduleDesktopRefresh();
+    }
+
+    /// <summary>The unclaimed box takes its frameless idle look, or its ordinary one, after <see cref="AppState.UnclaimedDesktopFrameless"/> changed.</summary>
+    internal void RefreshUnclaimedDesktopLook()
+    {
+        foreach (var box in _fileBoxWindows.Where(box => box.IsUnclaimedDesktop))
+            box.RefreshFramelessIdleVisual();
     }
 
     /// <summary>Redraws an open launcher after <see cref="AppState.LauncherAppearance"/> changed; a closed one reads it when opened.</summary>

@@ -44,6 +44,7 @@ public partial class FileBoxWindow : WidgetWindowBase
     private bool _menuOpen;
     private bool _peekRevealed;
     private bool _idleHidden;
+    private bool _framelessIdle;
     private bool _pointerOverTitleBar;
     private bool _suppressHoverExpandUntilLeave;
 
@@ -409,6 +410,38 @@ public partial class FileBoxWindow : WidgetWindowBase
             _idleHideTimer.Interval = FileBoxHoverRevealRules.ResolveDelay(State.IdleHideDelaySeconds);
             _idleHideTimer.Start();
         }
+        RefreshFramelessIdleVisual();
+    }
+
+    /// <summary>
+    /// The unclaimed box, frameless and idle, draws one opaque rectangle in the wallpaper's colour
+    /// sampled beside it (<see cref="UnclaimedDesktopRules.ShouldUseFramelessIdleVisual"/>); the
+    /// pointer, a drag, focus, a menu or the peek bring its ordinary look back.
+    /// </summary>
+    internal void RefreshFramelessIdleVisual()
+    {
+        var frameless = UnclaimedDesktopRules.ShouldUseFramelessIdleVisual(
+            IsUnclaimedDesktop, ((App)Application.Current).State.UnclaimedDesktopFrameless, State.HideWhenIdle,
+            IsEdgeDocked, State.IsCollapsed, AccessibilityThemeManager.IsHighContrastEnabled,
+            isChromeRevealed: IsMouseOver, isInteractionActive: IsTitleEditing || _menuOpen, isDraggingOrResizing: IsDragging,
+            isWidgetSelected: IsActive, IsKeyboardFocusWithin, _peekRevealed, isSettingsRevealed: false);
+        if (frameless == _framelessIdle)
+            return;
+        _framelessIdle = frameless;
+        if (!frameless || TryReadPixelBounds() is not { } bounds)
+        {
+            ApplyAppearance(State.Appearance);
+            return;
+        }
+
+        // A strip just above the box (below it at the top of the screen) shows the wallpaper.
+        var top = bounds.Top >= 4 ? bounds.Top - 4 : bounds.Bottom + 1;
+        if (WindowBackdropCaptureService.CaptureStripColors(new BackdropSampleStrip(bounds.Left, top, bounds.Width, 3)) is not [var wallpaper])
+            return;
+        var brush = new SolidColorBrush(Color.FromRgb((byte)(wallpaper.R * 255), (byte)(wallpaper.G * 255), (byte)(wallpaper.B * 255)));
+        brush.Freeze();
+        Surface.Background = brush;
+        Surface.BorderThickness = new Thickness(0);
     }
 
     private void AutoCollapseTimer_Tick(object? sender, EventArgs e)

@@ -28,12 +28,19 @@ public partial class SettingsWindow : Window
     /// <summary>The quick actions' scope for the file box rows.</summary>
     private const string FileBoxScope = "FileBox";
 
+    /// <summary>The quick actions' and the folds' scopes for the selected card (<see cref="SettingsFoldRules.PageExposures"/>).</summary>
+    private const string WidgetScope = "Widget";
+    private const string BuiltinScope = "Builtin";
+
     private readonly App _app;
     private readonly MultiScreenSettingsBridge _screens;
     private readonly Dictionary<string, FrameworkElement> _pages = new(StringComparer.Ordinal);
     private List<SettingsSearchEntry> _entries = [];
     /// <summary>The monitor the Displays page shows the choices of; it stays picked when the page is rebuilt.</summary>
     private string? _displayMonitorKey;
+    /// <summary>The screen the Components page lists the cards of (empty: the root desktop's) and the card picked there.</summary>
+    private string _componentScreenKey = string.Empty;
+    private WidgetWindowBase? _selectedCard;
     private long _revealGeneration;
     private bool _closed;
     private bool _selectingPage;
@@ -439,6 +446,7 @@ public partial class SettingsWindow : Window
         var experience = _app.State.DesktopExperience;
         var page = new StackPanel();
         SettingsSearch.SetKeywords(page, string.Join(' ', cards.SearchSynonyms));
+        page.Children.Add(CardListSection());
 
         // The kinds carry second names (QuickPlaces is QuickLaunch), so the keys are spelled out.
         foreach (var (kind, key) in new[]
@@ -526,8 +534,363 @@ public partial class SettingsWindow : Window
             fileBox.DescriptionHint + "。点击后在桌面上框出它的位置。",
             addFileBoxButton,
             fileBox.SearchSynonyms));
+        fileBoxSection.Children.Add(UnclaimedDesktopRows());
         page.Children.Add(fileBoxSection);
         return page;
+    }
+
+    /// <summary>
+    /// Every card of the chosen screen (<see cref="MultiScreenSettingsBridge.GetWindowsForScreen"/>),
+    /// with the hint how many are scrolled out of sight, a note or a todo list to add, and the
+    /// picked card's own rows (<see cref="CardRows"/>).
+    /// </summary>
+    private StackPanel CardListSection()
+    {
+        var section = new StackPanel();
+        section.Children.Add(SectionHeader("我的卡片"));
+        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
+        if (_screens.IsEnabled() && screens.Count > 1)
+        {
+            var screenBox = ChoiceBox(
+                screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
+                _componentScreenKey,
+                key =>
+                {
+                    _componentScreenKey = key;
+                    _selectedCard = null;
+                    RebuildComponentsPageLater();
+                });
+            screenBox.Name = "ComponentScreenComboBox";
+            section.Children.Add(Row("ComponentScreenRow", "屏幕", "每块屏幕有自己的卡片。", screenBox, ["多屏", "显示器"]));
+        }
+        else
+            _componentScreenKey = string.Empty;
+
+        var screenKey = _componentScreenKey;
+        var windows = _screens.GetWindowsForScreen(screenKey).ToList();
+        var list = SurfaceList(new ListBox
+        {
+            Name = "DesktopComponentList",
+            ItemsSource = windows.Select(window => new ComboBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
+            MaxHeight = 240,
+        });
+        var hint = new TextBlock { Margin = new Thickness(0, 2, 0, 8), FontSize = 12 };
+        hint.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        list.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) =>
+            hint.Text = ComponentListScrollRules.FormatOverflowHint(ComponentListScrollRules.ComputeHiddenBelowCount(
+                list.Items.Count, e.VerticalOffset, e.ViewportHeight, e.ExtentHeight, ScrollViewer.GetCanContentScroll(list)))));
+        section.Children.Add(list);
+        section.Children.Add(hint);
+
+        var addNote = new Button { Name = "AddNoteButton", Content = "+ 便签", Padding = new Thickness(12, 4, 12, 4) };
+        var addTodo = new Button { Name = "AddTodoButton", Content = "+ 待办清单", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+        void Add(NewWidgetKind kind)
+        {
+            // The host adds on the other screens only; the root desktop's card is added by the app.
+            _selectedCard = screenKey.Length > 0 ? _screens.AddWidgetOnScreen(screenKey, kind) : _app.AddRootWidget(kind);
+            RebuildComponentsPageLater();
+        }
+        addNote.Click += (_, _) => Add(NewWidgetKind.Note);
+        addTodo.Click += (_, _) => Add(NewWidgetKind.Todo);
+        section.Children.Add(Row("AddWidgetRow", "添加卡片", "在这块屏幕上新建一张便签或一份待办清单。", new StackPanel { Orientation = Orientation.Horizontal, Children = { addNote, addTodo } }));
+
+        var rows = new StackPanel();
+        section.Children.Add(rows);
+        list.SelectionChanged += (_, _) =>
+        {
+            _selectedCard = (list.SelectedItem as ComboBoxItem)?.Tag as WidgetWindowBase;
+            rows.Children.Clear();
+            if (_selectedCard is not null)
+                rows.Children.Add(CardRows(_selectedCard, screenKey));
+            BuildSearchIndex();
+        };
+        list.SelectedItem = list.Items.OfType<ComboBoxItem>().FirstOrDefault(item => ReferenceEquals(item.Tag, _selectedCard));
+        return section;
+    }
+
+    /// <summary>Shows the Components page with a card picked, on its screen's list (a widget's settings button).</summary>
+    internal void ShowCard(WidgetWindowBase card)
+    {
+        _componentScreenKey = _screens.GetScreenKeyForWindow(card) ?? string.Empty;
+        _selectedCard = card;
+        RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage);
+        ShowPage(SettingsNavigationRules.ComponentsPageKey);
+    }
+
+    private void RebuildComponentsPageLater() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () => RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage));
+
+    private static string CardLabel(WidgetWindowBase window) => window switch
+    {
+        TodoWidgetWindow todo => "待办 · " + todo.State.Title,
+        NoteWidgetWindow note => "便签 · " + note.State.Title,
+        FileBoxWindow { IsUnclaimedDesktop: true } => UnclaimedDesktopRules.Title,
+        FileBoxWindow box => UserFacingTerms.FindByKey(UserFacingTerms.DesktopFileBoxKey)!.DisplayText + " · " + box.State.Title,
+        _ when App.ComponentKindOf(window) is { } kind => DesktopExperienceRules.GetComponentName(kind),
+        _ => window.Title,
+    };
+
+    /// <summary>
+    /// The picked card's rows: show or hide, lock and remove for every card; for a todo list
+    /// whether unfinished items carry over; a box's behaviour and collection; the unclaimed box's
+    /// switches; a built-in card's own look and options, and the quick places' list.
+    /// </summary>
+    private StackPanel CardRows(WidgetWindowBase window, string screenKey)
+    {
+        var kind = App.ComponentKindOf(window);
+        var panel = new StackPanel();
+        SettingsSearch.SetScope(panel, kind is null ? WidgetScope : BuiltinScope);
+        panel.Children.Add(SectionHeader(CardLabel(window)));
+
+        if (window is NoteWidgetWindow or FileBoxWindow { IsUnclaimedDesktop: false })
+        {
+            var hidden = window is NoteWidgetWindow note ? note.State.IsHidden : ((FileBoxWindow)window).State.IsHidden;
+            panel.Children.Add(Row("SelectedWidgetVisibleRow", "显示", string.Empty, Toggle(!hidden, shown => _app.SetWidgetHidden(window, !shown))));
+        }
+        panel.Children.Add(Row("SelectedWidgetLockRow", "锁定位置和大小", string.Empty, Toggle(window.IsLocked, locked => _app.SetWidgetLock(window, locked)), ["固定"]));
+        var removeButton = new Button { Name = "SelectedWidgetRemoveButton", Content = kind is null ? "删除" : "隐藏", Padding = new Thickness(12, 4, 12, 4) };
+        removeButton.Click += (_, _) =>
+        {
+            if (kind is null && MessageBox.Show(this, "删除「" + CardLabel(window) + "」？它的内容不会保留。", Title, MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+                return;
+            _app.RemoveWidget(window);
+            _selectedCard = null;
+            RebuildComponentsPageLater();
+        };
+        panel.Children.Add(Row("SelectedWidgetRemoveRow", kind is null ? "删除这张卡片" : "隐藏这张卡片", string.Empty, removeButton));
+
+        switch (window)
+        {
+            case TodoWidgetWindow todo:
+                panel.Children.Add(Row(
+                    "TodoCarryOverRow",
+                    "未完成的事项顺延到今天",
+                    "往日没做完的事项留在今天的清单里。",
+                    Toggle(todo.State.CarryOverIncomplete, todo.SetCarryOverIncomplete),
+                    ["顺延", "未完成"]));
+                break;
+            case FileBoxWindow { IsUnclaimedDesktop: false } box:
+                panel.Children.Add(FileBoxRows(box));
+                break;
+        }
+        if (kind is { } componentKind)
+            panel.Children.Add(ComponentRows(componentKind, screenKey));
+        return panel;
+    }
+
+    /// <summary>A box's behaviour rows, and in its fold what it collects from the Desktop.</summary>
+    private StackPanel FileBoxRows(FileBoxWindow box)
+    {
+        var state = box.State;
+        var rows = new StackPanel { Name = "FileBoxViewModeRow" };
+        SettingsSearch.SetScope(rows, FileBoxScope);
+        void Change(Action change)
+        {
+            change();
+            box.SyncGroupSharedProperties();
+            _app.ScheduleSave();
+        }
+        foreach (var (name, header, description, isOn, set) in new (string, string, string, bool, Action<bool>)[]
+                 {
+                     ("FileBoxAutoCollapseRow", "自动收起", "鼠标离开一会儿后收起成标题栏。", state.AutoCollapse, on => state.AutoCollapse = on),
+                     ("FileBoxHoverExpandRow", "悬停展开", "鼠标停在收起的标题栏上时展开。", state.HoverExpand, on => state.HoverExpand = on),
+                     ("FileBoxExpandUpwardRow", "向上展开", "展开时标题栏留在下边。", state.ExpandUpward, on => state.ExpandUpward = on),
+                     ("FileBoxHideWhenIdleRow", "空闲时隐藏", "鼠标不在附近时淡出，靠近时再出现。", state.HideWhenIdle, on => state.HideWhenIdle = on),
+                     ("FileBoxHoverSwitchTabsRow", "悬停切换标签", "组合成标签的收纳盒，鼠标停在标签上即切换。", state.HoverSwitchTabs, on => state.HoverSwitchTabs = on),
+                 })
+            rows.Children.Add(Row(name, header, description, Toggle(isOn, on => Change(() => set(on)))));
+
+        var more = new StackPanel();
+        var collect = new StackPanel { Name = "FileBoxCollectPanel" };
+        var extensions = new TextBox { Name = "FileBoxExtraExtensionsEditor", MinWidth = 240, Text = string.Join(' ', state.CollectExtensions) };
+        extensions.LostKeyboardFocus += (_, _) =>
+        {
+            // ".pdf docx" → ".pdf", ".docx": the collection compares Path.GetExtension.
+            var list = extensions.Text.Split([' ', ',', ';', '，'], StringSplitOptions.RemoveEmptyEntries)
+                .Select(extension => extension.StartsWith('.') ? extension : "." + extension)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            if (list.SequenceEqual(state.CollectExtensions, StringComparer.OrdinalIgnoreCase)) return;
+            state.CollectExtensions = list;
+            extensions.Text = string.Join(' ', list);
+            _app.ApplyFileBoxAutomation();
+        };
+        collect.Children.Add(Row("FileBoxCollectTypesRow", "收纳这些类型", "桌面上这些扩展名的文件自动放进这个盒子，例如 .pdf .docx。", extensions, ["扩展名", "自动收纳"]));
+        collect.Children.Add(Row("FileBoxCollectFoldersRow", "收纳文件夹", string.Empty, Toggle(state.CollectFolders, on =>
+        {
+            state.CollectFolders = on;
+            _app.ApplyFileBoxAutomation();
+        })));
+        more.Children.Add(collect);
+        var automation = Toggle(_app.State.FileBoxAutomationEnabled, on =>
+        {
+            _app.State.FileBoxAutomationEnabled = on;
+            _app.ApplyFileBoxAutomation();
+        });
+        automation.Name = "FileBoxAutomationCheckBox";
+        more.Children.Add(Row("FileBoxAutomationRow", "自动整理桌面", "关闭时各盒子不再自动收纳新出现的文件。", automation, ["自动收纳"]));
+        rows.Children.Add(Fold(SettingsFoldRules.SelectedWidgetMoreFold, more));
+        return rows;
+    }
+
+    /// <summary>
+    /// The unclaimed box: on or off, frameless, the status of the automatic processing that fills
+    /// it, and "show again" after it was dismissed (<see cref="UnclaimedDesktopRules"/>).
+    /// </summary>
+    private StackPanel UnclaimedDesktopRows()
+    {
+        var state = _app.State;
+        var rows = new StackPanel();
+        var status = new TextBlock { Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap };
+        status.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        var showAgain = new Button { Name = "UnclaimedDesktopShowAgainButton", Content = "重新显示", Padding = new Thickness(12, 4, 12, 4) };
+        var showAgainRow = Row("UnclaimedDesktopShowAgainRow", "重新显示「" + UnclaimedDesktopRules.Title + "」", "本次关掉后，它的文件都暂时不再显示。", showAgain);
+        void ShowStatus()
+        {
+            status.Text = UnclaimedDesktopRules.IsAutomationEffective(state)
+                ? "自动整理已开启：没有收纳盒认领的桌面文件显示在「" + UnclaimedDesktopRules.Title + "」里。"
+                : "自动整理未开启：开启「自动整理桌面」或清爽桌面后才会显示。";
+            var view = state.FileBoxes.FirstOrDefault(box => box.IsUnclaimedDesktop);
+            showAgainRow.Visibility = UnclaimedDesktopRules.IsTemporarilyHidden(state, view) ? Visibility.Visible : Visibility.Collapsed;
+        }
+        showAgain.Click += (_, _) =>
+        {
+            UnclaimedDesktopRules.ClearDismissed(state);
+            _app.ApplyFileBoxAutomation();
+            showAgainRow.Visibility = Visibility.Collapsed;
+        };
+        rows.Children.Add(Row("UnclaimedDesktopEnabledRow", "显示「" + UnclaimedDesktopRules.Title + "」", "把没有收纳盒认领的桌面文件集中显示在一个盒子里。", Toggle(state.UnclaimedDesktopEnabled, on =>
+        {
+            UnclaimedDesktopRules.SetEnabled(state, on);
+            _app.ApplyFileBoxAutomation();
+            ShowStatus();
+        }), ["未归类", "桌面文件"]));
+        rows.Children.Add(Row("UnclaimedDesktopFramelessRow", "无边框", "空闲时只显示与壁纸同色的底，鼠标靠近时显出边框。", Toggle(state.UnclaimedDesktopFrameless, on =>
+        {
+            UnclaimedDesktopRules.SetFrameless(state, on);
+            _app.ScheduleSave();
+            _app.RefreshUnclaimedDesktopLook();
+        })));
+        rows.Children.Add(status);
+        rows.Children.Add(showAgainRow);
+        ShowStatus();
+        return rows;
+    }
+
+    /// <summary>
+    /// A built-in card's component on its screen (<see cref="MultiScreenSettingsBridge.GetExperience"/>):
+    /// its own look, the clock's divider and the spectrum's strokes in the folds, and the quick places' list.
+    /// </summary>
+    private StackPanel ComponentRows(DesktopComponentKind kind, string screenKey)
+    {
+        var rows = new StackPanel();
+        var component = _screens.GetExperience(screenKey).GetComponent(kind);
+        void Change(Action<DesktopComponentState> change)
+        {
+            var experience = _screens.GetExperience(screenKey);
+            change(experience.GetComponent(kind));
+            _screens.ApplyExperience(screenKey, experience);
+        }
+
+        var look = new StackPanel();
+        var fontBox = ChoiceBox(
+            new[] { (string.Empty, "默认") }.Concat(Fonts.SystemFontFamilies.Select(family => family.Source).Order().Select(name => (name, name))),
+            component.FontFamily ?? string.Empty,
+            name => Change(changed => changed.FontFamily = name.Length > 0 ? name : null));
+        fontBox.Name = "SelectedComponentFontPicker";
+        fontBox.MinWidth = 200;
+        look.Children.Add(Row("SelectedComponentFontRow", "字体", string.Empty, fontBox, ["字体"]));
+        look.Children.Add(Row("SelectedComponentFontScaleRow", "字号", string.Empty,
+            ValueSlider("SelectedComponentFontScaleSlider", 0.8, 1.6, DesktopExperienceRules.CoerceFontScale(component.FontScale), value => Change(changed => changed.FontScale = value))));
+        look.Children.Add(Row("SelectedComponentCornerRadiusRow", "圆角", string.Empty,
+            ValueSlider("SelectedComponentCornerRadiusSlider", 0, 32, component.CornerRadius, value => Change(changed => changed.CornerRadius = value))));
+        look.Children.Add(Row("SelectedComponentOpacityRow", "背景不透明度", string.Empty,
+            ValueSlider("SelectedComponentOpacitySlider", 0, 1, component.Appearance.BackgroundOpacity, value => Change(changed => changed.Appearance.BackgroundOpacity = value)), ["透明"]));
+        foreach (var (name, header, read, write) in new (string, string, Func<WidgetAppearanceState, string>, Action<WidgetAppearanceState, string>)[]
+                 {
+                     ("SelectedComponentBackgroundColorEditor", "底色", appearance => appearance.BackgroundColor, (appearance, color) => appearance.BackgroundColor = color),
+                     ("SelectedComponentTextColorEditor", "文字颜色", appearance => appearance.TextColor, (appearance, color) => appearance.TextColor = color),
+                 })
+        {
+            var colorButton = new Button { Name = name, Content = "选色… " + read(component.Appearance), Padding = new Thickness(12, 4, 12, 4) };
+            colorButton.Click += (_, _) =>
+            {
+                var current = WidgetAppearanceRules.CoerceColorOrDefault(read(component.Appearance), "#FFFFFF");
+                if (!NativeColorDialog.TryPickColor(this, (Color)ColorConverter.ConvertFromString(current), out var picked)) return;
+                write(component.Appearance, picked);
+                colorButton.Content = "选色… " + picked;
+                Change(changed => write(changed.Appearance, picked));
+            };
+            look.Children.Add(Row(name.Replace("Editor", "Row"), header, string.Empty, colorButton, ["颜色"]));
+        }
+        var followButton = new Button { Name = "ComponentFollowSharedLookButton", Content = "恢复共享外观", Padding = new Thickness(12, 4, 12, 4) };
+        followButton.Click += (_, _) =>
+        {
+            Change(changed => _app.UseSharedLook(changed.Appearance));
+            RebuildComponentsPageLater();
+        };
+        look.Children.Add(Row("ComponentFollowSharedLookRow", "跟随共享外观", "底色和文字颜色回到「外观样式」页的卡片外观。", followButton));
+        rows.Children.Add(Fold(SettingsFoldRules.ComponentOwnLookFold, look));
+
+        var more = new StackPanel();
+        if (kind == DesktopComponentKind.Clock)
+        {
+            var thickness = ValueSlider("ClockDividerThicknessSlider", 0.5, 4, component.DividerThickness, value => Change(changed => changed.DividerThickness = value));
+            thickness.IsEnabled = component.ShowDivider;
+            var divider = Toggle(component.ShowDivider, shown =>
+            {
+                thickness.IsEnabled = shown;
+                Change(changed => changed.ShowDivider = shown);
+            });
+            divider.Name = "ClockDividerCheckBox";
+            more.Children.Add(Row("ClockDividerRow", "显示分隔线", "时间和日期之间的细线。", divider));
+            more.Children.Add(Row("ClockDividerThicknessRow", "分隔线粗细", string.Empty, thickness));
+        }
+        else if (kind == DesktopComponentKind.AudioVisualizer)
+        {
+            more.Children.Add(Row("SpectrumBarWidthRow", "柱宽", "每根频谱柱占它那一格的比例。", ValueSlider(
+                "SpectrumBarWidthSlider", 0.1, 0.9, DesktopExperienceRules.CoerceSpectrumBarWidth(component.SpectrumBarWidth), value => Change(changed => changed.SpectrumBarWidth = value))));
+            more.Children.Add(Row("SpectrumBaselineThicknessRow", "基线粗细", string.Empty, ValueSlider(
+                "SpectrumBaselineThicknessSlider", 0.5, 4, DesktopExperienceRules.CoerceSpectrumBaselineThickness(component.SpectrumBaselineThickness), value => Change(changed => changed.SpectrumBaselineThickness = value))));
+        }
+        else if (kind == DesktopComponentKind.QuickPlaces)
+            more.Children.Add(QuickPlacesEditor(screenKey));
+        if (more.Children.Count > 0)
+            rows.Children.Add(Fold(SettingsFoldRules.ComponentMoreFold, more));
+        return rows;
+    }
+
+    /// <summary>The quick places of a screen (<see cref="MultiScreenSettingsBridge.GetQuickPlaces"/>): add a folder, remove one.</summary>
+    private StackPanel QuickPlacesEditor(string screenKey)
+    {
+        var places = new ObservableCollection<QuickPlaceState>(_screens.GetQuickPlaces(screenKey));
+        var list = SurfaceList(new ListBox
+        {
+            Name = "QuickPlacesList",
+            ItemsSource = places,
+            DisplayMemberPath = nameof(QuickPlaceState.Name),
+            MaxHeight = 200,
+            Margin = new Thickness(0, 0, 0, 8),
+        });
+        void Save() => _screens.SetQuickPlaces(screenKey, places.ToList());
+        var addButton = new Button { Content = "添加文件夹…", Padding = new Thickness(12, 4, 12, 4) };
+        addButton.Click += (_, _) =>
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog();
+            if (dialog.ShowDialog(this) != true) return;
+            places.Add(new QuickPlaceState { Name = Path.GetFileName(dialog.FolderName.TrimEnd('\\')) is { Length: > 0 } name ? name : dialog.FolderName, Target = dialog.FolderName });
+            Save();
+        };
+        var removeButton = new Button { Content = "移除", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4), IsEnabled = false };
+        list.SelectionChanged += (_, _) => removeButton.IsEnabled = list.SelectedItem is QuickPlaceState;
+        removeButton.Click += (_, _) =>
+        {
+            if (list.SelectedItem is not QuickPlaceState place) return;
+            places.Remove(place);
+            Save();
+        };
+        var header = SectionHeader("快捷入口的位置");
+        return new StackPanel { Children = { header, list, new StackPanel { Orientation = Orientation.Horizontal, Children = { addButton, removeButton } } } };
     }
 
     /// <summary>
@@ -1279,6 +1642,12 @@ public partial class SettingsWindow : Window
     private void RunQuickAction(SettingsQuickAction action)
     {
         _pages.TryGetValue(action.ExpectedPageKey, out var page);
+        // The file box rows are the picked box's: the list's first box is picked unless a box is.
+        if (action.ExpectedScope == FileBoxScope
+            && _selectedCard is not FileBoxWindow { IsUnclaimedDesktop: false }
+            && page is not null
+            && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList)
+            cardList.SelectedItem = cardList.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag is FileBoxWindow { IsUnclaimedDesktop: false }) ?? cardList.SelectedItem;
         FrameworkElement? Find(string? name) =>
             page is null || string.IsNullOrWhiteSpace(name) ? null : LogicalTreeHelper.FindLogicalNode(page, name) as FrameworkElement;
         var target = Find(action.TargetKey);

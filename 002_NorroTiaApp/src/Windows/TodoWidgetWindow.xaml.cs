@@ -1078,7 +1078,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
 
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
-        ((App)Application.Current).OpenSettings();
+        ((App)Application.Current).OpenSettings(SettingsNavigationRules.ComponentsPageKey, this);
     }
 
     /// <summary>折叠动画要带走的正文元素：第 0 行标题栏之外的一切，外加标题分隔线。</summary>

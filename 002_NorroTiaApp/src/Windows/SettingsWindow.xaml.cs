@@ -1160,6 +1160,7 @@ public partial class SettingsWindow : Window
             parts.Children.Add(Row(pageKey + "AppearanceRow", header, "跟随上面的卡片外观，或在它的页面里单独设定。", open));
         }
         page.Children.Add(parts);
+        page.Children.Add(LayoutPresetFold());
 
         var more = new StackPanel();
         more.Children.Add(Row("RecommendedClearLookRow", clearGlass.DisplayText, clearGlass.DescriptionHint, clearButton, clearGlass.SearchSynonyms));
@@ -1171,6 +1172,61 @@ public partial class SettingsWindow : Window
         more.Children.Add(Row("CardShadowRow", "卡片阴影", "无底板的卡片总带柔和阴影，好让文字看得清。", shadowBox, ["投影"]));
         page.Children.Add(Fold(SettingsFoldRules.AppearanceMoreFold, more));
         return page;
+    }
+
+    /// <summary>
+    /// The layout presets (the "Layout" and "Theme" links open this fold): a preset is picked and
+    /// applied to a screen's scheme (<see cref="MultiScreenSettingsBridge.ApplyLayoutPreset"/>),
+    /// which places that screen's built-in cards and its primary todo list anew.
+    /// </summary>
+    private Expander LayoutPresetFold()
+    {
+        var content = new StackPanel();
+        var screenKey = string.Empty;
+        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
+        var presets = new WrapPanel();
+        void ShowPreset()
+        {
+            var active = _screens.GetExperience(screenKey).ActivePreset;
+            foreach (var card in presets.Children.OfType<RadioButton>())
+                card.IsChecked = Equals(card.Tag, active);
+        }
+        if (_screens.IsEnabled() && screens.Count > 1)
+        {
+            var screenBox = ChoiceBox(
+                screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
+                screenKey,
+                key =>
+                {
+                    screenKey = key;
+                    ShowPreset();
+                });
+            content.Children.Add(Row("LayoutScreenRow", "屏幕", "每块屏幕有自己的布局。", screenBox));
+        }
+        foreach (var (preset, label, name) in new[]
+                 {
+                     (DesktopLayoutPreset.QuietInformation, "安静信息", "QuietInformationPresetRadio"),
+                     (DesktopLayoutPreset.GlacierWorkbench, "冰川工作台", "GlacierWorkbenchPresetRadio"),
+                     (DesktopLayoutPreset.TransparentApple, "通透信息", "TransparentApplePresetRadio"),
+                     (DesktopLayoutPreset.CenterClock, "居中时钟", "CenterClockPresetRadio"),
+                 })
+        {
+            var card = new RadioButton { Name = name, GroupName = "LayoutPreset", Content = label, Tag = preset, Style = (Style)FindResource("ChoiceCardStyle") };
+            AutomationProperties.SetName(card, label);
+            presets.Children.Add(card);
+        }
+        ShowPreset();
+        content.Children.Add(presets);
+        var applyButton = new Button { Name = "ApplyLayoutButton", Content = "应用布局", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left };
+        applyButton.Click += (_, _) =>
+        {
+            if (presets.Children.OfType<RadioButton>().FirstOrDefault(card => card.IsChecked == true)?.Tag is not DesktopLayoutPreset preset) return;
+            var experience = _screens.GetExperience(screenKey);
+            experience.ActivePreset = preset;
+            _screens.ApplyLayoutPreset(screenKey, experience);
+        };
+        content.Children.Add(applyButton);
+        return Fold(SettingsFoldRules.AppearanceLayoutFold, content);
     }
 
     private static string DescribeStyle(DesktopStyleState style)
@@ -1202,8 +1258,10 @@ public partial class SettingsWindow : Window
             "MultiScreenEnabledRow",
             "每块屏幕单独设置",
             _screens.HasMultipleMonitors()
-                ? "开启后，每块屏幕有自己的桌面卡片，顶部信息条也按各屏幕的选择显示。"
-                : "当前只连接了一块屏幕。",
+                ? $"已连接 {_screens.GetConnectedMonitorCount()} 块屏幕。开启后，每块屏幕有自己的桌面卡片，顶部信息条也按各屏幕的选择显示。"
+                : _screens.HasSavedSecondaryState()
+                    ? "当前只连接了一块屏幕；其他屏幕的卡片已保存，重新连接后回来。"
+                    : "当前只连接了一块屏幕。",
             Toggle(multiScreenEnabled, enabled =>
             {
                 _screens.SetEnabled(enabled);
@@ -1319,6 +1377,8 @@ public partial class SettingsWindow : Window
             };
             page.Children.Add(Row("DisplayCopyPrimaryRow", "复制主屏幕的卡片方案", "这块屏幕的卡片照主屏幕的方案显示和摆放，内容各自保留。", copyButton));
         }
+        if (multiScreenEnabled)
+            page.Children.Add(DisplayCardsRows(screen, screens));
 
         var offline = _screens.GetOfflineProfiles(screen.MonitorKey);
         if (offline.Count > 0)
@@ -1341,6 +1401,71 @@ public partial class SettingsWindow : Window
             }
         }
         return page;
+    }
+
+    /// <summary>
+    /// The picked screen's cards: for another screen which built-in cards its own scheme shows
+    /// (<see cref="MultiScreenSettingsBridge.GetExperience"/>), and each card of the screen to move
+    /// onto another screen, or, on another screen, to put back where the screen's layout places it.
+    /// </summary>
+    private StackPanel DisplayCardsRows(MonitorCardOption screen, IReadOnlyList<MonitorCardOption> screens)
+    {
+        var rows = new StackPanel();
+        var screenKey = screen.ScreenKey;
+        if (screenKey.Length > 0)
+        {
+            foreach (var component in _screens.GetExperience(screenKey).Components)
+            {
+                var kind = component.Kind;
+                rows.Children.Add(Row(
+                    "DisplayComponentVisibleRow",
+                    "显示" + DesktopExperienceRules.GetComponentName(kind) + "卡片",
+                    string.Empty,
+                    Toggle(component.IsVisible, visible =>
+                    {
+                        var experience = _screens.GetExperience(screenKey);
+                        experience.GetComponent(kind).IsVisible = visible;
+                        _screens.ApplyExperience(screenKey, experience);
+                        RefreshDisplaysPageLater();
+                    })));
+            }
+        }
+
+        var targets = screens.Where(other => other.ScreenKey != screenKey).DistinctBy(other => other.ScreenKey).ToList();
+        var primaryTodoId = _screens.GetPrimaryTodoId(screenKey);
+        foreach (var window in _screens.GetWindowsForScreen(screenKey))
+        {
+            var kind = App.ComponentKindOf(window);
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            if (targets.Count > 0 && window is not FileBoxWindow { IsUnclaimedDesktop: true })
+            {
+                var moveBox = ChoiceBox(
+                    targets.Select(target => (target.ScreenKey, "移到 " + target.DisplayLabel)),
+                    (string?)null,
+                    targetKey =>
+                    {
+                        var result = _screens.MoveWidgetToScreen(window, targetKey);
+                        ShowStatus(result.Succeeded ? string.Empty : result.Message);
+                        RefreshDisplaysPageLater();
+                    });
+                buttons.Children.Add(moveBox);
+            }
+            if (screenKey.Length > 0)
+            {
+                var resetButton = new Button { Content = "恢复默认位置", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+                resetButton.Click += (_, _) =>
+                {
+                    // The primary todo list is placed as the todo component; the other cards at their kind's offset.
+                    var resetKind = kind ?? (window is TodoWidgetWindow todo && todo.State.Id == primaryTodoId ? DesktopComponentKind.Todo : null);
+                    if (!_screens.ResetWidgetPlacement(screenKey, window, resetKind))
+                        ShowStatus("没能把这张卡片放回默认位置。");
+                };
+                buttons.Children.Add(resetButton);
+            }
+            var label = CardLabel(window) + (window is TodoWidgetWindow { State.Id: var id } && id == primaryTodoId ? "（主待办）" : string.Empty);
+            rows.Children.Add(Row("DisplayCardRow", label, string.Empty, buttons));
+        }
+        return rows;
     }
 
     /// <summary>

@@ -338,6 +338,12 @@ public partial class App
             box.RefreshFramelessIdleVisual();
     }
 
+    /// <summary>
+    /// The cards and the launcher animate at <see cref="DesktopStyleState.Motion"/>, at start and
+    /// after it changed; the dock reads it from the style itself.
+    /// </summary>
+    internal void ApplyMotion() => CardMotionAnimator.Motion = _state.Style.Motion;
+
     /// <summary>Redraws an open launcher after <see cref="AppState.LauncherAppearance"/> changed; a closed one reads it when opened.</summary>
     internal void ApplyLauncherAppearance() => _launcherPanel?.ApplyAppearance();
 

@@ -58,6 +58,8 @@ public partial class App : Application
 
         _store = new LocalStateStore(DataDirectory);
         _state = _store.Load();
+        GlobalHotkeyRules.Normalize(_state.Hotkeys);
+        ApplyMotion();
         _saveTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = SaveDelay };
         _saveTimer.Tick += (_, _) => SaveNow();
 

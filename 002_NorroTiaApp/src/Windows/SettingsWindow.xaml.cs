@@ -32,6 +32,9 @@ public partial class SettingsWindow : Window
     private const string WidgetScope = "Widget";
     private const string BuiltinScope = "Builtin";
 
+    /// <summary>The text-first cards' backing in the shared look, as <see cref="App.ApplyDesktopStyle"/> applies it.</summary>
+    private const double SharedNotepadOpacity = 0.18;
+
     private readonly App _app;
     private readonly MultiScreenSettingsBridge _screens;
     private readonly Dictionary<string, FrameworkElement> _pages = new(StringComparer.Ordinal);
@@ -381,7 +384,30 @@ public partial class SettingsWindow : Window
                 pins.Add(pin);
         };
         page.Children.Add(pinnedFold);
+        page.Children.Add(DockAdvancedFold());
         return page;
+    }
+
+    /// <summary>
+    /// The motion of the dock and the cards (<see cref="DesktopStyleState.Motion"/>); the dock reads
+    /// it from the style, the cards and the launcher from <see cref="CardMotionAnimator.Motion"/>
+    /// (<see cref="App.ApplyMotion"/>).
+    /// </summary>
+    private Expander DockAdvancedFold()
+    {
+        var style = _app.State.Style;
+        var motionBox = ChoiceBox(
+            [(MotionLevel.Standard, "标准"), (MotionLevel.Reduced, "减弱"), (MotionLevel.Off, "关闭")],
+            style.Motion,
+            motion =>
+            {
+                style.Motion = motion;
+                _app.ScheduleSave();
+                _app.ApplyMotion();
+            });
+        motionBox.Name = "MotionSelector";
+        var content = new StackPanel { Children = { Row("MotionRow", "动画", "Dock、卡片和冰蓝总览的动画；系统关闭了动画时都不播放。", motionBox, ["动效", "过渡"]) } };
+        return Fold(SettingsFoldRules.DockAdvancedFold, content);
     }
 
     private StackPanel BuildTaskbarPage()
@@ -826,7 +852,13 @@ public partial class SettingsWindow : Window
         var followButton = new Button { Name = "ComponentFollowSharedLookButton", Content = "恢复共享外观", Padding = new Thickness(12, 4, 12, 4) };
         followButton.Click += (_, _) =>
         {
-            Change(changed => _app.UseSharedLook(changed.Appearance));
+            var shared = DesktopStyleRules.ComponentLook(kind, _app.State.Style, SharedNotepadOpacity);
+            Change(changed =>
+            {
+                changed.Appearance.BackgroundColor = shared.BackgroundColor;
+                changed.Appearance.BackgroundOpacity = shared.BackgroundOpacity;
+                changed.Appearance.TextColor = shared.TextColor;
+            });
             RebuildComponentsPageLater();
         };
         look.Children.Add(Row("ComponentFollowSharedLookRow", "跟随共享外观", "底色和文字颜色回到「外观样式」页的卡片外观。", followButton));
@@ -1142,22 +1174,38 @@ public partial class SettingsWindow : Window
         ShowStyle();
         page.Children.Add(glassRow);
 
-        // The bar and the launcher follow this look unless they are set apart on their own pages.
-        page.Children.Add(SectionHeader("各部分外观"));
-        var parts = new StackPanel();
-        foreach (var (pageKey, targetName, header) in new[]
-                 {
-                     (SettingsNavigationRules.TopBarPageKey, "TopBarFollowCardLookRow", UserFacingTerms.FindByKey(UserFacingTerms.TopBarKey)!.DisplayText),
-                     (SettingsNavigationRules.LauncherPageKey, "LauncherFollowCardLookRow", UserFacingTerms.FindByKey(UserFacingTerms.LauncherKey)!.DisplayText),
-                 })
+        // Each part follows this look unless it is set apart: the cards one by one on the Components
+        // page, the bar and the launcher on their own pages; the dock always follows.
+        page.Children.Add(SectionHeader(AppearancePartLookRules.SectionTitle));
+        var customCardCount = _app.State.DesktopExperience.Components.Count(component => component.IsVisible && HasOwnLook(component));
+        var launcherFollows = _app.State.LauncherAppearance.FollowCardLook;
+        var topBarFollows = _app.State.TopBar.FollowCardLook;
+        var summary = new TextBlock
         {
-            var open = new Button { Content = "调整…", Padding = new Thickness(12, 4, 12, 4) };
+            Text = AppearancePartLookRules.FormatPageSummary(customCardCount == 0 && launcherFollows && topBarFollows),
+            Margin = new Thickness(0, 0, 0, 8),
+        };
+        summary.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        page.Children.Add(summary);
+        var parts = new StackPanel();
+        foreach (var part in AppearancePartLookRules.Parts)
+        {
+            var (pageKey, targetName, status, buttonLabel) = part.Kind switch
+            {
+                AppearancePartKind.DesktopCards => (SettingsNavigationRules.ComponentsPageKey, "DesktopComponentList",
+                    AppearancePartLookRules.EvaluateDesktopCardsPart(customCardCount).StatusText,
+                    AppearancePartLookRules.FormatViewCardsButtonLabel(customCardCount)),
+                AppearancePartKind.Launcher => (SettingsNavigationRules.LauncherPageKey, "LauncherFollowCardLookRow", FollowText(launcherFollows), "调整…"),
+                AppearancePartKind.TopBar => (SettingsNavigationRules.TopBarPageKey, "TopBarFollowCardLookRow", FollowText(topBarFollows), "调整…"),
+                _ => (SettingsNavigationRules.DockPageKey, "DockEnabledRow", AppearancePartLookRules.FollowGlobalText, "调整…"),
+            };
+            var open = new Button { Content = buttonLabel, Padding = new Thickness(12, 4, 12, 4) };
             open.Click += (_, _) =>
             {
-                if (LogicalTreeHelper.FindLogicalNode(_pages[pageKey], targetName) is FrameworkElement target)
-                    Reveal(pageKey, target, []);
+                if (_pages.TryGetValue(pageKey, out var target) && LogicalTreeHelper.FindLogicalNode(target, targetName) is FrameworkElement row)
+                    Reveal(pageKey, row, []);
             };
-            parts.Children.Add(Row(pageKey + "AppearanceRow", header, "跟随上面的卡片外观，或在它的页面里单独设定。", open));
+            parts.Children.Add(Row(pageKey + "AppearanceRow", AppearancePartLookRules.GetPartTitle(part.Kind), status, open));
         }
         page.Children.Add(parts);
         page.Children.Add(LayoutPresetFold());
@@ -1170,6 +1218,25 @@ public partial class SettingsWindow : Window
             shadow => Change(changed => changed.CardShadow = shadow));
         shadowBox.Name = "CardShadowSelector";
         more.Children.Add(Row("CardShadowRow", "卡片阴影", "无底板的卡片总带柔和阴影，好让文字看得清。", shadowBox, ["投影"]));
+
+        // The rows inside a card (todo items, files) sit on a light or dark wash of this strength.
+        var itemSurface = new StackPanel { Name = "ItemSurfacePanel" };
+        var tones = new WrapPanel();
+        foreach (var (tone, label, name) in new[] { (SurfaceTone.Light, "浅色", "ItemSurfaceLightRadio"), (SurfaceTone.Dark, "深色", "ItemSurfaceDarkRadio") })
+        {
+            var card = new RadioButton { Name = name, GroupName = "ItemSurfaceTone", Content = label, Style = (Style)FindResource("ChoiceCardStyle"), IsChecked = style.ItemSurfaceTone == tone };
+            AutomationProperties.SetName(card, label);
+            card.Checked += (_, _) => Change(changed => changed.ItemSurfaceTone = tone);
+            tones.Children.Add(card);
+        }
+        itemSurface.Children.Add(Row("ItemSurfaceToneRow", "条目底色", "卡片里每一行条目下的衬底。", tones, ["条目", "衬底"]));
+        itemSurface.Children.Add(Row(
+            "ItemSurfaceStrengthRow",
+            "条目底色浓度",
+            "近乎透明的卡片上会自动调淡。",
+            ValueSlider("ItemSurfaceStrengthSlider", 0, 1, style.ItemSurfaceStrength, value => Change(changed => changed.ItemSurfaceStrength = value)),
+            ["条目", "衬底"]));
+        more.Children.Add(itemSurface);
         page.Children.Add(Fold(SettingsFoldRules.AppearanceMoreFold, more));
         return page;
     }
@@ -1227,6 +1294,21 @@ public partial class SettingsWindow : Window
         };
         content.Children.Add(applyButton);
         return Fold(SettingsFoldRules.AppearanceLayoutFold, content);
+    }
+
+    private static string FollowText(bool follows) =>
+        follows ? AppearancePartLookRules.FollowGlobalText : AppearancePartLookRules.CustomizedText;
+
+    /// <summary>
+    /// Whether a component shows colours of its own: any of background, opacity or text differs
+    /// from the shared look, the test <see cref="DesktopStyleRules.ApplySharedComponentLook"/> makes.
+    /// </summary>
+    private bool HasOwnLook(DesktopComponentState component)
+    {
+        var shared = DesktopStyleRules.ComponentLook(component.Kind, _app.State.Style, SharedNotepadOpacity);
+        return !string.Equals(component.Appearance.BackgroundColor, shared.BackgroundColor, StringComparison.OrdinalIgnoreCase)
+            || Math.Abs(component.Appearance.BackgroundOpacity - shared.BackgroundOpacity) > 0.005
+            || !string.Equals(component.Appearance.TextColor, shared.TextColor, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string DescribeStyle(DesktopStyleState style)

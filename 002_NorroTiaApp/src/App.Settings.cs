@@ -62,6 +62,14 @@ public partial class App
     internal GlobalHotkeyProbeResult ProbeHotkey(GlobalHotkeyKind kind, string candidateText) =>
         _hotkeys?.Probe(kind, candidateText) ?? GlobalHotkeyProbeResult.OwnedByOtherProgram;
 
+    /// <summary>
+    /// While a hotkey row records, every key NorroTia holds is released (but the one that brings the
+    /// desktop icons back), so a combination NorroTia holds can be captured; <see cref="SyncHotkeys"/>
+    /// registers them again.
+    /// </summary>
+    internal void SuspendHotkeys() =>
+        _hotkeys?.Sync(_state.Hotkeys, launcherEnabled: true, cleanDesktopEnabled: _state.CleanDesktopEnabled, suspendAll: true);
+
     /// <summary>Applies <see cref="AppState.CleanDesktopEnabled"/>: the desktop icons, the hotkey that switches them and the unclaimed-items box.</summary>
     internal void ApplyCleanDesktop()
     {

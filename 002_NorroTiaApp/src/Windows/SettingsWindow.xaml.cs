@@ -83,6 +83,9 @@ public partial class SettingsWindow : Window
         {
             _closed = true;
             _citySearchCancellation?.Cancel();
+            // A row closed while recording gives the released hotkeys back.
+            if (_recordingHotkey is not null)
+                _app.SyncHotkeys();
         };
         Navigate(null);
     }
@@ -1690,15 +1693,22 @@ public partial class SettingsWindow : Window
             button.Content = text.Length > 0 ? text : "未设置";
         }
         ShowKey();
+        // While recording, NorroTia's own keys are released so they reach the button.
+        void StopRecording()
+        {
+            _recordingHotkey = null;
+            _app.SyncHotkeys();
+        }
         button.Click += (_, _) =>
         {
             _recordingHotkey = kind;
+            _app.SuspendHotkeys();
             button.Content = "请按下组合键…";
         };
         button.LostKeyboardFocus += (_, _) =>
         {
             if (_recordingHotkey != kind) return;
-            _recordingHotkey = null;
+            StopRecording();
             ShowKey();
         };
         button.PreviewKeyDown += (_, e) =>
@@ -1716,7 +1726,7 @@ public partial class SettingsWindow : Window
                 // Not a combination that can be registered (a plain letter, say): keep waiting.
                 if (GlobalHotkeyRules.ParseOptional(text) is null) return;
             }
-            _recordingHotkey = null;
+            StopRecording();
             if (key is Key.Escape)
             {
                 ShowKey();

@@ -190,6 +190,16 @@ public partial class App
         ShowLauncherPanel(kind == GlobalHotkeyKind.LauncherFiles ? LauncherMainTab.Files : null);
     }
 
+    /// <summary>
+    /// After a preference of the Launcher page changed (recent files, Everything, backdrop,
+    /// favourites): an open panel reads its snapshot again, searches again and redraws.
+    /// </summary>
+    internal void RefreshLauncherPreferences()
+    {
+        _launcherPanel?.RefreshRecentPreference();
+        _launcherPanel?.ApplyAppearance();
+    }
+
     private void ShowLauncherPanel(LauncherMainTab? initialTab)
     {
         var monitors = MonitorCatalog.GetAll();

@@ -1024,6 +1024,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.ShowRecentFiles = shown;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             }),
             ["最近", "隐私"]));
         page.Children.Add(Row(
@@ -1034,6 +1035,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.UseEverything = enabled;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             })));
 
         page.Children.Add(SectionHeader("面板背景"));
@@ -1042,6 +1044,7 @@ public partial class SettingsWindow : Window
                  {
                      (LauncherBackdropMode.LiveWindow, UserFacingTerms.LauncherBackdropLiveKey, "LauncherBackdropLiveRadio"),
                      (LauncherBackdropMode.Wallpaper, UserFacingTerms.LauncherBackdropWallpaperKey, "LauncherBackdropWallpaperRadio"),
+                     (LauncherBackdropMode.ShowDesktop, UserFacingTerms.LauncherBackdropShowDesktopKey, "LauncherBackdropShowDesktopRadio"),
                  })
         {
             var term = UserFacingTerms.FindByKey(termKey)!;
@@ -1060,6 +1063,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.BackdropMode = mode;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             };
             backdrops.Children.Add(card);
         }
@@ -1133,6 +1137,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.FavoriteMode = mode;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             });
         favoriteBox.Name = "LauncherFavoriteModeComboBox";
         favoriteBox.MinWidth = 200;

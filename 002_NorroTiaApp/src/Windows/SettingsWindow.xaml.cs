@@ -359,21 +359,21 @@ public partial class SettingsWindow : Window
             enabledToggle,
             ["底栏", "开关"]));
 
-        var pins = new ObservableCollection<DockPinnedApp>(_app.State.DockApps);
+        var pins = new ObservableCollection<DockPinnedEntry>(_app.State.DockApps.Select(app => new DockPinnedEntry(app)));
         var pinnedList = SurfaceList(new ListBox
         {
             Name = "DockPinnedList",
             ItemsSource = pins,
-            DisplayMemberPath = nameof(DockPinnedApp.DisplayName),
+            ItemTemplate = (DataTemplate)FindResource("DockPinnedEntryTemplate"),
             MaxHeight = 260,
             Margin = new Thickness(0, 0, 0, 8),
         });
         var unpinButton = new Button { Content = "取消固定", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = false };
-        pinnedList.SelectionChanged += (_, _) => unpinButton.IsEnabled = pinnedList.SelectedItem is DockPinnedApp;
+        pinnedList.SelectionChanged += (_, _) => unpinButton.IsEnabled = pinnedList.SelectedItem is DockPinnedEntry;
         unpinButton.Click += (_, _) =>
         {
-            if (pinnedList.SelectedItem is not DockPinnedApp pin) return;
-            _app.State.DockApps.Remove(pin);
+            if (pinnedList.SelectedItem is not DockPinnedEntry pin) return;
+            _app.State.DockApps.Remove(pin.App);
             pins.Remove(pin);
             _app.ScheduleSave();
             _app.RefreshDockPins();
@@ -384,7 +384,7 @@ public partial class SettingsWindow : Window
         {
             pins.Clear();
             foreach (var pin in _app.State.DockApps)
-                pins.Add(pin);
+                pins.Add(new DockPinnedEntry(pin));
         };
         page.Children.Add(pinnedFold);
         page.Children.Add(DockAdvancedFold());

@@ -6,8 +6,8 @@ using NorroTia.App.Services;
 namespace NorroTia.App;
 
 /// <summary>
-/// NorroTia's own notification-area icon: its menu (<see cref="TrayMenuItem"/>s) opens the settings,
-/// shows or hides the desktop widgets and quits the program.
+/// NorroTia's own notification-area icon: its menu (<see cref="TrayMenuItem"/>s) opens the launcher
+/// and the settings, shows or hides the desktop widgets and quits the program.
 /// </summary>
 public partial class App
 {
@@ -26,6 +26,12 @@ public partial class App
         _widgetsMenuItem = new TrayMenuItem("隐藏桌面组件", () => SetWidgetsVisible(_widgetsHidden));
         _notifyMenu.AddRange(
         [
+            // Opens the launcher after the menu has closed, so the panel is the window in front.
+            new TrayMenuItem(Core.Models.UserFacingTerms.FindByKey(Core.Models.UserFacingTerms.LauncherKey)!.DisplayText, () => Dispatcher.BeginInvoke(() =>
+            {
+                if (_launcherPanel is null)
+                    ShowLauncherPanel(null);
+            })),
             new TrayMenuItem("设置", () => OpenSettings()),
             _widgetsMenuItem,
             new TrayMenuItem(string.Empty, static () => { }, isSeparator: true),

@@ -244,6 +244,10 @@ public partial class App
             case FileBoxWindow box:
                 var tabs = box.Tabs.ToHashSet();
                 _state.FileBoxes.RemoveAll(tabs.Contains);
+                // As the host does: a removed box's Desktop category counts as dismissed, once.
+                foreach (var category in tabs.Select(tab => tab.DesktopCategory).Where(category => category != DesktopGroupCategory.None).Distinct())
+                    if (!_state.DismissedDesktopCategories.Contains(category))
+                        _state.DismissedDesktopCategories.Add(category);
                 ScheduleDesktopRefresh();
                 break;
         }

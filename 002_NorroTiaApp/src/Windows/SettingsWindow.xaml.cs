@@ -600,7 +600,7 @@ public partial class SettingsWindow : Window
         var list = SurfaceList(new ListBox
         {
             Name = "DesktopComponentList",
-            ItemsSource = windows.Select(window => new ComboBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
+            ItemsSource = windows.Select(window => new ListBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
             MaxHeight = 240,
         });
         var hint = new TextBlock { Margin = new Thickness(0, 2, 0, 8), FontSize = 12 };
@@ -627,13 +627,13 @@ public partial class SettingsWindow : Window
         section.Children.Add(rows);
         list.SelectionChanged += (_, _) =>
         {
-            _selectedCard = (list.SelectedItem as ComboBoxItem)?.Tag as WidgetWindowBase;
+            _selectedCard = (list.SelectedItem as ListBoxItem)?.Tag as WidgetWindowBase;
             rows.Children.Clear();
             if (_selectedCard is not null)
                 rows.Children.Add(CardRows(_selectedCard, screenKey));
             BuildSearchIndex();
         };
-        list.SelectedItem = list.Items.OfType<ComboBoxItem>().FirstOrDefault(item => ReferenceEquals(item.Tag, _selectedCard));
+        list.SelectedItem = list.Items.OfType<ListBoxItem>().FirstOrDefault(item => ReferenceEquals(item.Tag, _selectedCard));
         return section;
     }
 
@@ -660,9 +660,9 @@ public partial class SettingsWindow : Window
     };
 
     /// <summary>
-    /// The picked card's rows: show or hide, lock and remove for every card; for a todo list
-    /// whether unfinished items carry over; a box's behaviour and collection; the unclaimed box's
-    /// switches; a built-in card's own look and options, and the quick places' list.
+    /// The picked card's rows: show or hide, lock and remove; for a todo list whether unfinished
+    /// items carry over; a box's behaviour and collection; a built-in card's own look and options,
+    /// and the quick places' list.
     /// </summary>
     private StackPanel CardRows(WidgetWindowBase window, string screenKey)
     {
@@ -686,7 +686,9 @@ public partial class SettingsWindow : Window
             _selectedCard = null;
             RebuildComponentsPageLater();
         };
-        panel.Children.Add(Row("SelectedWidgetRemoveRow", kind is null ? "删除这张卡片" : "隐藏这张卡片", string.Empty, removeButton));
+        // The unclaimed box is switched off with its own rows in the file box section, not removed.
+        if (window is not FileBoxWindow { IsUnclaimedDesktop: true })
+            panel.Children.Add(Row("SelectedWidgetRemoveRow", kind is null ? "删除这张卡片" : "隐藏这张卡片", string.Empty, removeButton));
 
         switch (window)
         {
@@ -1869,7 +1871,7 @@ public partial class SettingsWindow : Window
             && _selectedCard is not FileBoxWindow { IsUnclaimedDesktop: false }
             && page is not null
             && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList)
-            cardList.SelectedItem = cardList.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag is FileBoxWindow { IsUnclaimedDesktop: false }) ?? cardList.SelectedItem;
+            cardList.SelectedItem = cardList.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is FileBoxWindow { IsUnclaimedDesktop: false }) ?? cardList.SelectedItem;
         FrameworkElement? Find(string? name) =>
             page is null || string.IsNullOrWhiteSpace(name) ? null : LogicalTreeHelper.FindLogicalNode(page, name) as FrameworkElement;
         var target = Find(action.TargetKey);

@@ -6,9 +6,9 @@ using NorroTia.App.Services;
 namespace NorroTia.App;
 
 /// <summary>
-/// NorroTia's own notification-area icon: its menu (<see cref="TrayMenuItem"/>s) opens the settings,
-/// shows or hides the desktop widgets, offers the legacy-root notice again while it applies, and
-/// quits the program.
+/// NorroTia's own notification-area icon: its menu (<see cref="TrayMenuItem"/>s) opens the launcher
+/// and the settings, shows or hides the desktop widgets, offers the legacy-root notice again while it
+/// applies, and quits the program.
 /// </summary>
 public partial class App
 {
@@ -31,6 +31,12 @@ public partial class App
         _legacyRootNoticeMenuItem = new TrayMenuItem("屏幕提示", ShowLegacyRootNotice);
         _notifyMenu.AddRange(
         [
+            // Opens the launcher after the menu has closed, so the panel is the window in front.
+            new TrayMenuItem(Core.Models.UserFacingTerms.FindByKey(Core.Models.UserFacingTerms.LauncherKey)!.DisplayText, () => Dispatcher.BeginInvoke(() =>
+            {
+                if (_launcherPanel is null)
+                    ShowLauncherPanel(null);
+            })),
             new TrayMenuItem("设置", () => OpenSettings()),
             _widgetsMenuItem,
             _legacyRootNoticeMenuItem,

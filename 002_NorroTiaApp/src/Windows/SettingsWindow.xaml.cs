@@ -28,12 +28,22 @@ public partial class SettingsWindow : Window
     /// <summary>The quick actions' scope for the file box rows.</summary>
     private const string FileBoxScope = "FileBox";
 
+    /// <summary>The quick actions' and the folds' scopes for the selected card (<see cref="SettingsFoldRules.PageExposures"/>).</summary>
+    private const string WidgetScope = "Widget";
+    private const string BuiltinScope = "Builtin";
+
+    /// <summary>The text-first cards' backing in the shared look, as <see cref="App.ApplyDesktopStyle"/> applies it.</summary>
+    private const double SharedNotepadOpacity = 0.18;
+
     private readonly App _app;
     private readonly MultiScreenSettingsBridge _screens;
     private readonly Dictionary<string, FrameworkElement> _pages = new(StringComparer.Ordinal);
     private List<SettingsSearchEntry> _entries = [];
     /// <summary>The monitor the Displays page shows the choices of; it stays picked when the page is rebuilt.</summary>
     private string? _displayMonitorKey;
+    /// <summary>The screen the Components page lists the cards of (empty: the root desktop's) and the card picked there.</summary>
+    private string _componentScreenKey = string.Empty;
+    private WidgetWindowBase? _selectedCard;
     private long _revealGeneration;
     private bool _closed;
     private bool _selectingPage;
@@ -73,6 +83,9 @@ public partial class SettingsWindow : Window
         {
             _closed = true;
             _citySearchCancellation?.Cancel();
+            // A row closed while recording gives the released hotkeys back.
+            if (_recordingHotkey is not null)
+                _app.SyncHotkeys();
         };
         Navigate(null);
     }
@@ -346,21 +359,21 @@ public partial class SettingsWindow : Window
             enabledToggle,
             ["底栏", "开关"]));
 
-        var pins = new ObservableCollection<DockPinnedApp>(_app.State.DockApps);
+        var pins = new ObservableCollection<DockPinnedEntry>(_app.State.DockApps.Select(app => new DockPinnedEntry(app)));
         var pinnedList = SurfaceList(new ListBox
         {
             Name = "DockPinnedList",
             ItemsSource = pins,
-            DisplayMemberPath = nameof(DockPinnedApp.DisplayName),
+            ItemTemplate = (DataTemplate)FindResource("DockPinnedEntryTemplate"),
             MaxHeight = 260,
             Margin = new Thickness(0, 0, 0, 8),
         });
         var unpinButton = new Button { Content = "取消固定", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = false };
-        pinnedList.SelectionChanged += (_, _) => unpinButton.IsEnabled = pinnedList.SelectedItem is DockPinnedApp;
+        pinnedList.SelectionChanged += (_, _) => unpinButton.IsEnabled = pinnedList.SelectedItem is DockPinnedEntry;
         unpinButton.Click += (_, _) =>
         {
-            if (pinnedList.SelectedItem is not DockPinnedApp pin) return;
-            _app.State.DockApps.Remove(pin);
+            if (pinnedList.SelectedItem is not DockPinnedEntry pin) return;
+            _app.State.DockApps.Remove(pin.App);
             pins.Remove(pin);
             _app.ScheduleSave();
             _app.RefreshDockPins();
@@ -371,10 +384,33 @@ public partial class SettingsWindow : Window
         {
             pins.Clear();
             foreach (var pin in _app.State.DockApps)
-                pins.Add(pin);
+                pins.Add(new DockPinnedEntry(pin));
         };
         page.Children.Add(pinnedFold);
+        page.Children.Add(DockAdvancedFold());
         return page;
+    }
+
+    /// <summary>
+    /// The motion of the dock and the cards (<see cref="DesktopStyleState.Motion"/>); the dock reads
+    /// it from the style, the cards and the launcher from <see cref="CardMotionAnimator.Motion"/>
+    /// (<see cref="App.ApplyMotion"/>).
+    /// </summary>
+    private Expander DockAdvancedFold()
+    {
+        var style = _app.State.Style;
+        var motionBox = ChoiceBox(
+            [(MotionLevel.Standard, "标准"), (MotionLevel.Reduced, "减弱"), (MotionLevel.Off, "关闭")],
+            style.Motion,
+            motion =>
+            {
+                style.Motion = motion;
+                _app.ScheduleSave();
+                _app.ApplyMotion();
+            });
+        motionBox.Name = "MotionSelector";
+        var content = new StackPanel { Children = { Row("MotionRow", "动画", "Dock、卡片和冰蓝总览的动画；系统关闭了动画时都不播放。", motionBox, ["动效", "过渡"]) } };
+        return Fold(SettingsFoldRules.DockAdvancedFold, content);
     }
 
     private StackPanel BuildTaskbarPage()
@@ -452,6 +488,7 @@ public partial class SettingsWindow : Window
         var experience = _app.State.DesktopExperience;
         var page = new StackPanel();
         SettingsSearch.SetKeywords(page, string.Join(' ', cards.SearchSynonyms));
+        page.Children.Add(CardListSection());
 
         // The kinds carry second names (QuickPlaces is QuickLaunch), so the keys are spelled out.
         foreach (var (kind, key) in new[]
@@ -539,8 +576,371 @@ public partial class SettingsWindow : Window
             fileBox.DescriptionHint + "。点击后在桌面上框出它的位置。",
             addFileBoxButton,
             fileBox.SearchSynonyms));
+        fileBoxSection.Children.Add(UnclaimedDesktopRows());
         page.Children.Add(fileBoxSection);
         return page;
+    }
+
+    /// <summary>
+    /// Every card of the chosen screen (<see cref="MultiScreenSettingsBridge.GetWindowsForScreen"/>),
+    /// with the hint how many are scrolled out of sight, a note or a todo list to add, and the
+    /// picked card's own rows (<see cref="CardRows"/>).
+    /// </summary>
+    private StackPanel CardListSection()
+    {
+        var section = new StackPanel();
+        section.Children.Add(SectionHeader("我的卡片"));
+        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
+        if (_screens.IsEnabled() && screens.Count > 1)
+        {
+            var screenBox = ChoiceBox(
+                screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
+                _componentScreenKey,
+                key =>
+                {
+                    _componentScreenKey = key;
+                    _selectedCard = null;
+                    RebuildComponentsPageLater();
+                });
+            screenBox.Name = "ComponentScreenComboBox";
+            section.Children.Add(Row("ComponentScreenRow", "屏幕", "每块屏幕有自己的卡片。", screenBox, ["多屏", "显示器"]));
+        }
+        else
+            _componentScreenKey = string.Empty;
+
+        var screenKey = _componentScreenKey;
+        var windows = _screens.GetWindowsForScreen(screenKey).ToList();
+        var list = SurfaceList(new ListBox
+        {
+            Name = "DesktopComponentList",
+            ItemsSource = windows.Select(window => new ListBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
+            MaxHeight = 240,
+        });
+        var hint = new TextBlock { Margin = new Thickness(0, 2, 0, 8), FontSize = 12 };
+        hint.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        list.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) =>
+            hint.Text = ComponentListScrollRules.FormatOverflowHint(ComponentListScrollRules.ComputeHiddenBelowCount(
+                list.Items.Count, e.VerticalOffset, e.ViewportHeight, e.ExtentHeight, ScrollViewer.GetCanContentScroll(list)))));
+        section.Children.Add(list);
+        section.Children.Add(hint);
+
+        var addNote = new Button { Name = "AddNoteButton", Content = "+ 便签", Padding = new Thickness(12, 4, 12, 4) };
+        var addTodo = new Button { Name = "AddTodoButton", Content = "+ 待办清单", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+        void Add(NewWidgetKind kind)
+        {
+            // The host adds on the other screens only; the root desktop's card is added by the app.
+            _selectedCard = screenKey.Length > 0 ? _screens.AddWidgetOnScreen(screenKey, kind) : _app.AddRootWidget(kind);
+            RebuildComponentsPageLater();
+        }
+        addNote.Click += (_, _) => Add(NewWidgetKind.Note);
+        addTodo.Click += (_, _) => Add(NewWidgetKind.Todo);
+        section.Children.Add(Row("AddWidgetRow", "添加卡片", "在这块屏幕上新建一张便签或一份待办清单。", new StackPanel { Orientation = Orientation.Horizontal, Children = { addNote, addTodo } }));
+
+        var rows = new StackPanel();
+        section.Children.Add(rows);
+        list.SelectionChanged += (_, _) =>
+        {
+            _selectedCard = (list.SelectedItem as ListBoxItem)?.Tag as WidgetWindowBase;
+            rows.Children.Clear();
+            if (_selectedCard is not null)
+                rows.Children.Add(CardRows(_selectedCard, screenKey));
+            BuildSearchIndex();
+        };
+        list.SelectedItem = list.Items.OfType<ListBoxItem>().FirstOrDefault(item => ReferenceEquals(item.Tag, _selectedCard));
+        return section;
+    }
+
+    /// <summary>Shows the Components page with a card picked, on its screen's list (a widget's settings button).</summary>
+    internal void ShowCard(WidgetWindowBase card)
+    {
+        _componentScreenKey = _screens.GetScreenKeyForWindow(card) ?? string.Empty;
+        _selectedCard = card;
+        RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage);
+        ShowPage(SettingsNavigationRules.ComponentsPageKey);
+    }
+
+    private void RebuildComponentsPageLater() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () => RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage));
+
+    private static string CardLabel(WidgetWindowBase window) => window switch
+    {
+        TodoWidgetWindow todo => "待办 · " + todo.State.Title,
+        NoteWidgetWindow note => "便签 · " + note.State.Title,
+        FileBoxWindow { IsUnclaimedDesktop: true } => UnclaimedDesktopRules.Title,
+        FileBoxWindow box => UserFacingTerms.FindByKey(UserFacingTerms.DesktopFileBoxKey)!.DisplayText + " · " + box.State.Title,
+        _ when App.ComponentKindOf(window) is { } kind => DesktopExperienceRules.GetComponentName(kind),
+        _ => window.Title,
+    };
+
+    /// <summary>
+    /// The picked card's rows: show or hide, lock and remove; for a todo list whether unfinished
+    /// items carry over; a box's behaviour and collection; a built-in card's own look and options,
+    /// and the quick places' list.
+    /// </summary>
+    private StackPanel CardRows(WidgetWindowBase window, string screenKey)
+    {
+        var kind = App.ComponentKindOf(window);
+        var panel = new StackPanel();
+        SettingsSearch.SetScope(panel, kind is null ? WidgetScope : BuiltinScope);
+        panel.Children.Add(SectionHeader(CardLabel(window)));
+
+        if (window is NoteWidgetWindow or FileBoxWindow { IsUnclaimedDesktop: false })
+        {
+            var hidden = window is NoteWidgetWindow note ? note.State.IsHidden : ((FileBoxWindow)window).State.IsHidden;
+            panel.Children.Add(Row("SelectedWidgetVisibleRow", "显示", string.Empty, Toggle(!hidden, shown => _app.SetWidgetHidden(window, !shown))));
+        }
+        panel.Children.Add(Row("SelectedWidgetLockRow", "锁定位置和大小", string.Empty, Toggle(window.IsLocked, locked => _app.SetWidgetLock(window, locked)), ["固定"]));
+        var removeButton = new Button { Name = "SelectedWidgetRemoveButton", Content = kind is null ? "删除" : "隐藏", Padding = new Thickness(12, 4, 12, 4) };
+        removeButton.Click += (_, _) =>
+        {
+            if (kind is null && MessageBox.Show(this, "删除「" + CardLabel(window) + "」？它的内容不会保留。", Title, MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+                return;
+            _app.RemoveWidget(window);
+            _selectedCard = null;
+            RebuildComponentsPageLater();
+        };
+        // The unclaimed box is switched off with its own rows in the file box section, not removed.
+        if (window is not FileBoxWindow { IsUnclaimedDesktop: true })
+            panel.Children.Add(Row("SelectedWidgetRemoveRow", kind is null ? "删除这张卡片" : "隐藏这张卡片", string.Empty, removeButton));
+
+        switch (window)
+        {
+            case TodoWidgetWindow todo:
+                panel.Children.Add(Row(
+                    "TodoCarryOverRow",
+                    "未完成的事项顺延到今天",
+                    "往日没做完的事项留在今天的清单里。",
+                    Toggle(todo.State.CarryOverIncomplete, todo.SetCarryOverIncomplete),
+                    ["顺延", "未完成"]));
+                break;
+            case FileBoxWindow { IsUnclaimedDesktop: false } box:
+                panel.Children.Add(FileBoxRows(box));
+                break;
+        }
+        if (kind is { } componentKind)
+            panel.Children.Add(ComponentRows(componentKind, screenKey));
+        return panel;
+    }
+
+    /// <summary>A box's behaviour rows, and in its fold what it collects from the Desktop.</summary>
+    private StackPanel FileBoxRows(FileBoxWindow box)
+    {
+        var state = box.State;
+        var rows = new StackPanel { Name = "FileBoxViewModeRow" };
+        SettingsSearch.SetScope(rows, FileBoxScope);
+        void Change(Action change)
+        {
+            change();
+            box.SyncGroupSharedProperties();
+            _app.ScheduleSave();
+        }
+        foreach (var (name, header, description, isOn, set) in new (string, string, string, bool, Action<bool>)[]
+                 {
+                     ("FileBoxAutoCollapseRow", "自动收起", "鼠标离开一会儿后收起成标题栏。", state.AutoCollapse, on => state.AutoCollapse = on),
+                     ("FileBoxHoverExpandRow", "悬停展开", "鼠标停在收起的标题栏上时展开。", state.HoverExpand, on => state.HoverExpand = on),
+                     ("FileBoxExpandUpwardRow", "向上展开", "展开时标题栏留在下边。", state.ExpandUpward, on => state.ExpandUpward = on),
+                     ("FileBoxHideWhenIdleRow", "空闲时隐藏", "鼠标不在附近时淡出，靠近时再出现。", state.HideWhenIdle, on => state.HideWhenIdle = on),
+                     ("FileBoxHoverSwitchTabsRow", "悬停切换标签", "组合成标签的收纳盒，鼠标停在标签上即切换。", state.HoverSwitchTabs, on => state.HoverSwitchTabs = on),
+                 })
+            rows.Children.Add(Row(name, header, description, Toggle(isOn, on => Change(() => set(on)))));
+
+        var more = new StackPanel();
+        var collect = new StackPanel { Name = "FileBoxCollectPanel" };
+        var extensions = new TextBox { Name = "FileBoxExtraExtensionsEditor", MinWidth = 240, Text = string.Join(' ', state.CollectExtensions) };
+        extensions.LostKeyboardFocus += (_, _) =>
+        {
+            // ".pdf docx" → ".pdf", ".docx": the collection compares Path.GetExtension.
+            var list = extensions.Text.Split([' ', ',', ';', '，'], StringSplitOptions.RemoveEmptyEntries)
+                .Select(extension => extension.StartsWith('.') ? extension : "." + extension)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            if (list.SequenceEqual(state.CollectExtensions, StringComparer.OrdinalIgnoreCase)) return;
+            state.CollectExtensions = list;
+            extensions.Text = string.Join(' ', list);
+            _app.ApplyFileBoxAutomation();
+        };
+        collect.Children.Add(Row("FileBoxCollectTypesRow", "收纳这些类型", "桌面上这些扩展名的文件自动放进这个盒子，例如 .pdf .docx。", extensions, ["扩展名", "自动收纳"]));
+        collect.Children.Add(Row("FileBoxCollectFoldersRow", "收纳文件夹", string.Empty, Toggle(state.CollectFolders, on =>
+        {
+            state.CollectFolders = on;
+            _app.ApplyFileBoxAutomation();
+        })));
+        more.Children.Add(collect);
+        var automation = Toggle(_app.State.FileBoxAutomationEnabled, on =>
+        {
+            _app.State.FileBoxAutomationEnabled = on;
+            _app.ApplyFileBoxAutomation();
+        });
+        automation.Name = "FileBoxAutomationCheckBox";
+        more.Children.Add(Row("FileBoxAutomationRow", "自动整理桌面", "关闭时各盒子不再自动收纳新出现的文件。", automation, ["自动收纳"]));
+        rows.Children.Add(Fold(SettingsFoldRules.SelectedWidgetMoreFold, more));
+        return rows;
+    }
+
+    /// <summary>
+    /// The unclaimed box: on or off, frameless, the status of the automatic processing that fills
+    /// it, and "show again" after it was dismissed (<see cref="UnclaimedDesktopRules"/>).
+    /// </summary>
+    private StackPanel UnclaimedDesktopRows()
+    {
+        var state = _app.State;
+        var rows = new StackPanel();
+        var status = new TextBlock { Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap };
+        status.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        var showAgain = new Button { Name = "UnclaimedDesktopShowAgainButton", Content = "重新显示", Padding = new Thickness(12, 4, 12, 4) };
+        var showAgainRow = Row("UnclaimedDesktopShowAgainRow", "重新显示「" + UnclaimedDesktopRules.Title + "」", "本次关掉后，它的文件都暂时不再显示。", showAgain);
+        void ShowStatus()
+        {
+            status.Text = UnclaimedDesktopRules.IsAutomationEffective(state)
+                ? "自动整理已开启：没有收纳盒认领的桌面文件显示在「" + UnclaimedDesktopRules.Title + "」里。"
+                : "自动整理未开启：开启「自动整理桌面」或清爽桌面后才会显示。";
+            var view = state.FileBoxes.FirstOrDefault(box => box.IsUnclaimedDesktop);
+            showAgainRow.Visibility = UnclaimedDesktopRules.IsTemporarilyHidden(state, view) ? Visibility.Visible : Visibility.Collapsed;
+        }
+        showAgain.Click += (_, _) =>
+        {
+            UnclaimedDesktopRules.ClearDismissed(state);
+            _app.ApplyFileBoxAutomation();
+            showAgainRow.Visibility = Visibility.Collapsed;
+        };
+        rows.Children.Add(Row("UnclaimedDesktopEnabledRow", "显示「" + UnclaimedDesktopRules.Title + "」", "把没有收纳盒认领的桌面文件集中显示在一个盒子里。", Toggle(state.UnclaimedDesktopEnabled, on =>
+        {
+            UnclaimedDesktopRules.SetEnabled(state, on);
+            _app.ApplyFileBoxAutomation();
+            ShowStatus();
+        }), ["未归类", "桌面文件"]));
+        rows.Children.Add(Row("UnclaimedDesktopFramelessRow", "无边框", "空闲时只显示与壁纸同色的底，鼠标靠近时显出边框。", Toggle(state.UnclaimedDesktopFrameless, on =>
+        {
+            UnclaimedDesktopRules.SetFrameless(state, on);
+            _app.ScheduleSave();
+            _app.RefreshUnclaimedDesktopLook();
+        })));
+        rows.Children.Add(status);
+        rows.Children.Add(showAgainRow);
+        ShowStatus();
+        return rows;
+    }
+
+    /// <summary>
+    /// A built-in card's component on its screen (<see cref="MultiScreenSettingsBridge.GetExperience"/>):
+    /// its own look, the clock's divider and the spectrum's strokes in the folds, and the quick places' list.
+    /// </summary>
+    private StackPanel ComponentRows(DesktopComponentKind kind, string screenKey)
+    {
+        var rows = new StackPanel();
+        var component = _screens.GetExperience(screenKey).GetComponent(kind);
+        void Change(Action<DesktopComponentState> change)
+        {
+            var experience = _screens.GetExperience(screenKey);
+            change(experience.GetComponent(kind));
+            _screens.ApplyExperience(screenKey, experience);
+        }
+
+        var look = new StackPanel();
+        var fontBox = ChoiceBox(
+            new[] { (string.Empty, "默认") }.Concat(Fonts.SystemFontFamilies.Select(family => family.Source).Order().Select(name => (name, name))),
+            component.FontFamily ?? string.Empty,
+            name => Change(changed => changed.FontFamily = name.Length > 0 ? name : null));
+        fontBox.Name = "SelectedComponentFontPicker";
+        fontBox.MinWidth = 200;
+        look.Children.Add(Row("SelectedComponentFontRow", "字体", string.Empty, fontBox, ["字体"]));
+        look.Children.Add(Row("SelectedComponentFontScaleRow", "字号", string.Empty,
+            ValueSlider("SelectedComponentFontScaleSlider", 0.8, 1.6, DesktopExperienceRules.CoerceFontScale(component.FontScale), value => Change(changed => changed.FontScale = value))));
+        look.Children.Add(Row("SelectedComponentCornerRadiusRow", "圆角", string.Empty,
+            ValueSlider("SelectedComponentCornerRadiusSlider", 0, 32, component.CornerRadius, value => Change(changed => changed.CornerRadius = value))));
+        look.Children.Add(Row("SelectedComponentOpacityRow", "背景不透明度", string.Empty,
+            ValueSlider("SelectedComponentOpacitySlider", 0, 1, component.Appearance.BackgroundOpacity, value => Change(changed => changed.Appearance.BackgroundOpacity = value)), ["透明"]));
+        foreach (var (name, header, read, write) in new (string, string, Func<WidgetAppearanceState, string>, Action<WidgetAppearanceState, string>)[]
+                 {
+                     ("SelectedComponentBackgroundColorEditor", "底色", appearance => appearance.BackgroundColor, (appearance, color) => appearance.BackgroundColor = color),
+                     ("SelectedComponentTextColorEditor", "文字颜色", appearance => appearance.TextColor, (appearance, color) => appearance.TextColor = color),
+                 })
+        {
+            var colorButton = new Button { Name = name, Content = "选色… " + read(component.Appearance), Padding = new Thickness(12, 4, 12, 4) };
+            colorButton.Click += (_, _) =>
+            {
+                var current = WidgetAppearanceRules.CoerceColorOrDefault(read(component.Appearance), "#FFFFFF");
+                if (!NativeColorDialog.TryPickColor(this, (Color)ColorConverter.ConvertFromString(current), out var picked)) return;
+                write(component.Appearance, picked);
+                colorButton.Content = "选色… " + picked;
+                Change(changed => write(changed.Appearance, picked));
+            };
+            look.Children.Add(Row(name.Replace("Editor", "Row"), header, string.Empty, colorButton, ["颜色"]));
+        }
+        var followButton = new Button { Name = "ComponentFollowSharedLookButton", Content = "恢复共享外观", Padding = new Thickness(12, 4, 12, 4) };
+        followButton.Click += (_, _) =>
+        {
+            var shared = DesktopStyleRules.ComponentLook(kind, _app.State.Style, SharedNotepadOpacity);
+            Change(changed =>
+            {
+                changed.Appearance.BackgroundColor = shared.BackgroundColor;
+                changed.Appearance.BackgroundOpacity = shared.BackgroundOpacity;
+                changed.Appearance.TextColor = shared.TextColor;
+            });
+            RebuildComponentsPageLater();
+        };
+        look.Children.Add(Row("ComponentFollowSharedLookRow", "跟随共享外观", "底色和文字颜色回到「外观样式」页的卡片外观。", followButton));
+        rows.Children.Add(Fold(SettingsFoldRules.ComponentOwnLookFold, look));
+
+        var more = new StackPanel();
+        if (kind == DesktopComponentKind.Clock)
+        {
+            var thickness = ValueSlider("ClockDividerThicknessSlider", 0.5, 4, component.DividerThickness, value => Change(changed => changed.DividerThickness = value));
+            thickness.IsEnabled = component.ShowDivider;
+            var divider = Toggle(component.ShowDivider, shown =>
+            {
+                thickness.IsEnabled = shown;
+                Change(changed => changed.ShowDivider = shown);
+            });
+            divider.Name = "ClockDividerCheckBox";
+            more.Children.Add(Row("ClockDividerRow", "显示分隔线", "时间和日期之间的细线。", divider));
+            more.Children.Add(Row("ClockDividerThicknessRow", "分隔线粗细", string.Empty, thickness));
+        }
+        else if (kind == DesktopComponentKind.AudioVisualizer)
+        {
+            more.Children.Add(Row("SpectrumBarWidthRow", "柱宽", "每根频谱柱占它那一格的比例。", ValueSlider(
+                "SpectrumBarWidthSlider", 0.1, 0.9, DesktopExperienceRules.CoerceSpectrumBarWidth(component.SpectrumBarWidth), value => Change(changed => changed.SpectrumBarWidth = value))));
+            more.Children.Add(Row("SpectrumBaselineThicknessRow", "基线粗细", string.Empty, ValueSlider(
+                "SpectrumBaselineThicknessSlider", 0.5, 4, DesktopExperienceRules.CoerceSpectrumBaselineThickness(component.SpectrumBaselineThickness), value => Change(changed => changed.SpectrumBaselineThickness = value))));
+        }
+        else if (kind == DesktopComponentKind.QuickPlaces)
+            more.Children.Add(QuickPlacesEditor(screenKey));
+        if (more.Children.Count > 0)
+            rows.Children.Add(Fold(SettingsFoldRules.ComponentMoreFold, more));
+        return rows;
+    }
+
+    /// <summary>The quick places of a screen (<see cref="MultiScreenSettingsBridge.GetQuickPlaces"/>): add a folder, remove one.</summary>
+    private StackPanel QuickPlacesEditor(string screenKey)
+    {
+        var places = new ObservableCollection<QuickPlaceState>(_screens.GetQuickPlaces(screenKey));
+        var list = SurfaceList(new ListBox
+        {
+            Name = "QuickPlacesList",
+            ItemsSource = places,
+            DisplayMemberPath = nameof(QuickPlaceState.Name),
+            MaxHeight = 200,
+            Margin = new Thickness(0, 0, 0, 8),
+        });
+        void Save() => _screens.SetQuickPlaces(screenKey, places.ToList());
+        var addButton = new Button { Content = "添加文件夹…", Padding = new Thickness(12, 4, 12, 4) };
+        addButton.Click += (_, _) =>
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog();
+            if (dialog.ShowDialog(this) != true) return;
+            places.Add(new QuickPlaceState { Name = Path.GetFileName(dialog.FolderName.TrimEnd('\\')) is { Length: > 0 } name ? name : dialog.FolderName, Target = dialog.FolderName });
+            Save();
+        };
+        var removeButton = new Button { Content = "移除", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4), IsEnabled = false };
+        list.SelectionChanged += (_, _) => removeButton.IsEnabled = list.SelectedItem is QuickPlaceState;
+        removeButton.Click += (_, _) =>
+        {
+            if (list.SelectedItem is not QuickPlaceState place) return;
+            places.Remove(place);
+            Save();
+        };
+        var header = SectionHeader("快捷入口的位置");
+        return new StackPanel { Children = { header, list, new StackPanel { Orientation = Orientation.Horizontal, Children = { addButton, removeButton } } } };
     }
 
     /// <summary>
@@ -639,6 +1039,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.ShowRecentFiles = shown;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             }),
             ["最近", "隐私"]));
         page.Children.Add(Row(
@@ -649,6 +1050,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.UseEverything = enabled;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             })));
 
         page.Children.Add(SectionHeader("面板背景"));
@@ -657,6 +1059,7 @@ public partial class SettingsWindow : Window
                  {
                      (LauncherBackdropMode.LiveWindow, UserFacingTerms.LauncherBackdropLiveKey, "LauncherBackdropLiveRadio"),
                      (LauncherBackdropMode.Wallpaper, UserFacingTerms.LauncherBackdropWallpaperKey, "LauncherBackdropWallpaperRadio"),
+                     (LauncherBackdropMode.ShowDesktop, UserFacingTerms.LauncherBackdropShowDesktopKey, "LauncherBackdropShowDesktopRadio"),
                  })
         {
             var term = UserFacingTerms.FindByKey(termKey)!;
@@ -675,6 +1078,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.BackdropMode = mode;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             };
             backdrops.Children.Add(card);
         }
@@ -748,6 +1152,7 @@ public partial class SettingsWindow : Window
             {
                 preferences.FavoriteMode = mode;
                 _app.ScheduleSave();
+                _app.RefreshLauncherPreferences();
             });
         favoriteBox.Name = "LauncherFavoriteModeComboBox";
         favoriteBox.MinWidth = 200;
@@ -792,24 +1197,41 @@ public partial class SettingsWindow : Window
         ShowStyle();
         page.Children.Add(glassRow);
 
-        // The bar and the launcher follow this look unless they are set apart on their own pages.
-        page.Children.Add(SectionHeader("各部分外观"));
-        var parts = new StackPanel();
-        foreach (var (pageKey, targetName, header) in new[]
-                 {
-                     (SettingsNavigationRules.TopBarPageKey, "TopBarFollowCardLookRow", UserFacingTerms.FindByKey(UserFacingTerms.TopBarKey)!.DisplayText),
-                     (SettingsNavigationRules.LauncherPageKey, "LauncherFollowCardLookRow", UserFacingTerms.FindByKey(UserFacingTerms.LauncherKey)!.DisplayText),
-                 })
+        // Each part follows this look unless it is set apart: the cards one by one on the Components
+        // page, the bar and the launcher on their own pages; the dock always follows.
+        page.Children.Add(SectionHeader(AppearancePartLookRules.SectionTitle));
+        var customCardCount = _app.State.DesktopExperience.Components.Count(component => component.IsVisible && HasOwnLook(component));
+        var launcherFollows = _app.State.LauncherAppearance.FollowCardLook;
+        var topBarFollows = _app.State.TopBar.FollowCardLook;
+        var summary = new TextBlock
         {
-            var open = new Button { Content = "调整…", Padding = new Thickness(12, 4, 12, 4) };
+            Text = AppearancePartLookRules.FormatPageSummary(customCardCount == 0 && launcherFollows && topBarFollows),
+            Margin = new Thickness(0, 0, 0, 8),
+        };
+        summary.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
+        page.Children.Add(summary);
+        var parts = new StackPanel();
+        foreach (var part in AppearancePartLookRules.Parts)
+        {
+            var (pageKey, targetName, status, buttonLabel) = part.Kind switch
+            {
+                AppearancePartKind.DesktopCards => (SettingsNavigationRules.ComponentsPageKey, "DesktopComponentList",
+                    AppearancePartLookRules.EvaluateDesktopCardsPart(customCardCount).StatusText,
+                    AppearancePartLookRules.FormatViewCardsButtonLabel(customCardCount)),
+                AppearancePartKind.Launcher => (SettingsNavigationRules.LauncherPageKey, "LauncherFollowCardLookRow", FollowText(launcherFollows), "调整…"),
+                AppearancePartKind.TopBar => (SettingsNavigationRules.TopBarPageKey, "TopBarFollowCardLookRow", FollowText(topBarFollows), "调整…"),
+                _ => (SettingsNavigationRules.DockPageKey, "DockEnabledRow", AppearancePartLookRules.FollowGlobalText, "调整…"),
+            };
+            var open = new Button { Content = buttonLabel, Padding = new Thickness(12, 4, 12, 4) };
             open.Click += (_, _) =>
             {
-                if (LogicalTreeHelper.FindLogicalNode(_pages[pageKey], targetName) is FrameworkElement target)
-                    Reveal(pageKey, target, []);
+                if (_pages.TryGetValue(pageKey, out var target) && LogicalTreeHelper.FindLogicalNode(target, targetName) is FrameworkElement row)
+                    Reveal(pageKey, row, []);
             };
-            parts.Children.Add(Row(pageKey + "AppearanceRow", header, "跟随上面的卡片外观，或在它的页面里单独设定。", open));
+            parts.Children.Add(Row(pageKey + "AppearanceRow", AppearancePartLookRules.GetPartTitle(part.Kind), status, open));
         }
         page.Children.Add(parts);
+        page.Children.Add(LayoutPresetFold());
 
         var more = new StackPanel();
         more.Children.Add(Row("RecommendedClearLookRow", clearGlass.DisplayText, clearGlass.DescriptionHint, clearButton, clearGlass.SearchSynonyms));
@@ -819,8 +1241,97 @@ public partial class SettingsWindow : Window
             shadow => Change(changed => changed.CardShadow = shadow));
         shadowBox.Name = "CardShadowSelector";
         more.Children.Add(Row("CardShadowRow", "卡片阴影", "无底板的卡片总带柔和阴影，好让文字看得清。", shadowBox, ["投影"]));
+
+        // The rows inside a card (todo items, files) sit on a light or dark wash of this strength.
+        var itemSurface = new StackPanel { Name = "ItemSurfacePanel" };
+        var tones = new WrapPanel();
+        foreach (var (tone, label, name) in new[] { (SurfaceTone.Light, "浅色", "ItemSurfaceLightRadio"), (SurfaceTone.Dark, "深色", "ItemSurfaceDarkRadio") })
+        {
+            var card = new RadioButton { Name = name, GroupName = "ItemSurfaceTone", Content = label, Style = (Style)FindResource("ChoiceCardStyle"), IsChecked = style.ItemSurfaceTone == tone };
+            AutomationProperties.SetName(card, label);
+            card.Checked += (_, _) => Change(changed => changed.ItemSurfaceTone = tone);
+            tones.Children.Add(card);
+        }
+        itemSurface.Children.Add(Row("ItemSurfaceToneRow", "条目底色", "卡片里每一行条目下的衬底。", tones, ["条目", "衬底"]));
+        itemSurface.Children.Add(Row(
+            "ItemSurfaceStrengthRow",
+            "条目底色浓度",
+            "近乎透明的卡片上会自动调淡。",
+            ValueSlider("ItemSurfaceStrengthSlider", 0, 1, style.ItemSurfaceStrength, value => Change(changed => changed.ItemSurfaceStrength = value)),
+            ["条目", "衬底"]));
+        more.Children.Add(itemSurface);
         page.Children.Add(Fold(SettingsFoldRules.AppearanceMoreFold, more));
         return page;
+    }
+
+    /// <summary>
+    /// The layout presets (the "Layout" and "Theme" links open this fold): a preset is picked and
+    /// applied to a screen's scheme (<see cref="MultiScreenSettingsBridge.ApplyLayoutPreset"/>),
+    /// which places that screen's built-in cards and its primary todo list anew.
+    /// </summary>
+    private Expander LayoutPresetFold()
+    {
+        var content = new StackPanel();
+        var screenKey = string.Empty;
+        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
+        var presets = new WrapPanel();
+        void ShowPreset()
+        {
+            var active = _screens.GetExperience(screenKey).ActivePreset;
+            foreach (var card in presets.Children.OfType<RadioButton>())
+                card.IsChecked = Equals(card.Tag, active);
+        }
+        if (_screens.IsEnabled() && screens.Count > 1)
+        {
+            var screenBox = ChoiceBox(
+                screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
+                screenKey,
+                key =>
+                {
+                    screenKey = key;
+                    ShowPreset();
+                });
+            content.Children.Add(Row("LayoutScreenRow", "屏幕", "每块屏幕有自己的布局。", screenBox));
+        }
+        foreach (var (preset, label, name) in new[]
+                 {
+                     (DesktopLayoutPreset.QuietInformation, "安静信息", "QuietInformationPresetRadio"),
+                     (DesktopLayoutPreset.GlacierWorkbench, "冰川工作台", "GlacierWorkbenchPresetRadio"),
+                     (DesktopLayoutPreset.TransparentApple, "通透信息", "TransparentApplePresetRadio"),
+                     (DesktopLayoutPreset.CenterClock, "居中时钟", "CenterClockPresetRadio"),
+                 })
+        {
+            var card = new RadioButton { Name = name, GroupName = "LayoutPreset", Content = label, Tag = preset, Style = (Style)FindResource("ChoiceCardStyle") };
+            AutomationProperties.SetName(card, label);
+            presets.Children.Add(card);
+        }
+        ShowPreset();
+        content.Children.Add(presets);
+        var applyButton = new Button { Name = "ApplyLayoutButton", Content = "应用布局", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left };
+        applyButton.Click += (_, _) =>
+        {
+            if (presets.Children.OfType<RadioButton>().FirstOrDefault(card => card.IsChecked == true)?.Tag is not DesktopLayoutPreset preset) return;
+            var experience = _screens.GetExperience(screenKey);
+            experience.ActivePreset = preset;
+            _screens.ApplyLayoutPreset(screenKey, experience);
+        };
+        content.Children.Add(applyButton);
+        return Fold(SettingsFoldRules.AppearanceLayoutFold, content);
+    }
+
+    private static string FollowText(bool follows) =>
+        follows ? AppearancePartLookRules.FollowGlobalText : AppearancePartLookRules.CustomizedText;
+
+    /// <summary>
+    /// Whether a component shows colours of its own: any of background, opacity or text differs
+    /// from the shared look, the test <see cref="DesktopStyleRules.ApplySharedComponentLook"/> makes.
+    /// </summary>
+    private bool HasOwnLook(DesktopComponentState component)
+    {
+        var shared = DesktopStyleRules.ComponentLook(component.Kind, _app.State.Style, SharedNotepadOpacity);
+        return !string.Equals(component.Appearance.BackgroundColor, shared.BackgroundColor, StringComparison.OrdinalIgnoreCase)
+            || Math.Abs(component.Appearance.BackgroundOpacity - shared.BackgroundOpacity) > 0.005
+            || !string.Equals(component.Appearance.TextColor, shared.TextColor, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string DescribeStyle(DesktopStyleState style)
@@ -852,8 +1363,10 @@ public partial class SettingsWindow : Window
             "MultiScreenEnabledRow",
             "每块屏幕单独设置",
             _screens.HasMultipleMonitors()
-                ? "开启后，每块屏幕有自己的桌面卡片，顶部信息条也按各屏幕的选择显示。"
-                : "当前只连接了一块屏幕。",
+                ? $"已连接 {_screens.GetConnectedMonitorCount()} 块屏幕。开启后，每块屏幕有自己的桌面卡片，顶部信息条也按各屏幕的选择显示。"
+                : _screens.HasSavedSecondaryState()
+                    ? "当前只连接了一块屏幕；其他屏幕的卡片已保存，重新连接后回来。"
+                    : "当前只连接了一块屏幕。",
             Toggle(multiScreenEnabled, enabled =>
             {
                 _screens.SetEnabled(enabled);
@@ -969,6 +1482,8 @@ public partial class SettingsWindow : Window
             };
             page.Children.Add(Row("DisplayCopyPrimaryRow", "复制主屏幕的卡片方案", "这块屏幕的卡片照主屏幕的方案显示和摆放，内容各自保留。", copyButton));
         }
+        if (multiScreenEnabled)
+            page.Children.Add(DisplayCardsRows(screen, screens));
 
         var offline = _screens.GetOfflineProfiles(screen.MonitorKey);
         if (offline.Count > 0)
@@ -991,6 +1506,71 @@ public partial class SettingsWindow : Window
             }
         }
         return page;
+    }
+
+    /// <summary>
+    /// The picked screen's cards: for another screen which built-in cards its own scheme shows
+    /// (<see cref="MultiScreenSettingsBridge.GetExperience"/>), and each card of the screen to move
+    /// onto another screen, or, on another screen, to put back where the screen's layout places it.
+    /// </summary>
+    private StackPanel DisplayCardsRows(MonitorCardOption screen, IReadOnlyList<MonitorCardOption> screens)
+    {
+        var rows = new StackPanel();
+        var screenKey = screen.ScreenKey;
+        if (screenKey.Length > 0)
+        {
+            foreach (var component in _screens.GetExperience(screenKey).Components)
+            {
+                var kind = component.Kind;
+                rows.Children.Add(Row(
+                    "DisplayComponentVisibleRow",
+                    "显示" + DesktopExperienceRules.GetComponentName(kind) + "卡片",
+                    string.Empty,
+                    Toggle(component.IsVisible, visible =>
+                    {
+                        var experience = _screens.GetExperience(screenKey);
+                        experience.GetComponent(kind).IsVisible = visible;
+                        _screens.ApplyExperience(screenKey, experience);
+                        RefreshDisplaysPageLater();
+                    })));
+            }
+        }
+
+        var targets = screens.Where(other => other.ScreenKey != screenKey).DistinctBy(other => other.ScreenKey).ToList();
+        var primaryTodoId = _screens.GetPrimaryTodoId(screenKey);
+        foreach (var window in _screens.GetWindowsForScreen(screenKey))
+        {
+            var kind = App.ComponentKindOf(window);
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            if (targets.Count > 0 && window is not FileBoxWindow { IsUnclaimedDesktop: true })
+            {
+                var moveBox = ChoiceBox(
+                    targets.Select(target => (target.ScreenKey, "移到 " + target.DisplayLabel)),
+                    (string?)null,
+                    targetKey =>
+                    {
+                        var result = _screens.MoveWidgetToScreen(window, targetKey);
+                        ShowStatus(result.Succeeded ? string.Empty : result.Message);
+                        RefreshDisplaysPageLater();
+                    });
+                buttons.Children.Add(moveBox);
+            }
+            if (screenKey.Length > 0)
+            {
+                var resetButton = new Button { Content = "恢复默认位置", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+                resetButton.Click += (_, _) =>
+                {
+                    // The primary todo list is placed as the todo component; the other cards at their kind's offset.
+                    var resetKind = kind ?? (window is TodoWidgetWindow todo && todo.State.Id == primaryTodoId ? DesktopComponentKind.Todo : null);
+                    if (!_screens.ResetWidgetPlacement(screenKey, window, resetKind))
+                        ShowStatus("没能把这张卡片放回默认位置。");
+                };
+                buttons.Children.Add(resetButton);
+            }
+            var label = CardLabel(window) + (window is TodoWidgetWindow { State.Id: var id } && id == primaryTodoId ? "（主待办）" : string.Empty);
+            rows.Children.Add(Row("DisplayCardRow", label, string.Empty, buttons));
+        }
+        return rows;
     }
 
     /// <summary>
@@ -1133,15 +1713,22 @@ public partial class SettingsWindow : Window
             button.Content = text.Length > 0 ? text : "未设置";
         }
         ShowKey();
+        // While recording, NorroTia's own keys are released so they reach the button.
+        void StopRecording()
+        {
+            _recordingHotkey = null;
+            _app.SyncHotkeys();
+        }
         button.Click += (_, _) =>
         {
             _recordingHotkey = kind;
+            _app.SuspendHotkeys();
             button.Content = "请按下组合键…";
         };
         button.LostKeyboardFocus += (_, _) =>
         {
             if (_recordingHotkey != kind) return;
-            _recordingHotkey = null;
+            StopRecording();
             ShowKey();
         };
         button.PreviewKeyDown += (_, e) =>
@@ -1159,7 +1746,7 @@ public partial class SettingsWindow : Window
                 // Not a combination that can be registered (a plain letter, say): keep waiting.
                 if (GlobalHotkeyRules.ParseOptional(text) is null) return;
             }
-            _recordingHotkey = null;
+            StopRecording();
             if (key is Key.Escape)
             {
                 ShowKey();
@@ -1292,6 +1879,12 @@ public partial class SettingsWindow : Window
     private void RunQuickAction(SettingsQuickAction action)
     {
         _pages.TryGetValue(action.ExpectedPageKey, out var page);
+        // The file box rows are the picked box's: the list's first box is picked unless a box is.
+        if (action.ExpectedScope == FileBoxScope
+            && _selectedCard is not FileBoxWindow { IsUnclaimedDesktop: false }
+            && page is not null
+            && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList)
+            cardList.SelectedItem = cardList.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is FileBoxWindow { IsUnclaimedDesktop: false }) ?? cardList.SelectedItem;
         FrameworkElement? Find(string? name) =>
             page is null || string.IsNullOrWhiteSpace(name) ? null : LogicalTreeHelper.FindLogicalNode(page, name) as FrameworkElement;
         var target = Find(action.TargetKey);

@@ -241,12 +241,15 @@ public partial class FileBoxWindow : WidgetWindowBase
 
     protected override void CommitTitleEdit()
     {
+        var previousTitle = State.Title;
         State.Title = WidgetTitleRules.CommitUniqueTitle(
             TitleEditor.Text,
             EditableWidgetTitleKind.FileBox,
             SameKindOtherTitles?.Invoke());
         RefreshTitle();
         NotifyStateChanged();
+        if (!string.Equals(previousTitle, State.Title, StringComparison.Ordinal))
+            NotifyTitleChanged();
     }
 
     protected override void OnLockChanged(bool locked)
@@ -785,6 +788,7 @@ public partial class FileBoxWindow : WidgetWindowBase
         FileBoxGroupRules.SyncGroupSharedProperties(previous, _tabs);
         SyncTabsFromStates(_tabs.ToList(), tab.Id);
         NotifyStateChanged();
+        NotifyTitleChanged();
     }
 
     private static FileBoxTabView? TabOf(object sender) =>
@@ -813,6 +817,7 @@ public partial class FileBoxWindow : WidgetWindowBase
         var active = remaining.FirstOrDefault(box => box.IsActiveTab) ?? remaining[0];
         SyncTabsFromStates(remaining, active.Id);
         NotifyStateChanged();
+        NotifyTitleChanged();
         TabDetached?.Invoke(this, tab.State);
     }
 

@@ -37,7 +37,10 @@ public partial class NoteWidgetWindow : WidgetWindowBase
         State.Title = normalized;
         TitleEditor.Text = normalized;
         if (changed)
+        {
             NotifyStateChanged();
+            NotifyTitleChanged();
+        }
         return changed;
     }
 

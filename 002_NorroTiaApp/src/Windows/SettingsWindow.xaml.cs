@@ -616,6 +616,14 @@ public partial class SettingsWindow : Window
             ItemsSource = windows.Select(window => new ListBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
             MaxHeight = 240,
         });
+        // A card renamed while the list stands shows its new title.
+        foreach (var item in list.Items.OfType<ListBoxItem>())
+        {
+            var window = (WidgetWindowBase)item.Tag;
+            EventHandler retitle = (_, _) => item.Content = CardLabel(window);
+            window.WidgetTitleChanged += retitle;
+            list.Unloaded += (_, _) => window.WidgetTitleChanged -= retitle;
+        }
         var hint = new TextBlock { Margin = new Thickness(0, 2, 0, 8), FontSize = 12 };
         hint.SetResourceReference(TextBlock.ForegroundProperty, "IceMutedInkBrush");
         list.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) =>

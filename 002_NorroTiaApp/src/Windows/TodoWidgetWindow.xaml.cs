@@ -169,18 +169,24 @@ public partial class TodoWidgetWindow : WidgetWindowBase
         if (!string.Equals(TitleEditor.Text, normalized, StringComparison.Ordinal))
             TitleEditor.Text = normalized;
         if (changed)
+        {
             NotifyStateChanged();
+            NotifyTitleChanged();
+        }
         return changed;
     }
 
     protected override void CommitTitleEdit()
     {
+        var previousTitle = State.Title;
         State.Title = WidgetTitleRules.CommitUniqueTitle(
             TitleEditor.Text,
             EditableWidgetTitleKind.TodoList,
             SameKindOtherTitles?.Invoke());
         TitleEditor.Text = State.Title;
         NotifyStateChanged();
+        if (!string.Equals(previousTitle, State.Title, StringComparison.Ordinal))
+            NotifyTitleChanged();
     }
 
     protected override void OnLockChanged(bool locked)

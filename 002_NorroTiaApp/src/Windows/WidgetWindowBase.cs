@@ -55,6 +55,9 @@ public abstract class WidgetWindowBase : Window
     /// <summary>内容或外观改变、需要保存时触发。</summary>
     public event EventHandler? WidgetStateChanged;
 
+    /// <summary>标题改变时触发（同类标题去重、托盘菜单等据此刷新）。</summary>
+    public event EventHandler? WidgetTitleChanged;
+
     /// <summary>
     /// 拖动吸附读取的卡片样式：<see cref="DesktopStyleState.GridSnap"/> 决定是否吸附，
     /// <see cref="DesktopStyleState.CardSpacing"/> 是半格边长（DIP，按显示器缩放换成物理像素）。
@@ -127,6 +130,8 @@ public abstract class WidgetWindowBase : Window
     }
 
     protected void NotifyStateChanged() => WidgetStateChanged?.Invoke(this, EventArgs.Empty);
+
+    protected void NotifyTitleChanged() => WidgetTitleChanged?.Invoke(this, EventArgs.Empty);
 
     public void ApplyWidgetLock(bool locked)
     {

@@ -17,6 +17,12 @@ public partial class App
         {
             // A tray-only app whose icon could not be clicked directly is left to the bar's tray panel.
             OpenTrayForApplication = monitor => _topBar?.TryOpenTrayForApplication(monitor) ?? false,
+            OpenLauncher = () =>
+            {
+                if (_launcherPanel is null) ShowLauncherPanel(null);
+            },
+            TaskbarFullHide = () => _taskbarFullHide,
+            DesktopToggled = () => _desktopSurface?.ScheduleToggleDesktopCheck(),
         };
         // At shutdown WPF closes every window before OnExit; a closed dock is not closed again.
         _dock.Closed += (_, _) => _dock = null;

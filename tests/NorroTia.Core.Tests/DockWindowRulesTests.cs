@@ -41,4 +41,12 @@ public class DockWindowRulesTests
         Assert.Equal(DockFileDropAction.None,
             DockFileDropRules.ResolveDropAction(["a.txt"], Path.Combine(Root, "Windows", "ApplicationFrameHost.exe")));
     }
+
+    [Fact]
+    public void StartMenuBlockedMessage_NamesTheElevatedTaskbarFirst()
+    {
+        Assert.Contains("资源管理器", WindowActivationRules.FormatStartMenuBlockedMessage(true, true));
+        Assert.Contains("前台是管理员程序", WindowActivationRules.FormatStartMenuBlockedMessage(false, true));
+        Assert.Contains("稍后重试", WindowActivationRules.FormatStartMenuBlockedMessage(false, false));
+    }
 }

@@ -99,6 +99,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _scheduleSave = scheduleSave;
         _openSettings = openSettings;
         InitializeComponent();
+        CreateSystemButtons();
         // Frame cadence of the step-aside animations, recorded only with NORROTIA_DIAG_DOCK_FRAMES=1.
         _frames = new DockFrameDiagnostics(() => DockScale.ScaleX);
         _maximizeWatcher = new MaximizeStateWatcher(Dispatcher);
@@ -323,6 +324,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _overflow = DockMagnificationRules.RequiredTopOverflowDip(true, MaxScale, IconSize, Motion, SystemAnimations);
 
         ItemsHost.Orientation = edge == DockEdge.Bottom ? Orientation.Horizontal : Orientation.Vertical;
+        ApplySystemButtonsEdge(edge);
         DockSurface.HorizontalAlignment = edge switch
         {
             DockEdge.Left => HorizontalAlignment.Left,
@@ -354,7 +356,7 @@ internal sealed partial class TaskbarDockWindow : Window
         if (_closed || _handle == 0 || _monitor is not { } monitor || _away) return;
         double scale = monitor.Dpi / 96d;
         int thickness = (int)Math.Ceiling(SurfaceThickness * scale);
-        int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + 18) * scale);
+        int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + SystemButtonsLength + 18) * scale);
         int overflow = (int)Math.Ceiling(_overflow * scale);
 
         PixelRect strip;
@@ -506,6 +508,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _useDarkInk = adaptive.UseDarkInk;
         FloatingGlassPalette.Apply(Resources, glass, highContrast, darkInk: adaptive.UseDarkInk);
         if (!highContrast) Resources["FloatingGlassBorderBrush"] = Paint(adaptive.Border);
+        SystemDivider.Fill = highContrast ? SystemColors.WindowTextBrush : Paint(adaptive.Divider);
         _runningBrush = highContrast ? SystemColors.WindowTextBrush : Paint(adaptive.RunningDot);
         _attentionBrush = highContrast ? SystemColors.HighlightBrush
             : Paint(adaptive.UseDarkInk ? BarAdaptiveInkRules.DarkAttentionColor : BarAdaptiveInkRules.LightAttentionColor);

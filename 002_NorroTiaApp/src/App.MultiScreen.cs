@@ -289,14 +289,15 @@ public partial class App
     }
 
     /// <summary>
-    /// Whether a monitor has a top bar now, and whether the dock (one window, on the first screen
-    /// its choices give it) stands on it.
+    /// Whether a monitor has a top bar now, and whether a dock (one for each screen its choices
+    /// give one) stands on it.
     /// </summary>
     private ScreenSurfaceStatus GetSurfaceStatus(string monitorKey)
     {
         var monitor = MonitorIdentityResolver.ResolveConnected().FirstOrDefault(candidate => candidate.MonitorKey == monitorKey);
-        var dockHere = _dock is { } dock && monitor is not null && dock.MonitorHandle == monitor.MonitorHandle;
-        var dockStatus = !dockHere ? "Dock 不在这块屏幕上" : _dock!.IsVisible ? "Dock 显示中" : "Dock 已隐藏";
+        var dockOnScreen = monitor is null ? null : _docks.Values.FirstOrDefault(dock => dock.MonitorHandle == monitor.MonitorHandle);
+        var dockHere = dockOnScreen is not null;
+        var dockStatus = !dockHere ? "Dock 不在这块屏幕上" : dockOnScreen!.IsVisible ? "Dock 显示中" : "Dock 已隐藏";
         // Without per-screen choices the bars are keyed by the monitor's device name.
         var deviceName = monitor?.DeviceName;
         var barKey = new[] { monitorKey, deviceName }

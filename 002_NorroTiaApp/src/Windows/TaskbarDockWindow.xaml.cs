@@ -45,7 +45,9 @@ internal sealed partial class TaskbarDockWindow : Window
     private readonly AppState _state;
     private readonly Action _scheduleSave;
     private readonly Action? _openSettings;
-    private readonly DockRuntime _runtime = new();
+    private readonly DockRuntime _runtime;
+    /// <summary>The key of the screen this dock stands on, among the targets of <see cref="ResolveTargets"/>.</summary>
+    private readonly string _targetKey;
     private readonly ElevatedWindowHelperClient _elevated = new();
     private readonly MaximizeStateWatcher _maximizeWatcher;
     private readonly DockFrameDiagnostics _frames;
@@ -93,11 +95,13 @@ internal sealed partial class TaskbarDockWindow : Window
         TranslateTransform Lift,
         TranslateTransform Bounce);
 
-    internal TaskbarDockWindow(AppState state, Action scheduleSave, Action? openSettings)
+    internal TaskbarDockWindow(AppState state, Action scheduleSave, Action? openSettings, DockRuntime runtime, string targetKey)
     {
         _state = state;
         _scheduleSave = scheduleSave;
         _openSettings = openSettings;
+        _runtime = runtime;
+        _targetKey = targetKey;
         InitializeComponent();
         CreateSystemButtons();
         // Frame cadence of the step-aside animations, recorded only with NORROTIA_DIAG_DOCK_FRAMES=1.
@@ -117,7 +121,7 @@ internal sealed partial class TaskbarDockWindow : Window
             Place();
         }, Dispatcher);
         _appBarRetryTimer.Stop();
-        _runtime.BackgroundPinsChanged += () => Dispatcher.BeginInvoke(Refresh);
+        _runtime.BackgroundPinsChanged += OnBackgroundPinsChanged;
 
         DockSurface.MouseMove += (_, e) => Magnify(e.GetPosition(ItemsHost));
         DockSurface.MouseLeave += (_, _) => ResetMagnification();
@@ -135,6 +139,18 @@ internal sealed partial class TaskbarDockWindow : Window
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         ApplyLook();
     }
+
+    /// <summary>
+    /// The screens that have a dock: the saved root screen (or the primary), and the others the
+    /// Displays page turns the dock on for (<see cref="ScreenSurfacePreferences.DockEnableMode"/>),
+    /// through the same target rules the top bar uses.
+    /// </summary>
+    internal static IReadOnlyList<SurfaceMonitorSelection> ResolveTargets(AppState state) =>
+        SurfaceMonitorTargetResolver.ResolveTargets(
+            state.MultiScreen?.RootMonitorKey ?? string.Empty,
+            defaultEnabled: true,
+            state.MultiScreen?.SurfacePreferences,
+            preferences => preferences.DockEnableMode);
 
     /// <summary>The monitor the dock stands on, or 0 before it has one.</summary>
     internal nint MonitorHandle => _monitor?.MonitorHandle ?? 0;
@@ -242,6 +258,7 @@ internal sealed partial class TaskbarDockWindow : Window
     private void OnClosed(object? sender, EventArgs e)
     {
         _closed = true;
+        _runtime.BackgroundPinsChanged -= OnBackgroundPinsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         _refreshTimer.Stop();
@@ -288,6 +305,8 @@ internal sealed partial class TaskbarDockWindow : Window
             Refresh();
         });
 
+    private void OnBackgroundPinsChanged() => Dispatcher.BeginInvoke(Refresh);
+
     private void OnHighContrastChanged(object? sender, EventArgs e)
     {
         ApplyLook();
@@ -297,18 +316,13 @@ internal sealed partial class TaskbarDockWindow : Window
     // ---- screen, edge and visibility ----
 
     /// <summary>
-    /// The dock's monitor: the saved root screen (or the primary), with that screen's saved edge and
-    /// visibility mode, through the same target rules the top bar uses.
+    /// The dock's monitor: its target among <see cref="ResolveTargets"/>, with that screen's saved
+    /// edge and visibility mode; a screen that no longer has a dock keeps it hidden.
     /// </summary>
     private void ApplyScreen()
     {
-        var multiScreen = _state.MultiScreen;
-        var target = SurfaceMonitorTargetResolver.ResolveTargets(
-                multiScreen?.RootMonitorKey ?? string.Empty,
-                defaultEnabled: true,
-                multiScreen?.SurfacePreferences,
-                preferences => preferences.DockEnableMode)
-            .FirstOrDefault();
+        var target = ResolveTargets(_state)
+            .FirstOrDefault(candidate => string.Equals(candidate.Key, _targetKey, StringComparison.OrdinalIgnoreCase));
         var edge = DockEdgeRules.Normalize(target?.Preferences?.DockEdge ?? DockEdge.Bottom);
         var mode = target is null ? DockVisibilityMode.Hidden : target.Preferences?.DockVisibilityMode ?? DockVisibilityMode.AlwaysVisible;
         if (_appBarRegistered && (mode != DockVisibilityMode.AlwaysVisible || edge != _edge || target?.Monitor.DeviceName != _monitor?.DeviceName))

@@ -49,4 +49,13 @@ public class DockWindowRulesTests
         Assert.Contains("前台是管理员程序", WindowActivationRules.FormatStartMenuBlockedMessage(false, true));
         Assert.Contains("稍后重试", WindowActivationRules.FormatStartMenuBlockedMessage(false, false));
     }
+
+    [Fact]
+    public void SmartHide_MenusAndDialogsAreTransientButMaximizedAppWindowsAreNot()
+    {
+        Assert.True(DockVacateRules.IsTransientPopupForSmartHide("#32768", true, false, false, true, true));
+        Assert.True(DockVacateRules.IsTransientPopupForSmartHide("#32770", false, false, false, true, false));
+        Assert.False(DockVacateRules.IsTransientPopupForSmartHide("#32770", true, false, false, true, false));
+        Assert.False(DockVacateRules.IsTransientPopupForSmartHide("Chrome_WidgetWin_1", false, true, false, true, false));
+    }
 }

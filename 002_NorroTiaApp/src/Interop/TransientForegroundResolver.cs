@@ -428,7 +428,7 @@ internal static class TransientForegroundResolver
         => ShellSurfaceWindows.IsShellSurface(className)
             || ShellSurfaceNativeMethods.IsExplorerTaskbarPopup(window, className);
 
-    private static bool IsTransientPopupWindow(nint window, string className)
+    internal static bool IsTransientPopupWindow(nint window, string className)
     {
         long style = NativeMethods.GetWindowLongPtr(window, NativeMethods.GWL_STYLE);
         long exStyle = NativeMethods.GetExStyleOf(window);

@@ -25,7 +25,8 @@ namespace NorroTia.App.Windows;
 /// A click launches a pin that is not running (one that runs only in the tray is woken from its
 /// tray icon instead), brings a running app forward or minimizes the one in front; the context
 /// menu pins, unpins and quits. It reserves its edge as an app bar while always visible and steps
-/// aside for full-screen windows (and, when auto-hiding, for maximized ones).
+/// aside for full-screen windows (and, when auto-hiding, for windows that cover it or are
+/// maximized on its monitor).
 /// </summary>
 internal sealed partial class TaskbarDockWindow : Window
 {
@@ -263,6 +264,7 @@ internal sealed partial class TaskbarDockWindow : Window
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         _refreshTimer.Stop();
         _appBarRetryTimer.Stop();
+        _revealTimer?.Stop();
         foreach (var subscription in _winEvents) subscription.Dispose();
         _winEvents.Clear();
         _maximizeWatcher.Dispose();
@@ -349,6 +351,7 @@ internal sealed partial class TaskbarDockWindow : Window
         DockSurface.Width = edge == DockEdge.Bottom ? double.NaN : SurfaceThickness;
         DockSurface.Height = edge == DockEdge.Bottom ? SurfaceThickness : double.NaN;
         DockRoot.RenderTransformOrigin = EdgeOrigin();
+        UpdateRevealWatch();
         UpdatePresence();
         Place();
     }
@@ -439,26 +442,22 @@ internal sealed partial class TaskbarDockWindow : Window
 
     /// <summary>
     /// Hidden mode keeps the dock away; a full-screen window on its monitor, and when auto-hiding a
-    /// maximized window in front on its monitor, make it step aside until they are gone.
+    /// window that covers the dock or is maximized on its monitor, make it step aside until they
+    /// are gone or the pointer calls it back.
     /// </summary>
     private void UpdatePresence()
     {
         if (_closed) return;
-        bool maximized = false;
-        if (_mode == DockVisibilityMode.AutoHide && _monitor is { } monitor)
-        {
-            nint foreground = DockNativeMethods.GetForegroundWindow();
-            maximized = foreground != 0 && foreground != _handle && DockNativeMethods.IsZoomed(foreground)
-                && DockNativeMethods.MonitorFromWindow(foreground, DockNativeMethods.MonitorDefaultToNearest) == monitor.MonitorHandle;
-        }
-        bool away = _mode == DockVisibilityMode.Hidden || _monitor is null || _fullScreen || maximized;
+        _covered = _mode == DockVisibilityMode.AutoHide && _monitor is { } monitor && IsCoveredForSmartHide(monitor);
+        bool away = _mode == DockVisibilityMode.Hidden || _monitor is null || _fullScreen || _covered;
         if (away == _away) return;
         _away = away;
-        Morph(away);
+        // Smart hide yields quickly to the window that covers the dock.
+        Morph(away, yielding: _covered && !_fullScreen);
     }
 
     /// <summary>Shrinks the dock into its edge and hides it, or shows it and grows it back, by the motion level.</summary>
-    private void Morph(bool away)
+    private void Morph(bool away, bool yielding = false)
     {
         bool animated = DockMorphMotion.IsAnimated(Motion, SystemAnimations) && _handle != 0;
         if (away)
@@ -468,7 +467,7 @@ internal sealed partial class TaskbarDockWindow : Window
                 HideDock();
                 return;
             }
-            var duration = DockMorphMotion.CollapseDuration(Motion);
+            var duration = yielding ? DockMorphMotion.YieldDuration(Motion) : DockMorphMotion.CollapseDuration(Motion);
             var fade = new DoubleAnimation(0, duration);
             fade.Completed += (_, _) =>
             {

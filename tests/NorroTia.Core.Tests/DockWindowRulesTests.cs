@@ -58,4 +58,17 @@ public class DockWindowRulesTests
         Assert.False(DockVacateRules.IsTransientPopupForSmartHide("#32770", true, false, false, true, false));
         Assert.False(DockVacateRules.IsTransientPopupForSmartHide("Chrome_WidgetWin_1", false, true, false, true, false));
     }
+
+    [Fact]
+    public void HandleTravel_SpansDockAndHandleInTheDocksUnits()
+    {
+        var dock = new PixelRect(100, 900, 700, 1000);
+        var handle = new PixelRect(1500, 1060, 1584, 1080);
+
+        Assert.Equal(new PixelRect(100, 900, 1584, 1080), DockMorphMotion.TravelBounds(dock, handle));
+        Assert.Equal((800d, 100d), DockMorphMotion.ToElementPoint(1300, 1050, dock, 1.5));
+        Assert.Equal((1200d, 150d), DockMorphMotion.ToElementPoint(1300, 1050, dock, 0));
+        Assert.True(DockMorphMotion.IsTravelEnabled(Models.MotionLevel.Standard));
+        Assert.False(DockMorphMotion.IsTravelEnabled(Models.MotionLevel.Reduced));
+    }
 }

@@ -22,10 +22,10 @@ internal sealed partial class TaskbarDockWindow
     private DockEdgeReveal _reveal;
     private bool _covered;
 
-    /// <summary>The pointer is watched only while the dock hides itself by its mode.</summary>
+    /// <summary>The pointer is watched only while the dock hides itself by its mode, or stands open from its handle.</summary>
     private void UpdateRevealWatch()
     {
-        bool watch = _mode == DockVisibilityMode.AutoHide && !_closed;
+        bool watch = (_mode == DockVisibilityMode.AutoHide || (_mode == DockVisibilityMode.Hidden && _handleOpen)) && !_closed;
         if (!watch)
         {
             _revealTimer?.Stop();
@@ -40,6 +40,18 @@ internal sealed partial class TaskbarDockWindow
     {
         if (_closed || _monitor is not { } monitor || _surfaceBounds is not { } surface) return;
         DockNativeMethods.GetCursorPos(out var pointer);
+        if (_mode == DockVisibilityMode.Hidden)
+        {
+            // The dock opened from its handle folds back once the pointer leaves both (its menu aside).
+            if (_handleOpen && !_travelling && _menu is not { IsOpen: true } && _handleBounds is { } handle
+                && !Contains(DockMorphMotion.TravelBounds(surface, handle), pointer.X, pointer.Y))
+            {
+                _handleOpen = false;
+                UpdateRevealWatch();
+                UpdatePresence();
+            }
+            return;
+        }
         _reveal = ResolveEdgeReveal(pointer.X, pointer.Y, monitor.Bounds, surface);
         // Windows that moved over the dock or away from it are seen here too.
         UpdatePresence();

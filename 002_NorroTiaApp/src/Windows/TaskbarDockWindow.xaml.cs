@@ -265,6 +265,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _refreshTimer.Stop();
         _appBarRetryTimer.Stop();
         _revealTimer?.Stop();
+        _handleWindow?.Close();
         foreach (var subscription in _winEvents) subscription.Dispose();
         _winEvents.Clear();
         _maximizeWatcher.Dispose();
@@ -333,6 +334,8 @@ internal sealed partial class TaskbarDockWindow : Window
             _appBarRegistered = false;
         }
         _monitor = target?.Monitor;
+        _preferences = target?.Preferences;
+        _persistentTarget = target?.IsPersistentIdentity == true;
         _edge = edge;
         _mode = mode;
         _reserved = null;
@@ -370,7 +373,7 @@ internal sealed partial class TaskbarDockWindow : Window
     /// </summary>
     private void Place()
     {
-        if (_closed || _handle == 0 || _monitor is not { } monitor || _away) return;
+        if (_closed || _handle == 0 || _monitor is not { } monitor || (_away && !_travelling)) return;
         double scale = monitor.Dpi / 96d;
         int thickness = (int)Math.Ceiling(SurfaceThickness * scale);
         int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + SystemButtonsLength + 18) * scale);
@@ -417,9 +420,13 @@ internal sealed partial class TaskbarDockWindow : Window
         }
         window = PlacementResolver.ClampInside(window, monitor.Bounds);
         _surfaceBounds = surface;
-        NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, window.Left, window.Top, window.Width, window.Height,
+        _windowBounds = window;
+        var placed = TravelWindow(window, scale);
+        NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, placed.Left, placed.Top, placed.Width, placed.Height,
             NativeMethods.SwpNoActivate);
-        PlaceBackdrop(window, surface, scale);
+        // The glass stands still while the dock travels between its place and its handle.
+        if (_travelling) _backdrop?.Hide();
+        else PlaceBackdrop(window, surface, scale);
     }
 
     private void PlaceBackdrop(PixelRect window, PixelRect surface, double scale)
@@ -448,15 +455,19 @@ internal sealed partial class TaskbarDockWindow : Window
     private void UpdatePresence()
     {
         if (_closed) return;
+        UpdateHandle();
         _covered = _mode == DockVisibilityMode.AutoHide && _monitor is { } monitor && IsCoveredForSmartHide(monitor);
-        bool away = _mode == DockVisibilityMode.Hidden || _monitor is null || _fullScreen || _covered;
+        bool away = (_mode == DockVisibilityMode.Hidden && !_handleOpen) || _monitor is null || _fullScreen || _covered;
         if (away == _away) return;
         _away = away;
         // Smart hide yields quickly to the window that covers the dock.
         Morph(away, yielding: _covered && !_fullScreen);
     }
 
-    /// <summary>Shrinks the dock into its edge and hides it, or shows it and grows it back, by the motion level.</summary>
+    /// <summary>
+    /// Shrinks the dock into its edge and hides it, or shows it and grows it back, by the motion
+    /// level; in Hidden mode it folds into its handle and grows back from it.
+    /// </summary>
     private void Morph(bool away, bool yielding = false)
     {
         bool animated = DockMorphMotion.IsAnimated(Motion, SystemAnimations) && _handle != 0;
@@ -472,8 +483,10 @@ internal sealed partial class TaskbarDockWindow : Window
             fade.Completed += (_, _) =>
             {
                 _frames.Finish(completed: true);
+                EndTravel();
                 if (_away) HideDock();
             };
+            if (!yielding && HandleTravelOffset() is { } toHandle) BeginTravel(new Vector(), toHandle, duration);
             _frames.Begin("collapse", useOwnRendering: true);
             DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
             DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
@@ -492,10 +505,21 @@ internal sealed partial class TaskbarDockWindow : Window
         }
         var reappear = DockMorphMotion.ReappearDuration(Motion);
         double from = DockMorphMotion.ReappearScale(Motion);
+        if (_mode == DockVisibilityMode.Hidden)
+        {
+            // Opened from the handle: it grows from the handle's size, travelling from it at Standard.
+            reappear = DockMorphMotion.ExpandDuration(Motion);
+            from = DockMorphMotion.MorphScale(Motion);
+            if (HandleTravelOffset() is { } fromHandle) BeginTravel(fromHandle, new Vector(), reappear);
+        }
         DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(from, 1, reappear));
         DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(from, 1, reappear));
         var grow = new DoubleAnimation(0, 1, reappear);
-        grow.Completed += (_, _) => _frames.Finish(completed: true);
+        grow.Completed += (_, _) =>
+        {
+            _frames.Finish(completed: true);
+            EndTravel();
+        };
         _frames.Begin("reappear", useOwnRendering: true);
         DockRoot.BeginAnimation(OpacityProperty, grow);
     }

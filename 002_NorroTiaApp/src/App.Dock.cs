@@ -86,11 +86,15 @@ public partial class App
             if (!_stopped) ApplyDocks();
         });
 
+    /// <summary>
+    /// Each dock steps aside for a game-like full-screen window on its monitor, also on a monitor
+    /// without the focus (the watcher's background scan, which skips NorroTia's own windows).
+    /// </summary>
     private void OnFullScreenChangedForDock()
     {
         if (_fullScreen is not { } watcher) return;
         foreach (var dock in _docks.Values)
-            dock.SetFullScreen(watcher.IsFullScreenOnMonitor(dock.MonitorHandle));
+            dock.SetFullScreen(watcher.IsGameLikeFullScreenOnMonitor(dock.MonitorHandle));
     }
 
     /// <summary>

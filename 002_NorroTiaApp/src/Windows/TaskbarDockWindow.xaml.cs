@@ -194,7 +194,10 @@ internal sealed partial class TaskbarDockWindow : Window
             ? surface.Top
             : null;
 
-    /// <summary>FullScreenWatcher.Changed: whether a full-screen window covers the dock's monitor.</summary>
+    /// <summary>
+    /// FullScreenWatcher.Changed, and after the dock read its screen again: whether a game-like
+    /// full-screen window covers the dock's monitor.
+    /// </summary>
     internal void SetFullScreen(bool fullScreen)
     {
         _fullScreen = fullScreen;

@@ -71,4 +71,25 @@ public class DockWindowRulesTests
         Assert.True(DockMorphMotion.IsTravelEnabled(Models.MotionLevel.Standard));
         Assert.False(DockMorphMotion.IsTravelEnabled(Models.MotionLevel.Reduced));
     }
+
+    [Fact]
+    public void AppBar_NotifiesOnlyOwnMovesOfARegisteredBar()
+    {
+        Assert.True(AppBarPositionGuard.IsZOrderOnlyWindowPosFlags(0x0001 | 0x0002 | 0x0010));
+        Assert.False(AppBarPositionGuard.IsZOrderOnlyWindowPosFlags(0x0001 | 0x0002 | 0x0040));
+        Assert.True(AppBarPositionGuard.ShouldNotifyWindowPosChanged(true, false, false, false));
+        Assert.False(AppBarPositionGuard.ShouldNotifyWindowPosChanged(true, true, false, false));
+        Assert.False(AppBarPositionGuard.ShouldNotifyWindowPosChanged(false, false, false, false));
+    }
+
+    [Fact]
+    public void WorkAreaCheck_ResubmitsOnceForEachDisagreeingEdge()
+    {
+        var check = new AppBarWorkAreaCheck();
+
+        Assert.True(check.NeedsResubmit(1080, 1006));
+        Assert.False(check.NeedsResubmit(1080, 1006));
+        Assert.False(check.NeedsResubmit(1006, 1006));
+        Assert.True(check.NeedsResubmit(1080, 1006));
+    }
 }

@@ -11,6 +11,7 @@ internal static class DockAppBarController
     private const uint AppBarRemove = 0x00000001;
     private const uint AppBarQueryPosition = 0x00000002;
     private const uint AppBarSetPosition = 0x00000003;
+    private const uint AppBarWindowPosChanged = 0x00000009;
 
     /// <summary>WM_APP-based message the shell sends the registered window; wParam 1 is ABN_POSCHANGED.</summary>
     internal const uint CallbackMessage = 0x8000 + 0x4E;
@@ -38,6 +39,13 @@ internal static class DockAppBarController
         data.CallbackMessage = CallbackMessage;
         return TaskbarNativeMethods.SHAppBarMessage(
             message == AppBarMessage.Register ? AppBarNew : AppBarRemove, ref data) != 0;
+    }
+
+    /// <summary>Tells the shell that the registered window moved or changed size (ABM_WINDOWPOSCHANGED).</summary>
+    internal static void NotifyWindowPosChanged(nint window)
+    {
+        var data = Data(window);
+        TaskbarNativeMethods.SHAppBarMessage(AppBarWindowPosChanged, ref data);
     }
 
     /// <summary>

@@ -38,6 +38,9 @@ internal sealed partial class TaskbarDockWindow : Window
     private const double MaxScale = 1.5;
     /// <summary>HSHELL_FLASH: a window flashes its taskbar button to ask for attention.</summary>
     private const nint ShellFlash = 0x8006;
+    private const int WmWindowPosChanged = 0x0047;
+    /// <summary>WINDOWPOS.flags, after its two handles and four coordinates.</summary>
+    private static readonly int WindowPosFlagsOffset = 2 * IntPtr.Size + 16;
     private static readonly TimeSpan RefreshDelay = TimeSpan.FromMilliseconds(120);
     private static readonly TimeSpan HintDuration = TimeSpan.FromSeconds(6);
     /// <summary>How long a window is waited for after a tray-only app's icon was clicked.</summary>
@@ -53,6 +56,7 @@ internal sealed partial class TaskbarDockWindow : Window
     private readonly MaximizeStateWatcher _maximizeWatcher;
     private readonly DockFrameDiagnostics _frames;
     private readonly AppBarPositionGuard _appBarGuard = new();
+    private readonly AppBarWorkAreaCheck _workAreaCheck = new();
     private readonly DispatcherTimer _refreshTimer;
     private readonly DispatcherTimer _appBarRetryTimer;
     private readonly List<BackgroundWinEventPump.WinEventSubscription> _winEvents = [];
@@ -71,9 +75,12 @@ internal sealed partial class TaskbarDockWindow : Window
     private PixelRect? _surfaceBounds;
     private nint _handle;
     private uint _shellHookMessage;
+    private uint _taskbarCreatedMessage;
     private int _refreshQueued;
     private long _attentionSequence;
     private bool _appBarRegistered;
+    private bool _positioning;
+    private bool _updatingLayer;
     private bool _refreshing;
     private bool _refreshAgain;
     private bool _fullScreen;
@@ -216,6 +223,7 @@ internal sealed partial class TaskbarDockWindow : Window
             | NativeMethods.WsExNoActivate | NativeMethods.WsExToolWindow));
         HwndSource.FromHwnd(_handle)?.AddHook(WndProc);
         _shellHookMessage = RegisterWindowMessageW("SHELLHOOK");
+        _taskbarCreatedMessage = RegisterWindowMessageW("TaskbarCreated");
         RegisterShellHookWindow(_handle);
 
         try
@@ -299,6 +307,23 @@ internal sealed partial class TaskbarDockWindow : Window
         {
             OnAttention(lParam);
         }
+        else if (message == WmWindowPosChanged)
+        {
+            // The shell hears of the dock's own moves, not of its z-order changes or of the moves it asked for.
+            bool zOrderOnly = AppBarPositionGuard.IsZOrderOnlyWindowPosFlags((uint)Marshal.ReadInt32(lParam, WindowPosFlagsOffset));
+            if (AppBarPositionGuard.ShouldNotifyWindowPosChanged(_appBarRegistered, _positioning, _updatingLayer, zOrderOnly))
+                DockAppBarController.NotifyWindowPosChanged(_handle);
+        }
+        else if (_taskbarCreatedMessage != 0 && (uint)message == _taskbarCreatedMessage)
+        {
+            // Explorer restarted: its app-bar list and shell hooks are gone.
+            _appBarRegistered = false;
+            _reserved = null;
+            _appBarGuard.Reset();
+            _workAreaCheck.Reset();
+            RegisterShellHookWindow(_handle);
+            Place();
+        }
 
         return 0;
     }
@@ -343,6 +368,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _mode = mode;
         _reserved = null;
         _appBarGuard.Reset();
+        _workAreaCheck.Reset();
         _overflow = DockMagnificationRules.RequiredTopOverflowDip(true, MaxScale, IconSize, Motion, SystemAnimations);
 
         ItemsHost.Orientation = edge == DockEdge.Bottom ? Orientation.Horizontal : Orientation.Vertical;
@@ -390,6 +416,10 @@ internal sealed partial class TaskbarDockWindow : Window
             {
                 _reserved = DockAppBarController.Reserve(_handle, _edge, monitor.Bounds, thickness);
                 _appBarGuard.Submitted(monitor.Bounds);
+                // A work area that did not move off the strip is answered with one more submission.
+                if (DockAppBarController.GetLiveWorkingArea(monitor) is { } workArea
+                    && _workAreaCheck.NeedsResubmit(WorkAreaEdge(workArea), StripInnerEdge(_reserved.Value)))
+                    _reserved = DockAppBarController.Reserve(_handle, _edge, monitor.Bounds, thickness);
             }
             strip = _reserved.Value;
         }
@@ -425,18 +455,43 @@ internal sealed partial class TaskbarDockWindow : Window
         _surfaceBounds = surface;
         _windowBounds = window;
         var placed = TravelWindow(window, scale);
-        NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, placed.Left, placed.Top, placed.Width, placed.Height,
-            NativeMethods.SwpNoActivate);
+        _positioning = true;
+        try
+        {
+            NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, placed.Left, placed.Top, placed.Width, placed.Height,
+                NativeMethods.SwpNoActivate);
+        }
+        finally
+        {
+            _positioning = false;
+        }
         // The glass stands still while the dock travels between its place and its handle.
         if (_travelling) _backdrop?.Hide();
         else PlaceBackdrop(window, surface, scale);
     }
+
+    /// <summary>The working area's side that faces the dock's strip.</summary>
+    private int WorkAreaEdge(PixelRect workArea) => _edge switch
+    {
+        DockEdge.Left => workArea.Left,
+        DockEdge.Right => workArea.Right,
+        _ => workArea.Bottom,
+    };
+
+    /// <summary>The strip's side that faces the rest of the screen.</summary>
+    private int StripInnerEdge(PixelRect strip) => _edge switch
+    {
+        DockEdge.Left => strip.Right,
+        DockEdge.Right => strip.Left,
+        _ => strip.Top,
+    };
 
     private void PlaceBackdrop(PixelRect window, PixelRect surface, double scale)
     {
         if (_backdrop is null || !IsVisible) return;
         var (bounds, _, _) = DockMagnificationRules.ComputeBackdropSurfaceBounds(
             window, surface.Left - window.Left, surface.Top - window.Top, surface.Width, surface.Height, isMorphAnimating: false);
+        _updatingLayer = true;
         try
         {
             _backdrop.Position(_handle, bounds, reorder: true);
@@ -447,6 +502,10 @@ internal sealed partial class TaskbarDockWindow : Window
         catch (Exception ex) when (ex is InvalidOperationException or DllNotFoundException or EntryPointNotFoundException)
         {
             StartupLog.Write("Dock 玻璃背景定位失败：" + ex.Message);
+        }
+        finally
+        {
+            _updatingLayer = false;
         }
     }
 

@@ -92,4 +92,12 @@ public class DockWindowRulesTests
         Assert.False(check.NeedsResubmit(1006, 1006));
         Assert.True(check.NeedsResubmit(1080, 1006));
     }
+
+    [Fact]
+    public void MagnificationSmoothing_ReducedSettlesSoonerAndOffJumps()
+    {
+        Assert.True(DockMagnificationRules.SmoothingRatePerSecond(Models.MotionLevel.Reduced)
+            > DockMagnificationRules.SmoothingRatePerSecond(Models.MotionLevel.Standard));
+        Assert.Equal(double.PositiveInfinity, DockMagnificationRules.SmoothingRatePerSecond(Models.MotionLevel.Off));
+    }
 }

@@ -62,6 +62,10 @@ internal sealed partial class TaskbarDockWindow : Window
     private readonly List<BackgroundWinEventPump.WinEventSubscription> _winEvents = [];
     private readonly Dictionary<nint, AttentionEntry> _attention = [];
     private readonly Dictionary<string, DateTimeOffset> _lastBounce = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Each magnified slot's scale and lift now, and those the pointer asks for.</summary>
+    private readonly Dictionary<DockSlot, (double Scale, double Lift, double TargetScale, double TargetLift)> _magnify = [];
+    private long _magnifyFrameTick;
+    private bool _smoothing;
     private List<DockSlot> _slots = [];
     private IReadOnlyList<DockItem> _items = [];
     private DockCompositionBackdrop? _backdrop;
@@ -277,6 +281,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _appBarRetryTimer.Stop();
         _revealTimer?.Stop();
         _handleWindow?.Close();
+        StopSmoothing();
         foreach (var subscription in _winEvents) subscription.Dispose();
         _winEvents.Clear();
         _maximizeWatcher.Dispose();
@@ -684,6 +689,7 @@ internal sealed partial class TaskbarDockWindow : Window
             .Select(match => match.PinKey)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         ItemsHost.Children.Clear();
+        _magnify.Clear();
         var slots = new List<DockSlot>(_items.Count);
         foreach (var item in _items)
         {
@@ -785,12 +791,53 @@ internal sealed partial class TaskbarDockWindow : Window
             double centre = index * SlotSize + SlotSize / 2;
             double scale = DockMagnificationRules.ComputeScale(along - centre, radius, maxScale);
             double lift = DockMagnificationRules.ComputeLiftDip(scale, IconSize, Motion);
+            var now = _magnify.TryGetValue(slot, out var state) ? (state.Scale, state.Lift) : (slot.Scale.ScaleX, 0d);
+            _magnify[slot] = (now.Item1, now.Item2, scale, lift);
+        }
+        if (_smoothing) return;
+        _smoothing = true;
+        _magnifyFrameTick = Stopwatch.GetTimestamp();
+        CompositionTarget.Rendering += OnMagnifyFrame;
+    }
+
+    /// <summary>
+    /// Each frame moves the icons part of the way to the scale and lift the pointer asks for, at
+    /// <see cref="DockMagnificationRules.SmoothingRatePerSecond"/> (at once when motion is off).
+    /// </summary>
+    private void OnMagnifyFrame(object? sender, EventArgs e)
+    {
+        long tick = Stopwatch.GetTimestamp();
+        double seconds = Math.Clamp((tick - _magnifyFrameTick) / (double)Stopwatch.Frequency, 0, 0.1);
+        _magnifyFrameTick = tick;
+        double rate = DockMagnificationRules.SmoothingRatePerSecond(Motion);
+        double follow = double.IsPositiveInfinity(rate) ? 1 : 1 - Math.Exp(-rate * seconds);
+        bool settled = true;
+        foreach (var slot in _slots)
+        {
+            if (!_magnify.TryGetValue(slot, out var state)) continue;
+            double scale = state.Scale + (state.TargetScale - state.Scale) * follow;
+            double lift = state.Lift + (state.TargetLift - state.Lift) * follow;
+            if (Math.Abs(state.TargetScale - scale) < 0.001 && Math.Abs(state.TargetLift - lift) < 0.01)
+                (scale, lift) = (state.TargetScale, state.TargetLift);
+            else
+                settled = false;
+            _magnify[slot] = (scale, lift, state.TargetScale, state.TargetLift);
             SetMagnification(slot, scale, lift, null);
         }
+        if (settled) StopSmoothing();
+    }
+
+    private void StopSmoothing()
+    {
+        if (!_smoothing) return;
+        _smoothing = false;
+        CompositionTarget.Rendering -= OnMagnifyFrame;
     }
 
     private void ResetMagnification()
     {
+        StopSmoothing();
+        _magnify.Clear();
         var duration = DockMagnificationRules.ReturnDuration(Motion);
         foreach (var slot in _slots)
             SetMagnification(slot, 1, 0, duration > TimeSpan.Zero ? duration : null);

@@ -34,6 +34,7 @@ internal sealed partial class TaskbarDockWindow : Window
     private const double SlotSize = 56;
     private const double SurfaceThickness = 74;
     private const double SurfaceCornerRadius = 18;
+    private const double ActiveMarkLength = 14;
     /// <summary>The hover magnification's largest scale (the rules clamp it to 1.2–1.7).</summary>
     private const double MaxScale = 1.5;
     /// <summary>HSHELL_FLASH: a window flashes its taskbar button to ask for attention.</summary>
@@ -695,9 +696,16 @@ internal sealed partial class TaskbarDockWindow : Window
         {
             var slot = CreateSlot(item);
             bool running = item.Group is { Windows.Count: > 0 } || background.Contains(item.Key);
+            var state = item.Group?.Windows.Any(window => window.IsForeground) == true ? DockItemState.Active
+                : running ? DockItemState.Running
+                : DockItemState.Pinned;
             bool attention = item.Group?.Windows.Any(window => _attention.ContainsKey(window.Handle)) == true;
-            slot.Dot.Visibility = running || attention ? Visibility.Visible : Visibility.Hidden;
+            slot.Dot.Visibility = state != DockItemState.Pinned || attention ? Visibility.Visible : Visibility.Hidden;
             slot.Dot.Fill = attention ? _attentionBrush : _runningBrush;
+            // The active app's mark runs longer along the dock than a running app's dot.
+            double mark = state == DockItemState.Active ? ActiveMarkLength : 5;
+            slot.Dot.Width = _edge == DockEdge.Bottom ? mark : 5;
+            slot.Dot.Height = _edge == DockEdge.Bottom ? 5 : mark;
             ItemsHost.Children.Add(slot.Root);
             slots.Add(slot);
             _ = LoadVisualAsync(slot);

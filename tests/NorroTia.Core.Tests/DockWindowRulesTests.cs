@@ -100,4 +100,15 @@ public class DockWindowRulesTests
             > DockMagnificationRules.SmoothingRatePerSecond(Models.MotionLevel.Standard));
         Assert.Equal(double.PositiveInfinity, DockMagnificationRules.SmoothingRatePerSecond(Models.MotionLevel.Off));
     }
+
+    [Fact]
+    public void RepresentativeWindow_IsTheOwnersLastActivePopupWhileItIsEligible()
+    {
+        var popups = new Dictionary<nint, nint> { [1] = 2, [2] = 3 };
+        nint LastPopup(nint window) => popups.GetValueOrDefault(window);
+
+        Assert.Equal(3, WindowActivationRules.ResolveRepresentativeWindow(1, LastPopup, window => window != 2));
+        Assert.Equal(1, WindowActivationRules.ResolveRepresentativeWindow(1, LastPopup, window => window == 1));
+        Assert.Equal(1, WindowActivationRules.ResolveRepresentativeWindow(1, LastPopup, _ => false));
+    }
 }

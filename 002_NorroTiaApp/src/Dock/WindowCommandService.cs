@@ -112,8 +112,9 @@ internal static class WindowCommandService
     }
 
     /// <summary>
-    /// Restores (when minimized) and activates another process's window. When Windows refuses the
-    /// switch the window flashes and the result explains why, including elevation blocks.
+    /// Restores (when minimized) and activates another process's window, or the popup it last
+    /// raised (a dialog that holds it). When Windows refuses the switch the window flashes and the
+    /// result explains why, including elevation blocks.
     /// </summary>
     internal static async Task<WindowCommandResult> FocusAsync(TrackedWindow window, bool isMinimized)
     {
@@ -125,11 +126,13 @@ internal static class WindowCommandService
         bool wasMinimized = isMinimized || IsIconic(handle);
         if (wasMinimized) ShowWindowAsync(handle, NativeMethods.SW_RESTORE);
         AllowSetForegroundWindow(window.ProcessId);
-        SetForegroundWindow(handle);
+        nint representative = WindowActivationRules.ResolveRepresentativeWindow(handle, GetLastActivePopup,
+            candidate => IsWindow(candidate) && IsWindowVisible(candidate) && IsWindowEnabled(candidate) && !IsIconic(candidate));
+        SetForegroundWindow(representative);
         await Task.Delay(ActivationSettle);
         if (!IsForegroundOrOwned(handle))
         {
-            ActivateWithForegroundInput(handle);
+            ActivateWithForegroundInput(representative);
             await Task.Delay(ActivationSettle);
         }
 
@@ -222,4 +225,7 @@ internal static class WindowCommandService
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool FlashWindowEx(ref FlashInfo info);
+
+    [DllImport("user32.dll")]
+    private static extern nint GetLastActivePopup(nint window);
 }

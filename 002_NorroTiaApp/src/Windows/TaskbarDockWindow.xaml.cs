@@ -1009,6 +1009,9 @@ internal sealed partial class TaskbarDockWindow : Window
 
         if (result.BlockedOperation != ElevatedWindowOperation.None)
             OfferElevatedControl(result.BlockedOperation, result.BlockedWindowHandle, result.BlockedWindowProcessId, result.Message);
+        // While the taskbar is fully hidden, the switch can go through the taskbar shown on the dock's monitor.
+        else if (result.OfferTaskbarReveal && TaskbarFullHide?.Invoke() is { IsActive: true } fullHide)
+            ShowHint(result.Message, "显示任务栏", () => _ = fullHide.RevealTemporarilyForSwitchAsync(MonitorHandle));
         else
             ShowHint(result.Message);
     }

@@ -62,6 +62,8 @@ internal sealed partial class TaskbarDockWindow : Window
     private readonly DispatcherTimer _appBarRetryTimer;
     private readonly List<BackgroundWinEventPump.WinEventSubscription> _winEvents = [];
     private readonly Dictionary<nint, AttentionEntry> _attention = [];
+    /// <summary>Windows that asked for attention before the list had them; their slots bounce once it does.</summary>
+    private readonly HashSet<nint> _pendingBounce = [];
     private readonly Dictionary<string, DateTimeOffset> _lastBounce = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Each magnified slot's scale and lift now, and those the pointer asks for.</summary>
     private readonly Dictionary<DockSlot, (double Scale, double Lift, double TargetScale, double TargetLift)> _magnify = [];
@@ -670,6 +672,7 @@ internal sealed partial class TaskbarDockWindow : Window
                 foreach (var handle in _attention.Keys.Where(handle => !windows.Any(window => window.Handle == handle && !window.IsForeground)).ToArray())
                     _attention.Remove(handle);
                 RenderSlots();
+                BouncePending();
                 UpdatePresence();
             }
             while (_refreshAgain && !_closed);
@@ -878,9 +881,10 @@ internal sealed partial class TaskbarDockWindow : Window
         uint processId = DockNativeMethods.ProcessIdOf(window);
         _attention[window] = new AttentionEntry(window, processId, 0,
             DockNativeMethods.ReadProcessPath(processId), ++_attentionSequence);
-        var slot = _slots.FirstOrDefault(candidate => candidate.Item.Group?.Windows.Any(tracked => tracked.Handle == window) == true);
+        var slot = SlotOf(window);
         if (slot is null)
         {
+            _pendingBounce.Add(window);
             QueueRefresh();
             return;
         }
@@ -903,6 +907,23 @@ internal sealed partial class TaskbarDockWindow : Window
             bounce.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(time), new QuadraticEase { EasingMode = EasingMode.EaseIn }));
         }
         slot.Bounce.BeginAnimation(_edge == DockEdge.Bottom ? TranslateTransform.YProperty : TranslateTransform.XProperty, bounce);
+    }
+
+    private DockSlot? SlotOf(nint window) =>
+        _slots.FirstOrDefault(candidate => candidate.Item.Group?.Windows.Any(tracked => tracked.Handle == window) == true);
+
+    /// <summary>
+    /// After a refresh: the windows that asked for attention and now have a slot bounce it; those
+    /// that no longer ask are forgotten.
+    /// </summary>
+    private void BouncePending()
+    {
+        foreach (var window in _pendingBounce.Where(window => SlotOf(window) is not null).ToArray())
+        {
+            _pendingBounce.Remove(window);
+            OnAttention(window);
+        }
+        _pendingBounce.RemoveWhere(window => !_attention.ContainsKey(window));
     }
 
     // ---- click: launch, activate, minimize ----

@@ -111,4 +111,30 @@ public class DockWindowRulesTests
         Assert.Equal(1, WindowActivationRules.ResolveRepresentativeWindow(1, LastPopup, window => window == 1));
         Assert.Equal(1, WindowActivationRules.ResolveRepresentativeWindow(1, LastPopup, _ => false));
     }
+
+    [Fact]
+    public void InkSampleStrip_LiesJustOutsideTheDockOnItsScreen()
+    {
+        var monitor = new PixelRect(0, 0, 1920, 1080);
+
+        Assert.Equal(new Models.BackdropSampleStrip(600, 1063, 700, 1),
+            Models.BarAdaptiveInkRules.ComputeDockSampleStrip(new PixelRect(600, 980, 1300, 1060), monitor, DockEdge.Bottom));
+        Assert.Equal(new Models.BackdropSampleStrip(597, 1004, 1, 72),
+            Models.BarAdaptiveInkRules.ComputeDockSampleStrip(new PixelRect(600, 1000, 1300, 1080), monitor, DockEdge.Bottom));
+        Assert.Equal(new Models.BackdropSampleStrip(1, 300, 1, 500),
+            Models.BarAdaptiveInkRules.ComputeDockSampleStrip(new PixelRect(4, 300, 78, 800), monitor, DockEdge.Left));
+    }
+
+    [Fact]
+    public void InkBackdrop_IsSampledOnlyBehindClearGlassAndTakesTheMedianByLuminance()
+    {
+        var dark = new Models.ColorContrastRules.SrgbColor(0.1, 0.1, 0.1, 1);
+        var mid = new Models.ColorContrastRules.SrgbColor(0.5, 0.5, 0.5, 0.4);
+        var light = new Models.ColorContrastRules.SrgbColor(0.9, 0.9, 0.9, 1);
+
+        Assert.True(Models.BarAdaptiveInkRules.NeedsBackdropSampling("#40FFFFFF"));
+        Assert.False(Models.BarAdaptiveInkRules.NeedsBackdropSampling("#E0FFFFFF"));
+        Assert.Equal(mid with { A = 1 }, Models.BarAdaptiveInkRules.PickRepresentativeBackdropColor([light, dark, mid]));
+        Assert.Null(Models.BarAdaptiveInkRules.PickRepresentativeBackdropColor([]));
+    }
 }

@@ -606,12 +606,15 @@ internal sealed partial class TaskbarDockWindow : Window
 
     // ---- colours ----
 
-    /// <summary>The dock's glass follows the card look; ink, running dots and border adapt to it.</summary>
+    /// <summary>
+    /// The dock's glass follows the card look; ink, running dots and border adapt to it and, when
+    /// the glass lets the wallpaper show, to the screen sampled beside the dock.
+    /// </summary>
     private void ApplyLook()
     {
         var glass = DesktopStyleRules.Dock(_state.Style);
         bool highContrast = AccessibilityThemeManager.IsHighContrastEnabled || SystemParameters.HighContrast;
-        var adaptive = BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, sampledBackdrop: null, _useDarkInk);
+        var adaptive = BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, SampleBackdrop(glass), _useDarkInk);
         _useDarkInk = adaptive.UseDarkInk;
         FloatingGlassPalette.Apply(Resources, glass, highContrast, darkInk: adaptive.UseDarkInk);
         if (!highContrast) Resources["FloatingGlassBorderBrush"] = Paint(adaptive.Border);
@@ -622,6 +625,29 @@ internal sealed partial class TaskbarDockWindow : Window
         _backdropFill = (Color)ColorConverter.ConvertFromString(glass.Surface)!;
         _backdropBorder = (Color)ColorConverter.ConvertFromString(adaptive.Border)!;
         if (_monitor is not null) Place();
+    }
+
+    /// <summary>
+    /// The backdrop's colour in the strip beside the shown dock that
+    /// <see cref="BarAdaptiveInkRules.ComputeDockSampleStrip"/> gives, through the shared screen
+    /// sampler; null when the glass is opaque enough to decide alone or nothing can be sampled.
+    /// </summary>
+    private ColorContrastRules.SrgbColor? SampleBackdrop(DockGlass glass)
+    {
+        if (!BarAdaptiveInkRules.NeedsBackdropSampling(glass.Surface) || _away
+            || _monitor is not { } monitor || _surfaceBounds is not { } surface
+            || BarAdaptiveInkRules.ComputeDockSampleStrip(surface, monitor.Bounds, _edge) is not { } strip)
+            return null;
+        return BarAdaptiveInkRules.PickRepresentativeBackdropColor(WindowBackdropCaptureService.CaptureStripColors(strip));
+    }
+
+    /// <summary>When the backdrop beside the shown dock turns its ink, the look is applied again.</summary>
+    private void FollowBackdropInk()
+    {
+        if (_away) return;
+        var glass = DesktopStyleRules.Dock(_state.Style);
+        if (BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, SampleBackdrop(glass), _useDarkInk).UseDarkInk != _useDarkInk)
+            ApplyLook();
     }
 
     private static Brush Paint(string color)
@@ -671,6 +697,7 @@ internal sealed partial class TaskbarDockWindow : Window
                 _runtime.RetainVisuals(_items.Select(item => item.Key));
                 foreach (var handle in _attention.Keys.Where(handle => !windows.Any(window => window.Handle == handle && !window.IsForeground)).ToArray())
                     _attention.Remove(handle);
+                FollowBackdropInk();
                 RenderSlots();
                 BouncePending();
                 UpdatePresence();

@@ -53,8 +53,8 @@ internal sealed partial class TaskbarDockWindow
         }
         EnsureHandleWindow();
         _handlePill!.Background = _runningBrush;
-        if (_dragStart is null) PlaceHandle();
         _handleWindow!.Show();
+        if (_dragStart is null) PlaceHandle();
     }
 
     private void EnsureHandleWindow()
@@ -135,11 +135,12 @@ internal sealed partial class TaskbarDockWindow
         MoveHandle(PlacementResolver.ClampInside(new PixelRect(left, top, left + width, top + height), monitor.Bounds));
     }
 
+    /// <summary>Moves the handle without raising it, so the dock opened from it stays in front.</summary>
     private void MoveHandle(PixelRect bounds)
     {
         _handleBounds = bounds;
-        NativeMethods.SetWindowPos(_handleHwnd, NativeMethods.HwndTopmost, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
-            NativeMethods.SwpNoActivate);
+        NativeMethods.SetWindowPos(_handleHwnd, 0, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
+            NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
     }
 
     private void DragHandle()

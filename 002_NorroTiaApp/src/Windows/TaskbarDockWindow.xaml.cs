@@ -829,8 +829,11 @@ internal sealed partial class TaskbarDockWindow : Window
             double centre = index * SlotSize + SlotSize / 2;
             double scale = DockMagnificationRules.ComputeScale(along - centre, radius, maxScale);
             double lift = DockMagnificationRules.ComputeLiftDip(scale, IconSize, Motion);
-            var now = _magnify.TryGetValue(slot, out var state) ? (state.Scale, state.Lift) : (slot.Scale.ScaleX, 0d);
-            _magnify[slot] = (now.Item1, now.Item2, scale, lift);
+            // A slot not followed yet starts where its return animation has brought it.
+            var (nowScale, nowLift) = _magnify.TryGetValue(slot, out var state)
+                ? (state.Scale, state.Lift)
+                : (slot.Scale.ScaleX, _edge == DockEdge.Bottom ? slot.Lift.Y : _edge == DockEdge.Left ? -slot.Lift.X : slot.Lift.X);
+            _magnify[slot] = (nowScale, nowLift, scale, lift);
         }
         if (_smoothing) return;
         _smoothing = true;

@@ -78,11 +78,13 @@ internal sealed partial class TaskbarDockWindow
 
     /// <summary>
     /// Whether a window covers the dock or is maximized on its monitor, for smart hide. A menu,
-    /// tooltip or other short-lived popup in front leaves the answer as it was.
+    /// tooltip or other short-lived popup in front, and the dock's own open menu, leave the answer
+    /// as it was.
     /// </summary>
     private bool IsCoveredForSmartHide(MonitorSnapshot monitor)
     {
         if (_reveal != DockEdgeReveal.None || _surfaceBounds is not { } surface) return false;
+        if (_menu is { IsOpen: true }) return _covered;
         nint foreground = DockNativeMethods.GetForegroundWindow();
         if (foreground != 0 && foreground != _handle
             && TransientForegroundResolver.IsTransientPopupWindow(foreground, ShellSurfaceNativeMethods.ClassNameOf(foreground)))

@@ -54,7 +54,8 @@ internal sealed partial class TaskbarDockWindow
         EnsureHandleWindow();
         _handlePill!.Background = _runningBrush;
         _handleWindow!.Show();
-        if (_dragStart is null) PlaceHandle();
+        // Placed once for each reading of the screen; a dragged handle stays where it was left.
+        if (_handleBounds is null) PlaceHandle();
     }
 
     private void EnsureHandleWindow()

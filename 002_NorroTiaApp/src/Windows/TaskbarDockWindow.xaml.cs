@@ -372,6 +372,7 @@ internal sealed partial class TaskbarDockWindow : Window
         _monitor = target?.Monitor;
         _preferences = target?.Preferences;
         _persistentTarget = target?.IsPersistentIdentity == true;
+        _handleBounds = null;
         _edge = edge;
         _mode = mode;
         _reserved = null;

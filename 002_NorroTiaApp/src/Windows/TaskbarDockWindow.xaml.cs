@@ -25,7 +25,8 @@ namespace NorroTia.App.Windows;
 /// A click launches a pin that is not running (one that runs only in the tray is woken from its
 /// tray icon instead), brings a running app forward or minimizes the one in front; the context
 /// menu pins, unpins and quits. It reserves its edge as an app bar while always visible and steps
-/// aside for full-screen windows (and, when auto-hiding, for maximized ones).
+/// aside for full-screen windows (and, when auto-hiding, for windows that cover it or are
+/// maximized on its monitor).
 /// </summary>
 internal sealed partial class TaskbarDockWindow : Window
 {
@@ -33,10 +34,14 @@ internal sealed partial class TaskbarDockWindow : Window
     private const double SlotSize = 56;
     private const double SurfaceThickness = 74;
     private const double SurfaceCornerRadius = 18;
+    private const double ActiveMarkLength = 14;
     /// <summary>The hover magnification's largest scale (the rules clamp it to 1.2–1.7).</summary>
     private const double MaxScale = 1.5;
     /// <summary>HSHELL_FLASH: a window flashes its taskbar button to ask for attention.</summary>
     private const nint ShellFlash = 0x8006;
+    private const int WmWindowPosChanged = 0x0047;
+    /// <summary>WINDOWPOS.flags, after its two handles and four coordinates.</summary>
+    private static readonly int WindowPosFlagsOffset = 2 * IntPtr.Size + 16;
     private static readonly TimeSpan RefreshDelay = TimeSpan.FromMilliseconds(120);
     private static readonly TimeSpan HintDuration = TimeSpan.FromSeconds(6);
     /// <summary>How long a window is waited for after a tray-only app's icon was clicked.</summary>
@@ -45,16 +50,25 @@ internal sealed partial class TaskbarDockWindow : Window
     private readonly AppState _state;
     private readonly Action _scheduleSave;
     private readonly Action? _openSettings;
-    private readonly DockRuntime _runtime = new();
+    private readonly DockRuntime _runtime;
+    /// <summary>The key of the screen this dock stands on, among the targets of <see cref="ResolveTargets"/>.</summary>
+    private readonly string _targetKey;
     private readonly ElevatedWindowHelperClient _elevated = new();
     private readonly MaximizeStateWatcher _maximizeWatcher;
     private readonly DockFrameDiagnostics _frames;
     private readonly AppBarPositionGuard _appBarGuard = new();
+    private readonly AppBarWorkAreaCheck _workAreaCheck = new();
     private readonly DispatcherTimer _refreshTimer;
     private readonly DispatcherTimer _appBarRetryTimer;
     private readonly List<BackgroundWinEventPump.WinEventSubscription> _winEvents = [];
     private readonly Dictionary<nint, AttentionEntry> _attention = [];
+    /// <summary>Windows that asked for attention before the list had them; their slots bounce once it does.</summary>
+    private readonly HashSet<nint> _pendingBounce = [];
     private readonly Dictionary<string, DateTimeOffset> _lastBounce = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Each magnified slot's scale and lift now, and those the pointer asks for.</summary>
+    private readonly Dictionary<DockSlot, (double Scale, double Lift, double TargetScale, double TargetLift)> _magnify = [];
+    private long _magnifyFrameTick;
+    private bool _smoothing;
     private List<DockSlot> _slots = [];
     private IReadOnlyList<DockItem> _items = [];
     private DockCompositionBackdrop? _backdrop;
@@ -68,9 +82,12 @@ internal sealed partial class TaskbarDockWindow : Window
     private PixelRect? _surfaceBounds;
     private nint _handle;
     private uint _shellHookMessage;
+    private uint _taskbarCreatedMessage;
     private int _refreshQueued;
     private long _attentionSequence;
     private bool _appBarRegistered;
+    private bool _positioning;
+    private bool _updatingLayer;
     private bool _refreshing;
     private bool _refreshAgain;
     private bool _fullScreen;
@@ -93,12 +110,15 @@ internal sealed partial class TaskbarDockWindow : Window
         TranslateTransform Lift,
         TranslateTransform Bounce);
 
-    internal TaskbarDockWindow(AppState state, Action scheduleSave, Action? openSettings)
+    internal TaskbarDockWindow(AppState state, Action scheduleSave, Action? openSettings, DockRuntime runtime, string targetKey)
     {
         _state = state;
         _scheduleSave = scheduleSave;
         _openSettings = openSettings;
+        _runtime = runtime;
+        _targetKey = targetKey;
         InitializeComponent();
+        CreateSystemButtons();
         // Frame cadence of the step-aside animations, recorded only with NORROTIA_DIAG_DOCK_FRAMES=1.
         _frames = new DockFrameDiagnostics(() => DockScale.ScaleX);
         _maximizeWatcher = new MaximizeStateWatcher(Dispatcher);
@@ -116,7 +136,7 @@ internal sealed partial class TaskbarDockWindow : Window
             Place();
         }, Dispatcher);
         _appBarRetryTimer.Stop();
-        _runtime.BackgroundPinsChanged += () => Dispatcher.BeginInvoke(Refresh);
+        _runtime.BackgroundPinsChanged += OnBackgroundPinsChanged;
 
         DockSurface.MouseMove += (_, e) => Magnify(e.GetPosition(ItemsHost));
         DockSurface.MouseLeave += (_, _) => ResetMagnification();
@@ -134,6 +154,18 @@ internal sealed partial class TaskbarDockWindow : Window
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         ApplyLook();
     }
+
+    /// <summary>
+    /// The screens that have a dock: the saved root screen (or the primary), and the others the
+    /// Displays page turns the dock on for (<see cref="ScreenSurfacePreferences.DockEnableMode"/>),
+    /// through the same target rules the top bar uses.
+    /// </summary>
+    internal static IReadOnlyList<SurfaceMonitorSelection> ResolveTargets(AppState state) =>
+        SurfaceMonitorTargetResolver.ResolveTargets(
+            state.MultiScreen?.RootMonitorKey ?? string.Empty,
+            defaultEnabled: true,
+            state.MultiScreen?.SurfacePreferences,
+            preferences => preferences.DockEnableMode);
 
     /// <summary>The monitor the dock stands on, or 0 before it has one.</summary>
     internal nint MonitorHandle => _monitor?.MonitorHandle ?? 0;
@@ -176,7 +208,10 @@ internal sealed partial class TaskbarDockWindow : Window
             ? surface.Top
             : null;
 
-    /// <summary>FullScreenWatcher.Changed: whether a full-screen window covers the dock's monitor.</summary>
+    /// <summary>
+    /// FullScreenWatcher.Changed, and after the dock read its screen again: whether a game-like
+    /// full-screen window covers the dock's monitor.
+    /// </summary>
     internal void SetFullScreen(bool fullScreen)
     {
         _fullScreen = fullScreen;
@@ -195,6 +230,7 @@ internal sealed partial class TaskbarDockWindow : Window
             | NativeMethods.WsExNoActivate | NativeMethods.WsExToolWindow));
         HwndSource.FromHwnd(_handle)?.AddHook(WndProc);
         _shellHookMessage = RegisterWindowMessageW("SHELLHOOK");
+        _taskbarCreatedMessage = RegisterWindowMessageW("TaskbarCreated");
         RegisterShellHookWindow(_handle);
 
         try
@@ -241,10 +277,14 @@ internal sealed partial class TaskbarDockWindow : Window
     private void OnClosed(object? sender, EventArgs e)
     {
         _closed = true;
+        _runtime.BackgroundPinsChanged -= OnBackgroundPinsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         _refreshTimer.Stop();
         _appBarRetryTimer.Stop();
+        _revealTimer?.Stop();
+        _handleWindow?.Close();
+        StopSmoothing();
         foreach (var subscription in _winEvents) subscription.Dispose();
         _winEvents.Clear();
         _maximizeWatcher.Dispose();
@@ -275,6 +315,23 @@ internal sealed partial class TaskbarDockWindow : Window
         {
             OnAttention(lParam);
         }
+        else if (message == WmWindowPosChanged)
+        {
+            // The shell hears of the dock's own moves, not of its z-order changes or of the moves it asked for.
+            bool zOrderOnly = AppBarPositionGuard.IsZOrderOnlyWindowPosFlags((uint)Marshal.ReadInt32(lParam, WindowPosFlagsOffset));
+            if (AppBarPositionGuard.ShouldNotifyWindowPosChanged(_appBarRegistered, _positioning, _updatingLayer, zOrderOnly))
+                DockAppBarController.NotifyWindowPosChanged(_handle);
+        }
+        else if (_taskbarCreatedMessage != 0 && (uint)message == _taskbarCreatedMessage)
+        {
+            // Explorer restarted: its app-bar list and shell hooks are gone.
+            _appBarRegistered = false;
+            _reserved = null;
+            _appBarGuard.Reset();
+            _workAreaCheck.Reset();
+            RegisterShellHookWindow(_handle);
+            Place();
+        }
 
         return 0;
     }
@@ -287,6 +344,8 @@ internal sealed partial class TaskbarDockWindow : Window
             Refresh();
         });
 
+    private void OnBackgroundPinsChanged() => Dispatcher.BeginInvoke(Refresh);
+
     private void OnHighContrastChanged(object? sender, EventArgs e)
     {
         ApplyLook();
@@ -296,18 +355,13 @@ internal sealed partial class TaskbarDockWindow : Window
     // ---- screen, edge and visibility ----
 
     /// <summary>
-    /// The dock's monitor: the saved root screen (or the primary), with that screen's saved edge and
-    /// visibility mode, through the same target rules the top bar uses.
+    /// The dock's monitor: its target among <see cref="ResolveTargets"/>, with that screen's saved
+    /// edge and visibility mode; a screen that no longer has a dock keeps it hidden.
     /// </summary>
     private void ApplyScreen()
     {
-        var multiScreen = _state.MultiScreen;
-        var target = SurfaceMonitorTargetResolver.ResolveTargets(
-                multiScreen?.RootMonitorKey ?? string.Empty,
-                defaultEnabled: true,
-                multiScreen?.SurfacePreferences,
-                preferences => preferences.DockEnableMode)
-            .FirstOrDefault();
+        var target = ResolveTargets(_state)
+            .FirstOrDefault(candidate => string.Equals(candidate.Key, _targetKey, StringComparison.OrdinalIgnoreCase));
         var edge = DockEdgeRules.Normalize(target?.Preferences?.DockEdge ?? DockEdge.Bottom);
         var mode = target is null ? DockVisibilityMode.Hidden : target.Preferences?.DockVisibilityMode ?? DockVisibilityMode.AlwaysVisible;
         if (_appBarRegistered && (mode != DockVisibilityMode.AlwaysVisible || edge != _edge || target?.Monitor.DeviceName != _monitor?.DeviceName))
@@ -316,13 +370,18 @@ internal sealed partial class TaskbarDockWindow : Window
             _appBarRegistered = false;
         }
         _monitor = target?.Monitor;
+        _preferences = target?.Preferences;
+        _persistentTarget = target?.IsPersistentIdentity == true;
+        _handleBounds = null;
         _edge = edge;
         _mode = mode;
         _reserved = null;
         _appBarGuard.Reset();
+        _workAreaCheck.Reset();
         _overflow = DockMagnificationRules.RequiredTopOverflowDip(true, MaxScale, IconSize, Motion, SystemAnimations);
 
         ItemsHost.Orientation = edge == DockEdge.Bottom ? Orientation.Horizontal : Orientation.Vertical;
+        ApplySystemButtonsEdge(edge);
         DockSurface.HorizontalAlignment = edge switch
         {
             DockEdge.Left => HorizontalAlignment.Left,
@@ -333,6 +392,7 @@ internal sealed partial class TaskbarDockWindow : Window
         DockSurface.Width = edge == DockEdge.Bottom ? double.NaN : SurfaceThickness;
         DockSurface.Height = edge == DockEdge.Bottom ? SurfaceThickness : double.NaN;
         DockRoot.RenderTransformOrigin = EdgeOrigin();
+        UpdateRevealWatch();
         UpdatePresence();
         Place();
     }
@@ -351,10 +411,10 @@ internal sealed partial class TaskbarDockWindow : Window
     /// </summary>
     private void Place()
     {
-        if (_closed || _handle == 0 || _monitor is not { } monitor || _away) return;
+        if (_closed || _handle == 0 || _monitor is not { } monitor || (_away && !_travelling)) return;
         double scale = monitor.Dpi / 96d;
         int thickness = (int)Math.Ceiling(SurfaceThickness * scale);
-        int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + 18) * scale);
+        int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + SystemButtonsLength + 18) * scale);
         int overflow = (int)Math.Ceiling(_overflow * scale);
 
         PixelRect strip;
@@ -365,6 +425,10 @@ internal sealed partial class TaskbarDockWindow : Window
             {
                 _reserved = DockAppBarController.Reserve(_handle, _edge, monitor.Bounds, thickness);
                 _appBarGuard.Submitted(monitor.Bounds);
+                // A work area that did not move off the strip is answered with one more submission.
+                if (DockAppBarController.GetLiveWorkingArea(monitor) is { } workArea
+                    && _workAreaCheck.NeedsResubmit(WorkAreaEdge(workArea), StripInnerEdge(_reserved.Value)))
+                    _reserved = DockAppBarController.Reserve(_handle, _edge, monitor.Bounds, thickness);
             }
             strip = _reserved.Value;
         }
@@ -398,16 +462,45 @@ internal sealed partial class TaskbarDockWindow : Window
         }
         window = PlacementResolver.ClampInside(window, monitor.Bounds);
         _surfaceBounds = surface;
-        NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, window.Left, window.Top, window.Width, window.Height,
-            NativeMethods.SwpNoActivate);
-        PlaceBackdrop(window, surface, scale);
+        _windowBounds = window;
+        var placed = TravelWindow(window, scale);
+        _positioning = true;
+        try
+        {
+            NativeMethods.SetWindowPos(_handle, NativeMethods.HwndTopmost, placed.Left, placed.Top, placed.Width, placed.Height,
+                NativeMethods.SwpNoActivate);
+        }
+        finally
+        {
+            _positioning = false;
+        }
+        // The glass stands still while the dock travels between its place and its handle.
+        if (_travelling) _backdrop?.Hide();
+        else PlaceBackdrop(window, surface, scale);
     }
+
+    /// <summary>The working area's side that faces the dock's strip.</summary>
+    private int WorkAreaEdge(PixelRect workArea) => _edge switch
+    {
+        DockEdge.Left => workArea.Left,
+        DockEdge.Right => workArea.Right,
+        _ => workArea.Bottom,
+    };
+
+    /// <summary>The strip's side that faces the rest of the screen.</summary>
+    private int StripInnerEdge(PixelRect strip) => _edge switch
+    {
+        DockEdge.Left => strip.Right,
+        DockEdge.Right => strip.Left,
+        _ => strip.Top,
+    };
 
     private void PlaceBackdrop(PixelRect window, PixelRect surface, double scale)
     {
         if (_backdrop is null || !IsVisible) return;
         var (bounds, _, _) = DockMagnificationRules.ComputeBackdropSurfaceBounds(
             window, surface.Left - window.Left, surface.Top - window.Top, surface.Width, surface.Height, isMorphAnimating: false);
+        _updatingLayer = true;
         try
         {
             _backdrop.Position(_handle, bounds, reorder: true);
@@ -419,30 +512,34 @@ internal sealed partial class TaskbarDockWindow : Window
         {
             StartupLog.Write("Dock 玻璃背景定位失败：" + ex.Message);
         }
+        finally
+        {
+            _updatingLayer = false;
+        }
     }
 
     /// <summary>
     /// Hidden mode keeps the dock away; a full-screen window on its monitor, and when auto-hiding a
-    /// maximized window in front on its monitor, make it step aside until they are gone.
+    /// window that covers the dock or is maximized on its monitor, make it step aside until they
+    /// are gone or the pointer calls it back.
     /// </summary>
     private void UpdatePresence()
     {
         if (_closed) return;
-        bool maximized = false;
-        if (_mode == DockVisibilityMode.AutoHide && _monitor is { } monitor)
-        {
-            nint foreground = DockNativeMethods.GetForegroundWindow();
-            maximized = foreground != 0 && foreground != _handle && DockNativeMethods.IsZoomed(foreground)
-                && DockNativeMethods.MonitorFromWindow(foreground, DockNativeMethods.MonitorDefaultToNearest) == monitor.MonitorHandle;
-        }
-        bool away = _mode == DockVisibilityMode.Hidden || _monitor is null || _fullScreen || maximized;
+        UpdateHandle();
+        _covered = _mode == DockVisibilityMode.AutoHide && _monitor is { } monitor && IsCoveredForSmartHide(monitor);
+        bool away = (_mode == DockVisibilityMode.Hidden && !_handleOpen) || _monitor is null || _fullScreen || _covered;
         if (away == _away) return;
         _away = away;
-        Morph(away);
+        // Smart hide yields quickly to the window that covers the dock.
+        Morph(away, yielding: _covered && !_fullScreen);
     }
 
-    /// <summary>Shrinks the dock into its edge and hides it, or shows it and grows it back, by the motion level.</summary>
-    private void Morph(bool away)
+    /// <summary>
+    /// Shrinks the dock into its edge and hides it, or shows it and grows it back, by the motion
+    /// level; in Hidden mode it folds into its handle and grows back from it.
+    /// </summary>
+    private void Morph(bool away, bool yielding = false)
     {
         bool animated = DockMorphMotion.IsAnimated(Motion, SystemAnimations) && _handle != 0;
         if (away)
@@ -452,13 +549,15 @@ internal sealed partial class TaskbarDockWindow : Window
                 HideDock();
                 return;
             }
-            var duration = DockMorphMotion.CollapseDuration(Motion);
+            var duration = yielding ? DockMorphMotion.YieldDuration(Motion) : DockMorphMotion.CollapseDuration(Motion);
             var fade = new DoubleAnimation(0, duration);
             fade.Completed += (_, _) =>
             {
                 _frames.Finish(completed: true);
+                EndTravel();
                 if (_away) HideDock();
             };
+            if (!yielding && HandleTravelOffset() is { } toHandle) BeginTravel(new Vector(), toHandle, duration);
             _frames.Begin("collapse", useOwnRendering: true);
             DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
             DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(DockMorphMotion.MorphScale(Motion), duration));
@@ -477,10 +576,21 @@ internal sealed partial class TaskbarDockWindow : Window
         }
         var reappear = DockMorphMotion.ReappearDuration(Motion);
         double from = DockMorphMotion.ReappearScale(Motion);
+        if (_mode == DockVisibilityMode.Hidden)
+        {
+            // Opened from the handle: it grows from the handle's size, travelling from it at Standard.
+            reappear = DockMorphMotion.ExpandDuration(Motion);
+            from = DockMorphMotion.MorphScale(Motion);
+            if (HandleTravelOffset() is { } fromHandle) BeginTravel(fromHandle, new Vector(), reappear);
+        }
         DockScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(from, 1, reappear));
         DockScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(from, 1, reappear));
         var grow = new DoubleAnimation(0, 1, reappear);
-        grow.Completed += (_, _) => _frames.Finish(completed: true);
+        grow.Completed += (_, _) =>
+        {
+            _frames.Finish(completed: true);
+            EndTravel();
+        };
         _frames.Begin("reappear", useOwnRendering: true);
         DockRoot.BeginAnimation(OpacityProperty, grow);
     }
@@ -497,21 +607,48 @@ internal sealed partial class TaskbarDockWindow : Window
 
     // ---- colours ----
 
-    /// <summary>The dock's glass follows the card look; ink, running dots and border adapt to it.</summary>
+    /// <summary>
+    /// The dock's glass follows the card look; ink, running dots and border adapt to it and, when
+    /// the glass lets the wallpaper show, to the screen sampled beside the dock.
+    /// </summary>
     private void ApplyLook()
     {
         var glass = DesktopStyleRules.Dock(_state.Style);
         bool highContrast = AccessibilityThemeManager.IsHighContrastEnabled || SystemParameters.HighContrast;
-        var adaptive = BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, sampledBackdrop: null, _useDarkInk);
+        var adaptive = BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, SampleBackdrop(glass), _useDarkInk);
         _useDarkInk = adaptive.UseDarkInk;
         FloatingGlassPalette.Apply(Resources, glass, highContrast, darkInk: adaptive.UseDarkInk);
         if (!highContrast) Resources["FloatingGlassBorderBrush"] = Paint(adaptive.Border);
+        SystemDivider.Fill = highContrast ? SystemColors.WindowTextBrush : Paint(adaptive.Divider);
         _runningBrush = highContrast ? SystemColors.WindowTextBrush : Paint(adaptive.RunningDot);
         _attentionBrush = highContrast ? SystemColors.HighlightBrush
             : Paint(adaptive.UseDarkInk ? BarAdaptiveInkRules.DarkAttentionColor : BarAdaptiveInkRules.LightAttentionColor);
         _backdropFill = (Color)ColorConverter.ConvertFromString(glass.Surface)!;
         _backdropBorder = (Color)ColorConverter.ConvertFromString(adaptive.Border)!;
         if (_monitor is not null) Place();
+    }
+
+    /// <summary>
+    /// The backdrop's colour in the strip beside the shown dock that
+    /// <see cref="BarAdaptiveInkRules.ComputeDockSampleStrip"/> gives, through the shared screen
+    /// sampler; null when the glass is opaque enough to decide alone or nothing can be sampled.
+    /// </summary>
+    private ColorContrastRules.SrgbColor? SampleBackdrop(DockGlass glass)
+    {
+        if (!BarAdaptiveInkRules.NeedsBackdropSampling(glass.Surface) || _away
+            || _monitor is not { } monitor || _surfaceBounds is not { } surface
+            || BarAdaptiveInkRules.ComputeDockSampleStrip(surface, monitor.Bounds, _edge) is not { } strip)
+            return null;
+        return BarAdaptiveInkRules.PickRepresentativeBackdropColor(WindowBackdropCaptureService.CaptureStripColors(strip));
+    }
+
+    /// <summary>When the backdrop beside the shown dock turns its ink, the look is applied again.</summary>
+    private void FollowBackdropInk()
+    {
+        if (_away) return;
+        var glass = DesktopStyleRules.Dock(_state.Style);
+        if (BarAdaptiveInkRules.ResolveDockAdaptiveColors(glass, SampleBackdrop(glass), _useDarkInk).UseDarkInk != _useDarkInk)
+            ApplyLook();
     }
 
     private static Brush Paint(string color)
@@ -561,7 +698,9 @@ internal sealed partial class TaskbarDockWindow : Window
                 _runtime.RetainVisuals(_items.Select(item => item.Key));
                 foreach (var handle in _attention.Keys.Where(handle => !windows.Any(window => window.Handle == handle && !window.IsForeground)).ToArray())
                     _attention.Remove(handle);
+                FollowBackdropInk();
                 RenderSlots();
+                BouncePending();
                 UpdatePresence();
             }
             while (_refreshAgain && !_closed);
@@ -582,14 +721,22 @@ internal sealed partial class TaskbarDockWindow : Window
             .Select(match => match.PinKey)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         ItemsHost.Children.Clear();
+        _magnify.Clear();
         var slots = new List<DockSlot>(_items.Count);
         foreach (var item in _items)
         {
             var slot = CreateSlot(item);
             bool running = item.Group is { Windows.Count: > 0 } || background.Contains(item.Key);
+            var state = item.Group?.Windows.Any(window => window.IsForeground) == true ? DockItemState.Active
+                : running ? DockItemState.Running
+                : DockItemState.Pinned;
             bool attention = item.Group?.Windows.Any(window => _attention.ContainsKey(window.Handle)) == true;
-            slot.Dot.Visibility = running || attention ? Visibility.Visible : Visibility.Hidden;
+            slot.Dot.Visibility = state != DockItemState.Pinned || attention ? Visibility.Visible : Visibility.Hidden;
             slot.Dot.Fill = attention ? _attentionBrush : _runningBrush;
+            // The active app's mark runs longer along the dock than a running app's dot.
+            double mark = state == DockItemState.Active ? ActiveMarkLength : 5;
+            slot.Dot.Width = _edge == DockEdge.Bottom ? mark : 5;
+            slot.Dot.Height = _edge == DockEdge.Bottom ? 5 : mark;
             ItemsHost.Children.Add(slot.Root);
             slots.Add(slot);
             _ = LoadVisualAsync(slot);
@@ -683,12 +830,56 @@ internal sealed partial class TaskbarDockWindow : Window
             double centre = index * SlotSize + SlotSize / 2;
             double scale = DockMagnificationRules.ComputeScale(along - centre, radius, maxScale);
             double lift = DockMagnificationRules.ComputeLiftDip(scale, IconSize, Motion);
+            // A slot not followed yet starts where its return animation has brought it.
+            var (nowScale, nowLift) = _magnify.TryGetValue(slot, out var state)
+                ? (state.Scale, state.Lift)
+                : (slot.Scale.ScaleX, _edge == DockEdge.Bottom ? slot.Lift.Y : _edge == DockEdge.Left ? -slot.Lift.X : slot.Lift.X);
+            _magnify[slot] = (nowScale, nowLift, scale, lift);
+        }
+        if (_smoothing) return;
+        _smoothing = true;
+        _magnifyFrameTick = Stopwatch.GetTimestamp();
+        CompositionTarget.Rendering += OnMagnifyFrame;
+    }
+
+    /// <summary>
+    /// Each frame moves the icons part of the way to the scale and lift the pointer asks for, at
+    /// <see cref="DockMagnificationRules.SmoothingRatePerSecond"/> (at once when motion is off).
+    /// </summary>
+    private void OnMagnifyFrame(object? sender, EventArgs e)
+    {
+        long tick = Stopwatch.GetTimestamp();
+        double seconds = Math.Clamp((tick - _magnifyFrameTick) / (double)Stopwatch.Frequency, 0, 0.1);
+        _magnifyFrameTick = tick;
+        double rate = DockMagnificationRules.SmoothingRatePerSecond(Motion);
+        double follow = double.IsPositiveInfinity(rate) ? 1 : 1 - Math.Exp(-rate * seconds);
+        bool settled = true;
+        foreach (var slot in _slots)
+        {
+            if (!_magnify.TryGetValue(slot, out var state)) continue;
+            double scale = state.Scale + (state.TargetScale - state.Scale) * follow;
+            double lift = state.Lift + (state.TargetLift - state.Lift) * follow;
+            if (Math.Abs(state.TargetScale - scale) < 0.001 && Math.Abs(state.TargetLift - lift) < 0.01)
+                (scale, lift) = (state.TargetScale, state.TargetLift);
+            else
+                settled = false;
+            _magnify[slot] = (scale, lift, state.TargetScale, state.TargetLift);
             SetMagnification(slot, scale, lift, null);
         }
+        if (settled) StopSmoothing();
+    }
+
+    private void StopSmoothing()
+    {
+        if (!_smoothing) return;
+        _smoothing = false;
+        CompositionTarget.Rendering -= OnMagnifyFrame;
     }
 
     private void ResetMagnification()
     {
+        StopSmoothing();
+        _magnify.Clear();
         var duration = DockMagnificationRules.ReturnDuration(Motion);
         foreach (var slot in _slots)
             SetMagnification(slot, 1, 0, duration > TimeSpan.Zero ? duration : null);
@@ -721,9 +912,10 @@ internal sealed partial class TaskbarDockWindow : Window
         uint processId = DockNativeMethods.ProcessIdOf(window);
         _attention[window] = new AttentionEntry(window, processId, 0,
             DockNativeMethods.ReadProcessPath(processId), ++_attentionSequence);
-        var slot = _slots.FirstOrDefault(candidate => candidate.Item.Group?.Windows.Any(tracked => tracked.Handle == window) == true);
+        var slot = SlotOf(window);
         if (slot is null)
         {
+            _pendingBounce.Add(window);
             QueueRefresh();
             return;
         }
@@ -746,6 +938,23 @@ internal sealed partial class TaskbarDockWindow : Window
             bounce.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(time), new QuadraticEase { EasingMode = EasingMode.EaseIn }));
         }
         slot.Bounce.BeginAnimation(_edge == DockEdge.Bottom ? TranslateTransform.YProperty : TranslateTransform.XProperty, bounce);
+    }
+
+    private DockSlot? SlotOf(nint window) =>
+        _slots.FirstOrDefault(candidate => candidate.Item.Group?.Windows.Any(tracked => tracked.Handle == window) == true);
+
+    /// <summary>
+    /// After a refresh: the windows that asked for attention and now have a slot bounce it; those
+    /// that no longer ask are forgotten.
+    /// </summary>
+    private void BouncePending()
+    {
+        foreach (var window in _pendingBounce.Where(window => SlotOf(window) is not null).ToArray())
+        {
+            _pendingBounce.Remove(window);
+            OnAttention(window);
+        }
+        _pendingBounce.RemoveWhere(window => !_attention.ContainsKey(window));
     }
 
     // ---- click: launch, activate, minimize ----
@@ -852,6 +1061,9 @@ internal sealed partial class TaskbarDockWindow : Window
 
         if (result.BlockedOperation != ElevatedWindowOperation.None)
             OfferElevatedControl(result.BlockedOperation, result.BlockedWindowHandle, result.BlockedWindowProcessId, result.Message);
+        // While the taskbar is fully hidden, the switch can go through the taskbar shown on the dock's monitor.
+        else if (result.OfferTaskbarReveal && TaskbarFullHide?.Invoke() is { IsActive: true } fullHide)
+            ShowHint(result.Message, "显示任务栏", () => _ = fullHide.RevealTemporarilyForSwitchAsync(MonitorHandle));
         else
             ShowHint(result.Message);
     }

@@ -40,4 +40,13 @@ public class TopBarModuleRulesTests
         second.CarryOverIncomplete = true;
         Assert.Equal(2, TopBarModuleRules.CountIncompleteTodosToday([first, second], today));
     }
+
+    [Fact]
+    public void FormatClock_PutsTheLunarDayOnceBetweenDateAndTime()
+    {
+        var newYear = new DateTime(2024, 2, 10, 9, 5, 0);
+        Assert.Equal("2月10日 周六 正月初一  09:05", TopBarModuleRules.FormatClock(newYear, use24HourClock: true, showLunarDate: true));
+        Assert.Equal("2月10日 周六  09:05", TopBarModuleRules.FormatClock(newYear, use24HourClock: true));
+        Assert.Equal("09:05", TopBarModuleRules.FormatClock(newYear, use24HourClock: true, showDate: false));
+    }
 }

@@ -210,13 +210,13 @@ internal partial class TopBarWindow : Window
     internal void RefreshClock()
     {
         var now = DateTime.Now;
-        var parts = ClockLayoutRules.FormatClockParts(now, ClockLayoutPreset.Classic, use24HourClock: true, showDate: true, showLunarDate: true);
-        var text = parts.DateText + parts.TimeText;
+        var text = TopBarModuleRules.FormatClock(now, use24HourClock: true, showDate: true, showLunarDate: true);
         if (text == _clockText) return;
         _clockText = text;
-        DateText.Text = parts.DateText;
-        TimeText.Text = parts.TimeText;
-        ClockButton.ToolTip = LunarDayText.FullDate(now);
+        // The rule ends with the time; the date before it (with the lunar day) is shown softer.
+        var time = TopBarModuleRules.FormatClock(now, use24HourClock: true, showDate: false);
+        DateText.Text = text[..^time.Length].TrimEnd();
+        TimeText.Text = time;
         // The summary's next timed item moves on with the clock, once a minute.
         RefreshTodoSummary();
     }

@@ -49,4 +49,19 @@ public class TopBarModuleRulesTests
         Assert.Equal("2月10日 周六  09:05", TopBarModuleRules.FormatClock(newYear, use24HourClock: true));
         Assert.Equal("09:05", TopBarModuleRules.FormatClock(newYear, use24HourClock: true, showDate: false));
     }
+
+    [Fact]
+    public void RevealAfterDwell_AutoHideAtOnce_CoveredBarWaits_ButtonRestarts()
+    {
+        long? entered = null;
+        // An auto-hide bar with no window over it comes down on entry.
+        Assert.True(TopBarRevealRules.ShouldTriggerRevealAfterDwell(true, false, false, ref entered, false, 1000));
+        entered = null;
+        Assert.False(TopBarRevealRules.ShouldTriggerRevealAfterDwell(true, true, false, ref entered, false, 1000));
+        Assert.False(TopBarRevealRules.ShouldTriggerRevealAfterDwell(true, true, false, ref entered, false, 1349));
+        Assert.True(TopBarRevealRules.ShouldTriggerRevealAfterDwell(true, true, false, ref entered, false, 1350));
+        // A drag along the edge restarts the wait.
+        Assert.False(TopBarRevealRules.ShouldTriggerRevealAfterDwell(true, true, false, ref entered, true, 1400));
+        Assert.Null(entered);
+    }
 }

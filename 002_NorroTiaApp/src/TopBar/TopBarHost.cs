@@ -158,7 +158,10 @@ internal sealed class TopBarHost : IDisposable
                 _state.MonitorKey,
                 _state.IsEnabled,
                 ReadScreenPreferences?.Invoke(),
-                preferences => preferences.TopBarEnableMode);
+                preferences => preferences.TopBarEnableMode)
+                // A screen whose bar is Hidden gets none.
+                .Where(target => target.Preferences?.TopBarVisibilityMode != TopBarVisibilityMode.Hidden)
+                .ToArray();
             var desired = targets.Select(target => target.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var key in _windows.Keys.Where(key => !desired.Contains(key)).ToArray())
             {

@@ -30,7 +30,7 @@ namespace NorroTia.App.TopBar;
 /// </summary>
 internal partial class TopBarWindow : Window
 {
-    private const double BarHeight = 30;
+    internal const double BarHeight = 30;
     private const int ProbeHotkeyId = 0x7B01;
     private static readonly TimeSpan FactsInterval = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan WeatherInterval = TimeSpan.FromMinutes(10);
@@ -451,18 +451,23 @@ internal partial class TopBarWindow : Window
         _shellHookRegistered = RegisterShellHookWindow(_handle);
     }
 
+    /// <summary>The screen's choice; the host opens no bar where it is Hidden.</summary>
+    private TopBarVisibilityMode VisibilityMode =>
+        _target.Preferences?.TopBarVisibilityMode ?? TopBarVisibilityMode.AlwaysVisible;
+
     /// <summary>
-    /// Holds the strip as a top app bar while the top edge is free (or already ours); otherwise the
-    /// bar sits unreserved at the top of what the native taskbar leaves.
+    /// Holds the strip (the screen's height, else <see cref="BarHeight"/>) as a top app bar while
+    /// the bar is AlwaysVisible and the top edge is free (or already ours); otherwise the bar sits
+    /// unreserved at the top of what the native taskbar leaves.
     /// </summary>
     private void PlaceAndReserve()
     {
         if (_handle == 0) return;
         var monitor = _target.Monitor;
-        var height = (int)Math.Round(BarHeight * (monitor.Dpi > 0 ? monitor.Dpi / 96.0 : 1));
+        var height = (int)Math.Round((_target.Preferences?.TopBarHeight ?? BarHeight) * (monitor.Dpi > 0 ? monitor.Dpi / 96.0 : 1));
         var live = DockAppBarController.GetLiveWorkingArea(monitor) ?? monitor.WorkingArea;
         PixelRect strip;
-        if (TopBarReserveRules.ShouldReserve(true, _reserved, monitor.Bounds, live))
+        if (TopBarReserveRules.ShouldReserve(VisibilityMode == TopBarVisibilityMode.AlwaysVisible, _reserved, monitor.Bounds, live))
         {
             strip = ReserveStrip(monitor.Bounds, height);
         }
@@ -474,7 +479,8 @@ internal partial class TopBarWindow : Window
         }
 
         _strip = strip;
-        // Only an unreserved bar can be covered by a window; it then waits for the pointer.
+        // Only an unreserved bar can be covered by a window (or auto-hide); it then waits for the
+        // pointer.
         if (_reserved)
         {
             _revealTimer.Stop();
@@ -525,9 +531,9 @@ internal partial class TopBarWindow : Window
     }
 
     /// <summary>
-    /// An unreserved bar steps aside while the foreground window covers it, comes back when the
-    /// pointer rests at the top edge (outside the window's caption buttons), and steps aside again
-    /// once the pointer leaves it.
+    /// An unreserved bar steps aside while the foreground window covers it (an AutoHide bar
+    /// always), comes back when the pointer rests at the top edge (outside the window's caption
+    /// buttons), and steps aside again once the pointer leaves it.
     /// </summary>
     private void UpdateOverlapReveal()
     {
@@ -544,7 +550,7 @@ internal partial class TopBarWindow : Window
             covering = TopBarReserveRules.IsWindowCoveringReservedBar(foregroundBounds, _strip);
         }
 
-        if (!covering || _menu is { IsOpen: true } || _trayPanel is not null || _searchWindow is not null)
+        if (!(covering || VisibilityMode == TopBarVisibilityMode.AutoHide) || _menu is { IsOpen: true } || _trayPanel is not null || _searchWindow is not null)
         {
             _revealZoneEnteredTick = null;
             SetHiddenUnderWindow(false);
@@ -564,7 +570,7 @@ internal partial class TopBarWindow : Window
         var inZone = TopBarRevealRules.IsInRevealZone(cursor.X, cursor.Y, _strip, RevealDepthPixels, exclusion);
         if (TopBarRevealRules.ShouldTriggerRevealAfterDwell(
                 inZone,
-                overlapIsMaximizedOrCovering: true,
+                overlapIsMaximizedOrCovering: covering,
                 isCurrentlyShown: false,
                 ref _revealZoneEnteredTick,
                 TopBarNativeMethods.IsKeyCurrentlyDown(TopBarNativeMethods.VkLButton),

@@ -889,14 +889,15 @@ public partial class SettingsWindow : Window
         page.Children.Add(statusText);
 
         var preferences = _screens.GetSurfacePreferences(screen.MonitorKey);
-        void Change(Action<ScreenSurfacePreferences> change)
+        void Change(Action<ScreenSurfacePreferences> change, bool refresh = true)
         {
             var changed = _screens.GetSurfacePreferences(screen.MonitorKey);
             changed.DisplayLabel = screen.DisplayLabel;
             change(changed);
             // Applying places the dock and the bars again (App.ApplyDockState, App.ApplyTopBar).
             _screens.ApplySurfacePreferences(screen.MonitorKey, changed);
-            RefreshDisplaysPageLater();
+            // A slider is not rebuilt under the pointer while it is dragged.
+            if (refresh) RefreshDisplaysPageLater();
         }
 
         page.Children.Add(SectionHeader("冰蓝 Dock"));
@@ -933,6 +934,22 @@ public partial class SettingsWindow : Window
             "默认：只在「顶部信息」页选的屏幕显示。多屏设置开启时才按屏幕生效。",
             EnableModeBox(preferences.TopBarEnableMode, hasGlobalSwitch: true, mode => Change(changed => changed.TopBarEnableMode = mode)),
             topBar.SearchSynonyms));
+        page.Children.Add(Row(
+            "DisplayTopBarVisibilityRow",
+            "出现方式",
+            "智能隐藏时不占屏幕顶部，指针在顶边停一下才出现。",
+            ChoiceBox(
+                [(TopBarVisibilityMode.AlwaysVisible, "常驻"), (TopBarVisibilityMode.AutoHide, "智能隐藏"), (TopBarVisibilityMode.Hidden, "隐藏")],
+                preferences.TopBarVisibilityMode ?? TopBarVisibilityMode.AlwaysVisible,
+                mode => Change(changed => changed.TopBarVisibilityMode = mode == TopBarVisibilityMode.AlwaysVisible ? null : mode)),
+            [.. topBar.SearchSynonyms, "自动隐藏"]));
+        page.Children.Add(Row(
+            "DisplayTopBarHeightRow",
+            "高度",
+            string.Empty,
+            ValueSlider("DisplayTopBarHeightSlider", 24, 48, preferences.TopBarHeight ?? NorroTia.App.TopBar.TopBarWindow.BarHeight,
+                height => Change(changed => changed.TopBarHeight = Math.Round(height), refresh: false)),
+            [.. topBar.SearchSynonyms, "高度"]));
 
         page.Children.Add(SectionHeader("桌面卡片"));
         if (_screens.CanBindLegacyRoot())

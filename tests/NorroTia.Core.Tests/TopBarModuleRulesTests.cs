@@ -1,3 +1,4 @@
+using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
 using NorroTia.Core.TopBar;
@@ -63,5 +64,42 @@ public class TopBarModuleRulesTests
         // A drag along the edge restarts the wait.
         Assert.False(TopBarRevealRules.ShouldTriggerRevealAfterDwell(true, true, false, ref entered, true, 1400));
         Assert.Null(entered);
+    }
+
+    private static readonly PixelRect Screen = new(0, 0, 1920, 1080);
+    private static readonly PixelRect Strip = new(0, 0, 1920, 30);
+
+    [Fact]
+    public void ShouldReserve_KeepsItsStrip_ButYieldsToANativeTopTaskbar()
+    {
+        var pushedDown = Screen with { Top = 30 };
+        Assert.True(TopBarReserveRules.ShouldReserve(true, false, Screen, Screen));
+        Assert.False(TopBarReserveRules.ShouldReserve(true, false, Screen, pushedDown));
+        Assert.True(TopBarReserveRules.ShouldReserve(true, true, Screen, pushedDown));
+        Assert.False(TopBarReserveRules.ShouldReserve(true, true, Screen, pushedDown, nativeTopEdgeOccupied: true));
+        Assert.False(TopBarReserveRules.ShouldReserve(false, true, Screen, Screen));
+    }
+
+    [Fact]
+    public void ReservedStrip_MustSitAtTheTop_AndBeClearedFromTheWorkArea()
+    {
+        Assert.True(TopBarReserveRules.IsStripAnchoredAtTop(Strip, Screen));
+        Assert.False(TopBarReserveRules.IsStripAnchoredAtTop(Strip with { Top = 30, Bottom = 60 }, Screen));
+        Assert.True(TopBarReserveRules.IsWorkAreaReserved(Screen with { Top = 30 }, Strip));
+        Assert.False(TopBarReserveRules.IsWorkAreaReserved(Screen, Strip));
+    }
+
+    [Fact]
+    public void ComputeNudgedWindowRect_MovesAFillingWindowBelowTheStrip_AndLeavesMaximizedOnes()
+    {
+        var work = Screen with { Top = 30, Bottom = 1040 };
+        var window = new PixelRect(0, 0, 1920, 1040);
+        // Moved down by the strip and shortened to end at the work area's bottom.
+        Assert.Equal(new PixelRect(0, 30, 1920, 1040),
+            TopBarReserveRules.ComputeNudgedWindowRect(window, window, Strip, work, false, false, false, false, false, true));
+        Assert.Null(TopBarReserveRules.ComputeNudgedWindowRect(window, window, Strip, work, true, false, false, false, false, true));
+        // Within the seam tolerance a window is left where it is.
+        var touching = window with { Top = 28 };
+        Assert.Null(TopBarReserveRules.ComputeNudgedWindowRect(touching, touching, Strip, work, false, false, false, false, false, true));
     }
 }

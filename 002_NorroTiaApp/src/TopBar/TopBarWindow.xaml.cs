@@ -273,6 +273,41 @@ internal partial class TopBarWindow : Window
     {
         if (shellEvent is ShellWindowActivated or ShellRudeAppActivated or ShellLanguage)
             RefreshInputMethod();
+        if (shellEvent is ShellWindowActivated or ShellRudeAppActivated)
+            NudgeBelowStrip(handle);
+    }
+
+    /// <summary>
+    /// A window that fills the screen and covers the reserved strip is moved (and if need be
+    /// shortened) to start below it, as <see cref="TopBarReserveRules.ComputeNudgedWindowRect"/> decides.
+    /// </summary>
+    private void NudgeBelowStrip(nint window)
+    {
+        if (!_reserved || window == 0 || window == _handle
+            || NativeMethods.GetWindowThreadProcessId(window, out var processId) == 0 || processId == (uint)Environment.ProcessId
+            || !DockNativeMethods.GetWindowRect(window, out var rect)) return;
+        var windowRect = new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom);
+        var visible = DockNativeMethods.DwmGetWindowAttribute(window, DockNativeMethods.DwmwaExtendedFrameBounds, out var frame,
+                Marshal.SizeOf<DockNativeMethods.NativeRect>()) == DockNativeMethods.SOk
+            ? new PixelRect(frame.Left, frame.Top, frame.Right, frame.Bottom)
+            : windowRect;
+        var monitor = _target.Monitor.Bounds;
+        var style = (long)NativeMethods.GetWindowLongPtr(window, NativeMethods.GWL_STYLE);
+        var exStyle = NativeMethods.GetExStyleOf(window);
+        var moved = TopBarReserveRules.ComputeNudgedWindowRect(
+            visible,
+            windowRect,
+            _strip,
+            DockAppBarController.GetLiveWorkingArea(_target.Monitor) ?? _target.Monitor.WorkingArea,
+            isMaximized: DockNativeMethods.IsZoomed(window),
+            isFullScreen: visible.Left <= monitor.Left && visible.Top <= monitor.Top && visible.Right >= monitor.Right && visible.Bottom >= monitor.Bottom,
+            isTopmost: (exStyle & NativeMethods.WsExTopMost) != 0,
+            isToolOrPopup: (exStyle & NativeMethods.WsExToolWindow) != 0 || (style & NativeMethods.WsPopup) != 0,
+            hasOwner: NativeMethods.GetWindow(window, NativeMethods.GwOwner) != 0,
+            hasCaption: (style & NativeMethods.WsCaption) == NativeMethods.WsCaption);
+        if (moved is { } next)
+            NativeMethods.SetWindowPos(window, 0, next.Left, next.Top, next.Width, next.Height,
+                NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
     }
 
     internal void TriggerOwnedSearch()
@@ -466,8 +501,10 @@ internal partial class TopBarWindow : Window
         var monitor = _target.Monitor;
         var height = (int)Math.Round((_target.Preferences?.TopBarHeight ?? BarHeight) * (monitor.Dpi > 0 ? monitor.Dpi / 96.0 : 1));
         var live = DockAppBarController.GetLiveWorkingArea(monitor) ?? monitor.WorkingArea;
+        // A native taskbar on the top edge (an auto-hidden one too) keeps that edge for itself.
+        var nativeTopEdgeOccupied = TaskbarEdgeGuard.AvoidNativeTaskbar(monitor.Bounds, monitor.Bounds).Top > monitor.Bounds.Top;
         PixelRect strip;
-        if (TopBarReserveRules.ShouldReserve(VisibilityMode == TopBarVisibilityMode.AlwaysVisible, _reserved, monitor.Bounds, live))
+        if (TopBarReserveRules.ShouldReserve(VisibilityMode == TopBarVisibilityMode.AlwaysVisible, _reserved, monitor.Bounds, live, nativeTopEdgeOccupied))
         {
             strip = ReserveStrip(monitor.Bounds, height);
         }
@@ -496,7 +533,7 @@ internal partial class TopBarWindow : Window
             NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
     }
 
-    private PixelRect ReserveStrip(PixelRect bounds, int height)
+    private PixelRect ReserveStrip(PixelRect bounds, int height, bool again = false)
     {
         var data = AppBarData();
         if (!_appBarRegistered)
@@ -515,10 +552,16 @@ internal partial class TopBarWindow : Window
         var strip = new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
         // An unchanged strip is not set again: every SETPOS notifies the other app bars, and the
         // bars on other screens would answer each other without end.
-        if (_reserved && strip == _strip) return strip;
+        if (_reserved && strip == _strip && !again) return strip;
         TaskbarNativeMethods.SHAppBarMessage(AppBarSetPos, ref data);
         _reserved = true;
-        return new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
+        var granted = new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
+        // Explorer does not always clear the strip (it may keep the old work area or hand out a
+        // strip below the top); the strip is then asked for once more.
+        var live = DockAppBarController.GetLiveWorkingArea(_target.Monitor) ?? _target.Monitor.WorkingArea;
+        if (!again && (!TopBarReserveRules.IsStripAnchoredAtTop(granted, bounds) || !TopBarReserveRules.IsWorkAreaReserved(live, granted)))
+            return ReserveStrip(bounds, height, again: true);
+        return granted;
     }
 
     private void ReleaseStrip()

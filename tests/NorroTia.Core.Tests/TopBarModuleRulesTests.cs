@@ -102,4 +102,22 @@ public class TopBarModuleRulesTests
         var touching = window with { Top = 28 };
         Assert.Null(TopBarReserveRules.ComputeNudgedWindowRect(touching, touching, Strip, work, false, false, false, false, false, true));
     }
+
+    [Fact]
+    public void TopBarPalette_TakesDarkInkOverABrightSampleSeenThroughTheBar()
+    {
+        var glass = new DockGlass("#33000000", "#33FFFFFF", "#FFFFFFFF");
+        Assert.True(BarAdaptiveInkRules.NeedsBackdropSampling(glass.Surface));
+        Assert.False(BarAdaptiveInkRules.NeedsBackdropSampling("#E0000000"));
+        // White wallpaper through a 20% black bar shows as 0.8 grey; the median of the samples
+        // freed of the bar is white again.
+        ColorContrastRules.SrgbColor[] observed = [new(0.8, 0.8, 0.8), new(0.8, 0.8, 0.8), new(0.2, 0.2, 0.2)];
+        var backdrop = BarAdaptiveInkRules.PickRepresentativeBackdropColor(
+            observed.Select(color => BarAdaptiveInkRules.UncompositeOverSurface(color, glass.Surface)).ToArray());
+        Assert.Equal(new ColorContrastRules.SrgbColor(1, 1, 1), backdrop);
+        var palette = BarAdaptiveInkRules.ResolveTopBarPalette(glass, false, backdrop, null);
+        Assert.True(palette.UseDarkInk);
+        Assert.True(palette.Flyout.UseDarkInk);
+        Assert.False(BarAdaptiveInkRules.ResolveTopBarPalette(glass, false, null, null).UseDarkInk);
+    }
 }

@@ -91,6 +91,7 @@ internal partial class TopBarWindow : Window
 
         _clockTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
         _clockTimer.Tick += (_, _) => RefreshClock();
+        _clockTimer.Tick += (_, _) => RefreshInk();
         _factsTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = FactsInterval };
         _factsTimer.Tick += (_, _) => PollSystemFacts(share: true);
         _weatherTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = WeatherInterval };
@@ -196,7 +197,7 @@ internal partial class TopBarWindow : Window
     internal void RefreshAppearance()
     {
         var glass = DesktopStyleRules.TopBar(_style, _state);
-        _palette = BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, sampledBackdrop: null, _useDarkInk);
+        _palette = BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, SampleBackdrop(glass.Surface), _useDarkInk);
         _useDarkInk = _palette.UseDarkInk;
         BarSurface.Background = Brush(glass.Surface);
         BarSurface.BorderBrush = Brush(_palette.Border);
@@ -205,6 +206,34 @@ internal partial class TopBarWindow : Window
         Resources["BarHover"] = Brush(_palette.IconButtonHover);
         Resources["BarPressed"] = Brush(_palette.IconButtonPressed);
         _searchWindow?.ApplyLook(SearchLook());
+    }
+
+    /// <summary>A translucent bar samples its backdrop again each second; the look is redone only when the ink flips.</summary>
+    private void RefreshInk()
+    {
+        var glass = DesktopStyleRules.TopBar(_style, _state);
+        if (_useDarkInk is not { } useDarkInk || !BarAdaptiveInkRules.NeedsBackdropSampling(glass.Surface)) return;
+        if (BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, SampleBackdrop(glass.Surface), useDarkInk).UseDarkInk != useDarkInk)
+            RefreshAppearance();
+    }
+
+    /// <summary>
+    /// What lies under a translucent bar: a row just above its bottom border (under the buttons),
+    /// taken in thirds from the screen and freed of the bar's own surface; the median third wins.
+    /// Null while the surface hides the backdrop or the bar is not on screen.
+    /// </summary>
+    private ColorContrastRules.SrgbColor? SampleBackdrop(string surface)
+    {
+        if (!BarAdaptiveInkRules.NeedsBackdropSampling(surface) || _handle == 0 || !IsVisible || _hiddenUnderWindow || !_strip.HasArea)
+            return null;
+        var third = _strip.Width / 3;
+        var row = _strip.Bottom - 3;
+        var samples = WindowBackdropCaptureService.CaptureStripColors(
+            new BackdropSampleStrip(_strip.Left, row, third, 1),
+            new BackdropSampleStrip(_strip.Left + third, row, third, 1),
+            new BackdropSampleStrip(_strip.Left + 2 * third, row, _strip.Width - 2 * third, 1));
+        return BarAdaptiveInkRules.PickRepresentativeBackdropColor(
+            samples.Select(observed => BarAdaptiveInkRules.UncompositeOverSurface(observed, surface)).ToArray());
     }
 
     internal void RefreshClock()
@@ -796,7 +825,7 @@ internal partial class TopBarWindow : Window
     private NonActivatingPopupMenu NewMenu(UIElement target)
     {
         if (_menu is not null) _menu.IsOpen = false;
-        _menu = new NonActivatingPopupMenu(target, PlacementMode.Bottom, darkSurface: _palette is { UseDarkInk: false });
+        _menu = new NonActivatingPopupMenu(target, PlacementMode.Bottom, darkSurface: _palette is { Flyout.UseDarkInk: false });
         return _menu;
     }
 

@@ -120,4 +120,27 @@ public class TopBarModuleRulesTests
         Assert.True(palette.Flyout.UseDarkInk);
         Assert.False(BarAdaptiveInkRules.ResolveTopBarPalette(glass, false, null, null).UseDarkInk);
     }
+
+    [Fact]
+    public void InputMethods_TextServicesGetTipKeysAndTheirOwnNames()
+    {
+        var clsid = Guid.NewGuid();
+        var profile = Guid.NewGuid();
+        Assert.Equal($"tip:0804:{clsid:N}:{profile:N}", TopBarModuleRules.BuildInputMethodKey(true, 0x0804, clsid, profile, 0x08040804));
+        Assert.Equal("hkl:0409:04090409", TopBarModuleRules.BuildInputMethodKey(false, 0x0409, clsid, profile, 0x04090409));
+        Assert.Equal("微软拼音", TopBarModuleRules.ResolveInputMethodDisplayName(" 微软拼音 ", 0x08040804, null, 0x0804));
+        // A service of another language than the layout is not named after it.
+        Assert.Null(TopBarModuleRules.ResolveInputMethodDisplayName("微软拼音", 0x04090409, null, 0x0804));
+        var idle = new TopBarInputMethodOption("tip:0804:a:b", "微软拼音", "", 0x0804, true, false, 0x08040804, clsid, profile);
+        var options = TopBarModuleRules.NormalizeInputMethodOptions([idle, idle with { Key = "TIP:0804:A:B", IsActive = true }]);
+        Assert.True(Assert.Single(options).IsActive);
+        Assert.Equal("中", options[0].LanguageTag);
+    }
+
+    [Theory]
+    [InlineData(TopBarPowerMode.BestPowerEfficiency, "最佳能效")]
+    [InlineData(TopBarPowerMode.BestPerformance, "最佳性能")]
+    [InlineData(TopBarPowerMode.Unknown, "平衡")]
+    public void PowerModeLabel_NamesTheMode(TopBarPowerMode mode, string expected)
+        => Assert.Equal(expected, TopBarControlRules.PowerModeLabel(mode));
 }

@@ -688,7 +688,9 @@ internal partial class TopBarWindow : Window
             BatteryText.Text = TopBarModuleRules.FormatBatteryLabel(battery.Percent);
             BatteryButton.ToolTip = TopBarModuleRules.FormatBatteryTooltip(battery.Percent, battery.Status) + "\n"
                 + TopBarControlRules.FormatBatteryHeadline(battery.Status, battery.Percent, battery.IsPowerSaver) + "\n"
-                + TopBarControlRules.FormatBatteryRemaining(battery.Status, battery.Percent, battery.RemainingSeconds, battery.IsPowerSaver);
+                + TopBarControlRules.FormatBatteryRemaining(battery.Status, battery.Percent, battery.RemainingSeconds, battery.IsPowerSaver)
+                + (battery.PowerModeSupported ? "\n电源模式：" + TopBarControlRules.PowerModeLabel(battery.PowerMode) : string.Empty)
+                + (battery.BrightnessSupported ? $"\n亮度：{battery.BrightnessPercent}%" : string.Empty);
         }
         else
         {
@@ -707,13 +709,14 @@ internal partial class TopBarWindow : Window
         if (network.Ipv4Address is { } address) details.Add("IPv4：" + address);
         NetworkButton.ToolTip = string.Join("\n", details);
 
-        // Volume: the default endpoint, with its sessions listed in the tooltip.
+        // Volume: the default endpoint, with the output devices and its sessions listed in the tooltip.
         var audio = facts.Audio;
         VolumeButton.Visibility = audio.Available ? Visibility.Visible : Visibility.Collapsed;
         VolumeGlyph.Text = audio.MasterMuted ? "\uE74F" : audio.MasterPercent switch { 0 => "\uE992", < 34 => "\uE993", < 67 => "\uE994", _ => "\uE995" };
         VolumeText.Text = TopBarModuleRules.FormatVolumeLabel(audio.MasterPercent, audio.MasterMuted);
         VolumeButton.ToolTip = string.Join("\n",
             new[] { TopBarModuleRules.FormatVolumeTooltip(audio.MasterPercent, audio.MasterMuted) }
+                .Concat(audio.Devices.Select(device => $"输出：{device.Name}{(device.IsDefault ? "（当前）" : string.Empty)}"))
                 .Concat(audio.Sessions.Select(session =>
                     $"{session.DisplayName}：{(session.IsMuted ? "静音" : session.VolumePercent + "%")}")));
     }

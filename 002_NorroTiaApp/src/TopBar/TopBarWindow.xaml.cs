@@ -775,13 +775,16 @@ internal partial class TopBarWindow : Window
         PollSystemFacts(share: true);
     }
 
-    /// <summary>The visible Wi-Fi networks; a saved one is joined through its profile.</summary>
+    /// <summary>
+    /// The visible Wi-Fi networks; a saved one is joined through its profile, one without a profile
+    /// opens the Wi-Fi page, and a list Windows withholds opens the location privacy page.
+    /// </summary>
     private void OnNetworkClick(object sender, RoutedEventArgs e)
     {
         if (_facts is not { } facts || !facts.Network.HasWifiInterface) return;
         var menu = NewMenu(NetworkButton);
         if (facts.Network.WifiListAccessDenied)
-            menu.AddItem("无法读取 WLAN 列表（请在系统设置中允许位置访问）", () => { });
+            menu.AddItem("无法读取 WLAN 列表（请在系统设置中允许位置访问）", () => ShellSurfaceService.OpenSystemSettings("ms-settings:privacy-location"));
         foreach (var network in facts.Network.AvailableNetworks)
         {
             var marks = network.IsConnected ? "（已连接）" : network.IsSaved ? "（已保存）" : string.Empty;
@@ -795,6 +798,10 @@ internal partial class TopBarWindow : Window
                     foreach (var argument in new[] { "wlan", "connect", "name=" + profile }) start.ArgumentList.Add(argument);
                     _ = ShellLauncher.StartAsync(start);
                 });
+            }
+            else if (!network.IsSaved)
+            {
+                menu.AddItem(header, () => ShellSurfaceService.OpenSystemSettings("ms-settings:network-wifi"));
             }
             else
             {

@@ -16,7 +16,7 @@ public partial class App
         _dock = new TaskbarDockWindow(_state, ScheduleSave, () => OpenSettings(Core.Models.SettingsNavigationRules.DockPageKey))
         {
             // A tray-only app whose icon could not be clicked directly is left to the bar's tray panel.
-            OpenTrayForApplication = monitor => _topBar?.TryOpenTrayForApplication(monitor) ?? false,
+            OpenTrayForApplication = (monitor, processIds) => _topBar?.TryOpenTrayForApplication(monitor, processIds) ?? false,
         };
         // At shutdown WPF closes every window before OnExit; a closed dock is not closed again.
         _dock.Closed += (_, _) => _dock = null;

@@ -1,7 +1,9 @@
 using NorroTia.App.Interop;
 using NorroTia.App.Services;
 using NorroTia.App.TopBar;
+using NorroTia.App.Tray;
 using NorroTia.Core.Services;
+using System.Windows.Threading;
 
 namespace NorroTia.App;
 
@@ -44,6 +46,10 @@ public partial class App
                 desktop.IsTopmostLayerRequired ? DockNativeMethods.HwndTopmost : DockNativeMethods.HwndTop,
                 desktop.IsTopmostLayerRequired);
         _topBar.Apply();
+        // The tray is read once in the background after start, so a bar's first tray panel shows
+        // the cached icons at once.
+        if (_topBar.HasWindow)
+            Dispatcher.BeginInvoke(() => _ = TrayReader.WarmSnapshotAsync(), DispatcherPriority.ApplicationIdle);
     }
 
     /// <summary>Samples while a bar is open; the widgets add their own need here.</summary>

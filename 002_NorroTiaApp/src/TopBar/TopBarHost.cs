@@ -63,14 +63,14 @@ internal sealed class TopBarHost : IDisposable
     }
     internal bool HasWindow => _windows.Count > 0;
 
-    internal bool TryOpenTrayForApplication(nint monitorHandle)
+    internal bool TryOpenTrayForApplication(nint monitorHandle, IReadOnlySet<uint>? focusedProcessIds = null)
     {
         var windows = _windows.Values.ToArray();
         var preferred = windows.FirstOrDefault(window => window.ActiveMonitorHandle == monitorHandle);
         // The bar on the given monitor is tried first, then the others, stopping at the first
         // success.
-        return (preferred?.TryOpenTrayForApplication() ?? false)
-            || windows.Any(window => !ReferenceEquals(window, preferred) && window.TryOpenTrayForApplication());
+        return (preferred?.TryOpenTrayForApplication(focusedProcessIds) ?? false)
+            || windows.Any(window => !ReferenceEquals(window, preferred) && window.TryOpenTrayForApplication(focusedProcessIds));
     }
 
     internal nint ResolveTrayPanelForeground(nint current)
@@ -238,6 +238,18 @@ internal sealed class TopBarHost : IDisposable
         if (_disposed) return; _disposed = true;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         Close();
+        if (_trayOverflow is { } overflow)
+        {
+            // An overflow this host opened is closed before the controller goes. At exit nothing
+            // posted runs any more, so the dispatcher is pumped here while the close still waits.
+            var closing = overflow.CloseAsync();
+            if (!closing.IsCompleted)
+            {
+                var frame = new DispatcherFrame();
+                closing.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+                Dispatcher.PushFrame(frame);
+            }
+        }
         _trayOverflow?.Dispose();
     }
 
@@ -260,6 +272,7 @@ internal sealed class TopBarHost : IDisposable
             ReadTodoWidgets = ReadTodoWidgets,
             ReadWeather = ReadWeather,
             ReadAttentionProcessIds = ReadAttentionProcessIds,
+            ResolveForeground = ResolveTrayPanelForeground,
             TrayOverflow = _trayOverflow
         };
         window.SearchRequested = () =>

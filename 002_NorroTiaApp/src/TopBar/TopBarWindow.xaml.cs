@@ -122,6 +122,9 @@ internal partial class TopBarWindow : Window
     /// <summary>The processes asking for attention (the dock's), whose icons the tray panel highlights.</summary>
     internal Func<IReadOnlySet<uint>>? ReadAttentionProcessIds { get; set; }
 
+    /// <summary>What counts as in front: the host maps a bar's open tray panel to that bar.</summary>
+    internal Func<nint, nint>? ResolveForeground { get; set; }
+
     /// <summary>Explorer's hidden-icons overflow for the tray panel; null before Windows 11.</summary>
     internal TrayOverflowController? TrayOverflow { get; set; }
 
@@ -371,12 +374,16 @@ internal partial class TopBarWindow : Window
         search?.RequestClose();
     }
 
-    /// <summary>Opens the tray panel under the tray button; one panel at a time.</summary>
-    internal bool TryOpenTrayForApplication()
+    /// <summary>
+    /// Opens the tray panel under the tray button; one panel at a time. The app's processes the
+    /// dock could not reach through their tray icon are marked in it.
+    /// </summary>
+    internal bool TryOpenTrayForApplication(IReadOnlySet<uint>? focusedProcessIds = null)
     {
         if (_handle == 0 || !IsVisible) return false;
         if (_trayPanel is not null)
         {
+            if (focusedProcessIds is not null) _trayPanel.SetFocusedAttentionProcessIds(focusedProcessIds);
             _trayPanel.Activate();
             return true;
         }
@@ -402,10 +409,26 @@ internal partial class TopBarWindow : Window
         {
             if (ReferenceEquals(sender, _trayPanel)) _trayPanel = null;
         };
+        panel.Deactivated += (_, _) => Dispatcher.BeginInvoke(() => CloseTrayPanelOnLeave(panel), DispatcherPriority.ContextIdle);
+        panel.HiddenIconsLoadFinished += () => CloseTrayPanelOnLeave(panel);
+        if (focusedProcessIds is not null) panel.SetFocusedAttentionProcessIds(focusedProcessIds);
         _trayPanel = panel;
         panel.Show();
         panel.Activate();
         return true;
+    }
+
+    /// <summary>
+    /// The panel closes once the foreground has left it, unless a context menu request or the
+    /// hidden-icons load holds it; the end of that load checks again.
+    /// </summary>
+    private void CloseTrayPanelOnLeave(TrayPanelWindow panel)
+    {
+        if (!ReferenceEquals(panel, _trayPanel) || panel.IsActive
+            || panel.IsRequestingContextMenu || panel.IsLoadingHiddenIcons) return;
+        var foreground = DockNativeMethods.GetForegroundWindow();
+        if ((ResolveForeground?.Invoke(foreground) ?? foreground) == _handle) return;
+        panel.Close();
     }
 
     /// <summary>The tray panel counts as this bar when the caller asks what is in front.</summary>

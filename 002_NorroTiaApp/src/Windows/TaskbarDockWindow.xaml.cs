@@ -142,7 +142,7 @@ internal sealed partial class TaskbarDockWindow : Window
     /// Opens the top bar's tray panel on a monitor, for an app whose tray icon could not be used
     /// directly; false when no bar could open it.
     /// </summary>
-    internal Func<nint, bool>? OpenTrayForApplication { get; init; }
+    internal Func<nint, IReadOnlySet<uint>?, bool>? OpenTrayForApplication { get; init; }
 
     /// <summary>The processes of the windows that asked for attention and were not yet brought forward.</summary>
     internal IReadOnlySet<uint> AttentionProcessIds =>
@@ -819,7 +819,7 @@ internal sealed partial class TaskbarDockWindow : Window
         if (_closed || result.Succeeded) return;
         _runtime.LaunchCooldown.Clear(item.Key);
         // The panel opens first: it takes the foreground, and the hint closes when that changes.
-        if (result.OpenTrayRecommended) OpenTrayForApplication?.Invoke(MonitorHandle);
+        if (result.OpenTrayRecommended) OpenTrayForApplication?.Invoke(MonitorHandle, result.DirectTrayProcessIds);
         ShowHint(result.Message);
     }
 

@@ -44,4 +44,16 @@ public class TrayRulesTests
     [InlineData("Steam", null)]
     public void TryGetSystemGlyph_KnownSystemLabels(string name, string? expected)
         => Assert.Equal(expected, TrayArtworkMatchRules.TryGetSystemGlyph(name));
+
+    [Fact]
+    public void MatchLabel_OwnerWindowTitlesNameTheIcon_HelperTitlesDoNot()
+    {
+        int Score(params string[] titles) => TrayArtworkMatchRules.MatchLabel("UU加速器", "UU加速器", "", "", "uu", windowTitles: titles);
+        Assert.Equal(0, Score());
+        Assert.Equal(2, Score("Default IME", "UU加速器 v2.3"));
+        Assert.Equal(1, Score("UU加速器 - 已连接"));
+        Assert.Equal(0, Score("Default IME", "MSCTFIME UI"));
+        Assert.True(TrayArtworkMatchRules.IsMultiDocumentProcessName("Chrome.exe"));
+        Assert.False(TrayArtworkMatchRules.IsMultiDocumentProcessName("UU.exe"));
+    }
 }

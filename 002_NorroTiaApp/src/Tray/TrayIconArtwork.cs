@@ -86,6 +86,27 @@ internal static class TrayIconArtwork
             }
         }
 
+        private Dictionary<uint, List<string>>? _titles;
+
+        /// <summary>The titles of the processes' top-level windows; all windows are read once per table.</summary>
+        internal string[] TitlesOf(uint[] processIds)
+        {
+            if (_titles is null)
+            {
+                var titles = _titles = [];
+                Native.EnumWindows((window, _) =>
+                {
+                    var title = DockNativeMethods.ReadTitle(window);
+                    if (title.Length == 0) return true;
+                    var processId = DockNativeMethods.ProcessIdOf(window);
+                    if (!titles.TryGetValue(processId, out var list)) titles[processId] = list = [];
+                    list.Add(title);
+                    return true;
+                }, 0);
+            }
+            return processIds.SelectMany(processId => _titles.GetValueOrDefault(processId) ?? []).ToArray();
+        }
+
         internal uint[] ProcessesOf(string executablePath) =>
             _byPath.TryGetValue(executablePath, out var list) ? [.. list] : [];
 
@@ -357,13 +378,17 @@ internal static class TrayIconArtwork
                 if (registeredPath is not null && !located) continue;
                 string registeredFirstLine = TrayArtworkMatchRules.Normalize(TrayArtworkMatchRules.FirstLine(icon.Tooltip));
                 string application = Path.GetFileNameWithoutExtension(icon.ExecutablePath);
-                bool running = processes.ProcessesOf(icon.ExecutablePath).Length > 0;
-                var (product, description) = running || located ? ReadVersionInfo(icon.ExecutablePath) : (null, null);
+                uint[] running = processes.ProcessesOf(icon.ExecutablePath);
+                var (product, description) = running.Length > 0 || located ? ReadVersionInfo(icon.ExecutablePath) : (null, null);
+                // The owner's window titles also name it, except for hosts whose titles are documents
+                // or pages (browsers, editors, Explorer).
+                string[]? titles = running.Length > 0 && !TrayArtworkMatchRules.IsMultiDocumentProcessName(Path.GetFileName(icon.ExecutablePath))
+                    ? processes.TitlesOf(running) : null;
                 int score = firstLine.Length == 0 && !located ? 0 : TrayArtworkMatchRules.MatchLabel(
-                    full, firstLine, icon.Tooltip.Trim(), registeredFirstLine, application, product, description);
+                    full, firstLine, icon.Tooltip.Trim(), registeredFirstLine, application, product, description, windowTitles: titles);
                 if (located) score = Math.Max(score, 1);
                 if (score > 0)
-                    candidates.Add(new TrayMatchCandidate(index, score, located, running, false));
+                    candidates.Add(new TrayMatchCandidate(index, score, located, running.Length > 0, false));
             }
             int[] best = TrayArtworkMatchRules.SelectBestCandidateIndices(candidates, index => File.Exists(icons[index].ExecutablePath));
             string[] paths = best.Select(index => icons[index].ExecutablePath).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();

@@ -562,7 +562,11 @@ internal partial class TopBarWindow : Window
         }
         else
         {
+            var released = _appBarRegistered;
             ReleaseStrip();
+            // A strip just given up (AutoHide, or a native taskbar now on top) no longer holds
+            // the work area down.
+            if (released) live = DockAppBarController.GetLiveWorkingArea(monitor) ?? monitor.WorkingArea;
             var host = TopBarReserveRules.ResolveUnreservedHostArea(monitor.Bounds, live);
             strip = new PixelRect(host.Left, host.Top, host.Right, host.Top + height);
         }

@@ -315,7 +315,7 @@ internal partial class TopBarWindow : Window
     /// </summary>
     private void NudgeBelowStrip(nint window)
     {
-        if (!_reserved || window == 0 || window == _handle
+        if (!_reserved
             || NativeMethods.GetWindowThreadProcessId(window, out var processId) == 0 || processId == (uint)Environment.ProcessId
             || !DockNativeMethods.GetWindowRect(window, out var rect)) return;
         var windowRect = new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom);

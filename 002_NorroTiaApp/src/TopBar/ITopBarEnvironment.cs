@@ -10,13 +10,13 @@ namespace NorroTia.App.TopBar;
 /// </summary>
 internal interface ITopBarEnvironment
 {
-    /// <summary>Power status; null when Windows reports no system battery.</summary>
+    /// <summary>Power status with the power mode and the panel brightness; null when Windows reports no system battery.</summary>
     TopBarBatterySnapshot? ReadBattery();
 
     /// <summary>The adapter the bar labels, with the Wi-Fi list when a wireless interface exists.</summary>
     TopBarNetworkSnapshot ReadNetwork();
 
-    /// <summary>The default render endpoint's volume and its audio sessions.</summary>
+    /// <summary>The default render endpoint's volume and its audio sessions, with the active output devices.</summary>
     TopBarAudioSnapshot ReadAudio();
 
     void SetMasterVolume(int percent);

@@ -26,8 +26,8 @@ namespace NorroTia.App.TopBar;
 /// weather, performance, network, input method, volume, battery, peripherals and the tray button.
 /// It holds its strip (the screen's height) as an app bar while it is AlwaysVisible and the top edge
 /// is free, and otherwise sits at the top of the work area (an AutoHide bar out of sight until the
-/// pointer rests at the edge). The bar that owns global events polls the system facts and hands them to the
-/// others through <see cref="SystemFactsChanged"/>.
+/// pointer rests at the edge). The bar that owns global events polls the system facts and hands
+/// them to the others through <see cref="SystemFactsChanged"/>.
 /// </summary>
 internal partial class TopBarWindow : Window
 {

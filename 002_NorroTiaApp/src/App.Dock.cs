@@ -58,7 +58,7 @@ public partial class App
                 () => OpenSettings(Core.Models.SettingsNavigationRules.DockPageKey), _dockRuntime, target.Key)
             {
                 // A tray-only app whose icon could not be clicked directly is left to the bar's tray panel.
-                OpenTrayForApplication = monitor => _topBar?.TryOpenTrayForApplication(monitor) ?? false,
+                OpenTrayForApplication = (monitor, processIds) => _topBar?.TryOpenTrayForApplication(monitor, processIds) ?? false,
                 OpenLauncher = () =>
                 {
                     if (_launcherPanel is null) ShowLauncherPanel(null);

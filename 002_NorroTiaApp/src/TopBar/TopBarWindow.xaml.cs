@@ -24,13 +24,14 @@ namespace NorroTia.App.TopBar;
 /// <summary>
 /// The strip along the top of one monitor: search, todo summary, clock with the lunar day,
 /// weather, performance, network, input method, volume, battery, peripherals and the tray button.
-/// It holds its strip as an app bar while the top edge is free, and otherwise sits at the top of
-/// the work area. The bar that owns global events polls the system facts and hands them to the
-/// others through <see cref="SystemFactsChanged"/>.
+/// It holds its strip (the screen's height) as an app bar while it is AlwaysVisible and the top edge
+/// is free, and otherwise sits at the top of the work area (an AutoHide bar out of sight until the
+/// pointer rests at the edge). The bar that owns global events polls the system facts and hands
+/// them to the others through <see cref="SystemFactsChanged"/>.
 /// </summary>
 internal partial class TopBarWindow : Window
 {
-    private const double BarHeight = 30;
+    internal const double BarHeight = 30;
     private const int ProbeHotkeyId = 0x7B01;
     private static readonly TimeSpan FactsInterval = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan WeatherInterval = TimeSpan.FromMinutes(10);
@@ -91,6 +92,7 @@ internal partial class TopBarWindow : Window
 
         _clockTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
         _clockTimer.Tick += (_, _) => RefreshClock();
+        _clockTimer.Tick += (_, _) => RefreshInk();
         _factsTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = FactsInterval };
         _factsTimer.Tick += (_, _) => PollSystemFacts(share: true);
         _weatherTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = WeatherInterval };
@@ -120,6 +122,9 @@ internal partial class TopBarWindow : Window
 
     /// <summary>The processes asking for attention (the dock's), whose icons the tray panel highlights.</summary>
     internal Func<IReadOnlySet<uint>>? ReadAttentionProcessIds { get; set; }
+
+    /// <summary>What counts as in front: the host maps a bar's open tray panel to that bar.</summary>
+    internal Func<nint, nint>? ResolveForeground { get; set; }
 
     /// <summary>Explorer's hidden-icons overflow for the tray panel; null before Windows 11.</summary>
     internal TrayOverflowController? TrayOverflow { get; set; }
@@ -196,7 +201,7 @@ internal partial class TopBarWindow : Window
     internal void RefreshAppearance()
     {
         var glass = DesktopStyleRules.TopBar(_style, _state);
-        _palette = BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, sampledBackdrop: null, _useDarkInk);
+        _palette = BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, SampleBackdrop(glass.Surface), _useDarkInk);
         _useDarkInk = _palette.UseDarkInk;
         BarSurface.Background = Brush(glass.Surface);
         BarSurface.BorderBrush = Brush(_palette.Border);
@@ -207,16 +212,44 @@ internal partial class TopBarWindow : Window
         _searchWindow?.ApplyLook(SearchLook());
     }
 
+    /// <summary>A translucent bar samples its backdrop again each second; the look is redone only when the ink flips.</summary>
+    private void RefreshInk()
+    {
+        var glass = DesktopStyleRules.TopBar(_style, _state);
+        if (_useDarkInk is not { } useDarkInk || !BarAdaptiveInkRules.NeedsBackdropSampling(glass.Surface)) return;
+        if (BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, SampleBackdrop(glass.Surface), useDarkInk).UseDarkInk != useDarkInk)
+            RefreshAppearance();
+    }
+
+    /// <summary>
+    /// What lies under a translucent bar: a row just above its bottom border (under the buttons),
+    /// taken in thirds from the screen and freed of the bar's own surface; the median third wins.
+    /// Null while the surface hides the backdrop or the bar is not on screen.
+    /// </summary>
+    private ColorContrastRules.SrgbColor? SampleBackdrop(string surface)
+    {
+        if (!BarAdaptiveInkRules.NeedsBackdropSampling(surface) || _handle == 0 || !IsVisible || _hiddenUnderWindow || !_strip.HasArea)
+            return null;
+        var third = _strip.Width / 3;
+        var row = _strip.Bottom - 3;
+        var samples = WindowBackdropCaptureService.CaptureStripColors(
+            new BackdropSampleStrip(_strip.Left, row, third, 1),
+            new BackdropSampleStrip(_strip.Left + third, row, third, 1),
+            new BackdropSampleStrip(_strip.Left + 2 * third, row, _strip.Width - 2 * third, 1));
+        return BarAdaptiveInkRules.PickRepresentativeBackdropColor(
+            samples.Select(observed => BarAdaptiveInkRules.UncompositeOverSurface(observed, surface)).ToArray());
+    }
+
     internal void RefreshClock()
     {
         var now = DateTime.Now;
-        var parts = ClockLayoutRules.FormatClockParts(now, ClockLayoutPreset.Classic, use24HourClock: true, showDate: true, showLunarDate: true);
-        var text = parts.DateText + parts.TimeText;
+        var text = TopBarModuleRules.FormatClock(now, use24HourClock: true, showDate: true, showLunarDate: true);
         if (text == _clockText) return;
         _clockText = text;
-        DateText.Text = parts.DateText;
-        TimeText.Text = parts.TimeText;
-        ClockButton.ToolTip = LunarDayText.FullDate(now);
+        // The rule ends with the time; the date before it (with the lunar day) is shown softer.
+        var time = TopBarModuleRules.FormatClock(now, use24HourClock: true, showDate: false);
+        DateText.Text = text[..^time.Length].TrimEnd();
+        TimeText.Text = time;
         // The summary's next timed item moves on with the clock, once a minute.
         RefreshTodoSummary();
     }
@@ -273,6 +306,41 @@ internal partial class TopBarWindow : Window
     {
         if (shellEvent is ShellWindowActivated or ShellRudeAppActivated or ShellLanguage)
             RefreshInputMethod();
+        if (shellEvent is ShellWindowActivated or ShellRudeAppActivated)
+            NudgeBelowStrip(handle);
+    }
+
+    /// <summary>
+    /// A window that fills the screen and covers the reserved strip is moved (and if need be
+    /// shortened) to start below it, as <see cref="TopBarReserveRules.ComputeNudgedWindowRect"/> decides.
+    /// </summary>
+    private void NudgeBelowStrip(nint window)
+    {
+        if (!_reserved
+            || NativeMethods.GetWindowThreadProcessId(window, out var processId) == 0 || processId == (uint)Environment.ProcessId
+            || !DockNativeMethods.GetWindowRect(window, out var rect)) return;
+        var windowRect = new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom);
+        var visible = DockNativeMethods.DwmGetWindowAttribute(window, DockNativeMethods.DwmwaExtendedFrameBounds, out var frame,
+                Marshal.SizeOf<DockNativeMethods.NativeRect>()) == DockNativeMethods.SOk
+            ? new PixelRect(frame.Left, frame.Top, frame.Right, frame.Bottom)
+            : windowRect;
+        var monitor = _target.Monitor.Bounds;
+        var style = (long)NativeMethods.GetWindowLongPtr(window, NativeMethods.GWL_STYLE);
+        var exStyle = NativeMethods.GetExStyleOf(window);
+        var moved = TopBarReserveRules.ComputeNudgedWindowRect(
+            visible,
+            windowRect,
+            _strip,
+            DockAppBarController.GetLiveWorkingArea(_target.Monitor) ?? _target.Monitor.WorkingArea,
+            isMaximized: DockNativeMethods.IsZoomed(window),
+            isFullScreen: visible.Left <= monitor.Left && visible.Top <= monitor.Top && visible.Right >= monitor.Right && visible.Bottom >= monitor.Bottom,
+            isTopmost: (exStyle & NativeMethods.WsExTopMost) != 0,
+            isToolOrPopup: (exStyle & NativeMethods.WsExToolWindow) != 0 || (style & NativeMethods.WsPopup) != 0,
+            hasOwner: NativeMethods.GetWindow(window, NativeMethods.GwOwner) != 0,
+            hasCaption: (style & NativeMethods.WsCaption) == NativeMethods.WsCaption);
+        if (moved is { } next)
+            NativeMethods.SetWindowPos(window, 0, next.Left, next.Top, next.Width, next.Height,
+                NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
     }
 
     internal void TriggerOwnedSearch()
@@ -307,12 +375,16 @@ internal partial class TopBarWindow : Window
         search?.RequestClose();
     }
 
-    /// <summary>Opens the tray panel under the tray button; one panel at a time.</summary>
-    internal bool TryOpenTrayForApplication()
+    /// <summary>
+    /// Opens the tray panel under the tray button; one panel at a time. The app's processes the
+    /// dock could not reach through their tray icon are marked in it.
+    /// </summary>
+    internal bool TryOpenTrayForApplication(IReadOnlySet<uint>? focusedProcessIds = null)
     {
         if (_handle == 0 || !IsVisible) return false;
         if (_trayPanel is not null)
         {
+            if (focusedProcessIds is not null) _trayPanel.SetFocusedAttentionProcessIds(focusedProcessIds);
             _trayPanel.Activate();
             return true;
         }
@@ -338,10 +410,26 @@ internal partial class TopBarWindow : Window
         {
             if (ReferenceEquals(sender, _trayPanel)) _trayPanel = null;
         };
+        panel.Deactivated += (_, _) => Dispatcher.BeginInvoke(() => CloseTrayPanelOnLeave(panel), DispatcherPriority.ContextIdle);
+        panel.HiddenIconsLoadFinished += () => CloseTrayPanelOnLeave(panel);
+        if (focusedProcessIds is not null) panel.SetFocusedAttentionProcessIds(focusedProcessIds);
         _trayPanel = panel;
         panel.Show();
         panel.Activate();
         return true;
+    }
+
+    /// <summary>
+    /// The panel closes once the foreground has left it, unless a context menu request or the
+    /// hidden-icons load holds it; the end of that load checks again.
+    /// </summary>
+    private void CloseTrayPanelOnLeave(TrayPanelWindow panel)
+    {
+        if (!ReferenceEquals(panel, _trayPanel) || panel.IsActive
+            || panel.IsRequestingContextMenu || panel.IsLoadingHiddenIcons) return;
+        var foreground = DockNativeMethods.GetForegroundWindow();
+        if ((ResolveForeground?.Invoke(foreground) ?? foreground) == _handle) return;
+        panel.Close();
     }
 
     /// <summary>The tray panel counts as this bar when the caller asks what is in front.</summary>
@@ -451,30 +539,42 @@ internal partial class TopBarWindow : Window
         _shellHookRegistered = RegisterShellHookWindow(_handle);
     }
 
+    /// <summary>The screen's choice; the host opens no bar where it is Hidden.</summary>
+    private TopBarVisibilityMode VisibilityMode =>
+        _target.Preferences?.TopBarVisibilityMode ?? TopBarVisibilityMode.AlwaysVisible;
+
     /// <summary>
-    /// Holds the strip as a top app bar while the top edge is free (or already ours); otherwise the
-    /// bar sits unreserved at the top of what the native taskbar leaves.
+    /// Holds the strip (the screen's height, else <see cref="BarHeight"/>) as a top app bar while
+    /// the bar is AlwaysVisible and the top edge is free (or already ours); otherwise the bar sits
+    /// unreserved at the top of what the native taskbar leaves.
     /// </summary>
     private void PlaceAndReserve()
     {
         if (_handle == 0) return;
         var monitor = _target.Monitor;
-        var height = (int)Math.Round(BarHeight * (monitor.Dpi > 0 ? monitor.Dpi / 96.0 : 1));
+        var height = (int)Math.Round((_target.Preferences?.TopBarHeight ?? BarHeight) * (monitor.Dpi > 0 ? monitor.Dpi / 96.0 : 1));
         var live = DockAppBarController.GetLiveWorkingArea(monitor) ?? monitor.WorkingArea;
+        // A native taskbar on the top edge (an auto-hidden one too) keeps that edge for itself.
+        var nativeTopEdgeOccupied = TaskbarEdgeGuard.AvoidNativeTaskbar(monitor.Bounds, monitor.Bounds).Top > monitor.Bounds.Top;
         PixelRect strip;
-        if (TopBarReserveRules.ShouldReserve(true, _reserved, monitor.Bounds, live))
+        if (TopBarReserveRules.ShouldReserve(VisibilityMode == TopBarVisibilityMode.AlwaysVisible, _reserved, monitor.Bounds, live, nativeTopEdgeOccupied))
         {
             strip = ReserveStrip(monitor.Bounds, height);
         }
         else
         {
+            var released = _appBarRegistered;
             ReleaseStrip();
+            // A strip just given up (AutoHide, or a native taskbar now on top) no longer holds
+            // the work area down.
+            if (released) live = DockAppBarController.GetLiveWorkingArea(monitor) ?? monitor.WorkingArea;
             var host = TopBarReserveRules.ResolveUnreservedHostArea(monitor.Bounds, live);
             strip = new PixelRect(host.Left, host.Top, host.Right, host.Top + height);
         }
 
         _strip = strip;
-        // Only an unreserved bar can be covered by a window; it then waits for the pointer.
+        // Only an unreserved bar can be covered by a window (or auto-hide); it then waits for the
+        // pointer.
         if (_reserved)
         {
             _revealTimer.Stop();
@@ -490,7 +590,7 @@ internal partial class TopBarWindow : Window
             NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
     }
 
-    private PixelRect ReserveStrip(PixelRect bounds, int height)
+    private PixelRect ReserveStrip(PixelRect bounds, int height, bool again = false)
     {
         var data = AppBarData();
         if (!_appBarRegistered)
@@ -509,10 +609,16 @@ internal partial class TopBarWindow : Window
         var strip = new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
         // An unchanged strip is not set again: every SETPOS notifies the other app bars, and the
         // bars on other screens would answer each other without end.
-        if (_reserved && strip == _strip) return strip;
+        if (_reserved && strip == _strip && !again) return strip;
         TaskbarNativeMethods.SHAppBarMessage(AppBarSetPos, ref data);
         _reserved = true;
-        return new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
+        var granted = new PixelRect(data.Bounds.Left, data.Bounds.Top, data.Bounds.Right, data.Bounds.Bottom);
+        // Explorer does not always clear the strip (it may keep the old work area or hand out a
+        // strip below the top); the strip is then asked for once more.
+        var live = DockAppBarController.GetLiveWorkingArea(_target.Monitor) ?? _target.Monitor.WorkingArea;
+        if (!again && (!TopBarReserveRules.IsStripAnchoredAtTop(granted, bounds) || !TopBarReserveRules.IsWorkAreaReserved(live, granted)))
+            return ReserveStrip(bounds, height, again: true);
+        return granted;
     }
 
     private void ReleaseStrip()
@@ -525,9 +631,9 @@ internal partial class TopBarWindow : Window
     }
 
     /// <summary>
-    /// An unreserved bar steps aside while the foreground window covers it, comes back when the
-    /// pointer rests at the top edge (outside the window's caption buttons), and steps aside again
-    /// once the pointer leaves it.
+    /// An unreserved bar steps aside while the foreground window covers it (an AutoHide bar
+    /// always), comes back when the pointer rests at the top edge (outside the window's caption
+    /// buttons), and steps aside again once the pointer leaves it.
     /// </summary>
     private void UpdateOverlapReveal()
     {
@@ -544,7 +650,7 @@ internal partial class TopBarWindow : Window
             covering = TopBarReserveRules.IsWindowCoveringReservedBar(foregroundBounds, _strip);
         }
 
-        if (!covering || _menu is { IsOpen: true } || _trayPanel is not null || _searchWindow is not null)
+        if (!(covering || VisibilityMode == TopBarVisibilityMode.AutoHide) || _menu is { IsOpen: true } || _trayPanel is not null || _searchWindow is not null)
         {
             _revealZoneEnteredTick = null;
             SetHiddenUnderWindow(false);
@@ -564,7 +670,7 @@ internal partial class TopBarWindow : Window
         var inZone = TopBarRevealRules.IsInRevealZone(cursor.X, cursor.Y, _strip, RevealDepthPixels, exclusion);
         if (TopBarRevealRules.ShouldTriggerRevealAfterDwell(
                 inZone,
-                overlapIsMaximizedOrCovering: true,
+                overlapIsMaximizedOrCovering: covering,
                 isCurrentlyShown: false,
                 ref _revealZoneEnteredTick,
                 TopBarNativeMethods.IsKeyCurrentlyDown(TopBarNativeMethods.VkLButton),
@@ -610,7 +716,9 @@ internal partial class TopBarWindow : Window
             BatteryText.Text = TopBarModuleRules.FormatBatteryLabel(battery.Percent);
             BatteryButton.ToolTip = TopBarModuleRules.FormatBatteryTooltip(battery.Percent, battery.Status) + "\n"
                 + TopBarControlRules.FormatBatteryHeadline(battery.Status, battery.Percent, battery.IsPowerSaver) + "\n"
-                + TopBarControlRules.FormatBatteryRemaining(battery.Status, battery.Percent, battery.RemainingSeconds, battery.IsPowerSaver);
+                + TopBarControlRules.FormatBatteryRemaining(battery.Status, battery.Percent, battery.RemainingSeconds, battery.IsPowerSaver)
+                + (battery.PowerModeSupported ? "\n电源模式：" + TopBarControlRules.PowerModeLabel(battery.PowerMode) : string.Empty)
+                + (battery.BrightnessSupported ? $"\n亮度：{battery.BrightnessPercent}%" : string.Empty);
         }
         else
         {
@@ -629,13 +737,14 @@ internal partial class TopBarWindow : Window
         if (network.Ipv4Address is { } address) details.Add("IPv4：" + address);
         NetworkButton.ToolTip = string.Join("\n", details);
 
-        // Volume: the default endpoint, with its sessions listed in the tooltip.
+        // Volume: the default endpoint, with the output devices and its sessions listed in the tooltip.
         var audio = facts.Audio;
         VolumeButton.Visibility = audio.Available ? Visibility.Visible : Visibility.Collapsed;
         VolumeGlyph.Text = audio.MasterMuted ? "\uE74F" : audio.MasterPercent switch { 0 => "\uE992", < 34 => "\uE993", < 67 => "\uE994", _ => "\uE995" };
         VolumeText.Text = TopBarModuleRules.FormatVolumeLabel(audio.MasterPercent, audio.MasterMuted);
         VolumeButton.ToolTip = string.Join("\n",
             new[] { TopBarModuleRules.FormatVolumeTooltip(audio.MasterPercent, audio.MasterMuted) }
+                .Concat(audio.Devices.Select(device => $"输出：{device.Name}{(device.IsDefault ? "（当前）" : string.Empty)}"))
                 .Concat(audio.Sessions.Select(session =>
                     $"{session.DisplayName}：{(session.IsMuted ? "静音" : session.VolumePercent + "%")}")));
     }
@@ -694,13 +803,16 @@ internal partial class TopBarWindow : Window
         PollSystemFacts(share: true);
     }
 
-    /// <summary>The visible Wi-Fi networks; a saved one is joined through its profile.</summary>
+    /// <summary>
+    /// The visible Wi-Fi networks; a saved one is joined through its profile, one without a profile
+    /// opens the Wi-Fi page, and a list Windows withholds opens the location privacy page.
+    /// </summary>
     private void OnNetworkClick(object sender, RoutedEventArgs e)
     {
         if (_facts is not { } facts || !facts.Network.HasWifiInterface) return;
         var menu = NewMenu(NetworkButton);
         if (facts.Network.WifiListAccessDenied)
-            menu.AddItem("无法读取 WLAN 列表（请在系统设置中允许位置访问）", () => { });
+            menu.AddItem("无法读取 WLAN 列表（请在系统设置中允许位置访问）", () => ShellSurfaceService.OpenSystemSettings("ms-settings:privacy-location"));
         foreach (var network in facts.Network.AvailableNetworks)
         {
             var marks = network.IsConnected ? "（已连接）" : network.IsSaved ? "（已保存）" : string.Empty;
@@ -714,6 +826,10 @@ internal partial class TopBarWindow : Window
                     foreach (var argument in new[] { "wlan", "connect", "name=" + profile }) start.ArgumentList.Add(argument);
                     _ = ShellLauncher.StartAsync(start);
                 });
+            }
+            else if (!network.IsSaved)
+            {
+                menu.AddItem(header, () => ShellSurfaceService.OpenSystemSettings("ms-settings:network-wifi"));
             }
             else
             {
@@ -747,7 +863,7 @@ internal partial class TopBarWindow : Window
     private NonActivatingPopupMenu NewMenu(UIElement target)
     {
         if (_menu is not null) _menu.IsOpen = false;
-        _menu = new NonActivatingPopupMenu(target, PlacementMode.Bottom, darkSurface: _palette is { UseDarkInk: false });
+        _menu = new NonActivatingPopupMenu(target, PlacementMode.Bottom, darkSurface: _palette is { Flyout.UseDarkInk: false });
         return _menu;
     }
 

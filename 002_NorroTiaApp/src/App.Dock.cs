@@ -54,7 +54,8 @@ public partial class App
                 running.ApplySettings();
                 continue;
             }
-            var dock = new TaskbarDockWindow(_state, ScheduleSave,
+            // A pin added or removed on one dock is shown on the others too.
+            var dock = new TaskbarDockWindow(_state, () => { ScheduleSave(); RefreshDockPins(); },
                 () => OpenSettings(Core.Models.SettingsNavigationRules.DockPageKey), _dockRuntime, target.Key)
             {
                 // A tray-only app whose icon could not be clicked directly is left to the bar's tray panel.

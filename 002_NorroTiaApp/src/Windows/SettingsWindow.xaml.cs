@@ -1438,7 +1438,7 @@ public partial class SettingsWindow : Window
         page.Children.Add(Row(
             "DisplayDockEnableRow",
             "在这块屏幕显示",
-            "默认：只在原有桌面所在的屏幕显示。Dock 只有一个，站在第一块显示它的屏幕上。",
+            "默认：只在原有桌面所在的屏幕显示。",
             EnableModeBox(preferences.DockEnableMode, hasGlobalSwitch: false, mode => Change(changed => changed.DockEnableMode = mode)),
             ["Dock", "底栏"]));
         page.Children.Add(Row(

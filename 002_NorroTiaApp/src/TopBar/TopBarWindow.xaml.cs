@@ -212,12 +212,15 @@ internal partial class TopBarWindow : Window
         _searchWindow?.ApplyLook(SearchLook());
     }
 
-    /// <summary>A translucent bar samples its backdrop again each second; the look is redone only when the ink flips.</summary>
+    /// <summary>
+    /// A translucent bar samples its backdrop again each second; the look is redone only when the
+    /// ink flips. Without a sample (the bar out of sight) the ink is kept as it was.
+    /// </summary>
     private void RefreshInk()
     {
         var glass = DesktopStyleRules.TopBar(_style, _state);
-        if (_useDarkInk is not { } useDarkInk || !BarAdaptiveInkRules.NeedsBackdropSampling(glass.Surface)) return;
-        if (BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, SampleBackdrop(glass.Surface), useDarkInk).UseDarkInk != useDarkInk)
+        if (_useDarkInk is not { } useDarkInk || SampleBackdrop(glass.Surface) is not { } backdrop) return;
+        if (BarAdaptiveInkRules.ResolveTopBarPalette(glass, hasAcrylicBackdrop: false, backdrop, useDarkInk).UseDarkInk != useDarkInk)
             RefreshAppearance();
     }
 

@@ -18,7 +18,8 @@ public partial class App
 {
     private const int AccentDisabled = 0;
     private const int AccentTransparentGradient = 2;
-    private static readonly string TaskbarCheckpointPath = Path.Combine(DataDirectory, "taskbar-checkpoint.json");
+    // Read when used: a static field here would be set before App.xaml.cs sets DataDirectory.
+    private static string TaskbarCheckpointPath => Path.Combine(DataDirectory, "taskbar-checkpoint.json");
     private static readonly TimeSpan TaskbarCheckInterval = TimeSpan.FromSeconds(30);
 
     private TaskbarFullHideController? _taskbarFullHide;

@@ -19,6 +19,7 @@ namespace NorroTia.App.Taskbar;
 /// </summary>
 internal sealed class TaskbarCornerStrips : IDisposable
 {
+    private const uint GwHwndPrev = 3;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private readonly List<HwndSource> _strips = [];
     private TaskbarEdgeRevealMode _mode;
@@ -42,14 +43,14 @@ internal sealed class TaskbarCornerStrips : IDisposable
 
     private void Update()
     {
-        var bars = new List<PixelRect>();
+        var bars = new List<(nint Window, PixelRect Bounds)>();
         foreach (var bar in TaskbarAdapter.FindTaskbars())
             if (DockNativeMethods.GetWindowRect(bar, out var rect))
-                bars.Add(new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom));
+                bars.Add((bar, new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom)));
         var used = 0;
         foreach (var monitor in MonitorCatalog.GetAll())
         {
-            if (bars.FirstOrDefault(bar => TaskbarCornerRules.IsBottomTaskbarOnMonitor(bar, monitor.Bounds)) is not { Width: > 0 } taskbar)
+            if (bars.FirstOrDefault(bar => TaskbarCornerRules.IsBottomTaskbarOnMonitor(bar.Bounds, monitor.Bounds)) is not { Bounds: { Width: > 0 } taskbar } found)
                 continue;
             // A collapsed taskbar's visible rows give the strip's thickness.
             var strip = TaskbarCornerRules.StripForMode(monitor.Bounds, monitor.Dpi, _mode, monitor.Bounds.Bottom - taskbar.Top);
@@ -57,21 +58,23 @@ internal sealed class TaskbarCornerStrips : IDisposable
                 continue;
             if (used == _strips.Count)
                 _strips.Add(CreateStrip());
-            Place(_strips[used++].Handle, bounds);
+            Place(_strips[used++].Handle, bounds, found.Window);
         }
         for (var index = used; index < _strips.Count; index++)
             DockNativeMethods.ShowWindowAsync(_strips[index].Handle, DockNativeMethods.ShowHide);
     }
 
-    private static void Place(nint strip, PixelRect bounds)
+    private static void Place(nint strip, PixelRect bounds, nint taskbar)
     {
         if (NativeMethods.IsWindowVisible(strip)
             && DockNativeMethods.GetWindowRect(strip, out var rect)
             && !TaskbarCornerRules.NeedsGeometryRestore(new PixelRect(rect.Left, rect.Top, rect.Right, rect.Bottom), bounds))
             return;
-        // Above the taskbar, which is topmost too, so the pointer meets the strip first.
-        NativeMethods.SetWindowPos(strip, NativeMethods.HwndTopmost, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
-            NativeMethods.SwpNoActivate | NativeMethods.SwpShowWindow);
+        // Just above the taskbar, which is topmost too, so the pointer meets the strip first; not
+        // above the whole band, where it would take the bottom edge from the dock standing there.
+        var above = NativeMethods.GetWindow(taskbar, GwHwndPrev);
+        NativeMethods.SetWindowPos(strip, above == 0 ? NativeMethods.HwndTopmost : above, bounds.Left, bounds.Top, bounds.Width, bounds.Height,
+            NativeMethods.SwpNoActivate | NativeMethods.SwpShowWindow | (above == strip ? NativeMethods.SwpNoZOrder : 0));
     }
 
     /// <summary>

@@ -190,7 +190,7 @@ public partial class App
         var taskbar = _state.Taskbar;
         var active = taskbar.RevealOnlyAtCorners && !_stopped && (_autoHideChanged || _taskbarEdgeBlocked);
         if (!active && _taskbarCornerStrips is null) return;
-        _taskbarCornerStrips ??= new TaskbarCornerStrips();
+        _taskbarCornerStrips ??= new TaskbarCornerStrips(monitor => _fullScreen?.IsGameLikeFullScreenOnMonitor(monitor) == true);
         _taskbarCornerStrips.Apply(active, taskbar.EdgeRevealMode);
     }
 

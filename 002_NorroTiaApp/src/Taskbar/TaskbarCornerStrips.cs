@@ -15,16 +15,22 @@ namespace NorroTia.App.Taskbar;
 /// pointer covers the bottom edge of each monitor with a bottom taskbar, as
 /// <see cref="TaskbarCornerRules.StripForMode"/> gives it, so the taskbar comes up only where the
 /// edge stays open. A strip steps aside while its taskbar is expanded and is put back where it
-/// belongs when something moved it.
+/// belongs when something moved it. A monitor with a full-screen window in front gets no strip
+/// (<see cref="TaskbarCornerRules.ShouldSuspendForFullScreen"/>, through the full-screen watcher).
 /// </summary>
 internal sealed class TaskbarCornerStrips : IDisposable
 {
     private const uint GwHwndPrev = 3;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private readonly List<HwndSource> _strips = [];
+    private readonly Func<nint, bool> _fullScreenOnMonitor;
     private TaskbarEdgeRevealMode _mode;
 
-    internal TaskbarCornerStrips() => _timer.Tick += (_, _) => Update();
+    internal TaskbarCornerStrips(Func<nint, bool> fullScreenOnMonitor)
+    {
+        _fullScreenOnMonitor = fullScreenOnMonitor;
+        _timer.Tick += (_, _) => Update();
+    }
 
     /// <summary>Turns the strips on or off; the timer follows the taskbars while they are on.</summary>
     internal void Apply(bool active, TaskbarEdgeRevealMode mode)
@@ -54,7 +60,8 @@ internal sealed class TaskbarCornerStrips : IDisposable
                 continue;
             // A collapsed taskbar's visible rows give the strip's thickness.
             var strip = TaskbarCornerRules.StripForMode(monitor.Bounds, monitor.Dpi, _mode, monitor.Bounds.Bottom - taskbar.Top);
-            if (strip is not { } bounds || TaskbarCornerRules.IsBottomTaskbarExpanded(taskbar, bounds))
+            if (strip is not { } bounds || TaskbarCornerRules.IsBottomTaskbarExpanded(taskbar, bounds)
+                || _fullScreenOnMonitor(monitor.MonitorHandle))
                 continue;
             if (used == _strips.Count)
                 _strips.Add(CreateStrip());

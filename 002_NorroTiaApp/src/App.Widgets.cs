@@ -65,8 +65,14 @@ public partial class App
             }
         }
 
-        foreach (var note in ScreenProfileAccessor.GetNotesForScreen(_state, null).Where(note => !note.IsHidden))
-            ShowWidget(CreateNoteWindow(note));
+        // A hidden note gets its window too, unshown, as the host builds one on another screen, so
+        // the settings' card list can show it again.
+        foreach (var note in ScreenProfileAccessor.GetNotesForScreen(_state, null))
+        {
+            var window = CreateNoteWindow(note);
+            if (!note.IsHidden)
+                ShowWidget(window);
+        }
 
         foreach (var kind in InformationComponentKinds)
         {

@@ -367,7 +367,8 @@ public partial class FileBoxWindow : WidgetWindowBase
 
     private bool IsDragging => _draggingOut || _dragOver;
 
-    private void UpdateTimers()
+    /// <summary>按当前状态与设置启停自动收起、悬停展开与空闲隐藏的计时器（设置页改了开关之后也调用）。</summary>
+    internal void UpdateTimers()
     {
         var pointerOver = IsMouseOver;
         var countdown = FileBoxAutoCollapseRules.ShouldRunCountdown(

@@ -740,6 +740,8 @@ public partial class SettingsWindow : Window
         {
             change();
             box.SyncGroupSharedProperties();
+            // The running box starts or stops its collapse and idle-hide timers at once.
+            box.UpdateTimers();
             _app.ScheduleSave();
         }
         foreach (var (name, header, description, isOn, set) in new (string, string, string, bool, Action<bool>)[]

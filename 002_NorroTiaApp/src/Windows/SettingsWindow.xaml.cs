@@ -616,12 +616,17 @@ public partial class SettingsWindow : Window
             ItemsSource = windows.Select(window => new ListBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
             MaxHeight = 240,
         });
-        // A card renamed while the list stands shows its new title.
+        // A card renamed while the list stands shows its new title. The list hears the cards only
+        // while it is on screen, and is unloaded each time another page is shown.
         foreach (var item in list.Items.OfType<ListBoxItem>())
         {
             var window = (WidgetWindowBase)item.Tag;
             EventHandler retitle = (_, _) => item.Content = CardLabel(window);
-            window.WidgetTitleChanged += retitle;
+            list.Loaded += (_, _) =>
+            {
+                retitle(window, EventArgs.Empty);
+                window.WidgetTitleChanged += retitle;
+            };
             list.Unloaded += (_, _) => window.WidgetTitleChanged -= retitle;
         }
         var hint = new TextBlock { Margin = new Thickness(0, 2, 0, 8), FontSize = 12 };

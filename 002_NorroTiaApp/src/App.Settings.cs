@@ -230,10 +230,15 @@ public partial class App
         switch (window)
         {
             case TodoWidgetWindow todo:
+                var wasPrimary = todo.State.Id == ScreenProfileAccessor.GetPrimaryTodoId(_state, null);
                 _state.TodoWidgets.Remove(todo.State);
-                // As on another screen: without a todo list the screen's todo component is hidden.
-                if (ScreenProfileAccessor.GetTodosForScreen(_state, null).Count == 0)
+                // As on another screen: without a todo list the screen's todo component is hidden,
+                // and the list that becomes the primary one lends the component its look and place.
+                var remaining = ScreenProfileAccessor.GetTodosForScreen(_state, null);
+                if (remaining.Count == 0)
                     _state.DesktopExperience.GetComponent(DesktopComponentKind.Todo).IsVisible = false;
+                else if (wasPrimary)
+                    SyncComponentFromTodo(_state.DesktopExperience.GetComponent(DesktopComponentKind.Todo), remaining[0]);
                 _widgetWindows.Remove(window);
                 _topBar?.RefreshTodoSummary();
                 break;

@@ -142,6 +142,8 @@ public partial class App
 
         target.SyncTabsFromStates(merged, (merged.FirstOrDefault(tab => tab.IsActiveTab) ?? merged[0]).Id);
         ScheduleSave();
+        // An open settings window no longer lists the closed box.
+        RefreshSettingsUi();
         return true;
     }
 

@@ -48,13 +48,15 @@ public partial class App
 
     /// <summary>
     /// A display was added, removed or rearranged: the host rebuilds the other screens, and the
-    /// root desktop's shown cards, which the host leaves to App, are recalled onto the screens.
+    /// root desktop's shown cards, which the host leaves to App, are recalled onto the screens; an
+    /// open settings window lists the screens and their windows anew.
     /// </summary>
     private void OnMultiScreenDisplayChanged()
     {
         SyncMultiScreen();
         WindowScreenRecovery.RecallAfterLayoutChange(
             [.. PrimaryScreenWindows().Where(window => window.IsVisible && window is not FileBoxWindow { IsEdgeDocked: true })]);
+        RefreshSettingsUi();
     }
 
     private MultiScreenHost CreateMultiScreenHost() => new(

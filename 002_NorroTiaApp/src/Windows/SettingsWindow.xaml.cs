@@ -98,13 +98,15 @@ public partial class SettingsWindow : Window
         (Style)FindResource("ChoiceCardStyle"));
 
     /// <summary>
-    /// Builds the Displays page again, and the Dock page whose switch is a screen's choice, after
-    /// the screens or what they show changed (<see cref="App.RefreshSettingsUi"/>).
+    /// Builds the Displays page again, the Dock page whose switch is a screen's choice, and the
+    /// Components page whose card list is a screen's windows, after the screens or what they show
+    /// changed (<see cref="App.RefreshSettingsUi"/>).
     /// </summary>
     internal void RefreshDisplaysPage()
     {
         RebuildPage(SettingsNavigationRules.DisplaysPageKey, BuildDisplaysPage);
         RebuildPage(SettingsNavigationRules.DockPageKey, BuildDockPage);
+        RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage);
     }
 
     private void RebuildPage(string pageKey, Func<FrameworkElement> build)

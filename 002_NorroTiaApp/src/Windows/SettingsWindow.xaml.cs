@@ -98,13 +98,15 @@ public partial class SettingsWindow : Window
         (Style)FindResource("ChoiceCardStyle"));
 
     /// <summary>
-    /// Builds the Displays page again, and the Dock page whose switch is a screen's choice, after
-    /// the screens or what they show changed (<see cref="App.RefreshSettingsUi"/>).
+    /// Builds the Displays page again, the Dock page whose switch is a screen's choice, and the
+    /// Components page whose card list is a screen's windows, after the screens or what they show
+    /// changed (<see cref="App.RefreshSettingsUi"/>).
     /// </summary>
     internal void RefreshDisplaysPage()
     {
         RebuildPage(SettingsNavigationRules.DisplaysPageKey, BuildDisplaysPage);
         RebuildPage(SettingsNavigationRules.DockPageKey, BuildDockPage);
+        RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage);
     }
 
     private void RebuildPage(string pageKey, Func<FrameworkElement> build)
@@ -616,12 +618,17 @@ public partial class SettingsWindow : Window
             ItemsSource = windows.Select(window => new ListBoxItem { Content = CardLabel(window), Tag = window }).ToList(),
             MaxHeight = 240,
         });
-        // A card renamed while the list stands shows its new title.
+        // A card renamed while the list stands shows its new title. The list hears the cards only
+        // while it is on screen, and is unloaded each time another page is shown.
         foreach (var item in list.Items.OfType<ListBoxItem>())
         {
             var window = (WidgetWindowBase)item.Tag;
             EventHandler retitle = (_, _) => item.Content = CardLabel(window);
-            window.WidgetTitleChanged += retitle;
+            list.Loaded += (_, _) =>
+            {
+                retitle(window, EventArgs.Empty);
+                window.WidgetTitleChanged += retitle;
+            };
             list.Unloaded += (_, _) => window.WidgetTitleChanged -= retitle;
         }
         var hint = new TextBlock { Margin = new Thickness(0, 2, 0, 8), FontSize = 12 };
@@ -740,6 +747,8 @@ public partial class SettingsWindow : Window
         {
             change();
             box.SyncGroupSharedProperties();
+            // The running box starts or stops its collapse and idle-hide timers at once.
+            box.UpdateTimers();
             _app.ScheduleSave();
         }
         foreach (var (name, header, description, isOn, set) in new (string, string, string, bool, Action<bool>)[]

@@ -1277,6 +1277,18 @@ public partial class SettingsWindow : Window
             ValueSlider("ItemSurfaceStrengthSlider", 0, 1, style.ItemSurfaceStrength, value => Change(changed => changed.ItemSurfaceStrength = value)),
             ["条目", "衬底"]));
         more.Children.Add(itemSurface);
+
+        // A dragged card snaps to a grid whose half cell is the card spacing (WidgetWindowBase.SnapStyle).
+        var gridSnap = Toggle(style.GridSnap, on => Change(changed => changed.GridSnap = on));
+        gridSnap.Name = "GridSnapCheckBox";
+        more.Children.Add(Row("GridSnapRow", "拖动时吸附网格", "拖动卡片时对齐到屏幕上的网格。", gridSnap, ["吸附", "网格", "对齐"]));
+        var spacing = UserFacingTerms.FindByKey(UserFacingTerms.CardSpacingKey)!;
+        more.Children.Add(Row(
+            "CardSpacingRow",
+            spacing.DisplayText,
+            spacing.DescriptionHint,
+            ValueSlider("CardSpacingSelector", 0, 48, style.CardSpacing, value => Change(changed => changed.CardSpacing = value)),
+            spacing.SearchSynonyms));
         page.Children.Add(Fold(SettingsFoldRules.AppearanceMoreFold, more));
         return page;
     }

@@ -234,7 +234,8 @@ internal partial class TopBarWindow : Window
         if (!BarAdaptiveInkRules.NeedsBackdropSampling(surface) || _handle == 0 || !IsVisible || _hiddenUnderWindow || !_strip.HasArea)
             return null;
         var third = _strip.Width / 3;
-        var row = _strip.Bottom - 3;
+        // 3 DIP up, so the 1 DIP border (3 pixels at 300%) stays below the row at any scale.
+        var row = _strip.Bottom - (int)Math.Ceiling(3 * (_target.Monitor.Dpi > 0 ? _target.Monitor.Dpi / 96.0 : 1));
         var samples = WindowBackdropCaptureService.CaptureStripColors(
             new BackdropSampleStrip(_strip.Left, row, third, 1),
             new BackdropSampleStrip(_strip.Left + third, row, third, 1),

@@ -342,9 +342,10 @@ internal partial class TopBarWindow : Window
             isToolOrPopup: (exStyle & NativeMethods.WsExToolWindow) != 0 || (style & NativeMethods.WsPopup) != 0,
             hasOwner: NativeMethods.GetWindow(window, NativeMethods.GwOwner) != 0,
             hasCaption: (style & NativeMethods.WsCaption) == NativeMethods.WsCaption);
+        // Posted to the window's own thread, so a window that stops answering cannot hold the bar.
         if (moved is { } next)
             NativeMethods.SetWindowPos(window, 0, next.Left, next.Top, next.Width, next.Height,
-                NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
+                NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder | SwpAsyncWindowPos);
     }
 
     internal void TriggerOwnedSearch()

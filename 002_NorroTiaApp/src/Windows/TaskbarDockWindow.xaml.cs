@@ -411,7 +411,10 @@ internal sealed partial class TaskbarDockWindow : Window
     /// </summary>
     private void Place()
     {
-        if (_closed || _handle == 0 || _monitor is not { } monitor || (_away && !_travelling)) return;
+        // A smart-hidden dock stays where it is, but its bounds follow its screen, edge and items,
+        // for the edge strip that calls it back and the windows that cover it.
+        if (_closed || _handle == 0 || _monitor is not { } monitor
+            || (_away && !_travelling && _mode != DockVisibilityMode.AutoHide)) return;
         double scale = monitor.Dpi / 96d;
         int thickness = (int)Math.Ceiling(SurfaceThickness * scale);
         int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + SystemButtonsLength + 18) * scale);
@@ -463,6 +466,7 @@ internal sealed partial class TaskbarDockWindow : Window
         window = PlacementResolver.ClampInside(window, monitor.Bounds);
         _surfaceBounds = surface;
         _windowBounds = window;
+        if (_away && !_travelling) return;
         var placed = TravelWindow(window, scale);
         _positioning = true;
         try

@@ -42,9 +42,10 @@ internal sealed partial class TaskbarDockWindow
         DockNativeMethods.GetCursorPos(out var pointer);
         if (_mode == DockVisibilityMode.Hidden)
         {
-            // The dock opened from its handle folds back once the pointer leaves both (its menu aside).
+            // The dock opened from its handle folds back once the pointer leaves both (its menu aside);
+            // the dock's window holds the room its magnified icons grow into.
             if (_handleOpen && !_travelling && _menu is not { IsOpen: true } && _handleBounds is { } handle
-                && !Contains(DockMorphMotion.TravelBounds(surface, handle), pointer.X, pointer.Y))
+                && !Contains(DockMorphMotion.TravelBounds(_windowBounds ?? surface, handle), pointer.X, pointer.Y))
             {
                 _handleOpen = false;
                 UpdateRevealWatch();
@@ -59,7 +60,7 @@ internal sealed partial class TaskbarDockWindow
 
     /// <summary>
     /// The pointer in the strip between the dock's outer edge and the monitor's edge calls the dock
-    /// back; the pointer on the shown dock keeps it.
+    /// back; the pointer on the shown dock, or on its magnified icons above it, keeps it.
     /// </summary>
     private DockEdgeReveal ResolveEdgeReveal(int x, int y, PixelRect monitor, PixelRect surface)
     {
@@ -70,7 +71,7 @@ internal sealed partial class TaskbarDockWindow
             _ => surface with { Top = surface.Bottom - EdgeStripPixels, Bottom = monitor.Bottom },
         };
         if (Contains(strip, x, y)) return DockEdgeReveal.EdgeStrip;
-        return !_away && Contains(surface, x, y) ? DockEdgeReveal.Zone : DockEdgeReveal.None;
+        return !_away && Contains(_windowBounds ?? surface, x, y) ? DockEdgeReveal.Zone : DockEdgeReveal.None;
     }
 
     private static bool Contains(PixelRect rect, int x, int y) =>

@@ -1927,9 +1927,9 @@ public partial class SettingsWindow : Window
         _pages.TryGetValue(action.ExpectedPageKey, out var page);
         // The file box rows are the picked box's: the list's first box is picked unless a box is.
         if (action.ExpectedScope == FileBoxScope
-            && _selectedCard is not FileBoxWindow { IsUnclaimedDesktop: false }
             && page is not null
-            && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList)
+            && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList
+            && cardList.SelectedItem is not ListBoxItem { Tag: FileBoxWindow { IsUnclaimedDesktop: false } })
             cardList.SelectedItem = cardList.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is FileBoxWindow { IsUnclaimedDesktop: false }) ?? cardList.SelectedItem;
         FrameworkElement? Find(string? name) =>
             page is null || string.IsNullOrWhiteSpace(name) ? null : LogicalTreeHelper.FindLogicalNode(page, name) as FrameworkElement;

@@ -518,6 +518,8 @@ public partial class SettingsWindow : Window
                     component.IsVisible = visible;
                     _app.ScheduleSave();
                     _app.ApplyComponentVisibility(kind);
+                    // The card list above offers the card opened, not the one closed.
+                    RebuildComponentsPageLater();
                 })));
 
             if (kind == DesktopComponentKind.Weather)

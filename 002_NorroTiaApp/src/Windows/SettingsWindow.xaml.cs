@@ -98,15 +98,16 @@ public partial class SettingsWindow : Window
         (Style)FindResource("ChoiceCardStyle"));
 
     /// <summary>
-    /// Builds the Displays page again, the Dock page whose switch is a screen's choice, and the
-    /// Components page whose card list is a screen's windows, after the screens or what they show
-    /// changed (<see cref="App.RefreshSettingsUi"/>).
+    /// Builds the Displays page again, the Dock page whose switch is a screen's choice, the
+    /// Components page whose card list is a screen's windows, and the Appearance page whose layout
+    /// fold picks a screen, after the screens or what they show changed (<see cref="App.RefreshSettingsUi"/>).
     /// </summary>
     internal void RefreshDisplaysPage()
     {
         RebuildPage(SettingsNavigationRules.DisplaysPageKey, BuildDisplaysPage);
         RebuildPage(SettingsNavigationRules.DockPageKey, BuildDockPage);
         RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage);
+        RebuildPage(SettingsNavigationRules.AppearancePageKey, BuildAppearancePage);
     }
 
     private void RebuildPage(string pageKey, Func<FrameworkElement> build)

@@ -746,6 +746,7 @@ public partial class SettingsWindow : Window
         var state = box.State;
         var rows = new StackPanel { Name = "FileBoxViewModeRow" };
         SettingsSearch.SetScope(rows, FileBoxScope);
+        // The group shares these: a change goes into the tab the box shows now, which the sync copies from.
         void Change(Action change)
         {
             change();
@@ -756,11 +757,11 @@ public partial class SettingsWindow : Window
         }
         foreach (var (name, header, description, isOn, set) in new (string, string, string, bool, Action<bool>)[]
                  {
-                     ("FileBoxAutoCollapseRow", "自动收起", "鼠标离开一会儿后收起成标题栏。", state.AutoCollapse, on => state.AutoCollapse = on),
-                     ("FileBoxHoverExpandRow", "悬停展开", "鼠标停在收起的标题栏上时展开。", state.HoverExpand, on => state.HoverExpand = on),
-                     ("FileBoxExpandUpwardRow", "向上展开", "展开时标题栏留在下边。", state.ExpandUpward, on => state.ExpandUpward = on),
-                     ("FileBoxHideWhenIdleRow", "空闲时隐藏", "鼠标不在附近时淡出，靠近时再出现。", state.HideWhenIdle, on => state.HideWhenIdle = on),
-                     ("FileBoxHoverSwitchTabsRow", "悬停切换标签", "组合成标签的收纳盒，鼠标停在标签上即切换。", state.HoverSwitchTabs, on => state.HoverSwitchTabs = on),
+                     ("FileBoxAutoCollapseRow", "自动收起", "鼠标离开一会儿后收起成标题栏。", state.AutoCollapse, on => box.State.AutoCollapse = on),
+                     ("FileBoxHoverExpandRow", "悬停展开", "鼠标停在收起的标题栏上时展开。", state.HoverExpand, on => box.State.HoverExpand = on),
+                     ("FileBoxExpandUpwardRow", "向上展开", "展开时标题栏留在下边。", state.ExpandUpward, on => box.State.ExpandUpward = on),
+                     ("FileBoxHideWhenIdleRow", "空闲时隐藏", "鼠标不在附近时淡出，靠近时再出现。", state.HideWhenIdle, on => box.State.HideWhenIdle = on),
+                     ("FileBoxHoverSwitchTabsRow", "悬停切换标签", "组合成标签的收纳盒，鼠标停在标签上即切换。", state.HoverSwitchTabs, on => box.State.HoverSwitchTabs = on),
                  })
             rows.Children.Add(Row(name, header, description, Toggle(isOn, on => Change(() => set(on)))));
 

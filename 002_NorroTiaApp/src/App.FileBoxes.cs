@@ -154,15 +154,18 @@ public partial class App
 
     private void OnFileBoxTabDetached(FileBoxWindow group, FileBoxState tab)
     {
+        // An open settings window lists the new box.
         if (TryShowDetachedFileBoxOnOtherScreen(group, tab))
         {
             ScheduleSave();
+            RefreshSettingsUi();
             return;
         }
 
         var window = CreateFileBoxWindow([tab]);
         window.Show();
         ScheduleSave();
+        RefreshSettingsUi();
     }
 
     /// <summary>Lets the user draw a Desktop region and creates a new box there.</summary>
@@ -197,6 +200,8 @@ public partial class App
             NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
         // A box drawn on another screen belongs to that screen's desktop.
         ReconcileScreenAfterDrag(window);
+        // An open settings window lists the new box, so its rows can be reached.
+        RefreshSettingsUi();
         // The placement is read once layout has taken the new size.
         Dispatcher.BeginInvoke(() =>
         {

@@ -158,6 +158,9 @@ public partial class App
         // The first time on binds the root desktop, whose screen the dock stands on.
         ApplyDockState();
         SaveNow();
+        // An open settings window no longer offers the windows closed here (later, as the
+        // notice's button or the settings row that led here may still be raising its event).
+        Dispatcher.BeginInvoke(RefreshSettingsUi);
     }
 
     /// <summary>Binds the root desktop to a screen that holds nothing of its own; false when it cannot.</summary>
@@ -169,6 +172,9 @@ public partial class App
         // The dock stands on the root desktop's screen.
         ApplyDockState();
         SaveNow();
+        // The bound screen is the root desktop's now; an open settings window no longer offers its
+        // old screen key, under which a card added would make a profile for the root's screen.
+        Dispatcher.BeginInvoke(RefreshSettingsUi);
         return true;
     }
 

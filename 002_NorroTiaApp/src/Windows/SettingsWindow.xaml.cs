@@ -98,15 +98,16 @@ public partial class SettingsWindow : Window
         (Style)FindResource("ChoiceCardStyle"));
 
     /// <summary>
-    /// Builds the Displays page again, the Dock page whose switch is a screen's choice, and the
-    /// Components page whose card list is a screen's windows, after the screens or what they show
-    /// changed (<see cref="App.RefreshSettingsUi"/>).
+    /// Builds the Displays page again, the Dock page whose switch is a screen's choice, the
+    /// Components page whose card list is a screen's windows, and the Appearance page whose layout
+    /// fold picks a screen, after the screens or what they show changed (<see cref="App.RefreshSettingsUi"/>).
     /// </summary>
     internal void RefreshDisplaysPage()
     {
         RebuildPage(SettingsNavigationRules.DisplaysPageKey, BuildDisplaysPage);
         RebuildPage(SettingsNavigationRules.DockPageKey, BuildDockPage);
         RebuildPage(SettingsNavigationRules.ComponentsPageKey, BuildComponentsPage);
+        RebuildPage(SettingsNavigationRules.AppearancePageKey, BuildAppearancePage);
     }
 
     private void RebuildPage(string pageKey, Func<FrameworkElement> build)
@@ -518,6 +519,8 @@ public partial class SettingsWindow : Window
                     component.IsVisible = visible;
                     _app.ScheduleSave();
                     _app.ApplyComponentVisibility(kind);
+                    // The card list above offers the card opened, not the one closed.
+                    RebuildComponentsPageLater();
                 })));
 
             if (kind == DesktopComponentKind.Weather)
@@ -743,6 +746,7 @@ public partial class SettingsWindow : Window
         var state = box.State;
         var rows = new StackPanel { Name = "FileBoxViewModeRow" };
         SettingsSearch.SetScope(rows, FileBoxScope);
+        // The group shares these: a change goes into the tab the box shows now, which the sync copies from.
         void Change(Action change)
         {
             change();
@@ -753,11 +757,11 @@ public partial class SettingsWindow : Window
         }
         foreach (var (name, header, description, isOn, set) in new (string, string, string, bool, Action<bool>)[]
                  {
-                     ("FileBoxAutoCollapseRow", "自动收起", "鼠标离开一会儿后收起成标题栏。", state.AutoCollapse, on => state.AutoCollapse = on),
-                     ("FileBoxHoverExpandRow", "悬停展开", "鼠标停在收起的标题栏上时展开。", state.HoverExpand, on => state.HoverExpand = on),
-                     ("FileBoxExpandUpwardRow", "向上展开", "展开时标题栏留在下边。", state.ExpandUpward, on => state.ExpandUpward = on),
-                     ("FileBoxHideWhenIdleRow", "空闲时隐藏", "鼠标不在附近时淡出，靠近时再出现。", state.HideWhenIdle, on => state.HideWhenIdle = on),
-                     ("FileBoxHoverSwitchTabsRow", "悬停切换标签", "组合成标签的收纳盒，鼠标停在标签上即切换。", state.HoverSwitchTabs, on => state.HoverSwitchTabs = on),
+                     ("FileBoxAutoCollapseRow", "自动收起", "鼠标离开一会儿后收起成标题栏。", state.AutoCollapse, on => box.State.AutoCollapse = on),
+                     ("FileBoxHoverExpandRow", "悬停展开", "鼠标停在收起的标题栏上时展开。", state.HoverExpand, on => box.State.HoverExpand = on),
+                     ("FileBoxExpandUpwardRow", "向上展开", "展开时标题栏留在下边。", state.ExpandUpward, on => box.State.ExpandUpward = on),
+                     ("FileBoxHideWhenIdleRow", "空闲时隐藏", "鼠标不在附近时淡出，靠近时再出现。", state.HideWhenIdle, on => box.State.HideWhenIdle = on),
+                     ("FileBoxHoverSwitchTabsRow", "悬停切换标签", "组合成标签的收纳盒，鼠标停在标签上即切换。", state.HoverSwitchTabs, on => box.State.HoverSwitchTabs = on),
                  })
             rows.Children.Add(Row(name, header, description, Toggle(isOn, on => Change(() => set(on)))));
 
@@ -1927,9 +1931,9 @@ public partial class SettingsWindow : Window
         _pages.TryGetValue(action.ExpectedPageKey, out var page);
         // The file box rows are the picked box's: the list's first box is picked unless a box is.
         if (action.ExpectedScope == FileBoxScope
-            && _selectedCard is not FileBoxWindow { IsUnclaimedDesktop: false }
             && page is not null
-            && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList)
+            && LogicalTreeHelper.FindLogicalNode(page, "DesktopComponentList") is ListBox cardList
+            && cardList.SelectedItem is not ListBoxItem { Tag: FileBoxWindow { IsUnclaimedDesktop: false } })
             cardList.SelectedItem = cardList.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is FileBoxWindow { IsUnclaimedDesktop: false }) ?? cardList.SelectedItem;
         FrameworkElement? Find(string? name) =>
             page is null || string.IsNullOrWhiteSpace(name) ? null : LogicalTreeHelper.FindLogicalNode(page, name) as FrameworkElement;

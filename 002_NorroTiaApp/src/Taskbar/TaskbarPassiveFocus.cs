@@ -14,8 +14,6 @@ namespace NorroTia.App.Taskbar;
 /// </summary>
 internal sealed class TaskbarPassiveFocus : IDisposable
 {
-    private const uint EventSystemForeground = 0x0003;
-    private const uint EventSystemMinimizeStart = 0x0016;
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
     private readonly Func<bool> _autoHideEnabled;
     private readonly Func<bool> _hasAttentionFlash;
@@ -31,9 +29,9 @@ internal sealed class TaskbarPassiveFocus : IDisposable
     {
         _autoHideEnabled = autoHideEnabled;
         _hasAttentionFlash = hasAttentionFlash;
-        _minimizeHook = BackgroundWinEventPump.Shared.Subscribe(EventSystemMinimizeStart, EventSystemMinimizeStart,
+        _minimizeHook = BackgroundWinEventPump.Shared.Subscribe(NativeMethods.EVENT_SYSTEM_MINIMIZESTART, NativeMethods.EVENT_SYSTEM_MINIMIZESTART,
             e => BackgroundWinEventPump.IsTopLevelWindowEvent(e), e => _dispatcher.BeginInvoke(() => OnMinimized(e.Window)));
-        _foregroundHook = BackgroundWinEventPump.Shared.Subscribe(EventSystemForeground, EventSystemForeground,
+        _foregroundHook = BackgroundWinEventPump.Shared.Subscribe(NativeMethods.EventSystemForeground, NativeMethods.EventSystemForeground,
             e => e.Window != 0, _ => _dispatcher.BeginInvoke(OnForeground));
     }
 

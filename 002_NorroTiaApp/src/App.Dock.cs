@@ -1,3 +1,4 @@
+using System.Windows.Threading;
 using Microsoft.Win32;
 using NorroTia.App.Dock;
 using NorroTia.App.Services;
@@ -80,9 +81,12 @@ public partial class App
         OnFullScreenChangedForDock();
     }
 
-    /// <summary>A screen came or went: the docks follow the screens that have one.</summary>
+    /// <summary>
+    /// A screen came or went: the docks follow the screens that have one, and those that stay read
+    /// their screen and look again here (a dock does not listen for display changes itself).
+    /// </summary>
     private void OnDisplaySettingsChangedForDock(object? sender, EventArgs e) =>
-        Dispatcher.BeginInvoke(() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             if (!_stopped) ApplyDocks();
         });

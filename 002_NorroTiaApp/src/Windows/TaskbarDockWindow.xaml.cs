@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using NorroTia.App.Dock;
 using NorroTia.App.Interop;
 using NorroTia.App.Services;
@@ -151,7 +150,6 @@ internal sealed partial class TaskbarDockWindow : Window
         Closing += OnClosing;
         Closed += OnClosed;
         AccessibilityThemeManager.HighContrastChanged += OnHighContrastChanged;
-        SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         ApplyLook();
     }
 
@@ -279,7 +277,6 @@ internal sealed partial class TaskbarDockWindow : Window
         _closed = true;
         _runtime.BackgroundPinsChanged -= OnBackgroundPinsChanged;
         AccessibilityThemeManager.HighContrastChanged -= OnHighContrastChanged;
-        SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         _refreshTimer.Stop();
         _appBarRetryTimer.Stop();
         _revealTimer?.Stop();
@@ -335,14 +332,6 @@ internal sealed partial class TaskbarDockWindow : Window
 
         return 0;
     }
-
-    private void OnDisplaySettingsChanged(object? sender, EventArgs e) =>
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
-        {
-            if (_closed) return;
-            ApplyScreen();
-            Refresh();
-        });
 
     private void OnBackgroundPinsChanged() => Dispatcher.BeginInvoke(Refresh);
 

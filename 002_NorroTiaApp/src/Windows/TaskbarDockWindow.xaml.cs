@@ -64,8 +64,8 @@ internal sealed partial class TaskbarDockWindow : Window
     /// <summary>Windows that asked for attention before the list had them; their slots bounce once it does.</summary>
     private readonly HashSet<nint> _pendingBounce = [];
     private readonly Dictionary<string, DateTimeOffset> _lastBounce = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Each magnified slot's scale and lift now, and those the pointer asks for.</summary>
-    private readonly Dictionary<DockSlot, (double Scale, double Lift, double TargetScale, double TargetLift)> _magnify = [];
+    /// <summary>The scale and lift the pointer asks of each magnified slot; the slot's transforms hold where it is now.</summary>
+    private readonly Dictionary<DockSlot, (double Scale, double Lift)> _magnify = [];
     private long _magnifyFrameTick;
     private bool _smoothing;
     private List<DockSlot> _slots = [];
@@ -823,11 +823,7 @@ internal sealed partial class TaskbarDockWindow : Window
             double centre = index * SlotSize + SlotSize / 2;
             double scale = DockMagnificationRules.ComputeScale(along - centre, radius, maxScale);
             double lift = DockMagnificationRules.ComputeLiftDip(scale, IconSize, Motion);
-            // A slot not followed yet starts where its return animation has brought it.
-            var (nowScale, nowLift) = _magnify.TryGetValue(slot, out var state)
-                ? (state.Scale, state.Lift)
-                : (slot.Scale.ScaleX, _edge == DockEdge.Bottom ? slot.Lift.Y : _edge == DockEdge.Left ? -slot.Lift.X : slot.Lift.X);
-            _magnify[slot] = (nowScale, nowLift, scale, lift);
+            _magnify[slot] = (scale, lift);
         }
         if (_smoothing) return;
         _smoothing = true;
@@ -849,14 +845,16 @@ internal sealed partial class TaskbarDockWindow : Window
         bool settled = true;
         foreach (var slot in _slots)
         {
-            if (!_magnify.TryGetValue(slot, out var state)) continue;
-            double scale = state.Scale + (state.TargetScale - state.Scale) * follow;
-            double lift = state.Lift + (state.TargetLift - state.Lift) * follow;
-            if (Math.Abs(state.TargetScale - scale) < 0.001 && Math.Abs(state.TargetLift - lift) < 0.01)
-                (scale, lift) = (state.TargetScale, state.TargetLift);
+            if (!_magnify.TryGetValue(slot, out var target)) continue;
+            // From where the slot stands, also part way through its return animation.
+            double nowScale = slot.Scale.ScaleX;
+            double nowLift = _edge == DockEdge.Bottom ? slot.Lift.Y : _edge == DockEdge.Left ? -slot.Lift.X : slot.Lift.X;
+            double scale = nowScale + (target.Scale - nowScale) * follow;
+            double lift = nowLift + (target.Lift - nowLift) * follow;
+            if (Math.Abs(target.Scale - scale) < 0.001 && Math.Abs(target.Lift - lift) < 0.01)
+                (scale, lift) = target;
             else
                 settled = false;
-            _magnify[slot] = (scale, lift, state.TargetScale, state.TargetLift);
             SetMagnification(slot, scale, lift, null);
         }
         if (settled) StopSmoothing();

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using NorroTia.App.Tray;
 using NorroTia.Core.Models;
 
 namespace NorroTia.App.Interop;
@@ -13,13 +14,13 @@ namespace NorroTia.App.Interop;
 /// </summary>
 internal static class WindowBackdropCaptureService
 {
-    private const int SrcCopy = 0x00CC0020;
-    private const int CaptureBlt = 0x40000000;
+    private const uint SrcCopy = 0x00CC0020;
+    private const uint CaptureBlt = 0x40000000;
 
     public static IReadOnlyList<ColorContrastRules.SrgbColor> CaptureStripColors(params BackdropSampleStrip[] strips)
     {
         var colors = new List<ColorContrastRules.SrgbColor>();
-        var screen = GetDC(0);
+        var screen = NativeMethods.GetDC(0);
         if (screen == 0) return colors;
         try
         {
@@ -31,7 +32,7 @@ internal static class WindowBackdropCaptureService
         }
         finally
         {
-            ReleaseDC(0, screen);
+            NativeMethods.ReleaseDC(0, screen);
         }
 
         return colors;
@@ -39,14 +40,14 @@ internal static class WindowBackdropCaptureService
 
     private static ColorContrastRules.SrgbColor? TryAverage(nint screen, BackdropSampleStrip strip)
     {
-        var memory = CreateCompatibleDC(screen);
-        var bitmap = CreateCompatibleBitmap(screen, strip.Width, strip.Height);
+        var memory = Native.CreateCompatibleDC(screen);
+        var bitmap = Native.CreateCompatibleBitmap(screen, strip.Width, strip.Height);
         try
         {
             if (memory == 0 || bitmap == 0) return null;
-            var previous = SelectObject(memory, bitmap);
-            var copied = BitBlt(memory, 0, 0, strip.Width, strip.Height, screen, strip.Left, strip.Top, SrcCopy | CaptureBlt);
-            SelectObject(memory, previous);
+            var previous = Native.SelectObject(memory, bitmap);
+            var copied = Native.BitBlt(memory, 0, 0, strip.Width, strip.Height, screen, strip.Left, strip.Top, SrcCopy | CaptureBlt);
+            Native.SelectObject(memory, previous);
             if (!copied) return null;
 
             var header = new BitmapInfoHeader
@@ -73,8 +74,8 @@ internal static class WindowBackdropCaptureService
         }
         finally
         {
-            if (bitmap != 0) DeleteObject(bitmap);
-            if (memory != 0) DeleteDC(memory);
+            if (bitmap != 0) NativeMethods.DeleteObject(bitmap);
+            if (memory != 0) Native.DeleteDC(memory);
         }
     }
 
@@ -94,33 +95,6 @@ internal static class WindowBackdropCaptureService
         public int ClrImportant;
     }
 
-    [DllImport("user32.dll")]
-    private static extern nint GetDC(nint window);
-
-    [DllImport("user32.dll")]
-    private static extern int ReleaseDC(nint window, nint dc);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint CreateCompatibleDC(nint dc);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint CreateCompatibleBitmap(nint dc, int width, int height);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint SelectObject(nint dc, nint gdiObject);
-
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool BitBlt(nint target, int x, int y, int width, int height, nint source, int sourceX, int sourceY, int operation);
-
     [DllImport("gdi32.dll")]
     private static extern int GetDIBits(nint dc, nint bitmap, uint startLine, uint lines, [Out] int[] bits, ref BitmapInfoHeader header, uint usage);
-
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeleteObject(nint gdiObject);
-
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeleteDC(nint dc);
 }

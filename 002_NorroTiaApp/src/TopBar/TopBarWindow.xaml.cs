@@ -328,7 +328,6 @@ internal partial class TopBarWindow : Window
                 Marshal.SizeOf<DockNativeMethods.NativeRect>()) == DockNativeMethods.SOk
             ? new PixelRect(frame.Left, frame.Top, frame.Right, frame.Bottom)
             : windowRect;
-        var monitor = _target.Monitor.Bounds;
         var style = (long)NativeMethods.GetWindowLongPtr(window, NativeMethods.GWL_STYLE);
         var exStyle = NativeMethods.GetExStyleOf(window);
         var moved = TopBarReserveRules.ComputeNudgedWindowRect(
@@ -337,7 +336,7 @@ internal partial class TopBarWindow : Window
             _strip,
             DockAppBarController.GetLiveWorkingArea(_target.Monitor) ?? _target.Monitor.WorkingArea,
             isMaximized: DockNativeMethods.IsZoomed(window),
-            isFullScreen: visible.Left <= monitor.Left && visible.Top <= monitor.Top && visible.Right >= monitor.Right && visible.Bottom >= monitor.Bottom,
+            isFullScreen: DockVacateRules.CoversMonitor(visible, _target.Monitor.Bounds),
             isTopmost: (exStyle & NativeMethods.WsExTopMost) != 0,
             isToolOrPopup: (exStyle & NativeMethods.WsExToolWindow) != 0 || (style & NativeMethods.WsPopup) != 0,
             hasOwner: NativeMethods.GetWindow(window, NativeMethods.GwOwner) != 0,

@@ -232,10 +232,7 @@ public static class DesktopStyleRules
             return;
         }
 
-        var previous = ComponentLook(component.Kind, previousStyle, notepadBackgroundOpacity);
-        if (!string.Equals(appearance.BackgroundColor, previous.BackgroundColor, StringComparison.OrdinalIgnoreCase)
-            || Math.Abs(appearance.BackgroundOpacity - previous.BackgroundOpacity) > 0.005
-            || !string.Equals(appearance.TextColor, previous.TextColor, StringComparison.OrdinalIgnoreCase))
+        if (HasOwnComponentLook(component, previousStyle, notepadBackgroundOpacity))
         {
             return;
         }
@@ -244,6 +241,22 @@ public static class DesktopStyleRules
         appearance.BackgroundColor = next.BackgroundColor;
         appearance.BackgroundOpacity = next.BackgroundOpacity;
         appearance.TextColor = next.TextColor;
+    }
+
+    /// <summary>
+    /// Whether a component shows colours of its own: any of background, opacity or text differs
+    /// from the shared look of <paramref name="style"/> (<see cref="ComponentLook"/>).
+    /// </summary>
+    public static bool HasOwnComponentLook(
+        DesktopComponentState component,
+        DesktopStyleState style,
+        double notepadBackgroundOpacity)
+    {
+        var appearance = component.Appearance;
+        var shared = ComponentLook(component.Kind, style, notepadBackgroundOpacity);
+        return !string.Equals(appearance.BackgroundColor, shared.BackgroundColor, StringComparison.OrdinalIgnoreCase)
+            || Math.Abs(appearance.BackgroundOpacity - shared.BackgroundOpacity) > 0.005
+            || !string.Equals(appearance.TextColor, shared.TextColor, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsTextFirst(DesktopComponentKind kind) =>

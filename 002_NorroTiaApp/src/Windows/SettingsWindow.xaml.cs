@@ -1221,7 +1221,8 @@ public partial class SettingsWindow : Window
         // Each part follows this look unless it is set apart: the cards one by one on the Components
         // page, the bar and the launcher on their own pages; the dock always follows.
         page.Children.Add(SectionHeader(AppearancePartLookRules.SectionTitle));
-        var customCardCount = _app.State.DesktopExperience.Components.Count(component => component.IsVisible && HasOwnLook(component));
+        var customCardCount = _app.State.DesktopExperience.Components.Count(component =>
+            component.IsVisible && DesktopStyleRules.HasOwnComponentLook(component, _app.State.Style, SharedNotepadOpacity));
         var launcherFollows = _app.State.LauncherAppearance.FollowCardLook;
         var topBarFollows = _app.State.TopBar.FollowCardLook;
         var summary = new TextBlock
@@ -1354,18 +1355,6 @@ public partial class SettingsWindow : Window
 
     private static string FollowText(bool follows) =>
         follows ? AppearancePartLookRules.FollowGlobalText : AppearancePartLookRules.CustomizedText;
-
-    /// <summary>
-    /// Whether a component shows colours of its own: any of background, opacity or text differs
-    /// from the shared look, the test <see cref="DesktopStyleRules.ApplySharedComponentLook"/> makes.
-    /// </summary>
-    private bool HasOwnLook(DesktopComponentState component)
-    {
-        var shared = DesktopStyleRules.ComponentLook(component.Kind, _app.State.Style, SharedNotepadOpacity);
-        return !string.Equals(component.Appearance.BackgroundColor, shared.BackgroundColor, StringComparison.OrdinalIgnoreCase)
-            || Math.Abs(component.Appearance.BackgroundOpacity - shared.BackgroundOpacity) > 0.005
-            || !string.Equals(component.Appearance.TextColor, shared.TextColor, StringComparison.OrdinalIgnoreCase);
-    }
 
     private static string DescribeStyle(DesktopStyleState style)
     {

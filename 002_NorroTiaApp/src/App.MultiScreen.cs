@@ -424,9 +424,7 @@ public partial class App
         }
 
         var monitors = MonitorIdentityResolver.ResolveConnected();
-        var root = monitors.FirstOrDefault(monitor => monitor.MonitorKey == _state.MultiScreen?.RootMonitorKey)
-            ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
-        if (root is null)
+        if (RootMonitor(monitors) is not { } root)
             return;
         DesktopExperienceRules.Normalize(experience);
         _state.DesktopExperience = experience;
@@ -453,6 +451,11 @@ public partial class App
         }
         SaveNow();
     }
+
+    /// <summary>The root desktop's monitor: the one it is bound to, else the primary; null when neither is connected.</summary>
+    private ResolvedMonitor? RootMonitor(IReadOnlyList<ResolvedMonitor> monitors) =>
+        monitors.FirstOrDefault(monitor => monitor.MonitorKey == _state.MultiScreen?.RootMonitorKey)
+            ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
 
     private void SetQuickPlacesForScreen(string screenKey, List<QuickPlaceState> items)
     {

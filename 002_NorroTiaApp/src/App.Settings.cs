@@ -269,9 +269,7 @@ public partial class App
     internal WidgetWindowBase? AddRootWidget(NewWidgetKind kind)
     {
         var monitors = MonitorIdentityResolver.ResolveConnected();
-        var root = monitors.FirstOrDefault(monitor => monitor.MonitorKey == _state.MultiScreen?.RootMonitorKey)
-            ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
-        if (root is null)
+        if (RootMonitor(monitors) is not { } root)
             return null;
         var layout = MultiScreenHost.CurrentLayoutKey(monitors);
         WidgetWindowBase window;

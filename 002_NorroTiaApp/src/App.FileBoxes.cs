@@ -41,8 +41,7 @@ public partial class App
         _fileBoxEdgeDock = new FileBoxEdgeDockController(_desktopPeek, _fileBoxWindows, ScheduleSave, OwnedMonitorDeviceName);
         FileBoxGroupRules.NormalizeGroups(_state.FileBoxes);
         UnclaimedDesktopRules.Normalize(_state.FileBoxes);
-        if (_state.UnclaimedDesktopEnabled && !_state.FileBoxes.Any(box => box.IsUnclaimedDesktop))
-            _state.FileBoxes.Add(new FileBoxState { IsUnclaimedDesktop = true, Title = UnclaimedDesktopRules.Title });
+        AddMissingUnclaimedDesktopBox();
 
         foreach (var tabs in FileBoxGroupRules.PartitionIntoHosts(ScreenProfileAccessor.GetFileBoxesForScreen(_state, null)))
         {
@@ -66,6 +65,16 @@ public partial class App
             desktop.Changed += () => FollowDesktopSurface(
                 _desktopPeek?.IsActive == true ? [] : _fileBoxWindows.Where(box => !box.IsEdgeDockExpanded), desktop);
         SystemEvents.DisplaySettingsChanged += OnFileBoxDisplaySettingsChanged;
+    }
+
+    /// <summary>The unclaimed box, added to the saved boxes when it is turned on and there is none yet; null otherwise.</summary>
+    private FileBoxState? AddMissingUnclaimedDesktopBox()
+    {
+        if (!_state.UnclaimedDesktopEnabled || _state.FileBoxes.Any(box => box.IsUnclaimedDesktop))
+            return null;
+        var box = new FileBoxState { IsUnclaimedDesktop = true, Title = UnclaimedDesktopRules.Title };
+        _state.FileBoxes.Add(box);
+        return box;
     }
 
     /// <summary>Creates and wires one box window for a box or a tab group; the caller shows and places it.</summary>

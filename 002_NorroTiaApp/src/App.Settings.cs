@@ -336,12 +336,8 @@ public partial class App
     /// </summary>
     internal void ApplyFileBoxAutomation()
     {
-        if (_state.UnclaimedDesktopEnabled && !_state.FileBoxes.Any(box => box.IsUnclaimedDesktop))
-        {
-            var box = new FileBoxState { IsUnclaimedDesktop = true, Title = UnclaimedDesktopRules.Title };
-            _state.FileBoxes.Add(box);
+        if (AddMissingUnclaimedDesktopBox() is { } box)
             CreateFileBoxWindow([box]);
-        }
         ScheduleSave();
         ScheduleDesktopRefresh();
     }

@@ -595,18 +595,14 @@ public partial class SettingsWindow : Window
     {
         var section = new StackPanel();
         section.Children.Add(SectionHeader("我的卡片"));
-        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
-        if (_screens.IsEnabled() && screens.Count > 1)
+        var screenBox = ScreenChoiceBox(_componentScreenKey, key =>
         {
-            var screenBox = ChoiceBox(
-                screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
-                _componentScreenKey,
-                key =>
-                {
-                    _componentScreenKey = key;
-                    _selectedCard = null;
-                    RebuildComponentsPageLater();
-                });
+            _componentScreenKey = key;
+            _selectedCard = null;
+            RebuildComponentsPageLater();
+        });
+        if (screenBox is not null)
+        {
             screenBox.Name = "ComponentScreenComboBox";
             section.Children.Add(Row("ComponentScreenRow", "屏幕", "每块屏幕有自己的卡片。", screenBox, ["多屏", "显示器"]));
         }
@@ -1307,7 +1303,6 @@ public partial class SettingsWindow : Window
     {
         var content = new StackPanel();
         var screenKey = string.Empty;
-        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
         var presets = new WrapPanel();
         void ShowPreset()
         {
@@ -1315,18 +1310,13 @@ public partial class SettingsWindow : Window
             foreach (var card in presets.Children.OfType<RadioButton>())
                 card.IsChecked = Equals(card.Tag, active);
         }
-        if (_screens.IsEnabled() && screens.Count > 1)
+        var screenBox = ScreenChoiceBox(screenKey, key =>
         {
-            var screenBox = ChoiceBox(
-                screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
-                screenKey,
-                key =>
-                {
-                    screenKey = key;
-                    ShowPreset();
-                });
+            screenKey = key;
+            ShowPreset();
+        });
+        if (screenBox is not null)
             content.Children.Add(Row("LayoutScreenRow", "屏幕", "每块屏幕有自己的布局。", screenBox));
-        }
         foreach (var (preset, label, name) in new[]
                  {
                      (DesktopLayoutPreset.QuietInformation, "安静信息", "QuietInformationPresetRadio"),
@@ -1704,6 +1694,21 @@ public partial class SettingsWindow : Window
         list.SetResourceReference(BorderBrushProperty, "SettingsSurfaceBorderBrush");
         list.SetResourceReference(ForegroundProperty, "IceInkBrush");
         return list;
+    }
+
+    /// <summary>
+    /// The screens a page picks one of by its screen key (the root desktop's is empty), while
+    /// multi-screen is on with more than one screen; null otherwise.
+    /// </summary>
+    private ComboBox? ScreenChoiceBox(string selectedKey, Action<string> picked)
+    {
+        var screens = _screens.GetScreens().DistinctBy(screen => screen.ScreenKey).ToList();
+        if (!_screens.IsEnabled() || screens.Count <= 1)
+            return null;
+        return ChoiceBox(
+            screens.Select(screen => (screen.ScreenKey, screen.DisplayLabel + (screen.IsPrimary ? "（主屏幕）" : string.Empty))),
+            selectedKey,
+            picked);
     }
 
     /// <summary>A drop-down of fixed choices that reports the one the user picks.</summary>

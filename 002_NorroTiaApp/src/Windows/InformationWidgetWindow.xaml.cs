@@ -170,8 +170,7 @@ public partial class InformationWidgetWindow : WidgetWindowBase
         // The clock's lines and its divider take the spec's ink.
         if (spec.EffectiveTextColor is { } ink)
         {
-            var inkBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ink));
-            inkBrush.Freeze();
+            var inkBrush = Brush(ink, 1);
             ClockTimeText.Foreground = inkBrush;
             ClockDateText.Foreground = inkBrush;
             ClockDivider.Background = inkBrush;

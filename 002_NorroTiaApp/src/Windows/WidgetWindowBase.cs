@@ -556,7 +556,7 @@ public abstract class WidgetWindowBase : Window
         return point.X >= 0 && point.Y >= 0 && point.X < element.ActualWidth && point.Y < element.ActualHeight;
     }
 
-    private static SolidColorBrush Brush(string color, double opacity)
+    protected static SolidColorBrush Brush(string color, double opacity)
     {
         var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)) { Opacity = opacity };
         brush.Freeze();

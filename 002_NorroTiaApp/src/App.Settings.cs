@@ -269,9 +269,7 @@ public partial class App
     internal WidgetWindowBase? AddRootWidget(NewWidgetKind kind)
     {
         var monitors = MonitorIdentityResolver.ResolveConnected();
-        var root = monitors.FirstOrDefault(monitor => monitor.MonitorKey == _state.MultiScreen?.RootMonitorKey)
-            ?? monitors.FirstOrDefault(monitor => monitor.IsPrimary);
-        if (root is null)
+        if (RootMonitor(monitors) is not { } root)
             return null;
         var layout = MultiScreenHost.CurrentLayoutKey(monitors);
         WidgetWindowBase window;
@@ -338,12 +336,8 @@ public partial class App
     /// </summary>
     internal void ApplyFileBoxAutomation()
     {
-        if (_state.UnclaimedDesktopEnabled && !_state.FileBoxes.Any(box => box.IsUnclaimedDesktop))
-        {
-            var box = new FileBoxState { IsUnclaimedDesktop = true, Title = UnclaimedDesktopRules.Title };
-            _state.FileBoxes.Add(box);
+        if (AddMissingUnclaimedDesktopBox() is { } box)
             CreateFileBoxWindow([box]);
-        }
         ScheduleSave();
         ScheduleDesktopRefresh();
     }

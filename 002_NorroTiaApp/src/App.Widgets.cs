@@ -213,7 +213,7 @@ public partial class App
 
     internal static void CopyTodoLookFromComponent(TodoWidgetState todo, DesktopComponentState component)
     {
-        CopyAppearance(component.Appearance, todo.Appearance);
+        FileBoxGroupRules.CopyAppearance(component.Appearance, todo.Appearance);
         todo.CornerRadius = component.CornerRadius;
         todo.FontScale = component.FontScale;
         todo.FontFamily = component.FontFamily;
@@ -221,7 +221,7 @@ public partial class App
 
     internal static void SyncComponentFromTodo(DesktopComponentState component, TodoWidgetState todo)
     {
-        CopyAppearance(todo.Appearance, component.Appearance);
+        FileBoxGroupRules.CopyAppearance(todo.Appearance, component.Appearance);
         component.CornerRadius = todo.CornerRadius;
         component.FontScale = todo.FontScale;
         component.FontFamily = todo.FontFamily;
@@ -323,17 +323,5 @@ public partial class App
         }
 
         _widgetWindows.Clear();
-    }
-
-    private static void CopyAppearance(WidgetAppearanceState source, WidgetAppearanceState target)
-    {
-        target.BackgroundColor = source.BackgroundColor;
-        target.BackgroundOpacity = source.BackgroundOpacity;
-        target.HeaderColor = source.HeaderColor;
-        target.HeaderOpacity = source.HeaderOpacity;
-        target.TextColor = source.TextColor;
-        target.TitleFontFamily = source.TitleFontFamily;
-        target.TitleFontBold = source.TitleFontBold;
-        target.TitleFontItalic = source.TitleFontItalic;
     }
 }

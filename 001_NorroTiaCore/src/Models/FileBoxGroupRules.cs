@@ -459,7 +459,7 @@ public static class FileBoxGroupRules
         return hosts;
     }
 
-    private static void CopyAppearance(WidgetAppearanceState source, WidgetAppearanceState target)
+    public static void CopyAppearance(WidgetAppearanceState source, WidgetAppearanceState target)
     {
         target.BackgroundColor = source.BackgroundColor;
         target.BackgroundOpacity = source.BackgroundOpacity;

@@ -276,7 +276,14 @@ internal sealed class ElevatedWindowHelperClient : IDisposable
         }
         finally
         {
-            _startLock.Release();
+            try
+            {
+                _startLock.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose ran while this start was in progress; there is nothing left to release.
+            }
         }
     }
 

@@ -172,6 +172,8 @@ internal sealed partial class TaskbarFullHideController : IDisposable
                         }, TaskScheduler.Default);
                     }
                 });
+                _hooks.Add(minimize);
+                _hooks.Add(focusTheft);
             }
             catch
             {

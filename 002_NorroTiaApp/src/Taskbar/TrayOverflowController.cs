@@ -80,7 +80,7 @@ internal sealed class TrayOverflowController : IDisposable
         var result = await OpenAsync(true, panel, explorerProcessId, onAttempt, cancellationToken);
         var cleanup = _lateBootstrapCleanup;
         if (cleanup is not null) await cleanup.WaitAsync(cancellationToken);
-        return (!IsVisible, result == "no-chevron");
+        return (result == "opened" && !IsVisible, result == "no-chevron");
     }
 
     /// <summary>

@@ -39,9 +39,9 @@ public partial class DayEditWindow : Window
     {
         if (e.Key != Key.Enter) return;
         e.Handled = true;
-        // The number is the line count plus one, counting wrapped lines, and it does not depend on
-        // where the caret is.
-        var nextNumber = Editor.Text.Trim().Length == 0 ? 1 : Editor.LineCount + 1;
+        // The number is the line count plus one, counting only lines separated by line breaks, and
+        // it does not depend on where the caret is.
+        var nextNumber = Editor.Text.Trim().Length == 0 ? 1 : ReadLines().Count + 1;
         var insertion = Environment.NewLine + nextNumber + ". ";
         var index = Editor.CaretIndex;
         Editor.Text = Editor.Text.Insert(index, insertion);

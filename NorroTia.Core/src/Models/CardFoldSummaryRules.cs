@@ -4,7 +4,7 @@ using NorroTia.Core.Services;
 namespace NorroTia.Core.Models;
 
 /// <summary>
-/// Pure helpers for card-folded summary chips (issue #46). Headline counts follow
+/// Pure helpers for card-folded summary chips. Headline counts follow
 /// panel scope: daily vs weekly todo lists in <see cref="TodoCard"/>.
 /// </summary>
 public static class CardFoldSummaryRules

@@ -3,7 +3,7 @@ using System;
 namespace NorroTia.Core.Models;
 
 /// <summary>
-/// Pure timing and gating helpers for card fold / item list motion (issue #48).
+/// Pure timing and gating helpers for card fold / item list motion.
 /// Animations are skipped when the app motion level is off or OS reduced motion is on.
 /// </summary>
 public static class CardMotionRules

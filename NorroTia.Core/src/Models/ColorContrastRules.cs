@@ -28,7 +28,7 @@ public static class ColorContrastRules
 
     /// <summary>
     /// Maximum total item-surface strength allowed for secondary text to merge with primary ink
-    /// in near-clear mode (see PHASES.md §9.5-M6).
+    /// in near-clear mode.
     /// </summary>
     public const double NearClearMaxItemSurfaceStrength = 0.16;
 
@@ -48,7 +48,7 @@ public static class ColorContrastRules
 
     /// <summary>
     /// Resolved secondary-text alpha for the actual render context. Reduced-item-glass /
-    /// near-clear mode merges secondary text with primary ink (alpha 1.0) per §9.5-M6.
+    /// near-clear mode merges secondary text with primary ink (alpha 1.0).
     /// </summary>
     public static double ResolveSecondaryTextAlpha(double renderedBackgroundOpacity)
     {

@@ -1,8 +1,7 @@
 namespace NorroTia.Core.Models;
 
 /// <summary>
-/// Scroll-affordance math for V0.8.1 "N 项" hints. Pure: only doubles/ints, no WPF.
-/// See docs/PHASES.md → V0.8.1.
+/// Scroll-affordance math for "N 项" hints. Pure: only doubles/ints, no WPF.
 /// </summary>
 public static class ComponentListScrollRules
 {

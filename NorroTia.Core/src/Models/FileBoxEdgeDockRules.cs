@@ -274,11 +274,11 @@ public static class FileBoxEdgeDockRules
         {
             // With no monitors there is no DPI to apply, so placement values are used as raw
             // pixels with floors of 220 by 160.
-            var fb = Math.Max(220, (int)Math.Round(placement.Width));
+            var wb = Math.Max(220, (int)Math.Round(placement.Width));
             var hb = Math.Max(160, (int)Math.Round(cardHeightDip));
             var xb = (int)Math.Round(placement.Left);
             var yb = (int)Math.Round(placement.Top);
-            return new PixelRect(xb, yb, xb + fb, yb + hb);
+            return new PixelRect(xb, yb, xb + wb, yb + hb);
         }
 
         if (!string.IsNullOrWhiteSpace(currentLayoutKey)

@@ -71,7 +71,7 @@ public sealed class LauncherAppearanceState
 
         // Worked example: GlassDensity 0.66 gives the default 0.46, and each 0.1 of density moves
         // opacity by 0.06, so 0.96 gives 0.64; the result is clamped to [0.12, 1].
-        var opacity = Math.Clamp(DefaultSurfaceOpacity + (style.GlassDensity - 0.66) * 0.6, MinimumSurfaceOpacity, 1);
+        var opacity = Math.Clamp(DefaultSurfaceOpacity + (style.GlassDensity - DesktopStyleRules.DefaultGlassDensity) * 0.6, MinimumSurfaceOpacity, 1);
         var palette = DesktopStyleRules.GetPalette(style.Palette);
         return style.Glass switch
         {

@@ -40,7 +40,7 @@ public sealed class DesktopStyleState
         set => _accentColor = WidgetAppearanceRules.CoerceColorOrDefault(value, "#1EA9FF");
     }
 
-    private double _glassDensity = 0.66;
+    private double _glassDensity = DesktopStyleRules.DefaultGlassDensity;
     public double GlassDensity
     {
         get => _glassDensity;

@@ -9,7 +9,7 @@ public static class FileBoxExpansionRules
         PixelRect workArea,
         double desiredHeightDip,
         double dpiScaleY,
-        double minimumHeightDip = 166)
+        double minimumHeightDip = ScreenProfileAccessor.MinimumWidgetHeightDip)
     {
         if (!current.HasArea || !workArea.HasArea || !double.IsFinite(dpiScaleY) || dpiScaleY <= 0)
         {

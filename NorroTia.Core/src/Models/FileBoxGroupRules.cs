@@ -308,7 +308,7 @@ public static class FileBoxGroupRules
             tab.IsCollapsed = false;
             // A collapsed tab is reopened at its remembered height, or 306 when none is stored,
             // never under 166 DIP.
-            tab.Placement.Height = Math.Max(166,
+            tab.Placement.Height = Math.Max(ScreenProfileAccessor.MinimumWidgetHeightDip,
                 tab.ExpandedHeight > 0 ? tab.ExpandedHeight : 306);
         }
 

@@ -24,7 +24,7 @@ public static class LauncherReadabilityRules
         // NaN or infinite requests fall back to 0.46; other values are clamped to 0–1.
         var requested = double.IsFinite(requestedOpacity)
             ? Math.Clamp(requestedOpacity, 0d, 1d)
-            : 0.46;
+            : LauncherAppearanceState.DefaultSurfaceOpacity;
         var dark = ColorContrastRules.ParseHex(DarkInkColor);
         var light = ColorContrastRules.ParseHex(LightInkColor);
         // The search starts at 0.01 or more even when 0 is requested.

@@ -96,7 +96,7 @@ public sealed class DockBackgroundPinMatcher
 
     public bool HasSamePins(IReadOnlyList<DockPinnedApp> pins)
     {
-        var pathCount = 0;
+        var pinCount = 0;
         foreach (var pin in pins)
         {
             // Folder pins are never represented by this matcher snapshot.
@@ -112,12 +112,12 @@ public sealed class DockBackgroundPinMatcher
                 return false;
             }
 
-            pathCount++;
+            pinCount++;
         }
 
         // Equal counts plus every incoming pin found with the same path and arguments means the
         // sets match; extra stored pins fail the count.
-        return pathCount == _pins.Length;
+        return pinCount == _pins.Length;
     }
 
     public IReadOnlySet<DockBackgroundPinMatch> MatchProcesses(IReadOnlyList<RunningAppProcess> runningProcesses)
@@ -129,7 +129,7 @@ public sealed class DockBackgroundPinMatcher
             return FrozenSet<DockBackgroundPinMatch>.Empty;
         }
 
-        var matchedKeys = new HashSet<DockBackgroundPinMatch>();
+        var matches = new HashSet<DockBackgroundPinMatch>();
         foreach (var process in runningProcesses)
         {
             var (rawExecutable, rawAumid) = process;
@@ -145,7 +145,7 @@ public sealed class DockBackgroundPinMatcher
             // identity hint but not as ProcessExecutable, so ownership verification skips it.
             if (hasAppId && _pinsByKey.TryGetValue($"aumid:{aumid!.Trim()}", out var appIdPin))
             {
-                matchedKeys.Add(new DockBackgroundPinMatch(
+                matches.Add(new DockBackgroundPinMatch(
                     DockPinRules.IdentityKey(appIdPin),
                     appIdPin.ExecutablePath,
                     appIdPin.Arguments,
@@ -173,7 +173,7 @@ public sealed class DockBackgroundPinMatcher
             if (matchedKey is not null)
             {
                 var pin = _pinsByKey[matchedKey];
-                matchedKeys.Add(new DockBackgroundPinMatch(
+                matches.Add(new DockBackgroundPinMatch(
                     matchedKey,
                     pin.ExecutablePath,
                     pin.Arguments,
@@ -181,7 +181,7 @@ public sealed class DockBackgroundPinMatcher
             }
         }
 
-        return matchedKeys.ToFrozenSet();
+        return matches.ToFrozenSet();
     }
 
     internal static IReadOnlySet<string> VerifyMatches(

@@ -790,7 +790,7 @@ public static class DockQuitRules
         // 额外补入同一个专属安装根下、且共享应用主名的兄弟进程（如无版本的渲染子进程）。
         if (seedAppRoots.Count > 0)
         {
-            var matchedBeforeSiblingPass = false;
+            var siblingMatched = false;
             foreach (var (pid, (candidate, normalized)) in candidatesByPid)
             {
                 if (matchedPids.Contains(pid) || !IsNarrowlyRelatedCandidate(normalized))
@@ -808,13 +808,13 @@ public static class DockQuitRules
                     && HasMatchingAppStem(normalized!, seedStems))
                 {
                     matchedPids.Add(pid);
-                    matchedBeforeSiblingPass = true;
+                    siblingMatched = true;
                 }
             }
 
             // New siblings may have matched parents or children of their own, so the tree
             // expansion runs again.
-            if (matchedBeforeSiblingPass)
+            if (siblingMatched)
             {
                 ExpandRelatedSeedRoots();
             }

@@ -212,12 +212,12 @@ public static class WindowActivationRules
                     return PickPreferredCandidate(attentionFlashing, preferredMinimizedHandle);
                 }
 
-                var trending = directlyActivatable
+                var pendingAttention = directlyActivatable
                     .Where(w => attentionPriority(w.Handle) >= 1)
                     .ToArray();
-                if (trending.Length > 0)
+                if (pendingAttention.Length > 0)
                 {
-                    return PickPreferredCandidate(trending, preferredMinimizedHandle);
+                    return PickPreferredCandidate(pendingAttention, preferredMinimizedHandle);
                 }
             }
         }

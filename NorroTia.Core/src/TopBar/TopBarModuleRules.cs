@@ -319,7 +319,7 @@ public static class TopBarModuleRules
         var clampedQuality = signalQuality is { } quality ? Math.Clamp(quality, 0, 100) : (int?)null;
         var label = FormatWirelessLabel(cleanSsid, showWifiName);
 
-        var stat = clampedQuality switch
+        var tooltip = clampedQuality switch
         {
             { } q when cleanSsid is { } ssid => $"WLAN：{ssid}（信号 {q}%）",
             { } q => $"WLAN（信号 {q}%）",
@@ -327,7 +327,7 @@ public static class TopBarModuleRules
             _ => "WLAN",
         };
 
-        return new TopBarNetworkStatus(true, true, label, cleanSsid, clampedQuality, stat);
+        return new TopBarNetworkStatus(true, true, label, cleanSsid, clampedQuality, tooltip);
     }
 
     /// <summary>

@@ -99,29 +99,29 @@ public static class TopBarSearchRowRules
         // Two different probe queries are substituted so the comparison below can prove the
         // placeholder actually lands in the path, query or fragment. The second probe carries a
         // space, an ampersand and non-ASCII text to exercise escaping.
-        var emptyQueryUrl = BuildBrowserUrl(normalizedTemplate, "alpha");
-        var userSuppliedQuery = "hello world&a=1 测试";
-        var escapedQueryUrl = BuildBrowserUrl(normalizedTemplate, userSuppliedQuery);
-        if (!Uri.TryCreate(emptyQueryUrl, UriKind.Absolute, out var emptyQueryUri) ||
+        var plainProbeUrl = BuildBrowserUrl(normalizedTemplate, "alpha");
+        var escapingProbeQuery = "hello world&a=1 测试";
+        var escapedQueryUrl = BuildBrowserUrl(normalizedTemplate, escapingProbeQuery);
+        if (!Uri.TryCreate(plainProbeUrl, UriKind.Absolute, out var plainProbeUri) ||
             !Uri.TryCreate(escapedQueryUrl, UriKind.Absolute, out var escapedQueryUri))
         {
             return false;
         }
 
-        var validHttpScheme = emptyQueryUri.Scheme == Uri.UriSchemeHttp ||
-            emptyQueryUri.Scheme == Uri.UriSchemeHttps;
+        var validHttpScheme = plainProbeUri.Scheme == Uri.UriSchemeHttp ||
+            plainProbeUri.Scheme == Uri.UriSchemeHttps;
 
         // Both probe URLs must stay on the same http(s) scheme and the same non-empty host with no
         // userinfo. Their path, query and fragment must also differ, so a placeholder sitting only
         // in the host, or one that changes nothing, is rejected.
         return validHttpScheme &&
-            escapedQueryUri.Scheme == emptyQueryUri.Scheme &&
-            !string.IsNullOrEmpty(emptyQueryUri.Host) &&
-            string.Equals(emptyQueryUri.Host, escapedQueryUri.Host, StringComparison.OrdinalIgnoreCase) &&
-            string.IsNullOrEmpty(emptyQueryUri.UserInfo) &&
+            escapedQueryUri.Scheme == plainProbeUri.Scheme &&
+            !string.IsNullOrEmpty(plainProbeUri.Host) &&
+            string.Equals(plainProbeUri.Host, escapedQueryUri.Host, StringComparison.OrdinalIgnoreCase) &&
+            string.IsNullOrEmpty(plainProbeUri.UserInfo) &&
             string.IsNullOrEmpty(escapedQueryUri.UserInfo) &&
             !string.Equals(
-                emptyQueryUri.PathAndQuery + emptyQueryUri.Fragment,
+                plainProbeUri.PathAndQuery + plainProbeUri.Fragment,
                 escapedQueryUri.PathAndQuery + escapedQueryUri.Fragment,
                 StringComparison.Ordinal);
     }

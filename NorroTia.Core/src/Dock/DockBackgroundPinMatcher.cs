@@ -132,9 +132,7 @@ public sealed class DockBackgroundPinMatcher
         var matches = new HashSet<DockBackgroundPinMatch>();
         foreach (var process in runningProcesses)
         {
-            var (rawExecutable, rawAumid) = process;
-            var executable = rawExecutable;
-            var aumid = rawAumid;
+            var (executable, aumid) = process;
             if (DockQuitRules.IsProtectedExecutable(executable) || DockQuitRules.IsProtectedAumid(aumid))
             {
                 continue;

@@ -507,7 +507,7 @@ public static class TopBarModuleRules
             // Layout keys include the full 32-bit HKL, so two layouts that share a language ID
             // still get different keys. Profile keys use the CLSID and profile GUID for the same
             // reason.
-            return $"hkl:{languageId:X4}:{unchecked((uint)(nint)keyboardLayout):X8}";
+            return $"hkl:{languageId:X4}:{unchecked((uint)keyboardLayout):X8}";
         }
 
         return $"tip:{languageId:X4}:{clsid:N}:{profileGuid:N}";

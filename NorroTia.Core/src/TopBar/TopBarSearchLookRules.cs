@@ -98,7 +98,7 @@ public static class TopBarSearchLookRules
         var glassSurface = WithAlphaByte(fallbackTint, fallbackAlpha);
         // The fallback surface is never below alpha 240, even when the glass alpha is lower.
         var rowEvidenceAlpha = (byte)Math.Max(
-            (double)fallbackAlpha,
+            fallbackAlpha,
             Math.Ceiling(0.94 * 255));
         var fallbackSurface = WithAlphaByte(fallbackTint, rowEvidenceAlpha);
         // When the glass cannot hold 4.5:1 over both dark and light backdrops, text shadow is

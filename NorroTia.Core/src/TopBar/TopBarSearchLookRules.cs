@@ -99,12 +99,12 @@ public static class TopBarSearchLookRules
         // The fallback surface is never below alpha 240, even when the glass alpha is lower.
         var rowEvidenceAlpha = (byte)Math.Max(
             fallbackAlpha,
-            Math.Ceiling(0.94 * 255));
+            Math.Ceiling(MinimumFallbackOpacity * 255));
         var fallbackSurface = WithAlphaByte(fallbackTint, rowEvidenceAlpha);
         // When the glass cannot hold 4.5:1 over both dark and light backdrops, text shadow is
         // turned on.
         var lowContrastSurface = !HasContrast(foreground, glassSurface);
-        var translucentHover = darkInk ? "#14122C44" : DarkSurfaceHoverRow;
+        var translucentHover = darkInk ? LightSurfaceHoverRow : DarkSurfaceHoverRow;
         var hover = HasContrast(foreground, glassSurface, translucentHover)
             ? translucentHover
             : darkInk ? "#14FFFFFF" : "#26000000";
@@ -115,7 +115,7 @@ public static class TopBarSearchLookRules
             foreground,
             hover,
             lowContrastSurface);
-        var badgeBackground = darkInk ? "#14122C44" : DarkSurfaceBadgeBackground;
+        var badgeBackground = darkInk ? LightSurfaceBadgeBackground : DarkSurfaceBadgeBackground;
         // The badge is tested with the row states stacked under it. If any combination fails, the
         // badge flips to the opposite tone.
         if (!HasContrastAcrossRows(foreground, glassSurface, hover, active, badgeBackground))
@@ -233,7 +233,7 @@ public static class TopBarSearchLookRules
         string hover,
         bool useTextShadow)
     {
-        var focusScrim = useDarkInk ? "#22122C44" : "#30FFFFFF";
+        var focusScrim = useDarkInk ? LightSurfaceFallbackActiveRow : DarkSurfaceFallbackActiveRow;
         var defaultAccent = IsDefaultAccent(accentRgb);
         var defaultActive = useDarkInk
             ? LightSurfaceDefaultActiveRow

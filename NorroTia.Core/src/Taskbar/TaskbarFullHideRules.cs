@@ -36,7 +36,7 @@ public static class TaskbarFullHideRules
         return ShellSurfaceWindows.ClassifySystemMenu(name, process) switch
         {
             SystemSurfaceKind.Taskbar => TaskbarFullHideForeground.Taskbar,
-            SystemSurfaceKind.TaskbarPopup => name is "TopLevelWindowForOverflowXamlIsland" or "NotifyIconOverflowWindow" or "LauncherTipContextMenu"
+            SystemSurfaceKind.TaskbarPopup => name is ShellSurfaceWindows.OverflowXamlClass or ShellSurfaceWindows.NotifyIconOverflowClass or ShellSurfaceWindows.QuickLinkMenuClass
                 ? TaskbarFullHideForeground.Panel
                 : TaskbarFullHideForeground.Popup,
             SystemSurfaceKind.GlobalSystemMenu => TaskbarFullHideForeground.Panel,
@@ -77,7 +77,7 @@ public static class TaskbarFullHideRules
     /// key held.
     /// </summary>
     public static bool ShouldReleaseFocus(bool initial, bool sessionEnded, long? sinceMinimizeMs, bool modifierHeld) =>
-        initial || (sinceMinimizeMs is >= 0 and <= 450) || (sessionEnded && !modifierHeld);
+        initial || (sinceMinimizeMs is >= 0 and <= TaskbarPassiveFocusRules.MinimizeGraceWindowMs) || (sessionEnded && !modifierHeld);
 
     /// <summary>
     /// Visibility may change only when the requested state matches whether input is enabled.

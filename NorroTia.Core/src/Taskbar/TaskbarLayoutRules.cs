@@ -88,7 +88,7 @@ public static class TaskbarLayoutRules
             DockEdge.Right => monitor.Right - taskbar.Left,
             _ => monitor.Bottom - taskbar.Top
         };
-        return collapsedThickness <= 8;
+        return collapsedThickness <= TaskbarCornerRules.ExpandedTaskbarThresholdPixels;
     }
 
     public static PixelRect AvoidTaskbar(PixelRect workingArea, PixelRect monitor, PixelRect taskbar, DockEdge edge, int revealInset = 0)

@@ -21,7 +21,7 @@ public static class DockVacateRules
         MenuClass,
         "tooltips_class32",
         "ComboLBox",
-        "Xaml_WindowedPopupClass",
+        ShellSurfaceWindows.XamlPopupClass,
     };
 
     /// <summary>

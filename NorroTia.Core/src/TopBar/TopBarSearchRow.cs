@@ -1,6 +1,6 @@
 namespace NorroTia.Core.TopBar;
 
-/// <summary>GUI-4.2 最小联合搜索引擎描述，供工具条按当前首选项选择浏览器联动目标。</summary>
+/// <summary>最小联合搜索引擎描述，供工具条按当前首选项选择浏览器联动目标。</summary>
 /// <param name="Key">引擎稳定键名，比如 bing、google、baidu、custom。</param>
 /// <param name="DisplayName">分隔符后浏览器卡片显示名，比如 必应、Google、自定义引擎。</param>
 /// <param name="UrlTemplate">浏览器搜索 URL 模板，固定占位符是 {0}。</param>
@@ -25,7 +25,7 @@ public sealed record TopBarSearchRow(
     TopBarSearchCandidate? Local,
     string? BrowserUrl);
 
-/// <summary>GUI-4.0 与 GUI-4.1 的无副作用规则；不打开窗口或网址。</summary>
+/// <summary>无副作用规则；不打开窗口或网址。</summary>
 public static class TopBarSearchRowRules
 {
     /// <summary>受控引擎键：Bing，固定兼容旧调用默认值。</summary>
@@ -49,10 +49,10 @@ public static class TopBarSearchRowRules
     public static TopBarSearchEngineInfo BaiduEngine { get; } =
         new(EngineBaidu, "百度", "https://www.baidu.com/s?wd={0}");
 
-    /// <summary>兼容 GUI-4.1 默认浏览器卡片显示名。</summary>
+    /// <summary>默认浏览器卡片显示名。</summary>
     public const string DefaultBrowserName = "必应";
 
-    /// <summary>兼容 GUI-4.1 默认搜索模板，固定只含一个 {0} 查询占位。</summary>
+    /// <summary>默认搜索模板，固定只含一个 {0} 查询占位。</summary>
     public const string DefaultBrowserUrlTemplate = "https://www.bing.com/search?q={0}";
 
     /// <summary>兼容卡片标题：长查询截断，保留打开必应搜索的可选行语义。</summary>

@@ -319,7 +319,7 @@ public static class TopBarModuleRules
         var clampedQuality = signalQuality is { } quality ? Math.Clamp(quality, 0, 100) : (int?)null;
         var label = FormatWirelessLabel(cleanSsid, showWifiName);
 
-        var stat = clampedQuality switch
+        var tooltip = clampedQuality switch
         {
             { } q when cleanSsid is { } ssid => $"WLAN：{ssid}（信号 {q}%）",
             { } q => $"WLAN（信号 {q}%）",
@@ -327,7 +327,7 @@ public static class TopBarModuleRules
             _ => "WLAN",
         };
 
-        return new TopBarNetworkStatus(true, true, label, cleanSsid, clampedQuality, stat);
+        return new TopBarNetworkStatus(true, true, label, cleanSsid, clampedQuality, tooltip);
     }
 
     /// <summary>
@@ -507,7 +507,7 @@ public static class TopBarModuleRules
             // Layout keys include the full 32-bit HKL, so two layouts that share a language ID
             // still get different keys. Profile keys use the CLSID and profile GUID for the same
             // reason.
-            return $"hkl:{languageId:X4}:{unchecked((uint)(nint)keyboardLayout):X8}";
+            return $"hkl:{languageId:X4}:{unchecked((uint)keyboardLayout):X8}";
         }
 
         return $"tip:{languageId:X4}:{clsid:N}:{profileGuid:N}";

@@ -172,7 +172,7 @@ public partial class AppearancePreviewWindow : Window
                     break;
                 }
                 NativeMethods.SetWindowPos(helper.Handle, IntPtr.Zero,
-                    target.Left, target.Top, target.Width, target.Height, 0x0010 | 0x0004);
+                    target.Left, target.Top, target.Width, target.Height, NativeMethods.SwpNoActivate | NativeMethods.SwpNoZOrder);
             }
             return;
         }

@@ -168,7 +168,7 @@ internal sealed class BoxMarqueeOverlay : Window
             if (DockNativeMethods.GetWindowRect(handle, out var current) &&
                 new PixelRect(current.Left, current.Top, current.Right, current.Bottom) == union) break;
             NativeMethods.SetWindowPos(handle, DockNativeMethods.HwndTopmost,
-                union.Left, union.Top, union.Width, union.Height, 0x0010u);
+                union.Left, union.Top, union.Width, union.Height, NativeMethods.SwpNoActivate);
         }
 
         PositionHintWithinVisibleMonitor(union, monitors);

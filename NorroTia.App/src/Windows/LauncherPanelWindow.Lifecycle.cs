@@ -43,10 +43,10 @@ public partial class LauncherPanelWindow
         // composition with non-empty text suspends searching. An update with empty text, or the
         // final PreviewTextInput, resumes it.
         InputMethod.SetPreferredImeState(SearchBox,InputMethodState.On);InputMethod.SetPreferredImeConversionMode(SearchBox,ImeConversionModeValues.Native);TextCompositionManager.AddPreviewTextInputStartHandler(SearchBox,(_,e)=>{if(e.TextComposition.CompositionText.Length>0)SuspendForComposition();});TextCompositionManager.AddPreviewTextInputUpdateHandler(SearchBox,(_,e)=>{if(e.TextComposition.CompositionText.Length>0)SuspendForComposition();else ResumeAfterComposition();});SearchBox.PreviewTextInput+=(_,_)=>{ResumeAfterComposition();};
-        // Extended style index -20 is GWL_EXSTYLE. OR-ing in 0x80 sets WS_EX_TOOLWINDOW, which
+        // The extended style (GWL_EXSTYLE) gets WS_EX_TOOLWINDOW, which
         // keeps the panel out of the taskbar and Alt+Tab. The handle has to exist before
         // PositionPanel can call SetWindowPos.
-        SourceInitialized+=(_,_)=>{_handle=new System.Windows.Interop.WindowInteropHelper(this).Handle;long bits=NativeMethods.GetWindowLongPtr(_handle,-20);NativeMethods.SetWindowLongPtr(_handle,-20,(nint)(bits|0x80));if(System.Windows.Interop.HwndSource.FromHwnd(_handle) is {} source)_everything=new(source);PositionPanel();};
+        SourceInitialized+=(_,_)=>{_handle=new System.Windows.Interop.WindowInteropHelper(this).Handle;long bits=NativeMethods.GetWindowLongPtr(_handle,NativeMethods.GWL_EXSTYLE);NativeMethods.SetWindowLongPtr(_handle,NativeMethods.GWL_EXSTYLE,(nint)(bits|NativeMethods.WS_EX_TOOLWINDOW));if(System.Windows.Interop.HwndSource.FromHwnd(_handle) is {} source)_everything=new(source);PositionPanel();};
         Loaded+=OnPanelLoaded;DpiChanged+=(_,_)=>Dispatcher.BeginInvoke(new Action(PositionPanel));
         // Teardown order matters. _closed is set first, so late async continuations and timer
         // ticks return early. Animations are cleared before the transform is reset. _lifetime is
@@ -266,9 +266,9 @@ public partial class LauncherPanelWindow
         // Pixel bounds are saved so the wallpaper crop matches exactly where the window sits on
         // that monitor.
         _activeMonitor=screen;_panelPixelBounds=new PixelRect(layout.PixelLeft,layout.PixelTop,layout.PixelLeft+layout.PixelWidth,layout.PixelTop+layout.PixelHeight);
-        // 0x0014 is SWP_NOZORDER | SWP_NOACTIVATE. The panel moves and resizes without changing
+        // SWP_NOZORDER | SWP_NOACTIVATE: the panel moves and resizes without changing
         // z-order or stealing activation.
-        NativeMethods.SetWindowPos(_handle,0,layout.PixelLeft,layout.PixelTop,layout.PixelWidth,layout.PixelHeight,0x0014);
+        NativeMethods.SetWindowPos(_handle,0,layout.PixelLeft,layout.PixelTop,layout.PixelWidth,layout.PixelHeight,NativeMethods.SwpNoZOrder|NativeMethods.SwpNoActivate);
         if(_preferences.BackdropMode==LauncherBackdropMode.Wallpaper)_=LoadWallpaperBackdropAsync();
     }
 

@@ -213,8 +213,8 @@ public sealed class LauncherGridPanel : VirtualizingPanel, IScrollInfo
         }
         // For example, width 350 gives 3 columns of about 116.7 each, and width 100 gives 1 column
         // of 100.
-        var columns2 = Math.Max(1, (int)(width / TileWidth));
-        var cellWidth = width / columns2;
+        var columns = Math.Max(1, (int)(width / TileWidth));
+        var cellWidth = width / columns;
         var column = 0;
         double y = 0;
         foreach (var item in owner.Items)
@@ -229,7 +229,7 @@ public sealed class LauncherGridPanel : VirtualizingPanel, IScrollInfo
                 continue;
             }
             _bounds.Add(new Rect(column * cellWidth, y, cellWidth, TileHeight));
-            if (++column == columns2)
+            if (++column == columns)
             {
                 column = 0;
                 y += TileHeight;

@@ -21,8 +21,8 @@ public sealed class CompactFooterPanel : Panel
 
     protected override Size MeasureOverride(Size availableSize)
     {
-        var finiteWidth = availableSize.Width;
-        var finiteHeight = availableSize.Height;
+        var availableWidth = availableSize.Width;
+        var availableHeight = availableSize.Height;
         var body = InternalChildren.Count > 0 ? InternalChildren[0] : null;
         var footer = InternalChildren.Count > 1 ? InternalChildren[1] : null;
 
@@ -31,7 +31,7 @@ public sealed class CompactFooterPanel : Panel
         {
             // The footer is measured first with unbounded height, so it keeps its full height and
             // the body receives whatever remains.
-            footer.Measure(new Size(finiteWidth, double.PositiveInfinity));
+            footer.Measure(new Size(availableWidth, double.PositiveInfinity));
             footerHeight = footer.DesiredSize.Height;
             footerWidth = footer.DesiredSize.Width;
         }
@@ -40,22 +40,22 @@ public sealed class CompactFooterPanel : Panel
         if (body is not null && body.Visibility != Visibility.Collapsed)
         {
             // Example: 200 available with a 30 high footer leaves the body at most 170.
-            var bodyConstraint = double.IsPositiveInfinity(finiteHeight)
+            var bodyConstraint = double.IsPositiveInfinity(availableHeight)
                 ? double.PositiveInfinity
-                : Math.Max(0, finiteHeight - footerHeight);
-            body.Measure(new Size(finiteWidth, bodyConstraint));
+                : Math.Max(0, availableHeight - footerHeight);
+            body.Measure(new Size(availableWidth, bodyConstraint));
             naturalBodyHeight = body.DesiredSize.Height;
             bodyWidth = body.DesiredSize.Width;
         }
 
-        var desired = double.IsPositiveInfinity(finiteWidth)
+        var desired = double.IsPositiveInfinity(availableWidth)
             ? Math.Max(bodyWidth, footerWidth)
-            : finiteWidth;
+            : availableWidth;
         // With FillBody and a finite height the panel claims all the height; otherwise body plus
         // footer, capped at what is available.
-        var height = FillBody && !double.IsPositiveInfinity(finiteHeight)
-            ? finiteHeight
-            : Math.Min(finiteHeight, naturalBodyHeight + footerHeight);
+        var height = FillBody && !double.IsPositiveInfinity(availableHeight)
+            ? availableHeight
+            : Math.Min(availableHeight, naturalBodyHeight + footerHeight);
         return new Size(desired, height);
     }
 

@@ -1050,7 +1050,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
     private static void ApplyPhysicalBoundsTwoPass(nint handle, PixelRect target)
     {
         // Both flags keep the z-order and focus unchanged during the resize.
-        const uint flags = 0x0004 | 0x0010; // SWP_NOZORDER | SWP_NOACTIVATE
+        const uint flags = NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate;
         // At most two passes. The second runs only when the rectangle read back after the first
         // still differs from the target.
         for (var pass = 0; pass < 2; pass++)

@@ -507,7 +507,6 @@ internal sealed class TopBarSearchWindow : Window
         (int x, int y, double height) placement = ComputePlacement(scale);
         MaxHeight = placement.height;
         _list.MaxHeight = Math.Max(0, placement.height - ChromeHeightReserve);
-        // SWP_NOSIZE | SWP_NOACTIVATE
         NativeMethods.SetWindowPos(
             _handle,
             DockNativeMethods.HwndTopmost,
@@ -515,7 +514,7 @@ internal sealed class TopBarSearchWindow : Window
             placement.y,
             0,
             0,
-            0x0001u | 0x0010u);
+            NativeMethods.SwpNoSize | NativeMethods.SwpNoActivate);
     }
 
     /// <summary>

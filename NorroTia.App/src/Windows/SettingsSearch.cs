@@ -283,9 +283,9 @@ internal static class SettingsSearch
         {
             // A section header points at the element after it when there is one, so the tint falls
             // on the section's content and not on the heading text.
-            FrameworkElement target2 = NextSibling(text) ?? text;
+            FrameworkElement target = NextSibling(text) ?? text;
             entries.Add(Entry(
-                text.Text, path, text, target2, page, folds, scope, pageKeywords,
+                text.Text, path, text, target, page, folds, scope, pageKeywords,
                 accordionPart));
         }
         else if (node is RadioButton radio

@@ -153,7 +153,7 @@ internal sealed class NonActivatingHintPopup
             panel.Children.Add(button);
         }
 
-        var card = new Border
+        _card = new Border
         {
             Background = surfaceFill,
             BorderBrush = surfaceStroke,
@@ -164,7 +164,6 @@ internal sealed class NonActivatingHintPopup
             UseLayoutRounding = true,
             Child = panel
         };
-        _card = card;
 
         var font = Application.Current?.TryFindResource("UiFont") as FontFamily;
         if (font != null)

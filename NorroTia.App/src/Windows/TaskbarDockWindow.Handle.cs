@@ -111,7 +111,7 @@ internal sealed partial class TaskbarDockWindow
     private void PlaceHandle()
     {
         if (_monitor is not { } monitor) return;
-        double scale = monitor.Dpi / 96d;
+        double scale = monitor.Dpi / ScreenProfileAccessor.DefaultDpi;
         int length = (int)Math.Ceiling(HandleLengthDip * scale);
         int thickness = (int)Math.Ceiling(HandleThicknessDip * scale);
         int width = _edge == DockEdge.Bottom ? length : thickness;
@@ -162,7 +162,7 @@ internal sealed partial class TaskbarDockWindow
     private void SaveHandlePosition(PixelRect bounds)
     {
         if (_monitor is not { } monitor || !_persistentTarget || _state.MultiScreen is not { } multiScreen) return;
-        double scale = monitor.Dpi / 96d;
+        double scale = monitor.Dpi / ScreenProfileAccessor.DefaultDpi;
         if (_preferences is null)
         {
             _preferences = new ScreenSurfacePreferences();
@@ -197,7 +197,7 @@ internal sealed partial class TaskbarDockWindow
         if (_mode != DockVisibilityMode.Hidden || _handleWindow?.IsVisible != true || !DockMorphMotion.IsTravelEnabled(Motion)
             || _handleBounds is not { } handle || _windowBounds is not { } window || _monitor is not { } monitor)
             return null;
-        double scale = monitor.Dpi / 96d;
+        double scale = monitor.Dpi / ScreenProfileAccessor.DefaultDpi;
         var (x, y) = DockMorphMotion.ToElementPoint(handle.Left + handle.Width / 2, handle.Top + handle.Height / 2, window, scale);
         return new Vector(x - window.Width / scale / 2, y - window.Height / scale / 2);
     }

@@ -404,7 +404,7 @@ internal sealed partial class TaskbarDockWindow : Window
         // for the edge strip that calls it back and the windows that cover it.
         if (_closed || _handle == 0 || _monitor is not { } monitor
             || (_away && !_travelling && _mode != DockVisibilityMode.AutoHide)) return;
-        double scale = monitor.Dpi / 96d;
+        double scale = monitor.Dpi / ScreenProfileAccessor.DefaultDpi;
         int thickness = (int)Math.Ceiling(SurfaceThickness * scale);
         int length = (int)Math.Ceiling((Math.Max(1, _slots.Count) * SlotSize + SystemButtonsLength + 18) * scale);
         int overflow = (int)Math.Ceiling(_overflow * scale);

@@ -947,7 +947,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
             {
                 // 按窗口所在显示器的物理像素直接定位；显示器 DPI 不可用（报 0）时退回窗口自身的缩放。
                 var currentScale = targetMonitor.Dpi > 0
-                    ? targetMonitor.Dpi / 96d
+                    ? targetMonitor.Dpi / ScreenProfileAccessor.DefaultDpi
                     : Math.Max(1d, VisualTreeHelper.GetDpi(this).DpiScaleX);
                 var targetPixelBounds = ComputeToggledMonitorPixelBounds(
                     new PixelRect(native.Left, native.Top, native.Right, native.Bottom),

@@ -14,6 +14,7 @@ using NorroTia.App.Interop;
 using NorroTia.App.Services;
 using NorroTia.App.TopBar;
 using NorroTia.Core.Dock;
+using NorroTia.Core.Models;
 using NorroTia.Core.TopBar;
 
 namespace NorroTia.App.Windows;
@@ -128,7 +129,7 @@ internal sealed class TopBarSearchWindow : Window
 
         // This is a first placement made before the window has a handle. OnSourceInitialized
         // places it again in physical pixels.
-        double scale = monitor is { Dpi: > 0 } ? monitor.Dpi / 96d : 1d;
+        double scale = monitor is { Dpi: > 0 } ? monitor.Dpi / ScreenProfileAccessor.DefaultDpi : 1d;
         (int x, int y, double height) placement = ComputePlacement(scale);
         Left = placement.x / scale;
         Top = placement.y / scale;
@@ -502,7 +503,7 @@ internal sealed class TopBarSearchWindow : Window
     private void PositionFromAnchor()
     {
         double scale = _monitor is { Dpi: > 0 } monitor
-            ? monitor.Dpi / 96d
+            ? monitor.Dpi / ScreenProfileAccessor.DefaultDpi
             : VisualTreeHelper.GetDpi(this).DpiScaleX;
         (int x, int y, double height) placement = ComputePlacement(scale);
         MaxHeight = placement.height;

@@ -947,7 +947,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
             {
                 // 按窗口所在显示器的物理像素直接定位；显示器 DPI 不可用（报 0）时退回窗口自身的缩放。
                 var currentScale = targetMonitor.Dpi > 0
-                    ? targetMonitor.Dpi / 96d
+                    ? targetMonitor.Dpi / ScreenProfileAccessor.DefaultDpi
                     : Math.Max(1d, VisualTreeHelper.GetDpi(this).DpiScaleX);
                 var targetPixelBounds = ComputeToggledMonitorPixelBounds(
                     new PixelRect(native.Left, native.Top, native.Right, native.Bottom),
@@ -1050,7 +1050,7 @@ public partial class TodoWidgetWindow : WidgetWindowBase
     private static void ApplyPhysicalBoundsTwoPass(nint handle, PixelRect target)
     {
         // Both flags keep the z-order and focus unchanged during the resize.
-        const uint flags = 0x0004 | 0x0010; // SWP_NOZORDER | SWP_NOACTIVATE
+        const uint flags = NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate;
         // At most two passes. The second runs only when the rectangle read back after the first
         // still differs from the target.
         for (var pass = 0; pass < 2; pass++)

@@ -215,7 +215,7 @@ internal sealed class FileBoxEdgeDockController : IDisposable
             // desktop span is nearer its centre. With monitors covering 0..1920 and 1920..3840 and
             // a box centred at 2500, the distances are 2500 and 1340, so it goes Right. Ties go
             // Left.
-            var desktopCenterX = (rect.Left + rect.Right) / 2d;
+            var boxCenterX = (rect.Left + rect.Right) / 2d;
             var overallLeft = _cachedMonitors[0].Bounds.Left;
             var overallRight = _cachedMonitors[0].Bounds.Right;
             for (var idx = 1; idx < _cachedMonitors.Length; idx++)
@@ -231,7 +231,7 @@ internal sealed class FileBoxEdgeDockController : IDisposable
                 }
             }
 
-            side = Math.Abs(desktopCenterX - overallLeft) <= Math.Abs(overallRight - desktopCenterX)
+            side = Math.Abs(boxCenterX - overallLeft) <= Math.Abs(overallRight - boxCenterX)
                 ? FileBoxEdgeDockSide.Left
                 : FileBoxEdgeDockSide.Right;
 
@@ -495,18 +495,18 @@ internal sealed class FileBoxEdgeDockController : IDisposable
             // The tab's trigger rect and its drawn bounds are both passed in. The drawn-tab hit
             // only counts while collapsed and when this box is the topmost window under the
             // pointer, so another window covering the tab does not trigger a reveal.
-            var hiddenTabRect = tracker.LastTriggerRect;
-            var pointerInTabRect = FileBoxEdgeDockRules.ComputeHiddenTabBounds(
+            var triggerRect = tracker.LastTriggerRect;
+            var tabRect = FileBoxEdgeDockRules.ComputeHiddenTabBounds(
                 resolvedMonitor.Monitor,
                 side,
                 box.State.EdgeDockOffsetDip ?? 92d);
             var isInside = FileBoxEdgeDockRules.IsRevealPointer(
                 cursor.X,
                 cursor.Y,
-                hiddenTabRect,
-                pointerInTabRect,
+                triggerRect,
+                tabRect,
                 (!box.IsEdgeDockExpanded
-                    && FileBoxEdgeDockRules.IsPointerInside(cursor.X, cursor.Y, pointerInTabRect)
+                    && FileBoxEdgeDockRules.IsPointerInside(cursor.X, cursor.Y, tabRect)
                     && IsTopWindowAt(box, cursor)));
 
             // Works out whether the button was already down when the pointer entered, meaning a

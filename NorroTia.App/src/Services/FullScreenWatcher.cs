@@ -143,10 +143,10 @@ internal sealed class FullScreenWatcher : IDisposable
             excludeMaximized: false);
         // A maximised window can cover a monitor and still not count as game-like. Only a
         // non-maximised cover qualifies.
-        bool isGameLikeFullScreen = isNativeFullScreen && !DockNativeMethods.IsZoomed(foreground);
-        bool isTrueFullScreen = IsTrueFullScreenContext(foreground);
-        bool isGameLikeContext = isGameLikeFullScreen || isTrueFullScreen;
-        bool isFullScreen = isNativeFullScreen || isTrueFullScreen;
+        bool isUnmaximizedFullScreen = isNativeFullScreen && !DockNativeMethods.IsZoomed(foreground);
+        bool isTrueFullScreenContext = IsTrueFullScreenContext(foreground);
+        bool isFullScreenLayout = isUnmaximizedFullScreen || isTrueFullScreenContext;
+        bool isFullScreen = isNativeFullScreen || isTrueFullScreenContext;
         // Falls back to the foreground's nearest monitor only when the context check matched but
         // no monitor came back, for example when TryGetFullScreenMonitor stopped early on a shell
         // surface.
@@ -155,9 +155,9 @@ internal sealed class FullScreenWatcher : IDisposable
             : nativeFullScreenMonitorHandle;
         // Each handle is zeroed unless its own flag holds, so a nonzero handle always implies the
         // matching state.
-        nint gameLikeMonitorHandle = isFullScreen ? monitorHandle : 0;
-        nint trueFullScreenMonitorHandle = isGameLikeContext ? monitorHandle : 0;
-        nint gameLikeFullScreenMonitor = isTrueFullScreen ? monitorHandle : 0;
+        nint fullScreenMonitorHandle = isFullScreen ? monitorHandle : 0;
+        nint trueFullScreenMonitorHandle = isFullScreenLayout ? monitorHandle : 0;
+        nint gameLikeFullScreenMonitor = isTrueFullScreenContext ? monitorHandle : 0;
 
         HashSet<nint> visibleFullScreenMonitors = CollectVisibleFullScreenMonitors(
             foreground,
@@ -171,9 +171,9 @@ internal sealed class FullScreenWatcher : IDisposable
         // Each comparison must pair with the assignment below that writes the same property. If
         // one side changes without the other, Changed either fires on every tick or never fires.
         if (isFullScreen == IsFullScreenInFront &&
-            isGameLikeContext == IsTrueFullScreenInFront &&
-            isTrueFullScreen == IsGameLikeFullScreenInFront &&
-            gameLikeMonitorHandle == FullScreenMonitorHandle &&
+            isFullScreenLayout == IsTrueFullScreenInFront &&
+            isTrueFullScreenContext == IsGameLikeFullScreenInFront &&
+            fullScreenMonitorHandle == FullScreenMonitorHandle &&
             trueFullScreenMonitorHandle == TrueFullScreenMonitorHandle &&
             gameLikeFullScreenMonitor == GameLikeFullScreenMonitorHandle &&
             !visibleMonitorsChanged)
@@ -182,9 +182,9 @@ internal sealed class FullScreenWatcher : IDisposable
         }
 
         IsFullScreenInFront = isFullScreen;
-        IsTrueFullScreenInFront = isGameLikeContext;
-        IsGameLikeFullScreenInFront = isTrueFullScreen;
-        FullScreenMonitorHandle = gameLikeMonitorHandle;
+        IsTrueFullScreenInFront = isFullScreenLayout;
+        IsGameLikeFullScreenInFront = isTrueFullScreenContext;
+        FullScreenMonitorHandle = fullScreenMonitorHandle;
         TrueFullScreenMonitorHandle = trueFullScreenMonitorHandle;
         GameLikeFullScreenMonitorHandle = gameLikeFullScreenMonitor;
         // The set is refilled in place rather than replaced, because VisibleFullScreenMonitors

@@ -692,18 +692,16 @@ internal sealed class MultiScreenHost : IDisposable
         {
             case TodoWidgetWindow todoWindow:
             {
-                var moveTargetPx = targetMonitor;
-                var moveLayoutKey = layout;
                 var todoTargetPx = ScreenProfileAccessor.MoveTodoToScreen(
                     _state,
                     todoWindow.State.Id,
                     normalizedTarget,
-                    moveTargetPx.WorkingArea,
-                    moveTargetPx.Dpi,
+                    targetMonitor.WorkingArea,
+                    targetMonitor.Dpi,
                     sourcePx,
                     sourceWorkArea,
                     sourceDpi,
-                    moveLayoutKey);
+                    layout);
                 if (todoTargetPx is not { } todoTarget)
                 {
                     return new MoveWidgetResult(false, "未能移动该待办卡片");
@@ -718,7 +716,7 @@ internal sealed class MultiScreenHost : IDisposable
                         todoWindow.Show();
                     }
 
-                    ApplyPhysicalBounds(todoWindow, todoTarget, moveTargetPx.Dpi, todoWindow.State.Placement, moveLayoutKey, targetWorkArea);
+                    ApplyPhysicalBounds(todoWindow, todoTarget, targetMonitor.Dpi, todoWindow.State.Placement, layout, targetWorkArea);
                 });
                 if (normalizedTarget != null
                     && ScreenProfileAccessor.GetPrimaryTodoId(_state, normalizedTarget) == todoWindow.State.Id)
@@ -739,18 +737,16 @@ internal sealed class MultiScreenHost : IDisposable
             }
             case NoteWidgetWindow noteWindow:
             {
-                var moveTargetPx = targetMonitor;
-                var moveLayoutKey = layout;
                 var noteTargetPx = ScreenProfileAccessor.MoveNoteToScreen(
                     _state,
                     noteWindow.State.Id,
                     normalizedTarget,
-                    moveTargetPx.WorkingArea,
-                    moveTargetPx.Dpi,
+                    targetMonitor.WorkingArea,
+                    targetMonitor.Dpi,
                     sourcePx,
                     sourceWorkArea,
                     sourceDpi,
-                    moveLayoutKey);
+                    layout);
                 if (noteTargetPx is not { } targetPx)
                 {
                     return new MoveWidgetResult(false, "未能移动该便签");
@@ -770,9 +766,9 @@ internal sealed class MultiScreenHost : IDisposable
                         ApplyPhysicalBounds(
                             noteWindow,
                             targetPx,
-                            moveTargetPx.Dpi,
+                            targetMonitor.Dpi,
                             noteWindow.State.Placement,
-                            moveLayoutKey,
+                            layout,
                             targetWorkArea);
                     }
                 });
@@ -781,18 +777,16 @@ internal sealed class MultiScreenHost : IDisposable
             }
             case FileBoxWindow fileBoxWindow:
             {
-                var moveTargetPx = targetMonitor;
-                var moveLayoutKey = layout;
                 var fileBoxTargetPx = ScreenProfileAccessor.MoveFileBoxToScreen(
                     _state,
                     fileBoxWindow.State.Id,
                     normalizedTarget,
-                    moveTargetPx.WorkingArea,
-                    moveTargetPx.Dpi,
+                    targetMonitor.WorkingArea,
+                    targetMonitor.Dpi,
                     sourcePx,
                     sourceWorkArea,
                     sourceDpi,
-                    moveLayoutKey);
+                    layout);
                 if (fileBoxTargetPx is not { } targetPx)
                 {
                     return new MoveWidgetResult(false, "未能移动该文件收纳盒");
@@ -812,9 +806,9 @@ internal sealed class MultiScreenHost : IDisposable
                         ApplyPhysicalBounds(
                             fileBoxWindow,
                             targetPx,
-                            moveTargetPx.Dpi,
+                            targetMonitor.Dpi,
                             fileBoxWindow.State.Placement,
-                            moveLayoutKey,
+                            layout,
                             targetWorkArea);
                     }
 
@@ -848,14 +842,12 @@ internal sealed class MultiScreenHost : IDisposable
                     destComponent.Placement.MonitorLocal = null;
                 }
 
-                var moveTargetPx = targetMonitor;
-                var moveLayoutKey = layout;
                 var targetPx = ScreenProfileAccessor.ComputeMovedWidgetPixelBounds(
                     sourcePx,
                     sourceWorkArea,
                     sourceDpi,
-                    moveTargetPx.WorkingArea,
-                    moveTargetPx.Dpi,
+                    targetMonitor.WorkingArea,
+                    targetMonitor.Dpi,
                     sourceComponent.Placement.Width,
                     sourceComponent.Placement.Height);
                 if (normalizedTarget is null)
@@ -877,9 +869,9 @@ internal sealed class MultiScreenHost : IDisposable
                     ApplyPhysicalBounds(
                         infoWindow,
                         targetPx,
-                        moveTargetPx.Dpi,
+                        targetMonitor.Dpi,
                         destComponent.Placement,
-                        moveLayoutKey,
+                        layout,
                         targetWorkArea);
                 });
                 _callbacks.SaveNow();
@@ -903,14 +895,12 @@ internal sealed class MultiScreenHost : IDisposable
                 {
                     destComponent.Placement.MonitorLocal = null;
                 }
-                var moveTargetPx = targetMonitor;
-                var moveLayoutKey = layout;
                 var targetPx = ScreenProfileAccessor.ComputeMovedWidgetPixelBounds(
                     sourcePx,
                     sourceWorkArea,
                     sourceDpi,
-                    moveTargetPx.WorkingArea,
-                    moveTargetPx.Dpi,
+                    targetMonitor.WorkingArea,
+                    targetMonitor.Dpi,
                     sourceComponent.Placement.Width,
                     sourceComponent.Placement.Height);
                 // The quick-place items move with the window; the returned list is what it
@@ -934,9 +924,9 @@ internal sealed class MultiScreenHost : IDisposable
                     ApplyPhysicalBounds(
                         quickPlacesWindow,
                         targetPx,
-                        moveTargetPx.Dpi,
+                        targetMonitor.Dpi,
                         destComponent.Placement,
-                        moveLayoutKey,
+                        layout,
                         targetWorkArea);
                 });
                 _callbacks.SaveNow();

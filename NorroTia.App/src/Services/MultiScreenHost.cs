@@ -2069,7 +2069,7 @@ internal sealed class MultiScreenHost : IDisposable
                 adjusted.Top,
                 adjusted.Width,
                 adjusted.Height,
-                0x0014);
+                NativeMethods.SwpNoZOrder | NativeMethods.SwpNoActivate);
         }
 
         // When every SetWindowPos call failed and the bounds never matched, the placement is left

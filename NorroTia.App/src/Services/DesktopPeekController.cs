@@ -341,15 +341,15 @@ internal sealed class DesktopPeekController : IDisposable
         // Each box is inserted after the previous one, keeping list order top to bottom. The
         // backdrops are then chained below the last box, so every box stays above every backdrop.
         var topmostAnchor = nint.Zero;
-        var notTopmostInsertAfter = DockNativeMethods.HwndTopmost;
+        var boxInsertAfter = DockNativeMethods.HwndTopmost;
         foreach (var box in _peekedBoxes)
         {
-            box.RaiseAboveDesktop(notTopmostInsertAfter, true, false);
+            box.RaiseAboveDesktop(boxInsertAfter, true, false);
 
             var handle = box.WindowHandle;
             if (handle != 0)
             {
-                notTopmostInsertAfter = handle;
+                boxInsertAfter = handle;
                 topmostAnchor = handle;
             }
         }

@@ -307,8 +307,7 @@ internal sealed class GlobalHotkeyHost : IDisposable
     {
         if (msg == WmHotKey)
         {
-            var idValue = (int)wParam;
-            var index = idValue - BaseHotkeyId;
+            var index = (int)wParam - BaseHotkeyId;
             // This assumes the kind values run without gaps from 0 to Count-1. Ids in this range
             // are marked handled, but the event fires only for kinds still registered.
             if (index >= 0 && index < GlobalHotkeyRules.AllKinds.Count)

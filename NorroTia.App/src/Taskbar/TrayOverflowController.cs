@@ -552,7 +552,7 @@ internal sealed class TrayOverflowController : IDisposable
         var tray = FindWindowW("Shell_TrayWnd", null);
         if (tray == 0 || GetWindowThreadProcessId(tray, out var processId) == 0 || processId != explorerProcessId) return null;
         var complete = true;
-        var trayEnabled = false;
+        var chevronCandidateSeen = false;
         var pinnedExists = false;
         var condition = new OrCondition(
             new PropertyCondition(AutomationElement.AutomationIdProperty, ChevronId),
@@ -602,7 +602,7 @@ internal sealed class TrayOverflowController : IDisposable
                 if (!probe) continue;
                 if (FindStructuralChevron(buttons) >= 0) hasChevron = true;
                 pinnedExists |= buttons.Any(button => button.AutomationId == PinnedIconId);
-                trayEnabled |= buttons.Any(IsChevronCandidate);
+                chevronCandidateSeen |= buttons.Any(IsChevronCandidate);
             }
             catch (Exception outerEx) when (IsUiaFailure(outerEx)) { complete = false; }
         }
@@ -610,7 +610,7 @@ internal sealed class TrayOverflowController : IDisposable
         // no chevron candidate was seen and the taskbar is enabled; otherwise the answer stays
         // unknown.
         if (probe && hasChevron == null && complete && pinnedExists &&
-            !trayEnabled && IsWindowEnabled(tray))
+            !chevronCandidateSeen && IsWindowEnabled(tray))
             hasChevron = false;
         return null;
     }

@@ -143,40 +143,40 @@ internal static class TransientForegroundResolver
         // Z-walk fallback: skip hidden windows, our own process, shell surfaces
         // and WS_EX_TOOLWINDOW / WS_EX_TRANSPARENT stacking entries.
         uint explorerProcessId = ReadExplorerProcessId();
-        nint probe2 = NativeMethods.GetWindow(foregroundWindow, NativeMethods.GW_HWNDNEXT);
+        nint zOrderProbe = NativeMethods.GetWindow(foregroundWindow, NativeMethods.GW_HWNDNEXT);
         int skipped = 0;
         int eligibleInspected = 0;
         // The walk is bounded twice: at most 128 windows in total, skipped ones included, and at
         // most 32 that pass every filter. skipped++ counts every iteration, including the first.
-        while (probe2 != nint.Zero && skipped++ < 128 && eligibleInspected < 32)
+        while (zOrderProbe != nint.Zero && skipped++ < 128 && eligibleInspected < 32)
         {
-            if (!DockNativeMethods.IsWindowVisible(probe2)
-                || DockNativeMethods.IsIconic(probe2)
-                || NativeMethods.IsWindowCloaked(probe2))
+            if (!DockNativeMethods.IsWindowVisible(zOrderProbe)
+                || DockNativeMethods.IsIconic(zOrderProbe)
+                || NativeMethods.IsWindowCloaked(zOrderProbe))
             {
-                probe2 = NativeMethods.GetWindow(probe2, NativeMethods.GW_HWNDNEXT);
+                zOrderProbe = NativeMethods.GetWindow(zOrderProbe, NativeMethods.GW_HWNDNEXT);
                 continue;
             }
 
-            _ = DockNativeMethods.GetWindowThreadProcessId(probe2, out uint skippedProcessId);
+            _ = DockNativeMethods.GetWindowThreadProcessId(zOrderProbe, out uint skippedProcessId);
             if (skippedProcessId == 0 || skippedProcessId == CurrentProcessId)
             {
-                probe2 = NativeMethods.GetWindow(probe2, NativeMethods.GW_HWNDNEXT);
+                zOrderProbe = NativeMethods.GetWindow(zOrderProbe, NativeMethods.GW_HWNDNEXT);
                 continue;
             }
 
-            long skippedEx = NativeMethods.GetExStyleOf(probe2);
+            long skippedEx = NativeMethods.GetExStyleOf(zOrderProbe);
             if ((skippedEx & (NativeMethods.WS_EX_TOOLWINDOW | WsExTransparent))
                 != 0)
             {
-                probe2 = NativeMethods.GetWindow(probe2, NativeMethods.GW_HWNDNEXT);
+                zOrderProbe = NativeMethods.GetWindow(zOrderProbe, NativeMethods.GW_HWNDNEXT);
                 continue;
             }
 
-            string skippedClass = ClassNameOf(probe2);
-            if (IsShellSurface(probe2, skippedClass))
+            string skippedClass = ClassNameOf(zOrderProbe);
+            if (IsShellSurface(zOrderProbe, skippedClass))
             {
-                probe2 = NativeMethods.GetWindow(probe2, NativeMethods.GW_HWNDNEXT);
+                zOrderProbe = NativeMethods.GetWindow(zOrderProbe, NativeMethods.GW_HWNDNEXT);
                 continue;
             }
 
@@ -186,21 +186,21 @@ internal static class TransientForegroundResolver
             {
                 // A window of the foreground process is the host unless it is
                 // itself a transient popup.
-                if (!IsTransientPopupWindow(probe2, skippedClass)
-                    && TryBuildContext(probe2, ownWindowToIgnore, out backing))
+                if (!IsTransientPopupWindow(zOrderProbe, skippedClass)
+                    && TryBuildContext(zOrderProbe, ownWindowToIgnore, out backing))
                 {
                     return true;
                 }
             }
             else if ((explorerProcessId == 0 || skippedProcessId != explorerProcessId)
-                && !IsTransientPopupWindow(probe2, skippedClass))
+                && !IsTransientPopupWindow(zOrderProbe, skippedClass))
             {
                 // A foreign non-transient window ahead ends the walk; explorer
                 // transients do not.
                 break;
             }
 
-            probe2 = NativeMethods.GetWindow(probe2, NativeMethods.GW_HWNDNEXT);
+            zOrderProbe = NativeMethods.GetWindow(zOrderProbe, NativeMethods.GW_HWNDNEXT);
         }
 
         return false;

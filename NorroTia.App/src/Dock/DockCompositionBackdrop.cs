@@ -51,13 +51,13 @@ internal sealed class DockCompositionBackdrop : IDisposable
                     throw new InvalidOperationException("Cannot register Dock background.");
                 _classRegistered = true;
             }
-            const uint styleA = NativeMethods.WsExNoActivate | WsExNoRedirectionBitmap | NativeMethods.WsExToolWindow;
-            _window = NativeMethods.CreateWindowEx(styleA, "NorroTiaDockComposition", "冰蓝 Dock 玻璃背景", NativeMethods.WsPopup,
+            const uint exStyle = NativeMethods.WsExNoActivate | WsExNoRedirectionBitmap | NativeMethods.WsExToolWindow;
+            _window = NativeMethods.CreateWindowEx(exStyle, "NorroTiaDockComposition", "冰蓝 Dock 玻璃背景", NativeMethods.WsPopup,
                 0, 0, 1, 1, 0, 0, 0, 0);
             if (_window == 0) throw new InvalidOperationException("Cannot create Dock background.");
-            int style = 1;
+            int useHostBackdropBrush = 1;
             // A failed HRESULT throws, and the catch below disposes whatever was already created.
-            Marshal.ThrowExceptionForHR(NativeMethods.DwmSetWindowAttribute(_window, DwmUseHostBackdropBrush, ref style, sizeof(int)));
+            Marshal.ThrowExceptionForHR(NativeMethods.DwmSetWindowAttribute(_window, DwmUseHostBackdropBrush, ref useHostBackdropBrush, sizeof(int)));
             Marshal.ThrowExceptionForHR(NorroTiaBackdrop_Attach(_window, out _compositionState));
         }
         catch

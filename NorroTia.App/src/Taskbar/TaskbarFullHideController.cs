@@ -144,7 +144,7 @@ internal sealed partial class TaskbarFullHideController : IDisposable
                     // move _minimizedAt.
                     Subscribe(type, false);
                 }
-                minimize = BackgroundWinEventPump.Shared.Subscribe(0x0016, 0x0016, e => e.Window != 0 && e.ObjectId == 0 && e.ChildId == 0, e =>
+                minimize = BackgroundWinEventPump.Shared.Subscribe(NativeMethods.EVENT_SYSTEM_MINIMIZESTART, NativeMethods.EVENT_SYSTEM_MINIMIZESTART, e => e.Window != 0 && e.ObjectId == 0 && e.ChildId == 0, e =>
                 {
                     var now = Environment.TickCount64;
                     // Event times are 32-bit millisecond ticks, so the unchecked uint subtraction
@@ -762,7 +762,7 @@ internal sealed partial class TaskbarFullHideController : IDisposable
         {
             foreach (var bar in bars)
             {
-                if (DockNativeMethods.MonitorFromWindow(bar, 2) == monitorHandle)
+                if (DockNativeMethods.MonitorFromWindow(bar, DockNativeMethods.MonitorDefaultToNearest) == monitorHandle)
                 {
                     return bar;
                 }

@@ -374,7 +374,7 @@ internal sealed class TrayOverflowController : IDisposable
         try
         {
             // Waits at most 8000 ms for the pending invocation, matching BootstrapClaimWindowMs.
-            var waitUntil = Environment.TickCount64 + 8000;
+            var waitUntil = Environment.TickCount64 + BootstrapClaimWindowMs;
             var dismissedWhilePending = false;
             while (pending is not null && !pending.IsCompleted && focus.IsCurrentExplorer && Environment.TickCount64 < waitUntil)
             {

@@ -4,7 +4,7 @@ using NorroTia.Core.Models;
 
 namespace NorroTia.App.Dock;
 
-/// <summary>File: src/NorroTia.App/Dock/FloatingGlassPalette.cs — Maps a glass model to shell brushes.</summary>
+/// <summary>Maps a glass model to shell brushes.</summary>
 internal static class FloatingGlassPalette
 {
     /// <summary>

@@ -4,7 +4,7 @@ using NorroTia.Core.Dock;
 
 namespace NorroTia.App.Dock;
 
-/// <summary>File: src/NorroTia.App/Dock/MonitorCatalog.cs — Native monitor discovery.</summary>
+/// <summary>Native monitor discovery.</summary>
 internal static class MonitorCatalog
 {
     internal static PixelRect? TryGetWorkingArea(nint monitor)

@@ -415,8 +415,8 @@ internal static class TrayReader
                     return await TrayContextMenuPlacement.InvokeAsync(menuOwner, menuAnchor, () =>
                     {
                         if (token.IsCancellationRequested) return "cancelled-before-context";
-                        if (fresh.Registration is { } frshRe)
-                            return TrayAccessibleIcons.Invoke(frshRe, identity.ExplorerProcessId, true, token);
+                        if (fresh.Registration is { } registration)
+                            return TrayAccessibleIcons.Invoke(registration, identity.ExplorerProcessId, true, token);
                         if (runtimeId is null) return "element-unavailable";
                         SafeWaitHandle waitHandle = token.WaitHandle.SafeWaitHandle;
                         if (token.IsCancellationRequested) return "cancelled-before-context";

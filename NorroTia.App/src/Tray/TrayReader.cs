@@ -181,7 +181,7 @@ internal static class TrayReader
                 children.AddRange(shellChildren.Select(ReadWindow));
             }
             var probes = new List<ProbeNode>();
-            var seenPatterns = new HashSet<string>();
+            var seenKeys = new HashSet<string>();
             var seenDiagnosticRuntimeIds = diagnostics ? new HashSet<string>() : null;
             string? error = null;
             foreach (IntPtr root in GetAutomationRoots(window, shellChildren))
@@ -199,9 +199,9 @@ internal static class TrayReader
                             int[] runtimeId = element.GetRuntimeId();
                             if (runtimeId.Length is < 1 or > 64) continue;
                             string key = string.Join(".", runtimeId);
-                            // seenPatterns is per window and gets only accepted keys. The check
+                            // seenKeys is per window and gets only accepted keys. The check
                             // against entries below also drops duplicates across windows.
-                            if (seenPatterns.Contains(key)) continue;
+                            if (seenKeys.Contains(key)) continue;
                             AutomationElement.AutomationElementInformation current = element.Current;
                             // The set is null outside diagnostics, so "== false" is true only in
                             // diagnostics mode for an unseen key. Probes are recorded before the
@@ -223,7 +223,7 @@ internal static class TrayReader
                             // Names are capped at 4096 characters.
                             if (name.Length > 4096) name = name[..4096];
                             entries.Add(new TrayEntry(key, name, source, explorerProcessId, element));
-                            seenPatterns.Add(key);
+                            seenKeys.Add(key);
                         }
                         catch (Exception exception) when (IsAccessibilityFailure(exception)) { error = exception.Message; }
                     }
@@ -518,7 +518,7 @@ internal static class TrayReader
                 Native.GetWindowThreadProcessId(overflow, out uint owner) == 0 || owner != explorerProcessId) return;
             var condition = new PropertyCondition(AutomationElement.AutomationIdProperty, "NotifyItemIcon");
             var entries = new List<TrayEntry>();
-            var seenPatterns = new HashSet<string>(StringComparer.Ordinal);
+            var seenKeys = new HashSet<string>(StringComparer.Ordinal);
             foreach (IntPtr root in GetAutomationRoots(overflow, explorerProcessId))
             {
                 if (!isStillValid()) return;
@@ -537,7 +537,7 @@ internal static class TrayReader
                             string key = string.Join(".", runtimeId);
                             // Add returns false for a key already seen, which skips duplicates in
                             // one step.
-                            if (!seenPatterns.Add(key)) continue;
+                            if (!seenKeys.Add(key)) continue;
                             AutomationElement.AutomationElementInformation current = element.Current;
                             if (current.ProcessId != explorerProcessId || current.AutomationId != "NotifyItemIcon" ||
                                 current.ClassName is not ("SystemTray.NotifyIconView" or "SystemTray.NormalButton")) continue;

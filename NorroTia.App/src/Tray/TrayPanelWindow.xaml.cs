@@ -709,7 +709,7 @@ internal sealed partial class TrayPanelWindow : Window
             new TransformedBitmap(image, new ScaleTransform(scale, scale)), PixelFormats.Bgra32, null, 0);
         var bytes = new byte[pixels.PixelWidth * pixels.PixelHeight * 4];
         pixels.CopyPixels(bytes, pixels.PixelWidth * 4, 0);
-        int visible = 0, unityLike = 0;
+        int visible = 0, blending = 0;
         for (var i = 0; i < bytes.Length; i += 4)
         {
             // Bgra32 byte order is B, G, R, A. Pixels with alpha below 64 are ignored, so
@@ -717,11 +717,11 @@ internal sealed partial class TrayPanelWindow : Window
             if (bytes[i + 3] < 64) continue;
             visible++;
             var luminance = bytes[i] * 114 + bytes[i + 1] * 587 + bytes[i + 2] * 299;
-            if (lightInk ? luminance < 96_000 : luminance > 210_000) unityLike++;
+            if (lightInk ? luminance < 96_000 : luminance > 210_000) blending++;
         }
         // A tile is used only when at least 90% of visible pixels are dark on light ink (below
         // 96_000) or bright on dark ink (above 210_000). A fully transparent icon gets no tile.
-        if (visible == 0 || unityLike < visible * 0.9) return null;
+        if (visible == 0 || blending < visible * 0.9) return null;
         return lightInk ? Brushes.WhiteSmoke : Brushes.DarkSlateGray;
     }
     private async Task InvokeAsync(TrayIdentity identity, bool contextMenu = false, Button? source = null)

@@ -34,10 +34,10 @@ internal sealed class TraySnapshotCache
             // the shell.
             if (read is { IsCompleted: false })
                 return read;
-            var unavailable = ReadCurrentCache();
+            var current = ReadCurrentCache();
             // A finished good read is reused only while the cached snapshot still matches the
             // running shell process.
-            if (!force && unavailable is not null
+            if (!force && current is not null
                 && read is { IsCompletedSuccessfully: true } && read.Result is not null)
                 return read;
             read = Task.Run(() =>

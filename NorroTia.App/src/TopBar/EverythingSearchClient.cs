@@ -111,7 +111,7 @@ internal sealed class EverythingSearchClient : IDisposable
             var data = new EverythingNativeMethods.CopyData { Id = QueryUnicode, Length = request.Length, Data = pinned.AddrOfPinnedObject() };
             // The pinned buffer is freed only after SendMessageTimeout returns, since the server
             // reads it during the call; a zero result counts as refused.
-            return EverythingNativeMethods.SendMessageTimeout(server, WmCopyData, replyWindow, ref data, 2, 150, out var result) != 0 && result != nint.Zero;
+            return EverythingNativeMethods.SendMessageTimeout(server, WmCopyData, replyWindow, ref data, TopBarSystemNativeMethods.SmtoAbortIfHung, 150, out var result) != 0 && result != nint.Zero;
         }
         finally { pinned.Free(); }
     }

@@ -185,8 +185,7 @@ internal static class Native
             Right = (int)Math.Ceiling(bounds.Right),
             Bottom = (int)Math.Ceiling(bounds.Bottom)
         };
-        // MONITOR_DEFAULTTONEAREST
-        nint monitor = MonitorFromRect(ref rect, 2);
+        nint monitor = MonitorFromRect(ref rect, NativeMethods.MONITOR_DEFAULTTONEAREST);
         var info = new DockNativeMethods.MonitorInfo { Size = (uint)Marshal.SizeOf<DockNativeMethods.MonitorInfo>() };
         return monitor != 0 && DockNativeMethods.GetMonitorInfoW(monitor, ref info) ? info.WorkArea : rect;
     }

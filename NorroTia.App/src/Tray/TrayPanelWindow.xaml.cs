@@ -123,11 +123,11 @@ internal sealed partial class TrayPanelWindow : Window
 
     private static bool IsClashVergeWindow(nint window, uint processId)
     {
-        // GetAncestor with 3 asks for the root owner. Requiring it to equal the window skips owned
+        // GetAncestor with GA_ROOTOWNER asks for the root owner. Requiring it to equal the window skips owned
         // popups, and cloaked windows are excluded as well.
         if (DockNativeMethods.GetWindowThreadProcessId(window, out var observedProcess) == 0 ||
             observedProcess != processId ||
-            DockNativeMethods.GetAncestor(window, 3) != window ||
+            DockNativeMethods.GetAncestor(window, NativeMethods.GA_ROOTOWNER) != window ||
             NativeMethods.IsWindowCloaked(window)) return false;
         var title = new StringBuilder(64);
         DockNativeMethods.GetWindowTextW(window, title, title.Capacity);

@@ -144,8 +144,7 @@ internal static class WindowsIndexSearchClient
             // any non-empty result is returned as is.
             if (adoRecordset.EOF)
             {
-                var fallbackEligible = ShouldFallbackToSubstringScan(query);
-                if (fallbackEligible)
+                if (ShouldFallbackToSubstringScan(query))
                 {
                     adoRecordset.Close();
                     adoRecordset.Open(CreateQuery(query, useWordPrefix: false), adoConnection, 0, 1, 1);

@@ -526,8 +526,7 @@ internal sealed partial class TrayPanelWindow : Window
                     if (token.IsCancellationRequested) break;
                     // Process id 0 is kept in the set but not expanded.
                     if (pid == 0) continue;
-                    var instancePids = WindowCommandService.ResolveInstanceProcessIds(pid);
-                    set.UnionWith(instancePids);
+                    set.UnionWith(WindowCommandService.ResolveInstanceProcessIds(pid));
                 }
                 return set;
             }, token);

@@ -233,7 +233,7 @@ public static class TopBarSearchLookRules
         string hover,
         bool useTextShadow)
     {
-        var focusScrim = useDarkInk ? LightSurfaceFallbackActiveRow : DarkSurfaceFallbackActiveRow;
+        var focusScrim = useDarkInk ? "#22122C44" : "#30FFFFFF";
         var defaultAccent = IsDefaultAccent(accentRgb);
         var defaultActive = useDarkInk
             ? LightSurfaceDefaultActiveRow

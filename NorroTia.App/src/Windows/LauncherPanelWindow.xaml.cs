@@ -15,7 +15,6 @@ using NorroTia.Core.Dock;
 using NorroTia.Core.Models;
 using NorroTia.Core.Services;
 using NorroTia.Core.TopBar;
-using static NorroTia.App.Dock.DockProofNative;
 
 namespace NorroTia.App.Windows
 {

@@ -284,9 +284,9 @@ namespace NorroTia.App.Services
                 (style & NativeMethods.WS_POPUP) != 0,
                 string.Equals(className, "#32770", StringComparison.Ordinal),
                 (exStyle & NativeMethods.WS_EX_TOOLWINDOW) != 0,
-                titledAppWindow: (style & WsCaption) == WsCaption
+                hasCaptionAndThickFrame: (style & WsCaption) == WsCaption
                     && (style & NativeMethods.WS_SIZEBOX) != 0,
-                popupWindowEdge: (exStyle & NativeMethods.WS_EX_APPWINDOW) != 0);
+                isAppWindow: (exStyle & NativeMethods.WS_EX_APPWINDOW) != 0);
         }
 
         /// <summary>

@@ -78,15 +78,15 @@ public static class DockVacateRules
         bool isPopup,
         bool isDialogClass,
         bool isToolWindow,
-        bool titledAppWindow,
-        bool popupWindowEdge)
+        bool hasCaptionAndThickFrame,
+        bool isAppWindow)
     {
-        if (isZoomed || popupWindowEdge)
+        if (isZoomed || isAppWindow)
         {
             return false;
         }
 
-        return isDialogClass || isToolWindow || (isPopup && !titledAppWindow);
+        return isDialogClass || isToolWindow || (isPopup && !hasCaptionAndThickFrame);
     }
 
     /// <summary>

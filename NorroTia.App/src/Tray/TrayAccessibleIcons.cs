@@ -150,7 +150,7 @@ internal static class TrayAccessibleIcons
                     Y = (int)Math.Round(bounds.Top + bounds.Height / 2)
                 };
                 if (!Native.ScreenToClient(toolbar, ref point)) return "invoke-unavailable";
-                nint position = unchecked((nint)(((point.Y & 0xFFFF) << 16) | (point.X & 0xFFFF)));
+                nint position = unchecked(((point.Y & 0xFFFF) << 16) | (point.X & 0xFFFF));
                 if (token.IsCancellationRequested) return cancelled;
                 // The shell may have restarted while the button was located.
                 if (DockNativeMethods.ProcessIdOf(toolbar) != explorerProcessId) return "element-unavailable";

@@ -173,7 +173,7 @@ internal static class TrayContextMenuPlacement
             if (processId == 0 || !BelongsToOwner(processId)) return true;
             string className = Native.ClassName(window);
             if (className == PopupMenuClass
-                || className != "tooltips_class32" && ((long)NativeMethods.GetWindowLongPtr(window, NativeMethods.GwlStyle) & NativeMethods.WsPopup) != 0
+                || className != "tooltips_class32" && (NativeMethods.GetWindowLongPtr(window, NativeMethods.GwlStyle) & NativeMethods.WsPopup) != 0
                    && window != owner.Window && Native.WindowBounds(window) is { } bounds
                    && bounds.Width < 1200 && bounds.Height < 1600)
                 menus.Add(window);

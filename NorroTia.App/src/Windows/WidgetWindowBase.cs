@@ -299,7 +299,7 @@ public abstract class WidgetWindowBase : Window
         // A tool window stays out of Alt+Tab.
         var exStyle = NativeMethods.GetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE);
         NativeMethods.SetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE,
-            (nint)((long)exStyle | NativeMethods.WsExToolWindow));
+            (nint)(exStyle | NativeMethods.WsExToolWindow));
         HwndSource.FromHwnd(handle)?.AddHook(WndProc);
         if (!_raisedAboveDesktop)
             SetZOrder(handle, HwndBottom);

@@ -1,11 +1,7 @@
 using NorroTia.App.Dock;
 using NorroTia.App.Interop;
 using NorroTia.Core.Dock;
-using NorroTia.Core.Models;
-using NorroTia.Core.Services;
 using System;
-using System.ComponentModel;
-using System.IO;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
